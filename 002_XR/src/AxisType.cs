@@ -1,0 +1,9 @@
+public enum AxisType
+{
+    TranslateX,
+    TranslateY,
+    TranslateZ,
+    RotateX,
+    RotateY,
+    RotateZ,
+}

@@ -1,0 +1,9 @@
+namespace Comments
+{
+    public enum PlacedCommentsVisibility
+    {
+        NotVisible,
+        VisibleOnHover,
+        FullyVisible
+    }
+}

@@ -1,0 +1,12 @@
+using UnityEngine;
+
+/// <summary>
+/// Runs in edit mode as well as play mode.
+/// </summary>
+[ExecuteInEditMode]
+public class DisableGizmos : MonoBehaviour
+{
+    void Awake()
+    {
+    }
+}

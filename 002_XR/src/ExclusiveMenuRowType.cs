@@ -1,0 +1,6 @@
+public enum ExclusiveMenuRowType
+{
+    None,
+    Explode,
+    Alignment
+}

@@ -1,0 +1,7 @@
+public enum FadeState
+{
+    FadingIn,
+    FullyVisible,
+    FadingOut,
+    FullyHidden
+}

@@ -1,0 +1,6 @@
+public enum InteractionMenuOverrideState
+{
+    None,
+    LayoutComponentManipulationAnalysis,
+    ComponentAnimationSetup
+}

@@ -1,0 +1,9 @@
+public enum MinimapElementType
+{
+    Player,
+    CollaborationHost,
+    CollaborationUser,
+    Pin,
+    Waypoint,
+    Undefined
+}

@@ -1,0 +1,6 @@
+public enum MixedToggleStateEnum
+{
+    Off,
+    Mixed,
+    On
+}

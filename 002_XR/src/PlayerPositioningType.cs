@@ -1,0 +1,5 @@
+public enum PlayerPositioningType
+{
+    HeadPosition,
+    FeetPosition
+}

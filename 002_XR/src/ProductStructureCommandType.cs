@@ -1,0 +1,7 @@
+public enum ProductStructureCommandType
+{
+    None,
+    OutlineStateChange,
+    OutlineColour,
+    RemoveInstance
+}

@@ -1,0 +1,7 @@
+public enum QuickSelectableType
+{
+    None,
+    Button,
+    Toggle,
+    ExclusiveToggle
+}

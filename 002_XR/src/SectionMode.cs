@@ -1,0 +1,9 @@
+/// <summary>
+/// Enum for section operating mode
+/// </summary>
+public enum SectionMode
+{
+    None,
+    HandHeldPlane,
+    HandHeldSphere
+}

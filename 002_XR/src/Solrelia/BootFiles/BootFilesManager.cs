@@ -1,0 +1,37 @@
+using System.IO;
+using UnityEngine;
+
+namespace Solrelia.BootFiles
+{
+    public class BootFilesManager : BaseBootFilesManager
+    {
+        /// <summary>
+        /// Share links are ignored whenever the panorama kiosk file exists.
+        /// </summary>
+        protected override bool CanUseShareLinkFile => !File.Exists(PanoramaKioskManager.Instance.PanoramaKioskFile);
+
+        /// <summary>
+        /// The config is looked up in the process's working directory, so it depends on how the app
+        /// is launched.
+        /// </summary>
+        protected override string ConfigFileLocation => Directory.GetCurrentDirectory();
+
+        public override void SetPrefsWithClientConfigurationFile(ClientConfigurationFileData clientConfigurationFileData)
+        {
+            base.SetPrefsWithClientConfigurationFile(clientConfigurationFileData);
+            var emulatedHeight = clientConfigurationFileData.EmulatedHeightValue;
+            // Despite the local name, this is the parsed EmulatedHeightAsMetres value and sets the
+            // metric preference.
+            var imperialValue = GetNullableBoolValueFromString(clientConfigurationFileData.EmulatedHeightAsMetres);
+
+            ProcessNullableBoolConfig(_userConfig.UsingMetricString, imperialValue);
+
+            if (clientConfigurationFileData.HasEmulatedHeightValue)
+            {
+                // The height is clamped, for example 2.3 becomes 2.0 and 1.2 becomes 1.5; the
+                // units follow the metres setting.
+                _userConfig.UpdateSettingsProperty(_userConfig.PlayerHeightString, Mathf.Clamp(emulatedHeight, 1.5f, 2.0f));
+            }
+        }
+    }
+}

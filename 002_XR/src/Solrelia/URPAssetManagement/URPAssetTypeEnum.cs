@@ -1,0 +1,12 @@
+namespace Solrelia.URPAssetManagement
+{
+    public enum URPAssetTypeEnum
+    {
+        /// <summary>
+        /// Unknown takes the implicit value 0, the default.
+        /// </summary>
+        Unknown,
+        ModelRendering,
+        Caldedor
+    }
+}

@@ -1,0 +1,10 @@
+namespace Tallafen.Guides.AutoPlayback
+{
+    public enum AutoPlaybackActionType
+    {
+        Media,
+        Selection,
+        Tool,
+        Ghost
+    }
+}

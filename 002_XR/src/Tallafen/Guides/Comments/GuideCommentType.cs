@@ -1,0 +1,10 @@
+namespace Tallafen.Guides.Comments
+{
+    public enum GuideCommentType
+    {
+        None,
+        Text,
+        Picture,
+        Video
+    }
+}

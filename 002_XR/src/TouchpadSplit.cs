@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public enum TouchpadSplit
+{
+    Horizontal,
+    Full
+}

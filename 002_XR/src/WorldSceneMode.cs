@@ -1,0 +1,5 @@
+public enum WorldSceneMode
+{
+    SingleUser,
+    Collaboration,
+}

@@ -1,0 +1,26 @@
+using XRServer = XR.General.XRServer;
+using XR.Tallafen.ProductionLayout;
+
+namespace XR.External
+{
+    public class SaveExperienceManager : BaseSaveExperienceManager
+    {
+        /// <summary>
+        /// For production layouts and guides, the Caldedor component is taken from the third element
+        /// of the layout data, so callers must put it at index 2 with that type.
+        /// </summary>
+        override protected Layout UpdateLayout(object[] updatedLayoutData)
+        {
+            var updatedLayout = base.UpdateLayout(updatedLayoutData);
+            switch (CurrentExperienceType)
+            {
+                case XRServer.ExperienceType.ProductionLayout:
+                case XRServer.ExperienceType.Guide:
+                    updatedLayout.CaldedorComponent = (LayoutCaldedorComponent)updatedLayoutData[2];
+                    break;
+            }
+
+            return updatedLayout;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace XR.General
+{
+    /// <summary>
+    /// Desktop type for the shared progress panel.
+    /// </summary>
+    public class ProgressPanelViewModel : BaseProgressPanelViewModel
+    {
+
+    }
+}

@@ -1,0 +1,70 @@
+using TMPro;
+using UnityEngine;
+using XR.External;
+
+namespace XR.ManageCache
+{
+    /// <summary>
+    /// Class derived from component associated with a CachedFile prefab row, displaying and allowing interaction with said file
+    /// </summary>
+    public class ModelCachedFileRow : BaseCachedFileRow
+    {
+        [Header("Model Row Specific Fields")]
+        [SerializeField] TextMeshProUGUI _guidText = null;
+
+        private CADFile _linkedCADFile = null;
+
+        /// <summary>
+        /// Function displaying the properties of the cache file in the UI
+        /// </summary>
+        /// <param name="cachedFile"></param>
+        /// <param name="linkedPanel"></param>
+        public override void SetLinkedFile(CachedFile cachedFile, ManageCachePanel linkedPanel)
+        {
+            ModelCachedFile modelCachedFile = cachedFile as ModelCachedFile;
+            // Base setup runs first so the shared row fields are linked before this row fills
+            // them.
+            base.SetLinkedFile(modelCachedFile, linkedPanel);
+
+            _linkedCADFile = modelCachedFile.CADFile;
+
+            // A null CADFile shows the default icon and a placeholder name.
+            if (_linkedCADFile != null)
+            {
+                _fileNameText.text = _linkedCADFile.Name;
+                if(_linkedCADFile.HasImage)
+                {
+                    _thumbnailImage.sprite = _linkedCADFile.ImageSprite;
+                }
+                else if(_linkedCADFile.BaseModelCADFile != null)
+                {
+                    _thumbnailImage.sprite = AdditionalFileHelper.Instance.AlternateBinaryIcon;
+                }
+                else
+                {
+                    // Plain models without an image use the panel's own placeholder icon.
+                    _thumbnailImage.sprite = linkedPanel.ModelNoThumbnailIcon;
+                }
+            }
+            else
+            {
+                _thumbnailImage.sprite = AdditionalFileHelper.Instance.DefaultIcon;
+                _fileNameText.text = "Model Name Unknown";
+            }
+
+            // Reads CADFile.Id through Guid, so a null CADFile throws here despite the guard
+            // above.
+            _guidText.text = modelCachedFile.Guid;
+        }
+
+        /// <summary>
+        /// Called when the delete button is clicked, deleting the local cache file representation and prefab
+        /// </summary>
+        public override void OnDeleteButtonClicked()
+        {
+            base.OnDeleteButtonClicked();
+            
+            Destroy(gameObject);
+        }
+    }
+}

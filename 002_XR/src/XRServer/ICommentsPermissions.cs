@@ -1,0 +1,7 @@
+namespace XRServer
+{
+    public interface ICommentsPermissions
+    {
+        void SetCommentsPermissions(CommentsPermissions permissions);
+    }
+}
