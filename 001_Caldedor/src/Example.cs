@@ -37,7 +37,7 @@ class Log
 {
     public static void WriteLine(string format, params object[] arg)
     {
-        DateTime time = DateTime.Now;
+        System.DateTime time = System.DateTime.Now;
 
         int threadID = Thread.CurrentThread.ManagedThreadId;
         // Format: [local time in ISO sortable form][thread id padded to 3 digits] message. For

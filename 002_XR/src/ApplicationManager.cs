@@ -15,11 +15,9 @@ using XR.Animation;
 using XR.External;
 using XR.CADLoad;
 using XR.CADModel;
-using XR.Commands;
 using XR.General;
 using XR.MetaData;
 using XR.RoomTransition;
-using XR.Snapshot;
 using XR.SnapshotSequence;
 
 /// <summary>

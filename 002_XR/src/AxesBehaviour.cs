@@ -1,4 +1,5 @@
 using UnityEngine;
+using XR.Utils;
 
 [RequireComponent(typeof(AxesController))]
 public class AxesBehaviour : MonoBehaviour

@@ -1,14 +1,12 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using ModelLoader;
 using Solrelia.Checklists;
 using Solrelia.PathAnalysis;
 using Unity.Netcode;
 using Unity.Netcode.Transports.UTP;
 using UnityEngine;
 using XR.External;
-using XR.Tweeners;
 using XRServer;
 using CommentsPermissions = XRServer.CommentsPermissions;
 

@@ -2,15 +2,12 @@ using XR.Keyboard;
 using XR.StartUp;
 using System;
 using UnityEngine;
-using Solrelia.Fetchers;
 using Solrelia;
 using XR.General;
 
 using CT_Swap;
 
-using Button;
 using UnityEngine.XR.Management;
-using XR.Gaze;
 
 /// <summary>
 /// Runs at launch: records the startup log, reads the proxy flag, applies rebranding and hooks the

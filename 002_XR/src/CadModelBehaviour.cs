@@ -1,4 +1,3 @@
-using ModelLoader;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using XR.General;
 using XRServer;
-using ModelLoader;
 
 public class ClientNetworkBehaviour : MonoBehaviour, IUserBehaviour
 {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using XR.InteractionMenu;
 
 /// <summary>
 /// Sets up the main interface panels and, when configured, moves on to the startup scene once the

@@ -1,6 +1,5 @@
 using Dissonance;
 using Dissonance.Audio.Capture;
-using Dissonance.Config;
 using Solrelia.InteractionMenu;
 using UnityEngine;
 

@@ -6,7 +6,6 @@ using XR.CADLoad;
 using XR.ModelSelect;
 using XR.General;
 using XR.MetaData;
-using XR.Networking;
 using XR.Utility;
 using Tallafen.ProductionLayout;
 using Comments;

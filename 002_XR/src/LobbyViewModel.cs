@@ -4,8 +4,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using UnityEngine.Events;
-using static ModelLoader;
-using Dummiesman;
 using Microsoft.Identity.Client;
 using System;
 using XR.External;

@@ -1,5 +1,4 @@
 using UnityEngine;
-using Solrelia.Core;
 using XR.General;
 using XR.CADModel;
 using Solrelia.Minimap;

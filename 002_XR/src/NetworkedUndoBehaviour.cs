@@ -3,12 +3,9 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using Tallafen.ProductionLayout;
-using SerializablePrimitives;
 using UnityEngine;
 using XR;
 using XR.External;
-using XR.OpCodes.Out;
-using XRCommon;
 using XRServer;
 
 public class NetworkedUndoBehaviour : BaseNetworkedBehaviour, IUndoActionListener

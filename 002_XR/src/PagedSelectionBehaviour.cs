@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using TMPro;
-using Solrelia.Core;
 using UnityEngine.UI;
 
 /// <summary>

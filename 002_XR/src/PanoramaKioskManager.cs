@@ -1,5 +1,4 @@
 using System.IO;
-using Solrelia.Data;
 using UnityEngine;
 using XR.Utility;
 

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using UnityEngine;
 using XR.External;
 using XR.General;
-using XR.Scenery;
 
 /// <summary>
 /// Singleton that watches a package file on disk until it reaches the expected size, then hands it

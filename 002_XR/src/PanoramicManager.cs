@@ -5,8 +5,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using Solrelia.Loaders;
-using Solrelia.Utils;
 using Solrelia.Waypoints;
 using Unity.Netcode;
 using UnityEngine;
@@ -15,7 +13,6 @@ using UnityEngine.UI;
 using UnityEngine.Video;
 using XR.External;
 using XR.General;
-using XR.Scenery;
 
 #endregion
 
@@ -211,7 +208,7 @@ public class PanoramicManager : MonoBehaviour
     {
         if (VRStart.Instance != null && VRStart.Instance.WorldSceneVM.ActiveWorldScene != null)
         {
-            VRStart.Instance.WorldSceneVM.SetCurrentSceneColours(new SceneColoursDefinition());
+            VRStart.Instance.WorldSceneVM.SetCurrentSceneColours(new SceneColoursDefinition(), false);
         }
     }
 

@@ -1,4 +1,3 @@
-using Extensions;
 using Tallafen.ProductionLayout;
 using System.Collections.Generic;
 using UnityEngine;

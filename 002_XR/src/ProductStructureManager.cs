@@ -75,6 +75,7 @@ public class ProductStructureManager : MonoBehaviour, IProductStructureActionHan
 
     public void SetActiveState(bool isActive)
     {
+        _productStructurePanel.HostStateChanged(isActive);
         if (isActive)
         {
             if (_actionListener == null)

@@ -3,7 +3,6 @@ using UnityEngine.UI;
 using XR.General;
 using XRServer;
 using UnityEngine.EventSystems;
-using XR.FloatingPanel;
 
 /// <summary>
 /// Participant card with an avatar; it smooths the parent transform towards the last received pose.

@@ -1,4 +1,3 @@
-using LANTAVEL.TransformConstraints;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;

@@ -1,4 +1,3 @@
-using MaterialButton._scripts;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -978,7 +978,7 @@ public class VRStart : MonoBehaviour
     {
         var viewModel = ApplicationManager.Instance;
         // Clear all actions
-        viewModel.SetActions();
+        viewModel.SetActions(null, null, null, null, null, null, null, null, null);
 
         viewModel.OnSettingsChanged = null;
         viewModel.OnHideMenu = null;

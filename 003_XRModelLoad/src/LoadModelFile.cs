@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
+using XR.External;
 using Debug = UnityEngine.Debug;
 
 namespace XR.ModelLoad

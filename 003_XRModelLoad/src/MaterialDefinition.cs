@@ -189,7 +189,7 @@ namespace XR.ModelLoad
         public bool HasEmissive => _emissionTextureMapPresent || (_properties & Properties.HasEmission) == Properties.HasEmission;
         public bool HasSpecular => (_properties & Properties.HasSpecular) == Properties.HasSpecular;
         public bool HasShininess => (_properties & Properties.HasShininess) == Properties.HasShininess;
-        public bool HasMapFiles => (_properties & Properties.HasMapFiles) == Properties.HasMapFiles;
+        public bool HasMapFiles => _mapFiles != null && (_properties & Properties.HasMapFiles) == Properties.HasMapFiles;
 
         public bool HasMapFileType(string type)
         {

@@ -25,5 +25,16 @@ namespace Caldedor.Data
         public Color<byte> color { get; private set; }
         public UInt16? intensity { get; private set; }
         public Normal normal { get; private set; }
+
+        public Vertex(IntPtr vertex)
+        {
+            position = new Position(Vertex_position(vertex));
+            IntPtr vertexColor = Vertex_color(vertex);
+            color = vertexColor == IntPtr.Zero ? null : new ColorByte(vertexColor);
+            IntPtr vertexIntensity = Vertex_intensity(vertex);
+            intensity = vertexIntensity == IntPtr.Zero ? null : Vertex_intensity_value(vertexIntensity);
+            IntPtr vertexNormal = Vertex_normal(vertex);
+            normal = vertexNormal == IntPtr.Zero ? null : new Normal(vertexNormal);
+        }
     }
 }

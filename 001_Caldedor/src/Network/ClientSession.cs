@@ -17,6 +17,13 @@ namespace Caldedor.Network
             pointer = Client_session_create(url);
         }
 
+        public void ReleasePointer()
+        {
+            Client_session_release(pointer);
+            pointer = System.IntPtr.Zero;
+            System.GC.SuppressFinalize(this);
+        }
+
         /// <summary>
         /// Release runs only on the finalizer thread, at a time chosen by the garbage collector, so
         /// the pointer must not be used once this object is unreachable.

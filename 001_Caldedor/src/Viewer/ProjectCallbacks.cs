@@ -12,7 +12,13 @@ namespace Caldedor.Viewer
         MeshDecodingError,
         WorkzoneReadingError,
         Unknown,
-        TagReadingError
+        TagReadingError,
+        NotFound,
+        scene_file_not_found,
+        scene_modification_too_old,
+        unknown_node,
+        workzone_not_opened,
+        file_corrupted_or_missing
     };
 
     /// <summary>

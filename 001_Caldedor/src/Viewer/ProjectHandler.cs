@@ -84,10 +84,10 @@ namespace Caldedor.Viewer
 
 
         [DllImport("caldedor_sdk_c_api.dll")]
-        private static extern UInt32 Tag_list_size(IntPtr tags);
+        private static extern UInt32 Tags_list_size(IntPtr tags);
 
         [DllImport("caldedor_sdk_c_api.dll")]
-        private static extern IntPtr Tag_list_at(IntPtr tags, UInt32 index);
+        private static extern IntPtr Tags_list_at(IntPtr tags, UInt32 index);
 
 
         /// <summary>
@@ -101,10 +101,10 @@ namespace Caldedor.Viewer
             onProjectOpenedCallback = (workzone) => projectCallbacks.onProjectOpened(new Workzone(workzone));
             onTagListsFetchedCallback = (tagLists) => onTagListsFetched(projectCallbacks, tagLists);
             onTagsFetchedCallback = (tags) => onTagsFetched(projectCallbacks, tags);
-            // The native error argument is ignored and every failure is reported as Error.Unknown;
-            // only the description text is read, as an ANSI string.
+            // The native error argument points to the error value (Error.Unknown when null); the
+            // description text is read as an ANSI string.
             onErrorCallback = (error, errorDescription) =>
-                projectCallbacks.onError(Caldedor.Viewer.Error.Unknown, Marshal.PtrToStringAnsi(errorDescription));
+                projectCallbacks.onError(error == IntPtr.Zero ? Caldedor.Viewer.Error.Unknown : (Caldedor.Viewer.Error)Marshal.ReadInt32(error), Marshal.PtrToStringAnsi(errorDescription));
 
             projectCallbacksPointer = Project_callbacks_create(
                 onProjectsFetchedCallback,
@@ -189,7 +189,7 @@ namespace Caldedor.Viewer
         void onTagsFetched(ProjectCallbacks projectCallbacks, IntPtr tags)
         {
             //Retrieve the number of Tags contained in the list
-            UInt32 size = Tag_list_size(tags);
+            UInt32 size = Tags_list_size(tags);
 
             //Create an empty list to store the Tags
             List<Scene.Tag> tagList = new List<Scene.Tag>();
@@ -198,7 +198,7 @@ namespace Caldedor.Viewer
             for (UInt32 i = 0; i < size; ++i)
             {
                 //Retrieve the current Tag and add it to the list
-                var tag = new Scene.Tag(Tag_list_at(tags, i));
+                var tag = new Scene.Tag(Tags_list_at(tags, i));
                 tagList.Add(tag);
             }
 
@@ -208,6 +208,13 @@ namespace Caldedor.Viewer
         /// <summary>
         /// Destructor for project_handler
         /// </summary>
+        public void ReleasePointer()
+        {
+            Project_handler_release(projectHandlerPointer);
+            Project_callbacks_release(projectCallbacksPointer);
+            GC.SuppressFinalize(this);
+        }
+
         ~ProjectHandler()
         {
             // The handler is released before the callbacks because it was created from them and

@@ -89,10 +89,10 @@ namespace Caldedor.Viewer
                 sceneCallbacks.updateMeshPart(meshPartWrapped);
             };
             
-            // The native error value is dropped; every error is reported as Error.Unknown with its
-            // ANSI description.
+            // The native error value is passed on (Error.Unknown when null) with its ANSI
+            // description.
             onErrorCallback = (error, errorDescription) =>
-                sceneCallbacks.onError(Caldedor.Viewer.Error.Unknown, Marshal.PtrToStringAnsi(errorDescription));
+                sceneCallbacks.onError(error == IntPtr.Zero ? Caldedor.Viewer.Error.Unknown : (Caldedor.Viewer.Error)Marshal.ReadInt32(error), Marshal.PtrToStringAnsi(errorDescription));
 
             onWorkzoneOpenedCallback = () => sceneCallbacks.onWorkzoneOpened();
 
@@ -102,6 +102,13 @@ namespace Caldedor.Viewer
                 onWorkzoneOpenedCallback);
 
             sceneHandlerPointer = Scene_handler_create(sceneCallbacksPointer, clientSession.pointer);
+        }
+
+        public void ReleasePointer()
+        {
+            Scene_handler_release(sceneHandlerPointer);
+            Scene_callbacks_release(sceneCallbacksPointer);
+            GC.SuppressFinalize(this);
         }
 
         ~SceneHandler()

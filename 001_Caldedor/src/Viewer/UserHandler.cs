@@ -56,10 +56,10 @@ namespace Caldedor.Viewer
         public UserHandler(UserCallbacks userCallbacks, ref ClientSession clientSession)
         {
             onUsersFetchedCallback = (users) => onUsersFetched(userCallbacks, users);
-            // The native error value is ignored; every error is reported as Error.Unknown with the
-            // ANSI description.
+            // The native error value is passed on (Error.Unknown when null) with the ANSI
+            // description.
             onErrorCallback = (error, errorDescription) =>
-                userCallbacks.onError(Caldedor.Viewer.Error.Unknown, Marshal.PtrToStringAnsi(errorDescription));
+                userCallbacks.onError(error == IntPtr.Zero ? Caldedor.Viewer.Error.Unknown : (Caldedor.Viewer.Error)Marshal.ReadInt32(error), Marshal.PtrToStringAnsi(errorDescription));
 
             userCallbacksPointer = User_callbacks_create(onUsersFetchedCallback, onErrorCallback);
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using AsyncAwaitUtil;
 using XR.External;
 using WebXR.Common;
 using UnityEngine;

@@ -372,7 +372,7 @@ namespace DalriRa
 
             _caldedorCamera = new Caldedor.Viewer.Scene.Camera();
 
-            _caldedorCamera.mode = Caldedor.Viewer.Scene.Camera.Mode.Pinhole;
+            _caldedorCamera.mode = Caldedor.Viewer.Scene.Camera.Mode.Perspective;
             _caldedorCamera.pose = new Caldedor.Data.Pose();
 
             // Placeholder pose and field of view; UpdateCamera overwrites both before each send.

@@ -1,5 +1,4 @@
 using Tallafen.ProductionLayout;
-using MeltaLioXR;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -157,7 +156,7 @@ namespace DalriRa
             StartCoroutine(_caldedorInteractionManager.CloseCaldedorProject());
         }
 
-        public void ClosePanel()
+        public override void ClosePanel()
         {
             ClearPanel();
             gameObject.SetActive(false);

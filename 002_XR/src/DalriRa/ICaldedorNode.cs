@@ -1,6 +1,3 @@
-using Solrelia.Core;
-using Solrelia.Primitives;
-using Solrelia.Core.Interfaces;
 
 using UnityEngine;
 namespace DalriRa

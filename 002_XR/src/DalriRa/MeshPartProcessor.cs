@@ -521,7 +521,7 @@ namespace DalriRa
                 processedMeshPart.Indices[index] = (int)processingMeshPart.primitiveIndices[index - 2];
             }
 
-            processedMeshPart.MeshTopology = (processingMeshPart.primitiveType == MeshPart.PrimitiveType.Lines) ? UnityEngine.MeshTopology.Lines : UnityEngine.MeshTopology.Triangles;
+            processedMeshPart.MeshTopology = (processingMeshPart.primitiveType == MeshPart.PrimitiveType.Line) ? UnityEngine.MeshTopology.Lines : UnityEngine.MeshTopology.Triangles;
 
             // With no material id the index stays 0.
             if (processingMeshPart.materialId != null)

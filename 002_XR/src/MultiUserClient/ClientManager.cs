@@ -2,7 +2,6 @@ using System;
 using Unity.Netcode;
 using UnityEngine;
 using XR.External;
-using XRGameManager;
 using XRServer;
 namespace MultiUserClient
 {

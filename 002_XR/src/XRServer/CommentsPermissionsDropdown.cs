@@ -1,4 +1,3 @@
-using Communication;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

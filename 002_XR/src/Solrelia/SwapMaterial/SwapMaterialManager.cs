@@ -7,7 +7,6 @@ using Tallafen.ProductionLayout;
 using Tallafen.Properties;
 using Tallafen.Signage;
 using Tallafen.SimulationWindow;
-using SFB;
 using TMPro;
 using Solrelia.AnchorLocalization;
 using Solrelia.DeviceManagement;

@@ -1,7 +1,6 @@
 using System.Collections;
 using Solrelia.Minimap;
 using Solrelia.ModelManipulation;
-using Solrelia.ModelManipulation.ManipulationActions;
 using UnityEngine;
 using XR.CADLoad;
 using XR.General;

@@ -1,5 +1,4 @@
 using UnityEngine;
-using XR.Avatars;
 using XR.Utility;
 
 namespace XR.External

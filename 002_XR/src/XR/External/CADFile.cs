@@ -75,8 +75,8 @@ namespace XR.External
             // The layout comes first, so GetFirstLayout finds it for a guide as well.
             Experiences = new Experience[]
             {
-                new Experience(guide.ProductionLayoutId, guide.ProductionLayoutName + ".tallafen", EProductType.ProductionLayout.ToString(), guide.ModifiedDate),
-                new Experience(guide.Id, guide.Name, EProductType.Guide.ToString(), guide.ModifiedDate)
+                new Experience(guide.ProductionLayoutId, guide.ProductionLayoutName + ".tallafen", EProductType.ProductionLayout.ToString(), guide.ModifiedDate, guide.ProductionLayoutName + ".tallafen"),
+                new Experience(guide.Id, guide.Name, EProductType.Guide.ToString(), guide.ModifiedDate, guide.Name)
             };
             Folder = guide.Folder;
             FolderId = guide.FolderId;

@@ -1,6 +1,4 @@
 using System;
-using XR.Collaboration;
-using XRCollaboration;
 using UnityEngine;
 
 namespace XR.External

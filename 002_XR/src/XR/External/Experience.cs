@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Xml.Serialization;
-using XR.Licensing;
 
 namespace XR.External
 {

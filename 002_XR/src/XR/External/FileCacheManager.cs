@@ -534,7 +534,7 @@ namespace XR.External
 
             // Only the guide's own experience is recorded here, not the production layout that
             // comes with it.
-            var experience = new Experience(guide.Id, guide.Name, EProductType.Guide.ToString(), guide.ModifiedDate);
+            var experience = new Experience(guide.Id, guide.Name, EProductType.Guide.ToString(), guide.ModifiedDate, guide.Name);
             var guideCachedFile = new GuideCachedFile(filePath, fileInfo.LastWriteTime, guide, experience);
 
             _serverCacheManager.AddToCachedUnderstanding(guideCachedFile);

@@ -1,5 +1,4 @@
-using XRServer = XR.General.XRServer;
-using XR.Tallafen.ProductionLayout;
+using Tallafen.ProductionLayout;
 
 namespace XR.External
 {

@@ -12,12 +12,9 @@ using System.Threading.Tasks;
 using Solrelia.Checklists;
 using UnityEngine;
 using UnityEngine.Networking;
-using WebXR;
 using XR.General;
-using XR.IAG;
 using XR.MetaData;
 using XR.Utility;
-using static XR.Constants;
 
 namespace XR.External
 {

@@ -9,14 +9,12 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
-using Utility;
 using XR.External;
 using XR.General;
 using XR.Utility;
 using File = System.IO.File;
 using GameObjectExtensions = XR.Utility.GameObjectExtensions;
 using Path = System.IO.Path;
-using StringBuilderExtensions = XR.Utility.StringBuilderExtensions;
 
 namespace XR.ModelSelect
 {
@@ -102,8 +100,8 @@ namespace XR.ModelSelect
 			// Determine if we should Deactivate the UI based on the type 
 			// The logic is - if no previous type, or should always deactivate on CADFile type or if type different from previous
 			// this fixes a UI issue when returning back to Home from one of the selections
-			if (_previousSelectableType == EModelListingSelectableType.NA || 
-			    (_previousSelectableType != EModelListingSelectableType.NA && _previousSelectableType != currentSelectableType))
+			if (_previousSelectableType == EModelListingSelectableType.None || 
+			    (_previousSelectableType != EModelListingSelectableType.None && _previousSelectableType != currentSelectableType))
 			{
 				Deactivate();	
 			}

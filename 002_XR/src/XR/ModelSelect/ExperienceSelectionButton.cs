@@ -17,10 +17,10 @@ namespace XR.ModelSelect
   public class ExperienceSelectionButton : MonoBehaviour
   {
     //---Linked UI Components---
-    [SerializeField] private Image _experienceIcon = null;
-    [SerializeField] private TextMeshProUGUI _experienceNameText = null;
-    [SerializeField] private TextMeshProUGUI _experienceDateText = null;
-    [SerializeField] private FileSelectBlockingPanel _blockingPanel = null;
+    [SerializeField] protected Image _experienceIcon = null;
+    [SerializeField] protected TextMeshProUGUI _experienceNameText = null;
+    [SerializeField] protected TextMeshProUGUI _experienceDateText = null;
+    [SerializeField] protected FileSelectBlockingPanel _blockingPanel = null;
     [SerializeField] private ProgressPanelViewModel _downloadProgressPanel = null;
 
     [SerializeField] private FileCacheStatusIndicatorButton _cachedIndicatorButton = null;
@@ -29,7 +29,7 @@ namespace XR.ModelSelect
 
     //---Classes---
     ///-Linked SelectedModelOverlay class
-    private SelectedModelOverlay _selectedModelOverlay;
+    protected SelectedModelOverlay _selectedModelOverlay;
     ///-Linked experience listing at display time
     private Experience _linkedExperience;
     private ICacheableData _cacheableDataListing;

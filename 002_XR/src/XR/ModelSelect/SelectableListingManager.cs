@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using XR.External;
 using XR.General;
-using XR.Generic;
 using XR.ManageCache;
 
 namespace XR.ModelSelect

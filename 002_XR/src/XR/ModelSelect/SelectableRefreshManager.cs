@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using XR.External;
 using XR.General;
-using XR.Generic;
 
 namespace XR.ModelSelect
 {

@@ -1,7 +1,6 @@
 using System.Collections;
 using UnityEngine;
 using UnityEngine.XR;
-using UI;
 
 namespace XR.SnapshotSequence
 {

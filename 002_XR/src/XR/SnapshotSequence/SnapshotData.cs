@@ -7,7 +7,7 @@ namespace XR.SnapshotSequence
 	/// Snapshot entry holding its cameras
 	/// </summary>
 	[XmlType(TypeName = "snapshot")]
-	public class SnapshotEntry
+	public partial class SnapshotEntry
 	{
 		[XmlArray("cameras"), XmlArrayItem(typeof(SnapshotCamera), ElementName="standard")]
 		public SnapshotCamera[] cameras;

@@ -6,7 +6,7 @@ namespace XR.SnapshotSequence
 	/// <summary>
 	/// One stage of the sequence, read from XML.
 	/// </summary>
-	public class SnapshotEntry
+	public partial class SnapshotEntry
 	{
 		[XmlAttribute]
 		public string name;

@@ -10,7 +10,6 @@ using ActiveDirectory;
 using XR.External;
 using XR.Keyboard;
 using XR.General;
-using XR.Library;
 using TMPro;
 using Solrelia.BootFiles;
 using UnityEngine;

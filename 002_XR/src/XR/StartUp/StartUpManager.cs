@@ -140,7 +140,7 @@ namespace XR.StartUp
             {
                 // Wait() only waits for the lambda to start the call; the returned task is
                 // discarded, so the layout request is not awaited here.
-                _ = WebClientManager.Instance.GetDefaultLayoutAsync();
+                WebClientManager.Instance.GetDefaultLayoutAsync();
             }).Wait();
             
             // Version compatibility is only checked when the web client is enabled.

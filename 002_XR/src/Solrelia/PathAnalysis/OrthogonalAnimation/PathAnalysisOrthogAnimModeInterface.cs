@@ -1,4 +1,3 @@
-using Microsoft.MixedReality.Toolkit.UI;
 using TMPro;
 using Solrelia.InteractionMenu;
 using UnityEngine;

@@ -1,4 +1,4 @@
-namespace XR.General.Interface
+namespace XR.General
 {
     public enum GestureAction
     {

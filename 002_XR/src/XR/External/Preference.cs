@@ -1,0 +1,8 @@
+namespace XR.External
+{
+    public class Preference
+    {
+        public string Name;
+        public string Value;
+    }
+}

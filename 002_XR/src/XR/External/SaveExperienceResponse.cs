@@ -1,0 +1,6 @@
+namespace XR.External
+{
+    public class SaveExperienceResponse
+    {
+    }
+}

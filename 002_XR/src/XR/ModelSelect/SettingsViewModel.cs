@@ -1,0 +1,9 @@
+namespace XR.ModelSelect
+{
+  /// <summary>
+  /// The desktop settings panel: the base panel's options as they are.
+  /// </summary>
+  public class SettingsViewModel : BaseSettingsViewModel
+  {
+  }
+}

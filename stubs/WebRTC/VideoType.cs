@@ -1,0 +1,8 @@
+// Stands in for the WebRTC library's native pixel layouts (WebRtcCSharp.VideoType).
+namespace WebRtcCSharp
+{
+    public enum VideoType
+    {
+        kBGRA
+    }
+}

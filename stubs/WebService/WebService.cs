@@ -1,0 +1,443 @@
+// Stand-in for the application's back-end web service (the server that
+// 002_XR/src/XR/External/WebClientManager.cs talks to). It is not that server: it answers only the
+// paths the client calls, in the forms the client reads, from a folder of files (see data/README.md),
+// and stores what is uploaded into that folder so that later listings and downloads show it.
+// Sign-in checks data/users.txt; directory sign-in and every licence endpoint always refuse.
+//
+// Run: dotnet run --project stubs/WebService -- <port> [dataFolder]   (listens on 127.0.0.1 only)
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.Json;
+using System.Threading.Tasks;
+using System.Xml.Linq;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+
+namespace WebService
+{
+    /// <summary>A running stand-in server; disposing it stops it.</summary>
+    public sealed class RunningWebService : IDisposable
+    {
+        private readonly WebApplication _app;
+
+        internal RunningWebService(WebApplication app, string url)
+        {
+            _app = app;
+            Url = url;
+        }
+
+        /// <summary>Base address, e.g. http://127.0.0.1:5080/</summary>
+        public string Url { get; }
+
+        public void WaitForShutdown() => _app.WaitForShutdown();
+
+        public void Dispose()
+        {
+            _app.StopAsync().GetAwaiter().GetResult();
+            ((IDisposable)_app).Dispose();
+        }
+    }
+
+    public static class WebServiceHost
+    {
+        private const string LICENCE_REFUSAL = "No licence is available from this server.";
+
+        public static int Main(string[] args)
+        {
+            if (args.Length < 1 || !int.TryParse(args[0], out int port))
+            {
+                Console.Error.WriteLine("usage: WebService <port> [dataFolder]");
+                return 2;
+            }
+            string dataFolder = args.Length > 1 ? args[1] : Path.Combine(AppContext.BaseDirectory, "data");
+            using (RunningWebService service = Start(dataFolder, port))
+            {
+                Console.WriteLine($"Web service stand-in on {service.Url} serving {Path.GetFullPath(dataFolder)}");
+                service.WaitForShutdown();
+            }
+            return 0;
+        }
+
+        /// <summary>Start serving dataFolder on 127.0.0.1:port (0 picks a free port, see Url).</summary>
+        public static RunningWebService Start(string dataFolder, int port)
+        {
+            var store = new DataStore(Path.GetFullPath(dataFolder));
+            WebApplicationBuilder builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = store.Root });
+            builder.Logging.SetMinimumLevel(LogLevel.Warning);
+            builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
+            WebApplication app = builder.Build();
+            MapRoutes(app, store);
+            app.StartAsync().GetAwaiter().GetResult();
+            string url = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
+            return new RunningWebService(app, url.TrimEnd('/') + "/");
+        }
+
+        private static void MapRoutes(WebApplication app, DataStore store)
+        {
+            // every answer names the server, as the client may read it from any listing
+            app.Use((context, next) =>
+            {
+                context.Response.Headers["X-Cache-ID"] = store.ServerId.ToString();
+                return next(context);
+            });
+
+            // probe: any 200 with a body, and the server's identity for the client's cache folder
+            app.MapPost("/", () => Bytes("Web service stand-in ready", "text/plain"));
+
+            app.MapPost("/SignIn", async (HttpContext context) =>
+            {
+                IFormCollection form = await context.Request.ReadFormAsync();
+                if (store.CheckUser(form["Email"], form["Password"]))
+                {
+                    // the client counts itself signed in while it holds a cookie
+                    context.Response.Cookies.Append("session", Guid.NewGuid().ToString());
+                    return Bytes("Sign in successful", "text/plain");
+                }
+                return Results.Text("Unknown user or wrong password", "text/plain", Encoding.UTF8, StatusCodes.Status401Unauthorized);
+            });
+            app.MapPost("/OidcSignIn", () => Results.Text("Directory sign-in is not available on this server", "text/plain", Encoding.UTF8, StatusCodes.Status401Unauthorized));
+
+            // licences: always refused (202 is the client's "licence error")
+            app.MapMethods("/License/{**rest}", new[] { "GET", "POST" }, () => Results.Text(LICENCE_REFUSAL, "text/plain", Encoding.UTF8, StatusCodes.Status202Accepted));
+
+            // models
+            app.MapGet("/models", () => Xml(store.ModelList(null, true)));
+            app.MapGet("/models/checksum", () => Bytes(store.Checksum(store.ModelList(null, true)), "text/plain"));
+            app.MapGet("/Models/{id:guid}/info", (Guid id, bool? image) => Xml(store.ModelList(id, image ?? false)));
+            app.MapGet("/binarymodels", (HttpRequest request) => Bytes(store.Checksum(store.ModelList(null, true)), "text/plain"));
+            app.MapGet("/binarymodels/{id:guid}", (Guid id) => store.File(Path.Combine("models", id + ".bin")));
+            app.MapGet("/binarymodels/{id:guid}/{item}", (Guid id, string item) => store.File(Path.Combine("models", id.ToString(), item + ".xml")));
+
+            // experiences
+            app.MapGet("/Experiences/{id:guid}", (Guid id) => store.FirstFile(Path.Combine("experiences", id.ToString())));
+            app.MapGet("/Experiences/{id:guid}/{name}", (Guid id, string name) => store.File(Path.Combine("experiences", id.ToString(), name)));
+            app.MapPost("/Experiences", async (HttpRequest request) => Json(await store.SaveExperience(await request.ReadFormAsync())));
+
+            // guides
+            app.MapGet("/Guides", () => Xml(store.List("guides", "ArrayOfGuide")));
+            app.MapGet("/Guides/{id:guid}", (Guid id) => store.File(Path.Combine("guides", id + ".tallafen")));
+            app.MapPost("/Guides", async (HttpRequest request) => Bytes(await store.SaveGuide(await request.ReadFormAsync()), "text/plain"));
+
+            // panoramas
+            app.MapGet("/360Viewer", () => Xml(store.List("360viewer", "ArrayOf360ViewerFiles")));
+            app.MapGet("/360Viewer/{id:guid}", (Guid id) => store.File(Path.Combine("360viewer", id + ".zip")));
+
+            // other files (scans, documents, media) and their uploads
+            app.MapGet("/NonProc/{id:guid}", (Guid id) => store.FirstFile(Path.Combine("nonproc", id.ToString())));
+            app.MapPost("/NonProc/Upload", async (HttpRequest request) =>
+            {
+                IFormCollection form = await request.ReadFormAsync();
+                Guid id = await store.SaveUpload("nonproc", form.Files.First());
+                return Json(new { files = new[] { new { fileId = id.ToString(), name = form.Files.First().FileName } } });
+            });
+
+            // sessions, comments, anchors, checklists
+            app.MapPost("/MultiUserSessions/Start", () => Bytes("7777", "text/plain"));
+            app.MapPost("/MultiUserSessions/{verb:regex(^(Stop|Save|UserConnection|DeleteComments|DeleteTemplateInstances)$)}", () => Bytes("OK", "text/plain"));
+            app.MapPost("/MultiUserSessions/NewTemplateInstance/{id:guid}", () => Bytes(Guid.NewGuid().ToString(), "text/plain"));
+            app.MapPost("/MultiUserSessions/Comment", async (HttpRequest request) =>
+                Bytes((await store.SaveUpload("comments", (await request.ReadFormAsync()).Files.FirstOrDefault())).ToString(), "text/plain"));
+            app.MapPut("/MultiUserSessions/Comment/{id:guid}", () => Bytes("OK", "text/plain"));
+            app.MapGet("/MultiUserSessions/Comment/{id:guid}", (Guid id) => store.FirstFile(Path.Combine("comments", id.ToString())));
+            app.MapPost("/MultiUserSessions/UploadAdhocChecklist", async (HttpRequest request) =>
+            {
+                await store.SaveUpload("checklists", (await request.ReadFormAsync()).Files.FirstOrDefault());
+                return Bytes("OK", "text/plain");
+            });
+            app.MapPost("/MultiUserSessions/Anchor/{name}", async (string name, HttpRequest request) =>
+            {
+                IFormFile file = (await request.ReadFormAsync()).Files.First();
+                await store.Write(Path.Combine("anchors", Path.GetFileName(name)), file);
+                return Bytes("OK", "text/plain");
+            });
+            app.MapGet("/MultiUserSessions/Anchor/{name}", (string name) => store.File(Path.Combine("anchors", Path.GetFileName(name))));
+            app.MapGet("/MultiUserSessions/Templates/{id:guid}", (Guid id) => store.FirstFile(Path.Combine("templates", id.ToString())));
+            app.MapGet("/MultiUserSessions/TemplateInstances/{id:guid}", (Guid id) => store.FirstFile(Path.Combine("checklists", id.ToString())));
+
+            // client-app lists, user data, session lists: a file of the data folder named after the path
+            app.MapGet("/ClientApp/{machine}/Preferences", () => store.File(Path.Combine("clientapp", "preferences.xml")));
+            app.MapFallback((HttpContext context) =>
+            {
+                if (!HttpMethods.IsGet(context.Request.Method) && !HttpMethods.IsHead(context.Request.Method))
+                {
+                    return Results.NotFound();
+                }
+                string path = context.Request.Path.Value.Trim('/').ToLowerInvariant();
+                IResult file = store.FindFile(path);
+                if (context.Request.Query["crc_only"] == "true")
+                {
+                    return file == null ? Results.NotFound() : Bytes(store.Checksum(store.ReadText(path)), "text/plain");
+                }
+                return file ?? Results.NotFound();
+            });
+        }
+
+        private static IResult Xml(XDocument document)
+        {
+            return Bytes(document.ToString(SaveOptions.DisableFormatting), "application/xml");
+        }
+
+        private static IResult Json(object value)
+        {
+            return Bytes(JsonSerializer.Serialize(value), "application/json");
+        }
+
+        /// <summary>A body with its Content-Length, which the client requires</summary>
+        private static IResult Bytes(string text, string contentType)
+        {
+            return Results.Bytes(Encoding.UTF8.GetBytes(text), contentType + "; charset=utf-8");
+        }
+    }
+
+    /// <summary>The data folder: lists are built from one XML file per entry, uploads are written beside them.</summary>
+    internal sealed class DataStore
+    {
+        private readonly object _lock = new object();
+
+        public DataStore(string root)
+        {
+            Root = root;
+            Directory.CreateDirectory(root);
+            string idFile = Path.Combine(root, "server-id.txt");
+            if (!System.IO.File.Exists(idFile))
+            {
+                System.IO.File.WriteAllText(idFile, Guid.NewGuid().ToString());
+            }
+            ServerId = Guid.Parse(System.IO.File.ReadAllText(idFile).Trim());
+        }
+
+        public string Root { get; }
+        public Guid ServerId { get; }
+
+        /// <summary>users.txt: one "email password" per line</summary>
+        public bool CheckUser(string email, string password)
+        {
+            string usersFile = Path.Combine(Root, "users.txt");
+            if (string.IsNullOrEmpty(email) || !System.IO.File.Exists(usersFile))
+            {
+                return false;
+            }
+            return System.IO.File.ReadAllLines(usersFile)
+                .Select(line => line.Trim().Split(' ', 2))
+                .Any(parts => parts.Length == 2 && string.Equals(parts[0], email, StringComparison.OrdinalIgnoreCase) && parts[1] == password);
+        }
+
+        /// <summary>Models listing (ArrayOfCADFile) of every models/*.xml, or of one model</summary>
+        public XDocument ModelList(Guid? id, bool withImage)
+        {
+            XDocument list = List("models", "ArrayOfCADFile");
+            foreach (XElement model in list.Root.Elements().ToList())
+            {
+                if (id != null && (string)model.Element("Id") != id.ToString())
+                {
+                    model.Remove();
+                }
+                else if (!withImage)
+                {
+                    model.Element("Image")?.Remove();
+                }
+            }
+            return list;
+        }
+
+        /// <summary>A root element holding the root elements of every XML file in the folder</summary>
+        public XDocument List(string folder, string rootName)
+        {
+            var root = new XElement(rootName);
+            string path = Path.Combine(Root, folder);
+            if (Directory.Exists(path))
+            {
+                lock (_lock)
+                {
+                    foreach (string file in Directory.GetFiles(path, "*.xml").OrderBy(f => f, StringComparer.Ordinal))
+                    {
+                        root.Add(XDocument.Load(file).Root);
+                    }
+                }
+            }
+            return new XDocument(root);
+        }
+
+        public string Checksum(XDocument document) => Checksum(document.ToString(SaveOptions.DisableFormatting));
+
+        public string Checksum(string text)
+        {
+            uint hash = 2166136261;
+            foreach (byte b in Encoding.UTF8.GetBytes(text ?? string.Empty))
+            {
+                hash = (hash ^ b) * 16777619;
+            }
+            return hash.ToString("X8");
+        }
+
+        /// <summary>A file of the data folder with its length, or 404</summary>
+        public IResult File(string relativePath)
+        {
+            string path = Path.Combine(Root, relativePath);
+            return System.IO.File.Exists(path) ? Results.File(path, ContentType(path)) : Results.NotFound();
+        }
+
+        /// <summary>The only (first) file of a folder: uploads keep their own file name</summary>
+        public IResult FirstFile(string relativeFolder)
+        {
+            string folder = Path.Combine(Root, relativeFolder);
+            string file = Directory.Exists(folder) ? Directory.GetFiles(folder).OrderBy(f => f, StringComparer.Ordinal).FirstOrDefault() : null;
+            return file == null ? Results.NotFound() : Results.File(file, ContentType(file));
+        }
+
+        /// <summary>The file named after a request path, as given or with .xml or .txt</summary>
+        public IResult FindFile(string path)
+        {
+            string found = Candidates(path).FirstOrDefault(System.IO.File.Exists);
+            return found == null ? null : Results.File(found, ContentType(found));
+        }
+
+        public string ReadText(string path)
+        {
+            string found = Candidates(path).FirstOrDefault(System.IO.File.Exists);
+            return found == null ? null : System.IO.File.ReadAllText(found);
+        }
+
+        private IEnumerable<string> Candidates(string path)
+        {
+            string full = Path.GetFullPath(Path.Combine(Root, path));
+            if (!full.StartsWith(Root, StringComparison.Ordinal))
+            {
+                yield break;
+            }
+            yield return full;
+            yield return full + ".xml";
+            yield return full + ".txt";
+        }
+
+        /// <summary>Store an upload as folder/&lt;new id&gt;/&lt;its file name&gt;</summary>
+        public async Task<Guid> SaveUpload(string folder, IFormFile file)
+        {
+            Guid id = Guid.NewGuid();
+            Directory.CreateDirectory(Path.Combine(Root, folder, id.ToString()));
+            if (file != null)
+            {
+                await Write(Path.Combine(folder, id.ToString(), Path.GetFileName(file.FileName)), file);
+            }
+            return id;
+        }
+
+        public async Task Write(string relativePath, IFormFile file)
+        {
+            string path = Path.Combine(Root, relativePath);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using (FileStream stream = System.IO.File.Create(path))
+            {
+                await file.CopyToAsync(stream);
+            }
+        }
+
+        /// <summary>
+        /// Store an experience (Name, Type, Models, Overwrite, Id, file) as experiences/&lt;id&gt;/&lt;file&gt;
+        /// and list it under each of its models; an overwrite keeps the given id.
+        /// </summary>
+        public async Task<object> SaveExperience(IFormCollection form)
+        {
+            IFormFile file = form.Files.First();
+            bool overwrite = string.Equals(form["Overwrite"], "true", StringComparison.OrdinalIgnoreCase);
+            Guid id = overwrite && Guid.TryParse(form["Id"], out Guid given) ? given : Guid.NewGuid();
+            string name = string.IsNullOrEmpty(form["Name"]) ? Path.GetFileNameWithoutExtension(file.FileName) : (string)form["Name"];
+
+            string folder = Path.Combine("experiences", id.ToString());
+            if (Directory.Exists(Path.Combine(Root, folder)))
+            {
+                Directory.Delete(Path.Combine(Root, folder), true);
+            }
+            await Write(Path.Combine(folder, Path.GetFileName(file.FileName)), file);
+
+            string modified = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ");
+            lock (_lock)
+            {
+                foreach (string modelId in form["Models"].SelectMany(m => m.Split(',')))
+                {
+                    string modelFile = Path.Combine(Root, "models", modelId.Trim() + ".xml");
+                    if (!System.IO.File.Exists(modelFile))
+                    {
+                        continue;
+                    }
+                    XDocument model = XDocument.Load(modelFile);
+                    XElement experiences = model.Root.Element("ArrayOfExperience");
+                    if (experiences == null)
+                    {
+                        experiences = new XElement("ArrayOfExperience");
+                        model.Root.Add(experiences);
+                    }
+                    experiences.Elements("Experience").Where(e => (string)e.Attribute("Id") == id.ToString()).Remove();
+                    experiences.Add(new XElement("Experience",
+                        new XAttribute("Id", id), new XAttribute("Name", name), new XAttribute("Type", (string)form["Type"] ?? string.Empty),
+                        new XAttribute("File", Path.GetFileName(file.FileName)), new XAttribute("FileSize", file.Length),
+                        new XAttribute("ModifiedDate", modified)));
+                    model.Save(modelFile);
+                }
+            }
+            return new { files = new[] { new { id = id.ToString(), name } } };
+        }
+
+        /// <summary>Store a guide (Name, Id, Overwrite, Folder, Layout, file) as guides/&lt;id&gt;.tallafen with its entry guides/&lt;id&gt;.xml</summary>
+        public async Task<string> SaveGuide(IFormCollection form)
+        {
+            IFormFile file = form.Files.First();
+            bool overwrite = string.Equals(form["Overwrite"], "true", StringComparison.OrdinalIgnoreCase);
+            Guid id = overwrite && Guid.TryParse(form["Id"], out Guid given) ? given : Guid.NewGuid();
+            await Write(Path.Combine("guides", id + ".tallafen"), file);
+
+            string entryFile = Path.Combine(Root, "guides", id + ".xml");
+            lock (_lock)
+            {
+                XElement guide = System.IO.File.Exists(entryFile) ? XDocument.Load(entryFile).Root : new XElement("Guide", new XElement("Id", id));
+                SetElement(guide, "Name", form["Name"]);
+                SetElement(guide, "FileSize", file.Length.ToString());
+                SetElement(guide, "ModifiedDate", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ"));
+                if (!string.IsNullOrEmpty(form["Folder"]))
+                {
+                    SetElement(guide, "FolderId", form["Folder"]);
+                }
+                if (!string.IsNullOrEmpty(form["Layout"]))
+                {
+                    SetElement(guide, "ProductionLayoutId", form["Layout"]);
+                }
+                new XDocument(guide).Save(entryFile);
+            }
+            return id.ToString();
+        }
+
+        private static void SetElement(XElement parent, string name, string value)
+        {
+            XElement element = parent.Element(name);
+            if (element == null)
+            {
+                parent.Add(new XElement(name, value));
+            }
+            else
+            {
+                element.Value = value;
+            }
+        }
+
+        private static string ContentType(string path)
+        {
+            switch (Path.GetExtension(path).ToLowerInvariant())
+            {
+                case ".xml": return "application/xml";
+                case ".txt": return "text/plain";
+                case ".png": return "image/png";
+                case ".json": return "application/json";
+                default: return "application/octet-stream";
+            }
+        }
+    }
+}
