@@ -316,6 +316,13 @@ public class BasePanelBehaviour : MonoBehaviour
     }
 
     /// <summary>
+    /// Awake, called when this game object is created; panels that set themselves up on creation override it
+    /// </summary>
+    protected virtual void Awake()
+    {
+    }
+
+    /// <summary>
     /// OnDestroy, called when this game object is destroyed
     /// </summary>
     protected virtual void OnDestroy()

@@ -2,5 +2,14 @@ public enum InteractionMenuOverrideState
 {
     None,
     LayoutComponentManipulationAnalysis,
-    ComponentAnimationSetup
+    ComponentAnimationSetup,
+    // The states below are the other ones the menu's panels and rows react to.
+    InteractionMenuBackgroundVisible,
+    BlockingConfirmationDialog,
+    LayoutSaveOverwriteOverride,
+    LayoutSaveCreateNewOverride,
+    ShowPlayerSettings,
+    ShowInfoPanel,
+    Hybrid,
+    Tabletop
 }

@@ -48,7 +48,7 @@ public class LineSmoother : MonoBehaviour
                 // j is the gap length divided by segmentSize, truncated, and j-1 curve samples are
                 // inserted. Example: gap 1 and segmentSize 0.25 give j 4, with samples at i+0.25,
                 // i+0.5 and i+0.75. Gaps shorter than two segments add nothing.
-                for (var j = (int)(Vector3.Distance(inputPoints[i], inputPoints[i + 1]) / segmentSize), k = 1; k < j; k++)
+                for (int j = (int)(Vector3.Distance(inputPoints[i], inputPoints[i + 1]) / segmentSize), k = 1; k < j; k++)
                 {
                     var pct = (float)k / j + i;
                     var nextPos = new Vector3(smoothXCurve.Evaluate(pct), smoothYCurve.Evaluate(pct), smoothZCurve.Evaluate(pct));

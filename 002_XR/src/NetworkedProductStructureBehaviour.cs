@@ -35,7 +35,7 @@ public class NetworkedProductStructureBehaviour : BaseNetworkedBehaviour, IProdu
     /// Every RPC this class sends is tagged with this type, so the receiving side routes it back to
     /// this behaviour.
     /// </summary>
-    private int _networkedActionType = (int)XR.ModelLoad.XRActionType.ProductStructure;
+    private int _networkedActionType = (int)XRServer.NetworkedActionType.ProductStructure;
 
     public override void SetActiveState(bool isActive)
     {

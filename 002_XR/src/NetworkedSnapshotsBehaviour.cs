@@ -84,7 +84,7 @@ public class NetworkedSnapshotsBehaviour : BaseNetworkedBehaviour, ISnapshotActi
     /// </summary>
     public void Home()
     {
-        _networkedBehaviourManager.IntActionServerRpc((int)XR.ModelLoad.XRActionType.SnapshotSequence, HierarchyID.ONLY_OBJECT_HIERARCHY_ID, (int)XR.SnapshotSequence.SnapshotActionType.ViewSequence, 0);
+        _networkedBehaviourManager.IntActionServerRpc((int)XRServer.NetworkedActionType.Snapshot, HierarchyID.ONLY_OBJECT_HIERARCHY_ID, (int)XR.SnapshotSequence.SnapshotActionType.ViewSequence, 0);
     }
     /// <summary>
     /// Next, Back and ShowStage all send the target stage, not a step, so repeated messages land on
@@ -92,27 +92,27 @@ public class NetworkedSnapshotsBehaviour : BaseNetworkedBehaviour, ISnapshotActi
     /// </summary>
     public void Next(int stage)
     {
-        _networkedBehaviourManager.IntActionServerRpc((int)XR.ModelLoad.XRActionType.SnapshotSequence, HierarchyID.ONLY_OBJECT_HIERARCHY_ID, (int)XR.SnapshotSequence.SnapshotActionType.ViewSequence, stage);
+        _networkedBehaviourManager.IntActionServerRpc((int)XRServer.NetworkedActionType.Snapshot, HierarchyID.ONLY_OBJECT_HIERARCHY_ID, (int)XR.SnapshotSequence.SnapshotActionType.ViewSequence, stage);
     }
     public void Back(int stage)
     {
-        _networkedBehaviourManager.IntActionServerRpc((int)XR.ModelLoad.XRActionType.SnapshotSequence, HierarchyID.ONLY_OBJECT_HIERARCHY_ID, (int)XR.SnapshotSequence.SnapshotActionType.ViewSequence, stage);
+        _networkedBehaviourManager.IntActionServerRpc((int)XRServer.NetworkedActionType.Snapshot, HierarchyID.ONLY_OBJECT_HIERARCHY_ID, (int)XR.SnapshotSequence.SnapshotActionType.ViewSequence, stage);
     }
     public void ShowStage(int stage)
     {
-        _networkedBehaviourManager.IntActionServerRpc((int)XR.ModelLoad.XRActionType.SnapshotSequence, HierarchyID.ONLY_OBJECT_HIERARCHY_ID, (int)XR.SnapshotSequence.SnapshotActionType.ViewSequence, stage);
+        _networkedBehaviourManager.IntActionServerRpc((int)XRServer.NetworkedActionType.Snapshot, HierarchyID.ONLY_OBJECT_HIERARCHY_ID, (int)XR.SnapshotSequence.SnapshotActionType.ViewSequence, stage);
     }
     public void Annotations(bool isOn)
     {
-        _networkedBehaviourManager.BoolActionServerRpc((int)XR.ModelLoad.XRActionType.SnapshotSequence, HierarchyID.ONLY_OBJECT_HIERARCHY_ID, (int)XR.SnapshotSequence.SnapshotActionType.ToggleAnnotations, isOn);
+        _networkedBehaviourManager.BoolActionServerRpc((int)XRServer.NetworkedActionType.Snapshot, HierarchyID.ONLY_OBJECT_HIERARCHY_ID, (int)XR.SnapshotSequence.SnapshotActionType.ToggleAnnotations, isOn);
     }
     public void ShowAll(bool isOn)
     {
-        _networkedBehaviourManager.BoolActionServerRpc((int)XR.ModelLoad.XRActionType.SnapshotSequence, HierarchyID.ONLY_OBJECT_HIERARCHY_ID, (int)XR.SnapshotSequence.SnapshotActionType.ToggleShowAll, isOn);
+        _networkedBehaviourManager.BoolActionServerRpc((int)XRServer.NetworkedActionType.Snapshot, HierarchyID.ONLY_OBJECT_HIERARCHY_ID, (int)XR.SnapshotSequence.SnapshotActionType.ToggleShowAll, isOn);
     }
     public void HideAll(bool isOn)
     {
-        _networkedBehaviourManager.BoolActionServerRpc((int)XR.ModelLoad.XRActionType.SnapshotSequence, HierarchyID.ONLY_OBJECT_HIERARCHY_ID, (int)XR.SnapshotSequence.SnapshotActionType.ToggleHideAll, isOn);
+        _networkedBehaviourManager.BoolActionServerRpc((int)XRServer.NetworkedActionType.Snapshot, HierarchyID.ONLY_OBJECT_HIERARCHY_ID, (int)XR.SnapshotSequence.SnapshotActionType.ToggleHideAll, isOn);
     }
     private void Awake()
     {

@@ -97,7 +97,7 @@ public class NetworkedSwapMaterialBehaviour : BaseNetworkedBehaviour, ISwapMater
     public void ResetMaterials()
     {
         if (_networkedBehaviourManager != null)
-            _networkedBehaviourManager.IntActionServerRpc((int)XR.ModelLoad.XRActionType.SwapMaterial, HierarchyID.ONLY_OBJECT_HIERARCHY_ID, (int)SwapMaterialType.ResetMaterials, 0);
+            _networkedBehaviourManager.IntActionServerRpc((int)XRServer.NetworkedActionType.SwapMaterial, HierarchyID.ONLY_OBJECT_HIERARCHY_ID, (int)SwapMaterialType.ResetMaterials, 0);
     }
     /// <summary>
     /// The selection mode goes in the int slot and the path in the string slot of the RPC.
@@ -105,7 +105,7 @@ public class NetworkedSwapMaterialBehaviour : BaseNetworkedBehaviour, ISwapMater
     public void ResetMaterial(string path, int selectionMode)
     {
         if (_networkedBehaviourManager != null)
-            _networkedBehaviourManager.IntStringActionServerRpc((int)XR.ModelLoad.XRActionType.SwapMaterial, HierarchyID.ONLY_OBJECT_HIERARCHY_ID, (int)SwapMaterialType.ResetOneMaterial, selectionMode, path);
+            _networkedBehaviourManager.IntStringActionServerRpc((int)XRServer.NetworkedActionType.SwapMaterial, HierarchyID.ONLY_OBJECT_HIERARCHY_ID, (int)SwapMaterialType.ResetMaterial, selectionMode, path);
     }
     public void SelectModel(string path, int selectionMode)
     {
@@ -129,18 +129,18 @@ public class NetworkedSwapMaterialBehaviour : BaseNetworkedBehaviour, ISwapMater
             userValuesString += material.GetFloat("_Metallic").ToString() + ",";
             userValuesString += material.GetFloat("_Glossiness").ToString() + ",";
 
-            _networkedBehaviourManager.StringIntStringActionServerRpc((int)XR.ModelLoad.XRActionType.SwapMaterial, instanceId, (int)SwapMaterialType.ChangeMaterial, path, selectionMode, userValuesString);
+            _networkedBehaviourManager.StringIntStringActionServerRpc((int)XRServer.NetworkedActionType.SwapMaterial, instanceId, (int)SwapMaterialType.ChangeMaterial, path, selectionMode, userValuesString);
         }
     }
     public void ChangeConfiguration(int index)
     {
         if (_networkedBehaviourManager != null)
-            _networkedBehaviourManager.IntActionServerRpc((int)XR.ModelLoad.XRActionType.SwapMaterial, HierarchyID.ONLY_OBJECT_HIERARCHY_ID, (int)SwapMaterialType.ChangeConfiguration, index);
+            _networkedBehaviourManager.IntActionServerRpc((int)XRServer.NetworkedActionType.SwapMaterial, HierarchyID.ONLY_OBJECT_HIERARCHY_ID, (int)SwapMaterialType.ChangeConfiguration, index);
     }
     public void RemoveMaterialChanges(int instanceId)
     {
         if (_networkedBehaviourManager != null)
-            _networkedBehaviourManager.IntActionServerRpc((int)XR.ModelLoad.XRActionType.SwapMaterial, instanceId, 5, 0);
+            _networkedBehaviourManager.IntActionServerRpc((int)XRServer.NetworkedActionType.SwapMaterial, instanceId, 5, 0);
     }
 
     /// <summary>
@@ -203,8 +203,8 @@ public class NetworkedSwapMaterialBehaviour : BaseNetworkedBehaviour, ISwapMater
 
                 switch ((SwapMaterialType)cmdType)
                 {
-                    case SwapMaterialType.ResetOneMaterial:
-                        // In a ResetOneMaterial record the path comes before the 16-bit mode,
+                    case SwapMaterialType.ResetMaterial:
+                        // In a ResetMaterial record the path comes before the 16-bit mode,
                         // which is the reverse order of the RPC arguments.
                         string path = reader.ReadString();
                         int selectionMode = reader.ReadInt16();

@@ -248,7 +248,7 @@ public class RemoteUserBehaviour : MonoBehaviour, IRemoteUser, IPointerClickHand
         devicePlatformImage.sprite = _devicePlatformSprite;
 
         // The platform icon starts hidden and is only switched on for a known platform.
-        if (data.devicePlatform != DevicePlatform.Unknown)
+        if (data.devicePlatform != DevicePlatform.None)
         {
             devicePlatformImage.gameObject.SetActive(true);
         }

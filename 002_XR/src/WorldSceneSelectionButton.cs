@@ -56,7 +56,7 @@ public class WorldSceneSelectionButton : MonoBehaviour
 
         if (worldScene.MetaData != null)
         {
-            _dimensionsText.text = worldScene.MetaData.DimensionsVector.ToDisplayString();
+            _dimensionsText.text = worldScene.MetaData.DimensionsVector.ToDisplayString(2);
             // A zero dimensions vector means none were recorded, so the label is hidden rather
             // than showing zeros.
             _dimensionsText.gameObject.SetActive(worldScene.MetaData.DimensionsVector != Vector3.zero);

@@ -336,7 +336,7 @@ public class WorldSceneViewModel : MonoBehaviour
                 // targets stay on their own layers.
                 if (rootObject.name.ToLower().Contains("teleport") == false)
                 {
-                    rootObject.SetLayerRecursively(layerIndex, _worldSceneLayersToLeaveUnchanged);
+                    UnityHelpers.SetLayerRecursively(rootObject, layerIndex, _worldSceneLayersToLeaveUnchanged);
                 }
             }
         }

@@ -146,6 +146,7 @@ namespace WebService
             app.MapPost("/MultiUserSessions/NewTemplateInstance/{id:guid}", () => Bytes(Guid.NewGuid().ToString(), "text/plain"));
             app.MapPost("/MultiUserSessions/Comment", async (HttpRequest request) =>
                 Bytes((await store.SaveUpload("comments", (await request.ReadFormAsync()).Files.FirstOrDefault())).ToString(), "text/plain"));
+            app.MapGet("/MultiUserSessions/CommentList/{**rest}", () => Xml(new XDocument(new XElement("ArrayOfSessionComment"))));
             app.MapPut("/MultiUserSessions/Comment/{id:guid}", () => Bytes("OK", "text/plain"));
             app.MapGet("/MultiUserSessions/Comment/{id:guid}", (Guid id) => store.FirstFile(Path.Combine("comments", id.ToString())));
             app.MapPost("/MultiUserSessions/UploadAdhocChecklist", async (HttpRequest request) =>

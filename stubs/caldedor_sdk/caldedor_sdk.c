@@ -3,8 +3,8 @@
  * scan-platform server that can't be had here. It implements every function that the C# wrapper
  * in 001_Caldedor/src imports, and answers from a local data file named by a file:// URL instead
  * of a server: Client_session_create("file://<path>") reads <path> (relative to the working
- * directory) and the handlers answer from it through their callbacks, called from the request
- * calls themselves.
+ * directory), a data file or a folder of them, and the handlers answer from it through their
+ * callbacks, called from the request calls themselves.
  *
  * Data format: a text file, one "key value" pair a line; '#' starts a comment line. The keys
  * user, project, taglist, tag, workzone, scan, model, material and part open a record (their value
@@ -21,6 +21,8 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <dirent.h>
+#include <sys/stat.h>
 
 #define API __attribute__((visibility("default")))
 
@@ -627,14 +629,8 @@ static void link_nodes(ClientSession *session, const char *path)
     }
 }
 
-static void load_file(ClientSession *session, const char *url)
+static void read_file(ClientSession *session, const char *path)
 {
-    const char *prefix = "file://";
-    if (!url || strncmp(url, prefix, strlen(prefix)) != 0) {
-        set_error(session, "%s: only file:// URLs are served (%d)", url ? url : "(null)", 0);
-        return;
-    }
-    const char *path = url + strlen(prefix);
     FILE *file = fopen(path, "r");
     if (!file) {
         set_error(session, "%s: data file not found (%d)", path, 0);
@@ -658,6 +654,47 @@ static void load_file(ClientSession *session, const char *url)
     }
     free(line);
     fclose(file);
+}
+
+static int compare_names(const void *a, const void *b)
+{
+    return strcmp(*(char *const *)a, *(char *const *)b);
+}
+
+/* The URL names a data file, or a folder whose files are all read, in name order. */
+static void load_data(ClientSession *session, const char *url)
+{
+    const char *prefix = "file://";
+    if (!url || strncmp(url, prefix, strlen(prefix)) != 0) {
+        set_error(session, "%s: only file:// URLs are served (%d)", url ? url : "(null)", 0);
+        return;
+    }
+    const char *path = url + strlen(prefix);
+    struct stat status;
+    if (stat(path, &status) == 0 && S_ISDIR(status.st_mode)) {
+        DIR *folder = opendir(path);
+        List names = {0};
+        struct dirent *entry;
+        while (folder && (entry = readdir(folder)) != NULL) {
+            char *name = malloc(strlen(path) + strlen(entry->d_name) + 2);
+            sprintf(name, "%s/%s", path, entry->d_name);
+            if (entry->d_name[0] != '.' && stat(name, &status) == 0 && S_ISREG(status.st_mode))
+                list_add(&names, name);
+            else
+                free(name);
+        }
+        if (folder)
+            closedir(folder);
+        if (names.size)
+            qsort(names.items, names.size, sizeof(void *), compare_names);
+        for (uint32_t i = 0; i < names.size; i++) {
+            read_file(session, names.items[i]);
+            free(names.items[i]);
+        }
+        free(names.items);
+    } else {
+        read_file(session, path);
+    }
     link_nodes(session, path);
 }
 
@@ -667,7 +704,7 @@ API ClientSession *Client_session_create(const char *url)
 {
     ClientSession *session = new_value(sizeof(ClientSession));
     session->references = 1;
-    load_file(session, url);
+    load_data(session, url);
     return session;
 }
 

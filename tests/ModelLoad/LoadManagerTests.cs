@@ -32,11 +32,11 @@ namespace Tests.ModelLoad
             _quality.points = new Material(Shader.Find("Standard")) { name = "points" };
             SceneQualityManager quality = new GameObject("Quality").AddComponent<SceneQualityManager>();
             quality.Use(_quality);
-            Managers.Add<QualityManager>(quality);
 
             new GameObject("Licensing").AddComponent<LicensingManager>();
             _cache = new FileCacheManager(_folder);
             _cache.ChangeServerCache(Guid.NewGuid(), "test");
+            Directory.CreateDirectory(_cache.CachePath);
             Managers.Add<FileCacheManager>(_cache);
 
             new GameObject("LoadManager").AddComponent<BaseLoadManager>();

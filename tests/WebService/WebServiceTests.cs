@@ -1,8 +1,10 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
+using UnityEngine;
 using Xunit;
 using XR.External;
+using XR.General;
 
 namespace Tests.WebServiceStandIn
 {
@@ -17,6 +19,11 @@ namespace Tests.WebServiceStandIn
         {
             CopyFolder(Path.Combine(RepoRoot(), "stubs", "WebService", "data"), _data);
             _service = global::WebService.WebServiceHost.Start(_data, 0);
+            // the scene's licensing manager, which a change of server asks to check licences in
+            if (BaseLicensingManager.Instance == null)
+            {
+                new GameObject("Licensing").AddComponent<LicensingManager>();
+            }
             WebClientManager.Create(_service.Url);
         }
 

@@ -1,4 +1,3 @@
-using Comment;
 using System;
 using System.Collections;
 using System.ComponentModel;

@@ -5,7 +5,6 @@ using TMPro;
 using Solrelia.InteractionMenu;
 using UnityEngine;
 using UnityEngine.UI;
-using WebXR;
 using XR.External;
 using XRServer;
 

@@ -3,7 +3,6 @@ using XR.External;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using XR.DataCollection;
 
 namespace Comments
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using XR.External;
-using WebXR.Common;
 using UnityEngine;
 using XR.General;
 

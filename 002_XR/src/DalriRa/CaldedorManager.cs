@@ -214,7 +214,7 @@ namespace DalriRa
                     };
 
                     newCaldedorProject.Name = _projects[i].name;
-                    newCaldedorProject.ModifiedDate = DateTime.Now;
+                    newCaldedorProject.ModifiedDate = System.DateTime.Now;
                     newCaldedorProject.CaldedorId = _projects[i].id;
                     newCaldedorProject.Image = new byte[1];
                     newCaldedorProject.ImageSprite = _caldedorImage;

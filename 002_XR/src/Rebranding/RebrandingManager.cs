@@ -1,4 +1,3 @@
-using DrareVan.Tools;
 using System;
 using System.IO;
 using UnityEngine;

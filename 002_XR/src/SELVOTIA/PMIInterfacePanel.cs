@@ -6,9 +6,6 @@ using Tallafen.ProductionLayout;
 using TMPro;
 using Unity.Netcode;
 using XR.CADLoad;
-using XR.GeneralConfiguration;
-using XR.Interactions;
-using XR.Networking.Data;
 using XR.General;
 
 namespace SELVOTIA

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using XR.General;
-using XR.Theming;
 
 namespace SELVOTIA
 {

@@ -41,6 +41,13 @@ namespace UnityEngine
         internal static Phase CurrentPhase { get; private set; }
         static bool s_InFrame;
 
+        static Thread s_MainThread;
+
+        /// <summary>True on the thread that runs the frames (or any thread before the first frame).</summary>
+        internal static bool IsMainThread => s_MainThread == null ? SynchronizationContext.Current == s_Context : Thread.CurrentThread == s_MainThread;
+
+        internal static SynchronizationContext MainThreadContext => s_Context;
+
         /// <summary>True while RunFrame is running.</summary>
         public static bool IsRunningFrame => s_InFrame;
 
@@ -58,6 +65,7 @@ namespace UnityEngine
                 Time.unscaledTime += deltaTime;
                 Time.time += Time.deltaTime;
 
+                s_MainThread = Thread.CurrentThread;
                 if (SynchronizationContext.Current == null) SynchronizationContext.SetSynchronizationContext(s_Context);
                 s_Context.ExecuteTasks();
                 SceneManager.ProcessPending();

@@ -39,12 +39,6 @@ namespace UnityEngine.Events
         {
             _listeners.Clear();
         }
-
-        /// <summary>Listeners wired in the inspector: the stand-in has none.</summary>
-        public int GetPersistentEventCount()
-        {
-            return 0;
-        }
     }
 
     [Serializable]

@@ -47,6 +47,24 @@ namespace UnityEngine
 
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 
+        internal virtual Bounds LocalBounds => new Bounds(Vector3.zero, Vector3.zero);
+
+        /// <summary>The world-space box around the collider's local shape (empty at the object when disabled, as in the engine).</summary>
+        public Bounds bounds
+        {
+            get
+            {
+                if (!enabled || !gameObject.activeInHierarchy) return new Bounds(Vector3.zero, Vector3.zero);
+                Bounds local = LocalBounds;
+                Matrix4x4 m = transform.localToWorldMatrix;
+                Vector3 c = local.center, e = local.extents;
+                Bounds world = new Bounds(m.MultiplyPoint3x4(c), Vector3.zero);
+                for (int i = 0; i < 8; i++)
+                    world.Encapsulate(m.MultiplyPoint3x4(c + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z)));
+                return world;
+            }
+        }
+
         /// <summary>A query against this collider alone; like every query of the stand-in it hits nothing.</summary>
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
@@ -59,18 +77,21 @@ namespace UnityEngine
     {
         [field: SerializeField] public Vector3 center { get; set; }
         [field: SerializeField] public Vector3 size { get; set; } = Vector3.one;
+        internal override Bounds LocalBounds => new Bounds(center, size);
     }
 
     public class SphereCollider : Collider
     {
         [field: SerializeField] public Vector3 center { get; set; }
         [field: SerializeField] public float radius { get; set; } = 0.5f;
+        internal override Bounds LocalBounds => new Bounds(center, Vector3.one * (radius * 2f));
     }
 
     public class MeshCollider : Collider
     {
         [field: SerializeField] public Mesh sharedMesh { get; set; }
         [field: SerializeField] public bool convex { get; set; }
+        internal override Bounds LocalBounds => sharedMesh != null ? sharedMesh.bounds : base.LocalBounds;
     }
 
     public sealed class Rigidbody : Component

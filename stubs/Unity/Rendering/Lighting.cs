@@ -14,6 +14,29 @@ namespace UnityEngine
         [field: SerializeField] public float shadowStrength { get; set; } = 1f;
         [field: SerializeField] public LightShadowResolution shadowResolution { get; set; } = LightShadowResolution.FromQualitySettings;
         [field: SerializeField] public int cullingMask { get; set; } = -1;
+
+        /// <summary>Nothing is baked: lights are realtime lights.</summary>
+        [field: SerializeField] public LightBakingOutput bakingOutput { get; set; } = new LightBakingOutput { lightmapBakeType = LightmapBakeType.Realtime };
+    }
+
+    public enum LightmapBakeType { Realtime = 4, Baked = 2, Mixed = 1 }
+
+    public struct LightBakingOutput
+    {
+        public bool isBaked;
+        public LightmapBakeType lightmapBakeType;
+        public int occlusionMaskChannel;
+    }
+
+    public sealed class ReflectionProbe : Behaviour
+    {
+        [field: SerializeField] public float intensity { get; set; } = 1f;
+
+        /// <summary>Renders nothing; returns the render id the engine would give.</summary>
+        public int RenderProbe() => ++s_renderId;
+        public int RenderProbe(RenderTexture targetTexture) => RenderProbe();
+
+        static int s_renderId;
     }
 
     public static class RenderSettings

@@ -20,7 +20,6 @@ namespace UnityEngine
 
         internal readonly HashSet<string> properties = new HashSet<string>();
 
-        public Shader() { }
 
         internal Shader(string shaderName)
         {
@@ -85,7 +84,7 @@ namespace UnityEngine
         public Shader shader
         {
             get => _shader;
-            set { _shader = value; if (value != null && string.IsNullOrEmpty(name)) name = value.name; }
+            set => _shader = value;
         }
 
         public int renderQueue { get; set; } = 2000;
@@ -146,6 +145,13 @@ namespace UnityEngine
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
+
+        /// <summary>Copies the values of the source for the properties that this material's shader declares or already holds.</summary>
+        public void CopyMatchingPropertiesFromMaterial(Material source)
+        {
+            if (source == null) return;
+            foreach (var kv in source._values) if (HasProperty(kv.Key)) _values[kv.Key] = kv.Value;
+        }
 
         public void CopyPropertiesFromMaterial(Material source)
         {

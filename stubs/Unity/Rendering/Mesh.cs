@@ -48,6 +48,7 @@ namespace UnityEngine
 
         public Vector2[] uv { get => GetUV2(0); set => SetUV2(0, value); }
         public Vector2[] uv2 { get => GetUV2(1); set => SetUV2(1, value); }
+        public Vector2[] uv4 { get => GetUV2(3); set => SetUV2(3, value); }
 
         Vector2[] GetUV2(int channel)
         {

@@ -203,6 +203,7 @@ namespace UnityEngine
     public class TrailRenderer : Renderer
     {
         [field: SerializeField] public float time { get; set; } = 5f;
+        [field: SerializeField] public float minVertexDistance { get; set; } = 0.1f;
         [field: SerializeField] public bool emitting { get; set; } = true;
         [field: SerializeField] public float startWidth { get; set; } = 1f;
         [field: SerializeField] public float endWidth { get; set; } = 1f;

@@ -38,6 +38,13 @@ namespace UnityEngine
             graphicsFormat = format;
         }
 
+        internal override Object CloneAsset()
+        {
+            var copy = (Texture2D)base.CloneAsset();
+            copy._pixels = (Color32[])_pixels.Clone();
+            return copy;
+        }
+
         public bool Reinitialize(int width, int height)
         {
             this.width = Math.Max(width, 0);
@@ -150,6 +157,13 @@ namespace UnityEngine
         }
 
         public RenderTexture(RenderTexture source) : this(source.width, source.height, source.depth, source.format) { }
+
+        internal override Object CloneAsset()
+        {
+            var copy = (RenderTexture)base.CloneAsset();
+            copy._pixels = null;
+            return copy;
+        }
 
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }

@@ -1,6 +1,6 @@
-// Stand-in for the Unity engine's TextMeshPro package: TMP_Text, TextMeshProUGUI, TextMeshPro, TMP_FontAsset and the
-// text enums. State only: text, colour, size, style and alignment are kept; the preferred size comes from a
-// fixed-advance layout (each character half the font size wide, lines the font size high). Nothing is drawn.
+// Stand-in for the Unity engine's TextMeshPro package: TMP_Text, TextMeshProUGUI, TextMeshPro and the
+// text enums. State only: text, colour, size, style and alignment are kept; the preferred width comes from a
+// fixed-advance layout (each character half the font size wide). Nothing is drawn.
 using System;
 using UnityEngine;
 using UnityEngine.UI;
@@ -22,18 +22,12 @@ namespace TMPro
         MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100
     }
 
-    public class TMP_FontAsset : ScriptableObject
-    {
-    }
-
     public abstract class TMP_Text : MaskableGraphic
     {
         [SerializeField] protected string m_text = string.Empty;
-        [SerializeField] protected TMP_FontAsset m_fontAsset;
         [SerializeField] protected float m_fontSize = 36f;
         [SerializeField] protected FontStyles m_fontStyle = FontStyles.Normal;
         [SerializeField] protected TextAlignmentOptions m_textAlignment = TextAlignmentOptions.TopLeft;
-        [SerializeField] protected bool m_isRichText = true;
 
         public virtual string text
         {
@@ -41,11 +35,9 @@ namespace TMPro
             set { m_text = value ?? string.Empty; }
         }
 
-        public TMP_FontAsset font { get { return m_fontAsset; } set { m_fontAsset = value; } }
         public float fontSize { get { return m_fontSize; } set { m_fontSize = value; } }
         public FontStyles fontStyle { get { return m_fontStyle; } set { m_fontStyle = value; } }
         public TextAlignmentOptions alignment { get { return m_textAlignment; } set { m_textAlignment = value; } }
-        public bool richText { get { return m_isRichText; } set { m_isRichText = value; } }
 
         public void SetText(string sourceText)
         {
@@ -62,11 +54,6 @@ namespace TMPro
                     longest = Mathf.Max(longest, line.Length * m_fontSize * 0.5f);
                 return longest;
             }
-        }
-
-        public float preferredHeight
-        {
-            get { return m_text.Split('\n').Length * m_fontSize; }
         }
     }
 

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: UnityEngine.UI.Button, Toggle and ToggleGroup.
-// A click or submit on an active, interactable button runs onClick; a toggle flips isOn and raises onValueChanged,
+// A click on an active, interactable button runs onClick; a toggle flips isOn and raises onValueChanged,
 // and a toggle group keeps at most one toggle on (exactly one unless allowSwitchOff).
 using System;
 using System.Collections.Generic;
@@ -9,7 +9,7 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public class Button : Selectable, IPointerClickHandler, ISubmitHandler
+    public class Button : Selectable, IPointerClickHandler
     {
         [Serializable]
         public class ButtonClickedEvent : UnityEvent { }
@@ -33,21 +33,13 @@ namespace UnityEngine.UI
                 return;
             Press();
         }
-
-        public virtual void OnSubmit(BaseEventData eventData)
-        {
-            Press();
-        }
     }
 
-    public class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
+    public class Toggle : Selectable, IPointerClickHandler
     {
-        public enum ToggleTransition { None, Fade }
-
         [Serializable]
         public class ToggleEvent : UnityEvent<bool> { }
 
-        public ToggleTransition toggleTransition = ToggleTransition.Fade;
         public Graphic graphic;
         [NonSerialized] public ToggleEvent onValueChanged = new ToggleEvent();
 
@@ -60,7 +52,7 @@ namespace UnityEngine.UI
             set
             {
                 SetToggleGroup(value, true);
-                PlayEffect(true);
+                PlayEffect();
             }
         }
 
@@ -101,23 +93,24 @@ namespace UnityEngine.UI
                     m_Group.NotifyToggleOn(this, sendCallback);
                 }
             }
-            PlayEffect(toggleTransition == ToggleTransition.None);
+            PlayEffect();
             if (sendCallback)
                 onValueChanged.Invoke(m_IsOn);
         }
 
-        private void PlayEffect(bool instant)
+        /// <summary>Shows the check mark graphic when on and hides it when off.</summary>
+        private void PlayEffect()
         {
             if (graphic == null)
                 return;
-            graphic.CrossFadeAlpha(m_IsOn ? 1f : 0f, instant ? 0f : 0.1f, true);
+            graphic.CrossFadeAlpha(m_IsOn ? 1f : 0f, 0f, true);
         }
 
         protected override void OnEnable()
         {
             base.OnEnable();
             SetToggleGroup(m_Group, false);
-            PlayEffect(true);
+            PlayEffect();
         }
 
         protected override void OnDisable()
@@ -129,7 +122,7 @@ namespace UnityEngine.UI
         protected override void Start()
         {
             base.Start();
-            PlayEffect(true);
+            PlayEffect();
         }
 
         private void InternalToggle()
@@ -144,11 +137,6 @@ namespace UnityEngine.UI
         {
             if (eventData != null && eventData.button != PointerEventData.InputButton.Left)
                 return;
-            InternalToggle();
-        }
-
-        public virtual void OnSubmit(BaseEventData eventData)
-        {
             InternalToggle();
         }
     }

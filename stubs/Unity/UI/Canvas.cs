@@ -1,7 +1,4 @@
-// Stand-in for the Unity engine: Canvas, CanvasGroup, CanvasRenderer and RenderMode (UnityEngine). State only: nothing is drawn.
-using System.Collections.Generic;
-using UnityEngine.UI;
-
+// Stand-in for the Unity engine: Canvas, CanvasGroup and RenderMode (UnityEngine). State only: nothing is drawn.
 namespace UnityEngine
 {
     public enum RenderMode
@@ -13,24 +10,10 @@ namespace UnityEngine
 
     public sealed class Canvas : Behaviour
     {
-        public delegate void WillRenderCanvases();
-
-        /// <summary>Raised by ForceUpdateCanvases, before the layout is brought up to date.</summary>
-        public static event WillRenderCanvases willRenderCanvases;
-
         [field: SerializeField] public RenderMode renderMode { get; set; }
         [field: SerializeField] public Camera worldCamera { get; set; }
         [field: SerializeField] public float planeDistance { get; set; } = 100f;
-        [field: SerializeField] public float scaleFactor { get; set; } = 1f;
-        [field: SerializeField] public float referencePixelsPerUnit { get; set; } = 100f;
         [field: SerializeField] public int sortingOrder { get; set; }
-        [field: SerializeField] public bool overrideSorting { get; set; }
-        [field: SerializeField] public bool pixelPerfect { get; set; }
-
-        public bool isRootCanvas
-        {
-            get { return transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null; }
-        }
 
         public Canvas rootCanvas
         {
@@ -47,9 +30,9 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>Brings the canvases' layout up to date: there is no layout pass, so nothing changes.</summary>
         public static void ForceUpdateCanvases()
         {
-            willRenderCanvases?.Invoke();
         }
     }
 
@@ -61,18 +44,5 @@ namespace UnityEngine
         [field: SerializeField] public bool ignoreParentGroups { get; set; }
 
         [SerializeField] private float m_Alpha = 1f;
-    }
-
-    public sealed class CanvasRenderer : Component
-    {
-        private Color m_Color = Color.white;
-        private float m_Alpha = 1f;
-
-        [field: SerializeField] public bool cull { get; set; }
-        public void SetColor(Color color) { m_Color = color; }
-        public Color GetColor() { return m_Color; }
-        public void SetAlpha(float alpha) { m_Alpha = alpha; }
-        public float GetAlpha() { return m_Alpha; }
-        public void Clear() { }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: Font and the text enums (UnityEngine), TextGenerator with a fixed-advance layout
+// Stand-in for the Unity engine: the text enums (UnityEngine), TextGenerator with a fixed-advance layout
 // (every character is half the font size wide, lines are the font size high), and TextEditor over GUIUtility's copy buffer.
 using System.Collections.Generic;
 
@@ -13,15 +13,6 @@ namespace UnityEngine
         LowerLeft = 6, LowerCenter = 7, LowerRight = 8
     }
 
-    public enum HorizontalWrapMode { Wrap = 0, Overflow = 1 }
-    public enum VerticalWrapMode { Truncate = 0, Overflow = 1 }
-
-    public sealed class Font : Object
-    {
-        public int fontSize { get; set; }
-        public bool dynamic { get { return true; } }
-    }
-
     public struct UICharInfo
     {
         public Vector2 cursorPos;
@@ -30,23 +21,10 @@ namespace UnityEngine
 
     public struct TextGenerationSettings
     {
-        public Font font;
-        public Color color;
         public int fontSize;
-        public float lineSpacing;
-        public bool richText;
-        public float scaleFactor;
         public FontStyle fontStyle;
         public TextAnchor textAnchor;
-        public bool resizeTextForBestFit;
-        public int resizeTextMinSize;
-        public int resizeTextMaxSize;
-        public bool updateBounds;
-        public VerticalWrapMode verticalOverflow;
-        public HorizontalWrapMode horizontalOverflow;
         public Vector2 generationExtents;
-        public Vector2 pivot;
-        public bool generateOutOfBounds;
     }
 
     public sealed class TextGenerator
@@ -57,7 +35,10 @@ namespace UnityEngine
         public int characterCount { get { return m_Characters.Count; } }
         public Rect rectExtents { get; private set; }
 
-        /// <summary>Lays the text out on one line per '\n', each character half the font size wide.</summary>
+        /// <summary>
+        /// Lays the text out on one line per '\n', each character half the font size wide. As in the engine, one
+        /// more character than the text has is listed: the cursor position after the last character.
+        /// </summary>
         public bool Populate(string str, TextGenerationSettings settings)
         {
             m_Characters.Clear();
@@ -72,7 +53,7 @@ namespace UnityEngine
                 if (c == '\n')
                 {
                     x = 0f;
-                    y -= size * (settings.lineSpacing > 0 ? settings.lineSpacing : 1f);
+                    y -= size;
                 }
                 else
                 {
@@ -80,7 +61,6 @@ namespace UnityEngine
                     width = Mathf.Max(width, x);
                 }
             }
-            // The engine adds one more character: the end-of-text cursor position.
             m_Characters.Add(new UICharInfo { cursorPos = new Vector2(x, y), charWidth = 0f });
             rectExtents = new Rect(0f, y - size, width, size - y);
             return true;
@@ -90,19 +70,20 @@ namespace UnityEngine
     public class TextEditor
     {
         public string text = "";
-        public int cursorIndex;
-        public int selectIndex;
+        private int m_CursorIndex;
+        private int m_SelectIndex;
 
         public void SelectAll()
         {
-            selectIndex = 0;
-            cursorIndex = text != null ? text.Length : 0;
+            m_SelectIndex = 0;
+            m_CursorIndex = text != null ? text.Length : 0;
         }
 
+        /// <summary>Puts the selected text into the copy buffer.</summary>
         public void Copy()
         {
-            int start = Mathf.Min(cursorIndex, selectIndex);
-            int length = Mathf.Abs(cursorIndex - selectIndex);
+            int start = Mathf.Min(m_CursorIndex, m_SelectIndex);
+            int length = Mathf.Abs(m_CursorIndex - m_SelectIndex);
             if (length > 0)
                 GUIUtility.systemCopyBuffer = text.Substring(start, length);
         }

@@ -1,6 +1,6 @@
-// Stand-in for the Unity engine: UnityEngine.UI.Selectable with Navigation and ColorBlock.
+// Stand-in for the Unity engine: UnityEngine.UI.Selectable and ColorBlock.
 // Keeps the selection state from the pointer and select events and tints its target graphic by it; navigation
-// finds the nearest selectable in a direction by world position.
+// finds the nearest interactable selectable in a direction by world position.
 using System;
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
@@ -36,36 +36,13 @@ namespace UnityEngine.UI
         }
     }
 
-    [Serializable]
-    public struct Navigation
-    {
-        [Flags]
-        public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
-
-        public Mode mode { get; set; }
-        public bool wrapAround { get; set; }
-        public Selectable selectOnUp { get; set; }
-        public Selectable selectOnDown { get; set; }
-        public Selectable selectOnLeft { get; set; }
-        public Selectable selectOnRight { get; set; }
-
-        public static Navigation defaultNavigation
-        {
-            get { return new Navigation { mode = Mode.Automatic }; }
-        }
-    }
-
     public class Selectable : UIBehaviour,
         IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
-
         protected enum SelectionState { Normal, Highlighted, Pressed, Selected, Disabled }
 
         private static readonly List<Selectable> s_Selectables = new List<Selectable>();
 
-        [SerializeField] private Navigation m_Navigation = Navigation.defaultNavigation;
-        [SerializeField] private Transition m_Transition = Transition.ColorTint;
         [SerializeField] private ColorBlock m_Colors = ColorBlock.defaultColorBlock;
         [SerializeField] private bool m_Interactable = true;
         [SerializeField] private Graphic m_TargetGraphic;
@@ -74,8 +51,6 @@ namespace UnityEngine.UI
         private bool isPointerDown;
         private bool hasSelection;
 
-        public Navigation navigation { get { return m_Navigation; } set { m_Navigation = value; } }
-        public Transition transition { get { return m_Transition; } set { m_Transition = value; OnSetProperty(); } }
         public ColorBlock colors { get { return m_Colors; } set { m_Colors = value; OnSetProperty(); } }
         public Graphic targetGraphic { get { return m_TargetGraphic; } set { m_TargetGraphic = value; OnSetProperty(); } }
 
@@ -130,16 +105,6 @@ namespace UnityEngine.UI
             }
         }
 
-        protected bool IsHighlighted()
-        {
-            return IsActive() && IsInteractable() && isPointerInside && !isPointerDown && !hasSelection;
-        }
-
-        protected bool IsPressed()
-        {
-            return IsActive() && IsInteractable() && isPointerDown;
-        }
-
         private void OnSetProperty()
         {
             DoStateTransition(currentSelectionState, true);
@@ -154,7 +119,7 @@ namespace UnityEngine.UI
 
         protected virtual void DoStateTransition(SelectionState state, bool instant)
         {
-            if (m_Transition != Transition.ColorTint || m_TargetGraphic == null)
+            if (m_TargetGraphic == null)
                 return;
             Color tint;
             switch (state)
@@ -229,7 +194,7 @@ namespace UnityEngine.UI
         {
             if (eventData != null && eventData.button != PointerEventData.InputButton.Left)
                 return;
-            if (IsInteractable() && m_Navigation.mode != Navigation.Mode.None && EventSystem.current != null)
+            if (IsInteractable() && EventSystem.current != null)
                 EventSystem.current.SetSelectedGameObject(gameObject, eventData);
             isPointerDown = true;
             EvaluateAndTransitionToSelectionState();
@@ -244,7 +209,7 @@ namespace UnityEngine.UI
         }
 
         /// <summary>The nearest active, interactable selectable whose position lies in the given world direction.</summary>
-        public Selectable FindSelectable(Vector3 dir)
+        private Selectable FindSelectable(Vector3 dir)
         {
             dir = dir.normalized;
             Vector3 origin = transform.position;
@@ -252,7 +217,7 @@ namespace UnityEngine.UI
             Selectable best = null;
             foreach (var sel in s_Selectables)
             {
-                if (sel == this || sel == null || !sel.IsInteractable() || sel.navigation.mode == Navigation.Mode.None)
+                if (sel == this || sel == null || !sel.IsInteractable())
                     continue;
                 Vector3 vec = sel.transform.position - origin;
                 float dot = Vector3.Dot(dir, vec);
@@ -268,18 +233,9 @@ namespace UnityEngine.UI
             return best;
         }
 
-        private Selectable FindInDirection(Navigation.Mode axis, Selectable explicitTarget, Vector3 localDir)
-        {
-            if (m_Navigation.mode == Navigation.Mode.Explicit)
-                return explicitTarget;
-            if ((m_Navigation.mode & axis) != 0)
-                return FindSelectable(transform.rotation * localDir);
-            return null;
-        }
-
-        public virtual Selectable FindSelectableOnLeft() { return FindInDirection(Navigation.Mode.Horizontal, m_Navigation.selectOnLeft, Vector3.left); }
-        public virtual Selectable FindSelectableOnRight() { return FindInDirection(Navigation.Mode.Horizontal, m_Navigation.selectOnRight, Vector3.right); }
-        public virtual Selectable FindSelectableOnUp() { return FindInDirection(Navigation.Mode.Vertical, m_Navigation.selectOnUp, Vector3.up); }
-        public virtual Selectable FindSelectableOnDown() { return FindInDirection(Navigation.Mode.Vertical, m_Navigation.selectOnDown, Vector3.down); }
+        public virtual Selectable FindSelectableOnLeft() { return FindSelectable(transform.rotation * Vector3.left); }
+        public virtual Selectable FindSelectableOnRight() { return FindSelectable(transform.rotation * Vector3.right); }
+        public virtual Selectable FindSelectableOnUp() { return FindSelectable(transform.rotation * Vector3.up); }
+        public virtual Selectable FindSelectableOnDown() { return FindSelectable(transform.rotation * Vector3.down); }
     }
 }

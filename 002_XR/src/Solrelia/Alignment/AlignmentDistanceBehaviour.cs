@@ -3,7 +3,6 @@ using UnityEngine;
 using XR.General;
 using System.Collections;
 using Tallafen;
-using Solrelia.Tooling;
 
 namespace Solrelia.Alignment
 {

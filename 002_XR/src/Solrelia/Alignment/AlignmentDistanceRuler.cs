@@ -1,7 +1,6 @@
 using Tallafen.ProductionLayout;
 using TMPro;
 using UnityEngine;
-using static Tallafen.ProductionLayout.Ruler;
 
 namespace Solrelia.Alignment
 {

@@ -1,4 +1,3 @@
-using Tallafen.Utils;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.XR;

@@ -1,9 +1,5 @@
 using UnityEngine;
 using Tallafen.ProductionLayout;
-using Tallafen.Utils;
-using Solrelia.Networking;
-using Tallafen.Networking;
-using Solrelia.Core;
 
 namespace Solrelia.Alignment
 {

@@ -1238,7 +1238,7 @@ namespace Solrelia.Alignment
         {
             public GameObject gameObject;
             public AlignableObject alignableObject;
-            public ProductionLayout.ComponentInstance componentInstance;
+            public Tallafen.ProductionLayout.ComponentInstance componentInstance;
             public Transform previousParentTransform;
         }
 

@@ -1,4 +1,3 @@
-using Solrelia.Core;
 using Tallafen.ProductionLayout;
 using UnityEngine;
 using UnityEngine.UI;

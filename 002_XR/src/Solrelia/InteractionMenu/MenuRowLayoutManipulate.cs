@@ -1,5 +1,4 @@
 using Tallafen.ProductionLayout;
-using Solrelia.Llui;
 using Solrelia.ModelManipulation;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,4 +1,3 @@
-using Solrelia.Core;
 using System;
 using UnityEngine;
 using XR.RoomTransition;

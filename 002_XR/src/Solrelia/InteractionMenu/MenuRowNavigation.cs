@@ -3,7 +3,6 @@ using UnityEngine;
 using Solrelia.ModelManipulation;
 using XR.External;
 using Toggle = UnityEngine.UI.Toggle;
-using Solrelia.Llui;
 using XR.MetaData;
 
 namespace Solrelia.InteractionMenu

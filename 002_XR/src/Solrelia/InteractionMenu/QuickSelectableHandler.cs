@@ -1,5 +1,4 @@
 using TMPro;
-using Solrelia.Displays;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

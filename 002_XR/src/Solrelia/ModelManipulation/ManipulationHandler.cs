@@ -2,7 +2,6 @@ using Tallafen.ProductionLayout;
 using System.Collections;
 using System.Collections.Generic;
 using Solrelia.InteractionMenu;
-using Solrelia.ModelManipulation.DesignReview;
 using UnityEngine;
 using XR.CADLoad;
 using XR.General;

@@ -5,7 +5,6 @@ using UnityEngine;
 using XR.External;
 using XR.General;
 using XR;
-using XR.UI.Inputs;
 using Solrelia.InteractionMenu;
 using Tallafen;
 using Tallafen.Guides;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using Solrelia.PointClouds.IO;
 
 namespace Solrelia.PointClouds
 {

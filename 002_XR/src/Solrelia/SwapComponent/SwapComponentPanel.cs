@@ -1,5 +1,3 @@
-using Solrelia.Networking;
-using Solrelia.Utils;
 using TMPro;
 using UnityEngine;
 using XR.External;

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using UnityEngine;
 using XR.CADLoad;
 using XR.External;
-using XR.Funcs;
 using XR.General;
 using XR.Utility;
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using XR.Funcs;
 using XR.General;
 
 namespace Solrelia.Waypoints

@@ -7,9 +7,7 @@ using XR.Animation;
 using System.Linq;
 using Tallafen.Guides.UI;
 using static Tallafen.Guides.UI.GuidesUI;
-using PhotosynthUnity.JsonData;
 using XR.General;
-using XR.Interaction.Extensions;
 using OutlineExt = DalvoNia.OutlineExt;
 
 namespace Tallafen.Guides

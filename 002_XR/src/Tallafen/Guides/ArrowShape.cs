@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Threading.Tasks;
-using Tallafen.Enums;
 using UnityEngine;
 
 namespace Tallafen.Guides

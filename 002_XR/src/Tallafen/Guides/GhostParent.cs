@@ -1,5 +1,4 @@
 using Tallafen.Guides.AutoPlayback;
-using Tallafen.Guides.FrameworkCore;
 using Tallafen.Guides.UI;
 using System.Collections;
 using System.Collections.Generic;

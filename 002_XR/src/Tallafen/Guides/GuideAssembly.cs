@@ -97,6 +97,15 @@ namespace Tallafen.Guides
 
         }
 
+        // Its nodes (for an assembly) or its parent (for a ghost) load and unload the step's state.
+        public override void LoadAStep(Guid stepId)
+        {
+        }
+
+        public override void UnloadAStep(Guid stepId)
+        {
+        }
+
         /// <summary>
         /// Rebuilds a saved assembly. Nodes are created before groups because a group is built from
         /// nodes that already exist.

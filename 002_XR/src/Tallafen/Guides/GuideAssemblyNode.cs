@@ -1,6 +1,5 @@
 using Tallafen.Guides.AssemblyGroups;
 using Tallafen.Guides.AutoPlayback;
-using Tallafen.Guides.GhostAutomovers;
 using Tallafen.Guides.Labels;
 using Tallafen.Guides.UI;
 using Tallafen.ProductionLayout;

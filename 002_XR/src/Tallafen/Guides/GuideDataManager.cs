@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using Tallafen.Guides.AssemblyGroups;
 using Tallafen.Guides.Comments;
-using Tallafen.Guides.GuideData.Data;
+using static Tallafen.Guides.GuideData.Data;
 using Tallafen.Guides.XML;
 using TMPro;
 using UnityEngine;

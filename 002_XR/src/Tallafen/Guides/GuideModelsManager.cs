@@ -10,7 +10,6 @@ using UnityEngine.Networking;
 using XR.CADLoad;
 using XR.External;
 using XR.General;
-using XR.Veeva;
 using Object = UnityEngine.Object;
 using Tallafen.Guides.UI;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using Tallafen.Enums;
 using Tallafen.Guides.Labels;
 using DalvoNia;
 using UnityEngine;

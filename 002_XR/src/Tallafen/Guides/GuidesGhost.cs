@@ -104,6 +104,15 @@ namespace Tallafen.Guides
 
         }
 
+        // Its nodes (for an assembly) or its parent (for a ghost) load and unload the step's state.
+        public override void LoadAStep(Guid stepId)
+        {
+        }
+
+        public override void UnloadAStep(Guid stepId)
+        {
+        }
+
         public void Initialise(GhostParent parent)
         {
             ObjectType = GuideObjectType.Ghost;

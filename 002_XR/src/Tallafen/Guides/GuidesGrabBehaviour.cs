@@ -1,7 +1,6 @@
 using Tallafen.Guides.AssemblyGroups;
 using Tallafen.Guides.AutoPlayback;
 using Tallafen.Guides.Labels;
-using Tallafen.Guides.Mirror;
 using Tallafen.Guides.UI;
 using Tallafen.ProductionLayout;
 using System;

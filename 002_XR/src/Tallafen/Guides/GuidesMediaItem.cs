@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Tallafen.Guides.AutoPlayback;
 using UnityEngine;
 using UnityEngine.UI;
-using Networking;
 using Tallafen.ProductionLayout;
 
 namespace Tallafen.Guides

@@ -4,7 +4,6 @@ using Tallafen.ProductionLayout;
 using DalvoNia;
 using UnityEngine;
 using XR.CADLoad;
-using XR.CADLoad.Interfaces;
 using XR.Utility;
 using XR.Animation;
 using System.Collections.ObjectModel;

@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using Tallafen.Enums;
 using UnityEngine;
 
 namespace Tallafen.Guides

@@ -2,9 +2,7 @@ using System;
 using Tallafen.Guides;
 using Tallafen.Guides.UI;
 using Tallafen.Guides.AutoPlayback;
-using Tallafen.Model;
 using Tallafen.ProductionLayout;
-using Tallafen.SelectionSystem;
 using UnityEngine;
 
 namespace Tallafen.Guides

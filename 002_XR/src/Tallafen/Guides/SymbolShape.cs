@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Tallafen.Enums;
 using UnityEngine;
 using UnityEngine.Serialization;
 

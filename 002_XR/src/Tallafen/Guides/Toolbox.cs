@@ -1,5 +1,4 @@
 using Tallafen.Guides.Tether;
-using Tallafen.Guides.Tools;
 using UnityEngine;
 
 namespace Tallafen.Guides

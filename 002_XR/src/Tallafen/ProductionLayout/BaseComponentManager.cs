@@ -5,7 +5,6 @@ using DalriRa;
 using XR.CADLoad;
 using XR.External;
 using XR.Utility;
-using XR.VR;
 using Solrelia.PathAnalysis;
 using MeshLineRenderer;
 

@@ -1,4 +1,3 @@
-using ThreeDify;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using XR.CADLoad;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using XR.CADLoad;
 using XR.External;
 using UnityEngine;
-using Tallafen.ProductionLayout.Navigation;
 
 namespace Tallafen.ProductionLayout
 {

@@ -1,7 +1,6 @@
 using UnityEngine;
 
 using XR.General;
-using XR.Gaze;
 
 namespace Tallafen.ProductionLayout
 {

@@ -1,7 +1,5 @@
 using System;
-using Solrelia.Core;
 using UnityEngine;
-using XR.Audio.Glue;
 using XR.CADLoad;
 using XR.General;
 

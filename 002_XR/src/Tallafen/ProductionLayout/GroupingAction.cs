@@ -1,7 +1,6 @@
 using UnityEngine;
 
 using XR.CADLoad;
-using Escritoire.NetworkTypes.Interfaces;
 
 namespace Tallafen.ProductionLayout
 {

@@ -1,5 +1,4 @@
 using System.Collections;
-using Instance.Simulation;
 using UnityEngine;
 using XR.General;
 using TMPro;

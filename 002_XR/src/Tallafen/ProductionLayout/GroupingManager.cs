@@ -1,13 +1,10 @@
-using Escritoire.NetworkTypes;
 using System;
 using System.Collections.Generic;
-using Solrelia.Core;
 using Solrelia.SwapComponent;
 using UnityEngine;
 
 using XR.CADLoad;
 using XR.General;
-using XR.User.Data;
 namespace Tallafen.ProductionLayout
 {
     /// <summary>

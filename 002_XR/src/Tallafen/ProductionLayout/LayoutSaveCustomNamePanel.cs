@@ -5,7 +5,7 @@ using UnityEngine;
 using XR.External;
 using XR.General;
 using XR.Utility;
-using static XRServer;
+using XRServer;
 
 namespace Tallafen.ProductionLayout
 {

@@ -3,7 +3,7 @@ using TMPro;
 using UnityEngine;
 using XR.External;
 using XR.Utility;
-using static XRServer;
+using XRServer;
 
 namespace Tallafen.ProductionLayout
 {

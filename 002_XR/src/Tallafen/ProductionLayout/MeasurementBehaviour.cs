@@ -1,8 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using Solrelia.Alignment;
-using Solrelia.App;
-using Solrelia.Event;
 using Solrelia.InteractionMenu;
 using Solrelia.SwapComponent;
 using UnityEngine;

@@ -1,7 +1,6 @@
 using System.Collections;
 using UnityEngine;
 
-using Tallafen.XR.General;
 
 namespace Tallafen.ProductionLayout
 {

@@ -7,7 +7,6 @@ using XR.General;
 using static Tallafen.ProductionLayout.BaseComponentManager;
 
 #if TS_XR
-using TS_XR;
 #endif
 
 namespace Tallafen.ProductionLayout

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using UnityEngine;
-using TS_XR;
 using TS_Ungroup;
 using static Tallafen.ProductionLayout.BaseComponentManager;
 using Solrelia.Minimap;

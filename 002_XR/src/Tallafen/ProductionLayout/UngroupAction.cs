@@ -1,5 +1,4 @@
 using System;
-using TS_XR;
 using UnityEngine;
 using TS_Ungroup;
 using static Tallafen.ProductionLayout.BaseComponentManager;

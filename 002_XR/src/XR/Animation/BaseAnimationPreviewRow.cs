@@ -101,7 +101,7 @@ namespace XR.Animation
         }
 
         /// <summary>
-        /// Stop and Pause both show as Paused, and every other mode shows as Playing. When not in
+        /// None (stopped) and Pause both show as Paused, and every other mode shows as Playing. When not in
         /// control, the state is always NotInControl, whatever the mode is.
         /// </summary>
         protected virtual void OnAnimationPlaybackModeChanged(
@@ -109,7 +109,7 @@ namespace XR.Animation
         {
             if (_animManager.IsInControl)
             {
-                if (newPlaybackMode == AnimationPlaybackMode.Stop ||
+                if (newPlaybackMode == AnimationPlaybackMode.None ||
                     newPlaybackMode == AnimationPlaybackMode.Pause)
                 {
                     _currentQuickPlayPauseButtonState =

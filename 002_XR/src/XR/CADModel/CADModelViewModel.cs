@@ -216,7 +216,7 @@ namespace XR.CADModel
             {
                 Transform rootModelTransform = rootNode.transform;
                 bool includeInactiveChildren = true;
-                aabb = rootModelTransform.GetCADModelAABB(aabb, ref includeInactiveChildren);
+                aabb = UnityHelpers.GetCADModelAABB(rootModelTransform, aabb, ref includeInactiveChildren);
             }
 
             target.y -= aabb.min.y;

@@ -29,7 +29,7 @@ namespace XR.External
             // Other types are logged but still stored; a save then skips the layout step and only
             // updates progress and runs onComplete.
             if (experienceType != XRServer.ExperienceType.FactoryLayout &&
-                experienceType != XRServer.ExperienceType.CollaborationFactoryLayout &&
+                experienceType != XRServer.ExperienceType.Layout &&
                 experienceType != XRServer.ExperienceType.DesignReview) {
                 Debug.LogError("Unsupported Experience Type - no save functionality available");
             }
@@ -68,7 +68,7 @@ namespace XR.External
             switch (_currentExperienceType)
             {
                 case XRServer.ExperienceType.FactoryLayout:
-                case XRServer.ExperienceType.CollaborationFactoryLayout:
+                case XRServer.ExperienceType.Layout:
                     saveAsNewBannerText = "Saving As New Layout...";
                     saveBannerText = "Saving Current Layout";
                     break;
@@ -91,7 +91,7 @@ namespace XR.External
                 switch (_currentExperienceType)
                 {
                     case XRServer.ExperienceType.FactoryLayout:
-                    case XRServer.ExperienceType.CollaborationFactoryLayout:
+                    case XRServer.ExperienceType.Layout:
                     case XRServer.ExperienceType.DesignReview:
                         // Runs before the updated layout is collected, so components are marked as
                         // save-as-new before they are written.
@@ -103,7 +103,7 @@ namespace XR.External
             switch (_currentExperienceType)
             {
                 case XRServer.ExperienceType.FactoryLayout:
-                case XRServer.ExperienceType.CollaborationFactoryLayout:
+                case XRServer.ExperienceType.Layout:
                 case XRServer.ExperienceType.DesignReview:
                     // Global positions are filled in before GetUpdatedLayout builds the data to be
                     // zipped.

@@ -13,8 +13,8 @@ namespace XR.External
             var updatedLayout = base.UpdateLayout(updatedLayoutData);
             switch (CurrentExperienceType)
             {
-                case XRServer.ExperienceType.ProductionLayout:
-                case XRServer.ExperienceType.Guide:
+                case XRServer.ExperienceType.Layout:
+                case XRServer.ExperienceType.FactoryLayout:
                     updatedLayout.CaldedorComponent = (LayoutCaldedorComponent)updatedLayoutData[2];
                     break;
             }

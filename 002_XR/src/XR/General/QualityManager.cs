@@ -36,6 +36,17 @@ namespace XR.General
         /// </summary>
         public Material HighQualityTransparentMaterial => _qualityLevels[0].transparent; // Get the material for our transparency shader in max (0) quality settings.
 
+        /// <summary>Registered in Managers, where the lighting and the model loading look it up</summary>
+        protected virtual void Awake()
+        {
+            Managers.Add<QualityManager>(this);
+        }
+
+        protected virtual void OnDestroy()
+        {
+            Managers.Remove<QualityManager>(this);
+        }
+
         /// <summary>
         /// Temporarily change the quality level
         /// </summary>

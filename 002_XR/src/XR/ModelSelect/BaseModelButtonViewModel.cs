@@ -641,7 +641,7 @@ namespace XR.ModelSelect
 
 				// Only this menu type resumes watching a download that is already running when the
 				// tile is bound. Other menu types go straight to reading the cached status.
-				if(_linkedSelectModelVM.SelectModelMenuType == ESelectModelMenuType.DaedalusSelectModel)
+				if(_linkedSelectModelVM.SelectModelMenuType == BaseSelectModelViewModel.MenuType.Main)
 				{
 					if (_cacheableDataListing.DownloadToCacheProgress >= 0f && _cacheableDataListing.DownloadToCacheProgress < 1f)
 					{
@@ -724,7 +724,7 @@ namespace XR.ModelSelect
 			{
 				bool downloadStatusFetched = true; 
 
-				if(_linkedSelectModelVM.SelectModelMenuType == ESelectModelMenuType.DaedalusSelectModel)
+				if(_linkedSelectModelVM.SelectModelMenuType == BaseSelectModelViewModel.MenuType.Main)
 				{
 					if (_cacheableDataListing.DownloadToCacheProgress >= 0f && _cacheableDataListing.DownloadToCacheProgress < 1f)
 					{
@@ -792,7 +792,7 @@ namespace XR.ModelSelect
 			{
 				bool downloadStatusFetched = true; 
 
-				if(_linkedSelectModelVM.SelectModelMenuType == ESelectModelMenuType.DaedalusSelectModel)
+				if(_linkedSelectModelVM.SelectModelMenuType == BaseSelectModelViewModel.MenuType.Main)
 				{
 					if (_cacheableDataListing.DownloadToCacheProgress >= 0f && _cacheableDataListing.DownloadToCacheProgress < 1f)
 					{

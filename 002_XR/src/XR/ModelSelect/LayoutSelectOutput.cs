@@ -247,13 +247,13 @@ namespace XR.ModelSelect
       switch (_currentSortType)
       {
         case SortType.NameAsc:
-          _sortNameButton.SetInitialSelectedSortButton();
+          _sortNameButton.SetInitialSelectedSortButton(false);
           break;
         case SortType.NameDes:
           _sortNameButton.SetInitialSelectedSortButton(true);
           break;
         case SortType.DateAsc:
-          _sortDateButton.SetInitialSelectedSortButton();
+          _sortDateButton.SetInitialSelectedSortButton(false);
           break;
         case SortType.DateDes:
           _sortDateButton.SetInitialSelectedSortButton(true);

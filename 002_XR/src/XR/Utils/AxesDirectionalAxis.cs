@@ -17,7 +17,7 @@ namespace XR.Utils
         /// </summary>
         public void OnSelect(IGazeRay gazeRay = null)
         {
-            _axesBehaviour.OnAxisClick(_axisType);
+            _axesBehaviour.OnAxisClick(_axisType, true);
             BaseGestureManager.Instance.PointerTriggerReleased += OnRelease;
         }
 
@@ -28,7 +28,7 @@ namespace XR.Utils
             BaseGestureManager.Instance.PointerTriggerReleased -= OnRelease;
         }
 
-        public void OnPointerEnter(PointerEventData eventData) => _axesBehaviour.OnAxisHover(_axisType);
+        public void OnPointerEnter(PointerEventData eventData) => _axesBehaviour.OnAxisHover(_axisType, true);
         public void OnPointerExit(PointerEventData eventData) => _axesBehaviour.OnAxisHover(_axisType, false);
 
         private void Awake() => _axesBehaviour = GetComponentInParent<AxesBehaviour>();

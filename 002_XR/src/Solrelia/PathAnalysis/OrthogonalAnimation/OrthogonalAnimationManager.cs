@@ -2,10 +2,7 @@ using Tallafen.ProductionLayout;
 using System;
 using System.Collections.Generic;
 using Solrelia.InteractionMenu;
-using Solrelia.Layout;
-using Solrelia.LicenseManagement;
 using Solrelia.Minimap;
-using Solrelia.Utilities;
 using UnityEngine;
 
 namespace Solrelia.PathAnalysis.OrthogonalAnimation

@@ -1,6 +1,5 @@
 using Tallafen.Guides.AutoPlayback;
 using Tallafen.Guides.Labels;
-using Tallafen.Guides.Steps;
 using Tallafen.Guides.UI;
 using Tallafen.ProductionLayout;
 using System.Collections.Generic;

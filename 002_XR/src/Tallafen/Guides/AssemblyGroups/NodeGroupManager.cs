@@ -1,4 +1,3 @@
-using XR.Interactions.Common;
 using Tallafen.Guides.UI;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Tallafen.Guides.Data;
 using Tallafen.Guides.XML;
 using UnityEngine;
 

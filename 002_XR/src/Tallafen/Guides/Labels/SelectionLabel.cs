@@ -1,4 +1,3 @@
-using Tallafen.Guides.Steps;
 using System;
 using System.Collections;
 using TMPro;

@@ -3,8 +3,17 @@ using UnityEngine;
 
 namespace Tallafen.Guides.UI
 {
-    public class GuidesBasePanel : GuidesBasePanelRE
+    public class GuidesBasePanel : BasePanelBehaviour
     {
+        // The guides panels extend these engine messages with their own set-up and clean-up.
+        protected virtual void Awake()
+        {
+        }
+
+        protected virtual void OnDestroy()
+        {
+        }
+
         public virtual void Initialise()
         {
             // Must run before InitialisePanel, which subscribes the close handlers.

@@ -1,4 +1,3 @@
-using Siemens.Simcenter.CADData;
 
 namespace Tallafen.Guides.UI
 {

@@ -1,4 +1,4 @@
-using Tallafen.Guides.GuideData.Data;
+using static Tallafen.Guides.GuideData.Data;
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;

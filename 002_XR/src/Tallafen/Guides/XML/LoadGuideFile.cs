@@ -8,7 +8,7 @@ using XR.External;
 using XR.General;
 using Tallafen.Guides.GuideData;
 using Tallafen.Guides.XML; 
-using Tallafen.Guides.GuideData.Data;
+using static Tallafen.Guides.GuideData.Data;
 namespace Tallafen.Guides.XML
 {
     public class LoadGuideFile : IExperienceFileLoader

@@ -1,0 +1,81 @@
+using System;
+
+using TMPro;
+
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Tallafen.Guides.UI
+{
+    /// <summary>
+    /// The panel shown before a guide starts: it also reports loading progress and errors while the
+    /// guide's models and media load.
+    /// </summary>
+    public class GuideStartPanel : MonoBehaviour
+    {
+        public static GuideStartPanel Instance { get; private set; }
+
+        [Header("Panel Object")]
+        [SerializeField] GameObject _panelObj;
+
+        [Header("Progress")]
+        [SerializeField] GameObject _progressPanel;
+        [SerializeField] TextMeshProUGUI _progressText;
+
+        [Header("Error")]
+        [SerializeField] GameObject _errorPanel;
+        [SerializeField] TextMeshProUGUI _errorTitle;
+        [SerializeField] TextMeshProUGUI _errorMessage;
+        [SerializeField] Button _errorCloseButton;
+
+        private Action _onErrorClosed;
+
+        public void SetStartPanelActive(bool active)
+        {
+            if (_panelObj) { _panelObj.SetActive(active); }
+        }
+
+        public void ShowLoadingProgressPanel(string message)
+        {
+            if (_progressPanel) { _progressPanel.SetActive(true); }
+            UpdateProgressPanel(message);
+        }
+
+        public void UpdateProgressPanel(string message)
+        {
+            if (_progressText) { _progressText.text = message; }
+        }
+
+        public void HideProgressPanel()
+        {
+            if (_progressPanel) { _progressPanel.SetActive(false); }
+        }
+
+        /// <summary>
+        /// Shows an error; the callback, if any, runs when the user closes it.
+        /// </summary>
+        public void ShowErrorPanel(string title, string message, Action onClosed = null)
+        {
+            Debug.LogError(title + " " + message);
+            _onErrorClosed = onClosed;
+            if (_errorTitle) { _errorTitle.text = title; }
+            if (_errorMessage) { _errorMessage.text = message; }
+            if (_errorPanel) { _errorPanel.SetActive(true); }
+            else { CloseErrorPanel(); }
+        }
+
+        public void CloseErrorPanel()
+        {
+            if (_errorPanel) { _errorPanel.SetActive(false); }
+            Action onClosed = _onErrorClosed;
+            _onErrorClosed = null;
+            onClosed?.Invoke();
+        }
+
+        private void Awake()
+        {
+            Instance = this;
+            if (_errorCloseButton) { _errorCloseButton.onClick.AddListener(CloseErrorPanel); }
+        }
+    }
+}

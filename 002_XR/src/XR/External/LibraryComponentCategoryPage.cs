@@ -1,6 +1,0 @@
-namespace XR.External
-{
-    public class LibraryComponentCategoryPage
-    {
-    }
-}

@@ -1,0 +1,82 @@
+using System.Collections;
+using UnityEngine;
+using XR.External;
+using XR.General;
+using XR.VersionCompatibility;
+using Xunit;
+
+namespace Tests.XR
+{
+    /// <summary>Start-up and settings jobs against the web-service stand-in.</summary>
+    public class StartUpTests : XRTestServer
+    {
+        [Fact]
+        public void S7_Licences()
+        {
+            var licensing = new GameObject("Licensing").AddComponent<LicensingManager>();
+            Assert.Same(licensing, BaseLicensingManager.Instance);
+
+            // The connection check passes against the stand-in.
+            licensing.StartTVPValidateRequest();
+            RunUntil(() => !licensing.IsChecking);
+            Assert.True(licensing.IsValid, licensing.Error);
+
+            // Behind it, the machine licence is asked of the service, which refuses: the check stays failed.
+            licensing.StartLicenseRequest();
+            Assert.True(licensing.IsChecking);
+            RunUntil(() => !licensing.IsChecking);
+            Assert.False(licensing.IsValid);
+            Assert.Equal("No licence is available from this server.", licensing.Error);
+
+            // A feature check-out is refused the same way, and grants nothing.
+            licensing.StartCoroutine(licensing.CheckFeatureLicense(EFeatureType.Visualization));
+            RunUntil(() => !licensing.IsChecking);
+            Assert.False(licensing.IsValid);
+            Assert.False(licensing.CollaborationLicense);
+            Assert.False(licensing.CheckUserFeatureAvailable(EFeatureType.GuidesAuthor));
+            Assert.False(string.IsNullOrEmpty(MachineID.GetID()));
+
+            // No offline licence is held, so working offline refuses too.
+            licensing.StartCoroutine(licensing.UpdateOfflineLicenseFeatureStatus());
+            PlayerLoop.RunFrame();
+            Assert.Empty(licensing.AllOfflineLicenseFeatures);
+            licensing.SetWorkOfflineStatus(true);
+            licensing.StartCoroutine(licensing.CheckFeatureLicense(EFeatureType.FactoryLayout));
+            RunUntil(() => !licensing.IsChecking);
+            Assert.False(licensing.IsValid);
+        }
+
+        [Fact]
+        public void S7_AbortedRequestIgnoresItsLateAnswer()
+        {
+            var licensing = new GameObject("Licensing").AddComponent<LicensingManager>();
+            licensing.StartTVPValidateRequest();
+            licensing.Abort();
+            Assert.False(licensing.IsChecking);
+            Assert.False(licensing.IsValid);
+            string error = licensing.Error;
+            PlayerLoop.RunFrames(30);
+            Assert.False(licensing.IsValid);
+            Assert.Equal(error, licensing.Error);
+        }
+
+        [Fact]
+        public void S8_PreferencesAndVersion()
+        {
+            bool preferencesChanged = false;
+            PreferenceManager.Instance.OnPreferencesChanged += () => preferencesChanged = true;
+            PreferenceManager.Instance.BeginRefresh();
+            bool versionRefreshed = false;
+            SoftwareVersionManager.Instance.BeginRefresh(() => versionRefreshed = true);
+            RunUntil(() => preferencesChanged && versionRefreshed);
+
+            Assert.True(PreferenceManager.Instance.GuidesSupport);
+            Assert.True(PreferenceManager.Instance.EnableChecklists);
+            Assert.False(PreferenceManager.Instance.IsVerboseDebug);
+            Assert.Equal("60", PreferenceManager.Instance.EntryValue("FrameRate"));
+            Assert.True(string.IsNullOrEmpty(SoftwareVersionManager.Instance.Error), SoftwareVersionManager.Instance.Error);
+            Assert.Equal("1.0.0.0", SoftwareVersionManager.Instance.XRServerData.Version);
+            Assert.NotNull(SoftwareVersionManager.Instance.TVPData);
+        }
+    }
+}

@@ -1,0 +1,63 @@
+using System;
+using System.IO;
+using UnityEngine;
+using XR.External;
+
+namespace Tests.XR
+{
+    /// <summary>
+    /// The web-service stand-in on a copy of its data folder, with the application's web client
+    /// pointed at it (127.0.0.1), and a fresh engine loop and player-prefs folder.
+    /// </summary>
+    public class XRTestServer : IDisposable
+    {
+        private readonly string _oldDataPath = Environment.GetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH");
+        private readonly global::WebService.RunningWebService _service;
+
+        public string Data { get; } = Path.Combine(Path.GetTempPath(), "xr-tests-" + Guid.NewGuid().ToString("N"));
+        public string PersistentData => Path.Combine(Data, "persistent");
+
+        public XRTestServer()
+        {
+            PlayerLoop.Reset();
+            Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", PersistentData);
+            CopyFolder(Path.Combine(RepoRoot(), "stubs", "WebService", "data"), Path.Combine(Data, "service"));
+            _service = global::WebService.WebServiceHost.Start(Path.Combine(Data, "service"), 0);
+            WebClientManager.Create(_service.Url);
+        }
+
+        public void Dispose()
+        {
+            PlayerLoop.Reset();
+            _service.Dispose();
+            Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", _oldDataPath);
+            try { Directory.Delete(Data, true); } catch (IOException) { }
+        }
+
+        /// <summary>Runs frames until the condition holds (the engine's loop runs the async continuations).</summary>
+        public static void RunUntil(Func<bool> condition)
+        {
+            Xunit.Assert.True(PlayerLoop.RunUntil(condition, 60 * 30), "timed out");
+        }
+
+        private static string RepoRoot()
+        {
+            string folder = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(folder, "stubs", "WebService", "data")))
+            {
+                folder = Path.GetDirectoryName(folder);
+            }
+            return folder;
+        }
+
+        private static void CopyFolder(string from, string to)
+        {
+            foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            {
+                string target = Path.Combine(to, Path.GetRelativePath(from, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
+        }
+    }
+}
