@@ -34,7 +34,7 @@ namespace Comments
         {
             // Arguments passed as given to the media capture manager; the finished file path is
             // stored through SetVideoDataFilePath.
-            this.CurrentVideoCaptureManager = ApplicationManager.Instance.MediaCaptureManager.RecordVideo(15, 15);
+            this.CurrentVideoCaptureManager = ApplicationManager.Instance.MediaCaptureManager.RecordVideo(15, 15, true);
 
             this.CurrentVideoCaptureManager.OnVideoRecordedWithFilename += SetVideoDataFilePath;
         }

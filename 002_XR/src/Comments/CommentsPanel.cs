@@ -278,7 +278,7 @@ namespace Comments
         void OnCommentsPermissionsChanged(CommentsPermissions permissions)
         {
             /// restrict client
-            SetCommentsBlockingPanel(permissions == CommentsPermissions.ClientCanComment);
+            SetCommentsBlockingPanel(permissions != CommentsPermissions.None);
             _reviewCommentPage.OnCommentsPermissionsChanged(permissions);
         }
 

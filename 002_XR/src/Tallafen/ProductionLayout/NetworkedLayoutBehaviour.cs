@@ -138,7 +138,7 @@ namespace Tallafen.ProductionLayout
 
         public override void PerformBoolAction(int modelRef, int actionId, bool value)
         {
-            if (actionId == (int)LayoutAction.SetTableModeOn)
+            if (actionId == (int)LayoutAction.ToggleTableView)
             {
                 if (_actionHandler != null)
                 {
@@ -277,7 +277,7 @@ namespace Tallafen.ProductionLayout
 
         public override void PerformIntIntAction(int modelRef, int actionId, int iValue1, int iValue2)
         {
-            if (actionId == (int)LayoutAction.PoseablePoseChange)
+            if (actionId == (int)LayoutAction.ChangePoseablePose)
             {
                 _actionHandler.PoseablePoseChange(iValue1, iValue2);
             }
@@ -293,7 +293,7 @@ namespace Tallafen.ProductionLayout
 
         public override void PerformIntIntVectorAction(int modelRef, int actionId, int iValue1, int iValue2, Vector3 vectorValue)
         {
-            if (actionId == (int)LayoutAction.GroupComponent)
+            if (actionId == (int)LayoutAction.GroupingComponent)
             {
                 _actionHandler.GroupingComponent(iValue1, iValue2, vectorValue);
             }
@@ -323,7 +323,7 @@ namespace Tallafen.ProductionLayout
 
         public void TableView(bool isOn)
         {
-            _networkedBehaviourManager.BoolActionServerRpc((int)BehaviourTypes.Layout, 0, (int)LayoutAction.SetTableModeOn, isOn);
+            _networkedBehaviourManager.BoolActionServerRpc((int)NetworkedActionType.Layout, 0, (int)LayoutAction.ToggleTableView, isOn);
         }
 
         public void ComponentAdd(int instanceId, Guid id, bool isComponent, List<Guid> additiveExperiences = null)
@@ -341,7 +341,7 @@ namespace Tallafen.ProductionLayout
                     }
                 }
                          
-                _networkedBehaviourManager.IntBoolTextTextArrayActionServerRpc((int)BehaviourTypes.Layout, 0, (int)LayoutAction.AddComponent, instanceId,
+                _networkedBehaviourManager.IntBoolTextTextArrayActionServerRpc((int)NetworkedActionType.Layout, 0, (int)LayoutAction.AddComponent, instanceId,
                     isComponent, id.ToString(), additiveExperienceStrings.ToArray().ToNGOArray());
             }
         }
@@ -354,7 +354,7 @@ namespace Tallafen.ProductionLayout
                 int[] ints = new int[2] { instanceId, (int)readOneInEveryX };
                 string[] strings = new string[1] { id.ToString() };
                 Vector3[] vectors = new Vector3[0];
-                _networkedBehaviourManager.AnyActionServerRpc((int)BehaviourTypes.Layout, 0, (int)LayoutAction.AddPointCloud, bools, ints, strings.ToNGOArray(), vectors);
+                _networkedBehaviourManager.AnyActionServerRpc((int)NetworkedActionType.Layout, 0, (int)LayoutAction.AddPointCloud, bools, ints, strings.ToNGOArray(), vectors);
             }
         }
 
@@ -366,7 +366,7 @@ namespace Tallafen.ProductionLayout
                 int[] ints = new int[1] { instanceId };
                 string[] strings = new string[0];
                 Vector3[] vectors = new Vector3[0];
-                _networkedBehaviourManager.AnyActionServerRpc((int)BehaviourTypes.Layout, 0, (int)LayoutAction.RemovePointCloud, bools, ints, strings.ToNGOArray(), vectors);
+                _networkedBehaviourManager.AnyActionServerRpc((int)NetworkedActionType.Layout, 0, (int)LayoutAction.RemovePointCloud, bools, ints, strings.ToNGOArray(), vectors);
             }
         }
 
@@ -379,120 +379,120 @@ namespace Tallafen.ProductionLayout
                 string[] strings = new string[2] { outputId.ToString(), baseModelId.ToString() };
                 Vector3[] vectors = new Vector3[0];
 
-                _networkedBehaviourManager.AnyActionServerRpc((int)BehaviourTypes.Layout, 0, (int)LayoutAction.AddSliceComponent, bools, ints, strings.ToNGOArray(), vectors);
+                _networkedBehaviourManager.AnyActionServerRpc((int)NetworkedActionType.Layout, 0, (int)LayoutAction.AddSliceComponent, bools, ints, strings.ToNGOArray(), vectors);
             }
         }
 
         public void SceneryComponentAdd(int sceneryInstance, int componentInstance, string path)
         {
-            _networkedBehaviourManager.IntIntTextActionServerRpc((int)BehaviourTypes.Layout, 0, (int)LayoutAction.AddSceneryComponent, sceneryInstance, componentInstance, path);
+            _networkedBehaviourManager.IntIntTextActionServerRpc((int)NetworkedActionType.Layout, 0, (int)LayoutAction.AddSceneryComponent, sceneryInstance, componentInstance, path);
         }
 
         public void SubComponentAdd(int rootInstance, int componentInstance, string path)
         {
-            _networkedBehaviourManager.IntIntTextActionServerRpc((int)BehaviourTypes.Layout, 0, (int)LayoutAction.AddSubComponent, rootInstance, componentInstance, path);
+            _networkedBehaviourManager.IntIntTextActionServerRpc((int)NetworkedActionType.Layout, 0, (int)LayoutAction.AddSubComponent, rootInstance, componentInstance, path);
         }
 
         public void ComponentRemove(int instanceId, bool isComponent)
         {
-            _networkedBehaviourManager.IntBoolActionServerRpc((int)BehaviourTypes.Layout, 0, (int)LayoutAction.RemoveComponent, instanceId, isComponent);
+            _networkedBehaviourManager.IntBoolActionServerRpc((int)NetworkedActionType.Layout, 0, (int)LayoutAction.RemoveComponent, instanceId, isComponent);
         }
 
         public void ComponentLock(int instanceId)
         {
-            _networkedBehaviourManager.IntActionServerRpc((int)BehaviourTypes.Layout, 0, (int)LayoutAction.LockComponent, instanceId);
+            _networkedBehaviourManager.IntActionServerRpc((int)NetworkedActionType.Layout, 0, (int)LayoutAction.LockComponent, instanceId);
         }
 
         public void ComponentUnlock(int instanceId)
         {
-            _networkedBehaviourManager.IntActionServerRpc((int)BehaviourTypes.Layout, 0, (int)LayoutAction.UnlockComponent, instanceId);
+            _networkedBehaviourManager.IntActionServerRpc((int)NetworkedActionType.Layout, 0, (int)LayoutAction.UnlockComponent, instanceId);
         }
 
         public void ComponentTransform(int instanceId, Vector3 position, Vector3 rotation)
         {
             if (_networkedBehaviourManager != null && _networkedBehaviourManager.isClient)
             {
-                _networkedBehaviourManager.IntVectorArrayActionServerRpc((int)BehaviourTypes.Layout, 0, (int)LayoutAction.TransformComponent, instanceId, new Vector3[] { position, rotation });
+                _networkedBehaviourManager.IntVectorArrayActionServerRpc((int)NetworkedActionType.Layout, 0, (int)LayoutAction.TransformComponent, instanceId, new Vector3[] { position, rotation });
             }
         }
 
         public void SealerGunLine(int instanceId, Vector3[] points)
         {
-            _networkedBehaviourManager.IntVectorArrayActionServerRpc((int)BehaviourTypes.Layout, 0, (int)LayoutAction.SealerGunLine, instanceId, points);
+            _networkedBehaviourManager.IntVectorArrayActionServerRpc((int)NetworkedActionType.Layout, 0, (int)LayoutAction.SealerGunLine, instanceId, points);
         }
 
         public void EraseSealerLines(int id)
         {
-            _networkedBehaviourManager.IntActionServerRpc((int)BehaviourTypes.Layout, 0, (int)LayoutAction.EraseSealerLines, id);
+            _networkedBehaviourManager.IntActionServerRpc((int)NetworkedActionType.Layout, 0, (int)LayoutAction.EraseSealerLines, id);
         }
 
         public void EraseSealerLine(int id)
         {
-            _networkedBehaviourManager.IntActionServerRpc((int)BehaviourTypes.Layout, 0, (int)LayoutAction.EraseSealerLine, id);
+            _networkedBehaviourManager.IntActionServerRpc((int)NetworkedActionType.Layout, 0, (int)LayoutAction.EraseSealerLine, id);
         }
 
         public void AutoDimension(int instanceId, int index, bool isOn, Vector3 pointA, Vector3 pointB)
         {
             // The first vector packs the index and the on flag; for example, index 3 with isOn
             // true becomes (3, 1, 0).
-            _networkedBehaviourManager.IntVectorArrayActionServerRpc((int)BehaviourTypes.Layout, 0, (int)LayoutAction.AutoDimension,
+            _networkedBehaviourManager.IntVectorArrayActionServerRpc((int)NetworkedActionType.Layout, 0, (int)LayoutAction.AutoDimension,
                 instanceId, new Vector3[] { new Vector3(index, isOn ? 1 : 0, 0), pointA, pointB });
         }
 
         public void MissingComponentBounds(int componentId, Vector3 bounds)
         {
-            _networkedBehaviourManager.IntVectorActionServerRpc((int)BehaviourTypes.Layout, 0, (int)LayoutAction.MissingComponentBounds, componentId, bounds);
+            _networkedBehaviourManager.IntVectorActionServerRpc((int)NetworkedActionType.Layout, 0, (int)LayoutAction.MissingComponentBounds, componentId, bounds);
         }
 
         public void UngroupComponent(int componentId, string nodeName)
         {
-            _networkedBehaviourManager.IntStringActionServerRpc((int)BehaviourTypes.Layout, 0, (int)LayoutAction.UngroupComponent, componentId, nodeName);
+            _networkedBehaviourManager.IntStringActionServerRpc((int)NetworkedActionType.Layout, 0, (int)LayoutAction.UngroupComponent, componentId, nodeName);
         }
 
         public void UngroupComponentUndo(int componentId, string nodeName)
         {
-            _networkedBehaviourManager.IntStringActionServerRpc((int)BehaviourTypes.Layout, 0, (int)LayoutAction.UngroupComponentUndo, componentId, nodeName);
+            _networkedBehaviourManager.IntStringActionServerRpc((int)NetworkedActionType.Layout, 0, (int)LayoutAction.UngroupComponentUndo, componentId, nodeName);
         }
 
         public void PosedComponentAdd(int instanceId, string posedModelName)
         {
-            _networkedBehaviourManager.IntStringActionServerRpc((int)BehaviourTypes.Layout, 0, (int)LayoutAction.AddPoseableComponent, instanceId, posedModelName);
+            _networkedBehaviourManager.IntStringActionServerRpc((int)NetworkedActionType.Layout, 0, (int)LayoutAction.AddPoseableComponent, instanceId, posedModelName);
         }
 
         public void PoseablePoseChange(int instanceId, int poseIndex)
         {
-            _networkedBehaviourManager.IntIntActionServerRpc((int)BehaviourTypes.Layout, 0, (int)LayoutAction.PoseablePoseChange, instanceId, poseIndex);
+            _networkedBehaviourManager.IntIntActionServerRpc((int)NetworkedActionType.Layout, 0, (int)LayoutAction.ChangePoseablePose, instanceId, poseIndex);
         }
 
         public void ChecklistLoad(bool isInstanceLoad, string checklistID)
         {
-            _networkedBehaviourManager.BoolStringActionServerRpc((int)BehaviourTypes.Layout, 0, (int)LayoutAction.ChecklistLoad, isInstanceLoad, checklistID);
+            _networkedBehaviourManager.BoolStringActionServerRpc((int)NetworkedActionType.Layout, 0, (int)LayoutAction.ChecklistLoad, isInstanceLoad, checklistID);
         }
 
         public void ChecklistStepChanged(int stepIndex)
         {
-            _networkedBehaviourManager.IntActionServerRpc((int)BehaviourTypes.Layout, 0, (int)LayoutAction.ChecklistStepChange, stepIndex);
+            _networkedBehaviourManager.IntActionServerRpc((int)NetworkedActionType.Layout, 0, (int)LayoutAction.ChecklistStepChange, stepIndex);
         }
 
         public void ChecklistStepModify(int stepIndex, int modificationType, string modificationContent)
         {
-            _networkedBehaviourManager.IntIntTextActionServerRpc((int)BehaviourTypes.Layout, 0, (int)LayoutAction.ChecklistStepModify, stepIndex, modificationType, modificationContent);
+            _networkedBehaviourManager.IntIntTextActionServerRpc((int)NetworkedActionType.Layout, 0, (int)LayoutAction.ChecklistStepModify, stepIndex, modificationType, modificationContent);
         }
 
         public void GroupComponent(int componentId, int groupId, Vector3 colour)
         {
-            _networkedBehaviourManager.IntIntVectorActionServerRpc((int)BehaviourTypes.Layout, 0, (int)LayoutAction.GroupComponent, componentId, groupId, colour);
+            _networkedBehaviourManager.IntIntVectorActionServerRpc((int)NetworkedActionType.Layout, 0, (int)LayoutAction.GroupingComponent, componentId, groupId, colour);
         }
 
         public void OpenCaldedorProject(string caldedorProjectID)
         {
             // The int argument is unused; an empty id in CloseCaldedorProject means no project.
-            _networkedBehaviourManager.IntStringActionServerRpc((int)BehaviourTypes.Layout, 0, (int)LayoutAction.SetCaldedorProject, 0, caldedorProjectID);
+            _networkedBehaviourManager.IntStringActionServerRpc((int)NetworkedActionType.Layout, 0, (int)LayoutAction.SetCaldedorProject, 0, caldedorProjectID);
         }
 
         public void CloseCaldedorProject()
         {
-            _networkedBehaviourManager.IntStringActionServerRpc((int)BehaviourTypes.Layout, 0, (int)LayoutAction.SetCaldedorProject, 0, string.Empty);
+            _networkedBehaviourManager.IntStringActionServerRpc((int)NetworkedActionType.Layout, 0, (int)LayoutAction.SetCaldedorProject, 0, string.Empty);
         }
         
         public void UpdateLayoutSaveInfo(string experienceName, string experienceID, string lastModifiedDateTime, bool hasBeenSaved)
@@ -501,7 +501,7 @@ namespace Tallafen.ProductionLayout
             string[] strings = new string[] { experienceName, experienceID, lastModifiedDateTime };
             // Null int and vector arrays are sent; receivers of LayoutSaveInfo read only bools and
             // strings.
-            _networkedBehaviourManager.AnyActionServerRpc((int)BehaviourTypes.Layout, 0, (int)LayoutAction.LayoutSaveInfo, bools, null, strings.ToNGOArray(), null);
+            _networkedBehaviourManager.AnyActionServerRpc((int)NetworkedActionType.Layout, 0, (int)LayoutAction.LayoutSaveInfo, bools, null, strings.ToNGOArray(), null);
         }
 
         public bool ProcessingState()
@@ -583,7 +583,7 @@ namespace Tallafen.ProductionLayout
                         LayoutAction action = (LayoutAction)reader.ReadByte();
                         switch (action)
                         {
-                            case LayoutAction.SetTableModeOn:
+                            case LayoutAction.ToggleTableView:
                                 bool tableModeOn = reader.ReadBoolean();
                                 _actionHandler.HandleActionTableMode(tableModeOn);
                                 break;
@@ -712,7 +712,7 @@ namespace Tallafen.ProductionLayout
                                 string poseableModelName = reader.ReadString();
                                 _actionHandler.PoseableComponentAdd(compInstanceID, poseableModelName);
                                 break;
-                            case LayoutAction.PoseablePoseChange:
+                            case LayoutAction.ChangePoseablePose:
                                 compInstanceID = reader.ReadInt16();
                                 int poseIndex = reader.ReadInt16();
                                 _actionHandler.PoseablePoseChange(compInstanceID, poseIndex);
@@ -731,7 +731,7 @@ namespace Tallafen.ProductionLayout
                                 string modContent = reader.ReadString();
                                 checklistsManager.StoreLateUserJoinChecklistModification(modifyStepIndex, modType, modContent);
                                 break;
-                            case LayoutAction.GroupComponent:
+                            case LayoutAction.GroupingComponent:
                                 int groupCompInstance = reader.ReadInt16();
                                 int groupId = reader.ReadInt16();
                                 Vector3 col = new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());

@@ -743,11 +743,11 @@ namespace Tallafen.ProductionLayout
                     {
                         if(tallafen.Id == data.additiveExperiences[e])
                         {
-                            if(tallafen.Type == ExperienceTypes.Animation)
+                            if(tallafen.Type == AdditionalFileHelper.TallafenNameAnimation)
                             {
                                 animationExps.Add(tallafen);
                             }
-                            else if(tallafen.Type == ExperienceTypes.Pmi)
+                            else if(tallafen.Type == AdditionalFileHelper.TallafenNamePMI)
                             {
                                 pmiExps.Add(tallafen);
                             }
@@ -1896,7 +1896,7 @@ namespace Tallafen.ProductionLayout
 
                 bool isCollab = MultiUserManager.Instance != null;
                 
-                if (ExperienceData.Experience.Type == ExperienceTypes.DesignReview)
+                if (ExperienceData.Experience.Type == AdditionalFileHelper.TallafenNameDesignReview)
                 {
                     _designReview = true;
 

@@ -31,7 +31,7 @@ namespace Tallafen.Guides.Labels
             // can be destroyed.
             _stepTracker.StartMonitoring(this);
 
-            Type = correctSelection ? LabelType.SelectionCorrect : LabelType.SelectionWrong;
+            Type = correctSelection ? LabelType.CorrectSelection : LabelType.IncorrectSelection;
             ParentMeshNode = parentNode;
 
             Graphic.gameObject.SetActive(true);

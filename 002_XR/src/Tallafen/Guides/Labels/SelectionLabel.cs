@@ -30,7 +30,7 @@ namespace Tallafen.Guides.Labels
             // Paired with StopMonitoring in OnDestroy.
             StepTracker.Instance.StartMonitoring(this);
 
-            Type = correctSelection ? LabelType.SelectionCorrect : LabelType.SelectionWrong;
+            Type = correctSelection ? LabelType.CorrectSelection : LabelType.IncorrectSelection;
             ParentMeshNode = parentNode;
 
             Graphic.gameObject.SetActive(true);
