@@ -46,7 +46,7 @@ public class ChecklistsPanel : BasePanelBehaviour
 
 
     /// <summary>
-    /// The panel is available only in Cad or CadMobile mode, and only while checklists are enabled
+    /// The panel is available only in the single-user and hosting layout modes, and only while checklists are enabled
     /// in preferences. Every other mode makes it unavailable.
     /// </summary>
     private void OnMenuModeChanged(InteractionMenuMode newMenuMode)
@@ -54,15 +54,14 @@ public class ChecklistsPanel : BasePanelBehaviour
         var active = false;
         switch (newMenuMode)
         {
-            case InteractionMenuMode.Cad:
-            case InteractionMenuMode.CadMobile:
+            case InteractionMenuMode.SingleUserLayouts:
+            case InteractionMenuMode.MultiUserHostLayouts:
                 if (PreferenceManager.Instance.EnableChecklists)
                 {
                     active = true;
                 }
                 break;
-            case InteractionMenuMode.Package:
-            case InteractionMenuMode.PanoramicImage:
+            case InteractionMenuMode.PanoramicImages:
             default:
                 // do nothing
                 break;

@@ -204,7 +204,7 @@ public class InteractionMenuLayoutManager : MonoBehaviour
         // below does not destroy the selectables.
         RelocateAllMiscSelectables();
 
-        _interactionMenuManager.AddMenuRowRelativeToTop(_manipulateMenuRow);
+        _interactionMenuManager.AddMenuRowRelativeToTop(_manipulateMenuRow, 0);
         // The index passed for each row sets its place counted from the top: manipulate first,
         // then measure at 1, alignment at 2 and add at 3.
         _interactionMenuManager.AddMenuRowRelativeToTop(MenuRowMeasure.Instance, 1);
@@ -291,7 +291,7 @@ public class InteractionMenuLayoutManager : MonoBehaviour
             miscSelectable.Initialise();
             miscSelectable.SetColors(InteractionMenuManager.Instance.CurrentColorPalette);
 
-            MenuRowMiscellaneous.Instance.AddSelectableRelativeToRight(miscSelectable);
+            MenuRowMiscellaneous.Instance.AddSelectableRelativeToRight(miscSelectable, 0);
         }
     }
 

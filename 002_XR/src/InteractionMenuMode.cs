@@ -18,5 +18,17 @@ public enum InteractionMenuMode
     MultiUserHostLayouts,
     MultiUserClient,
     MultiUserConnecting,
-    PanoramicImages
+    PanoramicImages,
+    // The modes below are the other ones that panels react to.
+    MultiUserParticipantLayouts,
+    CollaborativeWithGrab,
+    CollaborativeWithoutGrab,
+    CursorOnPerm,
+    CursorOnTemp,
+    CursorOff,
+    CommentsPartSelect,
+    CommentsPartAttach,
+    CommentsStickyNote,
+    SingleUserCleanMode,
+    SingleUserFocusMode
 }

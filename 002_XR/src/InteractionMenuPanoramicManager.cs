@@ -21,7 +21,7 @@ public class InteractionMenuPanoramicManager : MonoBehaviour
         _applicationManager = ApplicationManager.Instance;
         
         _panoramicMenuRow.Initialise();
-        _interactionMenuManager.AddMenuRowRelativeToTop(_panoramicMenuRow);
+        _interactionMenuManager.AddMenuRowRelativeToTop(_panoramicMenuRow, 0);
         // The current mode is set again after the row is added, so it is applied with the row
         // present.
         _interactionMenuManager.SetInteractionMenuMode(_interactionMenuManager.InteractionMenuMode);

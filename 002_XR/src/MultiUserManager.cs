@@ -1719,7 +1719,7 @@ public class MultiUserManager : MonoBehaviour
     private void ShowMultiUserHostMenu()
     {
         // collaborate interaction menu
-        InteractionMenuManager.Instance.SetInteractionMenuMode(_isLayoutExperience ? InteractionMenuMode.MultiUserHostPL : InteractionMenuMode.MultiUserHost);
+        InteractionMenuManager.Instance.SetInteractionMenuMode(_isLayoutExperience ? InteractionMenuMode.MultiUserHostLayouts : InteractionMenuMode.MultiUserHost);
     }
 
     private void ShowMultiUserClientMenu()

@@ -198,7 +198,7 @@ public class OverlayMenuManager : MonoBehaviour
         {
             // When hiding is triggered by the menu button press, relocking waits a frame, so the
             // press is not handled again after the lock is restored.
-            _playerManager.SetMouseLockAfterFrameDelay(_mouseWasLocked);
+            _playerManager.SetMouseLockAfterFrameDelay(_mouseWasLocked, 1);
         }
         else
         {

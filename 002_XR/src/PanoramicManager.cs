@@ -250,7 +250,7 @@ public class PanoramicManager : MonoBehaviour
         }
 
         StartCoroutine(DelayedPosChange(panoramicPointBehaviour.transform.position));
-        PlayerManager.Instance.TeleportToPoint(panoramicPointBehaviour.transform.position);
+        PlayerManager.Instance.TeleportToPoint(panoramicPointBehaviour.transform.position, PlayerPositioningType.FeetPosition);
 
         // The previous texture is destroyed only when a new image replaces it, so only the latest
         // image texture is kept.
@@ -278,7 +278,7 @@ public class PanoramicManager : MonoBehaviour
 
     IEnumerator DelayedPosChange(Vector3 position)
     {
-        PlayerManager.Instance.TeleportToPoint(position);
+        PlayerManager.Instance.TeleportToPoint(position, PlayerPositioningType.FeetPosition);
         yield return new WaitForSeconds(1f);
     }
 

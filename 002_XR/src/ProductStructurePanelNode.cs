@@ -252,7 +252,7 @@ public class ProductStructurePanelNode : ScrollViewElementActiveStateHandler, IP
         var nodeVisibilityState = PairedNode.VisibilityState;
         switch (nodeVisibilityState)
         {
-            case CADNode.VisStates.Mixed:
+            case CADNode.VisStates.SomeChildrenVisible:
             case CADNode.VisStates.Hidden:
                 // always show
                 HideShowManager.Instance.Show(PairedNode.Transform.gameObject, true);

@@ -850,7 +850,7 @@ public class VRStart : MonoBehaviour
             InteractionMenuManager.Instance.SetInteractionMenuMode(_view == ViewType.Layout ||
                                                                    _view == ViewType.FactoryLayout ||
                                                                    _view == ViewType.DesignReview
-                ? InteractionMenuMode.GMEPLayout
+                ? InteractionMenuMode.SingleUserLayouts
                 : InteractionMenuMode.SingleUserVisualisation);
         }
 
@@ -940,7 +940,7 @@ public class VRStart : MonoBehaviour
         {
             if (_view == ViewType.Visualization)
             {
-                modelVM.ShowMenu();
+                modelVM.ShowMenu(true);
             }
             else if (_view == ViewType.Snapshots)
             {

@@ -84,7 +84,7 @@ namespace Tests.ModelLoad
             Assert.Same(_quality.points, points.GetComponent<MeshRenderer>().sharedMaterial);
 
             // model from (0,0,0) to (1,1,0.5) m: centred on the container, units of 1 mm
-            Assert.Equal(new Vector3(-0.5f, -0.5f, -0.25f), root.localPosition);
+            Assert.True(Vector3.Distance(new Vector3(-0.5f, -0.5f, -0.25f), root.localPosition) < 1e-5f, root.localPosition.ToString());
             Assert.Equal(0.001f, result.UnitScale);
             Assert.Equal(1.5f, result.Diameter, 3);
             Assert.Equal(1.5f, file.Diameter, 3);

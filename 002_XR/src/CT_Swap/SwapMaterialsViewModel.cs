@@ -458,7 +458,7 @@ namespace CT_Swap
                 case InteractionMenuMode.MultiUserHostLayouts:
                     isActive = true;
                     break;
-                case InteractionMenuMode.MultiUserParticipant:
+                case InteractionMenuMode.MultiUserClient:
                 case InteractionMenuMode.MultiUserParticipantLayouts:
                     break;
             }

@@ -1356,7 +1356,7 @@ namespace DalriRa
             {
                 // Restores the URP asset that was active before turbo mesh, so the rest of the
                 // application is not left on the turbo asset.
-                if (_turboMeshState && _previousURPAssetType != Solrelia.URPAssetManagement.URPAssetTypeEnum.Null)
+                if (_turboMeshState && _previousURPAssetType != Solrelia.URPAssetManagement.URPAssetTypeEnum.Unknown)
                 {
                     _graphicsSettingsManager.ChangeInUseURPAsset(_previousURPAssetType);
                 }

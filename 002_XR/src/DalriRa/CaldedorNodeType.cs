@@ -23,6 +23,11 @@ namespace DalriRa
         /// <summary>
         /// The CALDEDOR node is a mesh
         /// </summary>
-        Model
+        Model,
+
+        /// <summary>
+        /// The CALDEDOR node is an annotation
+        /// </summary>
+        Annotation
     };
 }

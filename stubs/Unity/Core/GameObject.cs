@@ -335,16 +335,29 @@ namespace UnityEngine
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
+            // A primitive is a mesh filter (a mesh with the primitive's bounds), a renderer and its collider.
             var go = new GameObject(type.ToString());
-            PrimitiveFactory?.Invoke(go, type);
+            Vector3 size;
+            switch (type)
+            {
+                case PrimitiveType.Sphere: size = Vector3.one; break;
+                case PrimitiveType.Capsule: case PrimitiveType.Cylinder: size = new Vector3(1f, 2f, 1f); break;
+                case PrimitiveType.Plane: size = new Vector3(10f, 0f, 10f); break;
+                case PrimitiveType.Quad: size = new Vector3(1f, 1f, 0f); break;
+                default: size = Vector3.one; break;
+            }
+            var mesh = new Mesh { name = type.ToString() };
+            mesh.bounds = new Bounds(Vector3.zero, size);
+            go.AddComponent<MeshFilter>().sharedMesh = mesh;
+            go.AddComponent<MeshRenderer>();
+            switch (type)
+            {
+                case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
+                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
+                case PrimitiveType.Plane: case PrimitiveType.Quad: go.AddComponent<MeshCollider>().sharedMesh = mesh; break;
+            }
             return go;
         }
-
-        /// <summary>
-        /// Set by the rendering/physics stand-ins to add the primitive's mesh filter, renderer and collider
-        /// (the core stand-in does not know those types).
-        /// </summary>
-        internal static Action<GameObject, PrimitiveType> PrimitiveFactory;
 
         // ---- assets and hierarchy helpers for the player loop ----
 

@@ -61,14 +61,26 @@ namespace Solrelia.Waypoints
         }
 
         /// <summary>
+        /// Reads every waypoint's stored position.
+        /// </summary>
+        public void Initialise()
+        {
+            foreach (Waypoint waypoint in Waypoints)
+            {
+                waypoint.Initialise();
+            }
+        }
+
+        /// <summary>
         /// A copy whose waypoints are new objects, so editing one definition leaves the other.
         /// </summary>
         public WaypointsDefinition(WaypointsDefinition other)
         {
             foreach (Waypoint waypoint in other.Waypoints)
             {
-                waypoint.Initialise();
-                Waypoints.Add(new Waypoint(waypoint.Name, waypoint.Description, waypoint.Type, waypoint.WaypointPosition, waypoint.ViewRotation));
+                var copy = new Waypoint { Name = waypoint.Name, Description = waypoint.Description, Type = waypoint.Type, Position = waypoint.Position, ViewRotation = waypoint.ViewRotation };
+                copy.Initialise();
+                Waypoints.Add(copy);
             }
         }
     }

@@ -246,7 +246,7 @@ namespace Solrelia.Waypoints
             // background load still runs.
             if (InteractionMenuManager.Instance.InteractionMenuMode == InteractionMenuMode.PanoramicImages)
             {
-                PanoramicManager.Instance.ConvertToWaypoints();
+                PanoramicManager.Instance.ConvertToWaypoints(null);
             }
             else
             {

@@ -86,6 +86,11 @@ namespace XR.General
 
 
         /// <summary>
+        /// Sets the height of the viewer's eyes above the floor.
+        /// </summary>
+        public abstract void SetCameraHeight(float height);
+
+        /// <summary>
         /// Called by subclasses
         /// </summary>
         protected void OnAwake(GazeManagerDesktop instance)

@@ -78,6 +78,19 @@ public class GazeManagerDesktop : BaseGazeManager, IGazeRay
         }
     }
 
+    /// <summary>
+    /// Sets the emulated eye height and raises the first-person camera to it.
+    /// </summary>
+    public override void SetCameraHeight(float height)
+    {
+        _emulatedHeight = height;
+        if (_fpsCamera != null)
+        {
+            Vector3 position = _fpsCamera.transform.localPosition;
+            _fpsCamera.transform.localPosition = new Vector3(position.x, height, position.z);
+        }
+    }
+
     private void Awake()
     {
         OnAwake(this);
