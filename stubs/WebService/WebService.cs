@@ -111,6 +111,7 @@ namespace WebService
 
             // models
             app.MapGet("/models", () => Xml(store.ModelList(null, true)));
+            app.MapGet("/Listing/{mode}", (HttpRequest request) => Xml(store.ModelPage(request.Query)));
             app.MapGet("/models/checksum", () => Bytes(store.Checksum(store.ModelList(null, true)), "text/plain"));
             app.MapGet("/Models/{id:guid}/info", (Guid id, bool? image) => Xml(store.ModelList(id, image ?? false)));
             app.MapGet("/binarymodels", (HttpRequest request) => Bytes(store.Checksum(store.ModelList(null, true)), "text/plain"));
@@ -248,6 +249,41 @@ namespace WebService
                 }
             }
             return list;
+        }
+
+        /// <summary>
+        /// One page of the models listing (ArrayOfCADFile with the Total before paging): Search in
+        /// the name, FolderId, Sort (NameAsc, NameDes, DateAsc, DateDes, SizeAsc, SizeDes), Offset, Count.
+        /// </summary>
+        public XDocument ModelPage(IQueryCollection query)
+        {
+            IEnumerable<XElement> models = ModelList(null, true).Root.Elements();
+            string search = query["Search"];
+            if (!string.IsNullOrEmpty(search))
+            {
+                models = models.Where(m => ((string)m.Element("Name") ?? string.Empty).Contains(search, StringComparison.OrdinalIgnoreCase));
+            }
+            string folder = query["FolderId"];
+            if (!string.IsNullOrEmpty(folder))
+            {
+                models = models.Where(m => string.Equals((string)m.Element("FolderId"), folder, StringComparison.OrdinalIgnoreCase));
+            }
+            string sort = query["Sort"];
+            Func<XElement, string> key = m => (string)m.Element("Name") ?? string.Empty;
+            if (sort != null && sort.StartsWith("Date", StringComparison.Ordinal))
+            {
+                key = m => ((DateTime?)m.Element("ModifiedDate") ?? DateTime.MinValue).ToString("o");
+            }
+            else if (sort != null && sort.StartsWith("Size", StringComparison.Ordinal))
+            {
+                key = m => ((long?)m.Element("FileSize") ?? 0).ToString("D20");
+            }
+            List<XElement> sorted = (sort != null && sort.EndsWith("Des", StringComparison.Ordinal)
+                ? models.OrderByDescending(key, StringComparer.OrdinalIgnoreCase)
+                : models.OrderBy(key, StringComparer.OrdinalIgnoreCase)).ToList();
+            int offset = int.TryParse(query["Offset"], out int o) ? Math.Max(0, o) : 0;
+            int count = int.TryParse(query["Count"], out int c) ? Math.Max(0, c) : sorted.Count;
+            return new XDocument(new XElement("ArrayOfCADFile", new XAttribute("Total", sorted.Count), sorted.Skip(offset).Take(count)));
         }
 
         /// <summary>A root element holding the root elements of every XML file in the folder</summary>

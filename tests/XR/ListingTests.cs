@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 using XR.External;
@@ -47,6 +48,64 @@ namespace Tests.XR
             var reopened = new FileCacheManager(common);
             reopened.ChangeServerCache(client.ServerID, client.HostName);
             Assert.True(reopened.GetFileCachedStatus(plate));
+        }
+    
+        /// <summary>An experience loader that keeps the package it was given.</summary>
+        private class RecordingLoader : IExperienceFileLoader
+        {
+            public string ZipFile;
+
+            public bool LoadFromZip(string zipFile, out string error)
+            {
+                ZipFile = zipFile;
+                error = null;
+                return File.Exists(zipFile);
+            }
+
+            public bool LoadFromZips(List<string> zipFiles, out string error)
+            {
+                return LoadFromZip(zipFiles[0], out error);
+            }
+        }
+
+        [Fact]
+        public void L4_ExperiencePackage()
+        {
+            ConnectedLicensing();
+            var cache = new FileCacheManager(Path.Combine(Data, "common"));
+            WebClientManager client = WebClientManager.Instance;
+            cache.ChangeServerCache(client.ServerID, client.HostName);
+            Managers.Add<FileCacheManager>(cache);
+            try
+            {
+                cache.DownloadModels(true);
+                CADFile plate = Array.Find(cache.RequestModels(), m => m.Id == PlateModel);
+                Experience layout = plate.Experiences[0];
+                ExperienceData.Experience = new Experience(layout);
+                ExperienceData.ModelId = PlateModel;
+
+                var loader = new RecordingLoader();
+                var load = new ExperienceFileLoaded(loader);
+                load.LoadInBackground();
+                RunUntil(() => load.IsComplete);
+
+                Assert.False(load.IsError, load.Error);
+                Assert.Equal(load.ZipFileName, loader.ZipFile);
+                Assert.Equal(File.ReadAllBytes(Path.Combine(Data, "service", "experiences", layout.Id.ToString(), "layout.tallafen")),
+                    File.ReadAllBytes(load.ZipFileName));
+                Assert.True(cache.GetExperienceCachedStatus(layout, plate));
+
+                // An experience the server does not hold fails as the loader says.
+                ExperienceData.Experience = new Experience(Guid.NewGuid(), "Missing", "FactoryLayout", DateTime.UtcNow, "missing.tallafen");
+                var missing = new ExperienceFileLoaded(new RecordingLoader(), true);
+                missing.LoadInBackground();
+                RunUntil(() => missing.IsComplete);
+                Assert.True(missing.IsError);
+            }
+            finally
+            {
+                Managers.Remove<FileCacheManager>(cache);
+            }
         }
     }
 }

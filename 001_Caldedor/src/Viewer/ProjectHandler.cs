@@ -205,9 +205,6 @@ namespace Caldedor.Viewer
             projectCallbacks.onTagsFetched(tagList);
         }
 
-        /// <summary>
-        /// Destructor for project_handler
-        /// </summary>
         public void ReleasePointer()
         {
             Project_handler_release(projectHandlerPointer);
@@ -215,6 +212,9 @@ namespace Caldedor.Viewer
             GC.SuppressFinalize(this);
         }
 
+        /// <summary>
+        /// Destructor for project_handler
+        /// </summary>
         ~ProjectHandler()
         {
             // The handler is released before the callbacks because it was created from them and

@@ -423,9 +423,9 @@ namespace ActiveDirectory
                             }
                             Debug.Log("Testing if authorization URL can be reached...");
 #if UNITY_WEBGL
-                            var code = Task.Run(() => WebClientManager.Instance.TestEndPoint(provider.authorization, verbose: false, overrideCORS: false)).Result;
+                            var code = Task.Run(() => WebClientManager.Instance.TestEndPoint(provider.authorization, useTVP: false)).Result;
 #else
-                            var code = Task.Run(() => WebClientManager.Instance.TestEndPoint(provider.authorization, verbose: false, overrideCORS: false)).Result;
+                            var code = Task.Run(() => WebClientManager.Instance.TestEndPoint(provider.authorization, useTVP: false)).Result;
 #endif
                             if (code == HttpStatusCode.MethodNotAllowed)
                             {
@@ -441,9 +441,9 @@ namespace ActiveDirectory
                         Debug.LogError("Failed to obtain JSON for AAD provider - using discovery URL as end point...");
                         provider.authorization = provider.DiscoveryEndpoint;
 #if UNITY_WEBGL
-                        var code = Task.Run(() => WebClientManager.Instance.TestEndPoint(provider.authorization, verbose: false, overrideCORS: true)).Result;
+                        var code = Task.Run(() => WebClientManager.Instance.TestEndPoint(provider.authorization, useTVP: false)).Result;
 #else
-                        var code = Task.Run(() => WebClientManager.Instance.TestEndPoint(provider.authorization, verbose: false, overrideCORS: true)).Result;
+                        var code = Task.Run(() => WebClientManager.Instance.TestEndPoint(provider.authorization, useTVP: false)).Result;
 #endif
                         Debug.Log($"[AAD] Provider[{provider.Name}] URL Check = {code}");
                         _providers.Add(provider.Name, provider);

@@ -61,7 +61,7 @@ namespace SELVOTIA
             UpdatePMIUIAvailability();
         }
 
-        private void RemoveTrackedPMIExperience(int instanceId)
+        public void RemoveTrackedPMIExperience(int instanceId)
         {
             if (_pmiExperienceManagers.TryGetValue(instanceId, out var pmiExperience))
             {

@@ -118,8 +118,9 @@ namespace XRServer
             _behaviour = ClientServerManager.Instance.CreateBehaviour<ICADModel>(this);
         }
 
-        private void OnDestroy()
+        public override void OnDestroy()
         {
+            base.OnDestroy();
             _sessionModels.Remove(this);
         }
     }

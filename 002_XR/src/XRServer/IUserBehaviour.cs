@@ -237,8 +237,9 @@ namespace XRServer
         /// <summary>
         /// Leaves the session; when the host leaves, the next user becomes host.
         /// </summary>
-        private void OnDestroy()
+        public override void OnDestroy()
         {
+            base.OnDestroy();
             _sessionUsers.Remove(this);
             if (_hostClientId == OwnerClientId)
             {

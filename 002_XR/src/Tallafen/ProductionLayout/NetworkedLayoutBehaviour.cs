@@ -330,7 +330,7 @@ namespace Tallafen.ProductionLayout
         {
             // Sends are skipped when there is no manager or this is not a client. Methods without
             // this check assume Awake found a manager.
-            if (_networkedBehaviourManager != null && _networkedBehaviourManager.isClient)
+            if (_networkedBehaviourManager != null && _networkedBehaviourManager.IsClient)
             {
                 List<String> additiveExperienceStrings = new List<string>();
                 if (additiveExperiences != null)
@@ -348,7 +348,7 @@ namespace Tallafen.ProductionLayout
         
         public void PointCloudAdd(int instanceId, Guid id, uint readOneInEveryX)
         {
-            if (_networkedBehaviourManager != null && _networkedBehaviourManager.isClient)
+            if (_networkedBehaviourManager != null && _networkedBehaviourManager.IsClient)
             {
                 bool[] bools = new bool[0];
                 int[] ints = new int[2] { instanceId, (int)readOneInEveryX };
@@ -360,7 +360,7 @@ namespace Tallafen.ProductionLayout
 
         public void PointCloudRemove(int instanceId)
         {
-            if (_networkedBehaviourManager != null && _networkedBehaviourManager.isClient)
+            if (_networkedBehaviourManager != null && _networkedBehaviourManager.IsClient)
             {
                 bool[] bools = new bool[0];
                 int[] ints = new int[1] { instanceId };
@@ -372,7 +372,7 @@ namespace Tallafen.ProductionLayout
 
         public void SliceComponentAdd(int instanceId, Guid outputId, Guid baseModelId, bool isComponent)
         {
-            if (_networkedBehaviourManager != null && _networkedBehaviourManager.isClient)
+            if (_networkedBehaviourManager != null && _networkedBehaviourManager.IsClient)
             {
                 bool[] bools = new bool[1] { isComponent };
                 int[] ints = new int[1] { instanceId };
@@ -410,7 +410,7 @@ namespace Tallafen.ProductionLayout
 
         public void ComponentTransform(int instanceId, Vector3 position, Vector3 rotation)
         {
-            if (_networkedBehaviourManager != null && _networkedBehaviourManager.isClient)
+            if (_networkedBehaviourManager != null && _networkedBehaviourManager.IsClient)
             {
                 _networkedBehaviourManager.IntVectorArrayActionServerRpc((int)NetworkedActionType.Layout, 0, (int)LayoutAction.TransformComponent, instanceId, new Vector3[] { position, rotation });
             }
