@@ -13,9 +13,9 @@ namespace Tests.Root
             GameObject prefab = Resources.Load<GameObject>("Tests/AudioRecorder-" + System.Guid.NewGuid().ToString("N"));
             AudioSource source = prefab.AddComponent<AudioSource>();
             AudioRecorder recorder = prefab.AddComponent<AudioRecorder>();
-            FirstScene.SetSerialized(recorder, "_audioSource", source);
+            SetSerialized(recorder, "_audioSource", source);
             AudioCaptureManager capturePrefab = prefab.AddComponent<AudioCaptureManager>();
-            FirstScene.SetSerialized(capturePrefab, "_audioRecorder", recorder);
+            SetSerialized(capturePrefab, "_audioRecorder", recorder);
 
             MediaCaptureManager media = Create<MediaCaptureManager>("MediaCapture", "_audioRecorderPrefab", capturePrefab);
             PlayerLoop.RunFrame();

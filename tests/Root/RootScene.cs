@@ -37,10 +37,25 @@ namespace Tests.Root
             T component = go.AddComponent<T>();
             for (int i = 0; i < fields.Length; i += 2)
             {
-                FirstScene.SetSerialized(component, (string)fields[i], fields[i + 1]);
+                SetSerialized(component, (string)fields[i], fields[i + 1]);
             }
             go.SetActive(true);
             return component;
+        }
+
+        /// <summary>Sets a serialized field (public or [SerializeField], in the type or a base) as the engine does.</summary>
+        internal static void SetSerialized(object target, string field, object value)
+        {
+            for (Type t = target.GetType(); t != null; t = t.BaseType)
+            {
+                FieldInfo f = t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
+                if (f != null)
+                {
+                    f.SetValue(target, value);
+                    return;
+                }
+            }
+            throw new MissingFieldException(target.GetType().Name, field);
         }
 
         /// <summary>Raises an event of the object as its own code would.</summary>

@@ -13,6 +13,8 @@ namespace Tests.Root
         [Fact]
         public void V16_SceneColours()
         {
+            // The start-up scene has set up licensing and the cache before any world scene.
+            new GameObject("Licensing").AddComponent<LicensingManager>();
             var cache = new FileCacheManager(Path.Combine(Application.persistentDataPath, "cache"));
             Managers.Add<FileCacheManager>(cache);
             try

@@ -14,9 +14,9 @@ namespace Tests.XR
         private static readonly Guid PlateModel = new Guid("3f1c2a4e-8b0d-4c1e-9a57-1d2e3f405161");
 
         /// <summary>The licensing manager checks the connection (and so learns the server's id).</summary>
-        private static LicensingManager ConnectedLicensing()
+        private LicensingManager ConnectedLicensing()
         {
-            var licensing = new GameObject("Licensing").AddComponent<LicensingManager>();
+            LicensingManager licensing = Licensing;
             licensing.StartTVPValidateRequest();
             RunUntil(() => !licensing.IsChecking);
             Assert.True(licensing.IsValid, licensing.Error);

@@ -13,7 +13,7 @@ namespace Tests.XR
         [Fact]
         public void S7_Licences()
         {
-            var licensing = new GameObject("Licensing").AddComponent<LicensingManager>();
+            LicensingManager licensing = Licensing;
             Assert.Same(licensing, BaseLicensingManager.Instance);
 
             // The connection check passes against the stand-in.
@@ -49,7 +49,7 @@ namespace Tests.XR
         [Fact]
         public void S7_AbortedRequestIgnoresItsLateAnswer()
         {
-            var licensing = new GameObject("Licensing").AddComponent<LicensingManager>();
+            LicensingManager licensing = Licensing;
             licensing.StartTVPValidateRequest();
             licensing.Abort();
             Assert.False(licensing.IsChecking);

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using UnityEngine;
 using XR.External;
+using XR.General;
 
 namespace Tests.XR
 {
@@ -17,12 +18,17 @@ namespace Tests.XR
         public string Data { get; } = Path.Combine(Path.GetTempPath(), "xr-tests-" + Guid.NewGuid().ToString("N"));
         public string PersistentData => Path.Combine(Data, "persistent");
 
+        /// <summary>The scene's licensing manager; the application always has one before its web client.</summary>
+        public LicensingManager Licensing { get; }
+
         public XRTestServer()
         {
             PlayerLoop.Reset();
             Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", PersistentData);
             CopyFolder(Path.Combine(RepoRoot(), "stubs", "WebService", "data"), Path.Combine(Data, "service"));
             _service = global::WebService.WebServiceHost.Start(Path.Combine(Data, "service"), 0);
+            // Replacing the web client checks in the licences held, through the licensing manager.
+            Licensing = new GameObject("Licensing").AddComponent<LicensingManager>();
             WebClientManager.Create(_service.Url);
         }
 
@@ -34,10 +40,19 @@ namespace Tests.XR
             try { Directory.Delete(Data, true); } catch (IOException) { }
         }
 
-        /// <summary>Runs frames until the condition holds (the engine's loop runs the async continuations).</summary>
+        /// <summary>
+        /// Runs frames until the condition holds, for up to 30 s of real time: the engine's loop
+        /// runs the async continuations while the requests to the server complete.
+        /// </summary>
         public static void RunUntil(Func<bool> condition)
         {
-            Xunit.Assert.True(PlayerLoop.RunUntil(condition, 60 * 30), "timed out");
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (!condition())
+            {
+                Xunit.Assert.True(clock.Elapsed < TimeSpan.FromSeconds(30), "timed out");
+                PlayerLoop.RunFrame();
+                System.Threading.Thread.Sleep(2);
+            }
         }
 
         private static string RepoRoot()

@@ -642,7 +642,7 @@ namespace Comments
             }
             else
             {
-                _commentsVM.ListComments(_highlightedComponent.Value.InstanceName);
+                _commentsVM.ListComments(_highlightedComponent.Value.InstanceName, new SessionComment[0]);
             }
         }
 

@@ -66,8 +66,10 @@ namespace XRServer
     /// <summary>
     /// A user's networked object in a session. Its server RPCs are run by the server, which keeps
     /// the session's users, its host and comment permissions, and passes each change to the
-    /// application-side user behaviours (IUserBehaviour) that the client server creates. The whole
-    /// session runs in one process (host, server and client), so an RPC runs where it is called.
+    /// application-side user behaviour (IUserBehaviour) that the client server creates on the
+    /// object: what the user sends reaches its own object's behaviour (which a remote user's avatar
+    /// follows), while host and permission changes reach every user's. The whole session runs in
+    /// one process (host, server and client), so an RPC runs where it is called.
     /// </summary>
     public class UserNetworkBehaviour : Unity.Netcode.NetworkBehaviour
     {
@@ -105,26 +107,22 @@ namespace XRServer
 
         public void SetClientTransformServerRpc(Vector3 position, Vector3 rotation)
         {
-            foreach (var user in Others())
-                user._behaviour?.SetTransform(position, rotation);
+            _behaviour?.SetTransform(position, rotation);
         }
 
         public void SetClientPointerServerRpc(bool transmit, Vector3 position, Vector3 rotation, float length)
         {
-            foreach (var user in Others())
-                user._behaviour?.SetPointerTransform(transmit, position, rotation, length);
+            _behaviour?.SetPointerTransform(transmit, position, rotation, length);
         }
 
         public void CreateClientPointerPinServerRpc(string meshName, int index, Vector3 position, Vector3 rotation, int componentInstanceID)
         {
-            foreach (var user in Others())
-                user._behaviour?.CreatePointerPin(meshName, index, position, rotation, componentInstanceID);
+            _behaviour?.CreatePointerPin(meshName, index, position, rotation, componentInstanceID);
         }
 
         public void DeleteClientPointerPinServerRpc(int index)
         {
-            foreach (var user in Others())
-                user._behaviour?.DeletePointerPin(index);
+            _behaviour?.DeletePointerPin(index);
         }
 
         /// <summary>
@@ -160,17 +158,12 @@ namespace XRServer
 
         public void HostViewRequestServerRpc(ulong clientId)
         {
-            foreach (var user in _sessionUsers.ToArray())
-                user._behaviour?.HostViewRequest(clientId);
+            _behaviour?.HostViewRequest(clientId);
         }
 
         public void HostViewResponseServerRpc(ulong clientId, bool connectionReady, string connectionString, int width, int height)
         {
-            foreach (var user in _sessionUsers.ToArray())
-            {
-                if (user.OwnerClientId == clientId)
-                    user._behaviour?.HostViewResponse(clientId, connectionReady, connectionString, width, height);
-            }
+            _behaviour?.HostViewResponse(clientId, connectionReady, connectionString, width, height);
         }
 
         /// <summary>
@@ -199,21 +192,11 @@ namespace XRServer
         }
 
         /// <summary>
-        /// Tells the other users that the client changed the comments.
+        /// Tells the session that the client changed the comments.
         /// </summary>
         public void NotifyCommentsChangedServerRpc(ulong clientId, bool commentsListingChanged)
         {
-            foreach (var user in Others())
-                user._behaviour?.NotifyCommentsChanged(clientId, commentsListingChanged);
-        }
-
-        private IEnumerable<UserNetworkBehaviour> Others()
-        {
-            foreach (var user in _sessionUsers.ToArray())
-            {
-                if (user != this)
-                    yield return user;
-            }
+            _behaviour?.NotifyCommentsChanged(clientId, commentsListingChanged);
         }
 
         /// <summary>

@@ -209,31 +209,38 @@ namespace UnityEngine
         static void CopySerializedFields(Component src, Component dst, Dictionary<Object, Object> map)
         {
             foreach (var f in GetSerializedFields(src.GetType()))
-            {
-                object v = f.GetValue(src);
-                f.SetValue(dst, Remap(v, f.FieldType, map));
-            }
+                f.SetValue(dst, Remap(f.GetValue(src), map, 0));
             if (src is Behaviour sb && dst is Behaviour db) db.m_Enabled = sb.m_Enabled;
         }
 
-        static object Remap(object value, Type fieldType, Dictionary<Object, Object> map)
+        // Serialized values are copied as the engine copies them: references to objects inside the cloned
+        // hierarchy point at the copies, arrays, lists and [Serializable] classes are copied (to depth 10).
+        static object Remap(object value, Dictionary<Object, Object> map, int depth)
         {
             if (value == null) return null;
             if (value is Object o) return map.TryGetValue(o, out var m) ? m : o;
+            Type vt = value.GetType();
+            if (vt.IsValueType || value is string || depth >= 10) return value;
             if (value is Array arr && arr.Rank == 1)
             {
-                Type et = arr.GetType().GetElementType();
-                var copy = Array.CreateInstance(et, arr.Length);
-                for (int i = 0; i < arr.Length; i++) copy.SetValue(Remap(arr.GetValue(i), et, map), i);
+                var copy = Array.CreateInstance(vt.GetElementType(), arr.Length);
+                for (int i = 0; i < arr.Length; i++) copy.SetValue(Remap(arr.GetValue(i), map, depth + 1), i);
                 return copy;
             }
-            Type vt = value.GetType();
             if (vt.IsGenericType && vt.GetGenericTypeDefinition() == typeof(List<>))
             {
-                Type et = vt.GetGenericArguments()[0];
                 var list = (IList)Activator.CreateInstance(vt);
-                foreach (object item in (IList)value) list.Add(Remap(item, et, map));
+                foreach (object item in (IList)value) list.Add(Remap(item, map, depth + 1));
                 return list;
+            }
+            if (vt.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(vt))
+            {
+                object copy = vt.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
+                    ? Activator.CreateInstance(vt, true)
+                    : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(vt);
+                foreach (var f in GetSerializedFields(vt))
+                    f.SetValue(copy, Remap(f.GetValue(value), map, depth + 1));
+                return copy;
             }
             return value;
         }

@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using Tallafen;
+using ProductionLayout = Tallafen.ProductionLayout;
 using UnityEngine;
 using UnityEngine.UI;
 using XR.General;

@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using XR.External;
 using XR.RoomTransition;
 
 namespace Solrelia.InteractionMenu

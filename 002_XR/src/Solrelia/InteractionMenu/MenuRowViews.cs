@@ -1,4 +1,5 @@
 using UnityEngine;
+using XR.External;
 
 namespace Solrelia.InteractionMenu
 {

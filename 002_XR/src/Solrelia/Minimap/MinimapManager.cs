@@ -348,7 +348,7 @@ namespace Solrelia.Minimap
         /// </summary>
         private void RenderCamera()
         {
-            if (_minimapPanel.CurrentDisplayState != MinimapPanel.MinimapDisplayState.Shown)
+            if (_minimapPanel.CurrentDisplayState != MinimapDisplayState.Maximised)
             {
                 return;
             }
@@ -405,7 +405,7 @@ namespace Solrelia.Minimap
         /// </summary>
         private void UpdateLiveMapElements()
         {
-            if (_minimapPanel.CurrentDisplayState == MinimapPanel.MinimapDisplayState.Shown)
+            if (_minimapPanel.CurrentDisplayState == MinimapDisplayState.Maximised)
             {
                 if (_playerElement != null)
                 {
@@ -426,7 +426,7 @@ namespace Solrelia.Minimap
 
         private void UpdateStaticMapElements()
         {
-            if (_minimapPanel.CurrentDisplayState == MinimapPanel.MinimapDisplayState.Shown)
+            if (_minimapPanel.CurrentDisplayState == MinimapDisplayState.Maximised)
             {
                 foreach (MinimapElement element in _waypointElements)
                 {

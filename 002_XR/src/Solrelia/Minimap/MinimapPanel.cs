@@ -336,7 +336,7 @@ namespace Solrelia.Minimap
 
 		public void OnZoomInOutButtonPressed(int direction)
 			{
-			_minimapManager.ZoomCamera(direction > 0 ? MinimapZoomType.ZoomIn : MinimapZoomType.ZoomOut);
+			_minimapManager.ZoomCamera(direction > 0 ? MinimapZoomType.In : MinimapZoomType.Out);
 			UpdateZoomCameraInterface();
 			}
 
@@ -368,7 +368,7 @@ namespace Solrelia.Minimap
 
 		public void OnCameraDepthSliderValueChanged(float sliderValue)
 			{
-			_minimapManager.SetClippingPlaneHeightAboveZero(sliderValue);
+			_minimapManager.SetClippingPlaneHeightAboveZero(sliderValue, true);
 			}
 
 		public void OnCameraDepthSliderPointerDown()

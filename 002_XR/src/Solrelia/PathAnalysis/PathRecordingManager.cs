@@ -100,7 +100,6 @@ namespace Solrelia.PathAnalysis
 					break;
 				case NewTrackerReactionMode.RecordAny:
 				case NewTrackerReactionMode.StartOnFirstComponent:
-				case NewTrackerReactionMode.StartOnSpecificComponent:
 					StartMonitoringForComponentMovements();
 					break;
 			}

@@ -6,6 +6,7 @@ using UnityEngine;
 using XR.Animation;
 using System.Linq;
 using Tallafen.Guides.UI;
+using Tallafen.ProductionLayout;
 using static Tallafen.Guides.UI.GuidesUI;
 using XR.General;
 using OutlineExt = DalvoNia.OutlineExt;

@@ -109,7 +109,7 @@ namespace Tallafen.Guides
         {
             GuideModelsManager.Instance.IncreaseModelCount();
             var material = GraphicsSettingsManager.Instance.ModelMaterials.TransparentMaterial;
-            GameObject ghost = ObjectDuplicator.DuplicateObject(ActiveTransform.gameObject, includeChildren: true, material: material);
+            GameObject ghost = ObjectDuplicator.DuplicateObject(ActiveTransform.gameObject, includeColliders: true, matOverride: material);
             ghost.transform.parent = transform.parent;
             // The bounding box transform is excluded from the layer change.
             ghost.SetLayerRecursively(
@@ -212,7 +212,7 @@ namespace Tallafen.Guides
                                     // Each linked part's activator is turned off before its move
                                     // starts, so it cannot be triggered a second time.
                                     automover.PairedActivator.SetActiveState(false);
-                                    automover.PairedActivator.Activate(isActive: false);
+                                    automover.PairedActivator.Activate(activateAutoMove: false);
                                     automover.Parent.ActivateAutoMove(false);
                                 }
                             }
@@ -382,7 +382,7 @@ namespace Tallafen.Guides
             var collidersToEnable = new List<Collider>();
             // On Hard and above, the target ghost's colliders, including inactive ones, are
             // switched on only for this overlap test and switched off again afterwards.
-            if (DifficultyManager.Instance.Difficulty >= DifficultyLevel.Hard)
+            if (DifficultyManager.Instance.Difficulty >= GuideDifficulty.Level3)
             {
                 foreach (var collider in TargetGhost.GetComponentsInChildren<Collider>(true))
                 {

@@ -93,7 +93,7 @@ namespace Tallafen.Guides
                 : new GuideData.Data.GuideVersion("0", DateTime.Now);
             _guideName = dataToRead.Name;
             _guideDescription = dataToRead.Description;
-            _guideProtected = dataToRead.ProtectGuide.GetBool();
+            _guideProtected = GuidesHelpers.GetBool(dataToRead.ProtectGuide);
             // A pass rate of zero in the file is read as unset and becomes 80. A guide therefore
             // can never load with a pass rate of 0, although SetPassRate can still set one later.
             _passRate = dataToRead.PassRate == 0 ? 80 : dataToRead.PassRate;
@@ -1518,8 +1518,7 @@ namespace Tallafen.Guides
 
         public void CopyGhostPosition(GhostParent parent)
         {
-            // Stores the last ghost's pose as the parent's position on the next step. Warnings are
-            // suppressed for this save.
+            // Stores the last ghost's pose as the parent's position on the next step.
             var nextStepId = StepTracker.Instance.NextStepId;
             Vector3 position = parent.LastGhost.ActiveTransform.position;
             Vector3 rotation = parent.LastGhost.ActiveTransform.eulerAngles;
@@ -1527,15 +1526,15 @@ namespace Tallafen.Guides
             {
                 case (GuideObjectType.Component):
                     _componentDictionary[parent.AsComponent].GetStepData(nextStepId)
-                        .SaveStepData(position, rotation, printWarnings: false);
+                        .SaveStepData(parent, position, rotation);
                     break;
                 case (GuideObjectType.AssemblyNode):
                     _nodesDictionary[parent.AsAssemblyNode].GetStepData(nextStepId)
-                        .SaveStepData(position, rotation, printWarnings: false);
+                        .SaveStepData(parent, position, rotation);
                     break;
                 case (GuideObjectType.AssemblyNodeGroup):
                     _groupsDictionary[parent.AsGroup].GetStepData(nextStepId)
-                        .SaveStepData(position, rotation, printWarnings: false);
+                        .SaveStepData(parent, position, rotation);
                     break;
             }
         }
@@ -1553,13 +1552,13 @@ namespace Tallafen.Guides
             {
                 case (GuideObjectType.Component):
                     _componentDictionary[parent.AsComponent].GetStepData(previousStepId)
-                        .AddGhostData(position, rotation);
+                        .AddGhostData(position, rotation, GhostType.Normal, true);
                     break;
                 case (GuideObjectType.AssemblyNode):
-                    _nodesDictionary[parent.AsAssemblyNode].GetStepData(previousStepId).AddGhostData(position, rotation);
+                    _nodesDictionary[parent.AsAssemblyNode].GetStepData(previousStepId).AddGhostData(position, rotation, GhostType.Normal, true);
                     break;
                 case (GuideObjectType.AssemblyNodeGroup):
-                    _groupsDictionary[parent.AsGroup].GetStepData(previousStepId).AddGhostData(position, rotation);
+                    _groupsDictionary[parent.AsGroup].GetStepData(previousStepId).AddGhostData(position, rotation, GhostType.Normal, true);
 
                     break;
             }

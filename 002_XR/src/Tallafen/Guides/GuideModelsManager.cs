@@ -226,7 +226,7 @@ namespace Tallafen.Guides
 			_modelLoaded = false;
 			IncreaseModelCount();
 
-			while (PointCloudManager.Instance.PointCloudReadManager.LoadingState != PointCloudReadManager.ELoadingState.Inactive)
+			while (PointCloudManager.Instance.PointCloudReadManager.LoadingState != PointCloudReadManager.LoadState.Waiting)
 			{
 				await Task.Delay(THREAD_DELAY);
 			}

@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using Tallafen.Guides.Labels;
+using Tallafen.ProductionLayout;
 using DalvoNia;
 using UnityEngine;
 

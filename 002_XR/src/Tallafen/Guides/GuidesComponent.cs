@@ -71,7 +71,7 @@ namespace Tallafen.Guides
 
             // The hidden state is set before IsCurrentlyActive, but SetMaterialState below still
             // sees the new value.
-            MeshNode.SetHiddenState(!active);
+            MeshNode.SetHiddenState(!active, true);
 
             IsCurrentlyActive = active;
 

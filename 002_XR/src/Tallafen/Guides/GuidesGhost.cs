@@ -76,7 +76,7 @@ namespace Tallafen.Guides
             gameObject.name = String.Format("{0} GHOST {1}", Parent.name, GhostIndex);
 
             // From Hard difficulty upward the ghost stays hidden even while it is active.
-            bool isRenderingCanvas = DifficultyManager.Instance.Difficulty >= DifficultyLevel.Hard ? false : active;
+            bool isRenderingCanvas = DifficultyManager.Instance.Difficulty >= GuideDifficulty.Level3 ? false : active;
 
             SetRenderersEnabledState(isRenderingCanvas);
             SetVisualsActive(isRenderingCanvas);

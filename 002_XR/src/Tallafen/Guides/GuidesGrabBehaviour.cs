@@ -1204,7 +1204,7 @@ namespace Tallafen.Guides
 
                         componentHolderTransform.position = groundPos;
                     }
-                    else if (GuidesManager.Instance.IsAuthorMode  && Physics.Raycast(bottomPoint, Vector3.down, out floorHit, snapDistance * viewScale, layerMask.value))
+                    else if (GuidesManager.Instance.IsAuthorMode  && Physics.Raycast(bottomPoint, Vector3.down, out RaycastHit floorHit, snapDistance * viewScale, layerMask.value))
                     {
                         groundPos = floorHit.point;
 
@@ -1386,7 +1386,7 @@ namespace Tallafen.Guides
                 undoRedoModelStructs2[i] = undoRedoModelStruct;
             }
 
-            ((undoAction as MultiModelMoveAction).SetRedoPosition(undoRedoModelStructs2));
+            (undoAction as MultiModelMoveAction).SetRedoPosition(undoRedoModelStructs2);
 
             // Other sessions are sent the action only when a listener exists. The action is
             // recorded locally either way.
@@ -1591,7 +1591,7 @@ namespace Tallafen.Guides
                 undoRedoModelStructs[i] = undoRedoModelStruct;
             }
 
-            ((undoAction as MultiModelMoveAction).SetRedoPosition(undoRedoModelStructs));
+            (undoAction as MultiModelMoveAction).SetRedoPosition(undoRedoModelStructs);
 
 
             if (ApplicationManager.Instance.UndoActionListener != null)

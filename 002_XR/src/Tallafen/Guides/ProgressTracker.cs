@@ -35,7 +35,7 @@ namespace Tallafen.Guides
                 int total = 0;
                 foreach (GuidesGhost ghost in GhostsThisStep)
                 {
-                    if (ghost.GhostType == GuidesGhost.GhostTypes.Control)
+                    if (ghost.GhostType == GhostType.Normal)
                     {
                         if (!ghost.IsCurrentlyActive)
                         {
@@ -128,10 +128,10 @@ namespace Tallafen.Guides
                 // Above Level1, an unmet requirement clears StepComplete but the loop goes on, and
                 // the other lists are still checked. At Level1 and below the method returns at
                 // once and the RequirementFailed call at the end is skipped.
-                if (ghost.IsCurrentlyActive && DifficultyManager.Instance.Difficulty > DifficultyManager.TrainingLevels.Level1)
+                if (ghost.IsCurrentlyActive && DifficultyManager.Instance.Difficulty > GuideDifficulty.Level1)
                     StepComplete = false;
                 //If active on guided or self paced "DO THIS NOW!"
-                else if (ghost.IsCurrentlyActive && DifficultyManager.Instance.Difficulty < DifficultyManager.TrainingLevels.Level2)
+                else if (ghost.IsCurrentlyActive && DifficultyManager.Instance.Difficulty < GuideDifficulty.Level2)
                 {
                     StepComplete = false;
                     return;
@@ -140,10 +140,10 @@ namespace Tallafen.Guides
 
             foreach (ToolActivator activator in _activatorsThisStep)
             {
-                if (!activator.HasBeenActivated && DifficultyManager.Instance.Difficulty > DifficultyManager.TrainingLevels.Level1)
+                if (!activator.HasBeenActivated && DifficultyManager.Instance.Difficulty > GuideDifficulty.Level1)
                     StepComplete = false;
                 //If active on the other 2 modes, "DO THIS NOW!"
-                else if (!activator.HasBeenActivated && DifficultyManager.Instance.Difficulty < DifficultyManager.TrainingLevels.Level2)
+                else if (!activator.HasBeenActivated && DifficultyManager.Instance.Difficulty < GuideDifficulty.Level2)
                 {
                     StepComplete = false;
                     return;
@@ -152,10 +152,10 @@ namespace Tallafen.Guides
 
             foreach (IGuideSelectable selection in _selectionsThisStep)
             {
-                if (selection.SelectionRequired && selection.CanBeSelected && DifficultyManager.Instance.Difficulty > DifficultyManager.TrainingLevels.Level1)
+                if (selection.SelectionRequired && selection.CanBeSelected && DifficultyManager.Instance.Difficulty > GuideDifficulty.Level1)
                     StepComplete = false;
                 //If active on the other 2 modes, "DO THIS NOW!"
-                else if (selection.SelectionRequired && selection.CanBeSelected && DifficultyManager.Instance.Difficulty < DifficultyManager.TrainingLevels.Level2)
+                else if (selection.SelectionRequired && selection.CanBeSelected && DifficultyManager.Instance.Difficulty < GuideDifficulty.Level2)
                 {
                     StepComplete = false;
                     return;
@@ -288,7 +288,7 @@ namespace Tallafen.Guides
 
             // When the report holds any failure at Level1 or above, the outline is opened so the
             // flagged steps can be seen.
-            if (DifficultyManager.Instance.Difficulty >= DifficultyManager.TrainingLevels.Level1)
+            if (DifficultyManager.Instance.Difficulty >= GuideDifficulty.Level1)
             {
                     if (report.TotalMinorFailures > 0 || report.TotalCriticalFailures > 0)
                     {
@@ -317,7 +317,7 @@ namespace Tallafen.Guides
                     ghost.Parent.AsAssemblyNode.ParentAssembly == assembly)
                 {
                     if (ghost.Parent.TargetGhost == ghost
-                        && ghost.GhostType != GuidesGhost.GhostTypes.Control)
+                        && ghost.GhostType != GhostType.Normal)
                     {
                         ghosts.Add(ghost);
                     }
@@ -326,7 +326,7 @@ namespace Tallafen.Guides
                     ghost.Parent.AsGroup.ParentAssembly == assembly)
                 {
                     if (ghost.Parent.TargetGhost == ghost
-                        && ghost.GhostType != GuidesGhost.GhostTypes.Control)
+                        && ghost.GhostType != GhostType.Normal)
                     {
                         ghosts.Add(ghost);
                     }
@@ -352,7 +352,7 @@ namespace Tallafen.Guides
                     ghost.Parent.AsAssemblyNode.ParentAssembly == assembly)
                 {
                     if (ghost.Parent.TargetGhost == ghost
-                        && ghost.GhostType != GuidesGhost.GhostTypes.Control)
+                        && ghost.GhostType != GhostType.Normal)
                     {
                         otherAutomovers++;
                     }
@@ -361,7 +361,7 @@ namespace Tallafen.Guides
                     ghost.Parent.AsGroup.ParentAssembly == assembly)
                 {
                     if (ghost.Parent.TargetGhost == ghost
-                        && ghost.GhostType != GuidesGhost.GhostTypes.Control)
+                        && ghost.GhostType != GhostType.Normal)
                     {
                         otherAutomovers++;
                     }

@@ -296,7 +296,7 @@ namespace Tallafen.Guides
                 if (IsFinalStep)
                 {
                     GuidesUI.StepPanel.SetNextStepButtonFunction(GuidesUI.Instance.ShowGuideCompletePanel,
-                        "End Guide", isForward: _guidesManager.IsOperatorMode);
+                        "End Guide", active: _guidesManager.IsOperatorMode);
                 }
                 else
                 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Threading.Tasks;
 using UnityEngine;
+using Tallafen.Guides.UI;
 
 namespace Tallafen.Guides
 {

@@ -214,7 +214,7 @@ namespace Tallafen.Guides
             HasBeenActivated = true;
             if (_linkedGhost && activateAutoMove)
             {
-                _linkedGhost.Parent.ActivateAutoMove();
+                _linkedGhost.Parent.ActivateAutoMove(true);
             }
             GuidesUI.StepPanel.WriteActionsRequiredPanel();
         }

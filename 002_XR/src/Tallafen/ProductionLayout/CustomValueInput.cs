@@ -18,7 +18,7 @@ namespace Tallafen.ProductionLayout
         public void SliderValueChanged(float value)
         {
             int intValue = (int)value;
-            if (ProductionLayoutConfiguration.DimensionUnits == ProductionLayoutConfiguration.DimensionUnit.Metric)
+            if (ProductionLayoutConfiguration.DimensionUnits == ProductionLayoutConfiguration.UnitType.Millimeters)
             {
                 intValue *= 10;
                 valueText.text = string.Format("{0}mm", intValue);

@@ -51,7 +51,7 @@ namespace Tallafen.ProductionLayout
             get
             {
                 int unitCheck = ProductionLayoutConfiguration.DimensionUnits ==
-                    ProductionLayoutConfiguration.DimensionUnit.Metric ? 0 : 1;
+                    ProductionLayoutConfiguration.UnitType.Millimeters ? 0 : 1;
 
                 // Example: medium in metric is 100 × 0.001 = 0.1 m, and medium in imperial is 6 ×
                 // 0.0254 = 0.1524 m.
@@ -106,7 +106,7 @@ namespace Tallafen.ProductionLayout
         {
             int intValue = (int)value;
             if (ProductionLayoutConfiguration.DimensionUnits ==
-                ProductionLayoutConfiguration.DimensionUnit.Metric)
+                ProductionLayoutConfiguration.UnitType.Millimeters)
             {
                 intValue *= 10;
                 _incrementalMoveValueText.text = string.Format("{0}mm", intValue);
@@ -131,7 +131,7 @@ namespace Tallafen.ProductionLayout
 
                 // If the units are mm the value is converted to mm
                 float maxInputValue = ProductionLayoutConfiguration.DimensionUnits ==
-                    ProductionLayoutConfiguration.DimensionUnit.Metric ? _incrementalMoveSlider.maxValue * 10 :
+                    ProductionLayoutConfiguration.UnitType.Millimeters ? _incrementalMoveSlider.maxValue * 10 :
                     _incrementalMoveSlider.maxValue;
                 float minInputValue = _incrementalMoveSlider.minValue;
 
@@ -163,7 +163,7 @@ namespace Tallafen.ProductionLayout
         private void OnEnable()
         {
             int unitCheck = ProductionLayoutConfiguration.DimensionUnits ==
-                    ProductionLayoutConfiguration.DimensionUnit.Metric ? 0 : 1;
+                    ProductionLayoutConfiguration.UnitType.Millimeters ? 0 : 1;
 
             string label = unitCheck == 0 ? "mm" : "\"";
 

@@ -338,7 +338,7 @@ namespace Tallafen.ProductionLayout
 				{
 					var subcomponent = ComponentInstance.EnsureComponentInstance(mesh1.gameObject, scenery.transform);
 					// Sub-components get the caller's instance id and an empty model id.
-					subcomponent.SetReferences(componentInstance, Guid.Empty);
+					subcomponent.SetReferences(componentInstance, Guid.Empty, null);
 					BaseComponentManager.Instance.AddDisassembledScenery(sceneryInstance, subcomponent);
 					UndoManager.Instance.SetTransform(meshName, mesh1);
 				}
@@ -385,7 +385,7 @@ namespace Tallafen.ProductionLayout
 				if (subNode != null)
 				{
 					var subcomponent = ComponentInstance.EnsureComponentInstance(subNode.gameObject, component.transform);
-					subcomponent.SetReferences(componentInstance, Guid.Empty);
+					subcomponent.SetReferences(componentInstance, Guid.Empty, null);
 				}
 				else
 				{
@@ -452,7 +452,7 @@ namespace Tallafen.ProductionLayout
 			var file = PoseableModelManager.Instance.GetPoseableModelByName(poseableModelName);
 			if (file != null)
 			{
-				ProductionLayoutManager.Instance.LoadPosedModel(file, instance, false);
+				ProductionLayoutManager.Instance.LoadPosedModel(file, instance, false, null);
 			}
 			else
 			{
@@ -557,7 +557,7 @@ namespace Tallafen.ProductionLayout
 
 			if (file != null)
 			{
-				ProductionLayoutManager.Instance.LoadModel(file, instanceId, isComponent, false, null);
+				ProductionLayoutManager.Instance.LoadModel(file, instanceId, isComponent, false, null, new List<Guid>());
 			}
 			else
 			{
@@ -698,7 +698,7 @@ namespace Tallafen.ProductionLayout
 		{
 			ProductionLayoutConfiguration.DimensionUnits = isOn
 				? ProductionLayoutConfiguration.UnitType.Inches
-				: ProductionLayoutConfiguration.UnitType.MilliMetres;
+				: ProductionLayoutConfiguration.UnitType.Millimeters;
 		}
 
 		public void MultiSelectMode(bool isOn)
@@ -728,7 +728,7 @@ namespace Tallafen.ProductionLayout
 
 		public void SaveAsNewLayout()
 		{
-			ProductionLayoutManager.Instance.SaveAsNewExperience();
+			ProductionLayoutManager.Instance.SaveAsNewExperience(null);
 		}
 
 		public void SetIncrementModeOn()
@@ -1205,11 +1205,11 @@ namespace Tallafen.ProductionLayout
 					}
 
 					UndoManager.Instance.Add(new AddPosedAction(instanceId, file.Name, trans.localPosition,
-						trans.localRotation));
+						trans.localRotation, true));
 					if (ApplicationManager.Instance.UndoActionListener != null)
 					{
 						ApplicationManager.Instance.UndoActionListener.AddPosed(instanceId, file.Name,
-							trans.localPosition, trans.localRotation);
+							trans.localPosition, trans.localRotation, true);
 					}
 
 					_layoutMenuManager.ComponentVM.RefreshView(
@@ -1486,11 +1486,11 @@ namespace Tallafen.ProductionLayout
 			}
 
 			UndoManager.Instance.Add(new DeleteAction(assy.InstanceId, assy.CadFile.Id, assy.transform.localPosition,
-				assy.transform.localRotation, false));
+				assy.transform.localRotation, false, new List<Guid>()));
 			if (ApplicationManager.Instance.UndoActionListener != null)
 			{
 				ApplicationManager.Instance.UndoActionListener.Delete(assy.InstanceId, assy.CadFile.Id,
-					assy.transform.localPosition, assy.transform.localRotation, false);
+					assy.transform.localPosition, assy.transform.localRotation, false, new List<Guid>());
 			}
 
 			RemoveComponent(assy.InstanceId, false);

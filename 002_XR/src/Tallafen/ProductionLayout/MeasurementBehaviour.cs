@@ -817,11 +817,11 @@ namespace Tallafen.ProductionLayout
         }
 
         /// <summary>
-        /// Sets the attachment point units. Off is meters, on is inches
+        /// Sets the attachment point units. Off is millimetres, on is inches
         /// </summary>
         public void MeasureUnits(bool isOn)
         {
-            ProductionLayoutConfiguration.DimensionUnits = (isOn) ? ProductionLayoutConfiguration.UnitType.Inches : ProductionLayoutConfiguration.UnitType.Meters;
+            ProductionLayoutConfiguration.DimensionUnits = (isOn) ? ProductionLayoutConfiguration.UnitType.Inches : ProductionLayoutConfiguration.UnitType.Millimeters;
         }
 
         /// <summary>
@@ -1187,7 +1187,7 @@ namespace Tallafen.ProductionLayout
                 // property Y value defines if the ruler is being enabled or disabled. 1 = Enabled
                 if (properties.y == 1f)
                 {
-                    _alignableInstances[instance].UpdateRayPositions((int)properties.x, pointA, pointB);
+                    _alignableInstances[instance].UpdateRayPositions((int)properties.x, pointA, pointB, null);
                 }
                 else
                 {

@@ -1,6 +1,6 @@
 using System.Collections;
 using UnityEngine;
-
+using XR.General;
 
 namespace Tallafen.ProductionLayout
 {

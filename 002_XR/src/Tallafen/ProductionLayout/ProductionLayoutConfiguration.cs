@@ -10,7 +10,8 @@ namespace Tallafen.ProductionLayout
         public enum UnitType
         {
             Millimeters,
-            Inches
+            Inches,
+            Meters
         }
         
         #region Public Properties

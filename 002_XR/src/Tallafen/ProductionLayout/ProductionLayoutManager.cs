@@ -1236,7 +1236,7 @@ namespace Tallafen.ProductionLayout
                         // Only Static components count as non-components here. Saved layout loads
                         // are always marked as not owned.
                         _loadQueue.Enqueue(new LoadData
-                            { file = file, instanceId = instanceId, isComponent = (components[i].Type != LayoutComponent.ComponentType.Static), isOwner = false, onCompleted = onCompleted, isUngroupLoad = false, additiveExperiences = components[i].AdditiveExperiences, savedLayoutComponent = components[i] });
+                            { file = file, instanceId = instanceId, isComponent = (components[i].Type != LayoutComponent.ComponentType.Scenery), isOwner = false, onCompleted = onCompleted, isUngroupLoad = false, additiveExperiences = components[i].AdditiveExperiences, savedLayoutComponent = components[i] });
                         if(!_isProcessingLoad)
                         {
                             StartCoroutine(LoadComponent());
@@ -1699,10 +1699,10 @@ namespace Tallafen.ProductionLayout
         {
             foreach(var componentPair in layoutComponentsToRemove)
             {
-                LayoutBehaviour.Instance.ComponentRemove(componentPair.Key, componentPair.Value.Type != LayoutComponent.ComponentType.Static);
+                LayoutBehaviour.Instance.ComponentRemove(componentPair.Key, componentPair.Value.Type != LayoutComponent.ComponentType.Scenery);
                 if(layoutActionListener != null)
                 {
-                    layoutActionListener.ComponentRemove(componentPair.Key, componentPair.Value.Type != LayoutComponent.ComponentType.Static);
+                    layoutActionListener.ComponentRemove(componentPair.Key, componentPair.Value.Type != LayoutComponent.ComponentType.Scenery);
                 }
             }
         }
@@ -1742,7 +1742,7 @@ namespace Tallafen.ProductionLayout
                 else
                 {
                     _loadQueue.Enqueue(new LoadData
-                        { file = file, instanceId = componentPair.Key, isComponent = (componentPair.Value.Type != LayoutComponent.ComponentType.Static), isOwner = false, onCompleted = onCompleted, isUngroupLoad = false, additiveExperiences = componentPair.Value.AdditiveExperiences, savedLayoutComponent = componentPair.Value});
+                        { file = file, instanceId = componentPair.Key, isComponent = (componentPair.Value.Type != LayoutComponent.ComponentType.Scenery), isOwner = false, onCompleted = onCompleted, isUngroupLoad = false, additiveExperiences = componentPair.Value.AdditiveExperiences, savedLayoutComponent = componentPair.Value});
                     if(!_isProcessingLoad)
                     {
                         StartCoroutine(LoadComponent());
@@ -1754,14 +1754,14 @@ namespace Tallafen.ProductionLayout
                         // collaborators can resolve them.
                         if(file.BaseModelCADFile != null)
                         {
-                            layoutActionListener.SliceComponentAdd(componentPair.Key, file.Id, file.BaseModelCADFile.Id, componentPair.Value.Type != LayoutComponent.ComponentType.Static);
+                            layoutActionListener.SliceComponentAdd(componentPair.Key, file.Id, file.BaseModelCADFile.Id, componentPair.Value.Type != LayoutComponent.ComponentType.Scenery);
                         }
                         else
                         {
-                            layoutActionListener.ComponentAdd(componentPair.Key, file.Id, componentPair.Value.Type != LayoutComponent.ComponentType.Static, componentPair.Value.AdditiveExperiences);
+                            layoutActionListener.ComponentAdd(componentPair.Key, file.Id, componentPair.Value.Type != LayoutComponent.ComponentType.Scenery, componentPair.Value.AdditiveExperiences);
                         }
                         // Static components are not broadcast with a transform.
-                        if (componentPair.Value.Type != LayoutComponent.ComponentType.Static)
+                        if (componentPair.Value.Type != LayoutComponent.ComponentType.Scenery)
                         {
                             layoutActionListener.ComponentTransform(componentPair.Key, componentPair.Value.Position.ToVector3(), componentPair.Value.Orientation.ToEuler());
                         }

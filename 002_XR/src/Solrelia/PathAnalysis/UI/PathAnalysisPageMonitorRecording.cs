@@ -68,10 +68,10 @@ namespace Solrelia.PathAnalysis.UI
         private void RecordVideoCapture()
         {
             _maximumTimeText.gameObject.SetActive(true);
-            string maxTimeString = UnityHelpers.GetTimeDisplayString(PathAnalysisManager.MAX_VIDEO_LENGTH);
+            string maxTimeString = UnityHelpers.GetTimeDisplayString(PathAnalysisManager.MAXIMUM_PATH_VIDEO_RECORDING_TIME);
             _maximumTimeText.SetText($"Maximum Time: {maxTimeString}");
 
-            _manager.StartRecordingVideoCapture();
+            _manager.StartRecordingVideoCapture(false);
         }
 
         private void SubscribeToCMAStateChangeAction()
@@ -150,7 +150,7 @@ namespace Solrelia.PathAnalysis.UI
                     // Recordings with video auto-complete at MAX_VIDEO_LENGTH. This check runs
                     // every frame while the limit is reached, so completion may be requested more
                     // than once.
-                    if (elapsedTime >= PathAnalysisManager.MAX_VIDEO_LENGTH)
+                    if (elapsedTime >= PathAnalysisManager.MAXIMUM_PATH_VIDEO_RECORDING_TIME)
                         OnCompleteRecordingButtonPressed();
                 }
             }

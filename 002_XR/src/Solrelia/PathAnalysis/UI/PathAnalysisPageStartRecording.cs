@@ -247,7 +247,7 @@ namespace Solrelia.PathAnalysis.UI
 
         private void PrepareManagerForRecording()
         {
-            _recordVideoConfirmationDialog.Show($"Paths will be limited to {PathAnalysisManager.MAX_VIDEO_LENGTH} seconds when recording a video", QuestionDialogViewModel.Buttons.YesCancel, StartRecordingWithVideo, onCancel: CancelRecordingVideo);
+            _recordVideoConfirmationDialog.Show($"Paths will be limited to {PathAnalysisManager.MAXIMUM_PATH_VIDEO_RECORDING_TIME} seconds when recording a video", QuestionDialogViewModel.Buttons.YesCancel, StartRecordingWithVideo, cancelCallback: CancelRecordingVideo);
         }
         #endregion
 

@@ -37,7 +37,7 @@ namespace Solrelia.PathAnalysis.UI
                 _videoNameText.text = pathVideo.Name;
 
             //set the icon
-            _iconImage.sprite = pathVideo.Type == PathAnalysisManager.PathVideoType.Headview ? _headViewSprite : _externalViewSprite;
+            _iconImage.sprite = pathVideo.Type == PathAnalysisManager.PathVideoType.HeadView ? _headViewSprite : _externalViewSprite;
         }
 
         /// <summary>

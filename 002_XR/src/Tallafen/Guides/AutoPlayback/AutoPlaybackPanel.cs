@@ -48,8 +48,8 @@ namespace Tallafen.Guides.AutoPlayback
         public override void SetPanelIsShowing(bool enabled)
         {
             gameObject.SetActive(enabled);
-            // anm mirrors the showing state and is kept in step with SetActive.
-            anm = enabled;
+            // _isShowing mirrors the showing state and is kept in step with SetActive.
+            _isShowing = enabled;
 
             if(enabled)
             {

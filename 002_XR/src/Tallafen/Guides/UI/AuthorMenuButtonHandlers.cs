@@ -225,15 +225,15 @@ namespace Tallafen.Guides.UI {
         public void OnScaleShapeXToggled(bool isOn) {
             // The toggle value is ignored; pressing X, Y or Z always turns scaling on for that
             // single axis.
-            _infoPanel.ShapeArea.SetScalingModeActive(isOn: true, TransformScaler.ScalingMode.ScaleX);
+            _infoPanel.ShapeArea.SetScalingModeActive(active: true, TransformScaler.ScalingMode.ScaleX);
         }
 
         public void OnScaleShapeYToggled(bool isOn) {
-            _infoPanel.ShapeArea.SetScalingModeActive(isOn: true, TransformScaler.ScalingMode.ScaleY);
+            _infoPanel.ShapeArea.SetScalingModeActive(active: true, TransformScaler.ScalingMode.ScaleY);
         }
 
         public void OnScaleShapeZToggled(bool isOn) {
-            _infoPanel.ShapeArea.SetScalingModeActive(isOn: true, TransformScaler.ScalingMode.ScaleZ);
+            _infoPanel.ShapeArea.SetScalingModeActive(active: true, TransformScaler.ScalingMode.ScaleZ);
         }
 
         /// <summary>

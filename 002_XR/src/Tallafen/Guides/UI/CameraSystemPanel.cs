@@ -38,7 +38,7 @@ namespace Tallafen.Guides.UI
         public override void SetPanelIsShowing(bool enabled)
         {
             gameObject.SetActive(enabled);
-            anm = enabled;
+            _isShowing = enabled;
             
             // when the panel is showing, we need to make sure that it is in front of the player in VR
             // otherwise it won't be visible

@@ -22,7 +22,7 @@ namespace Tallafen.Guides.UI
             _layoutElement.ignoreLayout = positioningMode == Solrelia.Panels.PanelPositioningMode.FreePositioned;
 
             // Flip the position back around
-            if (positioningMode == Solrelia.Panels.PanelPositioningMode.AutoPositioned)
+            if (positioningMode == Solrelia.Panels.PanelPositioningMode.TopRightAutoLayout)
             {
                 transform.SetAsLastSibling();
             }

@@ -194,7 +194,7 @@ namespace Tallafen.Guides.UI
             else
             {
                 // If they clicked "delete" while in this panel, then clear the assembly node selection
-                GuidesGrabBehaviour.Instance.SetGroupNodeSelectionModeActive(false);
+                GuidesGrabBehaviour.Instance.SetGroupNodeSelectionModeActive(false, null);
 
                 _sideBarManager.ShowMainPanel();
             }

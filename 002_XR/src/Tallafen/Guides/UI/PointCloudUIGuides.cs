@@ -25,7 +25,7 @@ namespace Tallafen.Guides.UI
 
         public override void SetProgressPanelProgress(float progress)
         {
-            _progressPanel.SetProgress(progress, showPercentage: false);
+            _progressPanel.SetProgress(progress, forceActiveRecursively: false);
         }
         
     }

@@ -104,7 +104,7 @@ namespace Tallafen.Guides.UI
                 
                 // The step is passed over in whichever direction the user was moving; going
                 // forward uses SkipFailedStep rather than NextStep.
-                if (_stepTracker.Direction == StepTracker.StepDirection.Next)
+                if (_stepTracker.Direction == StepTracker.StepChangeType.Forward)
                 {
                     _stepTracker.SkipFailedStep();
                 }
@@ -134,7 +134,7 @@ namespace Tallafen.Guides.UI
                 // prompt again.
                 GuidesManager.Instance.ProgressTracker.SetStepComplete(true);
                 
-                if (_stepTracker.Direction == StepTracker.StepDirection.Next)
+                if (_stepTracker.Direction == StepTracker.StepChangeType.Forward)
                 {
                     _stepTracker.NextStep();
                     

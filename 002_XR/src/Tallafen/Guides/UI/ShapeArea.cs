@@ -122,7 +122,7 @@ namespace Tallafen.Guides.UI
             // displayed object.
             if (_infoPanel.CurrentlyDisplayedObject as AreaShape != null)
             {
-                (_infoPanel.CurrentlyDisplayedObject as AreaShape).SetShapeColor(_colorPicker.CurrentColor);
+                (_infoPanel.CurrentlyDisplayedObject as AreaShape).SetColor(_colorPicker.CurrentColor);
                 _colorButton.color = _colorPicker.CurrentColor;
             }
         }
@@ -132,7 +132,7 @@ namespace Tallafen.Guides.UI
         /// </summary>
         public void OnShapeLabelKeyboardClosed(string text)
         {
-            _infoPanel.CurrentlyDisplayedObject.AsShape.AddShapeLabel(text);
+            _infoPanel.CurrentlyDisplayedObject.AsShape.SetLabelActiveState(true, text);
             SetShapeLabelInputPanelActive(false);
             // Refresh info panel UI immediately
             _infoPanel.ShowInfoForGuidesObject(_infoPanel.CurrentlyDisplayedObject, true);
@@ -146,7 +146,7 @@ namespace Tallafen.Guides.UI
         public void OnShapeLabelKeyboardClosed(KeyboardViewModel keyboardVM)
         {
             _keyboard.KeyboardClosed -= OnShapeLabelKeyboardClosed;
-            (_infoPanel.CurrentlyDisplayedObject as GuideShape).AddShapeLabel(_shapeLabelInputField.text);
+            (_infoPanel.CurrentlyDisplayedObject as GuideShape).SetLabelActiveState(true, _shapeLabelInputField.text);
             _shapeLabelInputPanel.SetActive(false);
             UpdateLabelButton();
         }

@@ -272,7 +272,7 @@ namespace Tallafen.Guides.UI
             // analyse how many ghosts on this step are critical
             foreach (var ghost in _guidesManager.ProgressTracker.GhostsThisStep)
             {
-                if (ghost.GhostType == GhostType.Critical)
+                if (ghost.IsRequired)
                 {
                     criticalGhosts += 1;
                 }

@@ -500,7 +500,7 @@ namespace Tallafen.Guides.XML
             /// </summary>
             public Constraints(Tallafen.Guides.GuideData.Data.Constraints dataConstraints)
             {
-                Tallafen.Guides.GuideData.Data.TransformConstraints con = dataConstraints.GetConstraints();
+                TransformConstraints con = dataConstraints.GetConstraints();
                 OriginalPosition = GuidesHelpers.GetString(con.OriginalPosition);
                 OriginalRotation = GuidesHelpers.GetString(con.OriginalRotation);
                 OriginalLocalPosition = GuidesHelpers.GetString(con.LocalOriginalPosition);

@@ -60,8 +60,8 @@ namespace Tallafen.ProductionLayout.ComponentManipulationAnalysis
 
                 switch (_manager.CurrentCMAState)
                 {
-                    case CMAState.ViewTarget:
-                    case CMAState.StartOrFinishPositioned:
+                    case CMAState.ManipulationSuccessfullyComplete:
+                    case CMAState.WaitingForPathAnalysisOptionsConfirmation:
                         return false;
 
                     default:

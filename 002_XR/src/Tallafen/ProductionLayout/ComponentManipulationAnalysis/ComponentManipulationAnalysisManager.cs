@@ -502,7 +502,7 @@ namespace Tallafen.ProductionLayout.ComponentManipulationAnalysis
             }
 
             // Grab mode is forced on whenever the user is expected to move targets.
-            if(_currentState == CMAState.SetEndPosition || _currentState == CMAState.ReadyToMoveToEnd)
+            if(_currentState == CMAState.SetStartPosition || _currentState == CMAState.ReadyToMoveToEnd)
             {
                 Solrelia.InteractionMenu.MenuRowLayoutManipulate.Instance.SetGrabModeToggleState(true);
             }

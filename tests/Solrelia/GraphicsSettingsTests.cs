@@ -1,0 +1,76 @@
+using System.Collections.Generic;
+using System.IO;
+using Solrelia.GraphicsSettings;
+using Tests.Root;
+using UnityEngine;
+using Xunit;
+
+namespace Tests.Solrelia
+{
+    /// <summary>V18: graphics presets chosen, edited into the custom preset, applied and kept for the next run.</summary>
+    public class GraphicsSettingsTests : RootScene
+    {
+        private static GraphicsSettingsPreset Preset(string name, bool shadows, float frameRate)
+        {
+            var preset = ScriptableObject.CreateInstance<GraphicsSettingsPreset>();
+            preset.Name = name;
+            preset.CastShadows = shadows;
+            preset.ShadowQuality = 2;
+            preset.FrameRateLimit = frameRate;
+            return preset;
+        }
+
+        private static DesktopGraphicsSettingsManager CreateManager()
+        {
+            return Create<DesktopGraphicsSettingsManager>("GraphicsSettings",
+                "_lowPreset", Preset("Low", false, 30f),
+                "_mediumPreset", Preset("Medium", true, 60f),
+                "_highPreset", Preset("High", true, 90f),
+                "_customPreset", Preset("Custom", false, 45f));
+        }
+
+        [Fact]
+        public void V18_GraphicsPresets()
+        {
+            PlayerPrefs.DeleteKey("PreviousGraphicsSettingsIndex");
+            DesktopGraphicsSettingsManager manager = CreateManager();
+
+            // With no stored choice the high preset is in use.
+            Assert.Same(manager, GraphicsSettingsManager.Instance);
+            Assert.Equal(2, manager.GetValueFromPreset(GraphicsSettingsInterfaceOptionTypeEnum.Preset));
+            Assert.Equal(90, Application.targetFrameRate);
+
+            // Lights follow the preset's shadows.
+            var light = new GameObject("Sun").AddComponent<Light>();
+            manager.UpdateLightsCollection(new List<Light> { light });
+            Assert.Equal(LightShadows.Soft, light.shadows);
+
+            // Choosing low is pending until applied.
+            manager.OnSelectionValueChanged(GraphicsSettingsInterfaceOptionTypeEnum.Preset, 0);
+            Assert.False(manager.CurrentSelectionMatchesInUse);
+            Assert.NotEmpty(manager.GetPendingPresetChanges());
+            manager.ApplyCurrentConfiguration();
+            Assert.True(manager.CurrentSelectionMatchesInUse);
+            Assert.Equal(LightShadows.None, light.shadows);
+            Assert.Equal(30, Application.targetFrameRate);
+            Assert.Equal(0, PlayerPrefs.GetInt("PreviousGraphicsSettingsIndex"));
+
+            // Editing one option turns the selection into the custom preset, built from low; applying saves it to a file.
+            Assert.True(manager.OnSliderValueChanged(GraphicsSettingsInterfaceOptionTypeEnum.MaxFrameRate, 120f));
+            Assert.True(manager.IsCurrentSelectedPresetCustom);
+            Assert.False(manager.OnToggleValueChanged(GraphicsSettingsInterfaceOptionTypeEnum.UseVsync, false));
+            manager.ApplyCurrentConfiguration();
+            Assert.Equal(120, Application.targetFrameRate);
+            Assert.Equal(0, QualitySettings.vSyncCount);
+            Assert.True(File.Exists(Path.Combine(Application.persistentDataPath, "CustomGraphicsPreset.dat")));
+
+            // The next run starts with the saved custom preset.
+            Object.Destroy(manager.gameObject);
+            PlayerLoop.RunFrame();
+            DesktopGraphicsSettingsManager next = CreateManager();
+            Assert.Equal(3, next.GetValueFromPreset(GraphicsSettingsInterfaceOptionTypeEnum.Preset));
+            Assert.Equal(120f, next.GetValueFromPreset(GraphicsSettingsInterfaceOptionTypeEnum.MaxFrameRate));
+            Assert.Equal(false, next.GetValueFromPreset(GraphicsSettingsInterfaceOptionTypeEnum.UseVsync));
+        }
+    }
+}

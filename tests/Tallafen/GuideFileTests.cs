@@ -1,0 +1,137 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Ionic.Zip;
+using Tallafen.Guides;
+using Tallafen.Guides.Comments;
+using Tallafen.Guides.GuideData;
+using Tallafen.Guides.XML;
+using Tests.Root;
+using UnityEngine;
+using XR.External;
+using Xunit;
+
+namespace Tests.Tallafen
+{
+    /// <summary>
+    /// G7 and G1: a guide's data is saved by the guide saver into a guide zip, and that zip is read back by
+    /// the guide file loader into a new data manager.
+    /// </summary>
+    public class GuideFileTests : RootScene, IDisposable
+    {
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "guides-" + Guid.NewGuid().ToString("N"));
+
+        public GuideFileTests()
+        {
+            Directory.CreateDirectory(_folder);
+            Create<GuidesManager>("Guides", "_objectsToKeep", new List<GameObject>());
+        }
+
+        public new void Dispose()
+        {
+            try { Directory.Delete(_folder, true); } catch (IOException) { }
+            base.Dispose();
+        }
+
+        /// <summary>An author's guide: one task of two steps, the second critical, a comment on the first.</summary>
+        private static GuideDataManager AuthorGuide()
+        {
+            var task = new GuideXML.Task("Fit the pump") { TaskID = Guid.NewGuid() };
+            task.Steps = new[] { new GuideXML.Step(task.TaskID, "Place the housing"), new GuideXML.Step(task.TaskID, "Tighten the bolts") };
+            var data = new GuideDataManager(new GuideXML { Name = "Pump", Description = "Pump assembly", Tasks = new[] { task } });
+            data.SetPassRate(70);
+            data.SetStepCritical(data.Steps[1], true);
+            data.AddComment(data.Steps[0], GuideCommentType.Text, "Check the seal first");
+            return data;
+        }
+
+        private string SaveZip(GuideDataManager data)
+        {
+            GuideXML xml = new GuideDataSaver(data, "1.2.3").GuideXML;
+            byte[] zip = new SaveGuide().SaveToZipBytes(xml);
+            string path = Path.Combine(_folder, "guide.zip");
+            File.WriteAllBytes(path, zip);
+            return path;
+        }
+
+        [Fact]
+        public void G7_SaveGuide()
+        {
+            GuideDataManager data = AuthorGuide();
+            Assert.Same(data, GuidesManager.Instance.DataManager);
+
+            string path = SaveZip(data);
+
+            using (ZipFile zip = ZipFile.Read(path))
+            {
+                Assert.True(zip.ContainsEntry("guide.xml"));
+                using (var reader = new StreamReader(zip["guide.xml"].OpenReader()))
+                {
+                    string xml = reader.ReadToEnd();
+                    Assert.Contains("<Name>Pump</Name>", xml);
+                    Assert.Contains("<PassRate>70</PassRate>", xml);
+                    Assert.Contains("Tighten the bolts", xml);
+                    Assert.Contains("Check the seal first", xml);
+                }
+            }
+        }
+
+        [Fact]
+        public void G1_OpenGuide()
+        {
+            GuideDataManager saved = AuthorGuide();
+            Guid firstStep = saved.Steps[0], secondStep = saved.Steps[1];
+            string path = SaveZip(saved);
+
+            // The guides manager reads the package in the background, then builds the data manager from it.
+            var file = new LoadGuideFile();
+            var loader = new GuideFileLoader(file, path);
+            loader.LoadInBackground();
+            Assert.True(PlayerLoop.RunUntil(() => loader.IsComplete, 600));
+            Assert.False(loader.IsError, loader.Error);
+
+            var data = new GuideDataManager(file.GuideXML);
+            Assert.Same(data, GuidesManager.Instance.DataManager);
+            Assert.Equal("Pump", data.GuideName);
+            Assert.Equal(70, data.PassRate);
+            Assert.Equal(new[] { firstStep, secondStep }, data.Steps);
+            Assert.Equal("Tighten the bolts", data.GetStepDescription(secondStep));
+            Assert.True(data.StepIsCritical(secondStep));
+            Assert.False(data.StepIsCritical(firstStep));
+            Assert.Equal(secondStep, data.GetNextStep(firstStep));
+            Assert.Equal("Check the seal first", data.GetCommentText(Assert.Single(data.Comments).CommentId));
+        }
+
+        [Fact]
+        public void G1_MissingOrBrokenPackage()
+        {
+            var file = new LoadGuideFile();
+            Assert.False(file.LoadFromZip(Path.Combine(_folder, "none.zip"), out string error));
+            Assert.Equal("The experience package file could not be found!", error);
+
+            // A zip without guide.xml.
+            string path = Path.Combine(_folder, "other.zip");
+            using (var zip = new ZipFile())
+            {
+                zip.AddEntry("readme.txt", "nothing");
+                zip.Save(path);
+            }
+            var loader = new GuideFileLoader(file, path);
+            loader.LoadInBackground();
+            Assert.True(PlayerLoop.RunUntil(() => loader.IsComplete, 600));
+            Assert.True(loader.IsError);
+            Assert.Equal("The experience definition data could not be found!", loader.Error);
+            Assert.Null(file.GuideXML);
+        }
+
+        [Fact]
+        public void G1_PassRateAndEmptyGuideDefaults()
+        {
+            // No tasks and a pass rate of 0 in the file: one task with one step, and a pass rate of 80.
+            var data = new GuideDataManager(new GuideXML { Name = "Empty" });
+            Assert.Single(data.Tasks);
+            Assert.Single(data.Steps);
+            Assert.Equal(80, data.PassRate);
+        }
+    }
+}
