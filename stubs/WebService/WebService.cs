@@ -105,6 +105,8 @@ namespace WebService
                 return Results.Text("Unknown user or wrong password", "text/plain", Encoding.UTF8, StatusCodes.Status401Unauthorized);
             });
             app.MapPost("/OidcSignIn", () => Results.Text("Directory sign-in is not available on this server", "text/plain", Encoding.UTF8, StatusCodes.Status401Unauthorized));
+            // The sign-in end point takes POST only: a probe (HEAD/GET) is told so, as a server that has it does.
+            app.MapMethods("/OidcSignIn", new[] { "GET", "HEAD" }, () => Results.StatusCode(StatusCodes.Status405MethodNotAllowed));
 
             // licences: always refused (202 is the client's "licence error")
             app.MapMethods("/License/{**rest}", new[] { "GET", "POST" }, () => Results.Text(LICENCE_REFUSAL, "text/plain", Encoding.UTF8, StatusCodes.Status202Accepted));

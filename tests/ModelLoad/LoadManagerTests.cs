@@ -76,8 +76,11 @@ namespace Tests.ModelLoad
 
             // the plate's triangles with the textured material, the cloud's points with the point material
             Transform face = root.Find("Plate_1/MESH_Face");
-            Assert.Equal(2, face.GetComponent<MeshFilter>().sharedMesh.triangles.Length / 3);
-            Assert.Equal("Painted", face.GetComponent<MeshRenderer>().sharedMaterial.name);
+            // two triangles, and their backs when the user's double-sided setting is on (its default)
+            Assert.Equal(ApplicationManager.Instance.IsDoubleSided ? 4 : 2, face.GetComponent<MeshFilter>().sharedMesh.triangles.Length / 3);
+            Material painted = face.GetComponent<MeshRenderer>().sharedMaterial;
+            Assert.Equal("Painted", painted.name);
+            Assert.NotNull(painted.GetTexture("_MainTex"));
             Assert.True(face.gameObject.activeSelf);
             Transform points = root.Find("Cloud_1/MESH_Points");
             Assert.Equal(MeshTopology.Points, points.GetComponent<MeshFilter>().sharedMesh.GetTopology(0));

@@ -18,6 +18,12 @@ namespace Tests.Root
             return prefab;
         }
 
+        private static GameObject HostBorder(ClientNetworkBehaviour user)
+        {
+            RemoteUserFlexBehaviour card = user.GetComponentInChildren<RemoteUserFlexBehaviour>();
+            return (GameObject)typeof(RemoteUserFlexBehaviour).GetField("hostBorder", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(card);
+        }
+
         /// <summary>A user who joined from another client: spawned by the server, owned by that client.</summary>
         private static UserNetworkBehaviour Join(string name, ulong clientId)
         {
@@ -70,7 +76,7 @@ namespace Tests.Root
             // The first to join hosts the session, and only the host may edit comments.
             Assert.True(ann.IsActiveHost);
             Assert.False(bob.IsActiveHost);
-            Assert.True(annClient.GetComponentInChildren<RemoteUserFlexBehaviour>().transform.Find("HostBorder(Clone)").gameObject.activeSelf);
+            Assert.True(HostBorder(annClient).activeSelf);
             Assert.True(ann.CanEditComments);
             Assert.False(bob.CanEditComments);
 
@@ -78,8 +84,8 @@ namespace Tests.Root
             ann.SetHostServerRpc(bob.OwnerClientId);
             Assert.False(ann.IsActiveHost);
             Assert.True(bob.IsActiveHost);
-            Assert.False(annClient.GetComponentInChildren<RemoteUserFlexBehaviour>().transform.Find("HostBorder(Clone)").gameObject.activeSelf);
-            Assert.True(bobClient.GetComponentInChildren<RemoteUserFlexBehaviour>().transform.Find("HostBorder(Clone)").gameObject.activeSelf);
+            Assert.False(HostBorder(annClient).activeSelf);
+            Assert.True(HostBorder(bobClient).activeSelf);
             Assert.True(hostChanges >= 2);
 
             // Ann moves: her card follows where she is.
@@ -88,7 +94,7 @@ namespace Tests.Root
             Assert.Equal(2f, ann.transform.localPosition.x, 2);
             Assert.Equal(0f, bob.transform.localPosition.x, 2);
 
-            // A user who leaves is no longer listed.
+            // When the host leaves, the next user hosts.
             UnityEngine.Object.Destroy(bob.gameObject);
             PlayerLoop.RunFrame();
             Assert.True(ann.IsActiveHost);

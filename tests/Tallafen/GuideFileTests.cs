@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using Ionic.Zip;
 using Tallafen.Guides;
 using Tallafen.Guides.Comments;
@@ -24,6 +25,8 @@ namespace Tests.Tallafen
         public GuideFileTests()
         {
             Directory.CreateDirectory(_folder);
+            // Start-up has made the web client; comments are signed by its user, here nobody signed in.
+            if (WebClientManager.Instance == null) WebClientManager.Create("http://127.0.0.1:5000/");
             Create<GuidesManager>("Guides", "_objectsToKeep", new List<GameObject>());
         }
 
@@ -33,12 +36,24 @@ namespace Tests.Tallafen
             base.Dispose();
         }
 
+        /// <summary>A guide as the server's empty package gives it: every list present, no version yet.</summary>
+        internal static GuideXML NewGuide(string name, params GuideXML.Task[] tasks)
+        {
+            return new GuideXML
+            {
+                Name = name, Tasks = tasks, Models = new GuideXML.Model[0],
+                PointClouds = new List<GuideXML.PointCloud>(), Media = new List<GuideXML.MediaItem>(),
+                Shapes = new List<GuideXML.Shape>(), Tools = new List<GuideXML.Tool>(),
+                Comments = new List<GuideXML.Comment>(), PlaybackPositions = new List<GuideXML.PlaybackPosition>()
+            };
+        }
+
         /// <summary>An author's guide: one task of two steps, the second critical, a comment on the first.</summary>
-        private static GuideDataManager AuthorGuide()
+        internal static GuideDataManager AuthorGuide()
         {
             var task = new GuideXML.Task("Fit the pump") { TaskID = Guid.NewGuid() };
             task.Steps = new[] { new GuideXML.Step(task.TaskID, "Place the housing"), new GuideXML.Step(task.TaskID, "Tighten the bolts") };
-            var data = new GuideDataManager(new GuideXML { Name = "Pump", Description = "Pump assembly", Tasks = new[] { task } });
+            var data = new GuideDataManager(NewGuide("Pump", task));
             data.SetPassRate(70);
             data.SetStepCritical(data.Steps[1], true);
             data.AddComment(data.Steps[0], GuideCommentType.Text, "Check the seal first");
@@ -87,7 +102,7 @@ namespace Tests.Tallafen
             var file = new LoadGuideFile();
             var loader = new GuideFileLoader(file, path);
             loader.LoadInBackground();
-            Assert.True(PlayerLoop.RunUntil(() => loader.IsComplete, 600));
+            Assert.True(SpinWait.SpinUntil(() => loader.IsComplete, 10000));
             Assert.False(loader.IsError, loader.Error);
 
             var data = new GuideDataManager(file.GuideXML);
@@ -118,7 +133,7 @@ namespace Tests.Tallafen
             }
             var loader = new GuideFileLoader(file, path);
             loader.LoadInBackground();
-            Assert.True(PlayerLoop.RunUntil(() => loader.IsComplete, 600));
+            Assert.True(SpinWait.SpinUntil(() => loader.IsComplete, 10000));
             Assert.True(loader.IsError);
             Assert.Equal("The experience definition data could not be found!", loader.Error);
             Assert.Null(file.GuideXML);
@@ -128,7 +143,7 @@ namespace Tests.Tallafen
         public void G1_PassRateAndEmptyGuideDefaults()
         {
             // No tasks and a pass rate of 0 in the file: one task with one step, and a pass rate of 80.
-            var data = new GuideDataManager(new GuideXML { Name = "Empty" });
+            var data = new GuideDataManager(NewGuide("Empty"));
             Assert.Single(data.Tasks);
             Assert.Single(data.Steps);
             Assert.Equal(80, data.PassRate);

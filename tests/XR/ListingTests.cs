@@ -44,12 +44,30 @@ namespace Tests.XR
             Assert.Equal(File.ReadAllBytes(Path.Combine(Data, "service", "models", PlateModel + ".bin")), File.ReadAllBytes(file));
             Assert.True(cache.GetFileCachedStatus(plate));
 
-            // A second cache manager on the same folder finds the model in the cache's index.
+            // The cache's XML index is written in the background; a second cache manager on the
+            // same folder then finds the model in it.
+            string index = Path.Combine(serverCache, "cachedUnderstanding.dat");
+            RunUntil(() => File.Exists(index) && ReadShared(index).Contains(PlateModel.ToString()));
             var reopened = new FileCacheManager(common);
             reopened.ChangeServerCache(client.ServerID, client.HostName);
             Assert.True(reopened.GetFileCachedStatus(plate));
         }
     
+        private static string ReadShared(string file)
+        {
+            try
+            {
+                using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                {
+                    return reader.ReadToEnd();
+                }
+            }
+            catch (IOException)
+            {
+                return string.Empty;
+            }
+        }
+
         /// <summary>An experience loader that keeps the package it was given.</summary>
         private class RecordingLoader : IExperienceFileLoader
         {

@@ -1,7 +1,9 @@
 using System.Collections;
 using UnityEngine;
 using XR.External;
+using TMPro;
 using XR.General;
+using XR.StartUp;
 using XR.VersionCompatibility;
 using Xunit;
 
@@ -77,6 +79,37 @@ namespace Tests.XR
             Assert.True(string.IsNullOrEmpty(SoftwareVersionManager.Instance.Error), SoftwareVersionManager.Instance.Error);
             Assert.Equal("1.0.0.0", SoftwareVersionManager.Instance.XRServerData.Version);
             Assert.NotNull(SoftwareVersionManager.Instance.TVPData);
+        }
+    
+        [Fact]
+        public void S5_SignInAndOut()
+        {
+            bool? signedIn = null;
+            SignInViewModel signIn = SceneWiring.Create<SignInViewModel>("SignIn");
+            signIn.SignInStatusChanged += isSignedIn => signedIn = isSignedIn;
+            PlayerLoop.RunFrame();
+
+            // A wrong password is refused by the server and shown as a sign-in error.
+            SceneWiring.Get<TMP_InputField>(signIn, "userName").text = "demo@example.com";
+            SceneWiring.Set(signIn, "_name", "demo@example.com");
+            SceneWiring.Set(signIn, "_password", "wrong");
+            signIn.SignIn();
+            RunUntil(() => signedIn.HasValue);
+            Assert.False(signedIn.Value);
+            Assert.False(WebClientManager.Instance.IsSignedIn);
+
+            signedIn = null;
+            SceneWiring.Set(signIn, "_password", "demo-password");
+            signIn.SignIn();
+            RunUntil(() => signedIn.HasValue);
+            Assert.True(signedIn.Value);
+            Assert.True(WebClientManager.Instance.IsSignedIn);
+            Assert.Equal("demo@example.com", SceneWiring.Get<TextMeshProUGUI>(signIn, "_connectedAsText").text);
+
+            signIn.SignOut();
+            RunUntil(() => !WebClientManager.Instance.IsSignedIn);
+            PlayerLoop.RunFrames(5);
+            Assert.False(WebClientManager.Instance.IsSignedIn);
         }
     }
 }

@@ -78,6 +78,7 @@ namespace XRServer
         private static CommentsPermissions _defaultCommentsPermissions = CommentsPermissions.Write;
 
         private IUserBehaviour _behaviour;
+        private ulong _clientId;
 
         public AvatarData AvatarData { get; private set; }
         public bool HasAvatarData { get; private set; }
@@ -204,9 +205,10 @@ namespace XRServer
         /// </summary>
         private void Start()
         {
+            _clientId = OwnerClientId;
             _sessionUsers.Add(this);
             if (_hostClientId == null)
-                _hostClientId = OwnerClientId;
+                _hostClientId = _clientId;
             UserCommentsPermissions = _defaultCommentsPermissions;
 
             _behaviour = ClientServerManager.Instance.CreateBehaviour<IUserBehaviour>(this);
@@ -223,12 +225,13 @@ namespace XRServer
         public override void OnDestroy()
         {
             base.OnDestroy();
-            _sessionUsers.Remove(this);
-            if (_hostClientId == OwnerClientId)
+            if (!_sessionUsers.Remove(this))
+                return;
+            if (_hostClientId == _clientId)
             {
                 _hostClientId = null;
                 if (_sessionUsers.Count > 0)
-                    _sessionUsers[0].SetHostServerRpc(_sessionUsers[0].OwnerClientId);
+                    _sessionUsers[0].SetHostServerRpc(_sessionUsers[0]._clientId);
             }
         }
     }
