@@ -24,31 +24,15 @@ namespace UnityEngine
             }
         }
 
-        public static Camera[] allCameras
-        {
-            get
-            {
-                s_cameras.RemoveAll(c => c == null);
-                return s_cameras.FindAll(c => c.enabled && c.gameObject.activeInHierarchy).ToArray();
-            }
-        }
-
-        public static int allCamerasCount => allCameras.Length;
-
         [field: SerializeField] public float fieldOfView { get; set; } = 60f;
         [field: SerializeField] public float nearClipPlane { get; set; } = 0.3f;
-        [field: SerializeField] public float farClipPlane { get; set; } = 1000f;
         [field: SerializeField] public bool orthographic { get; set; }
         [field: SerializeField] public float orthographicSize { get; set; } = 5f;
         [field: SerializeField] public float depth { get; set; }
         [field: SerializeField] public int cullingMask { get; set; } = -1;
         [field: SerializeField] public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
-        [field: SerializeField] public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         [field: SerializeField] public RenderTexture targetTexture { get; set; }
         [field: SerializeField] public Rect rect { get; set; } = new Rect(0, 0, 1, 1);
-        [field: SerializeField] public bool allowHDR { get; set; } = true;
-        [field: SerializeField] public bool allowMSAA { get; set; } = true;
-        public bool stereoEnabled => false;
 
         public int pixelWidth => targetTexture != null ? targetTexture.width : (int)(Screen.width * rect.width);
         public int pixelHeight => targetTexture != null ? targetTexture.height : (int)(Screen.height * rect.height);
@@ -58,8 +42,6 @@ namespace UnityEngine
             get => _aspect ?? (pixelHeight > 0 ? pixelWidth / (float)pixelHeight : 1f);
             set => _aspect = value;
         }
-
-        public void ResetAspect() => _aspect = null;
 
 
         // Camera space here is the camera's own axes (looking down +z), without its scale.
@@ -93,7 +75,6 @@ namespace UnityEngine
 
         public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
         public Vector3 ScreenToViewportPoint(Vector3 position) => new Vector3(position.x / Mathf.Max(pixelWidth, 1), position.y / Mathf.Max(pixelHeight, 1), position.z);
-        public Vector3 ViewportToScreenPoint(Vector3 position) => new Vector3(position.x * pixelWidth, position.y * pixelHeight, position.z);
 
         /// <summary>A ray from the near plane through the viewport point.</summary>
         public Ray ViewportPointToRay(Vector3 position)

@@ -49,16 +49,12 @@ namespace UnityEngine
 
         public static void EnableKeyword(string keyword) => s_globalKeywords.Add(keyword);
         public static void DisableKeyword(string keyword) => s_globalKeywords.Remove(keyword);
-        public static bool IsKeywordEnabled(string keyword) => s_globalKeywords.Contains(keyword);
         public static void SetKeyword(in GlobalKeyword keyword, bool value) { if (value) EnableKeyword(keyword.name); else DisableKeyword(keyword.name); }
 
         public static void SetGlobalFloat(string name, float value) => s_globals[PropertyToID(name)] = value;
         public static void SetGlobalFloat(int nameID, float value) => s_globals[nameID] = value;
         public static void SetGlobalVector(string name, Vector4 value) => s_globals[PropertyToID(name)] = value;
         public static void SetGlobalVector(int nameID, Vector4 value) => s_globals[nameID] = value;
-        public static void SetGlobalColor(string name, Color value) => s_globals[PropertyToID(name)] = value;
-        public static float GetGlobalFloat(string name) => s_globals.TryGetValue(PropertyToID(name), out object v) && v is float f ? f : 0f;
-        public static Vector4 GetGlobalVector(string name) => s_globals.TryGetValue(PropertyToID(name), out object v) && v is Vector4 f ? f : Vector4.zero;
     }
 
     public class Material : Object
@@ -101,23 +97,10 @@ namespace UnityEngine
             set => _values[TextureProperty + "_ST.scale"] = value;
         }
 
-        public Vector2 mainTextureOffset
-        {
-            get => _values.TryGetValue(TextureProperty + "_ST.offset", out object v) ? (Vector2)v : Vector2.zero;
-            set => _values[TextureProperty + "_ST.offset"] = value;
-        }
-
-        public string[] shaderKeywords
-        {
-            get { var list = new string[_keywords.Count]; _keywords.CopyTo(list); return list; }
-            set { _keywords.Clear(); if (value != null) _keywords.UnionWith(value); }
-        }
-
         /// <summary>True when the shader declares the property or a value is held for it.</summary>
         public bool HasProperty(string name) => _values.ContainsKey(name) || (_shader != null && _shader.properties.Contains(name));
         public bool HasProperty(int nameID) => HasProperty(Shader.IDToName(nameID));
         public bool HasFloat(string name) => HasProperty(name) && (!_values.TryGetValue(name, out object v) || v is float);
-        public bool HasColor(string name) => HasProperty(name) && (!_values.TryGetValue(name, out object v) || v is Color);
 
         T Get<T>(string name, T fallback) => _values.TryGetValue(name, out object v) && v is T t ? t : fallback;
 
@@ -135,30 +118,18 @@ namespace UnityEngine
         public Color GetColor(int nameID) => GetColor(Shader.IDToName(nameID));
         public void SetVector(string name, Vector4 value) => _values[name] = value;
         public void SetVector(int nameID, Vector4 value) => SetVector(Shader.IDToName(nameID), value);
-        public Vector4 GetVector(string name) => _values.TryGetValue(name, out object v) && v is Color c ? (Vector4)c : Get(name, Vector4.zero);
         public void SetTexture(string name, Texture value) => _values[name] = value;
         public void SetTexture(int nameID, Texture value) => SetTexture(Shader.IDToName(nameID), value);
         public Texture GetTexture(string name) => Get<Texture>(name, null);
-        public void SetTextureScale(string name, Vector2 value) => _values[name + "_ST.scale"] = value;
-        public void SetTextureOffset(string name, Vector2 value) => _values[name + "_ST.offset"] = value;
 
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
 
         /// <summary>Copies the values of the source for the properties that this material's shader declares or already holds.</summary>
         public void CopyMatchingPropertiesFromMaterial(Material source)
         {
             if (source == null) return;
             foreach (var kv in source._values) if (HasProperty(kv.Key)) _values[kv.Key] = kv.Value;
-        }
-
-        public void CopyPropertiesFromMaterial(Material source)
-        {
-            if (source == null) return;
-            foreach (var kv in source._values) _values[kv.Key] = kv.Value;
-            _keywords.Clear();
-            _keywords.UnionWith(source._keywords);
         }
     }
 

@@ -32,7 +32,6 @@ namespace UnityEngine
 
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
         public Bounds bounds { get; set; }
-        public bool isReadable => true;
         public int vertexCount => _vertices.Length;
 
         public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set => _vertices = value == null ? new Vector3[0] : (Vector3[])value.Clone(); }
@@ -47,7 +46,6 @@ namespace UnityEngine
         }
 
         public Vector2[] uv { get => GetUV2(0); set => SetUV2(0, value); }
-        public Vector2[] uv2 { get => GetUV2(1); set => SetUV2(1, value); }
         public Vector2[] uv4 { get => GetUV2(3); set => SetUV2(3, value); }
 
         Vector2[] GetUV2(int channel)
@@ -124,9 +122,6 @@ namespace UnityEngine
 
         public void SetUVs(int channel, List<Vector4> uvs) => _uvs[channel] = uvs?.ToArray();
 
-        public void GetVertices(List<Vector3> result) { result.Clear(); result.AddRange(_vertices); }
-        public void GetNormals(List<Vector3> result) { result.Clear(); result.AddRange(_normals); }
-
         void CheckSubMesh(int submesh)
         {
             if (submesh < 0 || submesh >= _indices.Count)
@@ -153,8 +148,6 @@ namespace UnityEngine
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true, int baseVertex = 0)
             => SetIndices(triangles?.ToArray(), MeshTopology.Triangles, submesh, calculateBounds, baseVertex);
 
-        public int[] GetIndices(int submesh) { CheckSubMesh(submesh); return (int[])_indices[submesh].Clone(); }
-        public int[] GetTriangles(int submesh) { CheckSubMesh(submesh); return _topologies[submesh] == MeshTopology.Triangles ? (int[])_indices[submesh].Clone() : new int[0]; }
         public MeshTopology GetTopology(int submesh) { CheckSubMesh(submesh); return _topologies[submesh]; }
 
         public void RecalculateBounds()
@@ -182,10 +175,5 @@ namespace UnityEngine
             for (int i = 0; i < result.Length; i++) result[i] = result[i].normalized;
             _normals = result;
         }
-
-        public void RecalculateTangents() { _tangents = new Vector4[_vertices.Length]; }
-        public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
-        public void Optimize() { }
     }
 }

@@ -13,8 +13,6 @@ namespace UnityEngine
         [field: SerializeField] public bool enabled { get; set; } = true;
         public bool isVisible => enabled && gameObject.activeInHierarchy;
         [field: SerializeField] public int sortingOrder { get; set; }
-        [field: SerializeField] public int sortingLayerID { get; set; }
-        [field: SerializeField] public string sortingLayerName { get; set; } = "Default";
         [field: SerializeField] public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         [field: SerializeField] public bool receiveShadows { get; set; } = true;
         [field: SerializeField] public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
@@ -54,26 +52,13 @@ namespace UnityEngine
             _instances.Add(copy);
         }
 
-        public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(_shared); }
         public void SetSharedMaterials(List<Material> materials) => sharedMaterials = materials?.ToArray();
-        public void GetMaterials(List<Material> m) { m.Clear(); m.AddRange(materials); }
-        public void SetMaterials(List<Material> materials) => sharedMaterials = materials?.ToArray();
 
         public void SetPropertyBlock(MaterialPropertyBlock properties) => _block = properties;
-
-        public void GetPropertyBlock(MaterialPropertyBlock dest)
-        {
-            dest.Clear();
-            if (_block != null) foreach (var kv in _block.values) dest.values[kv.Key] = kv.Value;
-        }
-
-        public bool HasPropertyBlock() => _block != null && !_block.isEmpty;
 
         /// <summary>The local bounds of what is drawn; empty at the origin for a renderer with nothing to draw.</summary>
         internal virtual Bounds LocalBounds => new Bounds(Vector3.zero, Vector3.zero);
         internal virtual bool BoundsInWorldSpace => false;
-
-        public Bounds localBounds => LocalBounds;
 
         /// <summary>The world-space box around the local bounds' eight corners.</summary>
         public Bounds bounds
@@ -137,13 +122,10 @@ namespace UnityEngine
         readonly Dictionary<int, float> _weights = new Dictionary<int, float>();
 
         [field: SerializeField] public Mesh sharedMesh { get; set; }
-        [field: SerializeField] public Transform rootBone { get; set; }
-        [field: SerializeField] public Transform[] bones { get; set; } = new Transform[0];
 
         internal override Bounds LocalBounds => sharedMesh != null ? sharedMesh.bounds : base.LocalBounds;
 
         public void SetBlendShapeWeight(int index, float value) => _weights[index] = value;
-        public float GetBlendShapeWeight(int index) => _weights.TryGetValue(index, out float w) ? w : 0f;
     }
 
     public class LineRenderer : Renderer
@@ -154,11 +136,6 @@ namespace UnityEngine
         [field: SerializeField] public bool loop { get; set; }
         [field: SerializeField] public float startWidth { get; set; } = 1f;
         [field: SerializeField] public float endWidth { get; set; } = 1f;
-        [field: SerializeField] public float widthMultiplier { get; set; } = 1f;
-        [field: SerializeField] public Color startColor { get; set; } = Color.white;
-        [field: SerializeField] public Color endColor { get; set; } = Color.white;
-        [field: SerializeField] public int numCornerVertices { get; set; }
-        [field: SerializeField] public int numCapVertices { get; set; }
 
         public int positionCount
         {
@@ -179,13 +156,6 @@ namespace UnityEngine
             for (int i = 0; i < positions.Length && i < _positions.Length; i++) _positions[i] = positions[i];
         }
 
-        public int GetPositions(Vector3[] positions)
-        {
-            int n = System.Math.Min(positions.Length, _positions.Length);
-            System.Array.Copy(_positions, positions, n);
-            return n;
-        }
-
         internal override bool BoundsInWorldSpace => useWorldSpace;
 
         internal override Bounds LocalBounds
@@ -204,7 +174,6 @@ namespace UnityEngine
     {
         [field: SerializeField] public float time { get; set; } = 5f;
         [field: SerializeField] public float minVertexDistance { get; set; } = 0.1f;
-        [field: SerializeField] public bool emitting { get; set; } = true;
         [field: SerializeField] public float startWidth { get; set; } = 1f;
         [field: SerializeField] public float endWidth { get; set; } = 1f;
         public void Clear() { }
