@@ -145,12 +145,18 @@ namespace WebService
 
             // sessions, comments, anchors, checklists
             app.MapPost("/MultiUserSessions/Start", () => Bytes("7777", "text/plain"));
-            app.MapPost("/MultiUserSessions/{verb:regex(^(Stop|Save|UserConnection|DeleteComments|DeleteTemplateInstances)$)}", () => Bytes("OK", "text/plain"));
+            app.MapPost("/MultiUserSessions/{verb:regex(^(Stop|Save|UserConnection|DeleteTemplateInstances)$)}", () => Bytes("OK", "text/plain"));
             app.MapPost("/MultiUserSessions/NewTemplateInstance/{id:guid}", () => Bytes(Guid.NewGuid().ToString(), "text/plain"));
+            // a comment: its file under comments/<id>/, its details (the form's fields) listed from commentlist/<id>.xml
             app.MapPost("/MultiUserSessions/Comment", async (HttpRequest request) =>
-                Bytes((await store.SaveUpload("comments", (await request.ReadFormAsync()).Files.FirstOrDefault())).ToString(), "text/plain"));
-            app.MapGet("/MultiUserSessions/CommentList/{**rest}", () => Xml(new XDocument(new XElement("ArrayOfSessionComment"))));
-            app.MapPut("/MultiUserSessions/Comment/{id:guid}", () => Bytes("OK", "text/plain"));
+                Bytes((await store.SaveComment(await request.ReadFormAsync())).ToString(), "text/plain"));
+            app.MapGet("/MultiUserSessions/CommentList/Session/{session}", (string session) => Xml(store.Comments(session, null, null)));
+            app.MapGet("/MultiUserSessions/CommentList/Session/{session}/Model/{model:guid}", (string session, Guid model) => Xml(store.Comments(session, model, null)));
+            app.MapGet("/MultiUserSessions/CommentInfo/{id:guid}", (Guid id) => Xml(store.Comments(null, null, id)));
+            app.MapPut("/MultiUserSessions/Comment/{id:guid}", async (Guid id, HttpRequest request) =>
+                store.UpdateComment(id, await request.ReadFormAsync()) ? Bytes("OK", "text/plain") : Results.NotFound());
+            app.MapPost("/MultiUserSessions/DeleteComments", async (HttpRequest request) =>
+                store.DeleteComment((await request.ReadFormAsync())["Id"]) ? Bytes("OK", "text/plain") : Results.Text("No such comment", "text/plain", Encoding.UTF8, StatusCodes.Status404NotFound));
             app.MapGet("/MultiUserSessions/Comment/{id:guid}", (Guid id) => store.FirstFile(Path.Combine("comments", id.ToString())));
             app.MapPost("/MultiUserSessions/UploadAdhocChecklist", async (HttpRequest request) =>
             {
@@ -368,6 +374,104 @@ namespace WebService
                 await Write(Path.Combine(folder, id.ToString(), Path.GetFileName(file.FileName)), file);
             }
             return id;
+        }
+
+        private static readonly string[] CommentFields =
+            { "SessionName", "ModelId", "Author", "ComponentInstanceId", "UserPosition", "UserRotation", "ModelPosition", "DisplayOffset", "ExperienceName", "PlacementType" };
+
+        /// <summary>
+        /// Store a comment's file and details; an overwrite (Overwrite, Id) keeps the id and creation date.
+        /// The text is kept HTML-encoded, as the client decodes it.
+        /// </summary>
+        public async Task<Guid> SaveComment(IFormCollection form)
+        {
+            bool overwrite = string.Equals(form["Overwrite"], "True", StringComparison.OrdinalIgnoreCase) && Guid.TryParse(form["Id"], out _);
+            Guid id = overwrite ? Guid.Parse(form["Id"]) : Guid.NewGuid();
+            string details = Path.Combine(Root, "commentlist", id + ".xml");
+            DateTime created = overwrite && System.IO.File.Exists(details) ? (DateTime)XDocument.Load(details).Root.Element("CreatedDate") : DateTime.UtcNow;
+            IFormFile file = form.Files.FirstOrDefault();
+            if (file != null)
+            {
+                string folder = Path.Combine(Root, "comments", id.ToString());
+                if (Directory.Exists(folder))
+                {
+                    Directory.Delete(folder, true);
+                }
+                await Write(Path.Combine("comments", id.ToString(), Path.GetFileName(file.FileName)), file);
+            }
+            var comment = new XElement("SessionComment", new XElement("Id", id));
+            foreach (string field in CommentFields)
+            {
+                comment.Add(new XElement(field, (string)form[field] ?? string.Empty));
+            }
+            comment.Add(new XElement("Type", (string)form["CommentType"] ?? string.Empty),
+                new XElement("FileExtension", file == null ? string.Empty : Path.GetExtension(file.FileName).TrimStart('.')),
+                new XElement("Text", System.Net.WebUtility.HtmlEncode((string)form["CommentText"] ?? string.Empty)),
+                new XElement("CreatedDate", created));
+            lock (_lock)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(details));
+                new XDocument(comment).Save(details);
+            }
+            return id;
+        }
+
+        /// <summary>The comments of a session (and model), or the one comment of an id</summary>
+        public XDocument Comments(string session, Guid? model, Guid? id)
+        {
+            XDocument list = List("commentlist", "ArrayOfSessionComment");
+            list.Root.Elements().Where(c =>
+                (session != null && (string)c.Element("SessionName") != session) ||
+                (model != null && (string)c.Element("ModelId") != model.ToString()) ||
+                (id != null && (string)c.Element("Id") != id.ToString())).Remove();
+            return list;
+        }
+
+        /// <summary>A new display offset or text for a stored comment</summary>
+        public bool UpdateComment(Guid id, IFormCollection form)
+        {
+            string details = Path.Combine(Root, "commentlist", id + ".xml");
+            lock (_lock)
+            {
+                if (!System.IO.File.Exists(details))
+                {
+                    return false;
+                }
+                XDocument comment = XDocument.Load(details);
+                if (form.ContainsKey("DisplayOffset"))
+                {
+                    comment.Root.SetElementValue("DisplayOffset", (string)form["DisplayOffset"]);
+                }
+                if (form.ContainsKey("CommentText"))
+                {
+                    comment.Root.SetElementValue("Text", System.Net.WebUtility.HtmlEncode(form["CommentText"]));
+                }
+                comment.Save(details);
+            }
+            return true;
+        }
+
+        public bool DeleteComment(string id)
+        {
+            if (!Guid.TryParse(id, out Guid guid))
+            {
+                return false;
+            }
+            string details = Path.Combine(Root, "commentlist", guid + ".xml");
+            string folder = Path.Combine(Root, "comments", guid.ToString());
+            lock (_lock)
+            {
+                if (!System.IO.File.Exists(details))
+                {
+                    return false;
+                }
+                System.IO.File.Delete(details);
+                if (Directory.Exists(folder))
+                {
+                    Directory.Delete(folder, true);
+                }
+            }
+            return true;
         }
 
         public async Task Write(string relativePath, IFormFile file)

@@ -8,7 +8,7 @@ using Xunit;
 namespace Tests.Other
 {
     /// <summary>S6: directory sign-in through the identity library against the web-service stand-in.</summary>
-    public class DirectorySignInTests : Tests.XR.XRTestServer
+    public class DirectorySignInTests : OtherServerScene
     {
         private void AddProvider(string name, string discoveryFile, string discovery)
         {
@@ -29,7 +29,7 @@ namespace Tests.Other
             string signIn = WebClientManager.Instance.WebURL.TrimEnd('/') + "/OidcSignIn";
             AddProvider("Plant directory", "openid-configuration",
                 "{\"authorization_endpoint\":\"" + signIn + "\",\"end_session_endpoint\":\"" + signIn + "/end\"}");
-            AADManager aad = OtherViewingTests.Create<AADManager>("AAD");
+            AADManager aad = Create<AADManager>("AAD");
 
             // The server has directory sign-in; its providers' end points come from their discovery documents.
             Assert.True(aad.HasADSupport());
@@ -53,7 +53,7 @@ namespace Tests.Other
         public void DirectoryProviders_WithoutDiscoveryDocumentUseTheDiscoveryAddress()
         {
             AddProvider("Plant directory", "missing", null);
-            AADManager aad = OtherViewingTests.Create<AADManager>("AAD");
+            AADManager aad = Create<AADManager>("AAD");
             aad.StartCheckingForADEndPoints();
             RunUntil(() => !aad.IsRunningBackgroundTask);
             Assert.Equal(new[] { "Plant directory" }, aad.ProviderNames);
@@ -62,7 +62,7 @@ namespace Tests.Other
         [Fact]
         public void DirectoryProviders_NoneConfigured()
         {
-            AADManager aad = OtherViewingTests.Create<AADManager>("AAD");
+            AADManager aad = Create<AADManager>("AAD");
             aad.StartCheckingForADEndPoints();
             RunUntil(() => !aad.IsRunningBackgroundTask);
             Assert.False(aad.IsADSignInAvailable);

@@ -15,61 +15,8 @@ using Tests.Root;
 namespace Tests.Other
 {
     /// <summary>V12 outlines and V14 shrinkwrap.</summary>
-    public class OtherViewingTests : Tests.XR.XRTestServer
+    public class OtherViewingTests : OtherServerScene
     {
-        private static readonly Guid PlateModel = new Guid("3f1c2a4e-8b0d-4c1e-9a57-1d2e3f405161");
-
-        /// <summary>Adds T to a new inactive object, sets its serialized fields, then wakes it as a scene load does.</summary>
-        internal static T Create<T>(string name, params object[] fields) where T : Component
-        {
-            var go = new GameObject(name);
-            go.SetActive(false);
-            T component = go.AddComponent<T>();
-            for (int i = 0; i < fields.Length; i += 2)
-            {
-                RootScene.SetSerialized(component, (string)fields[i], fields[i + 1]);
-            }
-            go.SetActive(true);
-            return component;
-        }
-
-        internal static ProgressPanelViewModel Progress() =>
-            Create<ProgressPanelViewModel>("Progress", "_progressBar", new GameObject("Bar").AddComponent<Image>());
-
-        internal static ErrorPanelViewModel Error(out TMP_Text message)
-        {
-            message = new GameObject("Message").AddComponent<TextMeshProUGUI>();
-            ErrorPanelViewModel error = Create<ErrorPanelViewModel>("Error", "_titleText", new GameObject("Title").AddComponent<TextMeshProUGUI>(), "_errorText", message);
-            error.gameObject.SetActive(false);
-            return error;
-        }
-
-        /// <summary>An experience package on the server holding one file; returns its id.</summary>
-        internal Guid AddExperience(string entry, string text)
-        {
-            Guid id = Guid.NewGuid();
-            string folder = Path.Combine(Data, "service", "experiences", id.ToString());
-            Directory.CreateDirectory(folder);
-            using (ZipArchive zip = ZipFile.Open(Path.Combine(folder, "package.tallafen"), ZipArchiveMode.Create))
-            using (var writer = new StreamWriter(zip.CreateEntry(entry).Open()))
-            {
-                writer.Write(text);
-            }
-            return id;
-        }
-
-        /// <summary>The licensing check and the file cache the experience loaders read through.</summary>
-        internal FileCacheManager ConnectedCache()
-        {
-            Licensing.StartTVPValidateRequest();
-            RunUntil(() => !Licensing.IsChecking);
-            Assert.True(Licensing.IsValid, Licensing.Error);
-            var cache = new FileCacheManager(Path.Combine(Data, "common"));
-            cache.ChangeServerCache(WebClientManager.Instance.ServerID, WebClientManager.Instance.HostName);
-            Managers.Add<FileCacheManager>(cache);
-            return cache;
-        }
-
         [Fact]
         public void V12_Outlines()
         {

@@ -5,7 +5,7 @@ using Tests.Root;
 using UnityEngine;
 using Xunit;
 
-namespace Tests.Solrelia
+namespace Tests.SolreliaJobs
 {
     /// <summary>S10: the boot files manager reads config.xml from the working folder and a .drsession share link.</summary>
     public class BootFilesTests : RootScene, IDisposable

@@ -5,7 +5,7 @@ using Tests.Root;
 using UnityEngine;
 using Xunit;
 
-namespace Tests.Solrelia
+namespace Tests.SolreliaJobs
 {
     /// <summary>V18: graphics presets chosen, edited into the custom preset, applied and kept for the next run.</summary>
     public class GraphicsSettingsTests : RootScene

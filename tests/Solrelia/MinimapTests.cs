@@ -5,7 +5,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-namespace Tests.Solrelia
+namespace Tests.SolreliaJobs
 {
     /// <summary>V19: the minimap manager and its panel: linking, zoom, display state and clipping plane.</summary>
     public class MinimapTests : RootScene

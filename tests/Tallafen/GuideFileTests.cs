@@ -12,7 +12,7 @@ using UnityEngine;
 using XR.External;
 using Xunit;
 
-namespace Tests.Tallafen
+namespace Tests.TallafenJobs
 {
     /// <summary>
     /// G7 and G1: a guide's data is saved by the guide saver into a guide zip, and that zip is read back by

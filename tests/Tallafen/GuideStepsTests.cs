@@ -8,7 +8,7 @@ using UnityEngine;
 using XR.External;
 using Xunit;
 
-namespace Tests.Tallafen
+namespace Tests.TallafenJobs
 {
     /// <summary>G3 and G8: a loaded guide's grading report and its step comments.</summary>
     public class GuideStepsTests : RootScene

@@ -8,10 +8,11 @@ using Tallafen.ProductionLayout;
 using Tests.Root;
 using UnityEngine;
 using XR.External;
+using XR.Utility;
 using Xunit;
 using Path = Solrelia.PathAnalysis.Path;
 
-namespace Tests.Tallafen
+namespace Tests.TallafenJobs
 {
     /// <summary>
     /// P8, P1, P6 and P11: a layout package written by the layout saver (layout, recorded paths and tool

@@ -2,11 +2,11 @@ using System;
 using Solrelia.Minimap;
 using Tallafen.ProductionLayout;
 using Tests.Root;
-using Tests.Solrelia;
+using Tests.SolreliaJobs;
 using UnityEngine;
 using Xunit;
 
-namespace Tests.Tallafen
+namespace Tests.TallafenJobs
 {
     /// <summary>P2: layout edits are recorded in the undo manager and undone and redone through the component manager.</summary>
     public class LayoutUndoTests : RootScene, IDisposable

@@ -1,5 +1,8 @@
 using System;
+using TMPro;
 using UnityEngine;
+using XR.General;
+using XR.Keyboard;
 using XR.CADLoad;
 using XR.Visualize;
 using Xunit;
@@ -75,6 +78,55 @@ namespace Tests.XR
             Assert.False(boltRenderer.enabled);
             Assert.Same(bolt, manager.Show());
             Assert.True(boltRenderer.enabled);
+        }
+    
+        [Fact]
+        public void V8_KeyboardAndPanels()
+        {
+            KeyboardViewModel keyboard = SceneWiring.Create<KeyboardViewModel>("Keyboard");
+            InputPanelViewModel panel = SceneWiring.Get<InputPanelViewModel>(keyboard, "textField");
+            var field = new GameObject("Field", typeof(RectTransform)).AddComponent<TMP_InputField>();
+            PlayerLoop.RunFrame();
+
+            KeyboardViewModel invoked = null;
+            Action<KeyboardViewModel> onInvoked = k => invoked = k;
+            KeyboardViewModel.KeyboardInvoked += onInvoked;
+            try
+            {
+                // The keyboard opens on a field with the field's text.
+                field.text = "Line 1";
+                keyboard.ShowKeyboard(field);
+                Assert.True(keyboard.IsShowing);
+                Assert.Same(keyboard, invoked);
+                Assert.Same(field, keyboard.InputField);
+                Assert.Equal("Line 1", panel.Text);
+
+                // A password is never copied into the keyboard.
+                field.contentType = TMP_InputField.ContentType.Password;
+                field.text = "secret";
+                keyboard.ShowKeyboard(field);
+                Assert.True(panel.IsPasswordMode);
+                Assert.Equal(string.Empty, panel.Text);
+
+                bool closed = false;
+                keyboard.KeyboardClosed += k => closed = true;
+                keyboard.Close();
+                Assert.False(keyboard.IsShowing);
+                Assert.True(closed);
+                Assert.False(keyboard.gameObject.activeSelf);
+            }
+            finally
+            {
+                KeyboardViewModel.KeyboardInvoked -= onInvoked;
+            }
+
+            // The error panel shows its title and message and runs its close action once closed.
+            ErrorPanelViewModel error = SceneWiring.Create<ErrorPanelViewModel>("Error");
+            error.gameObject.SetActive(false);
+            error.ShowError("Sign In", "Failed to sign in.");
+            Assert.True(error.gameObject.activeInHierarchy);
+            Assert.Equal("Sign In", SceneWiring.Get<TMP_Text>(error, "_titleText").text);
+            Assert.Equal("Failed to sign in.", SceneWiring.Get<TMP_Text>(error, "_errorText").text);
         }
     }
 }

@@ -17,9 +17,7 @@ namespace UnityEngine.AI
 
     public struct NavMeshBuildSettings
     {
-        public int agentTypeID { get; set; }
         public float agentRadius { get; set; }
-        public float agentHeight { get; set; }
         public float agentSlope { get; set; }
         public float agentClimb { get; set; }
         public float minRegionArea { get; set; }
@@ -27,10 +25,7 @@ namespace UnityEngine.AI
         public int tileSize { get; set; }
     }
 
-    public sealed class NavMeshData : Object
-    {
-        public Bounds sourceBounds { get; internal set; }
-    }
+    public sealed class NavMeshData : Object { }
 
     public struct NavMeshDataInstance
     {
@@ -59,7 +54,7 @@ namespace UnityEngine.AI
         /// <summary>The default agent (type 0) with the engine's default values.</summary>
         public static NavMeshBuildSettings GetSettingsByID(int agentTypeID) => new NavMeshBuildSettings
         {
-            agentTypeID = agentTypeID, agentRadius = 0.5f, agentHeight = 2f, agentSlope = 45f, agentClimb = 0.75f, minRegionArea = 2f, tileSize = 256
+            agentRadius = 0.5f, agentSlope = 45f, agentClimb = 0.75f, minRegionArea = 2f, tileSize = 256
         };
 
         /// <summary>No navmesh is baked by the stand-in, so there are no triangles.</summary>
@@ -70,7 +65,6 @@ namespace UnityEngine.AI
     {
         public static AsyncOperation UpdateNavMeshDataAsync(NavMeshData data, NavMeshBuildSettings buildSettings, List<NavMeshBuildSource> sources, Bounds localBounds)
         {
-            if (data != null) data.sourceBounds = localBounds;
             var op = new AsyncOperation();
             op.Complete();
             return op;

@@ -9,25 +9,17 @@ namespace UnityEngine
     {
         public string name { get; set; }
         public AnimatorControllerParameterType type { get; set; }
-        public float defaultFloat { get; set; }
-        public int defaultInt { get; set; }
-        public bool defaultBool { get; set; }
     }
-
-    public class RuntimeAnimatorController : Object { }
 
     public class Animator : Behaviour
     {
         readonly Dictionary<string, AnimatorControllerParameter> _parameters = new Dictionary<string, AnimatorControllerParameter>();
         readonly Dictionary<string, object> _values = new Dictionary<string, object>();
 
-        [field: SerializeField] public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         [field: SerializeField] public bool keepAnimatorStateOnDisable { get; set; }
-        [field: SerializeField] public float speed { get; set; } = 1f;
 
         /// <summary>The parameters known to the animator: those set on it so far (no controller asset is loaded).</summary>
         public AnimatorControllerParameter[] parameters => new List<AnimatorControllerParameter>(_parameters.Values).ToArray();
-        public int parameterCount => _parameters.Count;
 
         void Set(string name, AnimatorControllerParameterType type, object value)
         {
@@ -35,16 +27,9 @@ namespace UnityEngine
             _values[name] = value;
         }
 
-        T Get<T>(string name) => _values.TryGetValue(name, out object v) && v is T t ? t : default;
-
         public void SetTrigger(string name) => Set(name, AnimatorControllerParameterType.Trigger, true);
         public void ResetTrigger(string name) => Set(name, AnimatorControllerParameterType.Trigger, false);
-        public void SetBool(string name, bool value) => Set(name, AnimatorControllerParameterType.Bool, value);
-        public bool GetBool(string name) => Get<bool>(name);
         public void SetInteger(string name, int value) => Set(name, AnimatorControllerParameterType.Int, value);
-        public int GetInteger(string name) => Get<int>(name);
-        public void SetFloat(string name, float value) => Set(name, AnimatorControllerParameterType.Float, value);
-        public float GetFloat(string name) => Get<float>(name);
     }
 }
 
@@ -63,8 +48,6 @@ namespace UnityEngine.Animations
         bool _restCaptured;
 
         public bool constraintActive { get; set; }
-        public bool locked { get; set; }
-        public float weight { get; set; } = 1f;
         public Vector3 translationAtRest { get; set; }
         public Vector3 rotationAtRest { get; set; }
         public int sourceCount => _sources.Count;
@@ -82,8 +65,6 @@ namespace UnityEngine.Animations
             return _sources.Count - 1;
         }
 
-        public void RemoveSource(int index) => _sources.RemoveAt(index);
-        public ConstraintSource GetSource(int index) => _sources[index];
         public void SetSource(int index, ConstraintSource source) => _sources[index] = source;
     }
 }

@@ -54,8 +54,6 @@ namespace UnityEngine
         [field: SerializeField] public float pitch { get; set; } = 1f;
         [field: SerializeField] public bool loop { get; set; }
         [field: SerializeField] public bool mute { get; set; }
-        [field: SerializeField] public bool playOnAwake { get; set; } = true;
-        [field: SerializeField] public float spatialBlend { get; set; }
 
         float Elapsed => (_pausedAt >= 0 ? _pausedAt : Time.unscaledTime - _startTime) * Mathf.Abs(pitch);
 
@@ -85,14 +83,6 @@ namespace UnityEngine
         public void Play() { _playing = clip != null; _pausedAt = -1f; _startTime = Time.unscaledTime; }
         public void Stop() { _playing = false; _pausedAt = -1f; }
         public void Pause() { if (isPlaying) _pausedAt = Elapsed; }
-        public void UnPause() { if (_playing && _pausedAt >= 0) { _startTime = Time.unscaledTime - _pausedAt; _pausedAt = -1f; } }
-        public void PlayOneShot(AudioClip clip, float volumeScale = 1f) { }
-    }
-
-    public sealed class AudioListener : Behaviour
-    {
-        public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
     }
 
     /// <summary>No recording device is present.</summary>

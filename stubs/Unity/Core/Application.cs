@@ -125,7 +125,7 @@ namespace UnityEngine
         public static string consoleLogPath => string.Empty;
 
         /// <summary>Set when Quit was called; a host stops running frames then.</summary>
-        public static bool quitRequested { get; private set; }
+        public static bool quitRequested { get; internal set; }
 
         public static void Quit() => Quit(0);
 

@@ -149,6 +149,7 @@ namespace UnityEngine
             }
             Time.Reset();
             SceneManager.Reset();
+            Application.quitRequested = false;
         }
 
         static MonoBehaviour[] Snapshot()

@@ -29,7 +29,7 @@ namespace Unity.Netcode
 
         public OnValueChangedDelegate OnValueChanged;
 
-        T _value;
+        [UnityEngine.SerializeField] T _value;
 
         public NetworkVariable(T value = default, NetworkVariableReadPermission readPerm = NetworkVariableReadPermission.Everyone,
             NetworkVariableWritePermission writePerm = NetworkVariableWritePermission.Server) : base(readPerm, writePerm)

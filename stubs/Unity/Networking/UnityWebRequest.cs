@@ -44,8 +44,6 @@ namespace UnityEngine.Networking
         public DownloadHandler downloadHandler { get; set; }
         public UploadHandler uploadHandler { get; set; }
         public int timeout { get; set; }
-        public bool disposeDownloadHandlerOnDispose { get; set; } = true;
-        public bool disposeUploadHandlerOnDispose { get; set; } = true;
 
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
@@ -53,9 +51,6 @@ namespace UnityEngine.Networking
         public bool isDone => result != Result.InProgress;
         public bool isNetworkError => result == Result.ConnectionError;
         public bool isHttpError => result == Result.ProtocolError;
-        public float downloadProgress => isDone ? 1f : 0f;
-        public float uploadProgress => isDone ? 1f : 0f;
-        public ulong downloadedBytes => (ulong)(downloadHandler?.data?.Length ?? 0);
 
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
 
@@ -67,10 +62,8 @@ namespace UnityEngine.Networking
         }
 
         public static string EscapeURL(string s) => s == null ? null : Uri.EscapeDataString(s).Replace("%20", "+");
-        public static string UnEscapeURL(string s) => s == null ? null : Uri.UnescapeDataString(s.Replace("+", " "));
 
         public void SetRequestHeader(string name, string value) => _requestHeaders[name] = value;
-        public string GetRequestHeader(string name) => _requestHeaders.TryGetValue(name, out string v) ? v : null;
         public string GetResponseHeader(string name) => _responseHeaders.TryGetValue(name, out string v) ? v : null;
         public Dictionary<string, string> GetResponseHeaders() => new Dictionary<string, string>(_responseHeaders);
 
@@ -164,8 +157,8 @@ namespace UnityEngine.Networking
         public void Dispose()
         {
             _cancel?.Cancel();
-            if (disposeDownloadHandlerOnDispose) downloadHandler?.Dispose();
-            if (disposeUploadHandlerOnDispose) uploadHandler?.Dispose();
+            downloadHandler?.Dispose();
+            uploadHandler?.Dispose();
         }
     }
 
@@ -199,8 +192,6 @@ namespace UnityEngine.Networking
         readonly string _path;
 
         public DownloadHandlerFile(string path) { _path = path; }
-        public bool removeFileOnAbort { get; set; }
-
         internal override string Receive(byte[] bytes)
         {
             string dir = Path.GetDirectoryName(_path);
@@ -316,12 +307,5 @@ namespace UnityEngine.Networking
     {
         public static UnityWebRequest GetAudioClip(string uri, AudioType audioType)
             => new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerAudioClip(uri, audioType), null);
-    }
-
-    public static class UnityWebRequestTexture
-    {
-        public static UnityWebRequest GetTexture(string uri) => GetTexture(uri, false);
-        public static UnityWebRequest GetTexture(string uri, bool nonReadable)
-            => new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerTexture(!nonReadable), null);
     }
 }

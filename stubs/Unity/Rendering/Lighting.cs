@@ -9,9 +9,7 @@ namespace UnityEngine
         [field: SerializeField] public Color color { get; set; } = Color.white;
         [field: SerializeField] public float intensity { get; set; } = 1f;
         [field: SerializeField] public float range { get; set; } = 10f;
-        [field: SerializeField] public float spotAngle { get; set; } = 30f;
         [field: SerializeField] public LightShadows shadows { get; set; } = LightShadows.None;
-        [field: SerializeField] public float shadowStrength { get; set; } = 1f;
         [field: SerializeField] public LightShadowResolution shadowResolution { get; set; } = LightShadowResolution.FromQualitySettings;
         [field: SerializeField] public int cullingMask { get; set; } = -1;
 
@@ -25,7 +23,6 @@ namespace UnityEngine
     {
         public bool isBaked;
         public LightmapBakeType lightmapBakeType;
-        public int occlusionMaskChannel;
     }
 
     public sealed class ReflectionProbe : Behaviour
@@ -46,20 +43,12 @@ namespace UnityEngine
         public static AmbientMode ambientMode { get; set; } = AmbientMode.Skybox;
         public static Color ambientLight { get; set; } = new Color(0.2f, 0.2f, 0.2f, 1f);
         public static Color ambientSkyColor { get => ambientLight; set => ambientLight = value; }
-        public static Color ambientEquatorColor { get; set; } = new Color(0.11f, 0.13f, 0.13f, 1f);
-        public static Color ambientGroundColor { get; set; } = new Color(0.05f, 0.04f, 0.03f, 1f);
-        public static float ambientIntensity { get; set; } = 1f;
-        public static bool fog { get; set; }
     }
 
     public static class QualitySettings
     {
         public static int vSyncCount { get; set; } = 1;
         public static RenderPipelineAsset renderPipeline { get; set; }
-        public static int antiAliasing { get; set; }
-        public static int GetQualityLevel() => s_level;
-        public static void SetQualityLevel(int index, bool applyExpensiveChanges = true) => s_level = index;
-        static int s_level;
     }
 
     public static class Graphics
@@ -68,8 +57,6 @@ namespace UnityEngine
         {
             if (src is Texture2D s && dst is Texture2D d && s.width == d.width && s.height == d.height) d.SetPixels32(s.GetPixels32());
         }
-
-        public static void Blit(Texture source, RenderTexture dest) => dest?.Create();
     }
 
     public static class GL
@@ -106,7 +93,6 @@ namespace UnityEngine
 
         public MainModule main => new MainModule(this);
         public bool isPlaying { get; private set; }
-        public int particleCount => 0;
         public void Play() => isPlaying = true;
         public void Stop() => isPlaying = false;
         public void Clear() { }

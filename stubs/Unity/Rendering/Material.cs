@@ -138,14 +138,7 @@ namespace UnityEngine
     {
         internal readonly Dictionary<string, object> values = new Dictionary<string, object>();
 
-        public bool isEmpty => values.Count == 0;
-        public void Clear() => values.Clear();
         public void SetInt(string name, int value) => values[name] = (float)value;
-        public void SetFloat(string name, float value) => values[name] = value;
-        public void SetColor(string name, Color value) => values[name] = value;
-        public void SetVector(string name, Vector4 value) => values[name] = value;
-        public float GetFloat(string name) => values.TryGetValue(name, out object v) && v is float f ? f : 0f;
-        public int GetInt(string name) => (int)GetFloat(name);
     }
 }
 

@@ -13,7 +13,6 @@ namespace UnityEngine
         public virtual int height { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public int anisoLevel { get; set; } = 1;
         public virtual TextureDimension dimension { get; set; } = TextureDimension.Tex2D;
         public virtual GraphicsFormat graphicsFormat { get; set; } = GraphicsFormat.R8G8B8A8_UNorm;
     }
@@ -58,10 +57,6 @@ namespace UnityEngine
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
 
-        public Color GetPixel(int x, int y) => _pixels[Index(x, y)];
-        public void SetPixel(int x, int y, Color color) => _pixels[Index(x, y)] = color;
-
-        int Index(int x, int y) => Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1);
 
         public Color[] GetPixels()
         {
@@ -167,8 +162,6 @@ namespace UnityEngine
 
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
-        public int antiAliasing { get; set; } = 1;
-        public bool IsCreated() => _pixels != null;
 
         public bool Create()
         {
@@ -177,16 +170,12 @@ namespace UnityEngine
         }
 
         public void Release() => _pixels = null;
-        public void DiscardContents() { }
 
         internal Color32 GetPixel(int x, int y)
         {
             if (_pixels == null || x < 0 || y < 0 || x >= width || y >= height) return new Color32(0, 0, 0, 255);
             return _pixels[y * width + x];
         }
-
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0) => new RenderTexture(width, height, depthBuffer);
-        public static void ReleaseTemporary(RenderTexture temp) => temp?.Release();
 
         /// <summary>Nothing is rendered, so the equirectangular result is the blank target.</summary>
         public void ConvertToEquirect(RenderTexture equirect, Camera.MonoOrStereoscopicEye eye = Camera.MonoOrStereoscopicEye.Mono) => equirect?.Create();

@@ -26,7 +26,6 @@ namespace UnityEngine.Windows.Speech
 
         public SpeechSystemStatus Status { get; private set; } = SpeechSystemStatus.Stopped;
         public float InitialSilenceTimeoutSeconds { get; set; } = 5f;
-        public float AutoSilenceTimeoutSeconds { get; set; } = 20f;
 
         /// <summary>No microphone is present: the session ends at once with that cause.</summary>
         public void Start()

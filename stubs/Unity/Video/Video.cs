@@ -56,7 +56,6 @@ namespace UnityEngine.Video
         public void StepForward() { Pause(); _frame++; }
 
         public void SetDirectAudioMute(ushort trackIndex, bool mute) => _mutes[trackIndex] = mute;
-        public bool GetDirectAudioMute(ushort trackIndex) => _mutes.TryGetValue(trackIndex, out bool m) && m;
 
         readonly System.Collections.Generic.Dictionary<ushort, bool> _mutes = new System.Collections.Generic.Dictionary<ushort, bool>();
     }

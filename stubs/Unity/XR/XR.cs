@@ -4,8 +4,6 @@ namespace UnityEngine.XR
     public static class XRSettings
     {
         public static bool enabled => false;
-        public static bool isDeviceActive => false;
-        public static string loadedDeviceName => "";
         public static float eyeTextureResolutionScale { get; set; } = 1f;
     }
 }

@@ -1,0 +1,110 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using XR.External;
+using XR.General;
+using Xunit;
+using Tests.Root;
+
+namespace Tests.Other
+{
+    /// <summary>The web-service stand-in (XRTestServer) with the scene-building steps the other part's tests share.</summary>
+    public class OtherServerScene : Tests.XR.XRTestServer
+    {
+        internal static readonly Guid PlateModel = new Guid("3f1c2a4e-8b0d-4c1e-9a57-1d2e3f405161");
+
+        /// <summary>Adds T to a new inactive object, sets its serialized fields, then wakes it as a scene load does.</summary>
+        internal static T Create<T>(string name, params object[] fields) where T : Component
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            T component = go.AddComponent<T>();
+            for (int i = 0; i < fields.Length; i += 2)
+            {
+                RootScene.SetSerialized(component, (string)fields[i], fields[i + 1]);
+            }
+            go.SetActive(true);
+            return component;
+        }
+
+        internal static ProgressPanelViewModel Progress() =>
+            Create<ProgressPanelViewModel>("Progress", "_progressBar", new GameObject("Bar").AddComponent<Image>());
+
+        internal static ErrorPanelViewModel Error(out TMP_Text message)
+        {
+            message = new GameObject("Message").AddComponent<TextMeshProUGUI>();
+            ErrorPanelViewModel error = Create<ErrorPanelViewModel>("Error", "_titleText", new GameObject("Title").AddComponent<TextMeshProUGUI>(), "_errorText", message);
+            error.gameObject.SetActive(false);
+            return error;
+        }
+
+        /// <summary>An experience package on the server holding one file; returns its id.</summary>
+        internal Guid AddExperience(string entry, string text)
+        {
+            Guid id = Guid.NewGuid();
+            string folder = Path.Combine(Data, "service", "experiences", id.ToString());
+            Directory.CreateDirectory(folder);
+            using (ZipArchive zip = ZipFile.Open(Path.Combine(folder, "package.tallafen"), ZipArchiveMode.Create))
+            using (var writer = new StreamWriter(zip.CreateEntry(entry).Open()))
+            {
+                writer.Write(text);
+            }
+            return id;
+        }
+
+        /// <summary>The licensing check and the file cache the experience loaders read through.</summary>
+        internal FileCacheManager ConnectedCache()
+        {
+            Licensing.StartTVPValidateRequest();
+            RunUntil(() => !Licensing.IsChecking);
+            Assert.True(Licensing.IsValid, Licensing.Error);
+            var cache = new FileCacheManager(Path.Combine(Data, "common"));
+            cache.ChangeServerCache(WebClientManager.Instance.ServerID, WebClientManager.Instance.HostName);
+            Managers.Add<FileCacheManager>(cache);
+            return cache;
+        }
+
+
+        /// <summary>A prefab: an object outside the scene whose components do not wake; Instantiate copies it.</summary>
+        internal static GameObject Prefab(string name, Transform parent = null)
+        {
+            GameObject prefab = Resources.Load<GameObject>("Tests/" + name + "-" + Guid.NewGuid().ToString("N"));
+            if (parent != null)
+            {
+                prefab.transform.SetParent(parent, false);
+            }
+            return prefab;
+        }
+
+        internal static T Add<T>(string name, Transform parent = null) where T : Component
+        {
+            var go = new GameObject(name);
+            if (parent != null)
+            {
+                go.transform.SetParent(parent, false);
+            }
+            return go.AddComponent<T>();
+        }
+
+        /// <summary>The core interface the panels link to: the interaction menu and the panels manager (as the CoreUI scene has them).</summary>
+        internal static void CoreInterface()
+        {
+            var canvas = new GameObject("MenuCanvas");
+            canvas.AddComponent<Canvas>();
+            canvas.AddComponent<CanvasGroup>();
+            canvas.AddComponent<CanvasScaler>();
+            var tooltip = Create<TooltipViewModel>("Tooltip", "toolTipRoot", new GameObject("TooltipRoot"), "toolTipText", Add<TextMeshProUGUI>("TooltipText"));
+            Create<InteractionMenuManager>("InteractionMenu",
+                "_interactionMenuCanvasGO", canvas,
+                "_gridContainer", Add<VerticalLayoutGroup>("Grid").transform,
+                "_navigationModeHintText", Add<TextMeshProUGUI>("Hint"),
+                "_modelTooltipVM", tooltip);
+            Create<Solrelia.Panels.PanelsManager>("Panels");
+            Create<Solrelia.Panels.PanelsManagerInterface>("PanelsInterface",
+                "_rowParent", new GameObject("Rows").transform, "_panelsParent", new GameObject("PanelsParent").transform).Initialise();
+        }
+    }
+}

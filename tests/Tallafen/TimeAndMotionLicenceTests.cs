@@ -1,0 +1,47 @@
+using TMPro;
+using Tests.XR;
+using UnityEngine;
+using UnityEngine.UI;
+using XR.General;
+using Xunit;
+
+namespace Tests.TallafenJobs
+{
+    /// <summary>
+    /// P7 (and the same gate of P10 and P12): component manipulation analysis, path recording and
+    /// straight-line animation start only through the time-and-motion licence check, which the
+    /// licence service refuses.
+    /// </summary>
+    public class TimeAndMotionLicenceTests : XRTestServer
+    {
+        [Fact]
+        public void P7_TimeAndMotionLicenceRefused()
+        {
+            var errorObject = new GameObject("Error");
+            errorObject.SetActive(false);
+            ErrorPanelViewModel error = errorObject.AddComponent<ErrorPanelViewModel>();
+            TMP_Text title = new GameObject("Title").AddComponent<TextMeshProUGUI>();
+            TMP_Text message = new GameObject("Message").AddComponent<TextMeshProUGUI>();
+            global::Tests.Root.RootScene.SetSerialized(error, "_titleText", title);
+            global::Tests.Root.RootScene.SetSerialized(error, "_errorText", message);
+
+            var progressObject = new GameObject("Progress");
+            progressObject.SetActive(false);
+            ProgressPanelViewModel progress = progressObject.AddComponent<ProgressPanelViewModel>();
+            global::Tests.Root.RootScene.SetSerialized(progress, "_progressBar", new GameObject("Bar").AddComponent<Image>());
+            global::Tests.Root.RootScene.SetSerialized(progress, "_isClosingParents", false);
+
+            // What the analysis managers hand the check: their enter step runs only on a granted licence.
+            bool entered = false;
+            TimeAndMotionLicenseManager licence = TimeAndMotionLicenseManager.Instance;
+            licence.CheckLicenseBeforeAction(() => entered = true, progress, error);
+
+            RunUntil(() => errorObject.activeSelf);
+            Assert.False(entered);
+            Assert.Equal("Time and Motion License", title.text);
+            Assert.False(string.IsNullOrEmpty(message.text));
+            Assert.False(licence.HasCheckedOutTimeAndMotionLicense);
+            Assert.False(progressObject.activeSelf);
+        }
+    }
+}
