@@ -96,14 +96,31 @@ namespace Tests.Other
             canvas.AddComponent<Canvas>();
             canvas.AddComponent<CanvasGroup>();
             canvas.AddComponent<CanvasScaler>();
-            var tooltip = Create<TooltipViewModel>("Tooltip", "toolTipRoot", new GameObject("TooltipRoot"), "toolTipText", Add<TextMeshProUGUI>("TooltipText"));
+            if (Camera.main == null)
+            {
+                new GameObject("FPSCamera") { tag = "MainCamera" }.AddComponent<Camera>();
+            }
+            var tooltipObject = new GameObject("Tooltip");
+            tooltipObject.SetActive(false);
+            tooltipObject.transform.SetParent(new GameObject("TooltipCanvas").AddComponent<RectTransform>(), false);
+            TooltipViewModel tooltip = tooltipObject.AddComponent<TooltipViewModel>();
+            RootScene.SetSerialized(tooltip, "toolTipRoot", new GameObject("TooltipRoot"));
+            RootScene.SetSerialized(tooltip, "toolTipText", Add<TextMeshProUGUI>("TooltipText"));
+            tooltipObject.SetActive(true);
             Create<InteractionMenuManager>("InteractionMenu",
                 "_interactionMenuCanvasGO", canvas,
                 "_gridContainer", Add<VerticalLayoutGroup>("Grid").transform,
                 "_navigationModeHintText", Add<TextMeshProUGUI>("Hint"),
                 "_modelTooltipVM", tooltip);
+            GameObject rowPrefab = Prefab("PanelRow");
+            var row = rowPrefab.AddComponent<Solrelia.Panels.PanelInterfaceListRow>();
+            RootScene.SetSerialized(row, "_panelNameText", Prefab("Name", rowPrefab.transform).AddComponent<TextMeshProUGUI>());
+            RootScene.SetSerialized(row, "_panelIconImage", Prefab("Icon", rowPrefab.transform).AddComponent<Image>());
+            RootScene.SetSerialized(row, "_showHideStateButtonImage", Prefab("ShowHide", rowPrefab.transform).AddComponent<Image>());
+            RootScene.SetSerialized(row, "_autoPositionButtonContainer", Prefab("AutoPosition", rowPrefab.transform));
+            RootScene.SetSerialized(row, "_canvasGroup", rowPrefab.AddComponent<CanvasGroup>());
             Create<Solrelia.Panels.PanelsManager>("Panels");
-            Create<Solrelia.Panels.PanelsManagerInterface>("PanelsInterface",
+            Create<Solrelia.Panels.PanelsManagerInterface>("PanelsInterface", "_panelRowPrefab", row,
                 "_rowParent", new GameObject("Rows").transform, "_panelsParent", new GameObject("PanelsParent").transform).Initialise();
         }
     }

@@ -5,6 +5,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using XR.External;
+using XR.CADLoad;
 using XR.General;
 using Xunit;
 using Tests.Root;
@@ -86,11 +87,15 @@ namespace Tests.Other
                     "_pmiExperienceManagerPrefab", ExperiencePrefab(), "_pmiInterfacePanel", InterfacePanel());
                 manager.Initialise();
                 Assert.Same(manager, PMIManager.Instance);
-                Assert.False(manager.InterfacePanel.IsAvailable);
+                Assert.False(manager.InterfacePanel.IsShowing);
 
                 Guid id = AddExperience("pmi.xml", PMI);
-                var model = new GameObject("Pump").transform;
-                var file = new CADFile { Id = PlateModel, Name = "Pump", ModifiedDate = DateTime.UtcNow };
+                // The viewed model, whose unit scale the PMI takes (as the model viewer calls it).
+                var container = new GameObject("Models");
+                new GameObject("Pump").transform.SetParent(container.transform, false);
+                var file = new CADFile { Id = PlateModel, Name = "Pump", ModifiedDate = DateTime.UtcNow, UnitScale = 0.5f };
+                AssemblyManager.Instance.ManageAssembly(container, file);
+                Transform model = AssemblyManager.Instance.Root.transform;
                 manager.ManageNewPMIExperience(-1, model, file, new List<Experience> { new Experience(id, "Pump PMI", "PMI", DateTime.UtcNow, "package.tallafen") });
 
                 // The panel is offered, with a row for the model; the definition is built under the model, its dimensions hidden.
@@ -101,6 +106,7 @@ namespace Tests.Other
                 PMIDefinition definition = view.CurrentPMIDefinition;
                 Assert.Equal("Pump PMI", definition.ElementName);
                 Assert.Equal(2f, definition.RootScale);
+                Assert.Equal(1f, definition.ElementObject.transform.localScale.x);
                 Assert.Same(model, definition.ElementObject.transform.parent);
                 Assert.Equal("Pump", manager.InterfacePanel.GetComponentInChildren<PMIPreviewRow>().GetComponentInChildren<TextMeshProUGUI>().text);
 
@@ -127,6 +133,7 @@ namespace Tests.Other
             }
             finally
             {
+                AssemblyManager.Instance.Clear();
                 Managers.Remove<FileCacheManager>(cache);
             }
         }

@@ -48,7 +48,11 @@ namespace Tests.Root
         public void U2_SessionActions()
         {
             ClientServerManager.CreateInstance(new SessionClient(Create<MultiUserClient.ClientManager>("ClientManager")));
-            NetworkedBehaviourManager session = Create<NetworkedBehaviourManager>("Session");
+            // The session's object is placed in the scene; the server spawns it when it starts.
+            var sessionObject = new GameObject("Session");
+            sessionObject.AddComponent<NetworkObject>();
+            NetworkedBehaviourManager session = sessionObject.AddComponent<NetworkedBehaviourManager>();
+            new GameObject("Network").AddComponent<NetworkManager>().StartServer();
             PlayerLoop.RunFrame();
 
             // The session's object carries one controller per action type.

@@ -121,7 +121,8 @@ namespace Tests.SolreliaJobs
             Assert.Equal(Color.white, colours[Array.IndexOf(points, new Vector3(1f, 3f, 2f))]);
             Assert.Equal(new Color(0f, 1f, 0f), colours[Array.IndexOf(points, new Vector3(4f, 6f, 5f))]);
             Assert.Equal(new Color(1f, 0f, 0f), colours[Array.IndexOf(points, new Vector3(2f, 2f, 2f))]);
-            Assert.True(diameter >= 0f);
+            // The model-loaded diameter spans the cloud's bounds, (1, 2, 2) to (4, 6, 5).
+            Assert.Equal(Mathf.Sqrt(34f), diameter, 3);
             Assert.Same(anchor.transform, PointCloudManager.Instance.CloudAnchor);
         }
 

@@ -2,6 +2,7 @@ using System.Collections;
 using UnityEngine;
 using XR.External;
 using TMPro;
+using UnityEngine.UI;
 using XR.General;
 using XR.StartUp;
 using XR.VersionCompatibility;
@@ -85,6 +86,8 @@ namespace Tests.XR
         public void S5_SignInAndOut()
         {
             bool? signedIn = null;
+            // The start-up scene holds the directory sign-in manager beside the sign-in panel.
+            new GameObject("AAD").AddComponent<ActiveDirectory.AADManager>();
             SignInViewModel signIn = SceneWiring.Create<SignInViewModel>("SignIn");
             signIn.SignInStatusChanged += isSignedIn => signedIn = isSignedIn;
             PlayerLoop.RunFrame();
@@ -110,6 +113,34 @@ namespace Tests.XR
             RunUntil(() => !WebClientManager.Instance.IsSignedIn);
             PlayerLoop.RunFrames(5);
             Assert.False(WebClientManager.Instance.IsSignedIn);
+        }
+    
+        [Fact]
+        public void S4_ChooseServer()
+        {
+            WebServiceViewModel webService = SceneWiring.Create<WebServiceViewModel>("WebService");
+            PlayerLoop.RunFrame();
+            bool? connected = null;
+            webService.Show(ok => connected = ok);
+            SceneWiring.Get<Toggle>(webService, "localToggle").isOn = false;
+            SceneWiring.Get<Toggle>(webService, "customToggle").isOn = true;
+            TMP_InputField url = SceneWiring.Get<TMP_InputField>(webService, "customUrl");
+
+            // A URL that is not absolute is refused before anything is connected.
+            url.text = "not a server";
+            webService.Apply();
+            Assert.Equal("Please enter a valid URL address.", SceneWiring.Get<TextMeshProUGUI>(webService, "errorText").text);
+            Assert.Null(connected);
+
+            // The server on this machine: connected, and the URL kept for next time.
+            url.text = ServiceUrl;
+            webService.Apply();
+            RunUntil(() => connected.HasValue);
+            Assert.True(connected.Value);
+            Assert.True(WebClientManager.Instance.IsEnabled);
+            Assert.Equal(new System.Uri(ServiceUrl), new System.Uri(WebClientManager.Instance.WebURL));
+            Assert.Contains(ServiceUrl, PlayerPrefs.GetString("CustomURLs"));
+            Assert.Equal(ServiceUrl, ApplicationManager.Instance.CustomUrl);
         }
     }
 }

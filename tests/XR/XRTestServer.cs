@@ -18,6 +18,9 @@ namespace Tests.XR
         public string Data { get; } = Path.Combine(Path.GetTempPath(), "xr-tests-" + Guid.NewGuid().ToString("N"));
         public string PersistentData => Path.Combine(Data, "persistent");
 
+        /// <summary>The stand-in's address on this machine, e.g. http://127.0.0.1:5080/</summary>
+        public string ServiceUrl => _service.Url;
+
         /// <summary>The scene's licensing manager; the application always has one before its web client.</summary>
         public LicensingManager Licensing { get; }
 
@@ -55,14 +58,19 @@ namespace Tests.XR
             }
         }
 
-        private static string RepoRoot()
+        private static string RepoRoot([System.Runtime.CompilerServices.CallerFilePath] string sourceFile = "")
         {
-            string folder = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(folder, "stubs", "WebService", "data")))
+            foreach (string start in new[] { AppContext.BaseDirectory, Path.GetDirectoryName(sourceFile) })
             {
-                folder = Path.GetDirectoryName(folder);
+                for (string folder = start; folder != null; folder = Path.GetDirectoryName(folder))
+                {
+                    if (Directory.Exists(Path.Combine(folder, "stubs", "WebService", "data")))
+                    {
+                        return folder;
+                    }
+                }
             }
-            return folder;
+            throw new DirectoryNotFoundException("stubs/WebService/data");
         }
 
         private static void CopyFolder(string from, string to)

@@ -112,7 +112,7 @@ namespace XRServer
             _behaviour?.LoadModel(tallafenType, additionalExperienceIds, modelID, tallafenId, useLayoutHeightOffset);
         }
 
-        private void Start()
+        public override void OnNetworkSpawn()
         {
             _sessionModels.Add(this);
             _behaviour = ClientServerManager.Instance.CreateBehaviour<ICADModel>(this);

@@ -76,7 +76,7 @@ namespace XRServer
         private INetworkedActionManager _actionManager;
 
         /// <summary>
-        /// The client's action manager, created through the application's client server on start.
+        /// The client's action manager, created through the application's client server when spawned.
         /// </summary>
         public INetworkedActionManager ActionManager => _actionManager;
 
@@ -155,7 +155,7 @@ namespace XRServer
             _actionManager?.PerformStringIntStringAction(actionType, modelRef, actionId, sValue1, iValue1, sValue2);
         }
 
-        private void Start()
+        public override void OnNetworkSpawn()
         {
             _actionManager = ClientServerManager.Instance.CreateBehaviour<INetworkedActionManager>(this);
         }

@@ -39,7 +39,7 @@ namespace XRServer
             _behaviour?.SetTransform(position, rotation, length);
         }
 
-        private void Start()
+        public override void OnNetworkSpawn()
         {
             _behaviour = ClientServerManager.Instance.CreateBehaviour<IPointerBehaviour>(this);
         }

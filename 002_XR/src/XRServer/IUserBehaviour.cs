@@ -201,9 +201,9 @@ namespace XRServer
         }
 
         /// <summary>
-        /// Joins the session: the first user becomes its host.
+        /// Joins the session when spawned: the first user becomes its host.
         /// </summary>
-        private void Start()
+        public override void OnNetworkSpawn()
         {
             _clientId = OwnerClientId;
             _sessionUsers.Add(this);

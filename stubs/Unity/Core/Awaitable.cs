@@ -27,9 +27,6 @@ namespace UnityEngine
 
     public static class ScreenCapture
     {
-        /// <summary>There is no display: the capture is a blank texture of the screen's size.</summary>
-        public static Texture2D CaptureScreenshotAsTexture() => CaptureScreenshotAsTexture(1);
-
         public static Texture2D CaptureScreenshotAsTexture(int superSize)
         {
             int s = Math.Max(1, superSize);

@@ -82,8 +82,6 @@ namespace UnityEngine
         Action<AsyncOperation> m_Completed;
 
         public bool isDone => m_IsDone;
-        public float progress => m_IsDone ? 1f : m_Progress;
-        public int priority { get; set; }
 
         public bool allowSceneActivation
         {
@@ -92,16 +90,6 @@ namespace UnityEngine
         }
 
         internal Action AllowSceneActivationChanged;
-
-        public event Action<AsyncOperation> completed
-        {
-            add
-            {
-                if (m_IsDone) value(this);
-                else m_Completed += value;
-            }
-            remove { m_Completed -= value; }
-        }
 
         internal void SetProgress(float value) { m_Progress = value; }
 
@@ -114,11 +102,5 @@ namespace UnityEngine
             m_Completed = null;
             c?.Invoke(this);
         }
-    }
-
-    public class ResourceRequest : AsyncOperation
-    {
-        internal Object m_Asset;
-        public Object asset => m_Asset;
     }
 }

@@ -7,8 +7,6 @@ namespace UnityEngine
 {
     public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
 
-    public enum LogOption { None = 0, NoStacktrace = 1 }
-
     public interface ILogHandler
     {
         void LogFormat(LogType logType, Object context, string format, params object[] args);
@@ -17,16 +15,7 @@ namespace UnityEngine
 
     public interface ILogger : ILogHandler
     {
-        ILogHandler logHandler { get; set; }
-        bool logEnabled { get; set; }
-        LogType filterLogType { get; set; }
-        bool IsLogTypeAllowed(LogType logType);
         void Log(LogType logType, object message);
-        void Log(LogType logType, object message, Object context);
-        void Log(object message);
-        void LogWarning(string tag, object message);
-        void LogError(string tag, object message);
-        void LogFormat(LogType logType, string format, params object[] args);
     }
 
     public class Logger : ILogger
@@ -46,13 +35,8 @@ namespace UnityEngine
 
         public void Log(LogType logType, object message) { if (IsLogTypeAllowed(logType)) logHandler.LogFormat(logType, null, "{0}", ToText(message)); }
         public void Log(LogType logType, object message, Object context) { if (IsLogTypeAllowed(logType)) logHandler.LogFormat(logType, context, "{0}", ToText(message)); }
-        public void Log(object message) => Log(LogType.Log, message);
-        public void Log(string tag, object message) => Log(LogType.Log, tag + ": " + ToText(message));
-        public void LogWarning(string tag, object message) => Log(LogType.Warning, tag + ": " + ToText(message));
-        public void LogError(string tag, object message) => Log(LogType.Error, tag + ": " + ToText(message));
         public void LogFormat(LogType logType, string format, params object[] args) { if (IsLogTypeAllowed(logType)) logHandler.LogFormat(logType, null, format, args); }
         public void LogFormat(LogType logType, Object context, string format, params object[] args) { if (IsLogTypeAllowed(logType)) logHandler.LogFormat(logType, context, format, args); }
-        public void LogException(Exception exception) => LogException(exception, null);
         public void LogException(Exception exception, Object context) { if (logEnabled) logHandler.LogException(exception, context); }
 
         internal static string ToText(object message) => message == null ? "Null" : message.ToString();
@@ -85,40 +69,15 @@ namespace UnityEngine
         static readonly Logger s_Logger = new Logger(new ConsoleLogHandler());
 
         public static ILogger unityLogger => s_Logger;
-        public static ILogger logger => s_Logger;
-        public static bool isDebugBuild => false;
-        public static bool developerConsoleVisible { get; set; }
 
         public static void Log(object message) => s_Logger.Log(LogType.Log, message);
         public static void Log(object message, Object context) => s_Logger.Log(LogType.Log, message, context);
         public static void LogFormat(string format, params object[] args) => s_Logger.LogFormat(LogType.Log, format, args);
-        public static void LogFormat(Object context, string format, params object[] args) => s_Logger.LogFormat(LogType.Log, context, format, args);
         public static void LogWarning(object message) => s_Logger.Log(LogType.Warning, message);
-        public static void LogWarning(object message, Object context) => s_Logger.Log(LogType.Warning, message, context);
         public static void LogWarningFormat(string format, params object[] args) => s_Logger.LogFormat(LogType.Warning, format, args);
-        public static void LogWarningFormat(Object context, string format, params object[] args) => s_Logger.LogFormat(LogType.Warning, context, format, args);
         public static void LogError(object message) => s_Logger.Log(LogType.Error, message);
-        public static void LogError(object message, Object context) => s_Logger.Log(LogType.Error, message, context);
         public static void LogErrorFormat(string format, params object[] args) => s_Logger.LogFormat(LogType.Error, format, args);
-        public static void LogErrorFormat(Object context, string format, params object[] args) => s_Logger.LogFormat(LogType.Error, context, format, args);
         public static void LogException(Exception exception) => s_Logger.LogException(exception, null);
         public static void LogException(Exception exception, Object context) => s_Logger.LogException(exception, context);
-        public static void LogAssertion(object message) => s_Logger.Log(LogType.Assert, message);
-
-        [Conditional("UNITY_ASSERTIONS")]
-        public static void Assert(bool condition) { if (!condition) s_Logger.Log(LogType.Assert, "Assertion failed"); }
-        [Conditional("UNITY_ASSERTIONS")]
-        public static void Assert(bool condition, object message) { if (!condition) s_Logger.Log(LogType.Assert, message); }
-
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration, bool depthTest) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration, bool depthTest) { }
-        public static void Break() { }
-        public static void ClearDeveloperConsole() { }
     }
 }

@@ -48,9 +48,6 @@ namespace UnityEngine
 
         internal static SynchronizationContext MainThreadContext => s_Context;
 
-        /// <summary>True while RunFrame is running.</summary>
-        public static bool IsRunningFrame => s_InFrame;
-
         // ================= frames =================
 
         public static void RunFrame(float deltaTime = 1f / 60f)
@@ -319,13 +316,6 @@ namespace UnityEngine
             foreach (var p in due) Object.DestroyNow(p.Key);
         }
 
-        /// <summary>Destroys now what Object.Destroy queued for this frame (the engine does it at the end of the frame).</summary>
-        public static void FlushDestroyed()
-        {
-            if (s_InFrame) return;
-            RunDueDestroys(true);
-        }
-
         internal static void CallApplicationMessage(string message, params object[] args)
         {
             foreach (MonoBehaviour mb in Snapshot())
@@ -521,11 +511,6 @@ namespace UnityEngine
         internal static void CancelInvoke(MonoBehaviour owner, string method)
         {
             lock (s_Lock) s_Invokes.RemoveAll(e => ReferenceEquals(e.Owner, owner) && (method == null || e.Method == method));
-        }
-
-        internal static bool IsInvoking(MonoBehaviour owner, string method)
-        {
-            lock (s_Lock) return s_Invokes.Exists(e => ReferenceEquals(e.Owner, owner) && (method == null || e.Method == method));
         }
 
         static void RunInvokes()

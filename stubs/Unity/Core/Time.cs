@@ -10,28 +10,21 @@ namespace UnityEngine
 
         /// <summary>Seconds of game time since start (scaled).</summary>
         public static float time { get; internal set; }
-        public static double timeAsDouble => time;
         public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static double unscaledTimeAsDouble => unscaledTime;
         public static float unscaledDeltaTime { get; internal set; }
-        public static float smoothDeltaTime => deltaTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static float fixedTime { get; internal set; }
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static int frameCount { get; internal set; }
-        public static float timeSinceLevelLoad => time - levelLoadTime;
         internal static float levelLoadTime;
         public static bool inFixedTimeStep { get; internal set; }
-        public static float realtimeSinceStartup => (float)s_Real.Elapsed.TotalSeconds;
-        public static double realtimeSinceStartupAsDouble => s_Real.Elapsed.TotalSeconds;
         public static float timeScale
         {
             get { return s_TimeScale; }
             set { s_TimeScale = value < 0f ? 0f : value; }
         }
-        public static int captureFramerate { get; set; }
 
         internal static void Reset()
         {

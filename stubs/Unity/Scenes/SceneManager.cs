@@ -8,17 +8,6 @@ namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single = 0, Additive = 1 }
 
-    public enum LocalPhysicsMode { None = 0, Physics2D = 1, Physics3D = 2 }
-
-    public struct LoadSceneParameters
-    {
-        public LoadSceneMode loadSceneMode;
-        public LocalPhysicsMode localPhysicsMode;
-        public LoadSceneParameters(LoadSceneMode mode) { loadSceneMode = mode; localPhysicsMode = LocalPhysicsMode.None; }
-    }
-
-    public enum UnloadSceneOptions { None = 0, UnloadAllEmbeddedSceneObjects = 1 }
-
     [Serializable]
     public struct Scene : IEquatable<Scene>
     {
@@ -28,14 +17,8 @@ namespace UnityEngine.SceneManagement
 
         internal SceneManager.SceneData Data => SceneManager.Lookup(m_Handle);
 
-        public int handle => m_Handle;
         public string name { get { return Data?.Name; } set { if (Data != null) Data.Name = value; } }
-        public string path => Data == null ? null : "Assets/Scenes/" + Data.Name + ".unity";
-        public int buildIndex => Data?.BuildIndex ?? -1;
         public bool isLoaded => Data?.IsLoaded ?? false;
-        public bool isDirty => false;
-        public bool isSubScene { get; set; }
-        public int rootCount => GetRootGameObjects().Length;
 
         public bool IsValid() => Data != null;
 
@@ -123,13 +106,6 @@ namespace UnityEngine.SceneManagement
         internal static Scene ActiveSceneInternal => s_Active;
         internal static Scene DontDestroyOnLoadScene => s_DontDestroy;
 
-        public static int sceneCount
-        {
-            get { int n = 0; foreach (SceneData d in s_Scenes) if (d.IsLoaded && d.Handle != s_DontDestroy.m_Handle) n++; return n; }
-        }
-
-        public static int sceneCountInBuildSettings => Math.Max(1, s_BuildScenes.Count);
-
         public static Scene GetActiveScene() => s_Active;
 
         public static bool SetActiveScene(Scene scene)
@@ -141,17 +117,6 @@ namespace UnityEngine.SceneManagement
             return true;
         }
 
-        public static Scene GetSceneAt(int index)
-        {
-            int i = 0;
-            foreach (SceneData d in s_Scenes)
-            {
-                if (!d.IsLoaded || d.Handle == s_DontDestroy.m_Handle) continue;
-                if (i++ == index) return new Scene(d.Handle);
-            }
-            throw new ArgumentException("Index out of range");
-        }
-
         public static Scene GetSceneByName(string name)
         {
             foreach (SceneData d in s_Scenes)
@@ -159,34 +124,12 @@ namespace UnityEngine.SceneManagement
             return default(Scene);
         }
 
-        public static Scene GetSceneByBuildIndex(int buildIndex)
-        {
-            foreach (SceneData d in s_Scenes)
-                if (d.IsLoaded && d.BuildIndex == buildIndex && buildIndex >= 0) return new Scene(d.Handle);
-            return default(Scene);
-        }
-
-        public static Scene CreateScene(string sceneName)
-        {
-            Scene s = Create(sceneName, -1, true);
-            return s;
-        }
-
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
         public static void LoadScene(string sceneName, LoadSceneMode mode) => Queue(sceneName, -1, mode);
-        public static Scene LoadScene(string sceneName, LoadSceneParameters parameters) { Queue(sceneName, -1, parameters.loadSceneMode); return default(Scene); }
-        public static void LoadScene(int sceneBuildIndex) => LoadScene(sceneBuildIndex, LoadSceneMode.Single);
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) => Queue(BuildSceneName(sceneBuildIndex), sceneBuildIndex, mode);
 
-        public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => Queue(sceneName, -1, mode).Operation;
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneParameters parameters) => Queue(sceneName, -1, parameters.loadSceneMode).Operation;
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => LoadSceneAsync(sceneBuildIndex, LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode) => Queue(BuildSceneName(sceneBuildIndex), sceneBuildIndex, mode).Operation;
 
         public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
-        public static AsyncOperation UnloadSceneAsync(int sceneBuildIndex) => UnloadSceneAsync(GetSceneByBuildIndex(sceneBuildIndex));
-        public static AsyncOperation UnloadSceneAsync(Scene scene, UnloadSceneOptions options) => UnloadSceneAsync(scene);
 
         public static AsyncOperation UnloadSceneAsync(Scene scene)
         {
@@ -194,26 +137,6 @@ namespace UnityEngine.SceneManagement
             var p = new PendingLoad { Unload = true, Scene = scene, Operation = new AsyncOperation() };
             s_Pending.Add(p);
             return p.Operation;
-        }
-
-        public static bool UnloadScene(string sceneName)
-        {
-            Scene s = GetSceneByName(sceneName);
-            if (!s.IsValid()) return false;
-            Unload(s);
-            return true;
-        }
-
-        public static void MoveGameObjectToScene(GameObject go, Scene scene)
-        {
-            if (go == null || go.transform.parent != null || !scene.IsValid()) throw new ArgumentException("Only root GameObjects can be moved to a valid scene.");
-            go.m_Scene = scene;
-        }
-
-        public static void MergeScenes(Scene sourceScene, Scene destinationScene)
-        {
-            foreach (GameObject go in sourceScene.GetRootGameObjects()) go.m_Scene = destinationScene;
-            Unload(sourceScene);
         }
 
         static string BuildSceneName(int index) => index >= 0 && index < s_BuildScenes.Count ? s_BuildScenes[index] : "Scene" + index;
