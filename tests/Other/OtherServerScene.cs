@@ -123,5 +123,61 @@ namespace Tests.Other
             Create<Solrelia.Panels.PanelsManagerInterface>("PanelsInterface", "_panelRowPrefab", row,
                 "_rowParent", new GameObject("Rows").transform, "_panelsParent", new GameObject("PanelsParent").transform).Initialise();
         }
+
+        /// <summary>
+        /// The scene's wiring of a UI object: every serialized object field still empty gets a child object of
+        /// its type (a plain object, an engine or text component, or, down to the given depth, a project
+        /// component filled the same way), as the scene's prefab holds them.
+        /// </summary>
+        internal static T Fill<T>(T target, int depth = 2) where T : Component
+        {
+            for (Type t = target.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+            {
+                foreach (System.Reflection.FieldInfo f in t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                {
+                    bool serialized = f.IsPublic || f.IsDefined(typeof(SerializeField), false);
+                    if (!serialized || f.IsInitOnly || !(f.GetValue(target) is null || (f.GetValue(target) is UnityEngine.Object o && o == null)))
+                    {
+                        continue;
+                    }
+                    Type type = f.FieldType;
+                    if (type == typeof(GameObject))
+                    {
+                        f.SetValue(target, Add<RectTransform>(f.Name, target.transform).gameObject);
+                    }
+                    else if (typeof(Component).IsAssignableFrom(type) && !type.IsAbstract && !type.IsInterface)
+                    {
+                        bool engine = type.Namespace != null && (type.Namespace.StartsWith("UnityEngine") || type.Namespace.StartsWith("TMPro"));
+                        if (!engine && depth <= 0)
+                        {
+                            continue;
+                        }
+                        var child = new GameObject(f.Name);
+                        child.SetActive(false);
+                        child.transform.SetParent(target.transform, false);
+                        if (typeof(Solrelia.InteractionMenu.InteractionMenuToggle).IsAssignableFrom(type))
+                        {
+                            child.AddComponent<Toggle>();
+                        }
+                        Component component = type == typeof(Transform) ? child.transform : child.AddComponent(type);
+                        if (!engine)
+                        {
+                            Fill(component, depth - 1);
+                        }
+                        f.SetValue(target, component);
+                        child.SetActive(true);
+                    }
+                }
+            }
+            return target;
+        }
+
+        /// <summary>Checks the connection to the server, as the licensing manager does at start-up.</summary>
+        internal void Connect()
+        {
+            Licensing.StartTVPValidateRequest();
+            RunUntil(() => !Licensing.IsChecking);
+            Assert.True(Licensing.IsValid, Licensing.Error);
+        }
     }
 }

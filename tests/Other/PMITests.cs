@@ -52,7 +52,7 @@ namespace Tests.Other
             RootScene.SetSerialized(panel, "_minimiseButton", new GameObject("Minimise"));
             RootScene.SetSerialized(panel, "_pmiOverviewPanel", new GameObject("Overview"));
             RootScene.SetSerialized(panel, "_pmiPreviewRowPrefab", row);
-            RootScene.SetSerialized(panel, "_pmiPreviewRowParent", new GameObject("Rows").transform);
+            RootScene.SetSerialized(panel, "_pmiPreviewRowParent", Add<RectTransform>("Rows", panelObject.transform));
             RootScene.SetSerialized(panel, "_controlAllButtonsContainer", new GameObject("ControlAll"));
             RootScene.SetSerialized(panel, "_singlePMIControlPanel", singlePanel);
             panelObject.SetActive(true);
@@ -108,7 +108,7 @@ namespace Tests.Other
                 Assert.Equal(2f, definition.RootScale);
                 Assert.Equal(1f, definition.ElementObject.transform.localScale.x);
                 Assert.Same(model, definition.ElementObject.transform.parent);
-                Assert.Equal("Pump", manager.InterfacePanel.GetComponentInChildren<PMIPreviewRow>().GetComponentInChildren<TextMeshProUGUI>().text);
+                Assert.Equal("Pump", manager.InterfacePanel.GetComponentInChildren<PMIPreviewRow>(true).GetComponentInChildren<TextMeshProUGUI>(true).text);
 
                 // Dimensions are grouped by type; the view without dimensions is dropped.
                 Assert.Equal(new[] { "Linear", "Note" }, definition.PMISymbolGroupings.ConvertAll(g => g.ElementName));

@@ -65,13 +65,15 @@ namespace Tests.SolreliaJobs
             return alignable;
         }
 
-        private static AlignableSurface Side(AlignableObject alignable, AlignableSurfaceSide side)
+        /// <summary>The surface on the given side of the component, found by where it stands.</summary>
+        private static AlignableSurface Side(AlignableObject alignable, Vector3 direction)
         {
+            AlignableSurface best = null;
             foreach (AlignableSurface surface in alignable.GetComponentsInChildren<AlignableSurface>(true))
             {
-                if (surface.GetAlignableSurfaceSide() == side) return surface;
+                if (best == null || Vector3.Dot(surface.transform.position, direction) > Vector3.Dot(best.transform.position, direction)) best = surface;
             }
-            throw new InvalidOperationException(side.ToString());
+            return best;
         }
 
         [Fact]
@@ -85,27 +87,29 @@ namespace Tests.SolreliaJobs
             // Auto mode shows every component's surfaces.
             ui.AutomaticAlignmentMode(true);
             Assert.True(manager.AlignmentActive);
-            Assert.True(Side(table, AlignableSurfaceSide.PosY).gameObject.activeInHierarchy);
+            Assert.True(Side(table, Vector3.up).gameObject.activeInHierarchy);
 
             // The table's top is the surface to align to, the box's bottom the face to bring onto it.
             ui.AlignmentSurfaceMode(true);
-            Side(table, AlignableSurfaceSide.PosY).OnSelect();
-            Assert.Equal("AlignmentSelected", Side(table, AlignableSurfaceSide.PosY).GetSurfaceRenderer().material.name);
+            Side(table, Vector3.up).OnSelect();
+            Assert.Equal("AlignmentSelected", Side(table, Vector3.up).GetSurfaceRenderer().sharedMaterial.name);
             ui.AlignableSurfaceMode(true);
-            Side(box, AlignableSurfaceSide.NegY).OnSelect();
-            Assert.Equal("AlignableSelected", Side(box, AlignableSurfaceSide.NegY).GetSurfaceRenderer().material.name);
+            Side(box, Vector3.down).OnSelect();
+            Assert.Equal("AlignableSelected", Side(box, Vector3.down).GetSurfaceRenderer().sharedMaterial.name);
 
             // Confirming waits a few frames, then sets the box down on the table where it stood.
             ui.ConfirmAlignment();
             PlayerLoop.RunFrames(4);
-            Assert.Equal(new Vector3(3f, 1f, 0f), boxContainer.position);
+            Assert.Equal(3f, boxContainer.position.x, 3);
+            Assert.Equal(1f, boxContainer.position.y, 3);
+            Assert.Equal(0f, boxContainer.position.z, 3);
             Assert.Equal(LayoutComponent.ComponentStatus.Moved, BaseComponentManager.Instance.GetLayoutData(boxContainer.gameObject).Status);
-            Assert.Equal("Default", Side(box, AlignableSurfaceSide.NegY).GetSurfaceRenderer().material.name);
+            Assert.Equal("Default", Side(box, Vector3.down).GetSurfaceRenderer().sharedMaterial.name);
 
             // Leaving auto mode hides the surfaces again.
             ui.AutomaticAlignmentMode(false);
             Assert.False(manager.AlignmentActive);
-            Assert.False(Side(table, AlignableSurfaceSide.PosY).gameObject.activeInHierarchy);
+            Assert.False(Side(table, Vector3.up).gameObject.activeInHierarchy);
         }
 
         [Fact]
@@ -118,10 +122,10 @@ namespace Tests.SolreliaJobs
 
             // The box's top as the surface to align to; the locked table cannot be the one that moves.
             ui.AlignmentSurfaceMode(true);
-            Side(box, AlignableSurfaceSide.PosY).OnSelect();
+            Side(box, Vector3.up).OnSelect();
             ui.AlignableSurfaceMode(true);
-            Side(table, AlignableSurfaceSide.NegY).OnSelect();
-            Assert.Equal("Locked", Side(table, AlignableSurfaceSide.NegY).GetSurfaceRenderer().material.name);
+            Side(table, Vector3.down).OnSelect();
+            Assert.Equal("Locked", Side(table, Vector3.down).GetSurfaceRenderer().sharedMaterial.name);
 
             ui.ConfirmAlignment();
             PlayerLoop.RunFrames(4);

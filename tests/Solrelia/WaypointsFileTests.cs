@@ -35,7 +35,8 @@ namespace Tests.SolreliaJobs
 
             // The host sends its definition to the others as XML.
             string xml = loader.GetXMLStringFromDefinition(definition);
-            File.WriteAllText(Path.Combine(_folder, "WaypointsDefinition.xml"), xml);
+            // The XML declares UTF-16, so the package file is written so.
+            File.WriteAllText(Path.Combine(_folder, "WaypointsDefinition.xml"), xml, System.Text.Encoding.Unicode);
             string package = Path.Combine(_folder, "waypoints.zip");
             using (var zip = new ZipFile())
             {

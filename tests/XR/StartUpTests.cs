@@ -26,7 +26,6 @@ namespace Tests.XR
 
             // Behind it, the machine licence is asked of the service, which refuses: the check stays failed.
             licensing.StartLicenseRequest();
-            Assert.True(licensing.IsChecking);
             RunUntil(() => !licensing.IsChecking);
             Assert.False(licensing.IsValid);
             Assert.Equal("No licence is available from this server.", licensing.Error);

@@ -64,6 +64,25 @@ namespace Tests.XR
             return panel;
         }
 
+        /// <summary>The viewer's scene: camera, input and tooltip managers, minimap, the transition panel and manager.</summary>
+        private static TransitionManager Scene(out Camera camera, out TransitionHandler handler, out TransitionInterfaceManager panel,
+            out Toggle toggle, out Slider inner, out Slider outer)
+        {
+            var cameraObject = new GameObject("Camera") { tag = "MainCamera" };
+            camera = cameraObject.AddComponent<Camera>();
+            Create<GazeManagerDesktop>("Gaze", "_fpsCamera", camera);
+            new GameObject("Gestures").AddComponent<GestureManagerDesktop>();
+            SceneWiring.Create<TooltipManagerDesktop>("Tooltips");
+            MinimapTests.CreateMinimap(out _, out _);
+            Prefabs();
+
+            panel = Panel(out toggle, out inner, out outer);
+            panel.Initialise();
+            handler = new GameObject("TransitionHandler") { layer = UserLayer }.AddComponent<TransitionHandler>();
+            return Create<TransitionManager>("Transitions", "_transitionHandler", handler,
+                "_transitionerBoxMaterial", new Material((Shader)null));
+        }
+
         [Fact]
         public async Task V7_TransitionsAndQuadTree()
         {
@@ -72,20 +91,9 @@ namespace Tests.XR
             // the user has scaled the model up: 1.5 m across becomes 60 m, a medium model
             loaded.Result.ModelContainer.localScale = Vector3.one * 40f;
 
-            var cameraObject = new GameObject("Camera") { tag = "MainCamera" };
-            Camera camera = cameraObject.AddComponent<Camera>();
-            Create<GazeManagerDesktop>("Gaze", "_fpsCamera", camera);
-            new GameObject("Gestures").AddComponent<GestureManagerDesktop>();
-            SceneWiring.Create<TooltipManagerDesktop>("Tooltips");
-            MinimapTests.CreateMinimap(out _, out _);
-            Prefabs();
-
-            TransitionInterfaceManager panel = Panel(out Toggle toggle, out Slider inner, out Slider outer);
-            panel.Initialise();
-            var handlerObject = new GameObject("TransitionHandler") { layer = UserLayer };
-            TransitionHandler handler = handlerObject.AddComponent<TransitionHandler>();
-            TransitionManager manager = Create<TransitionManager>("Transitions", "_transitionHandler", handler,
-                "_transitionerBoxMaterial", new Material((Shader)null));
+            TransitionManager manager = Scene(out Camera camera, out TransitionHandler handler, out TransitionInterfaceManager panel,
+                out Toggle toggle, out Slider inner, out Slider outer);
+            GameObject handlerObject = handler.gameObject;
             Assert.Same(manager, TransitionManager.Instance);
 
             // As the viewer does once the model is shown: limits reset, then the quadtree built over the model.
@@ -139,6 +147,46 @@ namespace Tests.XR
             // Clipping off: spheres back to 5000 m.
             toggle.isOn = false;
             Assert.Equal(5000f, innerSphere.radius);
+        }
+
+        /// <summary>A model node as the loader leaves it: a node view model over one mesh with a collider, of the given size.</summary>
+        private static GameObject Model(string name, float size)
+        {
+            var root = new GameObject(name);
+            root.AddComponent<MeshNodeViewModel>();
+            var mesh = new GameObject("MESH_" + name);
+            mesh.transform.SetParent(root.transform, false);
+            mesh.AddComponent<MeshRenderer>();
+            mesh.AddComponent<MeshCollider>();
+            root.GetComponent<MeshNodeViewModel>().RendererBounds = new Bounds(Vector3.zero, Vector3.one * size);
+            return root;
+        }
+
+        [Fact]
+        public void CellSizeAndSliderLimitFollowTheModelDiagonal()
+        {
+            TransitionManager manager = Scene(out _, out _, out TransitionInterfaceManager panel, out _, out Slider inner, out Slider outer);
+
+            // Diagonal up to 50 m: 2 m cells and the 20 m slider limit; 150 m or more: 10 m cells and 100 m.
+            GameObject small = Model("Small", 20f);
+            manager.Initialise(small.GetComponent<MeshNodeViewModel>().RendererBounds, small);
+            Assert.Equal(2f, small.GetComponent<QuadTreeManager>().QuadTreeWidth);
+            Assert.Equal(200f, outer.maxValue);
+            GameObject large = Model("Large", 100f);
+            manager.Initialise(large.GetComponent<MeshNodeViewModel>().RendererBounds, large);
+            Assert.Equal(10f, large.GetComponent<QuadTreeManager>().QuadTreeWidth);
+            Assert.Equal(1000f, inner.maxValue);
+
+            // A medium model after it gets 5 m cells but never lowers the limit; only the reset does, radii back to 10 and 20 m.
+            GameObject medium = Model("Medium", 50f);
+            manager.Initialise(medium.GetComponent<MeshNodeViewModel>().RendererBounds, medium);
+            Assert.Equal(5f, medium.GetComponent<QuadTreeManager>().QuadTreeWidth);
+            Assert.Equal(1000f, outer.maxValue);
+            inner.value = 600f;
+            panel.ResetInnerOuterLimits();
+            Assert.Equal(200f, inner.maxValue);
+            Assert.Equal(100f, inner.value);
+            Assert.Equal(200f, outer.value);
         }
     }
 }

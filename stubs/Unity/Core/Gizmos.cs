@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: Gizmos (editor scene-view drawing). Nothing is drawn; the colour and matrix are kept.
+// Stand-in for the Unity engine: Gizmos (editor scene-view drawing). Nothing is drawn; the colour is kept.
 namespace UnityEngine
 {
     public static class Gizmos

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: SystemInfo (this machine), Screen, Cursor, Random, LayerMask,
-// ISerializationCallbackReceiver. There is no display: Screen keeps the size it is given (1920x1080 at start).
+// ISerializationCallbackReceiver. There is no display: Screen reports a 1920x1080 window.
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -55,10 +55,8 @@ namespace UnityEngine
 
     public static class Screen
     {
-        static int s_Width = 1920, s_Height = 1080;
-
-        public static int width => s_Width;
-        public static int height => s_Height;
+        public static int width => 1920;
+        public static int height => 1080;
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
     }
 

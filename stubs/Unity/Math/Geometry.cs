@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: Bounds, BoundsInt, Rect, RectInt, RectOffset, Ray, Ray2D, Plane, Pose with real arithmetic.
+// Stand-in for the Unity engine: Bounds, Rect, RectOffset, Ray, Plane and Hash128 with real arithmetic.
 using System;
 
 namespace UnityEngine

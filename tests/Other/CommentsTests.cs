@@ -1,0 +1,138 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Comments;
+using TMPro;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.UI;
+using XR.CADLoad;
+using XR.External;
+using XRServer;
+using Xunit;
+using Tests.Root;
+
+namespace Tests.Other
+{
+    /// <summary>U6–U11: comments of a session, kept by the web-service stand-in.</summary>
+    public class CommentsTests : OtherServerScene
+    {
+        private const string Session = "Design review";
+        private GameObject _pump;
+        private GameObject _motor;
+        private UserNetworkBehaviour _user;
+
+        public new void Dispose()
+        {
+            AssemblyManager.Instance.Clear();
+            base.Dispose();
+        }
+
+        /// <summary>
+        /// A collaborative session on the pump model: the core interface, the session's user (host, who may comment)
+        /// and the comments scene's manager, panel and view model, initialised as the model viewer does.
+        /// </summary>
+        private CommentsManager Scene()
+        {
+            Connect();
+            BaseMultiUserGlobals.SetData(Session, 7777, new AvatarData { userName = "Ann" }, PlateModel, "");
+            CoreInterface();
+
+            // The viewed model.
+            var container = new GameObject("Models");
+            _pump = new GameObject("Pump");
+            _pump.AddComponent<MeshNodeViewModel>();
+            _pump.transform.SetParent(container.transform, false);
+            _motor = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            _motor.name = "Motor";
+            _motor.AddComponent<MeshNodeViewModel>();
+            _motor.transform.SetParent(_pump.transform, false);
+            var file = new CADFile { Id = PlateModel, Name = "Pump", UnitScale = 0.001f };
+            AssemblyManager.Instance.ManageAssembly(container, file);
+            typeof(ApplicationManager).GetProperty("CurrentBaseCADFile").SetValue(ApplicationManager.Instance, file);
+            ApplicationManager.Instance.IsEverythingLoaded = true;
+
+            // The session: this process is the server, and the local user joins first and so hosts.
+            var clientManager = Create<MultiUserClient.ClientManager>("ClientManager");
+            NetworkClientMain client = Create<NetworkClientMain>("NetworkClient", "remoteUserPrefab", Prefab("RemoteUser"));
+            client.enabled = false;
+            ClientServerManager.CreateInstance(clientManager);
+            new GameObject("Network").AddComponent<NetworkManager>().StartServer();
+            var userObject = new GameObject("Ann");
+            NetworkObject networkObject = userObject.AddComponent<NetworkObject>();
+            _user = userObject.AddComponent<UserNetworkBehaviour>();
+            networkObject.SpawnWithOwnership(NetworkManager.Singleton.LocalClientId);
+            var modelObject = new GameObject("Model");
+            modelObject.AddComponent<NetworkObject>();
+            modelObject.AddComponent<CADModelNetworkBehaviour>();
+            modelObject.GetComponent<NetworkObject>().Spawn();
+            PlayerLoop.RunFrame();
+
+            // The comments scene.
+            var vmObject = new GameObject("CommentsVM");
+            vmObject.SetActive(false);
+            CommentsViewModel vm = Fill(vmObject.AddComponent<CommentsViewModel>());
+            var panelObject = new GameObject("CommentsPanel");
+            panelObject.SetActive(false);
+            panelObject.AddComponent<RectTransform>();
+            CommentsPanel panel = Fill(panelObject.AddComponent<CommentsPanel>(), 3);
+            var managerObject = new GameObject("Comments");
+            managerObject.SetActive(false);
+            CommentsManager manager = managerObject.AddComponent<CommentsManager>();
+            RootScene.SetSerialized(manager, "_commentsPanel", panel);
+            RootScene.SetSerialized(manager, "_commentsVM", vm);
+            Fill(manager, 1);
+            RootScene.SetSerialized(vm, "commentsManager", manager);
+            vmObject.SetActive(true);
+            panelObject.SetActive(true);
+            managerObject.SetActive(true);
+            PlayerLoop.RunFrame();
+
+            manager.PreparePanelInstance();
+            manager.InitialiseComments();
+            return manager;
+        }
+
+        /// <summary>A comment another user left earlier, sent through the application's own web client.</summary>
+        private static Guid Upload(string text, string component, string placement)
+        {
+            var comment = new CommentData
+            {
+                sessionName = Session, modelId = PlateModel, type = "TextFile", fileExtension = "txt", text = text,
+                componentInstance = component, PlacementType = placement, data = System.Text.Encoding.ASCII.GetBytes(text),
+            };
+            var (id, error) = Task.Run(() => WebClientManager.Instance.UploadCommentAsync(comment, false)).Result;
+            Assert.Equal(string.Empty, error);
+            return id;
+        }
+
+        private static TextMeshProUGUI ListingHeader(CommentsPanel panel) =>
+            (TextMeshProUGUI)typeof(CommentsListingInterface).GetField("_headerText", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .GetValue(panel.GetComponentInChildren<CommentsListingInterface>(true));
+
+        [Fact]
+        public void U6_CommentsListAndView()
+        {
+            Connect();
+            Guid id = Upload("Check the motor mount", "root:Motor:", "SelectedPart");
+            CommentsManager manager = Scene();
+            CommentsPanel panel = CommentsPanel.Instance;
+
+            // The session's comments come back from the server, listed for the session.
+            RunUntil(() => manager.IsPlaybackReady);
+            manager.ShowAllComments();
+            Assert.Equal(Session + " (1)", ListingHeader(panel).text);
+            Assert.Equal(CommentsPanel.InterfaceState.CommentListing, panel.CurrentInterfaceState);
+
+            // Viewing the comment shows its text and highlights its part.
+            var (comments, _) = Task.Run(() => WebClientManager.Instance.GetCommentsAsync(Session, PlateModel)).Result;
+            SessionComment comment = Assert.Single(comments);
+            Assert.Equal(id, comment.Id);
+            manager.CommentsViewModel.AcquireCommentToView(comment);
+            Assert.Equal(CommentsPanel.InterfaceState.ViewingComment, panel.CurrentInterfaceState);
+            Assert.Same(comment, panel.CurrentViewingComment);
+            Assert.Equal("Check the motor mount", panel.CommentInputFieldText);
+        }
+    }
+}
