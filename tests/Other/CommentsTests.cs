@@ -33,7 +33,7 @@ namespace Tests.Other
         /// A collaborative session on the pump model: the core interface, the session's user (host, who may comment)
         /// and the comments scene's manager, panel and view model, initialised as the model viewer does.
         /// </summary>
-        private CommentsManager Scene()
+        private CommentsManager Scene(Action beforeInitialising = null)
         {
             Connect();
             BaseMultiUserGlobals.SetData(Session, 7777, new AvatarData { userName = "Ann" }, PlateModel, "");
@@ -53,7 +53,7 @@ namespace Tests.Other
             typeof(ApplicationManager).GetProperty("CurrentBaseCADFile").SetValue(ApplicationManager.Instance, file);
             ApplicationManager.Instance.IsEverythingLoaded = true;
 
-            // The session: this process is the server, and the local user joins first and so hosts.
+            // The session: this process is the server; the local user joins first and so hosts.
             var clientManager = Create<MultiUserClient.ClientManager>("ClientManager");
             NetworkClientMain client = Create<NetworkClientMain>("NetworkClient", "remoteUserPrefab", Prefab("RemoteUser"));
             client.enabled = false;
@@ -62,7 +62,10 @@ namespace Tests.Other
             var userObject = new GameObject("Ann");
             NetworkObject networkObject = userObject.AddComponent<NetworkObject>();
             _user = userObject.AddComponent<UserNetworkBehaviour>();
-            networkObject.SpawnWithOwnership(NetworkManager.Singleton.LocalClientId);
+            networkObject.SpawnWithOwnership(1);
+            // What the client's own user behaviour does when its user spawns on its machine.
+            client.SetLocalUser(_user);
+            _user.SetUserDataServerRpc(new AvatarData { userName = "Ann" });
             var modelObject = new GameObject("Model");
             modelObject.AddComponent<NetworkObject>();
             modelObject.AddComponent<CADModelNetworkBehaviour>();
@@ -70,25 +73,40 @@ namespace Tests.Other
             PlayerLoop.RunFrame();
 
             // The comments scene.
+            var managerObject = new GameObject("Comments");
+            managerObject.SetActive(false);
+            CommentsManager manager = managerObject.AddComponent<CommentsManager>();
             var vmObject = new GameObject("CommentsVM");
             vmObject.SetActive(false);
-            CommentsViewModel vm = Fill(vmObject.AddComponent<CommentsViewModel>());
+            CommentsViewModel vm = vmObject.AddComponent<CommentsViewModel>();
+            RootScene.SetSerialized(vm, "commentsManager", manager);
+            Fill(vm);
             var panelObject = new GameObject("CommentsPanel");
             panelObject.SetActive(false);
             panelObject.AddComponent<RectTransform>();
             CommentsPanel panel = Fill(panelObject.AddComponent<CommentsPanel>(), 3);
-            var managerObject = new GameObject("Comments");
-            managerObject.SetActive(false);
-            CommentsManager manager = managerObject.AddComponent<CommentsManager>();
             RootScene.SetSerialized(manager, "_commentsPanel", panel);
             RootScene.SetSerialized(manager, "_commentsVM", vm);
+            RootScene.SetSerialized(manager, "_commentAttachmentPrefab", Fill(Prefab("CommentAttachment").AddComponent<CommentAttachment>(), 2, true));
+            RootScene.SetSerialized(manager, "_stickyNoteCommentPrefab", Fill(Prefab("StickyNote").AddComponent<StickyNoteComment>(), 2, true));
+            var indicator = new GameObject("CommentIndicator");
+            indicator.SetActive(false);
+            new GameObject("Indicator").transform.SetParent(indicator.transform, false);
+            RootScene.SetSerialized(manager, "commentIndicator", indicator.AddComponent<CommentIndicatorViewModel>());
+            indicator.SetActive(true);
             Fill(manager, 1);
+            // The panel's overlays start hidden.
+            foreach (string overlay in new[] { "_commentsSettingsPanel", "_questionDialog", "_progressPanel", "_errorPanel", "_dictationPanel" })
+            {
+                ((Component)typeof(CommentsPanel).GetField(overlay, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(panel)).gameObject.SetActive(false);
+            }
             RootScene.SetSerialized(vm, "commentsManager", manager);
             vmObject.SetActive(true);
             panelObject.SetActive(true);
             managerObject.SetActive(true);
             PlayerLoop.RunFrame();
 
+            beforeInitialising?.Invoke();
             manager.PreparePanelInstance();
             manager.InitialiseComments();
             return manager;
@@ -114,9 +132,8 @@ namespace Tests.Other
         [Fact]
         public void U6_CommentsListAndView()
         {
-            Connect();
-            Guid id = Upload("Check the motor mount", "root:Motor:", "SelectedPart");
-            CommentsManager manager = Scene();
+            Guid id = Guid.Empty;
+            CommentsManager manager = Scene(() => id = Upload("Check the motor mount", "root:Motor:", "SelectedPart"));
             CommentsPanel panel = CommentsPanel.Instance;
 
             // The session's comments come back from the server, listed for the session.

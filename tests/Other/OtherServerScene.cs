@@ -129,7 +129,7 @@ namespace Tests.Other
         /// its type (a plain object, an engine or text component, or, down to the given depth, a project
         /// component filled the same way), as the scene's prefab holds them.
         /// </summary>
-        internal static T Fill<T>(T target, int depth = 2) where T : Component
+        internal static T Fill<T>(T target, int depth = 2, bool asset = false) where T : Component
         {
             for (Type t = target.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
             {
@@ -143,7 +143,9 @@ namespace Tests.Other
                     Type type = f.FieldType;
                     if (type == typeof(GameObject))
                     {
-                        f.SetValue(target, Add<RectTransform>(f.Name, target.transform).gameObject);
+                        GameObject plain = asset ? Prefab(f.Name, target.transform) : new GameObject(f.Name);
+                        plain.transform.SetParent(target.transform, false);
+                        f.SetValue(target, plain);
                     }
                     else if (typeof(Component).IsAssignableFrom(type) && !type.IsAbstract && !type.IsInterface)
                     {
@@ -152,7 +154,7 @@ namespace Tests.Other
                         {
                             continue;
                         }
-                        var child = new GameObject(f.Name);
+                        GameObject child = asset ? Prefab(f.Name) : new GameObject(f.Name);
                         child.SetActive(false);
                         child.transform.SetParent(target.transform, false);
                         if (typeof(Solrelia.InteractionMenu.InteractionMenuToggle).IsAssignableFrom(type))
@@ -162,7 +164,7 @@ namespace Tests.Other
                         Component component = type == typeof(Transform) ? child.transform : child.AddComponent(type);
                         if (!engine)
                         {
-                            Fill(component, depth - 1);
+                            Fill(component, depth - 1, asset);
                         }
                         f.SetValue(target, component);
                         child.SetActive(true);

@@ -1,3 +1,4 @@
+using System.Reflection;
 using TMPro;
 using Tests.XR;
 using UnityEngine;
@@ -8,15 +9,17 @@ using Xunit;
 namespace Tests.TallafenJobs
 {
     /// <summary>
-    /// P7 (and the same gate of P10 and P12): component manipulation analysis, path recording and
-    /// straight-line animation start only through the time-and-motion licence check, which the
-    /// licence service refuses.
+    /// P7: component manipulation analysis enters its mode only through the time-and-motion licence
+    /// check, which the licence service refuses.
     /// </summary>
     public class TimeAndMotionLicenceTests : XRTestServer
     {
         [Fact]
         public void P7_TimeAndMotionLicenceRefused()
         {
+            // The application builds its time-and-motion licence singleton once, on its licensing manager.
+            typeof(TimeAndMotionLicenseManager).GetField("_instance", BindingFlags.Static | BindingFlags.NonPublic)
+                .SetValue(null, System.Activator.CreateInstance(typeof(TimeAndMotionLicenseManager), true));
             var errorObject = new GameObject("Error");
             errorObject.SetActive(false);
             ErrorPanelViewModel error = errorObject.AddComponent<ErrorPanelViewModel>();
@@ -31,7 +34,7 @@ namespace Tests.TallafenJobs
             global::Tests.Root.RootScene.SetSerialized(progress, "_progressBar", new GameObject("Bar").AddComponent<Image>());
             global::Tests.Root.RootScene.SetSerialized(progress, "_isClosingParents", false);
 
-            // What the analysis managers hand the check: their enter step runs only on a granted licence.
+            // What TryEnterCMAMode hands the check: the enter step runs only on a granted licence.
             bool entered = false;
             TimeAndMotionLicenseManager licence = TimeAndMotionLicenseManager.Instance;
             licence.CheckLicenseBeforeAction(() => entered = true, progress, error);

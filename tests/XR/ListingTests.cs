@@ -4,6 +4,8 @@ using System.IO;
 using UnityEngine;
 using XR.External;
 using XR.General;
+using TMPro;
+using XR.ManageCache;
 using Xunit;
 
 namespace Tests.XR
@@ -119,6 +121,50 @@ namespace Tests.XR
                 missing.LoadInBackground();
                 RunUntil(() => missing.IsComplete);
                 Assert.True(missing.IsError);
+            }
+            finally
+            {
+                Managers.Remove<FileCacheManager>(cache);
+            }
+        }
+    
+        [Fact]
+        public void L3_ManageCache()
+        {
+            ConnectedLicensing();
+            var cache = new FileCacheManager(Path.Combine(Data, "common"));
+            WebClientManager client = WebClientManager.Instance;
+            cache.ChangeServerCache(client.ServerID, client.HostName);
+            Managers.Add<FileCacheManager>(cache);
+            try
+            {
+                cache.DownloadModels(true);
+                CADFile plate = Array.Find(cache.RequestModels(), m => m.Id == PlateModel);
+                string modelFile = cache.RequestCADModel(PlateModel, plate.ModifiedDate);
+
+                ManageCachePanel panel = SceneWiring.Create<ManageCachePanel>("ManageCache");
+                PlayerLoop.RunFrame();
+                panel.SetupManageCachePanel();
+                Transform rows = SceneWiring.Get<Transform>(panel, "_rowParent");
+                int listed = rows.childCount;
+                Assert.True(listed > 0);
+
+                // A filter that matches nothing lists no rows and says so.
+                SceneWiring.Get<TMP_InputField>(panel, "_filterTextInputField").text = "no such file";
+                panel.OnFilterTextChanged();
+                PlayerLoop.RunFrame();
+                Assert.Equal(0, rows.childCount);
+                Assert.True(SceneWiring.Get<GameObject>(panel, "_inCacheMessagePanel").activeSelf);
+                panel.ClearFilterText();
+                PlayerLoop.RunFrame();
+                Assert.Equal(listed, rows.childCount);
+
+                // Clearing the server's cache deletes its files and empties the list.
+                panel.ClearCacheButtonClicked();
+                PlayerLoop.RunFrame();
+                Assert.Equal(0, rows.childCount);
+                Assert.False(File.Exists(modelFile));
+                Assert.False(cache.GetFileCachedStatus(plate));
             }
             finally
             {

@@ -34,7 +34,7 @@ namespace Tests.XR
         }
 
         /// <summary>The CoreUI scene's metadata panel with its filtering panel, initialised and registered as CoreUISceneManager does.</summary>
-        private static MetaDataPanelViewModel Panel(out Transform rows, out MetaDataFilteringPanel filtering)
+        internal static MetaDataPanelViewModel Panel(out Transform rows, out MetaDataFilteringPanel filtering)
         {
             CoreInterface();
             SceneWiring.Create<MenuRowMiscellaneous>("Miscellaneous").Initialise();

@@ -5,6 +5,7 @@ using TMPro;
 using UnityEngine.UI;
 using XR.General;
 using XR.StartUp;
+using System.Reflection;
 using XR.VersionCompatibility;
 using Xunit;
 
@@ -140,6 +141,40 @@ namespace Tests.XR
             Assert.Equal(new System.Uri(ServiceUrl), new System.Uri(WebClientManager.Instance.WebURL));
             Assert.Contains(ServiceUrl, PlayerPrefs.GetString("CustomURLs"));
             Assert.Equal(ServiceUrl, ApplicationManager.Instance.CustomUrl);
+        }
+    
+        [Fact]
+        public void S3_StartUpFlow()
+        {
+            // The start-up scene's other objects, and a first start: the URL setting points at this
+            // machine and no web client exists yet.
+            new GameObject("Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+            new GameObject("Gaze").AddComponent<GazeManagerDesktop>();
+            new GameObject("AAD").AddComponent<ActiveDirectory.AADManager>();
+            SceneWiring.Create<SolreliaDesktop.InteractionSystem.Player>("Player");
+            SceneWiring.Create<Solrelia.Minimap.MinimapManager>("Minimap");
+            SceneWiring.Create<SceneColoursManager>("SceneColours");
+            SceneWiring.Create<Solrelia.BootFiles.BootFilesManager>("BootFiles");
+            ApplicationManager.Instance.UseCustomWebService(ServiceUrl);
+            typeof(WebClientManager).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+
+            StartUpManager startUp = SceneWiring.Create<StartUpManager>("StartUp");
+            SignInViewModel signIn = SceneWiring.Get<SignInViewModel>(startUp, "signInVM");
+            Assert.False(signIn.gameObject.activeSelf);
+
+            // The probe, functionality, preferences and licence steps run, then sign-in is offered.
+            RunUntil(() => signIn.gameObject.activeSelf);
+            Assert.Equal(new System.Uri(ServiceUrl), new System.Uri(WebClientManager.Instance.WebURL));
+            Assert.True(WebClientManager.Instance.IsEnabled);
+            Assert.True(Licensing.IsValid, Licensing.Error);
+            Assert.True(Licensing.UserBasedLicensing);
+            Assert.True(PreferenceManager.Instance.GuidesSupport);
+            Assert.Equal(BaseLicensingManager.LicensingVersion.FlexibleLicensing, Licensing.PreviousLicensingVersion);
+
+            // The user's licences are asked of the server, which refuses: nothing is available.
+            RunUntil(() => !Licensing.IsProcessing);
+            Assert.False(Licensing.CheckUserFeatureAvailable(EFeatureType.Visualization));
+            Assert.False(Licensing.IsGuidesOperatorAvailable);
         }
     }
 }

@@ -108,11 +108,11 @@ namespace UnityEngine
 
         // ---- instantiation ----
 
-        public static T Instantiate<T>(T original) where T : Object => (T)CloneObject(original, null, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)CloneObject(original, parent, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)CloneObject(original, parent, worldPositionStays, null, null);
+        public static T Instantiate<T>(T original) where T : Object => (T)CloneObject(original, null, false);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)CloneObject(original, parent, false);
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)CloneObject(original, parent, worldPositionStays);
 
-        static Object CloneObject(Object original, Transform parent, bool worldSpace, Vector3? position, Quaternion? rotation)
+        static Object CloneObject(Object original, Transform parent, bool worldSpace)
         {
             if (IsNullOrDestroyed(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject srcGo = original as GameObject ?? (original as Component)?.gameObject;
@@ -135,13 +135,7 @@ namespace UnityEngine
             Transform t = clone.transform;
             if (parent != null)
             {
-                if (position.HasValue)
-                {
-                    t.SetParentNoNotify(parent);
-                    t.position = position.Value;
-                    t.rotation = rotation.Value;
-                }
-                else if (worldSpace)
+                if (worldSpace)
                 {
                     Vector3 p = srcGo.transform.position; Quaternion r = srcGo.transform.rotation;
                     t.SetParentNoNotify(parent);
@@ -151,11 +145,6 @@ namespace UnityEngine
                 {
                     t.SetParentNoNotify(parent);
                 }
-            }
-            else if (position.HasValue)
-            {
-                t.localPosition = position.Value;
-                t.localRotation = rotation.Value;
             }
             clone.m_Scene = parent != null ? parent.root.gameObject.m_Scene : SceneManagement.SceneManager.ActiveSceneInternal;
 

@@ -3,7 +3,7 @@
 // Public API for hosts and tests:
 //   UnityEngine.PlayerLoop.RunFrame(float deltaTime = 1f / 60f)   runs one frame: advances Time, then
 //       pending scene loads, Start, FixedUpdate, Update, Invoke, coroutines, LateUpdate, WaitForEndOfFrame,
-//       and the destroys queued by Object.Destroy.
+//       and the destroys queued by Object.Destroy (one queued between frames happens at the start of the next).
 //   UnityEngine.PlayerLoop.RunFrames(int count, float deltaTime = 1f / 60f)   runs count frames.
 //   UnityEngine.PlayerLoop.RunUntil(Func<bool> condition, int maxFrames = 10000, float deltaTime = 1f / 60f)
 //       runs frames until condition is true (checked before each frame); returns whether it became true.

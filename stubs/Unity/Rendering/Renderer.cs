@@ -130,7 +130,8 @@ namespace UnityEngine
 
     public class LineRenderer : Renderer
     {
-        [SerializeField] Vector3[] _positions = new Vector3[0];
+        // A new line renderer has the engine's default line of two points, (0,0,0) to (0,0,1).
+        [SerializeField] Vector3[] _positions = { Vector3.zero, new Vector3(0f, 0f, 1f) };
 
         [field: SerializeField] public bool useWorldSpace { get; set; } = true;
         [field: SerializeField] public bool loop { get; set; }

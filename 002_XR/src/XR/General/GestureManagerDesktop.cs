@@ -9,7 +9,7 @@ using XR.General;
 public class GestureManagerDesktop : BaseGestureManager
 {
     [SerializeField] private Transform _followAnchor;
-    [SerializeField] private float _scrollSensitivity = 0.1f;
+    [SerializeField] private float _scrollSensitivity = 1f;
     [SerializeField] private float _anaglyphStep = 0.01f;
 
     [Header("Keys")]
@@ -166,10 +166,9 @@ public class GestureManagerDesktop : BaseGestureManager
             GesturePosition = _gazeManager.Position;
         }
 
-        if (!MuteScrollWheelMovement)
-        {
-            GestureValue += Input.mouseScrollDelta.y * _scrollSensitivity;
-        }
+        // The gesture value is this frame's rate from the scroll wheel; callers scale it by the
+        // frame time.
+        GestureValue = MuteScrollWheelMovement ? 0f : Input.mouseScrollDelta.y * _scrollSensitivity;
 
         bool triggerDown = Input.GetMouseButton(0);
         if (triggerDown != PrimaryTriggerHeld)

@@ -1,0 +1,36 @@
+using System.Collections.Generic;
+using Tests.XR;
+using UnityEngine;
+using Xunit;
+
+namespace Tests.Root
+{
+    /// <summary>S2: the core UI scene initialises its panels and registers them with the application.</summary>
+    public class CoreUITests : RootScene
+    {
+        [Fact]
+        public void S2_CoreUI()
+        {
+            var errors = new List<string>();
+            Application.LogCallback log = (message, stack, type) => { if (type == LogType.Exception || type == LogType.Error) errors.Add(message + stack); };
+            Application.logMessageReceived += log;
+            try
+            {
+                InteractionMenuManager menu = SceneWiring.Create<InteractionMenuManager>("InteractionMenu");
+                SceneWiring.Create<MenuManager>("MenuManager");
+                CoreUISceneManager core = SceneWiring.Create<CoreUISceneManager>("CoreUI");
+                PlayerLoop.RunFrames(2);
+                Assert.True(errors.Count == 0, string.Join("\n----\n", errors));
+                var app = ApplicationManager.Instance;
+                Assert.Same(menu.SelectModelPanel, app.ModelSelectionMenu);
+                Assert.Same(menu.ErrorDisplayInterface, app.ErrorDisplay);
+                Assert.Same(menu.ProgressIndicatorInterface, app.ProgressIndicator);
+                Assert.Same(SceneWiring.Get<global::XR.MetaData.MetaDataPanelViewModel>(core, "_metaDataPanel"), app.MetaDataDisplay);
+            }
+            finally
+            {
+                Application.logMessageReceived -= log;
+            }
+        }
+    }
+}
