@@ -22,6 +22,30 @@ namespace Tests.Other
         private GameObject _pump;
         private GameObject _motor;
         private UserNetworkBehaviour _user;
+        private GazeManagerDesktop _gaze;
+
+        private static object Field(object target, string name)
+        {
+            for (Type t = target.GetType(); t != null; t = t.BaseType)
+            {
+                System.Reflection.FieldInfo f = t.GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly);
+                if (f != null) return f.GetValue(target);
+            }
+            throw new MissingFieldException(target.GetType().Name, name);
+        }
+
+        /// <summary>The pointer rests on a part: what the engine's ray cast reports to the gaze manager.</summary>
+        private void PointAt(GameObject part, Vector3 point)
+        {
+            RootScene.SetSerialized(_gaze, "_hit", new RaycastHit { collider = part.GetComponent<Collider>(), point = point, distance = 2f });
+        }
+
+        private static SessionComment[] ServerComments()
+        {
+            var (comments, error) = Task.Run(() => WebClientManager.Instance.GetCommentsAsync(Session, PlateModel)).Result;
+            Assert.True(string.IsNullOrEmpty(error), error);
+            return comments;
+        }
 
         public new void Dispose()
         {
@@ -37,6 +61,10 @@ namespace Tests.Other
         {
             Connect();
             BaseMultiUserGlobals.SetData(Session, 7777, new AvatarData { userName = "Ann" }, PlateModel, "");
+            var camera = new GameObject("FPSCamera") { tag = "MainCamera" }.AddComponent<Camera>();
+            camera.transform.position = new Vector3(0f, 1f, -2f);
+            _gaze = Create<GazeManagerDesktop>("Gaze", "_fpsCamera", camera);
+            new GameObject("Gestures").AddComponent<GestureManagerDesktop>();
             CoreInterface();
 
             // The viewed model.
@@ -133,7 +161,7 @@ namespace Tests.Other
         public void U6_CommentsListAndView()
         {
             Guid id = Guid.Empty;
-            CommentsManager manager = Scene(() => id = Upload("Check the motor mount", "root:Motor:", "SelectedPart"));
+            CommentsManager manager = Scene(() => id = Upload("Check the motor mount", "0:Motor:", "SelectedPart"));
             CommentsPanel panel = CommentsPanel.Instance;
 
             // The session's comments come back from the server, listed for the session.
@@ -150,6 +178,59 @@ namespace Tests.Other
             Assert.Equal(CommentsPanel.InterfaceState.ViewingComment, panel.CurrentInterfaceState);
             Assert.Same(comment, panel.CurrentViewingComment);
             Assert.Equal("Check the motor mount", panel.CommentInputFieldText);
+        }
+        [Fact]
+        public void U7_RecordAndUploadComment()
+        {
+            CommentsManager manager = Scene();
+            CommentsPanel panel = CommentsPanel.Instance;
+            RunUntil(() => manager.IsPlaybackReady);
+
+            // A text comment: written on the review page, accepted, and uploaded as a multipart form with its file.
+            panel.OnRecordPageTabButtonPressed();
+            panel.OnCommentTextButtonPressed();
+            Assert.Equal(CommentsPanel.InterfaceState.ReviewBeforeSubmission, panel.CurrentInterfaceState);
+            var input = (TMP_InputField)Field(Field(panel.GetComponentInChildren<CommentsReviewInterface>(true), "_commentsMediaDisplay"), "_commentTextInputField");
+            input.text = "Loose bolt on the housing";
+            panel.CommentAccepted();
+            RunUntil(() => manager.CommentsViewModel.CurrentCommentingState == BaseCommentsViewModel.CommentingState.None);
+
+            SessionComment comment = Assert.Single(ServerComments());
+            Assert.Equal(manager.LatestCommentUploadGuid, comment.Id);
+            Assert.Equal("Loose bolt on the housing", comment.Text);
+            Assert.Equal("TextFile", comment.Type);
+            Assert.Equal("Ann", comment.Author);
+            Assert.Equal("NotLinked", comment.PlacementType);
+            Assert.Equal("Loose bolt on the housing", File.ReadAllText(Directory.GetFiles(Path.Combine(Data, "service", "comments", comment.Id.ToString())).Single()));
+
+            // The listing shows it when it is next refreshed.
+            panel.OnReviewPageTabButtonPressed();
+            RunUntil(() => ListingHeader(panel).text == Session + " (1)");
+        }
+
+        [Fact]
+        public void U8_PinStickyNote()
+        {
+            CommentsManager manager = Scene();
+            CommentsPanel panel = CommentsPanel.Instance;
+            RunUntil(() => manager.IsPlaybackReady);
+
+            // In sticky-note mode, clicking the motor pins a note where the pointer rests.
+            panel.OnRecordPageTabButtonPressed();
+            panel.OnStickyNoteToggleValueChanged(true);
+            PointAt(_motor, new Vector3(0.1f, 0.2f, 0f));
+            ApplicationManager.Instance.OnSelectMeshNode(_motor.GetComponent<MeshNodeViewModel>());
+            StickyNoteComment note = manager.GetComponentInChildren<StickyNoteComment>(true) ?? UnityEngine.Object.FindObjectOfType<StickyNoteComment>();
+            Assert.NotNull(note);
+            Assert.Equal("0:Motor:Motor:", note.ComponentInstance);
+
+            ((TMP_InputField)Field(note, "_inputField")).text = "Paint chipped";
+            note.OnAcceptButtonPressed();
+            RunUntil(() => ServerComments().Length == 1 && manager.PlacedComments.Count == 1);
+            SessionComment comment = ServerComments()[0];
+            Assert.Equal("StickyNote", comment.PlacementType);
+            Assert.Equal("0:Motor:Motor:", comment.ComponentInstanceId);
+            Assert.Equal("Paint chipped", comment.Text);
         }
     }
 }

@@ -44,6 +44,7 @@ namespace Tests.Root
             using (model)
             {
                 SceneWiring.Create<MinimapManager>("Minimap");
+                SceneWiring.Create<MinimapPanel>("MinimapPanel");
                 SwapMaterialManager swap = new GameObject("SwapMaterial").AddComponent<SwapMaterialManager>();
                 PlayerLoop.RunFrame();
                 swap.AddModelReferences(result.CentredRoot, model.File.Id);

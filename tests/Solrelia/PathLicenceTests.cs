@@ -28,14 +28,15 @@ namespace Tests.SolreliaJobs
             SceneWiring.Create<PanelsManagerInterface>("PanelsInterface").Initialise();
             SceneWiring.Create<LayoutBehaviour>("Layout");
             SceneWiring.Create<PlayerManager>("PlayerManager");
-            // The layout row's toggles, each on its toggle as in the menu prefab.
-            MenuRowLayoutManage row = SceneWiring.Create<MenuRowLayoutManage>("LayoutRow");
-            foreach (InteractionMenuToggle toggle in row.GetComponentsInChildren<InteractionMenuToggle>(true))
+            // The layout menu's toggles carry a toggle and a canvas group, as in the menu prefab.
+            foreach (InteractionMenuToggle toggle in MenuRowLayoutManage.Instance.GetComponentsInChildren<InteractionMenuToggle>(true))
             {
-                if (toggle.GetComponent<UnityEngine.UI.Toggle>() == null) toggle.gameObject.AddComponent<UnityEngine.UI.Toggle>();
+                if (toggle.GetComponent<UnityEngine.UI.Toggle>() != null) continue;
+                toggle.gameObject.AddComponent<UnityEngine.UI.Toggle>();
+                toggle.gameObject.AddComponent<CanvasGroup>();
+                typeof(InteractionMenuSelectable).GetField("_hasInitialised", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(toggle, false);
                 toggle.Initialise();
             }
-            row.Initialise();
             manager = Wired<PathAnalysisManager>("PathAnalysis", 6);
             manager.Initialise();
             return SceneWiring.Get<PathAnalysisPanel>(manager, "_pathPanel");
@@ -56,8 +57,36 @@ namespace Tests.SolreliaJobs
         public void P10_RecordPathsRefusedWithoutLicence()
         {
             PathAnalysisPanel panel = CreateScene(out PathAnalysisManager manager);
+            Assert.Same(manager, PathAnalysisManager.Instance);
+            Assert.False(manager.TMLicenseManager.HasCheckedOutTimeAndMotionLicense);
+
+            // "Record a new path" asks the licence service first; it refuses, so the recording page never opens.
+            TMPro.TMP_Text title = SceneWiring.Get<TMPro.TMP_Text>(panel.ErrorPanel, "_titleText");
             panel.OnRecordNewPathButtonPressed();
-            RunUntil(() => panel.ErrorPanel.gameObject.activeSelf);
+            RunUntil(() => !string.IsNullOrEmpty(title.text));
+            Assert.Equal("Time and Motion License", title.text);
+            Assert.True(panel.ErrorPanel.gameObject.activeInHierarchy);
+            Assert.False(manager.TMLicenseManager.HasCheckedOutTimeAndMotionLicense);
+            Assert.False(SceneWiring.Get<Component>(panel, "_startRecordingPage").gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void P12_StraightLineAnimationRefusedWithoutLicence()
+        {
+            PathAnalysisPanel panel = CreateScene(out PathAnalysisManager _);
+            OrthogonalAnimationManager animation = SceneWiring.Create<OrthogonalAnimationManager>("OrthogonalAnimation");
+            animation.Initialise();
+            Assert.Same(animation, OrthogonalAnimationManager.Instance);
+
+            // The panel's button asks for the licence with the menu's progress and error displays; the refusal keeps the mode off.
+            var menuError = (Component)InteractionMenuManager.Instance.ErrorDisplayInterface;
+            TMPro.TMP_Text title = SceneWiring.Get<TMPro.TMP_Text>(menuError, "_titleText");
+            panel.OnEnterOrthogonalAnimationModeButtonPressed();
+            RunUntil(() => !string.IsNullOrEmpty(title.text));
+            Assert.Equal("Time and Motion License", title.text);
+            Assert.True(menuError.gameObject.activeInHierarchy);
+            Assert.False(animation.InOrthogonalAnimationMode);
+            Assert.Equal(OrthogAnimState.NotInOrthogAnimMode, animation.OrthogonalAnimationState);
         }
     }
 }

@@ -4,7 +4,7 @@ using UnityEngine;
 namespace XR.SnapshotSequence
 {
 	/// <summary>
-	/// Snapshot entry holding its cameras
+	/// Snapshot entry holding its cameras; the rest of the entry is in SnapshotEntry.cs.
 	/// </summary>
 	[XmlType(TypeName = "snapshot")]
 	public partial class SnapshotEntry

@@ -303,10 +303,8 @@ namespace XR.SnapshotSequence
 			_detailsPanel.SetActive(false);
 			_textVM.Clear();
 
-			// reset all mesh trees 
-			foreach (var meshTree in _instances.Values) {
-				meshTree.ResetAll();
-			}
+			// reset all mesh trees from the top, so the top-level instances are reset too
+			AssemblyManager.Instance.Top();
 
 			// manipulation box should be usable
 			SetManipBoxAvailability(true);
@@ -592,10 +590,8 @@ namespace XR.SnapshotSequence
             Coroutine previousCheckParent = null;
             Coroutine previousCheckChildren = null;
             
-            // reset all mesh trees' translation
-            foreach (var meshTree in _instances.Values) {
-	            meshTree.ResetAll();
-            }
+            // reset all mesh trees' translation from the top, so the top-level instances are reset too
+            AssemblyManager.Instance.Top();
             
             // apply translations & rotations to root
             var originalOrientation = _root.rotation;

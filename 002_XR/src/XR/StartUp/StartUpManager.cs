@@ -138,8 +138,8 @@ namespace XR.StartUp
             // Get the default layout
             Task.Run(() =>
             {
-                // Wait() only waits for the lambda to start the call; the returned task is
-                // discarded, so the layout request is not awaited here.
+                // GetDefaultLayoutAsync is async void, so Wait() only waits for the lambda to start
+                // the call; the layout request is not awaited here.
                 WebClientManager.Instance.GetDefaultLayoutAsync();
             }).Wait();
             

@@ -1,0 +1,66 @@
+using System.Collections.Generic;
+using Dissonance;
+using Solrelia.InteractionMenu;
+using Tests.XR;
+using Unity.Netcode;
+using UnityEngine;
+using Xunit;
+
+namespace Tests.Root
+{
+    /// <summary>U4: voice chat set up once the local client joins the session, through the voice library.</summary>
+    public class VoiceChatTests : RootScene
+    {
+        [Fact]
+        public void U4_VoiceChat()
+        {
+            var errors = new List<string>();
+            Application.LogCallback log = (message, stack, type) => { if (type == LogType.Exception) errors.Add(message + stack); };
+            Application.logMessageReceived += log;
+            try
+            {
+                InteractionMenuManager menu = CoreUIScene.Menu();
+                var selectables = new GameObject("Selectables", typeof(RectTransform));
+                InteractionMenuToggle micToggle = CoreUIScene.Toggle<InteractionMenuToggle>("EnableMic", selectables);
+                MenuRowMiscellaneous row = CoreUIScene.Wired<MenuRowMiscellaneous>("MenuRowMiscellaneous",
+                    "_selectablesParent", selectables, "_enableMicToggle", micToggle);
+                row.Initialise();
+                row.EnableMicToggle.LinkedToggle.isOn = true;
+
+                // The voice set-up waits, inactive, until the session's client has connected.
+                var setup = new GameObject("DissonanceSetup");
+                setup.SetActive(false);
+                DissonanceComms comms = setup.AddComponent<DissonanceComms>();
+                setup.AddComponent<DissonanceClient>();
+                Create<DissonanceManager>("DissonanceManager", "dissonanceSetup", setup);
+                NetworkManager network = new GameObject("Network").AddComponent<NetworkManager>();
+                PlayerLoop.RunFrames(3);
+                Assert.False(setup.activeSelf);
+                Assert.Null(DissonanceClient.Instance);
+
+                network.StartHost();
+                PlayerLoop.RunFrames(3);
+                Assert.True(errors.Count == 0, string.Join("\n----\n", errors));
+                Assert.True(setup.activeSelf);
+                DissonanceClient client = DissonanceClient.Instance;
+                Assert.NotNull(client);
+                Assert.True(client.IsAvailable);
+                // Not muted, as the user's mic toggle is on; no microphone here.
+                Assert.False(client.IsMuted);
+                Assert.False(client.HasMicrophone);
+
+                // Leaving voice mutes and deafens; coming back listens again.
+                client.DisableDissonance();
+                Assert.True(comms.IsMuted);
+                Assert.True(comms.IsDeafened);
+                client.EnableDissonance();
+                Assert.False(comms.IsDeafened);
+                Assert.True(errors.Count == 0, string.Join("\n----\n", errors));
+            }
+            finally
+            {
+                Application.logMessageReceived -= log;
+            }
+        }
+    }
+}

@@ -1,0 +1,64 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Tests.Other;
+using UnityEngine;
+using XR.Animation;
+using XR.External;
+using XR.General;
+using Xunit;
+
+namespace Tests.XR
+{
+    /// <summary>V3: an animation experience of the loaded model, loaded through the animation manager and played.</summary>
+    public class AnimationsTests : OtherServerScene
+    {
+        /// <summary>The points move 0.5 along z over five frames, relative to where they stand.</summary>
+        private const string Animation =
+            "<Framesets count=\"1\" type=\"relative\"><Frameset name=\"Lift\" frame_count=\"5\" num_instances=\"1\">"
+            + "<Instance name=\"0:Cloud_1:\"><Frame num=\"0\" location=\"0 0 0\"/><Frame num=\"4\" location=\"0 0 0.5\"/></Instance>"
+            + "</Frameset></Framesets>";
+
+        [Fact]
+        public async Task V3_Animations()
+        {
+            var loaded = await ViewerModel.LoadAsync();
+            using ViewerModel model = loaded.Model;
+            FileCacheManager cache = ConnectedCache();
+            try
+            {
+                Guid id = AddExperience("animation.xml", Animation);
+                var experience = new Experience(id, "Lift", "Animation", DateTime.UtcNow, "package.tallafen");
+                CoreInterface();
+                AnimationManager manager = SceneWiring.Create<AnimationManager>("Animations");
+                // The panel's title bar is optional; the scene's one is left out.
+                var panel = SceneWiring.Get<AnimationInterfacePanel>(manager, "_animationInterfacePanel");
+                SceneWiring.Set(SceneWiring.Get<BasePanelBehaviour>(panel, "_panelBehaviour"), "_panelTitleBar", null);
+                manager.Initialise();
+
+                // As the viewer does for a model with animation experiences.
+                Transform root = loaded.Result.CentredRoot;
+                manager.ManageNewAnimationExperience(0, root, model.File, new List<Experience> { experience });
+                AnimationViewModel animation = manager.GetComponentInChildren<AnimationController>().AnimationVM;
+                RunUntil(() => animation.PlaybackReady);
+                Assert.Equal(4, animation.FrameCount);
+
+                // End plays the last frame, Beginning the first: the points move and come back.
+                Transform cloud = root.Find("Cloud_1");
+                Vector3 start = cloud.localPosition;
+                animation.End();
+                PlayerLoop.RunFrames(3);
+                Assert.Equal(4, animation.Frame);
+                Assert.Equal(start + new Vector3(0f, 0f, 0.5f), cloud.localPosition);
+                animation.Beginning();
+                PlayerLoop.RunFrames(3);
+                Assert.Equal(0, animation.Frame);
+                Assert.Equal(start, cloud.localPosition);
+            }
+            finally
+            {
+                Managers.Remove<FileCacheManager>(cache);
+            }
+        }
+    }
+}
