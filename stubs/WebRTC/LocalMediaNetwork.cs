@@ -12,12 +12,34 @@ namespace Byn.Awrtc.Unity
     {
         private static readonly Dictionary<string, LocalMediaNetwork> Servers = new Dictionary<string, LocalMediaNetwork>();
 
-        private readonly Queue<NetworkEvent> _events = new Queue<NetworkEvent>();
+        private readonly EventQueue _events = new EventQueue();
         private readonly Dictionary<ConnectionId, Link> _links = new Dictionary<ConnectionId, Link>();
         private readonly NativeVideoInput _videoInput;
         private MediaConfig _config = new MediaConfig();
         private string _serverAddress;
         private short _nextId;
+
+        /// <summary>
+        /// The events of a side, each raised from the frame after the call that caused it, as the
+        /// library's signaling round trip does.
+        /// </summary>
+        private class EventQueue
+        {
+            private readonly Queue<(NetworkEvent Event, int Frame)> _queue = new Queue<(NetworkEvent, int)>();
+
+            public void Enqueue(NetworkEvent evt) => _queue.Enqueue((evt, UnityEngine.Time.frameCount));
+
+            public bool TryDequeue(out NetworkEvent evt)
+            {
+                evt = default;
+                if (_queue.Count == 0 || _queue.Peek().Frame >= UnityEngine.Time.frameCount)
+                {
+                    return false;
+                }
+                evt = _queue.Dequeue().Event;
+                return true;
+            }
+        }
 
         private class Link
         {

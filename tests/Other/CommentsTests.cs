@@ -9,6 +9,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using XR.CADLoad;
 using XR.External;
+using XR.Utility;
 using XRServer;
 using Xunit;
 using Tests.Root;
@@ -16,7 +17,7 @@ using Tests.Root;
 namespace Tests.Other
 {
     /// <summary>U6–U11: comments of a session, kept by the web-service stand-in.</summary>
-    public class CommentsTests : OtherServerScene
+    public class CommentsTests : OtherServerScene, IDisposable
     {
         private const string Session = "Design review";
         private GameObject _pump;
@@ -47,7 +48,7 @@ namespace Tests.Other
             return comments;
         }
 
-        public new void Dispose()
+        void IDisposable.Dispose()
         {
             AssemblyManager.Instance.Clear();
             base.Dispose();
@@ -64,6 +65,7 @@ namespace Tests.Other
             var camera = new GameObject("FPSCamera") { tag = "MainCamera" }.AddComponent<Camera>();
             camera.transform.position = new Vector3(0f, 1f, -2f);
             _gaze = Create<GazeManagerDesktop>("Gaze", "_fpsCamera", camera);
+            new GameObject("MainThreadDispatcher").AddComponent<MainThreadDispatcher>();
             new GameObject("Gestures").AddComponent<GestureManagerDesktop>();
             CoreInterface();
 
@@ -147,6 +149,7 @@ namespace Tests.Other
             {
                 sessionName = Session, modelId = PlateModel, type = "TextFile", fileExtension = "txt", text = text,
                 componentInstance = component, PlacementType = placement, data = System.Text.Encoding.ASCII.GetBytes(text),
+                modelPosition = "100,200,0", displayOffset = "0,0,0",
             };
             var (id, error) = Task.Run(() => WebClientManager.Instance.UploadCommentAsync(comment, false)).Result;
             Assert.Equal(string.Empty, error);
@@ -203,8 +206,9 @@ namespace Tests.Other
             Assert.Equal("NotLinked", comment.PlacementType);
             Assert.Equal("Loose bolt on the housing", File.ReadAllText(Directory.GetFiles(Path.Combine(Data, "service", "comments", comment.Id.ToString())).Single()));
 
-            // The listing shows it when it is next refreshed.
+            // The listing shows it once refreshed.
             panel.OnReviewPageTabButtonPressed();
+            panel.GetComponentInChildren<CommentsListingInterface>(true).OnRefreshButtonPressed();
             RunUntil(() => ListingHeader(panel).text == Session + " (1)");
         }
 
@@ -231,6 +235,124 @@ namespace Tests.Other
             Assert.Equal("StickyNote", comment.PlacementType);
             Assert.Equal("0:Motor:Motor:", comment.ComponentInstanceId);
             Assert.Equal("Paint chipped", comment.Text);
+        }
+        [Fact]
+        public void U9_MoveEditDeleteComment()
+        {
+            Guid noteId = Guid.Empty, textId = Guid.Empty;
+            CommentsManager manager = Scene(() =>
+            {
+                noteId = Upload("Paint chipped", "0:Motor:Motor:", "StickyNote");
+                textId = Upload("Check the motor mount", "0:Motor:", "SelectedPart");
+            });
+            CommentsPanel panel = CommentsPanel.Instance;
+            RunUntil(() => manager.IsPlaybackReady);
+
+            // The sticky note comes back placed on the motor, at its stored position.
+            StickyNoteComment note = Assert.IsType<StickyNoteComment>(manager.PlacedComments[noteId]);
+            Assert.Same(_motor.transform, Field(note, "_attachmentNode") is Transform node ? node.parent : null);
+
+            // Moving it: dragged, then accepted, the new offset is stored on the server.
+            note.DraggableAnnotationHandler.MoveOffset(new Vector3(0f, 0.5f, 0f), false);
+            note.OnAcceptButtonPressed();
+            RunUntil(() => ServerComments().Single(c => c.Id == noteId).DisplayOffset.ToVector3() == note.DraggableAnnotationHandler.Offset);
+
+            // Editing the text comment overwrites it under the same id.
+            SessionComment text = ServerComments().Single(c => c.Id == textId);
+            manager.CommentsViewModel.AcquireCommentToView(text);
+            var input = (TMP_InputField)Field(Field(panel.GetComponentInChildren<CommentsReviewInterface>(true), "_commentsMediaDisplay"), "_commentTextInputField");
+            input.text = "Motor mount checked";
+            panel.GetComponentInChildren<CommentsReviewInterface>(true).OnAcceptEditButtonPressed();
+            RunUntil(() => ServerComments().Single(c => c.Id == textId).Text == "Motor mount checked");
+            Assert.Equal(2, ServerComments().Length);
+
+            // Deleting the note removes it from the server and the model.
+            note.OnDeleteButtonPressed();
+            PlayerLoop.RunFrame();
+            Assert.Equal(new[] { textId }, ServerComments().Select(c => c.Id));
+            Assert.True(note == null);
+        }
+
+        [Fact]
+        public void U10_CommentSettingsAndPermissions()
+        {
+            CommentsManager manager = Scene(() => Upload("Paint chipped", "0:Motor:Motor:", "StickyNote"));
+            CommentsPanel panel = CommentsPanel.Instance;
+            RunUntil(() => manager.IsPlaybackReady && manager.PlacedComments.Count == 1);
+            BasePlacedComment note = manager.PlacedComments.Values.Single();
+
+            // Settings: the placed-comment size is kept within its limits and sticky notes can be hidden; both are remembered.
+            var settings = (CommentsSettingsPanel)Field(panel, "_commentsSettingsPanel");
+            panel.OnSettingsButtonPressed();
+            settings.OnPlacedCommentsScaleSliderValueChanged(0.01f);
+            Assert.Equal(BaseCommentsManager.MAXIMUM_PLACED_COMMENTS_SCALE, manager.PlacedCommentsScale);
+            settings.OnShowStickyNoteCommentsToggleValueChanged(false);
+            Assert.False(manager.ShowStickyNoteCommentsSetting);
+            Assert.Equal("False", PlayerPrefs.GetString(BaseCommentsManager.SHOW_STICKY_NOTE_COMMENTS));
+            Assert.False(note.gameObject.activeSelf);
+
+            // Permissions: the host's choice in the dropdown becomes the session's default for the other users.
+            var bobObject = new GameObject("Bob");
+            bobObject.AddComponent<NetworkObject>();
+            UserNetworkBehaviour bob = bobObject.AddComponent<UserNetworkBehaviour>();
+            bobObject.GetComponent<NetworkObject>().SpawnWithOwnership(2);
+            var hostSettingsObject = new GameObject("HostSettings");
+            hostSettingsObject.AddComponent<HostSettings>();
+            var dropdownObject = new GameObject("PermissionsDropdown");
+            dropdownObject.SetActive(false);
+            CommentsPermissionsDropdown dropdown = dropdownObject.AddComponent<CommentsPermissionsDropdown>();
+            RootScene.SetSerialized(dropdown, "_handlerGameObject", hostSettingsObject);
+            Fill(dropdown);
+            dropdownObject.SetActive(true);
+            dropdown.OnNoneCommentsPermissionToggleValueChanged(true);
+            Assert.False(bob.CanWriteComments);
+            Assert.True(_user.CanWriteComments);
+            dropdown.OnWriteCommentsPermissionToggleValueChanged(true);
+            Assert.True(bob.CanWriteComments);
+            Assert.False(bob.CanEditComments);
+        }
+
+        [Fact]
+        public void CommentsPermissions_RevokedWhileWritingStopsTheDraft()
+        {
+            CommentsManager manager = Scene();
+            CommentsPanel panel = CommentsPanel.Instance;
+            RunUntil(() => manager.IsPlaybackReady);
+            var blocking = (GameObject)Field(panel, "_passiveUserRecordBlockingPanel");
+            var error = (global::XR.General.ErrorPanelViewModel)Field(panel, "_errorPanel");
+            panel.OnRecordPageTabButtonPressed();
+            panel.OnCommentTextButtonPressed();
+
+            // Write permission leaves the record page open; losing it warns about the draft and blocks the page.
+            NetworkClientMain.Instance.CommentsPermissionsChanged(CommentsPermissions.Write);
+            Assert.False(blocking.activeSelf);
+            Assert.False(error.gameObject.activeSelf);
+            NetworkClientMain.Instance.CommentsPermissionsChanged(CommentsPermissions.None);
+            Assert.True(blocking.activeSelf);
+            Assert.True(error.gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void U11_HighlightAndSharePart()
+        {
+            CommentsManager manager = Scene(() => Upload("Check the motor mount", "0:Motor:", "SelectedPart"));
+            CommentsPanel panel = CommentsPanel.Instance;
+            RunUntil(() => manager.IsPlaybackReady);
+
+            // In part-select mode, clicking the motor highlights it, shares the selection with the session and lists its comments.
+            panel.OnRecordPageTabButtonPressed();
+            panel.OnPartSelectToggleValueChanged(true);
+            ApplicationManager.Instance.OnSelectMeshNode(_motor.GetComponent<MeshNodeViewModel>());
+            Assert.True(manager.IsHighlighted);
+            Assert.Equal("0:Motor:", NetworkClientMain.Instance.ModelBehaviour.SelectedComponent);
+            manager.ShowCommentsForHighlightedComponent();
+            Assert.Equal("Motor (1)", ListingHeader(panel).text);
+
+            // Clicking it again clears the highlight for everyone.
+            panel.OnRecordPageTabButtonPressed();
+            ApplicationManager.Instance.OnSelectMeshNode(_motor.GetComponent<MeshNodeViewModel>());
+            Assert.False(manager.IsHighlighted);
+            Assert.Equal(string.Empty, NetworkClientMain.Instance.ModelBehaviour.SelectedComponent);
         }
     }
 }

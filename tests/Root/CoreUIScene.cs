@@ -6,7 +6,7 @@ namespace Tests.Root
 {
     /// <summary>
     /// The core UI scene's frame as its jobs need it: the camera, the desktop gaze manager and the
-    /// interaction menu with its canvas, row grid, hint text and pointer tooltip, set as the scene holds them.
+    /// panels manager and the interaction menu with its canvas, row grid, hint text and pointer tooltip, set as the scene holds them.
     /// </summary>
     internal static class CoreUIScene
     {
@@ -14,7 +14,10 @@ namespace Tests.Root
         /// A scene object with the given serialized fields (name, value pairs) set and every other
         /// reference filled as Tests.XR.SceneWiring fills them, before it wakes.
         /// </summary>
-        public static T Wired<T>(string name, params object[] fields) where T : Component
+        public static T Wired<T>(string name, params object[] fields) where T : Component => Wired<T>(name, 3, fields);
+
+        /// <summary>As Wired, filling component references that many levels deep.</summary>
+        public static T Wired<T>(string name, int depth, params object[] fields) where T : Component
         {
             var go = new GameObject(name, typeof(RectTransform));
             go.SetActive(false);
@@ -24,20 +27,33 @@ namespace Tests.Root
                 RootScene.SetSerialized(component, (string)fields[i], fields[i + 1]);
             }
             typeof(Tests.XR.SceneWiring).GetMethod("Wire", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
-                .Invoke(null, new object[] { component, 3 });
+                .Invoke(null, new object[] { component, depth });
             go.SetActive(true);
             return component;
         }
 
-        /// <summary>A menu toggle (its Toggle beside it) under a row's selectables.</summary>
-        public static TToggle Toggle<TToggle>(string name, GameObject selectables) where TToggle : Component
+        /// <summary>
+        /// A menu row whose toggles and buttons sit under its selectables, each with its Toggle or
+        /// Button and canvas group beside it, as the row prefabs hold them.
+        /// </summary>
+        public static TRow Row<TRow>(string name) where TRow : Solrelia.InteractionMenu.InteractionMenuRow
         {
-            var go = new GameObject(name, typeof(RectTransform), typeof(Toggle), typeof(CanvasGroup));
-            go.SetActive(false);
-            go.transform.SetParent(selectables.transform, false);
-            TToggle toggle = go.AddComponent<TToggle>();
-            go.SetActive(true);
-            return toggle;
+            var selectables = new GameObject("Selectables", typeof(RectTransform), typeof(CanvasGroup));
+            var fields = new System.Collections.Generic.List<object> { "_selectablesParent", selectables };
+            foreach (System.Reflection.FieldInfo f in typeof(TRow).GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+            {
+                if (typeof(Solrelia.InteractionMenu.InteractionMenuSelectable).IsAssignableFrom(f.FieldType))
+                {
+                    bool isToggle = typeof(Solrelia.InteractionMenu.InteractionMenuToggle).IsAssignableFrom(f.FieldType);
+                    var go = new GameObject(f.Name, typeof(RectTransform), isToggle ? typeof(Toggle) : typeof(Button), typeof(CanvasGroup));
+                    go.SetActive(false);
+                    go.transform.SetParent(selectables.transform, false);
+                    fields.Add(f.Name);
+                    fields.Add(go.AddComponent(f.FieldType));
+                    go.SetActive(true);
+                }
+            }
+            return Wired<TRow>(name, fields.ToArray());
         }
 
         public static InteractionMenuManager Menu(params object[] fields)
@@ -51,10 +67,16 @@ namespace Tests.Root
             RootScene.SetSerialized(gazeManager, "_fpsCamera", camera.GetComponent<Camera>());
             RootScene.SetSerialized(gazeManager, "_fpsPointerManagerTransform", camera.transform);
             RootScene.SetSerialized(gazeManager, "_fadeCanvas", new GameObject("Fade"));
+            gaze.AddComponent<GestureManagerDesktop>();
             gaze.SetActive(true);
             new GameObject("Navigation").AddComponent<NavigationBehaviourDesktop>();
+            new GameObject("SceneColours").AddComponent<SceneColoursManager>();
             var tooltipPanel = new GameObject("TooltipPanel", typeof(RectTransform), typeof(CanvasGroup));
             Wired<TooltipManagerDesktop>("Tooltips", "_tooltipGameObject", tooltipPanel);
+            var panelsGo = new GameObject("Panels", typeof(RectTransform));
+            panelsGo.SetActive(false);
+            RootScene.SetSerialized(panelsGo.AddComponent<Solrelia.Panels.PanelsManager>(), "_panelsParent", panelsGo.transform);
+            panelsGo.SetActive(true);
 
             var canvas = new GameObject("InteractionMenuCanvas", typeof(RectTransform), typeof(Canvas), typeof(CanvasGroup), typeof(CanvasScaler));
             var grid = new GameObject("Grid", typeof(RectTransform), typeof(VerticalLayoutGroup));
@@ -76,6 +98,11 @@ namespace Tests.Root
             RootScene.SetSerialized(menu, "_gridContainer", grid.transform);
             RootScene.SetSerialized(menu, "_navigationModeHintText", new GameObject("Hint").AddComponent<TextMeshProUGUI>());
             RootScene.SetSerialized(menu, "_modelTooltipVM", tooltip);
+            RootScene.SetSerialized(menu, "_coreUIPadding", new GameObject("CoreUIPadding", typeof(RectTransform)).GetComponent<RectTransform>());
+            RootScene.SetSerialized(menu, "_fadeInCurve", new AnimationCurve { keys = new[] { new Keyframe(0f, 0f), new Keyframe(1f, 1f) } });
+            RootScene.SetSerialized(menu, "_fadeInTime", 0.25f);
+            RootScene.SetSerialized(menu, "_fadeOutCurve", new AnimationCurve { keys = new[] { new Keyframe(0f, 1f), new Keyframe(1f, 0f) } });
+            RootScene.SetSerialized(menu, "_fadeOutTime", 0.25f);
             for (int i = 0; i < fields.Length; i += 2)
             {
                 RootScene.SetSerialized(menu, (string)fields[i], fields[i + 1]);

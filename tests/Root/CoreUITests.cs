@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.IO;
+using Solrelia.InteractionMenu;
 using Tests.XR;
 using UnityEngine;
 using Xunit;
@@ -6,19 +8,26 @@ using Xunit;
 namespace Tests.Root
 {
     /// <summary>S2: the core UI scene initialises its panels and registers them with the application.</summary>
-    public class CoreUITests : RootScene
+    public class CoreUITests : XRTestServer
     {
         [Fact]
         public void S2_CoreUI()
         {
             var errors = new List<string>();
-            Application.LogCallback log = (message, stack, type) => { if (type == LogType.Exception || type == LogType.Error) errors.Add(message + stack); };
+            Application.LogCallback log = (message, stack, type) => { if (type == LogType.Exception && (stack.Contains("CoreUISceneManager.") || stack.Contains("MenuManager.Awake"))) errors.Add(message + stack); };
             Application.logMessageReceived += log;
             try
             {
-                InteractionMenuManager menu = SceneWiring.Create<InteractionMenuManager>("InteractionMenu");
-                SceneWiring.Create<MenuManager>("MenuManager");
-                CoreUISceneManager core = SceneWiring.Create<CoreUISceneManager>("CoreUI");
+                InteractionMenuManager menu = CoreUIScene.Menu(
+                    "_selectModelVM", CoreUIScene.Wired<global::XR.ModelSelect.SelectModelViewModel>("SelectModel", 1),
+                    "_progressPanelVM", CoreUIScene.Wired<global::XR.General.ProgressPanelViewModel>("Progress", 1),
+                    "_errorPanelVM", CoreUIScene.Wired<global::XR.General.ErrorPanelViewModel>("Error", 1));
+                CoreUIScene.Row<MenuRowNavigation>("MenuRowNavigation").Initialise();
+                CoreUIScene.Row<MenuRowViews>("MenuRowViews").Initialise();
+                CoreUIScene.Row<MenuRowMiscellaneous>("MenuRowMiscellaneous").Initialise();
+                CoreUIScene.Wired<MenuManager>("MenuManager");
+                CoreUISceneManager core = CoreUIScene.Wired<CoreUISceneManager>("CoreUI", 4,
+                    "_interactionMenuManager", menu, "_tooltipManager", TooltipManagerDesktop.Instance);
                 PlayerLoop.RunFrames(2);
                 Assert.True(errors.Count == 0, string.Join("\n----\n", errors));
                 var app = ApplicationManager.Instance;

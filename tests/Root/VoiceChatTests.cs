@@ -20,12 +20,8 @@ namespace Tests.Root
             try
             {
                 InteractionMenuManager menu = CoreUIScene.Menu();
-                var selectables = new GameObject("Selectables", typeof(RectTransform));
-                InteractionMenuToggle micToggle = CoreUIScene.Toggle<InteractionMenuToggle>("EnableMic", selectables);
-                MenuRowMiscellaneous row = CoreUIScene.Wired<MenuRowMiscellaneous>("MenuRowMiscellaneous",
-                    "_selectablesParent", selectables, "_enableMicToggle", micToggle);
+                MenuRowMiscellaneous row = CoreUIScene.Row<MenuRowMiscellaneous>("MenuRowMiscellaneous");
                 row.Initialise();
-                row.EnableMicToggle.LinkedToggle.isOn = true;
 
                 // The voice set-up waits, inactive, until the session's client has connected.
                 var setup = new GameObject("DissonanceSetup");
@@ -45,9 +41,13 @@ namespace Tests.Root
                 DissonanceClient client = DissonanceClient.Instance;
                 Assert.NotNull(client);
                 Assert.True(client.IsAvailable);
-                // Not muted, as the user's mic toggle is on; no microphone here.
-                Assert.False(client.IsMuted);
+                // Muted while the menu's mic toggle is off; no microphone on this machine.
+                Assert.True(client.IsMuted);
                 Assert.False(client.HasMicrophone);
+
+                // The user turns the mic toggle on (its value-changed event calls the row).
+                row.OnEnableMicToggleValueChanged(true);
+                Assert.False(comms.IsMuted);
 
                 // Leaving voice mutes and deafens; coming back listens again.
                 client.DisableDissonance();

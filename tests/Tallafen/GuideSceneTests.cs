@@ -8,6 +8,7 @@ using Tallafen.Guides;
 using Tallafen.Guides.Tether;
 using Tallafen.Guides.UI;
 using Tallafen.ProductionLayout;
+using Tests.Root;
 using Tests.XR;
 using UnityEngine;
 using XR.External;
@@ -35,36 +36,26 @@ namespace Tests.TallafenJobs
             Directory.CreateDirectory(cache.CachePath);
             Managers.Add<FileCacheManager>(cache);
 
+            CoreUIScene.Menu();
             Create<ComponentManager>("Components", "_resetManager", new GameObject("Reset").AddComponent<ResetComponentManager>());
-            Create<LayoutBehaviour>("Layout");
-            Create<PlayerManager>("PlayerManager");
+            // The layout scene under the guide: its grab behaviour is taken away while a guide runs.
+            var grab = new GameObject("Grab");
+            grab.SetActive(false);
+            Create<LayoutBehaviour>("Layout", 0, "grabBehaviour", grab.AddComponent<GrabBehaviour>());
+            Create<PlayerManager>("PlayerManager", 0);
             Create<TetherSphere>("Tether");
             Create<AuthorMenuManager>("AuthorMenu");
             Create<GuideSnapCommentManager>("SnapComments");
-            _guides = Create<GuidesManager>("Guides", "_objectsToKeep", new List<GameObject>());
+            _guides = Create<GuidesManager>("Guides", 0, "_objectsToKeep", new List<GameObject>());
             Create<GuideModelsManager>("Models", "_guidesManager", _guides);
             Create<GuideMediaManager>("Media", "_guidesManager", _guides);
             _ui = Create<GuidesUIRE>("GuidesUI", "_mainInterfaceElements", new List<Transform>());
             PlayerLoop.RunFrame();
         }
 
-        /// <summary>
-        /// A scene object with its given serialized fields set and the others filled by new objects
-        /// of their types, then woken.
-        /// </summary>
-        private static T Create<T>(string name, params object[] fields) where T : Component
-        {
-            var go = new GameObject(name, typeof(RectTransform));
-            go.SetActive(false);
-            T component = go.AddComponent<T>();
-            for (int i = 0; i < fields.Length; i += 2)
-            {
-                SceneWiring.Set(component, (string)fields[i], fields[i + 1]);
-            }
-            typeof(SceneWiring).GetMethod("Wire", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { component, 3 });
-            go.SetActive(true);
-            return component;
-        }
+        private static T Create<T>(string name, params object[] fields) where T : Component => CoreUIScene.Wired<T>(name, fields);
+
+        private static T Create<T>(string name, int depth, params object[] fields) where T : Component => CoreUIScene.Wired<T>(name, depth, fields);
 
         /// <summary>The guide's entry as the server lists it.</summary>
         private Guide Listed(string id)

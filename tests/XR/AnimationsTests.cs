@@ -34,13 +34,20 @@ namespace Tests.XR
                 // The panel's title bar is optional; the scene's one is left out.
                 var panel = SceneWiring.Get<AnimationInterfacePanel>(manager, "_animationInterfacePanel");
                 SceneWiring.Set(SceneWiring.Get<BasePanelBehaviour>(panel, "_panelBehaviour"), "_panelTitleBar", null);
+                SceneWiring.Set(panel, "_progressPanel", Progress());
+                SceneWiring.Set(panel, "_errorPanel", Error(out _));
+                // Each animation's row blocks with its own progress and error panels.
+                var row = SceneWiring.Get<AnimationPreviewRow>(panel, "_animationPreviewRowPrefab");
+                SceneWiring.Set(row, "_blockingProgressPanel", Progress());
+                SceneWiring.Set(row, "_blockingErrorPanel", Error(out TMPro.TMP_Text error));
                 manager.Initialise();
 
                 // As the viewer does for a model with animation experiences.
                 Transform root = loaded.Result.CentredRoot;
                 manager.ManageNewAnimationExperience(0, root, model.File, new List<Experience> { experience });
-                AnimationViewModel animation = manager.GetComponentInChildren<AnimationController>().AnimationVM;
-                RunUntil(() => animation.PlaybackReady);
+                AnimationViewModel animation = Array.Find(manager.GetComponentsInChildren<AnimationController>(), c => c.ModelRoot == root).AnimationVM;
+                RunUntil(() => animation.PlaybackReady || error.text.Length > 0);
+                Assert.Equal(string.Empty, error.text);
                 Assert.Equal(4, animation.FrameCount);
 
                 // End plays the last frame, Beginning the first: the points move and come back.

@@ -32,6 +32,9 @@ namespace Tests.XR
             _service = global::WebService.WebServiceHost.Start(Path.Combine(Data, "service"), 0);
             // Replacing the web client checks in the licences held, through the licensing manager.
             Licensing = new GameObject("Licensing").AddComponent<LicensingManager>();
+            // The time-and-motion licence singleton keeps the licensing manager it was built on, as in a fresh run.
+            typeof(TimeAndMotionLicenseManager).GetField("_instance", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)
+                .SetValue(null, Activator.CreateInstance(typeof(TimeAndMotionLicenseManager), true));
             WebClientManager.Create(_service.Url);
         }
 

@@ -12,6 +12,7 @@ namespace UnityEngine
     public sealed class GameObject : Object
     {
         internal readonly List<Component> m_Components = new List<Component>();
+        readonly List<Type> m_AddingRequired = new List<Type>();
         internal Transform m_Transform;
         internal bool m_ActiveSelf = true;
         internal Scene m_Scene;
@@ -93,11 +94,14 @@ namespace UnityEngine
                 if (componentType == typeof(RectTransform) && !(m_Transform is RectTransform)) ReplaceTransform(new RectTransform());
                 return m_Transform;
             }
+            // Two components that require each other: the one being added is not added again by the other.
+            m_AddingRequired.Add(componentType);
             foreach (RequireComponent req in componentType.GetCustomAttributes(typeof(RequireComponent), true))
             {
                 foreach (Type needed in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
-                    if (needed != null && GetComponent(needed) == null) AddComponent(needed);
+                    if (needed != null && GetComponent(needed) == null && !m_AddingRequired.Contains(needed)) AddComponent(needed);
             }
+            m_AddingRequired.Remove(componentType);
             var comp = (Component)Activator.CreateInstance(componentType, true);
             comp.m_GameObject = this;
             m_Components.Add(comp);
