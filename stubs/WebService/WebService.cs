@@ -113,7 +113,7 @@ namespace WebService
 
             // models
             app.MapGet("/models", () => Xml(store.ModelList(null, true)));
-            app.MapGet("/Listing/{mode}", (HttpRequest request) => Xml(store.ModelPage(request.Query)));
+            app.MapGet("/Listing/{mode}", (string mode, HttpRequest request) => Xml(store.ModelPage(mode, request.Query)));
             app.MapGet("/models/checksum", () => Bytes(store.Checksum(store.ModelList(null, true)), "text/plain"));
             app.MapGet("/Models/{id:guid}/info", (Guid id, bool? image) => Xml(store.ModelList(id, image ?? false)));
             app.MapGet("/binarymodels", (HttpRequest request) => Bytes(store.Checksum(store.ModelList(null, true)), "text/plain"));
@@ -260,12 +260,14 @@ namespace WebService
         }
 
         /// <summary>
-        /// One page of the models listing (ArrayOfCADFile with the Total before paging): Search in
-        /// the name, FolderId, Sort (NameAsc, NameDes, DateAsc, DateDes, SizeAsc, SizeDes), Offset, Count.
+        /// One page of a listing (models, or the guides or panoramas of those modes, with the Total
+        /// before paging): Search in the name, FolderId, Sort (NameAsc, NameDes, DateAsc, DateDes,
+        /// SizeAsc, SizeDes), Offset, Count.
         /// </summary>
-        public XDocument ModelPage(IQueryCollection query)
+        public XDocument ModelPage(string mode, IQueryCollection query)
         {
-            IEnumerable<XElement> models = ModelList(null, true).Root.Elements();
+            XElement listing = (mode == "Guides" ? List("guides", "ArrayOfGuide") : mode == "Panoramics" ? List("360viewer", "ArrayOf360ViewerFiles") : ModelList(null, true)).Root;
+            IEnumerable<XElement> models = listing.Elements();
             string search = query["Search"];
             if (!string.IsNullOrEmpty(search))
             {
@@ -291,7 +293,7 @@ namespace WebService
                 : models.OrderBy(key, StringComparer.OrdinalIgnoreCase)).ToList();
             int offset = int.TryParse(query["Offset"], out int o) ? Math.Max(0, o) : 0;
             int count = int.TryParse(query["Count"], out int c) ? Math.Max(0, c) : sorted.Count;
-            return new XDocument(new XElement("ArrayOfCADFile", new XAttribute("Total", sorted.Count), sorted.Skip(offset).Take(count)));
+            return new XDocument(new XElement(listing.Name, new XAttribute("Total", sorted.Count), sorted.Skip(offset).Take(count)));
         }
 
         /// <summary>A root element holding the root elements of every XML file in the folder</summary>

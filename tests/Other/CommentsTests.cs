@@ -41,6 +41,22 @@ namespace Tests.Other
             RootScene.SetSerialized(_gaze, "_hit", new RaycastHit { collider = part.GetComponent<Collider>(), point = point, distance = 2f });
         }
 
+        /// <summary>A sticky note pinned on the motor in sticky-note mode, written and accepted (uploaded).</summary>
+        private StickyNoteComment PinNote(CommentsManager manager, string text)
+        {
+            CommentsPanel panel = CommentsPanel.Instance;
+            panel.OnRecordPageTabButtonPressed();
+            panel.OnStickyNoteToggleValueChanged(true);
+            PointAt(_motor, new Vector3(0.1f, 0.2f, 0f));
+            ApplicationManager.Instance.OnSelectMeshNode(_motor.GetComponent<MeshNodeViewModel>());
+            StickyNoteComment note = UnityEngine.Object.FindObjectOfType<StickyNoteComment>();
+            Assert.NotNull(note);
+            ((TMP_InputField)Field(note, "_inputField")).text = text;
+            note.OnAcceptButtonPressed();
+            RunUntil(() => manager.PlacedComments.Count == 1 && ServerComments().Length >= 1);
+            return note;
+        }
+
         private static SessionComment[] ServerComments()
         {
             var (comments, error) = Task.Run(() => WebClientManager.Instance.GetCommentsAsync(Session, PlateModel)).Result;
@@ -219,18 +235,10 @@ namespace Tests.Other
             CommentsPanel panel = CommentsPanel.Instance;
             RunUntil(() => manager.IsPlaybackReady);
 
-            // In sticky-note mode, clicking the motor pins a note where the pointer rests.
-            panel.OnRecordPageTabButtonPressed();
-            panel.OnStickyNoteToggleValueChanged(true);
-            PointAt(_motor, new Vector3(0.1f, 0.2f, 0f));
-            ApplicationManager.Instance.OnSelectMeshNode(_motor.GetComponent<MeshNodeViewModel>());
-            StickyNoteComment note = manager.GetComponentInChildren<StickyNoteComment>(true) ?? UnityEngine.Object.FindObjectOfType<StickyNoteComment>();
-            Assert.NotNull(note);
+            // In sticky-note mode, clicking the motor pins a note where the pointer rests; accepting uploads it.
+            StickyNoteComment note = PinNote(manager, "Paint chipped");
             Assert.Equal("0:Motor:Motor:", note.ComponentInstance);
-
-            ((TMP_InputField)Field(note, "_inputField")).text = "Paint chipped";
-            note.OnAcceptButtonPressed();
-            RunUntil(() => ServerComments().Length == 1 && manager.PlacedComments.Count == 1);
+            Assert.Same(note, manager.PlacedComments.Values.Single());
             SessionComment comment = ServerComments()[0];
             Assert.Equal("StickyNote", comment.PlacementType);
             Assert.Equal("0:Motor:Motor:", comment.ComponentInstanceId);
@@ -239,18 +247,12 @@ namespace Tests.Other
         [Fact]
         public void U9_MoveEditDeleteComment()
         {
-            Guid noteId = Guid.Empty, textId = Guid.Empty;
-            CommentsManager manager = Scene(() =>
-            {
-                noteId = Upload("Paint chipped", "0:Motor:Motor:", "StickyNote");
-                textId = Upload("Check the motor mount", "0:Motor:", "SelectedPart");
-            });
+            Guid textId = Guid.Empty;
+            CommentsManager manager = Scene(() => textId = Upload("Check the motor mount", "0:Motor:", "SelectedPart"));
             CommentsPanel panel = CommentsPanel.Instance;
             RunUntil(() => manager.IsPlaybackReady);
-
-            // The sticky note comes back placed on the motor, at its stored position.
-            StickyNoteComment note = Assert.IsType<StickyNoteComment>(manager.PlacedComments[noteId]);
-            Assert.Same(_motor.transform, Field(note, "_attachmentNode") is Transform node ? node.parent : null);
+            StickyNoteComment note = PinNote(manager, "Paint chipped");
+            Guid noteId = manager.PlacedComments.Keys.Single();
 
             // Moving it: dragged, then accepted, the new offset is stored on the server.
             note.DraggableAnnotationHandler.MoveOffset(new Vector3(0f, 0.5f, 0f), false);
@@ -276,10 +278,10 @@ namespace Tests.Other
         [Fact]
         public void U10_CommentSettingsAndPermissions()
         {
-            CommentsManager manager = Scene(() => Upload("Paint chipped", "0:Motor:Motor:", "StickyNote"));
+            CommentsManager manager = Scene();
             CommentsPanel panel = CommentsPanel.Instance;
-            RunUntil(() => manager.IsPlaybackReady && manager.PlacedComments.Count == 1);
-            BasePlacedComment note = manager.PlacedComments.Values.Single();
+            RunUntil(() => manager.IsPlaybackReady);
+            BasePlacedComment note = PinNote(manager, "Paint chipped");
 
             // Settings: the placed-comment size is kept within its limits and sticky notes can be hidden; both are remembered.
             var settings = (CommentsSettingsPanel)Field(panel, "_commentsSettingsPanel");

@@ -140,7 +140,7 @@ namespace Tests.Other
                     {
                         continue;
                     }
-                    Type type = f.FieldType;
+                    Type type = f.FieldType == typeof(TMP_Text) ? typeof(TextMeshProUGUI) : f.FieldType;
                     if (type == typeof(GameObject))
                     {
                         GameObject plain = asset ? Prefab(f.Name, target.transform) : new GameObject(f.Name);

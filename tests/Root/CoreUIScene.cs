@@ -18,8 +18,11 @@ namespace Tests.Root
 
         /// <summary>As Wired, filling component references that many levels deep.</summary>
         public static T Wired<T>(string name, int depth, params object[] fields) where T : Component
+            => Wired<T>(new GameObject(name, typeof(RectTransform)), depth, fields);
+
+        /// <summary>As Wired, on an object that already holds the components T reads when it wakes.</summary>
+        public static T Wired<T>(GameObject go, int depth, params object[] fields) where T : Component
         {
-            var go = new GameObject(name, typeof(RectTransform));
             go.SetActive(false);
             T component = go.AddComponent<T>();
             for (int i = 0; i < fields.Length; i += 2)
@@ -108,6 +111,56 @@ namespace Tests.Root
                 RootScene.SetSerialized(menu, (string)fields[i], fields[i + 1]);
             }
             go.SetActive(true);
+            return menu;
+        }
+
+        /// <summary>
+        /// The core UI scene: the menu with its model selection, progress and error panels, the
+        /// menu rows, the menu manager and the scene manager with its panels.
+        /// </summary>
+        public static CoreUISceneManager Scene(out InteractionMenuManager menu)
+        {
+            menu = Menu(
+                "_selectModelVM", Wired<global::XR.ModelSelect.SelectModelViewModel>("SelectModel", 1),
+                "_progressPanelVM", Wired<global::XR.General.ProgressPanelViewModel>("Progress", 1),
+                "_errorPanelVM", Wired<global::XR.General.ErrorPanelViewModel>("Error", 1));
+            Row<Solrelia.InteractionMenu.MenuRowNavigation>("MenuRowNavigation").Initialise();
+            Row<Solrelia.InteractionMenu.MenuRowViews>("MenuRowViews").Initialise();
+            Row<Solrelia.InteractionMenu.MenuRowMiscellaneous>("MenuRowMiscellaneous").Initialise();
+            Row<Solrelia.InteractionMenu.MenuRowMeasure>("MenuRowMeasure").Initialise();
+            Wired<MenuManager>("MenuManager");
+            return Wired<CoreUISceneManager>("CoreUI", 6, "_interactionMenuManager", menu, "_tooltipManager", TooltipManagerDesktop.Instance);
+        }
+
+        /// <summary>
+        /// The viewer's scenes before its start object: the start-up's file cache and listing
+        /// refresh, the core UI, then the player and the viewer's managers.
+        /// </summary>
+        public static InteractionMenuManager Viewer(string cacheFolder)
+        {
+            var cache = new global::XR.External.FileCacheManager(cacheFolder);
+            cache.ChangeServerCache(System.Guid.NewGuid(), "test");
+            System.IO.Directory.CreateDirectory(cache.CachePath);
+            global::XR.General.Managers.Add<global::XR.External.FileCacheManager>(cache);
+            new GameObject("ListingRefresh").AddComponent<global::XR.ModelSelect.SelectableRefreshManager>();
+            PlayerLoop.RunFrame();
+            Scene(out InteractionMenuManager menu);
+            PlayerLoop.RunFrames(2);
+
+            var events = new GameObject("EventSystem", typeof(UnityEngine.EventSystems.EventSystem));
+            events.AddComponent<StandaloneInputModuleWrapper>();
+            var player = new GameObject("Player");
+            player.SetActive(false);
+            player.AddComponent<SolreliaDesktop.InteractionSystem.Player>();
+            RootScene.SetSerialized(player.AddComponent<DesktopInputModule>(), "_mouseLook", new MouseLook());
+            player.SetActive(true);
+            Wired<CrosshairBehaviour>("Crosshair");
+            Wired<PlayerManager>("PlayerManager", 1);
+            Wired<Solrelia.Minimap.MinimapManager>("Minimap");
+            Wired<Solrelia.Minimap.MinimapPanel>("MinimapPanel");
+            new GameObject("Assemblies").AddComponent<AssemblyDictionary>();
+            Wired<Tallafen.ProductionLayout.MeasurementBehaviour>("Measurement", 1);
+            new GameObject("LoadManager").AddComponent<global::XR.CADLoad.BaseLoadManager>();
             return menu;
         }
     }

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
-using Solrelia.InteractionMenu;
 using Tests.XR;
 using UnityEngine;
 using Xunit;
@@ -18,16 +16,7 @@ namespace Tests.Root
             Application.logMessageReceived += log;
             try
             {
-                InteractionMenuManager menu = CoreUIScene.Menu(
-                    "_selectModelVM", CoreUIScene.Wired<global::XR.ModelSelect.SelectModelViewModel>("SelectModel", 1),
-                    "_progressPanelVM", CoreUIScene.Wired<global::XR.General.ProgressPanelViewModel>("Progress", 1),
-                    "_errorPanelVM", CoreUIScene.Wired<global::XR.General.ErrorPanelViewModel>("Error", 1));
-                CoreUIScene.Row<MenuRowNavigation>("MenuRowNavigation").Initialise();
-                CoreUIScene.Row<MenuRowViews>("MenuRowViews").Initialise();
-                CoreUIScene.Row<MenuRowMiscellaneous>("MenuRowMiscellaneous").Initialise();
-                CoreUIScene.Wired<MenuManager>("MenuManager");
-                CoreUISceneManager core = CoreUIScene.Wired<CoreUISceneManager>("CoreUI", 4,
-                    "_interactionMenuManager", menu, "_tooltipManager", TooltipManagerDesktop.Instance);
+                CoreUISceneManager core = CoreUIScene.Scene(out InteractionMenuManager menu);
                 PlayerLoop.RunFrames(2);
                 Assert.True(errors.Count == 0, string.Join("\n----\n", errors));
                 var app = ApplicationManager.Instance;

@@ -20,6 +20,9 @@ namespace Tests.SolreliaJobs
         /// <summary>The layout scene's menu, layout behaviour and path-analysis manager with its panel, initialised as the layout scene does.</summary>
         private PathAnalysisPanel CreateScene(out PathAnalysisManager manager)
         {
+            // The application builds its time-and-motion licence singleton once, on its licensing manager.
+            typeof(TimeAndMotionLicenseManager).GetField("_instance", BindingFlags.Static | BindingFlags.NonPublic)
+                .SetValue(null, System.Activator.CreateInstance(typeof(TimeAndMotionLicenseManager), true));
             SceneWiring.Create<InteractionMenuManager>("InteractionMenu");
             SceneWiring.Create<PanelsManager>("Panels");
             SceneWiring.Create<PanelsManagerInterface>("PanelsInterface").Initialise();

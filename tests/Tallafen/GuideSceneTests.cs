@@ -21,7 +21,7 @@ namespace Tests.TallafenJobs
     /// G1 and G7 from their start classes: the guides scene opened on the web-service stand-in's guide,
     /// saved from the quit panel as a new guide, and that new guide opened again.
     /// </summary>
-    public class GuideSceneTests : XRTestServer
+    public class GuideSceneTests : XRTestServer, IDisposable
     {
         private const string DEMO_GUIDE = "9e8d7c6b-5a49-4382-b1a0-f9e8d7c6b5a4";
 
@@ -31,6 +31,8 @@ namespace Tests.TallafenJobs
         /// <summary>The guides scene as it opens over a production layout: its managers and UI.</summary>
         public GuideSceneTests()
         {
+            // Awaits resume on the engine's loop, as in the player: its context replaces the test runner's.
+            System.Threading.SynchronizationContext.SetSynchronizationContext(null);
             var cache = new FileCacheManager(Path.Combine(Data, "cache"));
             cache.ChangeServerCache(Guid.NewGuid(), "test");
             Directory.CreateDirectory(cache.CachePath);
@@ -42,7 +44,13 @@ namespace Tests.TallafenJobs
             var grab = new GameObject("Grab");
             grab.SetActive(false);
             Create<LayoutBehaviour>("Layout", 0, "grabBehaviour", grab.AddComponent<GrabBehaviour>());
-            Create<PlayerManager>("PlayerManager", 0);
+            var player = new GameObject("Player");
+            player.SetActive(false);
+            player.AddComponent<SolreliaDesktop.InteractionSystem.Player>();
+            RootScene.SetSerialized(player.AddComponent<DesktopInputModule>(), "_mouseLook", new MouseLook());
+            player.SetActive(true);
+            new GameObject("Crosshair").AddComponent<CrosshairBehaviour>();
+            new GameObject("PlayerManager").AddComponent<PlayerManager>();
             Create<TetherSphere>("Tether");
             Create<AuthorMenuManager>("AuthorMenu");
             Create<GuideSnapCommentManager>("SnapComments");
@@ -50,7 +58,33 @@ namespace Tests.TallafenJobs
             Create<GuideModelsManager>("Models", "_guidesManager", _guides);
             Create<GuideMediaManager>("Media", "_guidesManager", _guides);
             _ui = Create<GuidesUIRE>("GuidesUI", "_mainInterfaceElements", new List<Transform>());
+            EmptyLists(_ui.gameObject);
             PlayerLoop.RunFrame();
+        }
+
+        /// <summary>The web service stops off the engine's loop, whose context no longer runs.</summary>
+        public new void Dispose()
+        {
+            System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+            base.Dispose();
+        }
+
+        /// <summary>The engine never leaves a serialized array or list null: an unset one is empty.</summary>
+        internal static void EmptyLists(GameObject root)
+        {
+            foreach (MonoBehaviour behaviour in root.GetComponentsInChildren<MonoBehaviour>(true))
+            {
+                for (Type t = behaviour.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+                {
+                    foreach (System.Reflection.FieldInfo f in t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                    {
+                        bool serialized = f.IsPublic || f.GetCustomAttributes(typeof(SerializeField), false).Length > 0;
+                        if (!serialized || f.GetValue(behaviour) != null) continue;
+                        if (f.FieldType.IsArray) f.SetValue(behaviour, Array.CreateInstance(f.FieldType.GetElementType(), 0));
+                        else if (f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(List<>)) f.SetValue(behaviour, Activator.CreateInstance(f.FieldType));
+                    }
+                }
+            }
         }
 
         private static T Create<T>(string name, params object[] fields) where T : Component => CoreUIScene.Wired<T>(name, fields);
@@ -72,7 +106,10 @@ namespace Tests.TallafenJobs
             bool read = false;
             _guides.OnGuideReadSuccessful += () => read = true;
             _guides.LoadGuide(guide);
-            RunUntil(() => read);
+            bool done = PlayerLoop.RunUntil(() => { System.Threading.Thread.Sleep(2); return read; }, 1500);
+            string ex = "";
+            if (!done) { try { _ui.Initialise(); } catch (Exception e) { ex = e.ToString(); } }
+            Assert.True(done, ex + $"data {_guides.DataManager != null} progress {_guides.ProgressTracker != null} step {StepTracker.Instance?.CurrentStep} media {GuideMediaManager.Instance?.GuideMediaLoaded} start {GuidesUI.GuideStartPanel?.enabled} ui {GuidesUI.Instance != null} models {SceneWiring.Get<bool>(GuideModelsManager.Instance, "_startingModelsLoaded")} player {PlayerManager.Instance != null} grab {LayoutBehaviour.Instance != null} mm {GuideMediaManager.Instance != null} text {SceneWiring.Get<TMPro.TextMeshProUGUI>(GuidesUI.GuideStartPanel, "_progressText")?.text} grabgone {LayoutBehaviour.Instance.GrabBehaviour == null} canvas {SceneWiring.Get<CanvasGroup>(_ui, "_guidesCanvasGroup").gameObject.activeSelf}");
         }
 
         [Fact]
@@ -96,13 +133,11 @@ namespace Tests.TallafenJobs
         public void G7_SaveGuideAsNew()
         {
             Open(Listed(DEMO_GUIDE));
-            _guides.SetCurrentMode(GuidesManager.Mode.Author);
             GuideDataManager data = _guides.DataManager;
             data.SetStepCritical(data.Steps[0], true);
 
             // The author's quit panel: save as new, which uploads the zip as a new guide in the folder.
             QuitGuidePanel quit = GuidesUI.QuitPanel;
-            SceneWiring.Set(quit, "_layoutRects", new RectTransform[0]);
             quit.ShowPanel();
             string[] before = Directory.GetFiles(Path.Combine(Data, "service", "guides"), "*.xml");
             quit.SaveAsNewClicked();

@@ -23,7 +23,6 @@ namespace Tests.XR
         /// </summary>
         private BaseSelectModelViewModel OpenPanel()
         {
-            AppDomain.CurrentDomain.FirstChanceException += (o, e) => { if (e.Exception is NullReferenceException || e.Exception is IndexOutOfRangeException) Console.WriteLine("FCE " + e.Exception.StackTrace); };
             Licensing.StartTVPValidateRequest();
             RunUntil(() => !Licensing.IsChecking);
             Assert.True(Licensing.IsValid, Licensing.Error);
@@ -128,9 +127,10 @@ namespace Tests.XR
             PlayerLoop.RunFrame();
         }
 
-        private void Close(BaseSelectModelViewModel panel)
+        private void Close()
         {
             Managers.Remove<FileCacheManager>(Managers.Get<FileCacheManager>());
+            ListingManager.Instance.ResetListingManagerState();
             SetPagedListing(false);
         }
 
@@ -158,7 +158,7 @@ namespace Tests.XR
             }
             finally
             {
-                Close(panel);
+                Close();
             }
         }
 
@@ -169,14 +169,15 @@ namespace Tests.XR
             try
             {
                 WaitForPage(panel);
-                // By date, oldest first: the plate (09:00) before the cloud model (09:30).
+                // The date button first sorts newest first (the cloud model, 09:30), pressed again
+                // oldest first (the plate, 09:00).
                 panel.OnSortDateButtonPressed();
                 WaitForPage(panel);
-                string first = Button(panel).CADFile.Name;
+                Assert.Equal("Cloud assembly", Button(panel).CADFile.Name);
                 panel.OnSortDateButtonPressed();
                 WaitForPage(panel);
-                Assert.NotEqual(first, Button(panel).CADFile.Name);
-                Assert.Equal(first == "Plate assembly" ? "Cloud assembly" : "Plate assembly", Button(panel).CADFile.Name);
+                Assert.Equal("Plate assembly", Button(panel).CADFile.Name);
+                Assert.Equal("1 of 2", PageText(panel));
 
                 // The filter text goes to the server; its page holds only the matches.
                 SceneWiring.Get<TMP_InputField>(panel, "filterTextInputField").text = "plate";
@@ -194,7 +195,47 @@ namespace Tests.XR
             }
             finally
             {
-                Close(panel);
+                Close();
+            }
+        }
+
+        /// <summary>The scene's error panel, as far as this job reads it: the errors shown.</summary>
+        private class ErrorsShown : IErrorDisplay
+        {
+            public string Title;
+
+            public void SetCloseAction(Action onClose)
+            {
+            }
+
+            public void ShowError(string title, string message, bool forceActiveRecursively = true)
+            {
+                Title = title;
+            }
+        }
+
+        [Fact]
+        public void L1_GuidesViewNeedsALicence()
+        {
+            BaseSelectModelViewModel panel = OpenPanel();
+            var errors = new ErrorsShown();
+            IErrorDisplay sceneErrors = ApplicationManager.Instance.ErrorDisplay;
+            ApplicationManager.Instance.SetErrorDisplay(errors);
+            try
+            {
+                WaitForPage(panel);
+                // The guides toggle asks for a guides licence; the server refuses, so the error is
+                // shown and the panel stays on the models listing.
+                panel.OnViewGuidesTypeToggleValueChanged(true);
+                RunUntil(() => errors.Title != null);
+                Assert.Equal("Guides License Check", errors.Title);
+                Assert.Equal(EDataViewMode.CADFiles, panel.CurrentDataViewMode);
+                Assert.Equal("Cloud assembly", Button(panel).CADFile.Name);
+            }
+            finally
+            {
+                ApplicationManager.Instance.SetErrorDisplay(sceneErrors);
+                Close();
             }
         }
     }

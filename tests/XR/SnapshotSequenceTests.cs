@@ -148,5 +148,32 @@ namespace Tests.XR
                 Managers.Remove<FileCacheManager>(cache);
             }
         }
+
+        [Fact]
+        public void APackageWithoutSnapshotsShowsAnErrorThatClosesTheView()
+        {
+            FileCacheManager cache = ConnectedCache();
+            try
+            {
+                Guid id = AddExperience("animation.xml", "<Framesets/>");
+                ExperienceData.ModelId = PlateModel;
+                ExperienceData.Experience = new Experience(id, "", "SnapshotSequence", DateTime.UtcNow, "package.tallafen");
+                CoreInterface();
+                SnapshotSequenceViewModel view = View(out _, out _);
+                ErrorPanelViewModel errorPanel = Error(out TMP_Text error);
+                Create<SnapshotSequenceManager>("Snapshots", "_snapshotSeqVM", view, "_progressPanelVM", Progress(), "_errorPanelVM", errorPanel);
+
+                RunUntil(() => error.text.Length > 0);
+                Assert.Equal("The experience definition data could not be found!", error.text);
+                errorPanel.OnClose();
+                Assert.False(view.gameObject.activeSelf);
+                PlayerLoop.RunFrame();
+                Assert.True(view == null);
+            }
+            finally
+            {
+                Managers.Remove<FileCacheManager>(cache);
+            }
+        }
     }
 }

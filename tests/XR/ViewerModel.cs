@@ -63,6 +63,7 @@ namespace Tests.XR
         {
             BaseLoadManager.Instance?.Clear();
             AssemblyManager.Instance.Clear();
+            Managers.Remove<FileCacheManager>(_cache);
             try { Directory.Delete(_folder, true); } catch (IOException) { }
         }
     }

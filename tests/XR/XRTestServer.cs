@@ -32,15 +32,14 @@ namespace Tests.XR
             _service = global::WebService.WebServiceHost.Start(Path.Combine(Data, "service"), 0);
             // Replacing the web client checks in the licences held, through the licensing manager.
             Licensing = new GameObject("Licensing").AddComponent<LicensingManager>();
-            // The time-and-motion licence singleton keeps the licensing manager it was built on, as in a fresh run.
-            typeof(TimeAndMotionLicenseManager).GetField("_instance", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)
-                .SetValue(null, Activator.CreateInstance(typeof(TimeAndMotionLicenseManager), true));
             WebClientManager.Create(_service.Url);
         }
 
         public void Dispose()
         {
             PlayerLoop.Reset();
+            // The server's stop continues on the engine's context, which no longer runs frames.
+            System.Threading.SynchronizationContext.SetSynchronizationContext(null);
             _service.Dispose();
             Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", _oldDataPath);
             try { Directory.Delete(Data, true); } catch (IOException) { }

@@ -139,12 +139,13 @@ namespace DalriRa
         /// </summary>
         public override void Clear()
         {
-            foreach (var caldedorTag in _tags)
+            // A group whose list had no tags (NotFound) never got a tag list.
+            foreach (var caldedorTag in _tags ?? new List<CaldedorTag>())
             {
                 caldedorTag.OnVisibilityStateChanged -= OnChildTagVisibilityStateChanged;
                 caldedorTag.Clear();
             }
-            _tags.Clear();
+            _tags?.Clear();
             _tags = null;
 
             base.Clear();

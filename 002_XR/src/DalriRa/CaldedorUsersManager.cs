@@ -28,8 +28,9 @@ namespace DalriRa
         {
             _usersDictionary.Clear();
             _userHandler = new UserHandler(this, ref clientSession);
-            _userHandler.fetchUsers();
+            // Set before the request, since the users may arrive before fetchUsers returns.
             RequestingUsers = true;
+            _userHandler.fetchUsers();
         }
 
 

@@ -373,6 +373,7 @@ namespace Tallafen.Guides
 
 			new StepTracker();
 			new DifficultyManager();
+			new GuidesSettings();
 			OnDeniedPermissions += ExitGuides;
 			AppVersion = Application.version;
 		}

@@ -477,11 +477,11 @@ namespace XR.ModelSelect
 			{
 				nameText.text = string.Empty;
 				sizeText.text = string.Empty;
-				if (file.Experiences?.Length > 0 && file.Experiences[0].Type == "ScanData")
+				if (file.Experiences != null && file.Experiences[0].Type == "ScanData")
 				{
 					modelImage.sprite = pointCloudImage;
 				}
-				else if (file.Experiences?.Length > 0 && file.Experiences[0].Type == "PanoramicImages")
+				else if (file.Experiences != null && file.Experiences[0].Type == "PanoramicImages")
 				{
 					modelImage.sprite = _panoramicImageSprite;
 					nameText.text = file.Name;
