@@ -38,10 +38,10 @@ namespace Tests.Caldedor
         public DalriRaTests()
         {
             Directory.SetCurrentDirectory(AppContext.BaseDirectory);
-            // The server's preference: the scan platform is the folder of the example's data.
-            var preferences = (Dictionary<string, string>)typeof(BasePreferenceManager)
-                .GetField("_preferences", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(PreferenceManager.Instance);
-            preferences["CaldedorURL"] = "file://test/data-test-files";
+            // The server's preferences: the scan platform is the folder of the example's data.
+            PreferenceManager.Instance.BeginRefresh();
+            Assert.True(Until(() => !PreferenceManager.Instance.IsProcessing));
+            Assert.Equal("file://test/data-test-files", PreferenceManager.Instance.CaldedorURL);
 
             GameObject licensing = new GameObject("Licensing");
             licensing.AddComponent<LicensingManager>();
@@ -56,8 +56,9 @@ namespace Tests.Caldedor
             Create<InteractionMenuManager>("InteractionMenu", false);
             Create<Solrelia.Panels.PanelsManager>("Panels", false);
             Create<NavigationBehaviourDesktop>("Navigation", false);
-            Wire(Create<Solrelia.Minimap.MinimapManager>("Minimap", false), 1);
-            Wire(Create<Solrelia.Minimap.MinimapPanel>("MinimapPanel", false), 2);
+            // The minimap, as its scene holds it, with the icon prefab that scan indicators are drawn with.
+            Solrelia.Minimap.MinimapPanel minimap = Tests.SolreliaJobs.MinimapTests.CreateMinimap(out _, out _);
+            Set(minimap, "_elementIndicatorPrefab", Prefab<Solrelia.Minimap.MinimapElementIndicator>("MinimapElementIndicator"));
             Create<GridSceneryBehaviour>("GridScenery", false);
             Create<Tallafen.ProductionLayout.LayoutBehaviour>("Layout", false);
 
@@ -132,12 +133,9 @@ namespace Tests.Caldedor
         private static T Prefab<T>(string name) where T : Component
         {
             GameObject asset = Resources.Load<GameObject>(name);
-            T component = asset.GetComponent<T>();
-            if (component == null)
-            {
-                component = asset.AddComponent<T>();
-                Wire(component, 2);
-            }
+            // Its filled fields hang under it as scene objects, which an earlier test's scene took down: filled again.
+            T component = asset.GetComponent<T>() ?? asset.AddComponent<T>();
+            Wire(component, 2);
             return component;
         }
 
@@ -166,7 +164,7 @@ namespace Tests.Caldedor
             {
                 foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (!field.IsPublic && field.GetCustomAttribute<SerializeField>() == null || field.GetValue(component) != null)
+                    if (!field.IsPublic && field.GetCustomAttribute<SerializeField>() == null || !(field.GetValue(component) is null || field.GetValue(component) is UnityEngine.Object o && o == null))
                         continue;
                     Type fieldType = field.FieldType == typeof(TMP_Text) ? typeof(TextMeshProUGUI) : field.FieldType;
                     if (fieldType == typeof(GameObject))
@@ -195,6 +193,11 @@ namespace Tests.Caldedor
                     else if (fieldType == typeof(Shader))
                     {
                         field.SetValue(component, Shader.Find("Standard"));
+                    }
+                    else if (typeof(ScriptableObject).IsAssignableFrom(fieldType) && !fieldType.IsAbstract)
+                    {
+                        // An asset the scene names, such as a minimap indicator's graphic.
+                        field.SetValue(component, ScriptableObject.CreateInstance(fieldType));
                     }
                 }
             }
@@ -336,6 +339,78 @@ namespace Tests.Caldedor
             Mesh mesh = Parts(north)[0].GetComponentInChildren<MeshFilter>(true).mesh;
             Assert.Equal(4, mesh.vertexCount);
             Assert.Empty(Parts(Handler<ModelHandler>("0b7e-model-pump")));
+        }
+
+        /// <summary>The desktop player the scene holds: its body with the main camera at eye height, gaze, gestures and the player manager.</summary>
+        private Transform CreatePlayer()
+        {
+            var player = new GameObject("Player");
+            player.SetActive(false);
+            player.AddComponent<SolreliaDesktop.InteractionSystem.Player>();
+            _camera.transform.SetParent(player.transform, false);
+            Set(player.AddComponent<DesktopInputModule>(), "_mouseLook", new MouseLook());
+            player.SetActive(true);
+            var gaze = new GameObject("Gaze");
+            gaze.SetActive(false);
+            Set(gaze.AddComponent<GazeManagerDesktop>(), "_fpsCamera", _camera);
+            gaze.SetActive(true);
+            new GameObject("Gestures").AddComponent<GestureManagerDesktop>();
+            var eventSystem = new GameObject("EventSystem");
+            eventSystem.AddComponent<UnityEngine.EventSystems.EventSystem>();
+            eventSystem.AddComponent<StandaloneInputModuleWrapper>();
+            Set(NavigationBehaviourDesktop.Instance, "_player", player.transform);
+            new GameObject("PlayerManager").AddComponent<PlayerManager>();
+            _scene.AddRange(new[] { player, gaze, eventSystem });
+            return player.transform;
+        }
+
+        [Fact]
+        public void D5_MoveBetweenScans()
+        {
+            CreatePlayer();
+            OpenPlantWorkzone();
+            ScanVisitorHandler visitors = _interaction.ScanVisitorHandler;
+            ScanVisitorIndicator north = Handler<ScanHandler>("0b7e-scan-north").ScanVisitor;
+            ScanVisitorIndicator south = Handler<ScanHandler>("0b7e-scan-south").ScanVisitor;
+            // Opening the workzone took the user to its first scan.
+            string first = visitors.CurrentScanIndicatorID;
+            ScanVisitorIndicator other = first == north.ScanVisitorID ? south : north;
+            Assert.Contains(first, new[] { north.ScanVisitorID, south.ScanVisitorID });
+
+            visitors.MoveToScanLocation(other);
+
+            // The head stands at the scan; its indicator hides and the scan left shows its marker.
+            Assert.Equal(other.ScanVisitorID, visitors.CurrentScanIndicatorID);
+            Assert.Equal(other.transform.position, _camera.transform.position);
+            Assert.False(other.gameObject.activeSelf);
+            Assert.True((other == north ? south : north).gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void D5_TurboModeShowsNearestFive()
+        {
+            CreatePlayer();
+            OpenPlantWorkzone();
+            ScanVisitorHandler visitors = _interaction.ScanVisitorHandler;
+            // Five more scans beside the workzone's two: three near the user, two far off.
+            var extra = new HashSet<string>();
+            foreach (float distance in new[] { 1f, 2f, 3f, 100f, 200f })
+            {
+                ScanVisitorIndicator indicator = UnityEngine.Object.Instantiate(Prefab<ScanVisitorIndicator>("ScanVisitorIndicator"));
+                indicator.transform.position = _camera.transform.position + Vector3.right * distance;
+                visitors.AddScanVisitIndicator("scan-" + distance, "Scan " + distance, indicator, new GameObject("Scan " + distance));
+                extra.Add("scan-" + distance);
+            }
+            visitors.ScanNodesEnabled(ref extra);
+
+            visitors.OnTurboMeshStateChanged(true);
+
+            List<string> shown = Get<List<string>>(_interaction, "_visibleCaldedorNodes");
+            Assert.Equal(5, shown.Count);
+            Assert.Contains("0b7e-scan-north", shown);
+            Assert.Contains("0b7e-scan-south", shown);
+            Assert.DoesNotContain("scan-100", shown);
+            Assert.DoesNotContain("scan-200", shown);
         }
 
         [Fact]

@@ -69,7 +69,7 @@ namespace Tests.Root
 
                 // The user chooses the listed package, not yet in the cache: the viewer opens the
                 // panorama experience (no licence check for panoramas), which downloads and opens it.
-                VRStart viewer = CoreUIScene.Wired<VRStart>("VRStart", 1);
+                CoreUIScene.Wired<VRStart>("VRStart", 1);
                 PlayerLoop.RunFrames(2);
                 var modified = new DateTime(2026, 1, 5, 10, 0, 0, DateTimeKind.Utc);
                 var package = new CADFile(WorkshopTour, "Workshop tour.tallafen", modified, 554, null);
@@ -91,6 +91,34 @@ namespace Tests.Root
             finally
             {
                 Application.logMessageReceived -= log;
+                // Put back for the other tests, which share the one application manager.
+                ApplicationManager.Instance.IsInPanoramic = false;
+            }
+        }
+
+        [Fact]
+        public void PanoramaKiosk_MissingPanorama_ShowsErrorAndLeavesKioskMode()
+        {
+            // The kiosk file in the common folder names a panorama that is neither cached nor listed.
+            string kioskFile = Path.Combine(ApplicationManager.XR_COMMON_FOLDER_PATH, "Panorama.ksk");
+            Directory.CreateDirectory(ApplicationManager.XR_COMMON_FOLDER_PATH);
+            File.WriteAllText(kioskFile, "Missing tour.tallafen\n");
+            try
+            {
+                // The start-up finds the kiosk file; the model selection launches its panorama as it starts.
+                new GameObject("PanoramaKiosk").AddComponent<PanoramaKioskManager>();
+                Assert.True(ApplicationManager.Instance.IsInPanoramicKioskMode);
+                InteractionMenuManager menu = CoreUIScene.Viewer(Path.Combine(Data, "common"));
+
+                var error = (ErrorPanelViewModel)menu.ErrorDisplayInterface;
+                Assert.Equal("Could not access Panorama", SceneWiring.Get<TMPro.TMP_Text>(error, "_titleText").text);
+                Assert.Contains("Missing tour.tallafen", SceneWiring.Get<TMPro.TMP_Text>(error, "_errorText").text);
+                Assert.False(ApplicationManager.Instance.IsInPanoramicKioskMode);
+            }
+            finally
+            {
+                File.Delete(kioskFile);
+                ApplicationManager.Instance.IsInPanoramicKioskMode = false;
             }
         }
     }

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Solrelia.Minimap;
-using Tallafen.ProductionLayout;
 using Tests.XR;
 using TMPro;
 using UnityEngine;
@@ -25,10 +23,10 @@ namespace Tests.Root
             Application.logMessageReceived += log;
             try
             {
-                // The file cache of the start-up, the core UI, then the viewer scene: its managers and the viewer's start object.
+                // The start-up's file cache, the core UI and the viewer scene's managers, then the viewer's start object.
                 InteractionMenuManager menu = CoreUIScene.Viewer(Path.Combine(Data, "common"));
                 errors.Clear();
-                VRStart viewer = CoreUIScene.Wired<VRStart>("VRStart", 1);
+                CoreUIScene.Wired<VRStart>("VRStart", 1);
                 PlayerLoop.RunFrames(2);
                 Assert.True(errors.Count == 0, string.Join("\n----\n", errors));
 
@@ -39,7 +37,7 @@ namespace Tests.Root
                 Assert.Same(file, ApplicationManager.Instance.CurrentBaseCADFile);
 
                 // The service refuses the visualisation licence: the viewer shows why and loads nothing.
-                var error = (global::XR.General.ErrorPanelViewModel)menu.ErrorDisplayInterface;
+                var error = (ErrorPanelViewModel)menu.ErrorDisplayInterface;
                 TMP_Text title = SceneWiring.Get<TMP_Text>(error, "_titleText");
                 RunUntil(() => title.text == "Experience License Check");
                 Assert.True(error.gameObject.activeInHierarchy);

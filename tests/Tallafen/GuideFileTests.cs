@@ -15,8 +15,8 @@ using Xunit;
 namespace Tests.TallafenJobs
 {
     /// <summary>
-    /// G7 and G1: a guide's data is saved by the guide saver into a guide zip, and that zip is read back by
-    /// the guide file loader into a new data manager.
+    /// G1's error paths and defaults: a missing or broken guide package, and a guide with no tasks
+    /// (GuideSceneTests opens and saves guides from their start classes).
     /// </summary>
     public class GuideFileTests : RootScene, IDisposable
     {
@@ -58,63 +58,6 @@ namespace Tests.TallafenJobs
             data.SetStepCritical(data.Steps[1], true);
             data.AddComment(data.Steps[0], GuideCommentType.Text, "Check the seal first");
             return data;
-        }
-
-        private string SaveZip(GuideDataManager data)
-        {
-            GuideXML xml = new GuideDataSaver(data, "1.2.3").GuideXML;
-            byte[] zip = new SaveGuide().SaveToZipBytes(xml);
-            string path = Path.Combine(_folder, "guide.zip");
-            File.WriteAllBytes(path, zip);
-            return path;
-        }
-
-        [Fact]
-        public void G7_SaveGuide()
-        {
-            GuideDataManager data = AuthorGuide();
-            Assert.Same(data, GuidesManager.Instance.DataManager);
-
-            string path = SaveZip(data);
-
-            using (ZipFile zip = ZipFile.Read(path))
-            {
-                Assert.True(zip.ContainsEntry("guide.xml"));
-                using (var reader = new StreamReader(zip["guide.xml"].OpenReader()))
-                {
-                    string xml = reader.ReadToEnd();
-                    Assert.Contains("<Name>Pump</Name>", xml);
-                    Assert.Contains("<PassRate>70</PassRate>", xml);
-                    Assert.Contains("Tighten the bolts", xml);
-                    Assert.Contains("Check the seal first", xml);
-                }
-            }
-        }
-
-        [Fact]
-        public void G1_OpenGuide()
-        {
-            GuideDataManager saved = AuthorGuide();
-            Guid firstStep = saved.Steps[0], secondStep = saved.Steps[1];
-            string path = SaveZip(saved);
-
-            // The guides manager reads the package in the background, then builds the data manager from it.
-            var file = new LoadGuideFile();
-            var loader = new GuideFileLoader(file, path);
-            loader.LoadInBackground();
-            Assert.True(SpinWait.SpinUntil(() => loader.IsComplete, 10000));
-            Assert.False(loader.IsError, loader.Error);
-
-            var data = new GuideDataManager(file.GuideXML);
-            Assert.Same(data, GuidesManager.Instance.DataManager);
-            Assert.Equal("Pump", data.GuideName);
-            Assert.Equal(70, data.PassRate);
-            Assert.Equal(new[] { firstStep, secondStep }, data.Steps);
-            Assert.Equal("Tighten the bolts", data.GetStepDescription(secondStep));
-            Assert.True(data.StepIsCritical(secondStep));
-            Assert.False(data.StepIsCritical(firstStep));
-            Assert.Equal(secondStep, data.GetNextStep(firstStep));
-            Assert.Equal("Check the seal first", data.GetCommentText(Assert.Single(data.Comments).CommentId));
         }
 
         [Fact]

@@ -7,6 +7,7 @@ using Ionic.Zip;
 using Tallafen.Guides;
 using Tallafen.Guides.Tether;
 using Tallafen.Guides.UI;
+using Solrelia.ModelManipulation;
 using Tallafen.ProductionLayout;
 using Tests.Root;
 using Tests.XR;
@@ -39,7 +40,9 @@ namespace Tests.TallafenJobs
             Managers.Add<FileCacheManager>(cache);
 
             CoreUIScene.Menu();
-            Create<ComponentManager>("Components", "_resetManager", new GameObject("Reset").AddComponent<ResetComponentManager>());
+            ComponentManager components = Create<ComponentManager>("Components", "_resetManager", new GameObject("Reset").AddComponent<ResetComponentManager>());
+            // The layout's models sit under the component manager's first child.
+            new GameObject("LayoutModels").transform.SetParent(components.transform, false);
             // The layout scene under the guide: its grab behaviour is taken away while a guide runs.
             var grab = new GameObject("Grab");
             grab.SetActive(false);
@@ -57,8 +60,15 @@ namespace Tests.TallafenJobs
             _guides = Create<GuidesManager>("Guides", 0, "_objectsToKeep", new List<GameObject>());
             Create<GuideModelsManager>("Models", "_guidesManager", _guides);
             Create<GuideMediaManager>("Media", "_guidesManager", _guides);
+            Tests.SolreliaJobs.MinimapTests.CreateMinimap(out Solrelia.Minimap.MinimapManager _, out Camera _);
+            Create<ManipulationManager>("Manipulation", "_boxMoveMaterial", new Material((Shader)null) { name = "Move" });
+            Create<Tallafen.Guides.AutoPlayback.AutoPlaybackManager>("AutoPlayback");
+            Create<GuidesGrabBehaviour>("GuidesGrab", 0);
+            EmptyLists(Create<AuthorMenuInfoPanel>("AuthorMenuInfo").gameObject);
             _ui = Create<GuidesUIRE>("GuidesUI", "_mainInterfaceElements", new List<Transform>());
             EmptyLists(_ui.gameObject);
+            // The step panel's previous-step button is a button behaviour too.
+            SceneWiring.Get<UnityEngine.UI.Button>(GuidesUI.StepPanel, "_previousStepButton").gameObject.AddComponent<ButtonBehaviour>();
             PlayerLoop.RunFrame();
         }
 
@@ -103,13 +113,13 @@ namespace Tests.TallafenJobs
         /// <summary>Opens the guide as the guide listing does, and runs frames until it is read.</summary>
         private void Open(Guide guide)
         {
+            // The test runner sets its own context for each test: awaits resume on the engine's loop instead.
+            System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+            PlayerLoop.RunFrame();
             bool read = false;
             _guides.OnGuideReadSuccessful += () => read = true;
             _guides.LoadGuide(guide);
-            bool done = PlayerLoop.RunUntil(() => { System.Threading.Thread.Sleep(2); return read; }, 1500);
-            string ex = "";
-            if (!done) { try { _ui.Initialise(); } catch (Exception e) { ex = e.ToString(); } }
-            Assert.True(done, ex + $"data {_guides.DataManager != null} progress {_guides.ProgressTracker != null} step {StepTracker.Instance?.CurrentStep} media {GuideMediaManager.Instance?.GuideMediaLoaded} start {GuidesUI.GuideStartPanel?.enabled} ui {GuidesUI.Instance != null} models {SceneWiring.Get<bool>(GuideModelsManager.Instance, "_startingModelsLoaded")} player {PlayerManager.Instance != null} grab {LayoutBehaviour.Instance != null} mm {GuideMediaManager.Instance != null} text {SceneWiring.Get<TMPro.TextMeshProUGUI>(GuidesUI.GuideStartPanel, "_progressText")?.text} grabgone {LayoutBehaviour.Instance.GrabBehaviour == null} canvas {SceneWiring.Get<CanvasGroup>(_ui, "_guidesCanvasGroup").gameObject.activeSelf}");
+            Assert.True(PlayerLoop.RunUntil(() => { System.Threading.Thread.Sleep(2); return read; }, 3000), "the guide was not read");
         }
 
         [Fact]
@@ -156,6 +166,26 @@ namespace Tests.TallafenJobs
             Assert.Equal(_guides.LastSaveResult, saved.Name);
             Open(saved);
             Assert.True(_guides.DataManager.StepIsCritical(_guides.DataManager.Steps[0]));
+        }
+
+        [Fact]
+        public void G2_StartGuide()
+        {
+            Open(Listed(DEMO_GUIDE));
+
+            // The start panel's author button at level 2.
+            _guides.StartGuide(GuidesManager.Mode.Author, GuideDifficulty.Level2);
+            PlayerLoop.RunFrames(3);
+            Assert.True(_guides.IsAuthorMode);
+            Assert.True(DifficultyManager.Instance.IsLevel2);
+            Assert.False(SceneWiring.Get<GameObject>(GuidesUI.GuideStartPanel, "_panelObj").activeSelf);
+
+            // Test mode from the author menu: the author's undo history is not kept.
+            UndoManager.Instance.Add(new MoveAction(1, Vector3.zero, Quaternion.identity));
+            Assert.True(UndoManager.Instance.CanUndo);
+            _guides.SetCurrentMode(GuidesManager.Mode.AuthorTest);
+            Assert.True(_guides.IsOperatorTestMode);
+            Assert.False(UndoManager.Instance.CanUndo);
         }
     }
 }

@@ -1,0 +1,62 @@
+using System;
+using Solrelia.ModelManipulation;
+using Tallafen.ProductionLayout;
+using Tests.Root;
+using Tests.XR;
+using UnityEngine;
+using Xunit;
+
+namespace Tests.SolreliaJobs
+{
+    /// <summary>P17: with manipulation on, the component under the pointer is outlined, and a trigger press puts it in the manipulation box.</summary>
+    public class ManipulationTests : RootScene
+    {
+        [Fact]
+        public void P17_ManipulationBox()
+        {
+            // The layout scene's gaze, gestures, component manager and manipulation manager with its handler.
+            var camera = new GameObject("FPSCamera") { tag = "MainCamera" }.AddComponent<Camera>();
+            GazeManagerDesktop gaze = Create<GazeManagerDesktop>("Gaze", "_fpsCamera", camera);
+            var gestures = new GameObject("Gestures").AddComponent<GestureManagerDesktop>();
+            Create<ComponentManager>("Components", "_resetManager", new GameObject("Reset").AddComponent<ResetComponentManager>());
+            var go = new GameObject("Manipulation", typeof(RectTransform));
+            go.SetActive(false);
+            ManipulationManager manager = go.AddComponent<ManipulationManager>();
+            SetSerialized(manager, "_boxMoveMaterial", new Material((Shader)null) { name = "Move" });
+            typeof(SceneWiring).GetMethod("Wire", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, new object[] { manager, 3 });
+            go.SetActive(true);
+            PlayerLoop.RunFrame();
+
+            var part = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            part.name = "Part1";
+            part.layer = LayerMask.NameToLayer("CADModel");
+            Transform components = BaseComponentManager.Instance.transform;
+            part.transform.SetParent(components, false);
+            ComponentInstance instance = part.AddComponent<ComponentInstance>();
+            instance.SetReferences(1, Guid.NewGuid(), null);
+            instance.SetBoundingBox(part.transform.position, Vector3.one);
+
+            manager.ToggleManipulation(true);
+            Assert.False(manager.ManipulationOn);
+
+            // The pointer rests on the part: it is outlined as movable.
+            gaze.FocusedObjectOverride = part;
+            PlayerLoop.RunFrame();
+            Assert.True(instance.IsBoundingBoxShowing);
+
+            // The trigger puts it in the box.
+            Raise(gestures, "PointerTriggerPressed");
+            for (int i = 0; i < 5; i++) PlayerLoop.RunFrame();
+            Assert.False(manager.ManipulationHandler.ProcessingEncapsulate);
+            Assert.True(manager.ManipulationOn);
+            Assert.True(manager.ManipulationHandler.DetermineActiveObject(instance));
+
+            // Turning manipulation off takes the box down and gives the part back to the layout.
+            manager.ToggleManipulation(false);
+            PlayerLoop.RunFrame();
+            Assert.False(manager.ManipulationOn);
+            Assert.False(manager.ManipulationHandler.DetermineActiveObject(instance));
+            Assert.True(components == part.transform.parent, part.transform.parent?.name + " / " + manager.ManipulationHandler.ProcessingEncapsulate);
+        }
+    }
+}
