@@ -91,6 +91,7 @@ namespace Tests.Root
             finally
             {
                 Application.logMessageReceived -= log;
+                Managers.Remove<FileCacheManager>(Managers.Get<FileCacheManager>());
                 // Put back for the other tests, which share the one application manager.
                 ApplicationManager.Instance.IsInPanoramic = false;
             }
@@ -117,6 +118,7 @@ namespace Tests.Root
             }
             finally
             {
+                Managers.Remove<FileCacheManager>(Managers.Get<FileCacheManager>());
                 File.Delete(kioskFile);
                 ApplicationManager.Instance.IsInPanoramicKioskMode = false;
             }

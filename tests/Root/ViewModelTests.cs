@@ -49,6 +49,7 @@ namespace Tests.Root
             finally
             {
                 Application.logMessageReceived -= log;
+                Managers.Remove<FileCacheManager>(Managers.Get<FileCacheManager>());
             }
         }
     }

@@ -11,10 +11,27 @@ namespace Tests.SolreliaJobs
     /// <summary>P17: with manipulation on, the component under the pointer is outlined, and a trigger press puts it in the manipulation box.</summary>
     public class ManipulationTests : RootScene
     {
+        /// <summary>Fills each serialized transform array with child objects.</summary>
+        private static void FillHandles(Component owner)
+        {
+            foreach (var f in owner.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public))
+            {
+                if (f.FieldType == typeof(Transform[]) && f.GetValue(owner) is Transform[] handles)
+                {
+                    for (int i = 0; i < handles.Length; i++)
+                    {
+                        handles[i] = new GameObject(f.Name + i).transform;
+                        handles[i].SetParent(owner.transform, false);
+                    }
+                }
+            }
+        }
+
         [Fact]
         public void P17_ManipulationBox()
         {
-            // The layout scene's gaze, gestures, component manager and manipulation manager with its handler.
+            // The layout scene's minimap, gaze, gestures, component manager and manipulation manager with its handler.
+            MinimapTests.CreateMinimap(out Solrelia.Minimap.MinimapManager _, out Camera _);
             var camera = new GameObject("FPSCamera") { tag = "MainCamera" }.AddComponent<Camera>();
             GazeManagerDesktop gaze = Create<GazeManagerDesktop>("Gaze", "_fpsCamera", camera);
             var gestures = new GameObject("Gestures").AddComponent<GestureManagerDesktop>();
@@ -25,6 +42,13 @@ namespace Tests.SolreliaJobs
             SetSerialized(manager, "_boxMoveMaterial", new Material((Shader)null) { name = "Move" });
             typeof(SceneWiring).GetMethod("Wire", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, new object[] { manager, 3 });
             go.SetActive(true);
+            // The box's handles, section sides and sectioning shader, as the prefab holds them.
+            ManipulationHandler handler = manager.ManipulationHandler;
+            SectionBoxUpdater sectionBox = SceneWiring.Get<SectionBoxUpdater>(handler, "_sectionBoxUpdater");
+            SetSerialized(manager, "_sectionBoxUpdater", sectionBox);
+            FillHandles(handler);
+            FillHandles(sectionBox);
+            SetSerialized(SceneWiring.Get<SectioningManager>(handler, "SectioningManager"), "_pointCloudShader", Shader.Find("PointCloud"));
             PlayerLoop.RunFrame();
 
             var part = GameObject.CreatePrimitive(PrimitiveType.Cube);
@@ -47,16 +71,16 @@ namespace Tests.SolreliaJobs
             // The trigger puts it in the box.
             Raise(gestures, "PointerTriggerPressed");
             for (int i = 0; i < 5; i++) PlayerLoop.RunFrame();
-            Assert.False(manager.ManipulationHandler.ProcessingEncapsulate);
             Assert.True(manager.ManipulationOn);
             Assert.True(manager.ManipulationHandler.DetermineActiveObject(instance));
+            Assert.NotSame(components, part.transform.parent);
 
             // Turning manipulation off takes the box down and gives the part back to the layout.
             manager.ToggleManipulation(false);
             PlayerLoop.RunFrame();
             Assert.False(manager.ManipulationOn);
             Assert.False(manager.ManipulationHandler.DetermineActiveObject(instance));
-            Assert.True(components == part.transform.parent, part.transform.parent?.name + " / " + manager.ManipulationHandler.ProcessingEncapsulate);
+            Assert.Same(components, part.transform.parent);
         }
     }
 }

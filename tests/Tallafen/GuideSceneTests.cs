@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Xml.Serialization;
 using Ionic.Zip;
 using Tallafen.Guides;
+using Tallafen.Guides.AssemblyGroups;
 using Tallafen.Guides.Tether;
 using Tallafen.Guides.UI;
 using Solrelia.ModelManipulation;
@@ -61,12 +62,39 @@ namespace Tests.TallafenJobs
             Create<GuideModelsManager>("Models", "_guidesManager", _guides);
             Create<GuideMediaManager>("Media", "_guidesManager", _guides);
             Tests.SolreliaJobs.MinimapTests.CreateMinimap(out Solrelia.Minimap.MinimapManager _, out Camera _);
-            Create<ManipulationManager>("Manipulation", "_boxMoveMaterial", new Material((Shader)null) { name = "Move" });
+            ManipulationManager manipulation = Create<ManipulationManager>("Manipulation", "_boxMoveMaterial", new Material((Shader)null) { name = "Move" });
+            // The manipulation box's sectioning box has its six sides.
+            foreach (SectionBoxUpdater sectioning in manipulation.GetComponentsInChildren<SectionBoxUpdater>(true))
+            {
+                foreach (string field in new[] { "_sectioningBoxSides", "_sectioningBoxSideOrigins" })
+                {
+                    var sides = new Transform[6];
+                    for (int i = 0; i < sides.Length; i++) sides[i] = new GameObject(field + i).transform;
+                    SceneWiring.Set(sectioning, field, sides);
+                }
+            }
             Create<Tallafen.Guides.AutoPlayback.AutoPlaybackManager>("AutoPlayback");
             Create<GuidesGrabBehaviour>("GuidesGrab", 0);
-            EmptyLists(Create<AuthorMenuInfoPanel>("AuthorMenuInfo").gameObject);
+            AuthorMenuInfoPanel authorInfo = Create<AuthorMenuInfoPanel>("AuthorMenuInfo");
+            EmptyLists(authorInfo.gameObject);
+            // The ghost row is a prefab, not a scene object: it never wakes.
+            foreach (GhostArea area in authorInfo.GetComponentsInChildren<GhostArea>(true))
+            {
+                GhostRowUI wired = SceneWiring.Get<GhostRowUI>(area, "_ghostRowPrefab");
+                if (wired != null) UnityEngine.Object.DestroyImmediate(wired.gameObject);
+                var prefab = new GameObject("GhostRow", typeof(RectTransform));
+                prefab.SetActive(false);
+                SceneWiring.Set(area, "_ghostRowPrefab", prefab.AddComponent<GhostRowUI>());
+            }
             _ui = Create<GuidesUIRE>("GuidesUI", "_mainInterfaceElements", new List<Transform>());
             EmptyLists(_ui.gameObject);
+            // The panels' toggles are drawn by an image beside them.
+            foreach (UnityEngine.UI.Toggle toggle in UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Toggle>(true))
+            {
+                if (toggle.image == null) toggle.image = toggle.gameObject.AddComponent<UnityEngine.UI.Image>();
+            }
+            GroupsPanel[] groups = UnityEngine.Object.FindObjectsOfType<GroupsPanel>(true);
+            Create<NodeGroupManager>("NodeGroups", 0, "_groupsPanelVM", groups.Length > 0 ? groups[0] : null);
             // The step panel's previous-step button is a button behaviour too.
             SceneWiring.Get<UnityEngine.UI.Button>(GuidesUI.StepPanel, "_previousStepButton").gameObject.AddComponent<ButtonBehaviour>();
             PlayerLoop.RunFrame();

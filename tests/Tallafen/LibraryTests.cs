@@ -1,0 +1,69 @@
+using System;
+using System.IO;
+using Tallafen.ProductionLayout;
+using Tests.Root;
+using Tests.XR;
+using UnityEngine;
+using XR.External;
+using XR.General;
+using XR.ModelSelect;
+using Xunit;
+
+namespace Tests.TallafenJobs
+{
+    /// <summary>P3: the layout's component library is sorted out of the server's model listing by the listing manager.</summary>
+    public class LibraryTests : XRTestServer
+    {
+        private static readonly Guid Conveyor = new Guid("5d6e7f80-91a2-4b3c-8d4e-5f60718293a4");
+
+        [Fact]
+        public void P3_ComponentLibrary()
+        {
+            // A model on the server tagged as a component of the "Conveyors" library.
+            File.WriteAllText(Path.Combine(Data, "service", "models", Conveyor + ".xml"),
+                "<CADFile><Id>" + Conveyor + "</Id><Name>Belt conveyor</Name><FileSize>532</FileSize>" +
+                "<ModifiedDate>2026-01-07T10:00:00Z</ModifiedDate><Folder>Demo project</Folder>" +
+                "<FolderId>0b7e4a52-3c1d-4f6e-8a9b-5c4d3e2f1a00</FolderId>" +
+                "<ArrayOfRendererRecommendation><RendererRecommendation Name=\":Lib_Component\" Value=\"Conveyors\"/></ArrayOfRendererRecommendation></CADFile>");
+            Licensing.StartTVPValidateRequest();
+            RunUntil(() => !Licensing.IsChecking);
+            Assert.True(Licensing.IsValid, Licensing.Error);
+            var cache = new FileCacheManager(Path.Combine(Data, "common"));
+            cache.ChangeServerCache(WebClientManager.Instance.ServerID, WebClientManager.Instance.HostName);
+            Managers.Add<FileCacheManager>(cache);
+            try
+            {
+                ListingManager.Instance.ResetListingManagerState();
+                CoreUIScene.Scene(out _);
+                new GameObject("ListingRefresh").AddComponent<SelectableRefreshManager>();
+                LibraryManager library = new GameObject("Library").AddComponent<LibraryManager>();
+                PlayerLoop.RunFrame();
+
+                // The listing refresh hands the server's models to the library, which sorts out its components.
+                ListingManager.Instance.RefreshModelListingData(true);
+                RunUntil(() => !SelectableRefreshManager.Instance.IsRefreshing);
+                Assert.True(library.LibraryDataSet);
+                ProjectFolder[] libraries = library.GetLibraryProjectFolders(false);
+                ProjectFolder conveyors = Assert.Single(libraries);
+                Assert.Equal("Conveyors", conveyors.Name);
+                Assert.Equal(LibraryManager.FOLDER_LIBRARY_TYPE, conveyors.Type);
+                Assert.Same(library.GetCADFileFromGUID(Conveyor), Assert.Single(conveyors.GetProjectSelectables()));
+                Assert.True(library.IsSceneryFile(library.GetCADFileFromGUID(new Guid("3f1c2a4e-8b0d-4c1e-9a57-1d2e3f405161"))));
+                Assert.False(library.IsSceneryFile(library.GetCADFileFromGUID(Conveyor)));
+
+                // The layout menu's library view lists the library, and opening it lists its component.
+                ListingManager.Instance.ChangeDisplayMode(BaseSelectModelViewModel.MenuType.Layout, EDataViewMode.Libraries, new SelectableListingFilterOptions());
+                ModelListingSelectable[] listing = ListingManager.Instance.GetCurrentListing(false);
+                var listed = (ProjectFolder)Assert.Single(listing);
+                Assert.Equal("Conveyors", listed.Name);
+                ListingManager.Instance.OpenProjectFolder(listed);
+                Assert.Equal("Belt conveyor", ((CADFile)Assert.Single(ListingManager.Instance.GetCurrentListing(false))).Name);
+            }
+            finally
+            {
+                ListingManager.Instance.ResetListingManagerState();
+                Managers.Remove<FileCacheManager>(cache);
+            }
+        }
+    }
+}

@@ -1,0 +1,113 @@
+using System.Collections.Generic;
+using Tallafen.Guides;
+using Tallafen.Guides.UI;
+using Tallafen.ProductionLayout;
+using Tests.Root;
+using Tests.XR;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using XR.General;
+using Xunit;
+
+namespace Tests.TallafenJobs
+{
+    /// <summary>G11: the guide's camera system, media viewer and the animation's scenery switch.</summary>
+    public class MediaAndCameraTests : RootScene
+    {
+        private static T Wired<T>(string name, int depth, params object[] fields) where T : Component => CoreUIScene.Wired<T>(name, depth, fields);
+
+        /// <summary>The guides scene's frame: camera, gaze with its fade canvas, gestures, the overlay menu and the guide's managers.</summary>
+        private static GuidesManager CreateScene(out Camera camera)
+        {
+            camera = new GameObject("Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+            var fade = new GameObject("Fade");
+            new GameObject("FadeImage").AddComponent<Image>().transform.SetParent(fade.transform, false);
+            Create<GazeManagerDesktop>("Gaze", "_fpsCamera", camera, "_fadeCanvas", fade);
+            new GameObject("Gestures").AddComponent<GestureManagerDesktop>();
+            new GameObject("PlayerManager").AddComponent<PlayerManager>();
+            Wired<OverlayMenuManager>("OverlayMenu", 1);
+            Create<ComponentManager>("Components", "_resetManager", new GameObject("Reset").AddComponent<ResetComponentManager>());
+            GuidesManager guides = Wired<GuidesManager>("Guides", 0, "_objectsToKeep", new List<GameObject>());
+            Wired<GuideModelsManager>("Models", 0, "_guidesManager", guides);
+            Wired<GuidesGrabBehaviour>("GuidesGrab", 0);
+            return guides;
+        }
+
+        [Fact]
+        public void G11_MediaAndCamera()
+        {
+            GuidesManager guides = CreateScene(out Camera main);
+            main.transform.position = new Vector3(0f, 1.5f, 0f);
+
+            // The movable camera: its view is rendered into the panel's image.
+            var cameraObject = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            cameraObject.name = "VirtualCamera";
+            var panelGo = new GameObject("CameraPanel", typeof(RectTransform));
+            panelGo.SetActive(false);
+            CameraSystemPanelRE panel = panelGo.AddComponent<CameraSystemPanelRE>();
+            var systemGo = new GameObject("CameraSystem");
+            systemGo.SetActive(false);
+            CameraSystem system = systemGo.AddComponent<CameraSystem>();
+            SetSerialized(panel, "_camSystem", system);
+            SetSerialized(panel, "_image", new GameObject("View").AddComponent<RawImage>());
+            SetSerialized(panel, "_cameraVisibilityToggle", new GameObject("Visible").AddComponent<Toggle>());
+            SetSerialized(panel, "_panelTitleBar", SceneWiring.Create<Solrelia.Panels.PanelTitleBar>("TitleBar"));
+            SetSerialized(system, "_cameraSystemPanel", panel);
+            SetSerialized(system, "_cameraObject", cameraObject);
+            SetSerialized(system, "_camera", cameraObject.AddComponent<Camera>());
+            panelGo.SetActive(true);
+            systemGo.SetActive(true);
+            PlayerLoop.RunFrame();
+            Assert.Same(cameraObject.GetComponent<Camera>().targetTexture, panel.Image.texture);
+
+            // The step panel's camera button places the camera a metre in front of the view.
+            system.ShowCameraSystem();
+            Assert.True(cameraObject.activeSelf);
+            Assert.Equal(new Vector3(0f, 1.5f, 1f), cameraObject.transform.position);
+
+            // Opening the overlay menu hides the camera; closing it restores what was shown.
+            Raise(OverlayMenuManager.Instance, "OverlayMenuActiveStateChanged", true);
+            Assert.False(cameraObject.GetComponent<BoxCollider>().enabled);
+            Raise(OverlayMenuManager.Instance, "OverlayMenuActiveStateChanged", false);
+            Assert.True(cameraObject.GetComponent<MeshRenderer>().enabled);
+
+            // A mode change puts the camera system away.
+            guides.OnModeChange();
+            Assert.False(cameraObject.activeSelf);
+            Assert.False(panelGo.activeSelf);
+
+            // The media viewer: a maximised image shows with its title and stops grabbing until closed.
+            MediaViewer viewer = SceneWiring.Create<MediaViewer>("MediaViewer");
+            PlayerLoop.RunFrame();
+            var texture = new Texture2D(640, 480);
+            viewer.ShowImage(texture, "Bench drawing");
+            Assert.True(SceneWiring.Get<GameObject>(viewer, "_imageViewerObject").activeSelf);
+            Assert.Equal("Bench drawing", SceneWiring.Get<TextMeshProUGUI>(viewer, "_imageTitle").text);
+            Assert.Equal(640f, SceneWiring.Get<Image>(viewer, "_image").sprite.rect.width);
+            viewer.HideMediaViewer();
+            Assert.False(SceneWiring.Get<GameObject>(viewer, "_imageViewerObject").activeSelf);
+
+            // The animation panel's scenery button fades out, hides the layout and swaps the sky, then restores both.
+            var scenery = new GameObject("Scenery");
+            scenery.transform.SetParent(BaseComponentManager.Instance.transform, false);
+            var skybox = new Material((Shader)null) { name = "AnimationSky" };
+            AnimationSceneryManager animation = Wired<AnimationSceneryManager>("AnimationScenery", 1, "_alternativeSkybox", skybox);
+            // It sits under the scene manager's root, which the switch never hides.
+            animation.transform.SetParent(new GameObject("SceneManager").transform, false);
+            PlayerLoop.RunFrame();
+            Material defaultSky = RenderSettings.skybox;
+            Button button = SceneWiring.Get<Button>(animation, "_hideShowSceneryButton");
+            button.onClick.Invoke();
+            Assert.True(animation.IsHidingScenery);
+            Assert.False(button.enabled);
+            PlayerLoop.RunUntil(() => button.enabled, 600);
+            Assert.False(scenery.activeSelf);
+            Assert.Same(skybox, RenderSettings.skybox);
+            animation.OnAnimationPanelClosed();
+            PlayerLoop.RunUntil(() => button.enabled, 600);
+            Assert.True(scenery.activeSelf);
+            Assert.Same(defaultSky, RenderSettings.skybox);
+        }
+    }
+}
