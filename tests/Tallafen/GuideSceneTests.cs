@@ -20,8 +20,9 @@ using Xunit;
 namespace Tests.TallafenJobs
 {
     /// <summary>
-    /// G1 and G7 from their start classes: the guides scene opened on the web-service stand-in's guide,
-    /// saved from the quit panel as a new guide, and that new guide opened again.
+    /// G1, G2, G7 and G10 from their start classes: the guides scene opened on the web-service stand-in's
+    /// guide, started and switched between modes, given a playback view, saved from the quit panel as a
+    /// new guide, and that new guide opened again.
     /// </summary>
     public class GuideSceneTests : XRTestServer, IDisposable
     {
@@ -214,6 +215,26 @@ namespace Tests.TallafenJobs
             _guides.SetCurrentMode(GuidesManager.Mode.AuthorTest);
             Assert.True(_guides.IsOperatorTestMode);
             Assert.False(UndoManager.Instance.CanUndo);
+        }
+
+        [Fact]
+        public void G10_AutoPlaybackViewpoint()
+        {
+            Open(Listed(DEMO_GUIDE));
+            var playback = Tallafen.Guides.AutoPlayback.AutoPlaybackManager.Instance;
+            Assert.False(playback.PositionSetThisStep);
+            Assert.False(playback.PlaybackAvailable);
+
+            // The author saves the view for the only step: playback is available and the preview camera shows it.
+            var position = new Vector3(1f, 1.6f, -2f);
+            playback.SaveAutoPlaybackPosition(position, new Vector3(0f, 90f, 0f));
+            Assert.True(playback.PositionSetThisStep);
+            Assert.True(playback.PlaybackAvailable);
+            Assert.Equal(position, _guides.DataManager.GetPlaybackPosition(StepTracker.Instance.CurrentStep));
+            Camera preview = SceneWiring.Get<Camera>(playback, "_autoPlaybackCamera");
+            Assert.Equal(position, preview.transform.position);
+            Assert.Equal(90f, preview.transform.eulerAngles.y, 3);
+            Assert.NotNull(preview.targetTexture);
         }
     }
 }
