@@ -43,20 +43,8 @@ namespace Tests.Root
             return component;
         }
 
-        /// <summary>Sets a serialized field (public or [SerializeField], in the type or a base) as the engine does.</summary>
-        internal static void SetSerialized(object target, string field, object value)
-        {
-            for (Type t = target.GetType(); t != null; t = t.BaseType)
-            {
-                FieldInfo f = t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-                if (f != null)
-                {
-                    f.SetValue(target, value);
-                    return;
-                }
-            }
-            throw new MissingFieldException(target.GetType().Name, field);
-        }
+        /// <summary>Sets a serialized field as the engine does, the way the Player builds its first scene.</summary>
+        internal static void SetSerialized(object target, string field, object value) => FirstScene.SetSerialized(target, field, value);
 
         /// <summary>Raises an event of the object as its own code would.</summary>
         protected static void Raise(object target, string eventName, params object[] args)

@@ -67,7 +67,7 @@ namespace Tests.TallafenJobs
         }
 
         [Fact]
-        public void P5_ColourGroupsCopyAndPaste()
+        public void P5_ColourGroupsAndCopy()
         {
             CreateScene(Color.red, Color.green);
             ComponentInstance first = Place(1, new Vector3(0f, 0.5f, 0f));

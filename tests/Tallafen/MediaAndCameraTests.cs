@@ -111,3 +111,83 @@ namespace Tests.TallafenJobs
         }
     }
 }
+
+namespace Tests.TallafenJobs
+{
+    /// <summary>G11: an author adds an image from the server to a guide step; its panel maximises into the media viewer.</summary>
+    public class GuideMediaTests : XRTestServer
+    {
+        private static readonly System.Guid Image = new System.Guid("6a7b8c9d-0e1f-4a2b-9c3d-4e5f60718293");
+
+        [Fact]
+        public void G11_AddImageMedia()
+        {
+            // Awaits resume on the engine's loop, as in the player.
+            System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+            string stored = System.IO.Path.Combine(Data, "service", "nonproc", Image.ToString());
+            System.IO.Directory.CreateDirectory(stored);
+            System.IO.File.WriteAllBytes(System.IO.Path.Combine(stored, "bench.png"), new Texture2D(640, 480).EncodeToPNG());
+            var cache = new global::XR.External.FileCacheManager(System.IO.Path.Combine(Data, "cache"));
+            cache.ChangeServerCache(System.Guid.NewGuid(), "test");
+            System.IO.Directory.CreateDirectory(cache.CachePath);
+            Managers.Add<global::XR.External.FileCacheManager>(cache);
+            try
+            {
+                new GameObject("Camera") { tag = "MainCamera" }.AddComponent<Camera>().transform.position = new Vector3(0f, 1.5f, 0f);
+                new GameObject("Gaze").AddComponent<GazeManagerDesktop>();
+                new GameObject("Gestures").AddComponent<GestureManagerDesktop>();
+                new GameObject("PlayerManager").AddComponent<PlayerManager>();
+                GuidesManager guides = CoreUIScene.Wired<GuidesManager>("Guides", 0, "_objectsToKeep", new List<GameObject>());
+                CoreUIScene.Wired<GuideModelsManager>("Models", 0, "_guidesManager", guides);
+                CoreUIScene.Wired<GuidesGrabBehaviour>("GuidesGrab", 0);
+                MediaViewer viewer = SceneWiring.Create<MediaViewer>("MediaViewer");
+
+                // The media prefabs, kept out of the scene as assets are.
+                var assets = new GameObject("Assets");
+                assets.SetActive(false);
+                GuidesImagePanelRE panelPrefab = SceneWiring.Create<GuidesImagePanelRE>("LargeImagePanel");
+                panelPrefab.transform.SetParent(assets.transform, false);
+                var thumbnailPrefab = SceneWiring.Create<Tallafen.Guides.AutoPlayback.AutoPlaybackMediaThumbnail>("Thumbnail");
+                thumbnailPrefab.transform.SetParent(assets.transform, false);
+                var holder = new GameObject("Media").transform;
+                var thumbnails = new GameObject("Thumbnails").transform;
+                GuideMediaManager media = CoreUIScene.Wired<GuideMediaManager>("MediaManager", 0,
+                    "_guidesManager", guides, "_mediaHolder", holder,
+                    "_largeImagePanelPrefab", panelPrefab.gameObject, "_smallImagePanelPrefab", panelPrefab.gameObject,
+                    "_autoPlaybackMediaThumbnailPrefab", thumbnailPrefab, "_autoPlaybackThumbnailContainer", thumbnails);
+                PlayerLoop.RunFrame();
+
+                // The guide lists the image among its media; reading it fetches the image from the server.
+                string xml = "<Guide><Version><VersionNumber>1</VersionNumber></Version><Name>Fit the plate</Name><PassRate>80</PassRate>" +
+                    "<Tasks><Task><Description>Fit</Description><TaskID>1a2b3c4d-0000-4000-8000-000000000001</TaskID><Steps><Step>" +
+                    "<Description>Place the plate</Description><TetherPosition>0,0,0</TetherPosition><TaskID>1a2b3c4d-0000-4000-8000-000000000001</TaskID>" +
+                    "<StepID>1a2b3c4d-0000-4000-8000-000000000002</StepID><IsCritical>false</IsCritical></Step></Steps></Task></Tasks>" +
+                    "<Models /><Media><MediaItem><Id>" + Image + "</Id><Name>bench.png</Name><Instances /></MediaItem></Media></Guide>";
+                var guideXml = (Tallafen.Guides.XML.GuideXML)new System.Xml.Serialization.XmlSerializer(typeof(Tallafen.Guides.XML.GuideXML)).Deserialize(new System.IO.StringReader(xml));
+                new GuideDataManager(guideXml);
+                StepTracker.Instance.Initialise(guides.DataManager);
+                Assert.True(guides.DataManager.MediaExistsOnServer(0));
+
+                // The author places the image: a large panel in front of the view, with its autoplayback thumbnail.
+                System.Threading.Tasks.Task placing = media.CreateNewMediaItem(0);
+                PlayerLoop.RunUntil(() => placing.IsCompleted, 100);
+                Assert.Null(placing.Exception);
+                GuidesMediaItem item = holder.GetComponentInChildren<GuidesMediaItem>();
+                Assert.True(item.IsImage);
+                Assert.Equal(640f, item.Image.rect.width);
+                Assert.True(item.ActiveTransform.gameObject.activeSelf);
+                Assert.Equal(new Vector3(0f, 2f, 1f), item.ActiveTransform.position);
+                Assert.Equal(1, thumbnails.childCount);
+
+                // The panel's maximise button opens the image in the media viewer.
+                SceneWiring.Get<Button>(item.ActiveTransform.GetComponent<GuidesImagePanelRE>(), "_maximiseButton").onClick.Invoke();
+                Assert.True(SceneWiring.Get<GameObject>(viewer, "_imageViewerObject").activeSelf);
+                Assert.Equal("bench.png", SceneWiring.Get<TextMeshProUGUI>(viewer, "_imageTitle").text);
+            }
+            finally
+            {
+                Managers.Remove<global::XR.External.FileCacheManager>(cache);
+            }
+        }
+    }
+}

@@ -202,6 +202,9 @@ namespace UnityEngine
             if (tex == null || data == null || data.Length < 4) return false;
             bool png = data[0] == 0x89 && data[1] == (byte)'P' && data[2] == (byte)'N' && data[3] == (byte)'G';
             bool jpg = data[0] == 0xFF && data[1] == 0xD8;
+            // As the engine does, the texture takes the image's size (read from the PNG header; pixels stay blank).
+            if (png && data.Length >= 24)
+                tex.Reinitialize((data[16] << 24) | (data[17] << 16) | (data[18] << 8) | data[19], (data[20] << 24) | (data[21] << 16) | (data[22] << 8) | data[23]);
             return png || jpg;
         }
 
