@@ -51,6 +51,13 @@ namespace Tests.TallafenJobs
                 Assert.True(library.IsSceneryFile(library.GetCADFileFromGUID(new Guid("3f1c2a4e-8b0d-4c1e-9a57-1d2e3f405161"))));
                 Assert.False(library.IsSceneryFile(library.GetCADFileFromGUID(Conveyor)));
 
+                // A component the listing has not seen yet is asked of the server; one the server lacks gives nothing.
+                Guid later = new Guid("6e7f8091-a2b3-4c4d-9e5f-607182930a4b");
+                File.WriteAllText(Path.Combine(Data, "service", "models", later + ".xml"),
+                    "<CADFile><Id>" + later + "</Id><Name>Roller table</Name><FileSize>532</FileSize><ModifiedDate>2026-01-08T10:00:00Z</ModifiedDate></CADFile>");
+                Assert.Equal("Roller table", library.GetCADFileFromGUID(later).Name);
+                Assert.Null(library.GetCADFileFromGUID(Guid.NewGuid()));
+
                 // The layout menu's library view lists the library, and opening it lists its component.
                 ListingManager.Instance.ChangeDisplayMode(BaseSelectModelViewModel.MenuType.Layout, EDataViewMode.Libraries, new SelectableListingFilterOptions());
                 ModelListingSelectable[] listing = ListingManager.Instance.GetCurrentListing(false);

@@ -12,12 +12,13 @@ using Xunit;
 namespace Tests.TallafenJobs
 {
     /// <summary>P4: a point-to-point ruler is built from its prefab, labelled with its length in the chosen units, and removed.</summary>
-    public class MeasureTests : RootScene
+    public class MeasureTests : RootScene, System.IDisposable
     {
         public new void Dispose()
         {
             ProductionLayoutConfiguration.DimensionUnits = ProductionLayoutConfiguration.UnitType.Millimeters;
             base.Dispose();
+            ApplicationManager.Instance.OperationMode = OperationMode.Configuration;
         }
 
         private static RulerEnd End(string name, Transform ruler)
