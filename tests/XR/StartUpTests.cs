@@ -97,7 +97,8 @@ namespace Tests.XR
             SceneWiring.Set(signIn, "_name", "demo@example.com");
             SceneWiring.Set(signIn, "_password", "wrong");
             signIn.SignIn();
-            RunUntil(() => signedIn.HasValue);
+            // The panel reports the result before its worker thread has quite finished.
+            RunUntil(() => signedIn.HasValue && !SceneWiring.Get<System.ComponentModel.BackgroundWorker>(signIn, "_signInWorker").IsBusy);
             Assert.False(signedIn.Value);
             Assert.False(WebClientManager.Instance.IsSignedIn);
 
