@@ -4,7 +4,8 @@
  * in 001_Caldedor/src imports, and answers from a local data file named by a file:// URL instead
  * of a server: Client_session_create("file://<path>") reads <path> (relative to the working
  * directory), a data file or a folder of them, and the handlers answer from it through their
- * callbacks, called from the request calls themselves.
+ * callbacks, called from the request calls themselves; only the parts of a node just shown come a
+ * moment after the call, from another thread, as the server's answer would.
  *
  * Data format: a text file, one "key value" pair a line; '#' starts a comment line. The keys
  * user, project, taglist, tag, workzone, scan, model, material and part open a record (their value
@@ -16,6 +17,8 @@
  * NULL or a pointer to the value; lists are read with X(h), X_list_size, X_list_at; setters copy.
  * Build: cc -shared -fPIC -o caldedor_sdk_c_api.dll caldedor_sdk.c
  */
+#define _GNU_SOURCE
+#include <pthread.h>
 #include <stdbool.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -23,6 +26,7 @@
 #include <string.h>
 #include <dirent.h>
 #include <sys/stat.h>
+#include <time.h>
 
 #define API __attribute__((visibility("default")))
 
@@ -1257,7 +1261,21 @@ typedef struct {
     Camera camera;
     uint8_t *hidden; /* by node index */
     uint8_t *sent;   /* by part index */
+    pthread_t stream; /* the answer to the last shown node, while one is pending */
+    bool streaming;
 } SceneHandler;
+
+/* The scene's state is shared with the thread that answers a shown node. */
+static pthread_mutex_t scene_lock = PTHREAD_RECURSIVE_MUTEX_INITIALIZER_NP;
+
+/* Waits for the pending answer to a shown node, if any; called without the lock held. */
+static void finish_stream(SceneHandler *handler)
+{
+    if (handler->streaming) {
+        pthread_join(handler->stream, NULL);
+        handler->streaming = false;
+    }
+}
 
 API SceneCallbacks *Scene_callbacks_create(void (*updateMeshPart)(const MeshPart *), ErrorCallback onError,
                                            void (*onWorkzoneOpened)(void))
@@ -1289,6 +1307,7 @@ API void Scene_handler_release(SceneHandler *handler)
 {
     if (!handler)
         return;
+    finish_stream(handler);
     session_release(handler->session);
     free(handler->hidden);
     free(handler->sent);
@@ -1341,7 +1360,7 @@ static void stream_parts(SceneHandler *handler, const VisibilityBuffer *buffer)
     }
 }
 
-API void Scene_handler_open_workzone(SceneHandler *handler, const char *projectId, const char *workzoneId)
+static void open_workzone_locked(SceneHandler *handler, const char *projectId, const char *workzoneId)
 {
     if (!handler || report_load_error(handler->session, handler->callbacks.on_error, ERR_SCENE_FILE_NOT_FOUND))
         return;
@@ -1364,7 +1383,7 @@ API void Scene_handler_open_workzone(SceneHandler *handler, const char *projectI
         stream_parts(handler, NULL);
 }
 
-API void Scene_handler_update_camera(SceneHandler *handler, const Camera *camera)
+static void update_camera_locked(SceneHandler *handler, const Camera *camera)
 {
     if (!handler || !camera)
         return;
@@ -1377,7 +1396,7 @@ API void Scene_handler_update_camera(SceneHandler *handler, const Camera *camera
     stream_parts(handler, NULL);
 }
 
-API void Scene_handler_hide_node(SceneHandler *handler, const char *nodeId)
+static void hide_node_locked(SceneHandler *handler, const char *nodeId)
 {
     if (!handler)
         return;
@@ -1395,7 +1414,20 @@ API void Scene_handler_hide_node(SceneHandler *handler, const char *nodeId)
         handler->sent[((MeshPart *)node->parts.items[p])->index] = 0;
 }
 
-API void Scene_handler_show_node(SceneHandler *handler, const char *nodeId)
+/* The answer to a shown node: its parts, sent a moment after the call from another thread. */
+static void *stream_later(void *arg)
+{
+    SceneHandler *handler = arg;
+    struct timespec pause = { 0, 20 * 1000 * 1000 };
+    nanosleep(&pause, NULL);
+    pthread_mutex_lock(&scene_lock);
+    if (handler->workzone && handler->has_camera)
+        stream_parts(handler, NULL);
+    pthread_mutex_unlock(&scene_lock);
+    return NULL;
+}
+
+static void show_node_locked(SceneHandler *handler, const char *nodeId)
 {
     if (!handler)
         return;
@@ -1410,10 +1442,10 @@ API void Scene_handler_show_node(SceneHandler *handler, const char *nodeId)
     }
     handler->hidden[node->index] = 0;
     if (handler->has_camera)
-        stream_parts(handler, NULL);
+        handler->streaming = pthread_create(&handler->stream, NULL, stream_later, handler) == 0;
 }
 
-API void Scene_handler_update_visibility_buffer(SceneHandler *handler, const VisibilityBuffer *buffer)
+static void update_visibility_buffer_locked(SceneHandler *handler, const VisibilityBuffer *buffer)
 {
     if (!handler || !buffer)
         return;
@@ -1422,4 +1454,49 @@ API void Scene_handler_update_visibility_buffer(SceneHandler *handler, const Vis
         return;
     }
     stream_parts(handler, buffer);
+}
+
+API void Scene_handler_open_workzone(SceneHandler *handler, const char *projectId, const char *workzoneId)
+{
+    if (handler)
+        finish_stream(handler);
+    pthread_mutex_lock(&scene_lock);
+    open_workzone_locked(handler, projectId, workzoneId);
+    pthread_mutex_unlock(&scene_lock);
+}
+
+API void Scene_handler_update_camera(SceneHandler *handler, const Camera *camera)
+{
+    if (handler)
+        finish_stream(handler);
+    pthread_mutex_lock(&scene_lock);
+    update_camera_locked(handler, camera);
+    pthread_mutex_unlock(&scene_lock);
+}
+
+API void Scene_handler_hide_node(SceneHandler *handler, const char *nodeId)
+{
+    if (handler)
+        finish_stream(handler);
+    pthread_mutex_lock(&scene_lock);
+    hide_node_locked(handler, nodeId);
+    pthread_mutex_unlock(&scene_lock);
+}
+
+API void Scene_handler_show_node(SceneHandler *handler, const char *nodeId)
+{
+    if (handler)
+        finish_stream(handler);
+    pthread_mutex_lock(&scene_lock);
+    show_node_locked(handler, nodeId);
+    pthread_mutex_unlock(&scene_lock);
+}
+
+API void Scene_handler_update_visibility_buffer(SceneHandler *handler, const VisibilityBuffer *buffer)
+{
+    if (handler)
+        finish_stream(handler);
+    pthread_mutex_lock(&scene_lock);
+    update_visibility_buffer_locked(handler, buffer);
+    pthread_mutex_unlock(&scene_lock);
 }

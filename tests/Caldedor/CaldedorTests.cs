@@ -217,7 +217,9 @@ namespace Tests.Caldedor
             handler.updateCamera(new Camera { pose = new Pose(), fieldOfView = new Option<float>(0.2f), viewToWorldScale = new Option<float>() });
             Assert.Empty(scene.parts);
 
+            // A shown node's parts come a moment later, from the SDK's own thread.
             handler.showNode("0b7e-model-pump");
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => scene.parts.Count == 2, 5000));
             Assert.Equal(new uint[] { 0, 1 }, scene.parts.Select(p => p.id));
             Assert.All(scene.parts, p => Assert.Equal("0b7e-model-pump", p.meshId));
             MeshPart outline = scene.parts[1];
@@ -229,6 +231,7 @@ namespace Tests.Caldedor
             scene.parts.Clear();
             handler.hideNode("0b7e-model-pump");
             handler.showNode("0b7e-scan-north");
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => scene.parts.Count == 3, 5000));
             Assert.Equal(new uint[] { 381, 382, 388 }, scene.parts.Select(p => p.colorId));
             Vertex vertex = scene.parts[0].vertices[3];
             Assert.Equal(55000, vertex.intensity.Value);
