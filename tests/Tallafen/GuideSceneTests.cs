@@ -26,7 +26,7 @@ namespace Tests.TallafenJobs
     /// </summary>
     public class GuideSceneTests : XRTestServer, IDisposable
     {
-        private const string DEMO_GUIDE = "9e8d7c6b-5a49-4382-b1a0-f9e8d7c6b5a4";
+        internal const string DEMO_GUIDE = "9e8d7c6b-5a49-4382-b1a0-f9e8d7c6b5a4";
 
         private readonly GuidesManager _guides;
         private readonly GuidesUIRE _ui;
@@ -131,7 +131,7 @@ namespace Tests.TallafenJobs
         private static T Create<T>(string name, int depth, params object[] fields) where T : Component => CoreUIScene.Wired<T>(name, depth, fields);
 
         /// <summary>The guide's entry as the server lists it.</summary>
-        private Guide Listed(string id)
+        internal Guide Listed(string id)
         {
             using (var stream = File.OpenRead(Path.Combine(Data, "service", "guides", id + ".xml")))
             {
@@ -140,7 +140,7 @@ namespace Tests.TallafenJobs
         }
 
         /// <summary>Opens the guide as the guide listing does, and runs frames until it is read.</summary>
-        private void Open(Guide guide)
+        internal void Open(Guide guide)
         {
             // The test runner sets its own context for each test: awaits resume on the engine's loop instead.
             System.Threading.SynchronizationContext.SetSynchronizationContext(null);

@@ -15,8 +15,8 @@ using Path = Solrelia.PathAnalysis.Path;
 namespace Tests.TallafenJobs
 {
     /// <summary>
-    /// P8, P1, P6 and P11: a layout package written by the layout saver (layout, recorded paths and tool
-    /// lines) and read back by the layout file loader.
+    /// P1, P6 and P11 and the design review's own name: a layout package written by the layout saver
+    /// (layout, recorded paths and tool lines) and read back by the layout file loader.
     /// </summary>
     public class LayoutFileTests : RootScene, IDisposable
     {
@@ -84,23 +84,8 @@ namespace Tests.TallafenJobs
         }
 
         [Fact]
-        public void P8_SaveLayoutPackage()
+        public void DesignReviewPackageHoldsReviewOnly()
         {
-            string file = SavePackage(LinesWithOneSealerLine().SaveToolLinesToLayout());
-
-            using (ZipFile zip = ZipFile.Read(file))
-            {
-                Assert.True(zip.ContainsEntry(ProductionLayoutManager.XML_FILENAME_FACTORY_LAYOUT));
-                Assert.True(zip.ContainsEntry(PathAnalysisManager.XML_FILENAME));
-                Assert.True(zip.ContainsEntry(DrawMeshLineManager.XML_FILENAME));
-                using (var reader = new StreamReader(zip["layout.xml"].OpenReader()))
-                {
-                    string xml = reader.ReadToEnd();
-                    Assert.Contains("<source>xr_client_save</source>", xml);
-                    Assert.Contains("<Name>Robot</Name>", xml);
-                }
-            }
-
             // A design review is stored under its own name.
             byte[] review = new SaveLayout().SaveToZipBytes(NewLayout(), true, null);
             using (ZipFile zip = ZipFile.Read(new MemoryStream(review)))

@@ -111,7 +111,7 @@ namespace Tests.XR
             Assert.Equal("demo@example.com", SceneWiring.Get<TextMeshProUGUI>(signIn, "_connectedAsText").text);
 
             signIn.SignOut();
-            RunUntil(() => !WebClientManager.Instance.IsSignedIn);
+            RunUntil(() => !WebClientManager.Instance.IsSignedIn && !SceneWiring.Get<System.ComponentModel.BackgroundWorker>(signIn, "_signOutWorker").IsBusy);
             PlayerLoop.RunFrames(5);
             Assert.False(WebClientManager.Instance.IsSignedIn);
         }

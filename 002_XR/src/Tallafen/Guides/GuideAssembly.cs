@@ -362,10 +362,10 @@ namespace Tallafen.Guides
             }
 
             AssemblyNodeGroup group = _groups[oldName];
-            group.SetName(newName);
-            // The key is taken from the group name, so the entry is removed and added again to
-            // pick up the new name.
+            // The key is taken from the group name, so the entry is removed under the old name and
+            // added again under the new one.
             _groups.Remove(oldName);
+            group.SetName(newName);
             _groups.Add(group);
         }
 

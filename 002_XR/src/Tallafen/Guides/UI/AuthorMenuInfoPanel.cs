@@ -585,10 +585,12 @@ namespace Tallafen.Guides.UI
         #region Unity Message Methods
         private void Awake()
         {
-            // A second instance destroys only this component, yet execution continues and Instance
-            // is still overwritten by it.
+            // A second instance destroys only this component and keeps the existing Instance.
             if (Instance != null)
+            {
                 Destroy(this);
+                return;
+            }
 
             Instance = this;
 

@@ -96,7 +96,7 @@ namespace Tallafen.Guides.UI
         public void CreateModelButton(GuidesObject model)
         {
             GameObject modelButton = Instantiate(_buttonPrefab, _modelButtonContainer);
-            modelButton.GetComponentInChildren<TextMeshProUGUI>().text = model.Name;
+            modelButton.GetComponentInChildren<TextMeshProUGUI>(true).text = model.Name;
             modelButton.transform.GetChild(0).Find("Thumbnail").GetComponent<Image>().sprite = model.Thumbnail;
 
             modelButton.GetComponent<Button>().onClick.AddListener(() =>
@@ -249,7 +249,7 @@ namespace Tallafen.Guides.UI
             for (var i = 1; i <= numberOfLevels; i++)
             {
                 GameObject levelButton = Instantiate(_levelButtonPrefab, _levelButtonContainer);
-                levelButton.GetComponentInChildren<TextMeshProUGUI>().text = $"Level {i}";
+                levelButton.GetComponentInChildren<TextMeshProUGUI>(true).text = $"Level {i}";
 
                 levelButton.GetComponent<Button>().onClick.AddListener(() =>
                 {
@@ -258,7 +258,7 @@ namespace Tallafen.Guides.UI
             }
             
             GameObject allLeafNodes = Instantiate(_levelButtonPrefab, _levelButtonContainer);
-            allLeafNodes.GetComponentInChildren<TextMeshProUGUI>().text = $"All Leaf Nodes";
+            allLeafNodes.GetComponentInChildren<TextMeshProUGUI>(true).text = $"All Leaf Nodes";
 
             allLeafNodes.GetComponent<Button>().onClick.AddListener(() =>
             {

@@ -1,0 +1,177 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Ionic.Zip;
+using Tallafen.Guides;
+using Tallafen.Guides.AssemblyGroups;
+using Tallafen.Guides.UI;
+using Tallafen.ProductionLayout;
+using Tests.ModelLoad;
+using Tests.XR;
+using UnityEngine;
+using XR.CADLoad;
+using XR.External;
+using XR.General;
+using Xunit;
+
+namespace Tests.TallafenJobs
+{
+    /// <summary>The demo guide with the server's plate model as an assembly, loaded by the real loader.</summary>
+    internal static class GuideModel
+    {
+        private const string PLATE = "3f1c2a4e-8b0d-4c1e-9a57-1d2e3f405161";
+
+        private class SceneQualityManager : QualityManager
+        {
+            public void Use(QualityLevel level) => _qualityLevels = new[] { level };
+        }
+
+        private static T Prefab<T>() where T : Component
+        {
+            var prefab = new GameObject(typeof(T).Name, typeof(RectTransform));
+            prefab.SetActive(false);
+            T component = Tests.Root.CoreUIScene.Wired<T>(prefab, 2);
+            prefab.SetActive(false);
+            return component;
+        }
+
+        /// <summary>Lists the plate model in the server's demo guide, opens the guide in author mode and adds the model as an assembly.</summary>
+        public static GuideAssembly OpenWithAssembly(GuideSceneTests scene)
+        {
+            string package = Path.Combine(scene.Data, "service", "guides", GuideSceneTests.DEMO_GUIDE + ".tallafen");
+            using (ZipFile zip = ZipFile.Read(package))
+            {
+                string xml;
+                using (var reader = new StreamReader(zip["guide.xml"].OpenReader())) xml = reader.ReadToEnd();
+                xml = xml.Replace("<Models />", "<Models><Model><Id>" + PLATE + "</Id><Name>Plate assembly</Name></Model></Models>");
+                zip.UpdateEntry("guide.xml", xml);
+                zip.Save();
+            }
+            QualityLevel quality = ScriptableObject.CreateInstance<QualityLevel>();
+            quality.opaque = new Material(Shader.Find("Standard")) { name = "opaque" };
+            quality.transparent = new Material(Shader.Find("Standard")) { name = "transparent" };
+            quality.points = new Material(Shader.Find("Standard")) { name = "points" };
+            new GameObject("Quality").AddComponent<SceneQualityManager>().Use(quality);
+            new GameObject("Licensing").AddComponent<LicensingManager>();
+            new GameObject("LoadManager").AddComponent<BaseLoadManager>();
+            new GameObject("Assemblies").AddComponent<AssemblyDictionary>();
+            if (DalvoNia.OutlineEffectManager.Instance == null)
+            {
+                Tests.Root.CoreUIScene.Wired<DalvoNia.OutlineEffectManager>("Outlines", "_maskMaterial", new Material((Shader)null) { name = "Mask" }, "_fillMaterial", new Material((Shader)null) { name = "Fill" });
+            }
+            Tests.Root.CoreUIScene.Wired<NavigationManager>("Navigation", 1);
+            Tests.Root.CoreUIScene.Wired<ProductStructurePanel>("ProductStructure");
+
+            scene.Open(scene.Listed(GuideSceneTests.DEMO_GUIDE));
+            GuidesManager.Instance.StartGuide(GuidesManager.Mode.Author, GuideDifficulty.Level1);
+            PlayerLoop.RunFrames(3);
+
+            // The palette's model as the layout manager loads it for the guide (its scenery branch).
+            CADFile file = GuidesManager.Instance.DataManager.GetModelCAD(0);
+            string path = Path.Combine(Managers.Get<FileCacheManager>().CachePath, file.Id.ToString());
+            // Two plates: a point model's parts have no collider to pick them by.
+            ModelFileWriter writer = ModelFileWriter.Sample();
+            writer.Instances[1].ObjectName = "Plate";
+            writer.Models.Remove("Cloud");
+            writer.Write(path);
+            File.SetLastWriteTimeUtc(path, file.ModifiedDate);
+            Task<LoadManagerResult> load = BaseLoadManager.Instance.ManageAsync(file, true);
+            XRTestServer.RunUntil(() => load.IsCompleted);
+            LoadManagerResult result = load.Result;
+            Assert.False(result.IsError, result.Error);
+            const int instanceId = 1001;
+            int[] guideRefs = { 0, -1 };
+            file.UnitScale = result.UnitScale;
+            ComponentLoadManager.CreateInstanceNames(instanceId.ToString(), result.CentredRoot);
+            // The core UI's model listing has its button prefabs, which are not scene objects.
+            ModelListingOverlay listing = SceneWiring.Get<ModelListingOverlay>(ProductStructurePanel.Instance, "_modelListingOverlay");
+            SceneWiring.Set(listing, "_groupedModelButtonPrefab", Prefab<ProductStructurePanelModelGroupButton>());
+            SceneWiring.Set(listing, "_modelButtonPrefab", Prefab<ProductStructurePanelModelButton>());
+            ComponentLoadManager.CompleteAssemblyCreation(result.Assembly, result.ModelContainer.gameObject, instanceId, file);
+            result.CentredRoot.localPosition = Vector3.zero;
+            result.ModelContainer.position = Vector3.zero;
+            result.ModelContainer.name = file.Name;
+            BaseComponentManager.Instance.AddFixedAssembly(file, instanceId, result.ModelContainer.gameObject, true, null, guideRefs, result.Assembly);
+            // The labels panel's button prefabs: a button with its text and, in its first child, its thumbnail.
+            var prefabs = new GameObject("Prefabs");
+            prefabs.SetActive(false);
+            var modelButton = new GameObject("ModelButton", typeof(RectTransform), typeof(UnityEngine.UI.Button));
+            modelButton.transform.SetParent(prefabs.transform, false);
+            var content = new GameObject("Content", typeof(RectTransform), typeof(TMPro.TextMeshProUGUI));
+            content.transform.SetParent(modelButton.transform, false);
+            new GameObject("Thumbnail", typeof(RectTransform), typeof(UnityEngine.UI.Image)).transform.SetParent(content.transform, false);
+            var levelButton = new GameObject("LevelButton", typeof(RectTransform), typeof(UnityEngine.UI.Button));
+            levelButton.transform.SetParent(prefabs.transform, false);
+            new GameObject("Text", typeof(RectTransform), typeof(TMPro.TextMeshProUGUI)).transform.SetParent(levelButton.transform, false);
+            SceneWiring.Set(Tallafen.Guides.UI.LabelsPanel.Instance, "_buttonPrefab", modelButton);
+            SceneWiring.Set(Tallafen.Guides.UI.LabelsPanel.Instance, "_levelButtonPrefab", levelButton);
+            Task added = GuideModelsManager.Instance.AssemblyLoaded(result.Assembly, result.ModelContainer.gameObject, file, guideRefs, false);
+            XRTestServer.RunUntil(() => added.IsCompleted);
+            added.GetAwaiter().GetResult();
+            return (GuideAssembly)GuideModelsManager.Instance.LoadedObjects.Single();
+        }
+    }
+
+    /// <summary>G6: the author selects two parts of an assembly in the groups panel, makes a group of them and renames it.</summary>
+    public class NodeGroupTests
+    {
+        [Fact]
+        public void G6_NodeGroups()
+        {
+            using (var scene = new GuideSceneTests())
+            {
+                GuideAssembly assembly = GuideModel.OpenWithAssembly(scene);
+                CADNode[] parts = assembly.CADAssembly.TopNode.Children;
+                Assert.Equal(2, parts.Length);
+                NodeGroupManager groups = NodeGroupManager.Instance;
+                // One info panel and its groups panel, as in the scene.
+                AuthorMenuInfoPanel info = AuthorMenuInfoPanel.Instance;
+                GuideSceneTests.EmptyLists(info.gameObject);
+                if (info.GroupsPanel != null) SceneWiring.Set(groups, "_groupsPanelVM", info.GroupsPanel);
+                // The groups panels' references, and their scroll views with their content.
+                foreach (GroupsPanel panel in UnityEngine.Object.FindObjectsOfType<GroupsPanel>(true))
+                {
+                    SceneWiring.Set(panel, "_infoPanel", info);
+                    typeof(SceneWiring).GetMethod("Wire", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { panel, 2 });
+                    GuideSceneTests.EmptyLists(panel.gameObject);
+                    foreach (UnityEngine.UI.ScrollRect scroll in panel.GetComponentsInChildren<UnityEngine.UI.ScrollRect>(true))
+                    {
+                        if (scroll.content == null) scroll.content = new GameObject("Content", typeof(RectTransform)).GetComponent<RectTransform>();
+                    }
+                    // A side-bar tab, hidden until it is opened.
+                    panel.gameObject.SetActive(false);
+                }
+
+                new GameObject("Audio").AddComponent<AudioFeedbackManager>();
+                NodePhotographer photographer = Tests.Root.CoreUIScene.Wired<NodePhotographer>("Photographer", 1);
+                SceneWiring.Get<Camera>(photographer, "_photoCam").targetTexture = new RenderTexture(64, 64, 24);
+                if (Camera.main == null) new GameObject("FPSCamera") { tag = "MainCamera" }.AddComponent<Camera>();
+
+                // The create page starts a selection on the part on show; the trigger on the second part adds it.
+                groups.BeginMultiSelect(assembly, parts[0]);
+                GroupMultiSelectHandler selection = groups.ActiveMultiSelectHandler;
+                selection.AddNode(parts[1]);
+                selection.AddNode(parts[1]);
+                Assert.Equal(parts, selection.SelectedNodes);
+
+                // The create button with the typed name: the group holds both parts, in selection order.
+                selection.SetName("Top");
+                Task<AssemblyNodeGroup> created = groups.CreateGroupFromMultiSelection(selection);
+                XRTestServer.RunUntil(() => created.IsCompleted);
+                AssemblyNodeGroup group = created.Result;
+                groups.EndMultiSelect();
+                Assert.Same(group, assembly.Groups["Top"]);
+                Assert.Equal(parts, group.NodesInGroup.Select(n => n.CADNode));
+                Assert.True(groups.NodeAlreadyInGroup(parts[0]));
+                Assert.Null(groups.ActiveMultiSelectHandler);
+
+                // Renamed from its edit page.
+                groups.RenameGroup(group, "Plates");
+                Assert.True(assembly.GroupExists("Plates"));
+                Assert.False(assembly.GroupExists("Top"));
+                Assert.Equal("Plates", group.Name);
+            }
+        }
+    }
+}
