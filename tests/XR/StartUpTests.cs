@@ -154,7 +154,8 @@ namespace Tests.XR
             new GameObject("AAD").AddComponent<ActiveDirectory.AADManager>();
             SceneWiring.Create<SolreliaDesktop.InteractionSystem.Player>("Player");
             SceneWiring.Create<Solrelia.Minimap.MinimapManager>("Minimap");
-            SceneWiring.Create<SceneColoursManager>("SceneColours");
+            // The built-in colours are set up in the scene; the engine never leaves a serialized list null.
+            SceneWiring.Set(SceneWiring.Create<SceneColoursManager>("SceneColours"), "_sceneColours", new System.Collections.Generic.List<SceneColoursDefinition>());
             SceneWiring.Create<Solrelia.BootFiles.BootFilesManager>("BootFiles");
             ApplicationManager.Instance.UseCustomWebService(ServiceUrl);
             typeof(WebClientManager).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
