@@ -14,6 +14,8 @@ namespace Tests.Root
         [Fact]
         public void U4_VoiceChat()
         {
+            // Work an earlier scene posted to the main thread runs first, before this scene's errors are counted.
+            PlayerLoop.RunFrame();
             var errors = new List<string>();
             Application.LogCallback log = (message, stack, type) => { if (type == LogType.Exception) errors.Add(message + stack); };
             Application.logMessageReceived += log;
