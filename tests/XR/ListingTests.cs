@@ -88,14 +88,21 @@ namespace Tests.XR
             }
         }
 
-        [Fact]
-        public void L4_ExperiencePackage()
+        /// <summary>The scene's file cache for the connected server, registered as the application does.</summary>
+        private FileCacheManager RegisteredCache()
         {
-            ConnectedLicensing();
             var cache = new FileCacheManager(Path.Combine(Data, "common"));
             WebClientManager client = WebClientManager.Instance;
             cache.ChangeServerCache(client.ServerID, client.HostName);
             Managers.Add<FileCacheManager>(cache);
+            return cache;
+        }
+
+        [Fact]
+        public void L4_ExperiencePackage()
+        {
+            ConnectedLicensing();
+            FileCacheManager cache = RegisteredCache();
             try
             {
                 cache.DownloadModels(true);
@@ -132,10 +139,7 @@ namespace Tests.XR
         public void L3_ManageCache()
         {
             ConnectedLicensing();
-            var cache = new FileCacheManager(Path.Combine(Data, "common"));
-            WebClientManager client = WebClientManager.Instance;
-            cache.ChangeServerCache(client.ServerID, client.HostName);
-            Managers.Add<FileCacheManager>(cache);
+            FileCacheManager cache = RegisteredCache();
             try
             {
                 cache.DownloadModels(true);
