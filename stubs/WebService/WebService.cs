@@ -114,6 +114,7 @@ namespace WebService
             // models
             app.MapGet("/models", () => Xml(store.ModelList(null, true)));
             app.MapGet("/Listing/{mode}", (string mode, HttpRequest request) => Xml(store.ModelPage(mode, request.Query)));
+            app.MapGet("/LibraryComponents/Categories", (HttpRequest request) => Xml(store.Categories(request.Query)));
             app.MapGet("/models/checksum", () => Bytes(store.Checksum(store.ModelList(null, true)), "text/plain"));
             app.MapGet("/Models/{id:guid}/info", (Guid id, bool? image) => Xml(store.ModelList(id, image ?? false)));
             app.MapGet("/binarymodels", (HttpRequest request) => Bytes(store.Checksum(store.ModelList(null, true)), "text/plain"));
@@ -145,11 +146,29 @@ namespace WebService
 
             // sessions, comments, anchors, checklists
             app.MapPost("/MultiUserSessions/Start", () => Bytes("7777", "text/plain"));
-            app.MapPost("/MultiUserSessions/{verb:regex(^(Stop|Save|UserConnection|DeleteTemplateInstances)$)}", () => Bytes("OK", "text/plain"));
-            app.MapPost("/MultiUserSessions/NewTemplateInstance/{id:guid}", () => Bytes(Guid.NewGuid().ToString(), "text/plain"));
-            // a comment: its file under comments/<id>/, its details (the form's fields) listed from commentlist/<id>.xml
+            app.MapPost("/MultiUserSessions/{verb:regex(^(Stop|Save|UserConnection)$)}", () => Bytes("OK", "text/plain"));
+            // checklists: templates/<id>/<package>; an instance's entry checklists/<id>.xml, its latest save checklists/<id>/<file>
+            app.MapGet("/MultiUserSessions/Templates", (HttpRequest request) => Xml(store.Templates(request.Query["DataType"])));
+            app.MapGet("/MultiUserSessions/TemplateInstances", (HttpRequest request) => Xml(store.TemplateInstances(request.Query)));
+            app.MapPost("/MultiUserSessions/NewTemplateInstance/{id:guid}", async (Guid id, HttpRequest request) =>
+            {
+                Guid instance = store.NewTemplateInstance(id, await request.ReadFormAsync());
+                return instance == Guid.Empty ? Results.Text("No such template", "text/plain", Encoding.UTF8, StatusCodes.Status404NotFound) : Bytes(instance.ToString(), "text/plain");
+            });
+            app.MapPost("/MultiUserSessions/DeleteTemplateInstances", async (HttpRequest request) =>
+                store.DeleteTemplateInstance((await request.ReadFormAsync())["Id"]) ? Bytes("OK", "text/plain") : Results.Text("No such instance", "text/plain", Encoding.UTF8, StatusCodes.Status404NotFound));
+            // a comment: its file under comments/<id>/, its details (the form's fields) listed from commentlist/<id>.xml;
+            // a checklist saved against an instance (TemplateInstanceId) is stored as that instance's latest save
             app.MapPost("/MultiUserSessions/Comment", async (HttpRequest request) =>
-                Bytes((await store.SaveComment(await request.ReadFormAsync())).ToString(), "text/plain"));
+            {
+                IFormCollection form = await request.ReadFormAsync();
+                if (form.ContainsKey("TemplateInstanceId"))
+                {
+                    Guid saved = await store.SaveChecklist(form, form["TemplateInstanceId"]);
+                    return saved == Guid.Empty ? Results.Text("No such instance", "text/plain", Encoding.UTF8, StatusCodes.Status404NotFound) : Bytes(saved.ToString(), "text/plain");
+                }
+                return Bytes((await store.SaveComment(form)).ToString(), "text/plain");
+            });
             app.MapGet("/MultiUserSessions/CommentList/Session/{session}", (string session) => Xml(store.Comments(session, null, null)));
             app.MapGet("/MultiUserSessions/CommentList/Session/{session}/Model/{model:guid}", (string session, Guid model) => Xml(store.Comments(session, model, null)));
             app.MapGet("/MultiUserSessions/CommentInfo/{id:guid}", (Guid id) => Xml(store.Comments(null, null, id)));
@@ -160,7 +179,7 @@ namespace WebService
             app.MapGet("/MultiUserSessions/Comment/{id:guid}", (Guid id) => store.FirstFile(Path.Combine("comments", id.ToString())));
             app.MapPost("/MultiUserSessions/UploadAdhocChecklist", async (HttpRequest request) =>
             {
-                await store.SaveUpload("checklists", (await request.ReadFormAsync()).Files.FirstOrDefault());
+                await store.SaveChecklist(await request.ReadFormAsync(), null);
                 return Bytes("OK", "text/plain");
             });
             app.MapPost("/MultiUserSessions/Anchor/{name}", async (string name, HttpRequest request) =>
@@ -261,8 +280,9 @@ namespace WebService
 
         /// <summary>
         /// One page of a listing (models, or the guides or panoramas of those modes, with the Total
-        /// before paging): Search in the name, FolderId, Sort (NameAsc, NameDes, DateAsc, DateDes,
-        /// SizeAsc, SizeDes), Offset, Count.
+        /// before paging): Search in the name, FolderId, HideCommon (leaves out the common folder's
+        /// entries), Category (only the components of that library), Sort (NameAsc, NameDes, DateAsc,
+        /// DateDes, SizeAsc, SizeDes), Offset, Count.
         /// </summary>
         public XDocument ModelPage(string mode, IQueryCollection query)
         {
@@ -277,6 +297,12 @@ namespace WebService
             if (!string.IsNullOrEmpty(folder))
             {
                 models = models.Where(m => string.Equals((string)m.Element("FolderId"), folder, StringComparison.OrdinalIgnoreCase));
+            }
+            models = WithoutCommon(models, query);
+            if (query.ContainsKey("Category"))
+            {
+                string category = query["Category"];
+                models = models.Where(m => LibraryOf(m) == category);
             }
             string sort = query["Sort"];
             Func<XElement, string> key = m => (string)m.Element("Name") ?? string.Empty;
@@ -294,6 +320,223 @@ namespace WebService
             int offset = int.TryParse(query["Offset"], out int o) ? Math.Max(0, o) : 0;
             int count = int.TryParse(query["Count"], out int c) ? Math.Max(0, c) : sorted.Count;
             return new XDocument(new XElement(listing.Name, new XAttribute("Total", sorted.Count), sorted.Skip(offset).Take(count)));
+        }
+
+        /// <summary>
+        /// The component libraries (ArrayOfLibraryComponentCategory): each library that a model names
+        /// (its ":Lib_Component" recommendation), with HideCommon and, for ContentCounts, its number of components.
+        /// </summary>
+        public XDocument Categories(IQueryCollection query)
+        {
+            bool counts = string.Equals(query["ContentCounts"], "true", StringComparison.OrdinalIgnoreCase);
+            var root = new XElement("ArrayOfLibraryComponentCategory");
+            foreach (IGrouping<string, string> library in WithoutCommon(ModelList(null, false).Root.Elements(), query)
+                .Select(LibraryOf).Where(name => !string.IsNullOrEmpty(name)).GroupBy(name => name).OrderBy(g => g.Key, StringComparer.OrdinalIgnoreCase))
+            {
+                // a library has no entry of its own: its id is made from its name, the same at every call
+                var category = new XElement("LibraryComponentCategory",
+                    new XElement("Id", new Guid(System.Security.Cryptography.MD5.HashData(Encoding.UTF8.GetBytes(library.Key)))),
+                    new XElement("Name", library.Key), new XElement("ParentId", Guid.Empty));
+                if (counts)
+                {
+                    category.Add(new XElement("ContentCount", library.Count()));
+                }
+                root.Add(category);
+            }
+            return new XDocument(root);
+        }
+
+        /// <summary>The library a model is a component of, or null</summary>
+        private static string LibraryOf(XElement model)
+        {
+            return (string)model.Element("ArrayOfRendererRecommendation")?.Elements("RendererRecommendation")
+                .FirstOrDefault(r => (string)r.Attribute("Name") == ":Lib_Component")?.Attribute("Value");
+        }
+
+        /// <summary>
+        /// For HideCommon=True, the entries that are not in the common folder (the folder of
+        /// userdata/folders.xml named or typed "Common") or under it.
+        /// </summary>
+        private IEnumerable<XElement> WithoutCommon(IEnumerable<XElement> entries, IQueryCollection query)
+        {
+            string foldersFile = Path.Combine(Root, "userdata", "folders.xml");
+            if (!string.Equals(query["HideCommon"], "true", StringComparison.OrdinalIgnoreCase) || !System.IO.File.Exists(foldersFile))
+            {
+                return entries;
+            }
+            List<XElement> folders = XDocument.Load(foldersFile).Root.Elements().ToList();
+            var common = new HashSet<string>(folders.Where(f => (string)f.Element("Name") == "Common" || (string)f.Element("Type") == "Common")
+                .Select(f => (string)f.Element("Id")), StringComparer.OrdinalIgnoreCase);
+            bool added = true;
+            while (added)
+            {
+                added = false;
+                foreach (XElement f in folders.Where(f => common.Contains((string)f.Element("ParentId") ?? string.Empty)))
+                {
+                    added |= common.Add((string)f.Element("Id"));
+                }
+            }
+            return entries.Where(e => !common.Contains((string)e.Element("FolderId") ?? string.Empty));
+        }
+
+        /// <summary>
+        /// The templates of a type (ArrayOfTemplateFile): the package of each templates/&lt;id&gt;/ folder;
+        /// one holding ChecklistTemplate.xml is a Checklist template, named and described by that file.
+        /// Names and descriptions are HTML-encoded, as the client decodes them.
+        /// </summary>
+        public XDocument Templates(string dataType)
+        {
+            var root = new XElement("ArrayOfTemplateFile");
+            string templates = Path.Combine(Root, "templates");
+            foreach (string folder in Directory.Exists(templates) ? Directory.GetDirectories(templates).OrderBy(f => f, StringComparer.Ordinal) : Enumerable.Empty<string>())
+            {
+                string package = Directory.GetFiles(folder).OrderBy(f => f, StringComparer.Ordinal).FirstOrDefault();
+                XElement template = package == null ? null : ZipEntry(package, "ChecklistTemplate.xml");
+                if (!Guid.TryParse(Path.GetFileName(folder), out Guid id) || template == null || (!string.IsNullOrEmpty(dataType) && dataType != "Checklist"))
+                {
+                    continue;
+                }
+                var info = new FileInfo(package);
+                root.Add(new XElement("TemplateFile", new XElement("Id", id),
+                    new XElement("Name", System.Net.WebUtility.HtmlEncode((string)template.Element("Name") ?? string.Empty)),
+                    new XElement("Description", System.Net.WebUtility.HtmlEncode((string)template.Element("Description") ?? string.Empty)),
+                    new XElement("FileSize", info.Length), new XElement("Type", "Checklist"), new XElement("ModifiedDate", info.LastWriteTimeUtc)));
+            }
+            return new XDocument(root);
+        }
+
+        /// <summary>The root element of an XML entry of a zip package, or null</summary>
+        private static XElement ZipEntry(string package, string entryName)
+        {
+            try
+            {
+                using (System.IO.Compression.ZipArchive zip = System.IO.Compression.ZipFile.OpenRead(package))
+                using (Stream stream = zip.GetEntry(entryName)?.Open())
+                {
+                    return stream == null ? null : XDocument.Load(stream).Root;
+                }
+            }
+            catch (Exception ex) when (ex is InvalidDataException || ex is System.Xml.XmlException)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// The checklist instances (ArrayOfTemplateInstance of checklists/*.xml) of a DataType, a
+        /// SessionName and, for HasFile=True, only those saved at least once.
+        /// </summary>
+        public XDocument TemplateInstances(IQueryCollection query)
+        {
+            XDocument list = List("checklists", "ArrayOfTemplateInstance");
+            string dataType = query["DataType"];
+            string session = query["SessionName"];
+            bool hasFile = string.Equals(query["HasFile"], "true", StringComparison.OrdinalIgnoreCase);
+            list.Root.Elements().Where(i =>
+                (!string.IsNullOrEmpty(dataType) && (string)i.Element("Type") != dataType) ||
+                (query.ContainsKey("SessionName") && (string)i.Element("SessionName") != session) ||
+                (hasFile && !HasFiles(Path.Combine(Root, "checklists", (string)i.Element("Id"))))).Remove();
+            return list;
+        }
+
+        private static bool HasFiles(string folder) => Directory.Exists(folder) && Directory.EnumerateFiles(folder).Any();
+
+        /// <summary>
+        /// Check out a new instance of a template (form: Name, Description, SessionName, as the
+        /// client sends the template's listing entry): its entry checklists/&lt;id&gt;.xml, with no save yet.
+        /// Guid.Empty when there is no such template.
+        /// </summary>
+        public Guid NewTemplateInstance(Guid templateId, IFormCollection form)
+        {
+            if (!Directory.Exists(Path.Combine(Root, "templates", templateId.ToString())))
+            {
+                return Guid.Empty;
+            }
+            Guid id = Guid.NewGuid();
+            var entry = new XElement("TemplateInstance", new XElement("Id", id), new XElement("Name", (string)form["Name"] ?? string.Empty),
+                new XElement("Type", "Checklist"), new XElement("ModifiedDate", DateTime.UtcNow), new XElement("TemplateName", (string)form["Name"] ?? string.Empty),
+                new XElement("TemplateId", templateId), new XElement("SessionName", (string)form["SessionName"] ?? string.Empty), new XElement("ArrayOfComments"));
+            lock (_lock)
+            {
+                Directory.CreateDirectory(Path.Combine(Root, "checklists", id.ToString()));
+                new XDocument(entry).Save(Path.Combine(Root, "checklists", id + ".xml"));
+            }
+            return id;
+        }
+
+        /// <summary>
+        /// Store a save of a checklist (form: SessionName URL-escaped, Author, Type, file) as the latest
+        /// save of its instance, or of a new ad-hoc instance (TemplateId "Adhoc") when instanceId is null.
+        /// The instance takes its name from the saved Checklist.xml and its session from the save; each save is
+        /// listed under its ArrayOfComments. Returns the save's id, Guid.Empty when there is no such instance.
+        /// </summary>
+        public async Task<Guid> SaveChecklist(IFormCollection form, string instanceId)
+        {
+            Guid id = Guid.NewGuid();
+            string entryFile = Path.Combine(Root, "checklists", id + ".xml");
+            XElement entry = new XElement("TemplateInstance", new XElement("Id", id), new XElement("Name", string.Empty),
+                new XElement("Type", (string)form["Type"] ?? "Checklist"), new XElement("ModifiedDate", DateTime.UtcNow), new XElement("TemplateName", "Adhoc"),
+                new XElement("TemplateId", "Adhoc"), new XElement("SessionName", string.Empty), new XElement("ArrayOfComments"));
+            if (instanceId != null)
+            {
+                entryFile = Path.Combine(Root, "checklists", (Guid.TryParse(instanceId, out id) ? id.ToString() : "-") + ".xml");
+                if (!System.IO.File.Exists(entryFile))
+                {
+                    return Guid.Empty;
+                }
+                entry = XDocument.Load(entryFile).Root;
+            }
+            IFormFile file = form.Files.FirstOrDefault();
+            string folder = Path.Combine(Root, "checklists", id.ToString());
+            if (file != null)
+            {
+                if (Directory.Exists(folder))
+                {
+                    Directory.Delete(folder, true);
+                }
+                string relativePath = Path.Combine("checklists", id.ToString(), Path.GetFileName(file.FileName));
+                await Write(relativePath, file);
+                string name = (string)ZipEntry(Path.Combine(Root, relativePath), "Checklist.xml")?.Element("Name");
+                if (name != null)
+                {
+                    SetElement(entry, "Name", System.Net.WebUtility.HtmlEncode(name));
+                }
+            }
+            Guid saveId = Guid.NewGuid();
+            DateTime now = DateTime.UtcNow;
+            SetElement(entry, "SessionName", Uri.UnescapeDataString((string)form["SessionName"] ?? string.Empty));
+            SetElement(entry, "ModifiedDate", System.Xml.XmlConvert.ToString(now, System.Xml.XmlDateTimeSerializationMode.Utc));
+            entry.Element("ArrayOfComments").Add(new XElement("Comments", new XAttribute("Id", saveId), new XAttribute("Name", file?.FileName ?? string.Empty),
+                new XAttribute("CreatedDate", now), new XAttribute("Type", (string)form["Type"] ?? string.Empty), new XAttribute("Size", file?.Length ?? 0)));
+            lock (_lock)
+            {
+                Directory.CreateDirectory(folder);
+                new XDocument(entry).Save(entryFile);
+            }
+            return saveId;
+        }
+
+        public bool DeleteTemplateInstance(string id)
+        {
+            if (!Guid.TryParse(id, out Guid guid))
+            {
+                return false;
+            }
+            string entryFile = Path.Combine(Root, "checklists", guid + ".xml");
+            string folder = Path.Combine(Root, "checklists", guid.ToString());
+            lock (_lock)
+            {
+                if (!System.IO.File.Exists(entryFile))
+                {
+                    return false;
+                }
+                System.IO.File.Delete(entryFile);
+                if (Directory.Exists(folder))
+                {
+                    Directory.Delete(folder, true);
+                }
+            }
+            return true;
         }
 
         /// <summary>A root element holding the root elements of every XML file in the folder</summary>

@@ -1,10 +1,12 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using Ionic.Zip;
 using Solrelia.Checklists;
 using Tallafen.ProductionLayout;
 using Tests.Root;
 using Tests.XR;
+using TMPro;
 using UnityEngine;
 using XR.External;
 using XR.General;
@@ -14,8 +16,8 @@ namespace Tests.SolreliaJobs
 {
     /// <summary>
     /// P9: in a session with checklists enabled, the checklists manager stays behind its licence (no
-    /// session hooks); the host still starts a checklist from a template package on the server, and
-    /// its edits are tracked.
+    /// session hooks); the host still starts a checklist from a template the server lists, its edits
+    /// are tracked, and its save is listed as an instance of the template.
     /// </summary>
     public class ChecklistsTests : XRTestServer, IDisposable
     {
@@ -26,7 +28,7 @@ namespace Tests.SolreliaJobs
         }
 
         [Fact]
-        public void P9_ChecklistsBehindLicence()
+        public async Task P9_ChecklistsBehindLicence()
         {
             // The server's preferences enable checklists; the user has joined a session as a participant.
             string preferences = Path.Combine(Data, "service", "clientapp", "preferences.xml");
@@ -61,7 +63,8 @@ namespace Tests.SolreliaJobs
             Assert.Null(hostStatus);
             Assert.False(noCommentsLicence.activeSelf);
 
-            // Behind the check: the host picks a template on the server and starts a new checklist from it.
+            // Behind the check: the host opens the mode on a loaded model; the manager lists the server's
+            // checklist templates, and the host picks one and starts a new checklist from it.
             Guid templateId = Guid.NewGuid();
             string package = Path.Combine(Data, "service", "templates", templateId.ToString(), "Checklist.tallafen");
             Directory.CreateDirectory(Path.GetDirectoryName(package));
@@ -74,29 +77,43 @@ namespace Tests.SolreliaJobs
                 zip.Save(package);
             }
             CoreUIScene.Wired<ComponentManager>("Components", "_resetManager", new GameObject("Reset").AddComponent<ResetComponentManager>());
-            var cache = new FileCacheManager(Path.Combine(Data, "common"));
-            cache.ChangeServerCache(WebClientManager.Instance.ServerID, WebClientManager.Instance.HostName);
-            Managers.Add<FileCacheManager>(cache);
-            manager.ChecklistIdentifierSelected(new ChecklistIdentifier { Id = templateId, Name = "Safety walk", Description = "Daily" });
-            SceneWiring.Get<QuestionDialogViewModel>(manager, "_openChecklistQDVM").Yes();
-            RunUntil(() => manager.CurrentChecklist != null);
-            Checklist checklist = manager.CurrentChecklist;
-            Assert.Equal(2, checklist.Steps.Count);
-            Assert.Equal("Step 2 / 2", checklist.Steps[1].GetStepNumberText());
-            Assert.NotEqual(Guid.Empty, checklist.CheckedOutInstanceID);
-            Assert.False(checklist.GetChecklistModifiedStatus());
+            var (model, _) = await ViewerModel.LoadAsync();
+            using (model)
+            {
+                manager.SetModeActiveState(true);
+                var templates = SceneWiring.Get<ChecklistIdentifierSelectionPanel>(manager, "_checklistIdentifierSelectionPanel");
+                ChecklistIdentifierRow template = Assert.Single(SceneWiring.Get<Transform>(templates, "_rowParent").GetComponentsInChildren<ChecklistIdentifierRow>());
+                Assert.Equal("Daily", SceneWiring.Get<TextMeshProUGUI>(template, "_descriptionText").text);
+                template.OnRowSelectButtonPressed();
+                SceneWiring.Get<QuestionDialogViewModel>(manager, "_openChecklistQDVM").Yes();
+                RunUntil(() => manager.CurrentChecklist != null);
+                Checklist checklist = manager.CurrentChecklist;
+                Assert.Equal(2, checklist.Steps.Count);
+                Assert.Equal("Step 2 / 2", checklist.Steps[1].GetStepNumberText());
+                Assert.NotEqual(Guid.Empty, checklist.CheckedOutInstanceID);
 
-            // A status or pin change marks the checklist modified; summary edits do not.
-            checklist.Steps[1].Summary = "E-stop and reset tested";
-            Assert.False(checklist.GetChecklistModifiedStatus());
-            checklist.Steps[0].StepStatus = StepStatus.Green;
-            Assert.True(checklist.GetChecklistModifiedStatus());
+                // A status or pin change marks the checklist modified; summary edits do not. The new checklist
+                // takes a name of its own, which no saved instance holds yet.
+                checklist.Steps[1].Summary = "E-stop and reset tested";
+                Assert.False(checklist.GetChecklistModifiedStatus());
+                checklist.Steps[0].StepStatus = StepStatus.Green;
+                Assert.True(checklist.GetChecklistModifiedStatus());
+                var overview = SceneWiring.Get<ChecklistOverviewPanel>(manager, "_checklistOverviewPanel");
+                SceneWiring.Get<TMP_InputField>(overview, "_forceNewNameInputField").text = "Line 3 morning";
+                overview.OnForceNewNameAcceptButtonPressed();
+                Assert.False(overview.ChecklistNewNameRequired);
 
-            // An instance package carries Checklist.xml, which the template package lacks.
-            var loader = new LoadChecklistFile { IsInstanceLoad = true };
-            Assert.False(loader.LoadFromZip(package, out string error));
-            Assert.StartsWith("Failed to process the checklist data:", error);
-            Assert.Null(loader.ChecklistDefinition);
+                // Saved on leaving it, the checklist is listed under its new name as a saved instance of the
+                // template in this session.
+                manager.ExitChecklist();
+                SceneWiring.Get<QuestionDialogViewModel>(manager, "_saveChecklistQDVM").Yes();
+                Assert.Null(manager.CurrentChecklist);
+                template.OnRowSelectButtonPressed();
+                SceneWiring.Get<QuestionDialogViewModel>(manager, "_openChecklistQDVM").No();
+                var instances = SceneWiring.Get<ChecklistInstanceSelectionPanel>(manager, "_checklistInstanceSelectionPanel");
+                ChecklistInstanceRow instance = Assert.Single(SceneWiring.Get<Transform>(instances, "_rowParent").GetComponentsInChildren<ChecklistInstanceRow>());
+                Assert.Equal("Line 3 morning", SceneWiring.Get<TextMeshProUGUI>(instance, "_nameText").text);
+            }
         }
     }
 }

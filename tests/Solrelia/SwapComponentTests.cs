@@ -1,21 +1,32 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using Solrelia.SwapComponent;
+using Tallafen.ProductionLayout;
+using Tests.TallafenJobs;
 using Tests.Root;
 using Tests.XR;
 using TMPro;
 using UnityEngine;
+using XR.External;
+using XR.General;
 using Xunit;
 
 namespace Tests.SolreliaJobs
 {
     /// <summary>
-    /// P14: a swap configuration saved by the session's host reaches a participant as XML segments
-    /// and is listed in the configurations panel beside the default configuration.
+    /// P14: in the layout scene the user links a placed component to an alternative model and swaps it in
+    /// through the swap component manager; a swap configuration saved by the session's host reaches a
+    /// participant as XML segments and is listed in the configurations panel beside the default configuration.
     /// </summary>
     public class SwapComponentTests : RootScene
     {
-        /// <summary>The swap component manager with its configuration manager and panel, linked as in the layout scene.</summary>
-        private static SwapComponentConfigurationPanel CreateScene(out SwapComponentManager manager)
+        /// <summary>
+        /// The swap component manager with its configuration manager and panel, linked as in the layout scene;
+        /// the manager's other scene references (name, value pairs) set before it wakes.
+        /// </summary>
+        private static SwapComponentConfigurationPanel CreateScene(out SwapComponentManager manager, params object[] fields)
         {
             SwapComponentConfigurationEntry entryPrefab = SceneWiring.Create<SwapComponentConfigurationEntry>("ConfigurationEntry");
             SwapComponentConfigurationPanel panel = Create<SwapComponentConfigurationPanel>("ConfigurationsPanel",
@@ -29,6 +40,10 @@ namespace Tests.SolreliaJobs
             manager = go.AddComponent<SwapComponentManager>();
             SetSerialized(manager, "_swapComponentConfigurationManager", configurations);
             SetSerialized(configurations, "_swapComponentManager", manager);
+            for (int i = 0; i < fields.Length; i += 2)
+            {
+                SetSerialized(manager, (string)fields[i], fields[i + 1]);
+            }
             typeof(SceneWiring).GetMethod("Wire", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, new object[] { manager, 3 });
             go.SetActive(true);
             return panel;
@@ -63,6 +78,96 @@ namespace Tests.SolreliaJobs
                 }
             };
             return new LoadSwapComponentConfigurationFile().GetXMLStringFromDefinition(configuration);
+        }
+
+        /// <summary>Turns the server's swap component preference on or off and waits for the client to read it.</summary>
+        private static void SetSwapComponentPreference(LayoutSceneTests layout, bool enabled)
+        {
+            string preferences = Path.Combine(layout.Data, "service", "clientapp", "preferences.xml");
+            string text = File.ReadAllText(preferences).Replace("<Preference><Name>EnableSwapComponent</Name><Value>true</Value></Preference>", "");
+            File.WriteAllText(preferences, enabled ? text.Replace("<ArrayOfPreference>", "<ArrayOfPreference><Preference><Name>EnableSwapComponent</Name><Value>true</Value></Preference>") : text);
+            bool changed = false;
+            Action onChanged = () => changed = true;
+            PreferenceManager.Instance.OnPreferencesChanged += onChanged;
+            PreferenceManager.Instance.BeginRefresh();
+            LayoutSceneTests.RunUntil(() => changed);
+            PreferenceManager.Instance.OnPreferencesChanged -= onChanged;
+        }
+
+        /// <summary>The pointer rests on the object for a frame, then the trigger is pressed.</summary>
+        private static void Click(GameObject target)
+        {
+            BaseGazeManager.Instance.FocusedObjectOverride = target;
+            PlayerLoop.RunFrame();
+            Raise(BaseGestureManager.Instance, "PointerTriggerPressed");
+        }
+
+        [Fact]
+        public void P14_SwapComponentForAlternative()
+        {
+            using (var layout = new LayoutSceneTests())
+            {
+                layout.OpenLayout();
+                LayoutSceneTests.RunUntil(() => layout.Layouts.HasLayoutLoaded && BaseComponentManager.Instance.GetComponentForInstance(2) != null);
+                SetSwapComponentPreference(layout, true);
+                try
+                {
+                    // The models listing the start-up's refresh keeps in the cache, and the outline effect the selection uses.
+                    global::XR.ModelSelect.ListingManager.Instance.RefreshModelListingData(true);
+                    LayoutSceneTests.RunUntil(() => !global::XR.ModelSelect.SelectableRefreshManager.Instance.IsRefreshing);
+                    Create<DalvoNia.OutlineEffectManager>("Outlines", "_maskMaterial", new Material((Shader)null) { name = "OutlineMask" },
+                        "_fillMaterial", new Material((Shader)null) { name = "OutlineFill" });
+                    // The layout scene's swap component manager, with the feature on: it lists the cached models.
+                    CreateScene(out SwapComponentManager manager, "_compManager", BaseComponentManager.Instance,
+                        "_productionLayoutManager", layout.Layouts, "_interactionMenuLayoutManager", InteractionMenuLayoutManager.Instance);
+                    SwapComponentPanel panel = SceneWiring.Get<SwapComponentPanel>(manager, "_swapComponentPanel");
+                    var linking = SceneWiring.Get<SwapComponentLinkingPanel>(manager, "_swapComponentLinkingPanel");
+                    var content = SceneWiring.Get<SwapComponentContentPanel>(manager, "_swapComponentContentPanel");
+                    // The panel holds the manager's linking and swapping panels, which report back to it.
+                    SceneWiring.Set(panel, "_swapComponentLinkingPanel", linking);
+                    SceneWiring.Set(panel, "_swapComponentContentPanel", content);
+                    SceneWiring.Set(linking, "_swapComponentPanel", panel);
+                    SceneWiring.Set(content, "_swapComponentPanel", panel);
+                    ComponentInstance plate = BaseComponentManager.Instance.GetComponentForInstance(1);
+                    ComponentInstance cloud = BaseComponentManager.Instance.GetComponentForInstance(2);
+                    int layer = LayerMask.NameToLayer("CADModel");
+                    GameObject platePart = plate.GetComponentsInChildren<Transform>().First(t => t.gameObject.layer == layer).gameObject;
+
+                    // Linking: the user picks the plate and ticks the cloud assembly as its alternative.
+                    panel.LinkingMenu();
+                    panel.SetSelectionMode(true);
+                    Click(platePart);
+                    SwapComponentAlternativeModelLinkingEntry link = SceneWiring.Get<Transform>(linking, "_alternativeModelsContentAreaTransform")
+                        .GetComponentsInChildren<SwapComponentAlternativeModelLinkingEntry>().Single(e => SceneWiring.Get<TextMeshProUGUI>(e, "_alternateModelNameText").text == cloud.CADFile.Name);
+                    link.AlternativeModelSelected();
+                    Assert.True(plate.CADFile.AlternateCADFile(cloud.CADFile));
+
+                    // Swapping: the plate picked again lists the cloud assembly; choosing it loads it in the plate's place.
+                    panel.SwappingMenu();
+                    panel.SetSelectionMode(true);
+                    Click(platePart);
+                    SwapComponentAlternativeModelEntry alternative = Assert.Single(SceneWiring.Get<Transform>(content, "_alternativeModelsContentAreaTransform")
+                        .GetComponentsInChildren<SwapComponentAlternativeModelEntry>());
+                    alternative.AlternativeModelSelected();
+                    LayoutSceneTests.RunUntil(() => plate.OriginalComponentModel != null && plate.OriginalComponentModel.IsCurrentlySwapped);
+
+                    // The alternative is a new component of the component manager, standing where the plate stood; the plate is hidden.
+                    ComponentInstance swapped = BaseComponentManager.Instance.GetComponentForInstance(-1);
+                    Assert.Equal(cloud.ModelId, swapped.ModelId);
+                    Assert.Same(plate, swapped.AlternativeComponentModel.OriginalComponentModel.ComponentInstance);
+                    Assert.Equal(plate.transform.position, swapped.transform.position);
+                    Assert.False(plate.MeshNodeVM.gameObject.activeSelf);
+                    SwappedComponentInstance listed = Assert.Single(manager.GetCurrentModelConfiguration());
+                    Assert.Equal(1, listed.OriginalInstanceID);
+                    Assert.Equal(-1, listed.AlternativeInstanceID);
+                    Assert.Equal(cloud.ModelId.ToString(), listed.AlternativeCADFileGuid);
+                }
+                finally
+                {
+                    SetSwapComponentPreference(layout, false);
+                    global::XR.ModelSelect.ListingManager.Instance.ResetListingManagerState();
+                }
+            }
         }
 
         [Fact]

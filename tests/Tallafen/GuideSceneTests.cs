@@ -126,6 +126,22 @@ namespace Tests.TallafenJobs
             }
         }
 
+        /// <summary>
+        /// The materials ghosts are drawn with: the graphics settings' transparent model material, and the
+        /// scene's ghost clone and trail materials pulsing along the given curve.
+        /// </summary>
+        internal static void GhostMaterials(AnimationCurve pulse)
+        {
+            Func<Solrelia.GraphicsSettings.GraphicsSettingsPreset> preset = ScriptableObject.CreateInstance<Solrelia.GraphicsSettings.GraphicsSettingsPreset>;
+            var materials = ScriptableObject.CreateInstance<Solrelia.GraphicsSettings.ModelMaterials>();
+            materials.TransparentMaterial = new Material(Shader.Find("Standard")) { name = "Transparent" };
+            Create<Solrelia.GraphicsSettings.GraphicsSettingsManager>("GraphicsSettings", 2, "_modelMaterials", materials,
+                "_lowPreset", preset(), "_mediumPreset", preset(), "_highPreset", preset(), "_customPreset", preset());
+            Func<string, Material> material = name => new Material(Shader.Find("Standard")) { name = name };
+            Create<GlobalMaterialsManager>("GlobalMaterials", 0, "_ghostCloneMaterial", material("clone"),
+                "_ghostTrailMat", material("trail"), "_ghostTrailMat2", material("trail2"), "HiddenMat", material("hidden")).PulseCurve = pulse;
+        }
+
         private static T Create<T>(string name, params object[] fields) where T : Component => CoreUIScene.Wired<T>(name, fields);
 
         private static T Create<T>(string name, int depth, params object[] fields) where T : Component => CoreUIScene.Wired<T>(name, depth, fields);

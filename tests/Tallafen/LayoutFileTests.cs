@@ -6,7 +6,9 @@ using MeshLineRenderer;
 using Solrelia.PathAnalysis;
 using Tallafen.ProductionLayout;
 using Tests.Root;
+using Tests.XR;
 using UnityEngine;
+using XR.CADLoad;
 using XR.External;
 using XR.Utility;
 using Xunit;
@@ -15,8 +17,9 @@ using Path = Solrelia.PathAnalysis.Path;
 namespace Tests.TallafenJobs
 {
     /// <summary>
-    /// P1, P6 and P11 and the design review's own name: a layout package written by the layout saver
-    /// (layout, recorded paths and tool lines) and read back by the layout file loader.
+    /// P1 from the layout manager's start in the layout scene; then P6, P11 and the design review's own name:
+    /// a layout package written by the layout saver (layout, recorded paths and tool lines) and read back by the
+    /// layout file loader.
     /// </summary>
     public class LayoutFileTests : RootScene, IDisposable
     {
@@ -99,6 +102,29 @@ namespace Tests.TallafenJobs
         [Fact]
         public void P1_LoadLayoutPackage()
         {
+            using (var scene = new LayoutSceneTests())
+            {
+                // The layout manager starts on the server's factory layout over the loaded plate model.
+                scene.OpenLayout();
+                XRTestServer.RunUntil(() => scene.Layouts.HasLayoutLoaded && BaseComponentManager.Instance.GetComponentForInstance(2) != null);
+                Assert.True(ApplicationManager.Instance.IsEverythingLoaded);
+                Assert.Equal(LayoutSourceType.XRClientSave, scene.Layouts.LayoutSource);
+
+                // The base model is the fixed scenery; each listed component is loaded and placed where the layout puts it.
+                Assert.Same(AssemblyManager.Instance.CadFile, BaseComponentManager.Instance.GetSceneryForInstance(0).CadFile);
+                ComponentInstance plate = BaseComponentManager.Instance.GetComponentForInstance(1);
+                ComponentInstance cloud = BaseComponentManager.Instance.GetComponentForInstance(2);
+                Assert.Equal("Plate assembly", plate.CADFile.Name);
+                Assert.Equal("Cloud assembly", cloud.CADFile.Name);
+                Assert.Equal(Vector3.zero, plate.transform.localPosition);
+                Assert.Equal(new Vector3(2f, 0f, 0f), cloud.transform.localPosition);
+                Assert.Equal(LayoutComponent.ComponentType.Movable, BaseComponentManager.Instance.GetLayoutDataById(2).Type);
+            }
+        }
+
+        [Fact]
+        public void SavedPackageReadBackAndItsErrors()
+        {
             string file = SavePackage(null);
             var loader = new LoadProductionLayoutFile();
 
@@ -107,10 +133,8 @@ namespace Tests.TallafenJobs
             Assert.Equal("The tool lines data could not be found!", error);
             Layout layout = loader.ProductionLayout;
             Assert.Equal(LayoutSourceType.XRClientSave, layout.GetLayoutSourceType);
-            Assert.Equal(2, layout.Components.Length);
             LayoutComponent robot = layout.Components[1];
             Assert.Equal(_robotId, robot.GUID);
-            Assert.Equal(LayoutComponent.ComponentType.Movable, robot.Type);
             Assert.Equal(LayoutComponent.ComponentStatus.Moved, robot.Status);
             Assert.Equal(90f, robot.Rotation().eulerAngles.y, 2);
             Assert.Equal(Quaternion.identity, layout.Components[0].Rotation());

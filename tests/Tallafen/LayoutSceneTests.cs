@@ -1,13 +1,17 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Ionic.Zip;
 using MeshLineRenderer;
 using Solrelia.PathAnalysis;
+using Solrelia.SwapComponent;
+using Solrelia.Waypoints;
 using Tallafen.ProductionLayout;
 using Tests.Root;
 using Tests.XR;
 using UnityEngine;
+using XR.CADLoad;
 using XR.External;
 using XR.General;
 using XR.ModelSelect;
@@ -18,7 +22,8 @@ namespace Tests.TallafenJobs
 {
     /// <summary>
     /// P8 from its start classes: the layout scene opened on the web-service stand-in's factory layout,
-    /// saved from the layout behaviour, and the save question panel showing the last save.
+    /// saved from the layout behaviour, and the save question panel showing the last save. The scene
+    /// (constructor, then OpenLayout) is shared: `using (var scene = new LayoutSceneTests())` in P1, P2 and others.
     /// </summary>
     public class LayoutSceneTests : XRTestServer, IDisposable
     {
@@ -29,6 +34,7 @@ namespace Tests.TallafenJobs
         private InteractionMenuLayoutManager _menu;
         private PathAnalysisManager _paths;
         private readonly Experience _loaded;
+        private bool? _transitionMode;
 
         /// <summary>The layout scene as it opens on the plate model's factory layout.</summary>
         public LayoutSceneTests()
@@ -41,6 +47,7 @@ namespace Tests.TallafenJobs
             cache.ChangeServerCache(Guid.NewGuid(), "test");
             Directory.CreateDirectory(cache.CachePath);
             Managers.Add<FileCacheManager>(cache);
+            new GameObject("ListingRefresh").AddComponent<SelectableRefreshManager>();
 
             CADFile plate = PagedListingManager.Instance.AcquireIndividualCADFile(PlateModel, false, true).CADFile;
             MetaDataTests.Panel(out _, out _);
@@ -64,17 +71,62 @@ namespace Tests.TallafenJobs
             caldedorType.GetType().GetField("ToggleObject").SetValue(caldedorType, new GameObject("CaldedorType"));
             SceneWiring.Set(menu.ComponentVM, "_caldedorTypeStruct", caldedorType);
             CoreUIScene.Wired<ComponentManager>("Components", "_resetManager", new GameObject("Reset").AddComponent<ResetComponentManager>());
+            // The model's waypoints (it has none), which the layout takes over once loaded.
+            CoreUIScene.Wired<WaypointsManager>("Waypoints", 4, "WaypointIndicators", new List<WaypointIndicator>(), "_waypointsDefinition", new WaypointsDefinition());
+            CoreUIScene.Wired<Solrelia.SwapMaterial.SwapMaterialManager>("SwapMaterial", 1);
+            // The models' materials and loader.
+            QualityLevel quality = ScriptableObject.CreateInstance<QualityLevel>();
+            quality.opaque = new Material(Shader.Find("Standard")) { name = "opaque" };
+            quality.transparent = new Material(Shader.Find("Standard")) { name = "transparent" };
+            quality.points = new Material(Shader.Find("Standard")) { name = "points" };
+            CoreUIScene.Wired<QualityManager>("Quality", "_qualityLevels", new[] { quality });
+            new GameObject("LoadManager").AddComponent<BaseLoadManager>();
+            new GameObject("Assemblies").AddComponent<AssemblyDictionary>();
+            new GameObject("Library").AddComponent<LibraryManager>();
+            CoreUIScene.Wired<NavigationManager>("Navigation", 1);
+            CoreUIScene.Wired<PositionDebug>("PositionDebug");
+            // The managers that follow a component's removal.
+            CoreUIScene.Wired<Solrelia.Checklists.ChecklistsManager>("Checklists");
+            CoreUIScene.Wired<ProductStructureManager>("ProductStructureManager", 1);
+            CoreUIScene.Wired<global::XR.Animation.AnimationManager>("Animations", 1);
+            CoreUIScene.Wired<SELVOTIA.PMIManager>("PMI", 1);
+            CoreUIScene.Wired<Solrelia.ModelManipulation.ManipulationManager>("Manipulation", "_boxMoveMaterial", new Material((Shader)null) { name = "Move" });
             var paths = _paths = new GameObject("PathAnalysis").AddComponent<PathAnalysisManager>();
             paths.EnsureInstance();
             new GameObject("Lines").AddComponent<DrawMeshLineManager>();
             new GameObject("SaveExperience").AddComponent<SaveExperienceManager>();
         }
 
-        /// <summary>The layout scene's start objects, woken as the scene loads.</summary>
-        private void OpenLayout()
+        public new void Dispose()
         {
+            if (_transitionMode.HasValue) ApplicationManager.Instance.SetTransitionMode(_transitionMode.Value);
+            base.Dispose();
+        }
+
+        internal ProductionLayoutManager Layouts => _layouts;
+        internal LayoutBehaviour Behaviour => _behaviour;
+
+        /// <summary>
+        /// The plate model loaded as the viewer loads it before the layout scene, then the layout scene's
+        /// start objects, woken as the scene loads.
+        /// </summary>
+        internal void OpenLayout()
+        {
+            // The user's transition clipping setting is off; the next test gets the user's setting back.
+            _transitionMode = ApplicationManager.Instance.IsTransitionMode;
+            ApplicationManager.Instance.SetTransitionMode(false);
+            var load = BaseLoadManager.Instance.ManageAsync(ApplicationManager.Instance.CurrentBaseCADFile, false);
+            RunUntil(() => load.IsCompleted);
+            Assert.False(load.Result.IsError, load.Result.Error);
+            ApplicationManager.Instance.SetFixedModelOrigin(true);
             _layouts = CoreUIScene.Wired<ProductionLayoutManager>("ProductionLayout", 1);
-            _behaviour = CoreUIScene.Wired<LayoutBehaviour>("Layout", 0, "_layoutMenuManager", _menu, "_pathAnalysisManager", _paths);
+            var configurations = CoreUIScene.Wired<SwapComponentConfigurationManager>("SwapConfigurations", 0,
+                "_swapComponentConfigurationPanel", CoreUIScene.Wired<SwapComponentConfigurationPanel>("ConfigurationsPanel", 2));
+            SceneWiring.Set(configurations, "_swapComponentManager", CoreUIScene.Wired<SwapComponentManager>("SwapComponent", 2,
+                "_productionLayoutManager", _layouts, "_compManager", BaseComponentManager.Instance, "_swapComponentConfigurationManager", configurations));
+            _behaviour = CoreUIScene.Wired<LayoutBehaviour>("Layout", 0, "_layoutMenuManager", _menu, "_pathAnalysisManager", _paths,
+                "selectionBehaviour", CoreUIScene.Wired<SelectionBehaviour>("Selection", "highlightMaterial", new Material((Shader)null) { name = "Highlight" }),
+                "boxLockedMaterial", new Material((Shader)null) { name = "Locked" }, "boxHighlightMaterial", new Material((Shader)null) { name = "BoxHighlight" });
             PlayerLoop.RunFrame();
         }
 

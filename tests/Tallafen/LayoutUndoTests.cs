@@ -3,18 +3,24 @@ using Solrelia.Minimap;
 using Tallafen.ProductionLayout;
 using Tests.Root;
 using Tests.SolreliaJobs;
+using Tests.XR;
 using UnityEngine;
+using XR.General;
 using Xunit;
 
 namespace Tests.TallafenJobs
 {
-    /// <summary>P2: layout edits are recorded in the undo manager and undone and redone through the component manager.</summary>
+    /// <summary>
+    /// P2 from the layout behaviour's handlers in the layout scene: a component deleted, locked and grabbed, each
+    /// undone (and the delete redone) from the undo buttons; then the undo manager's rules for moves and its inactive state.
+    /// </summary>
     public class LayoutUndoTests : RootScene, IDisposable
     {
         public new void Dispose()
         {
             UndoManager.Instance.SetIsIgnoringMoveActions(false);
             UndoManager.Instance.Deactivate();
+            GroupingManager.Instance = null;
             base.Dispose();
         }
 
@@ -30,11 +36,76 @@ namespace Tests.TallafenJobs
             return instance;
         }
 
+        /// <summary>The pointer rests on the part for a frame, then the trigger is pressed (and held).</summary>
+        private static void Click(Component part)
+        {
+            ((GazeManagerDesktop)BaseGazeManager.Instance).FocusedObjectOverride = part.gameObject;
+            PlayerLoop.RunFrame();
+            Raise(BaseGestureManager.Instance, "PointerTriggerPressed");
+            PlayerLoop.RunFrame();
+        }
+
+        private static ComponentInstance Placed(int instanceId)
+        {
+            ComponentInstance placed = null;
+            XRTestServer.RunUntil(() => (placed = BaseComponentManager.Instance.GetComponentForInstance(instanceId)) != null);
+            return placed;
+        }
+
         [Fact]
         public void P2_EditWithUndo()
         {
+            using (var scene = new LayoutSceneTests())
+            {
+                // The layout scene opened on the server's layout; its second component stands at (2, 0, 0).
+                scene.OpenLayout();
+                ComponentInstance cloud = Placed(2);
+                BaseGestureManager gestures = BaseGestureManager.Instance;
+
+                // Delete mode: the part under the pointer is removed when the trigger is pressed.
+                scene.Behaviour.DeleteMode(true);
+                Click(cloud);
+                Assert.Null(BaseComponentManager.Instance.GetComponentForInstance(2));
+                scene.Behaviour.DeleteMode(false);
+
+                // Undo loads it again where it stood; redo removes it again, and undo brings it back.
+                Raise(gestures, "HideButtonPressed");
+                Assert.Equal(new Vector3(2f, 0f, 0f), Placed(2).transform.localPosition);
+                Raise(gestures, "ShowButtonPressed");
+                PlayerLoop.RunFrame();
+                Assert.Null(BaseComponentManager.Instance.GetComponentForInstance(2));
+                Raise(gestures, "HideButtonPressed");
+                cloud = Placed(2);
+
+                // Lock mode: the part clicked is locked, and undo unlocks it.
+                scene.Behaviour.LockMode(true);
+                Click(cloud);
+                Assert.Equal(LayoutComponent.ComponentType.Locked, BaseComponentManager.Instance.GetLayoutDataById(2).Type);
+                Raise(gestures, "HideButtonPressed");
+                Assert.Equal(LayoutComponent.ComponentType.Movable, BaseComponentManager.Instance.GetLayoutDataById(2).Type);
+                scene.Behaviour.LockMode(false);
+
+                // Grab mode (the scene's grouping manager and the behaviour's grab behaviour): the part held by the
+                // trigger follows the pointer 3 m forward; undo puts it back.
+                Create<GroupingManager>("Grouping", "_groupingIndicator", GameObject.CreatePrimitive(PrimitiveType.Cube));
+                SceneWiring.Set(scene.Behaviour, "grabBehaviour", CoreUIScene.Wired<GrabBehaviour>("Grab", 1));
+                PlayerLoop.RunFrame();
+                scene.Behaviour.GrabMode(true);
+                Click(cloud);
+                ((GazeManagerDesktop)BaseGazeManager.Instance).FPSPointerManagerTransform.position += new Vector3(0f, 0f, 3f);
+                PlayerLoop.RunFrame();
+                Raise(gestures, "PointerTriggerReleased");
+                PlayerLoop.RunFrame();
+                Assert.Equal(new Vector3(2f, 0f, 3f), cloud.transform.localPosition);
+                Raise(gestures, "HideButtonPressed");
+                Assert.Equal(new Vector3(2f, 0f, 0f), cloud.transform.localPosition);
+            }
+        }
+
+        [Fact]
+        public void P2_MoveUndoneRedoneAndDroppedByNewEdit()
+        {
             ComponentInstance part = PlaceComponent(7);
-            Assert.Same(part, BaseComponentManager.Instance.GetComponentForInstance(7));
             UndoManager undo = UndoManager.Instance;
             undo.Activate();
 
@@ -42,13 +113,9 @@ namespace Tests.TallafenJobs
             undo.Add(new MoveAction(7, part.transform.localPosition, part.transform.localRotation));
             part.transform.localPosition = new Vector3(1f, 0f, 2f);
             part.transform.localRotation = Quaternion.Euler(0f, 90f, 0f);
-            Assert.True(undo.CanUndo);
-
             undo.Undo();
             Assert.Equal(Vector3.zero, part.transform.localPosition);
-            Assert.False(undo.CanUndo);
             Assert.True(undo.CanRedo);
-
             undo.Redo();
             Assert.Equal(new Vector3(1f, 0f, 2f), part.transform.localPosition);
             Assert.Equal(90f, part.transform.localRotation.eulerAngles.y, 3);

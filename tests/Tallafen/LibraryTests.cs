@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Tallafen.ProductionLayout;
 using Tests.Root;
 using Tests.XR;
@@ -19,12 +20,15 @@ namespace Tests.TallafenJobs
         [Fact]
         public void P3_ComponentLibrary()
         {
-            // A model on the server tagged as a component of the "Conveyors" library.
-            File.WriteAllText(Path.Combine(Data, "service", "models", Conveyor + ".xml"),
-                "<CADFile><Id>" + Conveyor + "</Id><Name>Belt conveyor</Name><FileSize>532</FileSize>" +
-                "<ModifiedDate>2026-01-07T10:00:00Z</ModifiedDate><Folder>Demo project</Folder>" +
-                "<FolderId>0b7e4a52-3c1d-4f6e-8a9b-5c4d3e2f1a00</FolderId>" +
-                "<ArrayOfRendererRecommendation><RendererRecommendation Name=\":Lib_Component\" Value=\"Conveyors\"/></ArrayOfRendererRecommendation></CADFile>");
+            // Models on the server tagged as components of the "Conveyors" and "Lifts" libraries.
+            foreach (var (id, name, libraryName) in new[] { (Conveyor, "Belt conveyor", "Conveyors"), (Guid.NewGuid(), "Scissor lift", "Lifts") })
+            {
+                File.WriteAllText(Path.Combine(Data, "service", "models", id + ".xml"),
+                    "<CADFile><Id>" + id + "</Id><Name>" + name + "</Name><FileSize>532</FileSize>" +
+                    "<ModifiedDate>2026-01-07T10:00:00Z</ModifiedDate><Folder>Demo project</Folder>" +
+                    "<FolderId>0b7e4a52-3c1d-4f6e-8a9b-5c4d3e2f1a00</FolderId>" +
+                    "<ArrayOfRendererRecommendation><RendererRecommendation Name=\":Lib_Component\" Value=\"" + libraryName + "\"/></ArrayOfRendererRecommendation></CADFile>");
+            }
             Licensing.StartTVPValidateRequest();
             RunUntil(() => !Licensing.IsChecking);
             Assert.True(Licensing.IsValid, Licensing.Error);
@@ -44,8 +48,8 @@ namespace Tests.TallafenJobs
                 RunUntil(() => !SelectableRefreshManager.Instance.IsRefreshing);
                 Assert.True(library.LibraryDataSet);
                 ProjectFolder[] libraries = library.GetLibraryProjectFolders(false);
-                ProjectFolder conveyors = Assert.Single(libraries);
-                Assert.Equal("Conveyors", conveyors.Name);
+                Assert.Equal(new[] { "Conveyors", "Lifts" }, Array.ConvertAll(libraries, l => l.Name).OrderBy(n => n));
+                ProjectFolder conveyors = Array.Find(libraries, l => l.Name == "Conveyors");
                 Assert.Equal(LibraryManager.FOLDER_LIBRARY_TYPE, conveyors.Type);
                 Assert.Same(library.GetCADFileFromGUID(Conveyor), Assert.Single(conveyors.GetProjectSelectables()));
                 Assert.True(library.IsSceneryFile(library.GetCADFileFromGUID(new Guid("3f1c2a4e-8b0d-4c1e-9a57-1d2e3f405161"))));
@@ -58,12 +62,11 @@ namespace Tests.TallafenJobs
                 Assert.Equal("Roller table", library.GetCADFileFromGUID(later).Name);
                 Assert.Null(library.GetCADFileFromGUID(Guid.NewGuid()));
 
-                // The layout menu's library view lists the library, and opening it lists its component.
+                // The layout menu's library view lists the libraries, and opening one lists only its components.
                 ListingManager.Instance.ChangeDisplayMode(BaseSelectModelViewModel.MenuType.Layout, EDataViewMode.Libraries, new SelectableListingFilterOptions());
                 ModelListingSelectable[] listing = ListingManager.Instance.GetCurrentListing(false);
-                var listed = (ProjectFolder)Assert.Single(listing);
-                Assert.Equal("Conveyors", listed.Name);
-                ListingManager.Instance.OpenProjectFolder(listed);
+                Assert.Equal(2, listing.Length);
+                ListingManager.Instance.OpenProjectFolder(Array.Find(listing, l => ((ProjectFolder)l).Name == "Conveyors") as ProjectFolder);
                 Assert.Equal("Belt conveyor", ((CADFile)Assert.Single(ListingManager.Instance.GetCurrentListing(false))).Name);
             }
             finally

@@ -1,4 +1,7 @@
-// Stand-in for the Unity engine's physics: colliders and bodies keep their settings; no simulation runs and every query hits nothing.
+// Stand-in for the Unity engine's physics: colliders and bodies keep their settings; no simulation runs, rays hit nothing,
+// and a box overlap finds the enabled colliders whose world box meets the box.
+using System.Collections.Generic;
+
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
@@ -33,7 +36,23 @@ namespace UnityEngine
             return false;
         }
 
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = -1, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => new Collider[0];
+        /// <summary>The enabled colliders on the mask's layers whose world box meets the turned box's world box.</summary>
+        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = -1, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            Matrix4x4 m = Matrix4x4.TRS(center, orientation.Equals(default(Quaternion)) ? Quaternion.identity : orientation, Vector3.one);
+            Bounds box = new Bounds(center, Vector3.zero);
+            for (int i = 0; i < 8; i++)
+                box.Encapsulate(m.MultiplyPoint3x4(new Vector3((i & 1) == 0 ? -halfExtents.x : halfExtents.x, (i & 2) == 0 ? -halfExtents.y : halfExtents.y, (i & 4) == 0 ? -halfExtents.z : halfExtents.z)));
+            var hits = new List<Collider>();
+            foreach (Collider collider in Object.FindObjectsOfType<Collider>())
+            {
+                if (!collider.enabled || (layerMask & (1 << collider.gameObject.layer)) == 0) continue;
+                Bounds b = collider.bounds;
+                if (b.min.x <= box.max.x && b.max.x >= box.min.x && b.min.y <= box.max.y && b.max.y >= box.min.y && b.min.z <= box.max.z && b.max.z >= box.min.z)
+                    hits.Add(collider);
+            }
+            return hits.ToArray();
+        }
 
     }
 
@@ -60,7 +79,7 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>A query against this collider alone; like every query of the stand-in it hits nothing.</summary>
+        /// <summary>A ray against this collider alone; like the stand-in's other rays it hits nothing.</summary>
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;

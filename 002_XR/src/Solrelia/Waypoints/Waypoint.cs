@@ -50,8 +50,10 @@ namespace Solrelia.Waypoints
     }
 
     /// <summary>
-    /// The waypoints of an experience, the root of "WaypointsDefinition.xml".
+    /// The waypoints of an experience, the root of "WaypointsDefinition.xml". Serializable, so the
+    /// scene gives the waypoints manager an empty one before any is loaded.
     /// </summary>
+    [System.Serializable]
     public class WaypointsDefinition
     {
         public List<Waypoint> Waypoints = new List<Waypoint>();

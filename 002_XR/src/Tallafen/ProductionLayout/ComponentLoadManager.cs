@@ -21,6 +21,32 @@ namespace Tallafen.ProductionLayout
         public static void CompleteAssemblyCreation(CADAssembly assembly, GameObject root, int instanceId, CADFile assemblyCAD)
         {
             assembly.AssignMonobehaviours(root, assemblyCAD, instanceId);
+            TrackTriangles(root);
+        }
+
+        /// <summary>
+        /// Counts the loaded model into the scene's triangle totals while it is in use: each mesh
+        /// once as defined, and once per mesh filter drawing it as instanced.
+        /// </summary>
+        private static void TrackTriangles(GameObject root)
+        {
+            var definedMeshes = new System.Collections.Generic.HashSet<Mesh>();
+            int defined = 0;
+            int instanced = 0;
+            foreach (MeshFilter filter in root.GetComponentsInChildren<MeshFilter>(true))
+            {
+                if (filter.sharedMesh == null)
+                {
+                    continue;
+                }
+                int triangles = filter.sharedMesh.triangles.Length / 3;
+                instanced += triangles;
+                if (definedMeshes.Add(filter.sharedMesh))
+                {
+                    defined += triangles;
+                }
+            }
+            root.AddComponent<ModelTriangleDefinitionTracker>().Initialize(defined, instanced);
         }
 
         /// <summary>
