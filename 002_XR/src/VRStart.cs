@@ -495,6 +495,15 @@ public class VRStart : MonoBehaviour
             }
         }
 
+        yield return StartCoroutine(LoadLicensedModel(file));
+    }
+
+    /// <summary>
+    /// The rest of MonitorModelLoad, run once its licence check has passed (or the view needs none):
+    /// loads the CAD file and starts the experience that matches _view.
+    /// </summary>
+    private IEnumerator LoadLicensedModel(CADFile file)
+    {
         // Handle PanoramicImages
         if (_view == ViewType.PanoramicImages)
         {

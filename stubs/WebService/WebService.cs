@@ -145,7 +145,11 @@ namespace WebService
             });
 
             // sessions, comments, anchors, checklists
-            app.MapPost("/MultiUserSessions/Start", () => Bytes("7777", "text/plain"));
+            app.MapPost("/MultiUserSessions/Start", async (HttpRequest request) =>
+            {
+                int port = store.StartSession(await request.ReadFormAsync());
+                return port < 0 ? Results.Text("The session is already running", "text/plain", Encoding.UTF8, StatusCodes.Status409Conflict) : Bytes(port.ToString(), "text/plain");
+            });
             app.MapPost("/MultiUserSessions/{verb:regex(^(Stop|Save|UserConnection)$)}", () => Bytes("OK", "text/plain"));
             // checklists: templates/<id>/<package>; an instance's entry checklists/<id>.xml, its latest save checklists/<id>/<file>
             app.MapGet("/MultiUserSessions/Templates", (HttpRequest request) => Xml(store.Templates(request.Query["DataType"])));
@@ -537,6 +541,29 @@ namespace WebService
                 }
             }
             return true;
+        }
+
+        /// <summary>
+        /// Starts a session: it is listed as running (multiusersessions/getrunning.xml) on the next port
+        /// from 7777. A name that is already running gives -1 (the client is told to join it instead).
+        /// </summary>
+        public int StartSession(IFormCollection form)
+        {
+            string path = Path.Combine(Root, "multiusersessions", "getrunning.xml");
+            lock (_lock)
+            {
+                XDocument running = System.IO.File.Exists(path) ? XDocument.Load(path) : new XDocument(new XElement("ArrayOfSessionData"));
+                List<XElement> sessions = running.Root.Elements("SessionData").ToList();
+                if (sessions.Any(s => (string)s.Element("name") == form["name"]))
+                {
+                    return -1;
+                }
+                int port = sessions.Select(s => (int?)s.Element("port") ?? 0).DefaultIfEmpty(7776).Max() + 1;
+                running.Root.Add(new XElement("SessionData", new XElement("name", (string)form["name"]), new XElement("creator", (string)form["creator"]), new XElement("port", port)));
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                running.Save(path);
+                return port;
+            }
         }
 
         /// <summary>A root element holding the root elements of every XML file in the folder</summary>

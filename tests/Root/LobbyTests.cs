@@ -1,39 +1,71 @@
+using System.Reflection;
+using System.Threading;
+using Solrelia.InteractionMenu;
 using TMPro;
+using Tests.XR;
 using UnityEngine;
+using XR.External;
 using XR.General;
+using XRServer;
 using Xunit;
 
 namespace Tests.Root
 {
-    /// <summary>U1: the multi-user lobby, behind the collaboration licence.</summary>
-    public class LobbyTests : RootScene
+    /// <summary>U1: the multi-user lobby, behind the collaboration licence, on the web-service stand-in.</summary>
+    public class LobbyTests : XRTestServer
     {
         [Fact]
-        public void U1_LobbyRefusedWithoutLicence()
+        public void U1_Lobby()
         {
-            // No licence is granted (the licence service always refuses): no collaboration or comments licence.
-            var licensing = new GameObject("Licensing").AddComponent<LicensingManager>();
-            Assert.False(licensing.CollaborationLicense);
-            Assert.False(licensing.CommentsLicense);
+            SynchronizationContext.SetSynchronizationContext(null);
+            // No session has been joined in this run of the program.
+            MultiUserGlobals.SetData(null, 0, default, System.Guid.Empty, null);
+            // Another user has started a session on the server.
+            (int port, string error) = WebClientManager.Instance.CreateSessionAsync("Ann", "Design review", true, null).Result;
+            Assert.True(port > 0, error);
 
-            var errorObject = new GameObject("Error");
-            errorObject.SetActive(false);
-            ErrorPanelViewModel error = errorObject.AddComponent<ErrorPanelViewModel>();
-            TMP_Text title = new GameObject("Title").AddComponent<TextMeshProUGUI>();
-            TMP_Text message = new GameObject("Message").AddComponent<TextMeshProUGUI>();
-            SetSerialized(error, "_titleText", title);
-            SetSerialized(error, "_errorText", message);
+            // The start-up scene's lobby, with one running-session button.
+            CoreUIScene.Menu();
+            CoreUIScene.Row<MenuRowMiscellaneous>("MenuRowMiscellaneous").Initialise();
+            CoreUIScene.Wired<DeviceManager>("Devices", 0, "_devicePlatform", DevicePlatform.Desktop);
+            var startUp = new GameObject("StartUp");
+            startUp.SetActive(false);
+            var buttonObject = new GameObject("Session", typeof(RectTransform), typeof(ButtonBehaviour));
+            SessionButtonViewModel sessionButton = CoreUIScene.Wired<SessionButtonViewModel>(buttonObject, 1);
+            LobbyViewModel lobby = CoreUIScene.Wired<LobbyViewModel>("Lobby", 2,
+                "_startUpManager", startUp.AddComponent<global::XR.StartUp.StartUpManager>(),
+                "sessionButtons", new[] { sessionButton },
+                "savedButtons", new SessionButtonViewModel[0],
+                "inviteButtons", new UserButtonViewModel[0]);
+            PlayerLoop.RunFrame();
 
-            var lobbyObject = new GameObject("Lobby");
-            lobbyObject.SetActive(false);
-            LobbyViewModel lobby = lobbyObject.AddComponent<LobbyViewModel>();
-            SetSerialized(lobby, "errorPanelVM", error);
-
-            // Creating a session stops at the check and says why (it never reaches the progress panel, which this lobby lacks).
+            // No licence is held (the licence service always refuses): creating a session stops at the check.
+            var errorPanel = SceneWiring.Get<ErrorPanelViewModel>(lobby, "errorPanelVM");
+            TMP_Text errorText = SceneWiring.Get<TMP_Text>(errorPanel, "_errorText");
             lobby.CreateSession();
-            Assert.True(errorObject.activeSelf);
-            Assert.Equal("Create Session", title.text);
-            Assert.Contains("No Collaboration License present.", message.text);
+            Assert.True(errorPanel.gameObject.activeSelf);
+            Assert.Contains("No Collaboration License present.", errorText.text);
+
+            // The running sessions are listed from the server (free of the check), and joining one is refused.
+            lobby.ShowJoinView();
+            RunUntil(() => !SceneWiring.Get<GameObject>(lobby, "loadingText").activeSelf);
+            Assert.Equal("Design review", SceneWiring.Get<TextMeshProUGUI>(sessionButton, "sessionNameText").text);
+            SceneWiring.Get<TMP_InputField>(lobby, "joinUserName").text = "Bob";
+            errorText.text = string.Empty;
+            sessionButton.Selected();
+            Assert.Equal("Failed to Join Session.\n\nNo Collaboration License present.", errorText.text);
+            Assert.NotEqual("Design review", MultiUserGlobals.SessionName);
+
+            // Behind the check: the lobby hands the chosen session and the user's avatar to the session scene.
+            var session = SceneWiring.Get<SessionData>(sessionButton, "_sessionData");
+            var avatar = SceneWiring.Get<AvatarData>(lobby, "_avatarData");
+            avatar.userName = "Bob";
+            typeof(LobbyViewModel).GetMethod("SetJoinGlobalData", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(lobby, new object[] { session.name, session.port, avatar });
+            Assert.Equal("Design review", MultiUserGlobals.SessionName);
+            Assert.Equal(port, MultiUserGlobals.Port);
+            Assert.Equal("Bob", MultiUserGlobals.AvatarData.userName);
+            Assert.Equal(DevicePlatform.Desktop, MultiUserGlobals.AvatarData.devicePlatform);
         }
     }
 }

@@ -1,78 +1,109 @@
 using System;
-using System.Collections.Generic;
+using System.IO;
+using System.Threading;
 using Unity.Netcode;
+using Unity.Netcode.Transports.UTP;
+using Tests.XR;
 using UnityEngine;
-using XR.SnapshotSequence;
+using XR.General;
+using XR.Visualize;
 using XRServer;
 using Xunit;
 
 namespace Tests.Root
 {
-    /// <summary>U2: a collaborative session's actions go through the server to each action type's controller.</summary>
-    public class SessionActionsTests : RootScene
+    /// <summary>U2: the collaborative session's scene, started by its network client as the engine starts it.</summary>
+    public class SessionActionsTests : XRTestServer
     {
         /// <summary>
-        /// The client factory with the program's own map of action types to controllers; it leaves
-        /// out only the linking of the controllers to the experience scene's managers.
+        /// The multi-user scene as the lobby leaves it (MultiUserGlobals set for the session on that port), with
+        /// the core UI and viewer scenes and the managers the session's controllers report to, not yet started.
         /// </summary>
-        private class SessionClient : IClientServer
+        private NetworkClientMain Scene(int port, out MultiUserManager multiUser, out HideShowManager hideShow, out NetworkedBehaviourManager session)
         {
-            private readonly MultiUserClient.ClientManager _client;
+            SynchronizationContext.SetSynchronizationContext(null);
+            MultiUserGlobals.SetData("Design review", port, new AvatarData { userName = "Bob", devicePlatform = DevicePlatform.Desktop }, Guid.Empty, string.Empty);
 
-            public SessionClient(MultiUserClient.ClientManager client) { _client = client; }
+            CoreUIScene.Viewer(Path.Combine(Data, "cache"));
+            CoreUIScene.Wired<Solrelia.SwapMaterial.SwapMaterialManager>("SwapMaterial", 1);
+            CoreUIScene.Wired<ProductStructureManager>("ProductStructureManager", 1);
+            CoreUIScene.Wired<global::XR.Animation.AnimationManager>("Animations", 1);
+            var sides = new Transform[6];
+            for (int i = 0; i < sides.Length; i++) sides[i] = new GameObject("Side" + i).transform;
+            var sectionBox = CoreUIScene.Wired<SectionBoxUpdater>("SectionBox", 0, "_sectioningBoxSides", sides, "_sectioningBoxSideOrigins", sides);
+            CoreUIScene.Wired<Solrelia.ModelManipulation.ManipulationManager>("Manipulation", 0, "_boxMoveMaterial", new Material((Shader)null) { name = "Move" },
+                "_manipulationHandler", CoreUIScene.Wired<Solrelia.ModelManipulation.ManipulationHandler>("ManipulationHandler", 1, "_sectionBoxUpdater", sectionBox));
+            CoreUIScene.Wired<Solrelia.BootFiles.BootFilesManager>("BootFiles", 0, "_shareLinkFiles", new string[0]);
+            new GameObject("Connections").AddComponent<MultiUserConnectionsManager>();
 
-            public bool IsVerbose => false;
-
-            public T CreateBehaviour<T>(NetworkBehaviour owner)
-            {
-                var manager = owner.gameObject.AddComponent<NetworkedActionManager>();
-                manager.Initialise();
-                return (T)(object)manager;
-            }
-
-            public Type GetNetworkBehaviour(NetworkedActionType actionType) => _client.GetNetworkBehaviour(actionType);
-        }
-
-        private class SnapshotViewer : ISnapshotActionHandler
-        {
-            public readonly List<string> Actions = new List<string>();
-            public void SetActiveState(bool isActive, bool isError = false) => Actions.Add("active " + isActive);
-            public void HandleActionHome() => Actions.Add("home");
-            public void HandleActionShowStage(int stage) => Actions.Add("stage " + stage);
-            public void HandleActionAnnotations(bool isOn) => Actions.Add("annotations " + isOn);
-            public void HandleActionShowAll(bool isOn) => Actions.Add("show all " + isOn);
-            public void HandleActionHideAll(bool isOn) => Actions.Add("hide all " + isOn);
+            // The multi-user scene: its manager, the session's object, the user prefab and the network client.
+            hideShow = new GameObject("HideShow").AddComponent<HideShowManager>();
+            var managerObject = new GameObject("MultiUser", typeof(RectTransform), typeof(AudioSource));
+            multiUser = CoreUIScene.Wired<MultiUserManager>(managerObject, 1, "_hideShowManager", hideShow,
+                "commentsManager", CoreUIScene.Wired<Comments.CommentsManager>("Comments", 2));
+            var sessionObject = new GameObject("Session");
+            sessionObject.AddComponent<NetworkObject>();
+            session = sessionObject.AddComponent<NetworkedBehaviourManager>();
+            GameObject userPrefab = Resources.Load<GameObject>("Tests/User-" + Guid.NewGuid().ToString("N"));
+            userPrefab.AddComponent<NetworkObject>();
+            userPrefab.AddComponent<UserNetworkBehaviour>();
+            var network = new GameObject("Network");
+            NetworkManager networkManager = network.AddComponent<NetworkManager>();
+            networkManager.NetworkConfig.PlayerPrefab = userPrefab;
+            return CoreUIScene.Wired<NetworkClientMain>("NetworkClient", 0,
+                "_networkManager", networkManager, "_unityTransport", network.AddComponent<UnityTransport>(),
+                "_clientManager", CoreUIScene.Wired<MultiUserClient.ClientManager>("ClientManager", 0),
+                "remoteUserPrefab", Resources.Load<GameObject>("Tests/RemoteUser-" + Guid.NewGuid().ToString("N")));
         }
 
         [Fact]
-        public void U2_SessionActions()
+        public void U2_CollaborativeSession()
         {
-            ClientServerManager.CreateInstance(new SessionClient(Create<MultiUserClient.ClientManager>("ClientManager")));
-            // The session's object is placed in the scene; the server spawns it when it starts.
-            var sessionObject = new GameObject("Session");
-            sessionObject.AddComponent<NetworkObject>();
-            NetworkedBehaviourManager session = sessionObject.AddComponent<NetworkedBehaviourManager>();
-            new GameObject("Network").AddComponent<NetworkManager>().StartServer();
+            // A session runs on the server and the lobby has joined it (U1).
+            (int port, string _) = global::XR.External.WebClientManager.Instance.CreateSessionAsync("Bob", "Design review", true, null).Result;
+            NetworkClientMain client = Scene(port, out MultiUserManager multiUser, out HideShowManager hideShow, out NetworkedBehaviourManager session);
+
+            // The engine starts the scene: the client connects to the session's server on the lobby's port.
             PlayerLoop.RunFrame();
+            Assert.NotEqual(InteractionMenuMode.SelectModel, InteractionMenuManager.Instance.InteractionMenuMode);
+            Assert.Equal((ushort)port, UnityEngine.Object.FindObjectOfType<UnityTransport>().ConnectionData.Port);
+            RunUntil(() => client.IsConnected && multiUser.IsPresenter);
+            Assert.Equal("Bob", client.Name);
+            Assert.Equal("Bob", client.LocalUserBehaviour.AvatarData.userName);
 
-            // The session's object carries one controller per action type.
+            // The first user presents; with no model in the session, the presenter is offered the model selection.
+            RunUntil(() => InteractionMenuManager.Instance.InteractionMenuMode == InteractionMenuMode.SelectModel);
+            Assert.True(((Component)ApplicationManager.Instance.ModelSelectionMenu).gameObject.activeSelf);
+
+            // The presenter's hide and show-all actions go through the session's server to the scene's hide/show manager.
+            var models = new GameObject("Models");
+            GameObject part = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            part.transform.SetParent(models.transform, false);
+            part.layer = LayerMask.NameToLayer("CADModel");
+            part.AddComponent<global::XR.CADLoad.MeshNodeViewModel>().InstanceName = "0:Motor:";
+            hideShow.AddToInstances(models.transform);
             var actions = (NetworkedActionManager)session.ActionManager;
-            Assert.IsType<NetworkedUndoBehaviour>(actions.GetController(NetworkedActionType.Undo));
-            Assert.Null(actions.GetController(NetworkedActionType.Visualization));
-            var snapshots = (NetworkedSnapshotsBehaviour)actions.GetController(NetworkedActionType.Snapshot);
-            Assert.Same(snapshots, ApplicationManager.Instance.SnapshotActionListener);
+            Assert.Same(ApplicationManager.Instance.HideShowActionListener, actions.GetController(NetworkedActionType.HideShow));
+            ApplicationManager.Instance.HideShowActionListener.SetInstanceVisibility(0, false, "0:Motor:");
+            Assert.False(part.GetComponent<MeshRenderer>().enabled);
+            ApplicationManager.Instance.HideShowActionListener.ShowAllInstances();
+            Assert.True(part.GetComponent<MeshRenderer>().enabled);
+        }
 
-            // The presenter's snapshot navigation reaches the viewer through the server.
-            var viewer = new SnapshotViewer();
-            snapshots.SetActionHandler(viewer);
-            snapshots.Next(2);
-            snapshots.Annotations(true);
-            snapshots.Home();
-            Assert.Equal(new[] { "active True", "stage 2", "annotations True", "home" }, viewer.Actions);
+        [Fact]
+        public void LostServerEndsTheSession()
+        {
+            NetworkClientMain client = Scene(7777, out MultiUserManager multiUser, out HideShowManager _, out NetworkedBehaviourManager _);
+            PlayerLoop.RunFrame();
+            RunUntil(() => multiUser.IsPresenter);
 
-            // Losing the presenter role makes every controller passive.
-            actions.SetActiveState(false);
-            Assert.Equal("active False", viewer.Actions[viewer.Actions.Count - 1]);
+            // The connection drops without the user leaving: the session says so.
+            UnityEngine.Object.FindObjectOfType<NetworkManager>().Shutdown();
+            Assert.True(client.HasShutdown);
+            Assert.False(client.IsConnected);
+            var errors = (ErrorPanelViewModel)ApplicationManager.Instance.ErrorDisplay;
+            Assert.True(errors.gameObject.activeSelf);
+            Assert.Equal("Server Error", SceneWiring.Get<TMPro.TMP_Text>(errors, "_titleText").text);
         }
     }
 }

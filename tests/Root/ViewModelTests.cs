@@ -1,6 +1,9 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
+using Tests.ModelLoad;
 using Tests.XR;
 using TMPro;
 using UnityEngine;
@@ -12,7 +15,7 @@ using Xunit;
 
 namespace Tests.Root
 {
-    /// <summary>L6: choosing a model in the viewer starts its load behind the licence check, which the stand-in refuses.</summary>
+    /// <summary>L6: choosing a model in the viewer starts its load behind the licence check, which the stand-in refuses; behind it, the model is loaded and shown.</summary>
     public class ViewModelTests : XRTestServer
     {
         [Fact]
@@ -23,10 +26,8 @@ namespace Tests.Root
             Application.logMessageReceived += log;
             try
             {
-                // The start-up's file cache, the core UI and the viewer scene's managers, then the viewer's start object.
-                InteractionMenuManager menu = CoreUIScene.Viewer(Path.Combine(Data, "common"));
-                errors.Clear();
-                CoreUIScene.Wired<VRStart>("VRStart", 1);
+                // The viewer scene.
+                InteractionMenuManager menu = ViewerScene(Path.Combine(Data, "common"), errors);
                 PlayerLoop.RunFrames(2);
                 Assert.True(errors.Count == 0, string.Join("\n----\n", errors));
 
@@ -45,12 +46,73 @@ namespace Tests.Root
                 Assert.Empty(BaseLicensingManager.Instance.Error);
                 Assert.False(BaseLoadManager.Instance.IsComplete && AssemblyManager.Instance.Root != null);
                 Assert.True(errors.Count == 0, string.Join("\n----\n", errors));
+
+                // Behind the check, with the view LoadModel chose for a model with no experience: the licensed
+                // branch loads the cached model file and shows it in the viewer's model container.
+                string cached = Path.Combine(Managers.Get<FileCacheManager>().CachePath, file.Id.ToString());
+                ModelFileWriter.Sample().Write(cached);
+                File.SetLastWriteTimeUtc(cached, file.ModifiedDate);
+                VRStart start = VRStart.Instance;
+                FieldInfo view = typeof(VRStart).GetField("_view", BindingFlags.Instance | BindingFlags.NonPublic);
+                view.SetValue(start, Enum.Parse(view.FieldType, "Visualization"));
+                bool shown = false;
+                start.StartCoroutine(Then((IEnumerator)typeof(VRStart).GetMethod("LoadLicensedModel", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(start, new object[] { file }), () => shown = true));
+                RunUntil(() => shown);
+                Assert.True(BaseLoadManager.Instance.IsComplete);
+                Assert.Same(SceneWiring.Get<Transform>(start, "modelContainer"), AssemblyManager.Instance.Root.transform.parent);
+                Assert.Equal(InteractionMenuMode.SingleUserVisualisation, InteractionMenuManager.Instance.InteractionMenuMode);
+                Assert.True(errors.Count == 0, string.Join("\n----\n", errors));
             }
             finally
             {
                 Application.logMessageReceived -= log;
                 Managers.Remove<FileCacheManager>(Managers.Get<FileCacheManager>());
             }
+        }
+
+        /// <summary>
+        /// The start-up's file cache, the core UI and the viewer scene's managers as the scene holds them,
+        /// then the viewer's start object.
+        /// </summary>
+        private static InteractionMenuManager ViewerScene(string cacheFolder, List<string> errors)
+        {
+            InteractionMenuManager menu = CoreUIScene.Viewer(cacheFolder);
+            errors.Clear();
+            // The material swapper, with its (here empty) preset materials, has started before the viewer wakes.
+            var swap = CoreUIScene.Wired<Solrelia.SwapMaterial.SwapMaterialManager>("SwapMaterial", 3);
+            foreach (string presets in new[] { "metals", "nonMetals", "matte", "gloss" })
+            {
+                SceneWiring.Set(SceneWiring.Get<object>(swap, "materialSwapVM"), presets, new Material[0]);
+            }
+            // Its configuration panel points back at it, not at a swapper of its own.
+            var configurations = SceneWiring.Get<Component>(swap, "_customConfigurationBehaviour");
+            UnityEngine.Object.DestroyImmediate(SceneWiring.Get<Component>(configurations, "_swapMaterialManager").gameObject);
+            SceneWiring.Set(configurations, "_swapMaterialManager", swap);
+            PlayerLoop.RunFrame();
+            // The viewer's model object holds its positioning behaviour beside the model view model.
+            var model = new GameObject("CADModel", typeof(RectTransform));
+            model.SetActive(false);
+            model.AddComponent<PositionModelBehaviour>();
+            CoreUIScene.Wired<VRStart>("VRStart", 1, "modelVM", CoreUIScene.Wired<global::XR.CADModel.CADModelViewModel>(model, 1));
+            // The models' materials.
+            QualityLevel quality = ScriptableObject.CreateInstance<QualityLevel>();
+            quality.opaque = new Material(Shader.Find("Standard")) { name = "opaque" };
+            quality.transparent = new Material(Shader.Find("Standard")) { name = "transparent" };
+            quality.points = new Material(Shader.Find("Standard")) { name = "points" };
+            CoreUIScene.Wired<QualityManager>("Quality", "_qualityLevels", new[] { quality });
+            // The navigation and measure rows' serialized toggle lists, which the engine never leaves null.
+            foreach (object row in new object[] { Solrelia.InteractionMenu.MenuRowNavigation.Instance, Solrelia.InteractionMenu.MenuRowMeasure.Instance })
+            {
+                SceneWiring.Set(row, "_activeActionToggles", new List<Solrelia.InteractionMenu.InteractionMenuToggle>());
+            }
+            return menu;
+        }
+
+        private static IEnumerator Then(IEnumerator routine, Action done)
+        {
+            yield return routine;
+            done();
         }
     }
 }

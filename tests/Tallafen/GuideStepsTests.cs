@@ -1,16 +1,20 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using Ionic.Zip;
 using Tallafen.Guides;
 using Tallafen.Guides.Comments;
+using Tallafen.Guides.UI;
 using Tests.Root;
+using Tests.XR;
 using UnityEngine;
 using XR.External;
 using Xunit;
 
 namespace Tests.TallafenJobs
 {
-    /// <summary>G3 and G8: a loaded guide's grading report and its step comments.</summary>
+    /// <summary>G3's grading rules and G8: a loaded guide's grades and its step comments.</summary>
     public class GuideStepsTests : RootScene
     {
         private readonly GuideDataManager _data;
@@ -24,29 +28,29 @@ namespace Tests.TallafenJobs
             StepTracker.Instance.Initialise(_data);
         }
 
+        /// <summary>The grade's rules: a guide with no failure passes, a critical failure always fails, and many minor failures send the operator back to the lowest level.</summary>
         [Fact]
-        public void G3_GradingReport()
+        public void G3_GradingRules()
         {
             Guid minorStep = _data.Steps[0], criticalStep = _data.Steps[1];
 
             var passed = new GuideReport(new Dictionary<Guid, StepAnalytics>(), _data.Steps.Count, _data.PassRate);
             Assert.Equal("You passed every step of the guide!", passed.Report);
-            Assert.Equal(0, passed.TotalCriticalFailures);
+            Assert.Contains("You successfully completed this guide.", passed.Summary);
+            Assert.False(passed.Failed);
 
-            var failures = new Dictionary<Guid, StepAnalytics>
-            {
-                { minorStep, new StepAnalytics(minorStep) { MinorFailCount = 2 } },
-                { criticalStep, new StepAnalytics(criticalStep) { CriticalFailCount = 1 } },
-            };
-            var report = new GuideReport(failures, _data.Steps.Count, _data.PassRate);
-            Assert.Equal(2, report.TotalMinorFailures);
-            Assert.Equal(1, report.TotalCriticalFailures);
-            Assert.Contains("You failed Task 1, Step 2:", report.Report);
-            Assert.Contains("'Tighten the bolts'", report.Report);
-            Assert.Contains("This step was critical.", report.Report);
-            Assert.StartsWith("You had 1 critical failure and 2 minor failures.", report.Summary);
-            // A critical failure always fails the guide.
-            Assert.True(report.Failed);
+            var critical = new GuideReport(new Dictionary<Guid, StepAnalytics> { { criticalStep, new StepAnalytics(criticalStep) { CriticalFailCount = 1 } } },
+                _data.Steps.Count, _data.PassRate);
+            Assert.Contains("You failed Task 1, Step 2:\n'Tighten the bolts'", critical.Report);
+            Assert.Contains("This step was critical.", critical.Report);
+            Assert.StartsWith("You had 1 critical failure and 0 minor failures.", critical.Summary);
+            Assert.True(critical.Failed);
+
+            var minor = new GuideReport(new Dictionary<Guid, StepAnalytics> { { minorStep, new StepAnalytics(minorStep) { MinorFailCount = 2 } } },
+                _data.Steps.Count, _data.PassRate);
+            Assert.DoesNotContain("critical.", minor.Report);
+            Assert.Contains("If available, try again at training level 0 (AutoPlayback).", minor.Summary);
+            Assert.True(minor.Failed);
         }
 
         [Fact]
@@ -79,6 +83,73 @@ namespace Tests.TallafenJobs
 
             comments.DeleteComment(textId);
             Assert.Equal(before + 1, _data.Comments.Count);
+        }
+    }
+
+    /// <summary>G3 from the guides scene: the operator leaves an unfinished step, moves on, and ends the guide with its grade.</summary>
+    public class OperatorStepsTests
+    {
+        /// <summary>The demo guide's package with a second step in its task, as an author saved it.</summary>
+        private static void AddSecondStep(GuideSceneTests scene)
+        {
+            string package = Path.Combine(scene.Data, "service", "guides", GuideSceneTests.DEMO_GUIDE + ".tallafen");
+            using (ZipFile zip = ZipFile.Read(package))
+            {
+                string xml;
+                using (var reader = new StreamReader(zip["guide.xml"].OpenReader())) xml = reader.ReadToEnd();
+                xml = xml.Replace("</Step>", "</Step><Step><Description>Fasten the plate</Description><TetherPosition>0,0,0</TetherPosition>" +
+                    "<TaskID>1a2b3c4d-0000-4000-8000-000000000001</TaskID><StepID>1a2b3c4d-0000-4000-8000-000000000003</StepID><IsCritical>false</IsCritical></Step>");
+                zip.UpdateEntry("guide.xml", xml);
+                zip.Save();
+            }
+        }
+
+        [Fact]
+        public void G3_OperatorStepsAndGrading()
+        {
+            using (var scene = new GuideSceneTests())
+            {
+                AddSecondStep(scene);
+                GuideAssembly assembly = GuideModel.OpenWithAssembly(scene);
+                GuideSceneTests.GhostMaterials(new AnimationCurve { keys = new[] { new Keyframe(0f, 0f), new Keyframe(1f, 1f) } });
+                ProgressPanel prompt = CoreUIScene.Wired<ProgressPanel>("ProgressPanel", 1);
+                StepTracker steps = StepTracker.Instance;
+                Guid first = steps.CurrentStep, second = GuidesManager.Instance.DataManager.Steps[1];
+
+                // The author asks for the assembly on a ghost in the first step, then hands over to the operator.
+                GhostMethods.AddGhost(assembly.TopNode);
+                GuidesUI.StepPanel.OnToggleModePressed();
+                PlayerLoop.RunFrames(3);
+                Assert.True(GuidesManager.Instance.IsOperatorMode);
+                ProgressTracker progress = GuidesManager.Instance.ProgressTracker;
+                Assert.Single(progress.GhostsThisStep);
+                var next = SceneWiring.Get<UnityEngine.UI.Button>(GuidesUI.StepPanel, "_nextStepButton");
+
+                // Next step with the ghost not reached: the step stays and the prompt asks before going on.
+                next.onClick.Invoke();
+                Assert.False(progress.StepComplete);
+                Assert.Equal(first, steps.CurrentStep);
+                Assert.True(SceneWiring.Get<GameObject>(prompt, "_panelObject").activeSelf);
+
+                // Going on anyway skips the step as failed.
+                SceneWiring.Get<UnityEngine.UI.Button>(prompt, "_yesButton").onClick.Invoke();
+                PlayerLoop.RunFrames(3);
+                Assert.Equal(second, steps.CurrentStep);
+                Assert.True(steps.IsFinalStep);
+                Assert.Empty(progress.GhostsThisStep);
+
+                // The last step asks for nothing: its button ends the guide, and the end panel grades it.
+                next.onClick.Invoke();
+                GuideEndPanel end = GuidesUI.GuideEndPanel;
+                Assert.True(SceneWiring.Get<GameObject>(end, "_panelObj").activeSelf);
+                Assert.Equal("Unfortunately, you failed the guide.", SceneWiring.Get<TMPro.TextMeshProUGUI>(end, "_passFailMessage").text);
+                string summary = SceneWiring.Get<TMPro.TextMeshProUGUI>(end, "_summaryTextArea").text;
+                Assert.StartsWith("You had 0 critical failures and 1 minor failure.", summary);
+                Assert.Contains("Try again at this level.", summary);
+                Assert.Equal("You failed Task 1, Step 1:\n'Place the plate on the bench'", SceneWiring.Get<TMPro.TextMeshProUGUI>(end, "_detailsTextArea").text.TrimEnd());
+                // The outline opens with the skipped step marked.
+                Assert.Contains("1.1 Place the plate on the bench (failed)", SceneWiring.Get<TMPro.TextMeshProUGUI>(GuidesUI.OutlinePanel, "_outlineText").text);
+            }
         }
     }
 }

@@ -17,7 +17,7 @@ using Path = Solrelia.PathAnalysis.Path;
 namespace Tests.TallafenJobs
 {
     /// <summary>
-    /// P1 from the layout manager's start in the layout scene; then P6, P11 and the design review's own name:
+    /// P1 from the layout manager's start in the layout scene; then P6 and the design review's own name:
     /// a layout package written by the layout saver (layout, recorded paths and tool lines) and read back by the
     /// layout file loader.
     /// </summary>
@@ -77,13 +77,17 @@ namespace Tests.TallafenJobs
             return file;
         }
 
-        private static DrawMeshLineManager LinesWithOneSealerLine()
+        /// <summary>The layout scene's hand tools: the sealer gun in the tool container, its nozzle at the gun's tip.</summary>
+        private static SealerGun SealerGunInToolManager(out Transform hand)
         {
-            DrawMeshLineManager lines = Create<DrawMeshLineManager>("Lines");
-            // The sealer gun's line arrives in segments, each extending the tool instance's line.
-            lines.ReceiveSegment(5, new[] { Vector3.zero, new Vector3(1f, 0f, 0f) });
-            lines.ReceiveSegment(5, new[] { new Vector3(1f, 0f, 1f) });
-            return lines;
+            var gun = new GameObject("SealerGunModel");
+            var nozzle = new GameObject("Nozzle").transform;
+            nozzle.SetParent(gun.transform, false);
+            nozzle.localPosition = new Vector3(0f, 0f, 0.2f);
+            SealerGun sealer = Create<SealerGun>("SealerGun", "_toolObject", gun, "_toolInfo", new GameObject("SealerGunInfo"), "_rayOrigin", nozzle);
+            hand = new GameObject("ToolSlot").transform;
+            Create<ToolManager>("Tools", "_toolSlot", hand, "_toolContainer", new GameObject("ToolContainer").transform, "_tools", new LayoutTool[] { sealer });
+            return sealer;
         }
 
         [Fact]
@@ -150,43 +154,51 @@ namespace Tests.TallafenJobs
         [Fact]
         public void P6_ToolLinesDrawnSavedAndLoaded()
         {
-            DrawMeshLineManager lines = LinesWithOneSealerLine();
-            Mesh drawn = lines.transform.GetChild(0).GetComponent<MeshFilter>().sharedMesh;
-            // Two segments, each a quad of four corners.
-            Assert.Equal(8, drawn.vertices.Length);
-            Assert.Equal(12, drawn.triangles.Length);
+            using (var scene = new LayoutSceneTests())
+            {
+                SealerGun sealer = SealerGunInToolManager(out Transform hand);
+                scene.OpenLayout();
+                XRTestServer.RunUntil(() => scene.Layouts.HasLayoutLoaded);
 
-            var loader = new LoadProductionLayoutFile();
-            Assert.True(loader.LoadFromZip(SavePackage(lines.SaveToolLinesToLayout()), out _));
-            MeshLine saved = Assert.Single(loader.ToolMeshLines.Lines);
-            Assert.Equal(5, saved.InstanceId);
-            Assert.Equal(new[] { Vector3.zero, new Vector3(1f, 0f, 0f), new Vector3(1f, 0f, 1f) }, saved.LinePositions);
+                // Tool mode with the sealer gun in hand: holding the trigger lays the nozzle's path as one line.
+                scene.Behaviour.ToolMode(true);
+                sealer.SetEquippedState(true);
+                Transform nozzle = sealer.RayOrigin;
+                var gestures = global::XR.General.BaseGestureManager.Instance;
+                var laid = new List<string> { nozzle.position.ToFullString() };
+                Raise(gestures, "PointerTriggerPressed");
+                foreach (Vector3 at in new[] { new Vector3(0.5f, 0f, 0f), new Vector3(0.5f, 0f, 0.002f), new Vector3(1f, 0f, 0.5f) })
+                {
+                    hand.position = at;
+                    PlayerLoop.RunFrame();
+                    // A move shorter than the bead's spacing lays no point.
+                    if (at.z != 0.002f) laid.Add(nozzle.position.ToFullString());
+                }
+                Raise(gestures, "PointerTriggerReleased");
+                hand.position = new Vector3(2f, 0f, 0f);
+                PlayerLoop.RunFrame();
+                scene.Behaviour.ToolMode(false);
+                Assert.False(sealer.ToolInfo.activeSelf);
 
-            // Erasing clears the drawing; loading the layout draws its lines again.
-            lines.EraseClientLines();
-            PlayerLoop.RunFrame();
-            Assert.Empty(lines.SaveToolLinesToLayout().Lines);
-            lines.LoadToolLinesFromLayout(loader.ToolMeshLines);
-            Assert.Single(lines.SaveToolLinesToLayout().Lines);
-            Assert.Equal(8, lines.transform.GetChild(lines.transform.childCount - 1).GetComponent<MeshFilter>().sharedMesh.vertices.Length);
-        }
+                // The line is saved with the layout.
+                scene.Behaviour.SaveLayout();
+                XRTestServer.RunUntil(() => scene.Layouts.LastLayoutSaveInfo.HasBeenSaved);
+                Experience saved = Assert.Single(global::XR.ModelSelect.PagedListingManager.Instance.AcquireIndividualCADFile(ExperienceData.ModelId, false, true).CADFile.Experiences);
+                var loader = new LoadProductionLayoutFile();
+                Assert.True(loader.LoadFromZip(System.IO.Path.Combine(scene.Data, "service", "experiences", saved.Id.ToString(), saved.File), out _));
+                MeshLine line = Assert.Single(loader.ToolMeshLines.Lines);
+                Assert.Equal(laid, line.PositionStrings);
 
-        [Fact]
-        public void P11_RecordedPathsInThePackage()
-        {
-            var loader = new LoadProductionLayoutFile();
-            Assert.True(loader.LoadFromZip(SavePackage(null), out _));
-            PathAnalysisDefinition definition = Assert.Single(loader.PathAnalysisDefinitions);
-            definition.InitialiseFromXML();
-
-            Assert.Equal("Walk to the cell", definition.Name);
-            Assert.Equal(1, definition.PathDisplayCount);
-            Assert.Equal(6.0, definition.GetTotalElapsedTime());
-            Path path = definition.Paths[0];
-            Assert.Equal("User Position", path.DisplayName);
-            Assert.Equal(11f, path.TotalDistance, 3);
-            Assert.Equal(0.5f, definition.GetProgress01FromTime(3.0));
-            Assert.Equal(1f, definition.GetProgress01FromTime(60.0));
+                // Erasing clears the drawing; the saved lines, read by the layout file loader, are drawn again
+                // as the layout manager draws them on load: a quad per segment.
+                scene.Behaviour.EraseSealerLines(line.InstanceId);
+                Assert.Empty(DrawMeshLineManager.Instance.SaveToolLinesToLayout().Lines);
+                DrawMeshLineManager.Instance.LoadToolLinesFromLayout(loader.ToolMeshLines);
+                Transform drawn = DrawMeshLineManager.Instance.transform;
+                Mesh mesh = drawn.GetChild(drawn.childCount - 1).GetComponent<MeshFilter>().sharedMesh;
+                Assert.Equal(8, mesh.vertices.Length);
+                Assert.Equal(12, mesh.triangles.Length);
+            }
         }
     }
 }

@@ -123,7 +123,8 @@ namespace Tests.TallafenJobs
             var configurations = CoreUIScene.Wired<SwapComponentConfigurationManager>("SwapConfigurations", 0,
                 "_swapComponentConfigurationPanel", CoreUIScene.Wired<SwapComponentConfigurationPanel>("ConfigurationsPanel", 2));
             SceneWiring.Set(configurations, "_swapComponentManager", CoreUIScene.Wired<SwapComponentManager>("SwapComponent", 2,
-                "_productionLayoutManager", _layouts, "_compManager", BaseComponentManager.Instance, "_swapComponentConfigurationManager", configurations));
+                "_productionLayoutManager", _layouts, "_compManager", BaseComponentManager.Instance, "_swapComponentConfigurationManager", configurations,
+                "_interactionMenuLayoutManager", _menu));
             _behaviour = CoreUIScene.Wired<LayoutBehaviour>("Layout", 0, "_layoutMenuManager", _menu, "_pathAnalysisManager", _paths,
                 "selectionBehaviour", CoreUIScene.Wired<SelectionBehaviour>("Selection", "highlightMaterial", new Material((Shader)null) { name = "Highlight" }),
                 "boxLockedMaterial", new Material((Shader)null) { name = "Locked" }, "boxHighlightMaterial", new Material((Shader)null) { name = "BoxHighlight" });

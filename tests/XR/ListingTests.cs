@@ -6,6 +6,9 @@ using XR.External;
 using XR.General;
 using TMPro;
 using XR.ManageCache;
+using XR.Animation;
+using XR.SnapshotSequence;
+using Tallafen.Guides.XML;
 using Xunit;
 
 namespace Tests.XR
@@ -14,6 +17,9 @@ namespace Tests.XR
     public class ListingTests : XRTestServer
     {
         private static readonly Guid PlateModel = new Guid("3f1c2a4e-8b0d-4c1e-9a57-1d2e3f405161");
+        /// <summary>Experience packages in the web-service stand-in's data, not listed on any model.</summary>
+        private static readonly Guid AnimationPackage = new Guid("a1b2c3d4-0e1f-4a2b-9c3d-4e5f6a7b8c90");
+        private static readonly Guid SnapshotPackage = new Guid("5b4a3c2d-1e0f-4a9b-8c7d-6e5f4a3b2c10");
 
         /// <summary>The licensing manager checks the connection (and so learns the server's id).</summary>
         private LicensingManager ConnectedLicensing()
@@ -70,24 +76,6 @@ namespace Tests.XR
             }
         }
 
-        /// <summary>An experience loader that keeps the package it was given.</summary>
-        private class RecordingLoader : IExperienceFileLoader
-        {
-            public string ZipFile;
-
-            public bool LoadFromZip(string zipFile, out string error)
-            {
-                ZipFile = zipFile;
-                error = null;
-                return File.Exists(zipFile);
-            }
-
-            public bool LoadFromZips(List<string> zipFiles, out string error)
-            {
-                return LoadFromZip(zipFiles[0], out error);
-            }
-        }
-
         /// <summary>The scene's file cache for the connected server, registered as the application does.</summary>
         private FileCacheManager RegisteredCache()
         {
@@ -105,29 +93,47 @@ namespace Tests.XR
             FileCacheManager cache = RegisteredCache();
             try
             {
-                cache.DownloadModels(true);
-                CADFile plate = Array.Find(cache.RequestModels(), m => m.Id == PlateModel);
-                Experience layout = plate.Experiences[0];
-                ExperienceData.Experience = new Experience(layout);
+                // The snapshot sequence the user opened, as the snapshot sequence manager starts it.
                 ExperienceData.ModelId = PlateModel;
-
-                var loader = new RecordingLoader();
-                var load = new ExperienceFileLoaded(loader);
+                ExperienceData.Experience = new Experience(SnapshotPackage, "Assembly", "SnapshotSequence", new DateTime(2026, 1, 6, 0, 0, 0, DateTimeKind.Utc), "assembly.tallafen");
+                var snapshots = new LoadSnapshotSequenceFile();
+                var load = new ExperienceFileLoaded(snapshots, false, "");
                 load.LoadInBackground();
                 RunUntil(() => load.IsComplete);
-
                 Assert.False(load.IsError, load.Error);
-                Assert.Equal(load.ZipFileName, loader.ZipFile);
-                Assert.Equal(File.ReadAllBytes(Path.Combine(Data, "service", "experiences", layout.Id.ToString(), "layout.tallafen")),
-                    File.ReadAllBytes(load.ZipFileName));
-                Assert.True(cache.GetExperienceCachedStatus(layout, plate));
+                Assert.Equal(Path.Combine(cache.CachePath, PlateModel + "assembly.tallafen"), load.ZipFileName);
+                Assert.Equal("Assembly", snapshots.Snapshots.title);
+                Assert.Equal(new[] { "Plate", "Points" }, Array.ConvertAll(snapshots.Snapshots.snapshots, s => s.name));
 
-                // An experience the server does not hold fails as the loader says.
-                ExperienceData.Experience = new Experience(Guid.NewGuid(), "Missing", "FactoryLayout", DateTime.UtcNow, "missing.tallafen");
-                var missing = new ExperienceFileLoaded(new RecordingLoader(), true);
+                // The model's animations, as the animation controller loads them all at once.
+                var animation = new LoadAnimationFile();
+                var animations = new ExperienceFileLoaded(animation, PlateModel,
+                    new List<Experience> { new Experience(AnimationPackage, "Lift", "Animation", DateTime.UtcNow, "lift.tallafen") }, DateTime.UtcNow);
+                animations.LoadInBackground();
+                RunUntil(() => animations.IsComplete);
+                Assert.False(animations.IsError, animations.Error);
+                AnimationFrameset lift = Assert.Single(Assert.Single(animation.AnimationDefinitions).AnimationFrameset);
+                Assert.Equal("Lift", lift.Name);
+                Assert.Equal(5, lift.FrameCount);
+
+                // A guide's package, as the guides manager reads it from the cache.
+                cache.DownloadGuides(true);
+                Guide guide = Assert.Single(cache.RequestGuides());
+                var guideFile = new LoadGuideFile();
+                var guideLoad = new GuideFileLoader(guideFile, cache.RequestGuide(guide));
+                guideLoad.LoadInBackground();
+                RunUntil(() => guideLoad.IsComplete);
+                Assert.False(guideLoad.IsError, guideLoad.Error);
+                Assert.Equal("Fit the plate", guideFile.GuideXML.Name);
+
+                // An experience the server does not hold fails before its loader reads anything.
+                ExperienceData.Experience = new Experience(Guid.NewGuid(), "Missing", "SnapshotSequence", DateTime.UtcNow, "missing.tallafen");
+                var missing = new ExperienceFileLoaded(snapshots = new LoadSnapshotSequenceFile());
                 missing.LoadInBackground();
                 RunUntil(() => missing.IsComplete);
                 Assert.True(missing.IsError);
+                Assert.StartsWith("The experience file is not available at this time.", missing.Error);
+                Assert.Null(snapshots.Snapshots);
             }
             finally
             {

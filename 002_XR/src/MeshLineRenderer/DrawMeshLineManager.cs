@@ -25,7 +25,9 @@ namespace MeshLineRenderer
         private readonly Dictionary<int, GameObject> _lineObjects = new Dictionary<int, GameObject>();
 
         /// <summary>
-        /// Adds the points to the end of the instance's line, starting the line when it has none.
+        /// Adds a segment to the end of the instance's line, starting the line when it has none. As the
+        /// session state replays it, points[0] is a header whose x holds the segment count n, followed by
+        /// the n + 1 positions; a segment that starts where the line ends adds only its new positions.
         /// </summary>
         public void ReceiveSegment(int instanceId, Vector3[] points)
         {
@@ -42,11 +44,25 @@ namespace MeshLineRenderer
                 _lines.Add(instanceId, line);
             }
 
-            foreach (Vector3 point in points)
+            int last = Mathf.Min((int)points[0].x + 1, points.Length - 1);
+            for (int i = 1; i <= last; i++)
             {
-                line.PositionStrings.Add(point.ToFullString());
+                string position = points[i].ToFullString();
+                if (i > 1 || line.PositionStrings.Count == 0 || line.PositionStrings[line.PositionStrings.Count - 1] != position)
+                    line.PositionStrings.Add(position);
             }
             DrawLine(line);
+        }
+
+        /// <summary>
+        /// An id that no line drawn holds, for a tool's new line.
+        /// </summary>
+        public int NewInstanceId()
+        {
+            int id = 1;
+            foreach (int instanceId in _lines.Keys)
+                id = Mathf.Max(id, instanceId + 1);
+            return id;
         }
 
         public void EraseClientLine(int instanceId)

@@ -74,18 +74,18 @@ namespace Tallafen.Guides
             else
             {
                 _failReport.Append("You passed every step of the guide!");
-                _summary.Append("You had 0 critical failures and 0 minor failures.");
+                _summary.AppendLine("You had 0 critical failures and 0 minor failures.");
             }
 
             Failed = true;
 
-            // Minor failures as a percentage of steps; 3 minor failures in 10 steps gives 30. Zero
-            // steps gives infinity, or NaN with no failures.
-            var minorFailRate = ((float)TotalMinorFailures / (float)(stepsInGuide))*100;
+            // Steps passed without a minor failure, as a percentage of steps; 3 minor failures in 10 steps
+            // gives 70. Zero steps gives minus infinity, or NaN with no failures.
+            var stepPassRate = (1f - (float)TotalMinorFailures / (float)(stepsInGuide)) * 100;
 
             // Passing needs a rate above passRate and no critical failures; every other case
-            // leaves Failed true.
-            if (minorFailRate > passRate)
+            // leaves Failed true. The lower the rate, the lower the level advised.
+            if (stepPassRate > passRate)
             {
                 if (TotalCriticalFailures == 0)
                 {
@@ -93,21 +93,21 @@ namespace Tallafen.Guides
                     Failed = false;
                 }
             }
-            else if (minorFailRate < passRate * 0.8f)
+            else if (stepPassRate < passRate * 0.4f)
             {
-                _summary.AppendLine("Try again at this level.");
+                _summary.AppendLine("If available, try again at training level 0 (AutoPlayback).");
             }
-            else if (minorFailRate < passRate * 0.6f)
-            {
-                _summary.AppendLine("Try again at a lower training level.");
-            }
-            else if (minorFailRate < passRate * 0.5f)
+            else if (stepPassRate < passRate * 0.5f)
             {
                 _summary.AppendLine("Try again at training level 1.");
             }
-            else if (minorFailRate < passRate * 0.4f)
+            else if (stepPassRate < passRate * 0.6f)
             {
-                _summary.AppendLine("If available, try again at training level 0 (AutoPlayback).");
+                _summary.AppendLine("Try again at a lower training level.");
+            }
+            else if (stepPassRate < passRate * 0.8f)
+            {
+                _summary.AppendLine("Try again at this level.");
             }
         }
     }

@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace Tallafen.ProductionLayout
 {
-    public class PointedTipSealerGun : LayoutTool
+    public class PointedTipSealerGun : SealerGun
     {
         /// <summary>
         /// Local offset from the tool slot in metres; rotation is Euler degrees, applied when the
