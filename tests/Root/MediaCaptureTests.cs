@@ -1,4 +1,9 @@
+using System.Linq;
+using Tests.XR;
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
+using XR.General;
 using Xunit;
 
 namespace Tests.Root
@@ -31,6 +36,85 @@ namespace Tests.Root
             Assert.False(recorded);
             Assert.True(capture.RecordingError);
             Assert.Equal("No Audio Recorded", capture.RecordingErrorMessage);
+        }
+
+        [Fact]
+        public void V21_MediaCaptureAndPlayback()
+        {
+            GameObject prefab = Resources.Load<GameObject>("Tests/ImageRecorder-" + System.Guid.NewGuid().ToString("N"));
+            ImageCaptureManager capturePrefab = prefab.AddComponent<ImageCaptureManager>();
+            MediaCaptureManager media = Create<MediaCaptureManager>("MediaCapture", "_imageRecorderPrefab", capturePrefab);
+            PlayerLoop.RunFrame();
+            Assert.Same(media, ApplicationManager.Instance.MediaCaptureManager);
+
+            // A screenshot at twice the screen's size: the picture comes back decoded from its PNG, and the recorder removes itself.
+            ImageCaptureManager capture = media.RecordImage(2);
+            Texture2D picture = null;
+            capture.OnImageRecorded += texture => picture = texture;
+            Assert.True(PlayerLoop.RunUntil(() => capture == null, 60));
+            Assert.NotNull(picture);
+            Assert.Equal(Screen.width * 2, picture.width);
+            Assert.Equal(Screen.height * 2, picture.height);
+            Assert.Empty(media.transform.Cast<Transform>());
+
+            // An audio recording shown in the playback view: it plays to its end and returns to the start.
+            var view = new GameObject("AudioPlayback");
+            view.SetActive(false);
+            AudioSource source = view.AddComponent<AudioSource>();
+            AudioPlaybackViewModel playback = view.AddComponent<AudioPlaybackViewModel>();
+            SetSerialized(playback, "_audioSource", source);
+            ButtonBehaviour play = PlaybackButton("Play"), pause = PlaybackButton("Pause"), stop = PlaybackButton("Stop");
+            Slider slider = new GameObject("Position").AddComponent<Slider>();
+            SetSerialized(playback, "playButton", play);
+            SetSerialized(playback, "pauseButton", pause);
+            SetSerialized(playback, "stopButton", stop);
+            SetSerialized(playback, "positionSlider", slider);
+
+            AudioClip clip = AudioClip.Create("Comment", 44100, 1, 44100, false);
+            playback.Show(clip);
+            Assert.True(view.activeSelf);
+            Assert.Same(clip, source.clip);
+
+            playback.OnPlayButtonPressed();
+            Assert.True(source.isPlaying);
+            Assert.False(play.interactable);
+            Assert.True(stop.interactable);
+
+            // Paused part way, playing again resumes at the paused sample.
+            PlayerLoop.RunFrames(3);
+            playback.OnPauseButtonPressed();
+            int paused = source.timeSamples;
+            Assert.True(paused > 0);
+            Assert.False(source.isPlaying);
+            playback.OnPlayButtonPressed();
+            Assert.True(source.timeSamples >= paused);
+
+            Assert.True(PlayerLoop.RunUntil(() => play.interactable, 5000));
+            Assert.False(source.isPlaying);
+            Assert.False(stop.interactable);
+            Assert.Equal(0f, slider.value);
+
+            // Dictating into a field: with no microphone the panel reports why, and closing the error closes the panel.
+            Create<DictationManager>("Dictation");
+            DictationPanel dictation = SceneWiring.Create<DictationPanel>("DictationPanel");
+            ErrorPanelViewModel error = SceneWiring.Get<ErrorPanelViewModel>(dictation, "_errorPanelVM");
+            error.gameObject.SetActive(false);
+            TMP_InputField field = new GameObject("Comment").AddComponent<TMP_InputField>();
+            dictation.StartDictationForInputField(field);
+            PlayerLoop.RunFrames(2);
+            Assert.Equal("Dictation - Error", SceneWiring.Get<TextMeshProUGUI>(dictation, "_panelTitleText").text);
+            Assert.True(error.gameObject.activeInHierarchy);
+            Assert.StartsWith("No Microphone can be found", SceneWiring.Get<TMP_Text>(error, "_errorText").text);
+            error.Close();
+            Assert.False(dictation.gameObject.activeSelf);
+        }
+
+        private static ButtonBehaviour PlaybackButton(string name)
+        {
+            var go = new GameObject(name);
+            go.AddComponent<Button>();
+            go.AddComponent<CanvasGroup>();
+            return go.AddComponent<ButtonBehaviour>();
         }
     }
 }

@@ -22,6 +22,8 @@ namespace Tests.Root
         private NetworkClientMain Scene(int port, out MultiUserManager multiUser, out HideShowManager hideShow, out NetworkedBehaviourManager session)
         {
             SynchronizationContext.SetSynchronizationContext(null);
+            // The session starts with no model: an earlier scene's assembly is not loaded here.
+            global::XR.CADLoad.AssemblyManager.Instance.Clear();
             MultiUserGlobals.SetData("Design review", port, new AvatarData { userName = "Bob", devicePlatform = DevicePlatform.Desktop }, Guid.Empty, string.Empty);
 
             CoreUIScene.Viewer(Path.Combine(Data, "cache"));

@@ -1,10 +1,18 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Xml.Serialization;
+using CT_Swap;
 using Solrelia.Minimap;
 using Solrelia.SwapMaterial;
 using Tests.Root;
 using Tests.XR;
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 using XR.CADLoad;
+using XR.External;
+using XR.General;
 using Xunit;
 using SwapMaterialsViewModel = global::CT_Swap.SwapMaterialsViewModel;
 
@@ -100,6 +108,122 @@ namespace Tests.SolreliaJobs
             manager.SelectComponent(model.Find("Glazing/Panel"));
             Assert.Same(_steel, model.Find("Glazing/Panel").GetComponent<Renderer>().sharedMaterial);
             Assert.False(manager.IsCurrentlySelecting);
+        }
+
+        [Fact]
+        public void P15_CustomMaterials()
+        {
+            SwapMaterialManager manager = CreateScene(out SwapMaterialsViewModel panel, out Transform model);
+            SetSerialized(manager, "_opaqueMaterial", new Material(PartShader) { name = "Opaque" });
+            SetSerialized(manager, "_transparentMaterial", new Material(PartShader) { name = "Transparent" });
+            string folder = Path.Combine(Path.GetTempPath(), "custom-materials-" + Guid.NewGuid().ToString("N"));
+            new GameObject("Licensing").AddComponent<LicensingManager>();
+            var cache = new FileCacheManager(folder);
+            Managers.Add<FileCacheManager>(cache);
+            try
+            {
+                // The creation panel and the library of two slots, as the scene holds them.
+                var name = new GameObject("Name").AddComponent<TMP_InputField>();
+                MaterialCreationBehaviour creation = Create<MaterialCreationBehaviour>("CreateMaterial",
+                    "_colorPicker", new GameObject("Picker").AddComponent<ColorPicker>(),
+                    "_exampleMaterialRenderer", new GameObject("Example").AddComponent<MeshRenderer>(),
+                    "_saveButton", new GameObject("Save"),
+                    "_materialName", name,
+                    "_metallicSlider", new GameObject("Metallic").AddComponent<Slider>(),
+                    "_smoothnessSlider", new GameObject("Smoothness").AddComponent<Slider>(),
+                    "_mainUICanvasGroup", new GameObject("Main").AddComponent<CanvasGroup>(),
+                    "_blockingPanel", new GameObject("Blocking"),
+                    "_blockingPanelMessageText", new GameObject("Message").AddComponent<TextMeshProUGUI>());
+                var slots = new List<CustomMaterialEntryButton> { Slot(panel, 0), Slot(panel, 1) };
+                var page = new GameObject("Page").AddComponent<TextMeshProUGUI>();
+                CustomMaterialsBehaviour library = Create<CustomMaterialsBehaviour>("CustomMaterials",
+                    "_swapMaterialsViewModel", panel,
+                    "_noMaterialsText", new GameObject("NoMaterials").AddComponent<TextMeshProUGUI>(),
+                    "_pageText", page,
+                    "_previousPageButton", SceneWiring.Create<ButtonBehaviour>("Previous"),
+                    "_nextPageButton", SceneWiring.Create<ButtonBehaviour>("Next"),
+                    "_blankOpaqueMaterial", manager.GetOpaqueMaterial,
+                    "_blankTransparentMaterial", manager.GetTransparentMaterial,
+                    "_materialEntries", slots,
+                    "_customOptionsPanel", new GameObject("Options").transform,
+                    "_renameField", new GameObject("Rename").AddComponent<TMP_InputField>(),
+                    "_confirmRenameButton", new GameObject("ConfirmRename"),
+                    "_materialCreationBehaviour", creation);
+                SetSerialized(creation, "_customMaterialsBehaviour", library);
+                PlayerLoop.RunFrame();
+                Assert.False(slots[0].MeshRenderer.gameObject.activeSelf);
+
+                // The user names the material, picks a colour and sets the metallic slider (0-255), then saves.
+                name.text = "Teal";
+                creation.CustomMaterialNameChanged();
+                SceneWiring.Get<ColorPicker>(creation, "_colorPicker").CurrentColor = new Color(0f, 0.5f, 0.5f, 1f);
+                creation.ChangeColourValues(MaterialCreationBehaviour.MaterialPropertyType.Metallic, 51f);
+                creation.SaveMaterial();
+
+                Material saved = slots[0].MeshRenderer.sharedMaterial;
+                Assert.Equal("Teal", saved.name);
+                Assert.Equal(new Color(0f, 0.5f, 0.5f, 1f), saved.color);
+                Assert.True(slots[0].MeshRenderer.gameObject.activeSelf);
+                Assert.False(slots[1].MeshRenderer.gameObject.activeSelf);
+                Assert.Equal("1 / 1", page.text);
+                using (Stream stream = File.OpenRead(cache.CustomMaterialsFileFullPath))
+                {
+                    var stored = (CustomMaterialDefinition)new XmlSerializer(typeof(CustomMaterialDefinition)).Deserialize(stream);
+                    CustomMaterial teal = Assert.Single(stored.Materials);
+                    Assert.Equal("Teal", teal.MaterialName);
+                    Assert.Equal(0.5f, teal.MaterialProperties.Green);
+                    Assert.Equal(0.2f, teal.MaterialProperties.Metallic);
+                }
+
+                // A library opened later reads the material back from the store.
+                CustomMaterialEntryButton reloaded = Slot(panel, 2);
+                Create<CustomMaterialsBehaviour>("ReopenedMaterials",
+                    "_swapMaterialsViewModel", panel,
+                    "_noMaterialsText", new GameObject("NoMaterials").AddComponent<TextMeshProUGUI>(),
+                    "_pageText", new GameObject("Page").AddComponent<TextMeshProUGUI>(),
+                    "_previousPageButton", SceneWiring.Create<ButtonBehaviour>("Previous"),
+                    "_nextPageButton", SceneWiring.Create<ButtonBehaviour>("Next"),
+                    "_blankOpaqueMaterial", manager.GetOpaqueMaterial,
+                    "_blankTransparentMaterial", manager.GetTransparentMaterial,
+                    "_materialEntries", new List<CustomMaterialEntryButton> { reloaded });
+                Assert.Equal("Teal", reloaded.MeshRenderer.sharedMaterial.name);
+                Assert.Equal(new Color(0f, 0.5f, 0.5f, 1f), reloaded.MeshRenderer.sharedMaterial.color);
+
+                // Its slot's select button loads the paintbrush; a tap paints the part with a copy of it.
+                slots[0].GetComponentInChildren<SampleMaterialBehaviour>().OnButtonPress();
+                panel.ChangeMaterialSelectionMode((int)SwapMaterialsViewModel.MaterialSelectionMode.Selected);
+                manager.SelectComponent(model.Find("Node/Frame"));
+                Material painted = MaterialOf(model, "Frame");
+                Assert.Same(panel.GetCurrentPaintbrushMaterial, painted);
+                Assert.Equal("Teal", painted.name);
+                Assert.Equal(new Color(0f, 0.5f, 0.5f, 1f), painted.color);
+                Assert.Same(_steel, MaterialOf(model, "Leg"));
+            }
+            finally
+            {
+                Managers.Remove<FileCacheManager>(cache);
+                try { Directory.Delete(folder, true); } catch (IOException) { }
+            }
+        }
+
+        /// <summary>A library slot: its sphere, options, and the select button that picks the sphere's material.</summary>
+        private static CustomMaterialEntryButton Slot(SwapMaterialsViewModel panel, int index)
+        {
+            var sphere = new GameObject("Sphere").AddComponent<MeshRenderer>();
+            var select = new GameObject("Select");
+            select.SetActive(false);
+            SampleMaterialBehaviour sample = select.AddComponent<SampleMaterialBehaviour>();
+            SetSerialized(sample, "_renderer", sphere);
+            SetSerialized(sample, "swapMaterialsVM", panel);
+            select.SetActive(true);
+            CustomMaterialEntryButton slot = Create<CustomMaterialEntryButton>("Slot" + index,
+                "MeshRenderer", sphere,
+                "AdditionalOptions", new GameObject("Options"),
+                "_menuSpawnPosition", new GameObject("Spawn").transform,
+                "_selectMaterialButton", select);
+            sphere.transform.SetParent(slot.transform, false);
+            select.transform.SetParent(slot.transform, false);
+            return slot;
         }
     }
 }

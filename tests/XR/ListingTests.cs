@@ -141,6 +141,11 @@ namespace Tests.XR
             }
         }
     
+        private static string[] RowNames(Transform rows)
+        {
+            return Array.ConvertAll(rows.GetComponentsInChildren<BaseCachedFileRow>(), r => SceneWiring.Get<TextMeshProUGUI>(r, "_fileNameText").text);
+        }
+
         [Fact]
         public void L3_ManageCache()
         {
@@ -151,13 +156,46 @@ namespace Tests.XR
                 cache.DownloadModels(true);
                 CADFile plate = Array.Find(cache.RequestModels(), m => m.Id == PlateModel);
                 string modelFile = cache.RequestCADModel(PlateModel, plate.ModifiedDate);
+                CADFile other = Array.Find(cache.RequestModels(), m => m.Id != PlateModel);
+                string otherFile = cache.RequestCADModel(other.Id, other.ModifiedDate);
 
                 ManageCachePanel panel = SceneWiring.Create<ManageCachePanel>("ManageCache");
                 PlayerLoop.RunFrame();
                 panel.SetupManageCachePanel();
                 Transform rows = SceneWiring.Get<Transform>(panel, "_rowParent");
                 int listed = rows.childCount;
-                Assert.True(listed > 0);
+                Assert.Equal(2, listed);
+
+                // The server cache selection lists this server's cache; choosing it lists its files again.
+                panel.ShowServerCacheSelection();
+                CacheSelectionPanel selection = SceneWiring.Get<CacheSelectionPanel>(panel, "_cacheSelectionPanel");
+                Assert.True(selection.gameObject.activeSelf);
+                CacheSelectionRow cacheRow = Assert.Single(SceneWiring.Get<Transform>(selection, "_contentArea").GetComponentsInChildren<CacheSelectionRow>());
+                Assert.Equal(WebClientManager.Instance.HostName, SceneWiring.Get<TextMeshProUGUI>(cacheRow, "_serverCacheName").text);
+                Assert.StartsWith("2 cached files", SceneWiring.Get<TextMeshProUGUI>(cacheRow, "_serverCacheInfo").text);
+                cacheRow.OnSelectServerCacheButtonPressed();
+                PlayerLoop.RunFrame();
+                Assert.False(selection.gameObject.activeSelf);
+                Assert.Equal(listed, rows.childCount);
+
+                // Name sort: the first press sorts descending, the second ascending.
+                panel.OnSortNameButtonPressed();
+                PlayerLoop.RunFrame();
+                var names = new List<string> { plate.Name, other.Name };
+                names.Sort(StringComparer.Ordinal);
+                Assert.Equal(new[] { names[1], names[0] }, RowNames(rows));
+                panel.OnSortNameButtonPressed();
+                PlayerLoop.RunFrame();
+                Assert.Equal(names, RowNames(rows));
+
+                // Deleting one row removes its file and its row only.
+                Assert.True(File.Exists(otherFile));
+                Array.Find(rows.GetComponentsInChildren<BaseCachedFileRow>(), r => SceneWiring.Get<TextMeshProUGUI>(r, "_fileNameText").text == other.Name).OnDeleteButtonClicked();
+                PlayerLoop.RunFrame();
+                Assert.False(File.Exists(otherFile));
+                Assert.False(cache.GetFileCachedStatus(other));
+                Assert.Equal(new[] { plate.Name }, RowNames(rows));
+                listed = rows.childCount;
 
                 // A filter that matches nothing lists no rows and says so.
                 SceneWiring.Get<TMP_InputField>(panel, "_filterTextInputField").text = "no such file";

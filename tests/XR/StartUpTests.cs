@@ -5,6 +5,7 @@ using TMPro;
 using UnityEngine.UI;
 using XR.General;
 using XR.StartUp;
+using XR.ManageCache;
 using System.Reflection;
 using XR.VersionCompatibility;
 using Xunit;
@@ -38,6 +39,45 @@ namespace Tests.XR
             Assert.False(licensing.CollaborationLicense);
             Assert.False(licensing.CheckUserFeatureAvailable(EFeatureType.GuidesAuthor));
             Assert.False(string.IsNullOrEmpty(MachineID.GetID()));
+
+            // The user opens the offline licensing screen: no licence is held, and none can be taken offline.
+            var view = SceneWiring.Create<OfflineLicensingViewModel>("OfflineLicensing");
+            TextMeshProUGUI status = SceneWiring.Get<TextMeshProUGUI>(view, "_offlineLicensesText");
+            RunUntil(() => !string.IsNullOrEmpty(status.text));
+            Assert.Equal("No offline licenses have been detected.\n", status.text);
+            Assert.False(SceneWiring.Get<Toggle>(view, "_visualization").interactable);
+            view.ViewRetainLicensesUI();
+            TextMeshProUGUI refusal = SceneWiring.Get<TextMeshProUGUI>(view, "_offlineLicensingErrorMessage");
+            RunUntil(() => !string.IsNullOrEmpty(refusal.text));
+            Assert.Equal("In order to request offline licenses, first connect to a web service that is using User Based Licensing", refusal.text);
+            Assert.False(SceneWiring.Get<GameObject>(view, "_offlineLicensingContent").activeSelf);
+            TextMeshProUGUI error = SceneWiring.Get<TextMeshProUGUI>(SceneWiring.Get<ErrorPanelViewModel>(view, "_errorPanel"), "_errorText");
+            view.TakeLicensesOffline();
+            PlayerLoop.RunFrame();
+            Assert.Equal("No licenses selected to take offline", error.text);
+            view.Back();
+
+            // The dialog as sign-in opens it for an offline user: the server's cache, then one line per licence held (none here).
+            var cache = new FileCacheManager(System.IO.Path.Combine(Data, "common"));
+            cache.ChangeServerCache(WebClientManager.Instance.ServerID, WebClientManager.Instance.HostName);
+            Managers.Add<FileCacheManager>(cache);
+            try
+            {
+                var dialog = SceneWiring.Create<OfflineLicensingDialogViewModel>("OfflineLicensingDialog");
+                dialog.ShowDialogPanel(true);
+                GameObject buttons = SceneWiring.Get<GameObject>(dialog, "_allButtonOptions");
+                RunUntil(() => buttons.activeSelf);
+                Assert.Equal("Offline licenses have been detected.\n", SceneWiring.Get<TextMeshProUGUI>(dialog, "_messageText").text);
+                CacheSelectionRow row = SceneWiring.Get<CacheSelectionRow>(dialog, "_serverCacheEntry");
+                Assert.Equal(WebClientManager.Instance.HostName, SceneWiring.Get<TextMeshProUGUI>(row, "_serverCacheName").text);
+                Assert.True(SceneWiring.Get<GameObject>(dialog, "_offlineContinueButton").activeSelf);
+                dialog.KeepLicenses();
+                Assert.False(dialog.gameObject.activeSelf);
+            }
+            finally
+            {
+                Managers.Remove<FileCacheManager>(cache);
+            }
 
             // No offline licence is held, so working offline refuses too.
             licensing.StartCoroutine(licensing.UpdateOfflineLicenseFeatureStatus());

@@ -47,6 +47,7 @@ namespace UnityEngine
     {
         float _startTime;
         float _pausedAt = -1f;
+        float _startAt;
         bool _playing;
 
         [field: SerializeField] public AudioClip clip { get; set; }
@@ -71,7 +72,7 @@ namespace UnityEngine
         public float time
         {
             get => clip == null || !_playing ? 0f : (loop && clip.length > 0 ? Elapsed % clip.length : Mathf.Min(Elapsed, clip.length));
-            set { _startTime = Time.unscaledTime - value / Mathf.Max(Mathf.Abs(pitch), 1e-6f); if (_pausedAt >= 0) _pausedAt = value; }
+            set { if (!isPlaying) _startAt = value; _startTime = Time.unscaledTime - value / Mathf.Max(Mathf.Abs(pitch), 1e-6f); if (_pausedAt >= 0) _pausedAt = value; }
         }
 
         public int timeSamples
@@ -80,8 +81,9 @@ namespace UnityEngine
             set { if (clip != null) time = value / (float)clip.frequency; }
         }
 
-        public void Play() { _playing = clip != null; _pausedAt = -1f; _startTime = Time.unscaledTime; }
-        public void Stop() { _playing = false; _pausedAt = -1f; }
+        /// <summary>Starts at the position set while not playing (as the engine does), else at 0.</summary>
+        public void Play() { _playing = clip != null; _pausedAt = -1f; _startTime = Time.unscaledTime - _startAt / Mathf.Max(Mathf.Abs(pitch), 1e-6f); _startAt = 0f; }
+        public void Stop() { _playing = false; _pausedAt = -1f; _startAt = 0f; }
         public void Pause() { if (isPlaying) _pausedAt = Elapsed; }
     }
 
