@@ -520,28 +520,7 @@ namespace WebService
             return saveId;
         }
 
-        public bool DeleteTemplateInstance(string id)
-        {
-            if (!Guid.TryParse(id, out Guid guid))
-            {
-                return false;
-            }
-            string entryFile = Path.Combine(Root, "checklists", guid + ".xml");
-            string folder = Path.Combine(Root, "checklists", guid.ToString());
-            lock (_lock)
-            {
-                if (!System.IO.File.Exists(entryFile))
-                {
-                    return false;
-                }
-                System.IO.File.Delete(entryFile);
-                if (Directory.Exists(folder))
-                {
-                    Directory.Delete(folder, true);
-                }
-            }
-            return true;
-        }
+        public bool DeleteTemplateInstance(string id) => DeleteEntry("checklists", "checklists", id);
 
         /// <summary>
         /// Starts a session: it is listed as running (multiusersessions/getrunning.xml) on the next port
@@ -723,21 +702,24 @@ namespace WebService
             return true;
         }
 
-        public bool DeleteComment(string id)
+        public bool DeleteComment(string id) => DeleteEntry("commentlist", "comments", id);
+
+        /// <summary>Deletes an entry's list file (listFolder/id.xml) and its files' folder (filesFolder/id); false when there is no such entry.</summary>
+        private bool DeleteEntry(string listFolder, string filesFolder, string id)
         {
             if (!Guid.TryParse(id, out Guid guid))
             {
                 return false;
             }
-            string details = Path.Combine(Root, "commentlist", guid + ".xml");
-            string folder = Path.Combine(Root, "comments", guid.ToString());
+            string entryFile = Path.Combine(Root, listFolder, guid + ".xml");
+            string folder = Path.Combine(Root, filesFolder, guid.ToString());
             lock (_lock)
             {
-                if (!System.IO.File.Exists(details))
+                if (!System.IO.File.Exists(entryFile))
                 {
                     return false;
                 }
-                System.IO.File.Delete(details);
+                System.IO.File.Delete(entryFile);
                 if (Directory.Exists(folder))
                 {
                     Directory.Delete(folder, true);

@@ -26,10 +26,7 @@ namespace Tests.ModelLoad
         public LoadManagerTests()
         {
             Directory.CreateDirectory(_folder);
-            _quality = ScriptableObject.CreateInstance<QualityLevel>();
-            _quality.opaque = new Material(Shader.Find("Standard")) { name = "opaque" };
-            _quality.transparent = new Material(Shader.Find("Standard")) { name = "transparent" };
-            _quality.points = new Material(Shader.Find("Standard")) { name = "points" };
+            _quality = Tests.XR.ViewerModel.Materials();
             SceneQualityManager quality = new GameObject("Quality").AddComponent<SceneQualityManager>();
             quality.Use(_quality);
 

@@ -55,18 +55,6 @@ namespace Tests.Other
             return id;
         }
 
-        /// <summary>The licensing check and the file cache the experience loaders read through.</summary>
-        internal FileCacheManager ConnectedCache()
-        {
-            Licensing.StartTVPValidateRequest();
-            RunUntil(() => !Licensing.IsChecking);
-            Assert.True(Licensing.IsValid, Licensing.Error);
-            var cache = new FileCacheManager(Path.Combine(Data, "common"));
-            cache.ChangeServerCache(WebClientManager.Instance.ServerID, WebClientManager.Instance.HostName);
-            Managers.Add<FileCacheManager>(cache);
-            return cache;
-        }
-
 
         /// <summary>A prefab: an object outside the scene whose components do not wake; Instantiate copies it.</summary>
         internal static GameObject Prefab(string name, Transform parent = null)

@@ -20,11 +20,7 @@ namespace Tests.Root
         public void U5_PresenterView()
         {
             // The server's preferences turn presenter view on.
-            string preferences = Path.Combine(Data, "service", "clientapp", "preferences.xml");
-            File.WriteAllText(preferences, File.ReadAllText(preferences).Replace("</ArrayOfPreference>",
-                "  <Preference>\n    <Name>EnablePresenterViewLegacy</Name>\n    <Value>true</Value>\n  </Preference>\n</ArrayOfPreference>"));
-            PreferenceManager.Instance.BeginRefresh();
-            RunUntil(() => !PreferenceManager.Instance.IsProcessing);
+            EnablePreference("EnablePresenterViewLegacy");
             Assert.True(PreferenceManager.Instance.EnablePresenterView);
 
             CoreUIScene.Menu();

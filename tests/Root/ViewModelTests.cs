@@ -96,10 +96,7 @@ namespace Tests.Root
             model.AddComponent<PositionModelBehaviour>();
             CoreUIScene.Wired<VRStart>("VRStart", 1, "modelVM", CoreUIScene.Wired<global::XR.CADModel.CADModelViewModel>(model, 1));
             // The models' materials.
-            QualityLevel quality = ScriptableObject.CreateInstance<QualityLevel>();
-            quality.opaque = new Material(Shader.Find("Standard")) { name = "opaque" };
-            quality.transparent = new Material(Shader.Find("Standard")) { name = "transparent" };
-            quality.points = new Material(Shader.Find("Standard")) { name = "points" };
+            QualityLevel quality = ViewerModel.Materials();
             CoreUIScene.Wired<QualityManager>("Quality", "_qualityLevels", new[] { quality });
             // The navigation and measure rows' serialized toggle lists, which the engine never leaves null.
             foreach (object row in new object[] { Solrelia.InteractionMenu.MenuRowNavigation.Instance, Solrelia.InteractionMenu.MenuRowMeasure.Instance })

@@ -31,11 +31,7 @@ namespace Tests.SolreliaJobs
         public async Task P9_ChecklistsBehindLicence()
         {
             // The server's preferences enable checklists; the user has joined a session as a participant.
-            string preferences = Path.Combine(Data, "service", "clientapp", "preferences.xml");
-            File.WriteAllText(preferences, File.ReadAllText(preferences).Replace("</ArrayOfPreference>",
-                "  <Preference>\n    <Name>EnableChecklists</Name>\n    <Value>true</Value>\n  </Preference>\n</ArrayOfPreference>"));
-            PreferenceManager.Instance.BeginRefresh();
-            RunUntil(() => !PreferenceManager.Instance.IsProcessing);
+            EnablePreference("EnableChecklists");
             Assert.True(PreferenceManager.Instance.EnableChecklists);
             BaseMultiUserGlobals.SetData("Line 3 review", 7777, default, Guid.NewGuid(), "");
             CoreUIScene.Menu();

@@ -75,10 +75,7 @@ namespace Tests.TallafenJobs
             CoreUIScene.Wired<WaypointsManager>("Waypoints", 4, "WaypointIndicators", new List<WaypointIndicator>(), "_waypointsDefinition", new WaypointsDefinition());
             CoreUIScene.Wired<Solrelia.SwapMaterial.SwapMaterialManager>("SwapMaterial", 1);
             // The models' materials and loader.
-            QualityLevel quality = ScriptableObject.CreateInstance<QualityLevel>();
-            quality.opaque = new Material(Shader.Find("Standard")) { name = "opaque" };
-            quality.transparent = new Material(Shader.Find("Standard")) { name = "transparent" };
-            quality.points = new Material(Shader.Find("Standard")) { name = "points" };
+            QualityLevel quality = ViewerModel.Materials();
             CoreUIScene.Wired<QualityManager>("Quality", "_qualityLevels", new[] { quality });
             new GameObject("LoadManager").AddComponent<BaseLoadManager>();
             new GameObject("Assemblies").AddComponent<AssemblyDictionary>();

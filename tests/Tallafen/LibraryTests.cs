@@ -29,12 +29,7 @@ namespace Tests.TallafenJobs
                     "<FolderId>0b7e4a52-3c1d-4f6e-8a9b-5c4d3e2f1a00</FolderId>" +
                     "<ArrayOfRendererRecommendation><RendererRecommendation Name=\":Lib_Component\" Value=\"" + libraryName + "\"/></ArrayOfRendererRecommendation></CADFile>");
             }
-            Licensing.StartTVPValidateRequest();
-            RunUntil(() => !Licensing.IsChecking);
-            Assert.True(Licensing.IsValid, Licensing.Error);
-            var cache = new FileCacheManager(Path.Combine(Data, "common"));
-            cache.ChangeServerCache(WebClientManager.Instance.ServerID, WebClientManager.Instance.HostName);
-            Managers.Add<FileCacheManager>(cache);
+            FileCacheManager cache = ConnectedCache();
             try
             {
                 ListingManager.Instance.ResetListingManagerState();

@@ -48,10 +48,7 @@ namespace Tests.TallafenJobs
                 zip.UpdateEntry("guide.xml", xml);
                 zip.Save();
             }
-            QualityLevel quality = ScriptableObject.CreateInstance<QualityLevel>();
-            quality.opaque = new Material(Shader.Find("Standard")) { name = "opaque" };
-            quality.transparent = new Material(Shader.Find("Standard")) { name = "transparent" };
-            quality.points = new Material(Shader.Find("Standard")) { name = "points" };
+            QualityLevel quality = ViewerModel.Materials();
             new GameObject("Quality").AddComponent<SceneQualityManager>().Use(quality);
             new GameObject("Licensing").AddComponent<LicensingManager>();
             new GameObject("LoadManager").AddComponent<BaseLoadManager>();

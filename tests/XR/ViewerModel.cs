@@ -25,13 +25,20 @@ namespace Tests.XR
 
         public CADFile File { get; }
 
-        private ViewerModel(ModelFileWriter writer)
+        /// <summary>The scene's quality level: the materials models are drawn with.</summary>
+        internal static QualityLevel Materials()
         {
-            Directory.CreateDirectory(_folder);
             QualityLevel quality = ScriptableObject.CreateInstance<QualityLevel>();
             quality.opaque = new Material(Shader.Find("Standard")) { name = "opaque" };
             quality.transparent = new Material(Shader.Find("Standard")) { name = "transparent" };
             quality.points = new Material(Shader.Find("Standard")) { name = "points" };
+            return quality;
+        }
+
+        private ViewerModel(ModelFileWriter writer)
+        {
+            Directory.CreateDirectory(_folder);
+            QualityLevel quality = ViewerModel.Materials();
             new GameObject("Quality").AddComponent<SceneQualityManager>().Use(quality);
             new GameObject("Licensing").AddComponent<LicensingManager>();
             _cache = new FileCacheManager(_folder);

@@ -45,6 +45,28 @@ namespace Tests.XR
             try { Directory.Delete(Data, true); } catch (IOException) { }
         }
 
+        /// <summary>The licensing check and the file cache the experience loaders read through.</summary>
+        internal FileCacheManager ConnectedCache()
+        {
+            Licensing.StartTVPValidateRequest();
+            RunUntil(() => !Licensing.IsChecking);
+            Xunit.Assert.True(Licensing.IsValid, Licensing.Error);
+            var cache = new FileCacheManager(Path.Combine(Data, "common"));
+            cache.ChangeServerCache(WebClientManager.Instance.ServerID, WebClientManager.Instance.HostName);
+            Managers.Add<FileCacheManager>(cache);
+            return cache;
+        }
+
+        /// <summary>The server's preferences turn the named preference on, and the application reads them again.</summary>
+        internal void EnablePreference(string name)
+        {
+            string preferences = Path.Combine(Data, "service", "clientapp", "preferences.xml");
+            File.WriteAllText(preferences, File.ReadAllText(preferences).Replace("</ArrayOfPreference>",
+                "  <Preference>\n    <Name>" + name + "</Name>\n    <Value>true</Value>\n  </Preference>\n</ArrayOfPreference>"));
+            PreferenceManager.Instance.BeginRefresh();
+            RunUntil(() => !PreferenceManager.Instance.IsProcessing);
+        }
+
         /// <summary>
         /// Runs frames until the condition holds, for up to 30 s of real time: the engine's loop
         /// runs the async continuations while the requests to the server complete.
