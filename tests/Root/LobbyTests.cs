@@ -56,6 +56,11 @@ namespace Tests.Root
             Assert.Equal("Failed to Join Session.\n\nNo Collaboration License present.", errorText.text);
             Assert.NotEqual("Design review", MultiUserGlobals.SessionName);
 
+            // The lobby has read the user's avatar from the server: its loading coroutine goes on the frame after its worker ends.
+            var worker = SceneWiring.Get<System.ComponentModel.BackgroundWorker>(lobby, "_worker");
+            RunUntil(() => !worker.IsBusy);
+            PlayerLoop.RunFrame();
+
             // Behind the check: the lobby hands the chosen session and the user's avatar to the session scene.
             var session = SceneWiring.Get<SessionData>(sessionButton, "_sessionData");
             var avatar = SceneWiring.Get<AvatarData>(lobby, "_avatarData");
