@@ -150,7 +150,15 @@ namespace WebService
                 int port = store.StartSession(await request.ReadFormAsync());
                 return port < 0 ? Results.Text("The session is already running", "text/plain", Encoding.UTF8, StatusCodes.Status409Conflict) : Bytes(port.ToString(), "text/plain");
             });
-            app.MapPost("/MultiUserSessions/{verb:regex(^(Stop|Save|UserConnection)$)}", () => Bytes("OK", "text/plain"));
+            app.MapPost("/MultiUserSessions/Stop", async (HttpRequest request) =>
+                store.StopSession((await request.ReadFormAsync())["name"]) ? Bytes("OK", "text/plain") : Results.Text("The session is not running", "text/plain", Encoding.UTF8, StatusCodes.Status404NotFound));
+            app.MapPost("/MultiUserSessions/Save", async (HttpRequest request) =>
+            {
+                store.SaveSession(await request.ReadFormAsync());
+                return Bytes("OK", "text/plain");
+            });
+            // a user joining a session: the client reads nothing from the answer
+            app.MapPost("/MultiUserSessions/UserConnection", () => Bytes("OK", "text/plain"));
             // checklists: templates/<id>/<package>; an instance's entry checklists/<id>.xml, its latest save checklists/<id>/<file>
             app.MapGet("/MultiUserSessions/Templates", (HttpRequest request) => Xml(store.Templates(request.Query["DataType"])));
             app.MapGet("/MultiUserSessions/TemplateInstances", (HttpRequest request) => Xml(store.TemplateInstances(request.Query)));
@@ -198,7 +206,8 @@ namespace WebService
 
             // client-app lists, user data, session lists: a file of the data folder named after the path
             app.MapGet("/ClientApp/{machine}/Preferences", () => store.File(Path.Combine("clientapp", "preferences.xml")));
-            app.MapFallback((HttpContext context) =>
+            // every path, those with a file extension too (the default fallback pattern leaves them out)
+            app.MapFallback("{**path}", (HttpContext context) =>
             {
                 if (!HttpMethods.IsGet(context.Request.Method) && !HttpMethods.IsHead(context.Request.Method))
                 {
@@ -528,10 +537,9 @@ namespace WebService
         /// </summary>
         public int StartSession(IFormCollection form)
         {
-            string path = Path.Combine(Root, "multiusersessions", "getrunning.xml");
             lock (_lock)
             {
-                XDocument running = System.IO.File.Exists(path) ? XDocument.Load(path) : new XDocument(new XElement("ArrayOfSessionData"));
+                XDocument running = Sessions("getrunning.xml");
                 List<XElement> sessions = running.Root.Elements("SessionData").ToList();
                 if (sessions.Any(s => (string)s.Element("name") == form["name"]))
                 {
@@ -539,10 +547,54 @@ namespace WebService
                 }
                 int port = sessions.Select(s => (int?)s.Element("port") ?? 0).DefaultIfEmpty(7776).Max() + 1;
                 running.Root.Add(new XElement("SessionData", new XElement("name", (string)form["name"]), new XElement("creator", (string)form["creator"]), new XElement("port", port)));
-                Directory.CreateDirectory(Path.GetDirectoryName(path));
-                running.Save(path);
+                SaveSessions(running, "getrunning.xml");
                 return port;
             }
+        }
+
+        /// <summary>Stops a session: it leaves the running list. False when no session of that name is running.</summary>
+        public bool StopSession(string name)
+        {
+            lock (_lock)
+            {
+                XDocument running = Sessions("getrunning.xml");
+                List<XElement> stopped = running.Root.Elements("SessionData").Where(s => (string)s.Element("name") == name).ToList();
+                stopped.Remove();
+                SaveSessions(running, "getrunning.xml");
+                return stopped.Count > 0;
+            }
+        }
+
+        /// <summary>
+        /// Saves a session (SessionName, ModelId, ExperienceName) into the saved list (multiusersessions/getprevious.xml),
+        /// replacing an earlier save of that name; its creator is the running session's. Text fields are HTML-encoded, as the client decodes them.
+        /// </summary>
+        public void SaveSession(IFormCollection form)
+        {
+            string name = form["SessionName"];
+            lock (_lock)
+            {
+                string creator = (string)Sessions("getrunning.xml").Root.Elements("SessionData").FirstOrDefault(s => (string)s.Element("name") == name)?.Element("creator");
+                XDocument saved = Sessions("getprevious.xml");
+                saved.Root.Elements("SessionData").Where(s => System.Net.WebUtility.HtmlDecode((string)s.Element("name")) == name).Remove();
+                saved.Root.Add(new XElement("SessionData", new XElement("name", System.Net.WebUtility.HtmlEncode(name)),
+                    new XElement("creator", System.Net.WebUtility.HtmlEncode(creator ?? string.Empty)),
+                    new XElement("savedModelId", (string)form["ModelId"]), new XElement("savedExperienceName", System.Net.WebUtility.HtmlEncode((string)form["ExperienceName"] ?? string.Empty))));
+                SaveSessions(saved, "getprevious.xml");
+            }
+        }
+
+        /// <summary>A session list of multiusersessions/ (ArrayOfSessionData), empty when there is none</summary>
+        private XDocument Sessions(string file)
+        {
+            string path = Path.Combine(Root, "multiusersessions", file);
+            return System.IO.File.Exists(path) ? XDocument.Load(path) : new XDocument(new XElement("ArrayOfSessionData"));
+        }
+
+        private void SaveSessions(XDocument sessions, string file)
+        {
+            Directory.CreateDirectory(Path.Combine(Root, "multiusersessions"));
+            sessions.Save(Path.Combine(Root, "multiusersessions", file));
         }
 
         /// <summary>A root element holding the root elements of every XML file in the folder</summary>
@@ -739,29 +791,33 @@ namespace WebService
         }
 
         /// <summary>
-        /// Store an experience (Name, Type, Models, Overwrite, Id, file) as experiences/&lt;id&gt;/&lt;file&gt;
-        /// and list it under each of its models; an overwrite keeps the given id.
+        /// Store an experience (Name, Type, Models, Overwrite, Id, file) as experiences/&lt;id&gt;/&lt;Name&gt;.tallafen,
+        /// the file name the client's cache expects, and list it under each of its models; an overwrite keeps the
+        /// given id or, without one, the id of the first model's experience of the same Name and Type.
         /// </summary>
         public async Task<object> SaveExperience(IFormCollection form)
         {
             IFormFile file = form.Files.First();
             bool overwrite = string.Equals(form["Overwrite"], "true", StringComparison.OrdinalIgnoreCase);
-            Guid id = overwrite && Guid.TryParse(form["Id"], out Guid given) ? given : Guid.NewGuid();
             string name = string.IsNullOrEmpty(form["Name"]) ? Path.GetFileNameWithoutExtension(file.FileName) : (string)form["Name"];
+            string[] modelIds = form["Models"].SelectMany(m => m.Split(',')).Select(m => m.Trim()).ToArray();
+            string given = form.ContainsKey("Id") ? (string)form["Id"] : (string)ExperienceOf(modelIds.FirstOrDefault(), name, form["Type"])?.Attribute("Id");
+            Guid id = overwrite && Guid.TryParse(given, out Guid kept) ? kept : Guid.NewGuid();
+            string fileName = Path.GetFileName(name + ".tallafen");
 
             string folder = Path.Combine("experiences", id.ToString());
             if (Directory.Exists(Path.Combine(Root, folder)))
             {
                 Directory.Delete(Path.Combine(Root, folder), true);
             }
-            await Write(Path.Combine(folder, Path.GetFileName(file.FileName)), file);
+            await Write(Path.Combine(folder, fileName), file);
 
             string modified = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ");
             lock (_lock)
             {
-                foreach (string modelId in form["Models"].SelectMany(m => m.Split(',')))
+                foreach (string modelId in modelIds)
                 {
-                    string modelFile = Path.Combine(Root, "models", modelId.Trim() + ".xml");
+                    string modelFile = Path.Combine(Root, "models", modelId + ".xml");
                     if (!System.IO.File.Exists(modelFile))
                     {
                         continue;
@@ -776,12 +832,23 @@ namespace WebService
                     experiences.Elements("Experience").Where(e => (string)e.Attribute("Id") == id.ToString()).Remove();
                     experiences.Add(new XElement("Experience",
                         new XAttribute("Id", id), new XAttribute("Name", name), new XAttribute("Type", (string)form["Type"] ?? string.Empty),
-                        new XAttribute("File", Path.GetFileName(file.FileName)), new XAttribute("FileSize", file.Length),
+                        new XAttribute("File", fileName), new XAttribute("FileSize", file.Length),
                         new XAttribute("ModifiedDate", modified)));
                     model.Save(modelFile);
                 }
             }
             return new { files = new[] { new { id = id.ToString(), name } } };
+        }
+
+        /// <summary>A model's listed experience of a name and type, or null</summary>
+        private XElement ExperienceOf(string modelId, string name, string type)
+        {
+            string modelFile = Path.Combine(Root, "models", modelId + ".xml");
+            lock (_lock)
+            {
+                return System.IO.File.Exists(modelFile) ? XDocument.Load(modelFile).Root.Element("ArrayOfExperience")?.Elements("Experience")
+                    .FirstOrDefault(e => (string)e.Attribute("Name") == name && (string)e.Attribute("Type") == (type ?? string.Empty)) : null;
+            }
         }
 
         /// <summary>Store a guide (Name, Id, Overwrite, Folder, Layout, file) as guides/&lt;id&gt;.tallafen with its entry guides/&lt;id&gt;.xml</summary>

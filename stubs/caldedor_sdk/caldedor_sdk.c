@@ -887,7 +887,7 @@ API void Project_handler_open_project(ProjectHandler *handler, const char *proje
         return;
     ClientSession *session = handler->session;
     if (!find_project(session, projectId)) {
-        report(handler->callbacks.on_error, ERR_NOT_FOUND, "project not found");
+        report(handler->callbacks.on_error, ERR_PROJECT_READING, "project not found");
         return;
     }
     for (uint32_t i = 0; i < session->nodes.size; i++) {

@@ -135,14 +135,14 @@ namespace Tests.Caldedor
         }
 
         [Fact]
-        public void C2_UnknownProjectIsNotFound()
+        public void C2_UnknownProjectIsAReadingError()
         {
             var session = new ClientSession(ProjectUrl);
             var callbacks = new Projects();
             new ProjectHandler(callbacks, ref session).openProject("no-such-project");
 
             Assert.Null(callbacks.workzone);
-            Assert.Equal(new[] { Error.NotFound }, callbacks.errors);
+            Assert.Equal(new[] { Error.ProjectReadingError }, callbacks.errors);
         }
 
         [Fact]

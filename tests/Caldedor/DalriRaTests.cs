@@ -308,10 +308,15 @@ namespace Tests.Caldedor
             CheckLicenceRefused();
             Run(_manager.RefreshProjects());
             _interaction.OpenCaldedorProject("no-such-project");
-            PlayerLoop.RunFrames(5);
+            Assert.True(Until(() => _interaction.LoadError));
 
             Assert.False(_interaction.ProjectRead);
             Assert.False(_manager.CaldedorProjectOpen);
+            Assert.Equal("project not found", Get<TMP_Text>(Get<ErrorPanelViewModel>(_manager, "_errorPanelVM"), "_errorText").text);
+
+            // The viewer is no longer opening: a later open goes through.
+            _interaction.OpenCaldedorProject(PlantProject);
+            Assert.True(Until(() => _interaction.ProjectRead && _manager.CaldedorProjectOpen));
         }
 
         [Fact]
@@ -462,6 +467,8 @@ namespace Tests.Caldedor
             var properties = valve.GetProperties();
             Assert.Contains(properties, p => p.Item1 == "Created by" && p.Item2 == "Alice Martin");
             Assert.Contains(properties, p => p.Item1 == "Inspector" && p.Item2 == "Alice Martin");
+            // A tag never updated since it was created has no update rows.
+            Assert.DoesNotContain(groups[1].Tags.First(t => t.ID == "data-extinguisher").GetProperties(), p => p.Item1 == "Updated at");
 
             valve.ChangeVisibility(MixedToggleStateEnum.Off);
             valve.ChangeVisibility(MixedToggleStateEnum.On);

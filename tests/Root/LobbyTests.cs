@@ -32,10 +32,11 @@ namespace Tests.Root
             startUp.SetActive(false);
             var buttonObject = new GameObject("Session", typeof(RectTransform), typeof(ButtonBehaviour));
             SessionButtonViewModel sessionButton = CoreUIScene.Wired<SessionButtonViewModel>(buttonObject, 1);
+            SessionButtonViewModel savedButton = CoreUIScene.Wired<SessionButtonViewModel>(new GameObject("Saved", typeof(RectTransform), typeof(ButtonBehaviour)), 1);
             LobbyViewModel lobby = CoreUIScene.Wired<LobbyViewModel>("Lobby", 2,
                 "_startUpManager", startUp.AddComponent<global::XR.StartUp.StartUpManager>(),
                 "sessionButtons", new[] { sessionButton },
-                "savedButtons", new SessionButtonViewModel[0],
+                "savedButtons", new[] { savedButton },
                 "inviteButtons", new UserButtonViewModel[0]);
             PlayerLoop.RunFrame();
 
@@ -71,6 +72,16 @@ namespace Tests.Root
             Assert.Equal(port, MultiUserGlobals.Port);
             Assert.Equal("Bob", MultiUserGlobals.AvatarData.userName);
             Assert.Equal(DevicePlatform.Desktop, MultiUserGlobals.AvatarData.devicePlatform);
+
+            // Ann saves the session and stops it: the lobby lists it among the saved sessions, and it can be started again.
+            SynchronizationContext.SetSynchronizationContext(null);
+            Assert.True(string.IsNullOrEmpty(WebClientManager.Instance.SaveSessionAsync("Design review", System.Guid.NewGuid(), "Line B").Result));
+            Assert.Equal(string.Empty, WebClientManager.Instance.CloseSessionAsync("Design review").Result);
+            lobby.ShowSavedView();
+            RunUntil(() => !SceneWiring.Get<GameObject>(lobby, "savedLoadingText").activeSelf);
+            Assert.Equal("Design review", SceneWiring.Get<TextMeshProUGUI>(savedButton, "sessionNameText").text);
+            Assert.Equal("Line B", SceneWiring.Get<SessionData>(savedButton, "_sessionData").savedExperienceName);
+            Assert.True(WebClientManager.Instance.CreateSessionAsync("Ann", "Design review", true, null).Result.Item1 > 0);
         }
     }
 }

@@ -38,7 +38,7 @@ namespace Tests.SolreliaJobs
         /// </summary>
         private static PathAnalysisManager OpenLayoutWithRecordedPath(LayoutSceneTests scene)
         {
-            string package = Path.Combine(scene.Data, "service", "experiences", "e2a1b3c4-d5e6-4f70-8192-a3b4c5d6e7f8", "layout.tallafen");
+            string package = Path.Combine(scene.Data, "service", "experiences", "e2a1b3c4-d5e6-4f70-8192-a3b4c5d6e7f8", "Demo line.tallafen");
             using (ZipFile zip = ZipFile.Read(package))
             {
                 zip.UpdateEntry(PathAnalysisManager.XML_FILENAME, RECORDED_PATHS);

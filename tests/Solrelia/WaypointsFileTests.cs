@@ -38,14 +38,18 @@ namespace Tests.SolreliaJobs
         {
             using (var scene = new LayoutSceneTests())
             {
-                // A host saved two waypoints for the model earlier, as the waypoints panel's save uploads them.
+                // A host saved the model's waypoints twice, as the waypoints panel's save uploads them: one, then two waypoints.
+                var earlier = new WaypointsDefinition();
+                earlier.Waypoints.Add(new Waypoint("Gate", "Old door", WaypointType.FeetPosition, Vector3.zero, 0f));
                 var saved = new WaypointsDefinition();
                 saved.Waypoints.Add(new Waypoint("Entrance", "Main door", WaypointType.FeetPosition, new Vector3(1f, 0f, -2f), 90f));
                 saved.Waypoints.Add(new Waypoint("Cell 2", "Welding", WaypointType.ViewPosition, new Vector3(10f, 2f, 4f), 180f));
-                byte[] package = ZipUtilities.SaveToZipBytes(saved, "WaypointsDefinition.xml");
-                var upload = WebClientManager.Instance.ExportWaypointExperienceAsync(PlateModel, package, true);
-                XRTestServer.RunUntil(() => upload.IsCompleted);
-                Assert.True(string.IsNullOrEmpty(upload.Result.error), upload.Result.error);
+                foreach (WaypointsDefinition definition in new[] { earlier, saved })
+                {
+                    var upload = WebClientManager.Instance.ExportWaypointExperienceAsync(PlateModel, ZipUtilities.SaveToZipBytes(definition, "WaypointsDefinition.xml"), true);
+                    XRTestServer.RunUntil(() => upload.IsCompleted);
+                    Assert.True(string.IsNullOrEmpty(upload.Result.error), upload.Result.error);
+                }
                 // The model as the viewer now lists it, with the desktop player to move.
                 ApplicationManager.Instance.SetCurrentBaseCADFile(PagedListingManager.Instance.AcquireIndividualCADFile(PlateModel, false, true).CADFile);
                 var player = new GameObject("Player");
@@ -58,7 +62,7 @@ namespace Tests.SolreliaJobs
                 WaypointsManager waypoints = WaypointsManager.Instance;
                 SceneWiring.Set(waypoints, "_waypointIndicatorPrefab", IndicatorPrefab());
 
-                // The layout loads, then the waypoints experience is processed.
+                // The layout loads, then the waypoints experience is processed: the second save.
                 scene.OpenLayout();
                 XRTestServer.RunUntil(() => scene.Layouts.HasLayoutLoaded && waypoints.WaypointsAvailability != WaypointsAvailabilityState.Undefined);
                 Assert.Equal(WaypointsAvailabilityState.HasExperience, waypoints.WaypointsAvailability);

@@ -87,7 +87,7 @@ namespace Tests.XR
                 Assert.Equal("Line B", saved.Name);
                 Assert.Equal("FactoryLayout", saved.Type);
                 Assert.Equal(2, Listed().Length);
-                using (ZipFile zip = ZipFile.Read(Path.Combine(Data, "service", "experiences", id.ToString(), "layout.tallafen")))
+                using (ZipFile zip = ZipFile.Read(Path.Combine(Data, "service", "experiences", id.ToString(), "Line B.tallafen")))
                 {
                     Assert.True(zip.ContainsEntry(ProductionLayoutManager.XML_FILENAME_FACTORY_LAYOUT));
                 }

@@ -159,6 +159,7 @@ namespace Tests.XR
                 CADFile other = Array.Find(cache.RequestModels(), m => m.Id != PlateModel);
                 string otherFile = cache.RequestCADModel(other.Id, other.ModifiedDate);
 
+                SceneWiring.Create<AdditionalFileHelper>("AdditionalFileHelper");
                 ManageCachePanel panel = SceneWiring.Create<ManageCachePanel>("ManageCache");
                 PlayerLoop.RunFrame();
                 panel.SetupManageCachePanel();
@@ -195,6 +196,14 @@ namespace Tests.XR
                 Assert.False(File.Exists(otherFile));
                 Assert.False(cache.GetFileCachedStatus(other));
                 Assert.Equal(new[] { plate.Name }, RowNames(rows));
+
+                // The model's experience, downloaded to the cache as its listing's download does, is listed by its name.
+                Experience line = Assert.Single(plate.Experiences);
+                System.ComponentModel.BackgroundWorker download = line.DownloadToCache();
+                RunUntil(() => !download.IsBusy);
+                panel.SetupManageCachePanel();
+                PlayerLoop.RunFrame();
+                Assert.Equal(new[] { "Demo line", plate.Name }, RowNames(rows));
                 listed = rows.childCount;
 
                 // A filter that matches nothing lists no rows and says so.

@@ -212,6 +212,9 @@ namespace Tests.XR
             Assert.True(Licensing.UserBasedLicensing);
             Assert.True(PreferenceManager.Instance.GuidesSupport);
             Assert.Equal(BaseLicensingManager.LicensingVersion.FlexibleLicensing, Licensing.PreviousLicensingVersion);
+            // The server's company logo (userdata/companylogo.png, 8 x 4) is on the start-up screen.
+            RunUntil(() => ApplicationManager.Instance.CompanyLogo != null);
+            Assert.Equal(8, SceneWiring.Get<Image>(startUp, "_companyLogoImage").sprite.texture.width);
 
             // The user's licences are asked of the server, which refuses: nothing is available.
             RunUntil(() => !Licensing.IsProcessing);
