@@ -155,6 +155,12 @@ namespace Tests.XR
 
                 Button(panel).OnSelect();
                 Assert.Equal(PlateModel, _picked.Id);
+
+                // A listing refresh polls the read's progress each frame, also once the worker has read and closed the file.
+                var listing = new ProgressStream(new MemoryStream(new byte[10]), 10);
+                listing.Read(new byte[10], 0, 10);
+                listing.Dispose();
+                Assert.Equal(1f, listing.Progress);
             }
             finally
             {

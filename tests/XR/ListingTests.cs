@@ -40,6 +40,8 @@ namespace Tests.XR
             WebClientManager client = WebClientManager.Instance;
             cache.ChangeServerCache(client.ServerID, client.HostName);
 
+            // The server's listing timeout applies to the listing call of a client already in use.
+            EnablePreference("ModelListingWebCallTimeoutSeconds", "20");
             cache.DownloadModels(true);
             CADFile[] models = cache.RequestModels();
             CADFile plate = Array.Find(models, m => m.Id == PlateModel);

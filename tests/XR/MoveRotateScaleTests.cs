@@ -59,6 +59,14 @@ namespace Tests.XR
                 view.ResetOrientation();
                 Assert.Equal(Quaternion.identity, modelObject.transform.localRotation);
 
+                // The rotate toggle turns the model by the pointer's movement: with the pointer still, not at all.
+                camera.transform.position = new Vector3(0f, 1.6f, 0f);
+                PlayerLoop.RunFrame();
+                GestureManagerDesktop.Instance.ToggleRotateGesture(true);
+                PlayerLoop.RunFrames(10);
+                GestureManagerDesktop.Instance.ToggleRotateGesture(false);
+                Assert.Equal(Quaternion.identity, modelObject.transform.localRotation);
+
                 // Scaling runs for a second and reports the new scale; reset scale goes back to 1, and again to the last scale.
                 float reported = 0f;
                 view.OnScaleChanged += s => reported = s;

@@ -7,6 +7,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using XR.Annotations;
+using XR.CADLoad;
 using XR.External;
 using XR.FormattedText;
 using XR.General;
@@ -24,7 +25,7 @@ namespace Tests.XR
             + "<display_instances><instance name=\"instancePlate_1\"/></display_instances>"
             + "<annotations><annotation text=\"Plate\" position=\"0,100,0\" Anchor=\"0,0,0\"/></annotations></snapshot>"
             + "<snapshot name=\"Points\" description=\"Add the points\">"
-            + "<display_instances><instance name=\"instancePlate_1\"/><instance name=\"instanceCloud_1\" translation=\"0,0,100\"/></display_instances>"
+            + "<display_instances><instance name=\"instancePlate_1\" material=\"Red\" Kd=\"1 0 0\"/><instance name=\"instanceCloud_1\" translation=\"0,0,100\"/></display_instances>"
             + "<annotations><annotation text=\"Points go last\"/></annotations></snapshot>"
             + "</snapshots>";
 
@@ -103,7 +104,9 @@ namespace Tests.XR
                 Assert.Equal("This snapshot sequence has 2 stages.", stageTitle.text);
                 Assert.False(manager.Back());
                 Transform root = loaded.Result.CentredRoot;
+                BaseLoadManager.Instance.SetModelLayers(root);
                 GameObject plate = root.Find("Plate_1").gameObject, cloud = root.Find("Cloud_1").gameObject;
+                MeshRenderer plateRenderer = plate.GetComponentInChildren<MeshRenderer>();
                 Vector3 cloudHome = cloud.transform.localPosition;
 
                 // Stage 1 shows the plate alone; its annotation stands above the floor, its leader line on the anchor point.
@@ -119,18 +122,20 @@ namespace Tests.XR
                 Assert.True(leader.enabled);
                 Assert.True(Vector3.Distance(root.position, label.transform.TransformPoint(leader.GetPosition(0))) < 1e-4f);
 
-                // Stage 2 moves the points 100 mm (towards -z, the file being right-handed); its free text goes to the details.
+                // Stage 2 colours the plate and moves the points 100 mm (towards -z, the file being right-handed); its free text goes to the details.
                 Assert.True(manager.Next());
                 PlayerLoop.RunFrames(5);
+                Assert.Equal("Red", plateRenderer.sharedMaterial.name);
                 Assert.True(cloud.activeSelf);
                 Assert.Equal(cloudHome + new Vector3(0f, 0f, -0.1f), cloud.transform.localPosition);
                 Assert.Equal("Points go last", details.GetComponentInChildren<TMP_Text>().text);
                 Assert.Null(root.GetComponentInChildren<AnnotationViewModel>());
                 Assert.False(manager.Next());
 
-                // Back to stage 1, then home: everything shown in place, annotations cleared.
+                // Back to stage 1, then home: the plate's own material back, everything shown in place, annotations cleared.
                 Assert.True(manager.Back());
                 PlayerLoop.RunFrames(5);
+                Assert.NotEqual("Red", plateRenderer.sharedMaterial.name);
                 Assert.False(cloud.activeSelf);
                 Assert.True(manager.Home());
                 PlayerLoop.RunFrames(5);

@@ -87,6 +87,13 @@ namespace Tests.XR
             licensing.StartCoroutine(licensing.CheckFeatureLicense(EFeatureType.FactoryLayout));
             RunUntil(() => !licensing.IsChecking);
             Assert.False(licensing.IsValid);
+
+            // An entry in the prefs with a future date can't be verified: it counts as expired.
+            PlayerPrefs.SetString("OfflineLicenses_" + WebClientManager.Instance.ServerID, "GuidesAuthor=" + System.DateTime.UtcNow.AddDays(30).Ticks);
+            licensing.StartCoroutine(licensing.UpdateOfflineLicenseFeatureStatus());
+            PlayerLoop.RunFrame();
+            Assert.Equal(new[] { EFeatureType.GuidesAuthor }, licensing.ExpiredOfflineLicenseFeatures);
+            Assert.False(licensing.OfflineGuidesLicensesFound);
         }
 
         [Fact]

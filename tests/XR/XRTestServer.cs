@@ -57,12 +57,12 @@ namespace Tests.XR
             return cache;
         }
 
-        /// <summary>The server's preferences turn the named preference on, and the application reads them again.</summary>
-        internal void EnablePreference(string name)
+        /// <summary>The server's preferences turn the named preference on (or give it the value), and the application reads them again.</summary>
+        internal void EnablePreference(string name, string value = "true")
         {
             string preferences = Path.Combine(Data, "service", "clientapp", "preferences.xml");
             File.WriteAllText(preferences, File.ReadAllText(preferences).Replace("</ArrayOfPreference>",
-                "  <Preference>\n    <Name>" + name + "</Name>\n    <Value>true</Value>\n  </Preference>\n</ArrayOfPreference>"));
+                "  <Preference>\n    <Name>" + name + "</Name>\n    <Value>" + value + "</Value>\n  </Preference>\n</ArrayOfPreference>"));
             PreferenceManager.Instance.BeginRefresh();
             RunUntil(() => !PreferenceManager.Instance.IsProcessing);
         }

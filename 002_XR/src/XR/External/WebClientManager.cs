@@ -43,8 +43,8 @@ namespace XR.External
     /// </summary>
     private const long LARGE_BUFFER_THRESHOLD = 2097152L;
     /// <summary>
-    /// Default request timeout in seconds. DownloadAllModelDataAsync can raise it temporarily and
-    /// then restores this value.
+    /// Default request timeout in seconds. DownloadAllModelDataAsync bounds its call by the
+    /// server's listing timeout within it.
     /// </summary>
     private const int TIMEOUT = 30;
 
@@ -656,20 +656,17 @@ namespace XR.External
 
     public async Task DownloadAllModelDataAsync(string fileName, IProgress<float> progress = null)
     {
-      // The timeout is changed on the shared client for the duration of this download.
-      // DownloadToFileAsync swallows exceptions, so the restore below still runs after a failed
-      // download. A value of 0 or less keeps the default.
+      // The shared client's timeout can't change once it has sent a request, so the server's
+      // timeout bounds this one call through a token (within the client's own timeout). A value
+      // of 0 or less keeps the default.
       var timeoutInSeconds = PreferenceManager.Instance.ModelListingTimeoutSeconds;
+      using var timeout = new System.Threading.CancellationTokenSource();
       if (timeoutInSeconds > 0)
       {
         Debug.Log($"[WebServer] Custom Model Listing Web Call Timeout value obtained, setting /models call timeout to {timeoutInSeconds} seconds");
-        _client.Timeout = TimeSpan.FromSeconds(timeoutInSeconds);
+        timeout.CancelAfter(TimeSpan.FromSeconds(timeoutInSeconds));
       }
-      await DownloadToFileAsync("models", fileName, progress);
-      if (timeoutInSeconds > 0)
-      {
-        _client.Timeout = TimeSpan.FromSeconds(TIMEOUT);
-      }
+      await DownloadToFileAsync("models", fileName, progress, timeout.Token);
     }
 
     public async Task DownloadCADModelAsync(Guid id, string fileName, System.Action cacheDataCallback, IProgress<float> progress = null)
@@ -1862,7 +1859,7 @@ namespace XR.External
     /// Streams a GET response to fileName, overwriting any existing file. Returns true only on 200
     /// with a known positive length and a complete copy. Exceptions are logged and give false.
     /// </summary>
-    async Task<bool> DownloadToFileAsync(string requestUri, string fileName, IProgress<float> progress = null)
+    async Task<bool> DownloadToFileAsync(string requestUri, string fileName, IProgress<float> progress = null, System.Threading.CancellationToken cancellationToken = default)
     {
       HttpResponseMessage response = null;
       var isOk = false;
@@ -1871,7 +1868,7 @@ namespace XR.External
 
       try
       {
-        response = await _client.GetAsync(requestUri, HttpCompletionOption.ResponseHeadersRead);
+        response = await _client.GetAsync(requestUri, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
         var length = response.Content.Headers.ContentLength ?? -1;
         // A response without Content-Length is never written to disk.
         if ((response.StatusCode == HttpStatusCode.OK) && (length > 0))

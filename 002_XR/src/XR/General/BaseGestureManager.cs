@@ -59,7 +59,7 @@ namespace XR.General
         public Component GestureOwner { get; private set; }
 
         /// <summary>
-        /// The position of the hand during a manipulation gesture.
+        /// The movement of the hand since the manipulation gesture began.
         /// </summary>
         public Vector3 GesturePosition { get; protected set; }
 

@@ -473,7 +473,7 @@ namespace XR.General
 
         /// <summary>
         /// Reads the offline licences of the current server from the player prefs into the
-        /// all/valid/expired lists.
+        /// all/expired lists: an entry in the prefs can't be verified, so none is counted valid.
         /// </summary>
         public IEnumerator UpdateOfflineLicenseFeatureStatus()
         {
@@ -482,10 +482,10 @@ namespace XR.General
             ValidOfflineLicenseFeatures = new List<EFeatureType>();
             ExpiredOfflineLicenseFeatures = new List<EFeatureType>();
             MissingOfflineLicenseFeatures = new List<Tuple<EFeatureType, string>>();
-            foreach (var (featureType, expiry) in ReadOfflineLicenses())
+            foreach (var (featureType, _) in ReadOfflineLicenses())
             {
                 AllOfflineLicenseFeatures.Add(featureType);
-                (expiry > DateTime.UtcNow ? ValidOfflineLicenseFeatures : ExpiredOfflineLicenseFeatures).Add(featureType);
+                ExpiredOfflineLicenseFeatures.Add(featureType);
             }
             CheckOfflinePrefsValid();
             RefreshingOfflineLicenseFeatureStatus = false;

@@ -77,6 +77,7 @@ public class GestureManagerDesktop : BaseGestureManager
     private bool _inputActive = true;
     private Action _replacedPointerTriggerPressed;
     private OverlayMenuManager _overlayMenuManager;
+    private Vector3 _gestureStartPosition;
 
     /// <summary>
     /// Turns the processing of input on or off; a gesture in progress is cleared when turned off.
@@ -147,6 +148,9 @@ public class GestureManagerDesktop : BaseGestureManager
         // On desktop every gesture beyond a tap is driven by the mouse.
         IsMouseGesture = gesture != GestureAction.None && gesture != GestureAction.Tap;
         GestureValue = 0f;
+        // The gesture position is the pointer's movement since the gesture was recognised.
+        _gestureStartPosition = _gazeManager != null ? _gazeManager.Position : Vector3.zero;
+        GesturePosition = Vector3.zero;
     }
 
     private void Awake()
@@ -163,7 +167,7 @@ public class GestureManagerDesktop : BaseGestureManager
 
         if (_gazeManager != null)
         {
-            GesturePosition = _gazeManager.Position;
+            GesturePosition = _gazeManager.Position - _gestureStartPosition;
         }
 
         // The gesture value is this frame's rate from the scroll wheel; callers scale it by the

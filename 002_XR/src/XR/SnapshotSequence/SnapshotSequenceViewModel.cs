@@ -744,6 +744,8 @@ namespace XR.SnapshotSequence
 				if (instance.gameObject.layer != LayerMask.NameToLayer("CADModel")) {
 					return;
 				}
+				// store the previous material, which RestoreMaterials puts back
+				_materialStore.TryAdd(instance, meshRenderer.material);
 
 				// create a material from the supplied material properties
 
