@@ -23,7 +23,6 @@ namespace Tests.Other
         private GameObject _pump;
         private GameObject _motor;
         private UserNetworkBehaviour _user;
-        private GazeManagerDesktop _gaze;
 
         private static object Field(object target, string name)
         {
@@ -35,19 +34,13 @@ namespace Tests.Other
             throw new MissingFieldException(target.GetType().Name, name);
         }
 
-        /// <summary>The pointer rests on a part: what the engine's ray cast reports to the gaze manager.</summary>
-        private void PointAt(GameObject part, Vector3 point)
-        {
-            RootScene.SetSerialized(_gaze, "_hit", new RaycastHit { collider = part.GetComponent<Collider>(), point = point, distance = 2f });
-        }
-
         /// <summary>A sticky note pinned on the motor in sticky-note mode, written and accepted (uploaded).</summary>
         private StickyNoteComment PinNote(CommentsManager manager, string text)
         {
+            CoreUIScene.LookAt(_motor);
             CommentsPanel panel = CommentsPanel.Instance;
             panel.OnRecordPageTabButtonPressed();
             panel.OnStickyNoteToggleValueChanged(true);
-            PointAt(_motor, new Vector3(0.1f, 0.2f, 0f));
             ApplicationManager.Instance.OnSelectMeshNode(_motor.GetComponent<MeshNodeViewModel>());
             StickyNoteComment note = UnityEngine.Object.FindObjectOfType<StickyNoteComment>();
             Assert.NotNull(note);
@@ -80,7 +73,7 @@ namespace Tests.Other
             BaseMultiUserGlobals.SetData(Session, 7777, new AvatarData { userName = "Ann" }, PlateModel, "");
             var camera = new GameObject("FPSCamera") { tag = "MainCamera" }.AddComponent<Camera>();
             camera.transform.position = new Vector3(0f, 1f, -2f);
-            _gaze = Create<GazeManagerDesktop>("Gaze", "_fpsCamera", camera);
+            Create<GazeManagerDesktop>("Gaze", "_fpsCamera", camera);
             new GameObject("MainThreadDispatcher").AddComponent<MainThreadDispatcher>();
             new GameObject("Gestures").AddComponent<GestureManagerDesktop>();
             CoreInterface();

@@ -115,6 +115,20 @@ namespace Tests.Root
         }
 
         /// <summary>
+        /// The user walks up to the object (2 m off) and turns the gaze's camera onto a point of it, a quarter of the way
+        /// across its collider's box; a frame runs, whose gaze ray meets what stands there.
+        /// </summary>
+        public static void LookAt(GameObject target)
+        {
+            Bounds box = target.GetComponentInChildren<Collider>().bounds;
+            Vector3 point = Vector3.Lerp(box.min, box.max, 0.25f);
+            Transform pointer = global::XR.General.BaseGazeManager.Instance.FPSPointerManagerTransform;
+            pointer.position = point + (pointer.position - point).normalized * 2f;
+            pointer.LookAt(point);
+            PlayerLoop.RunFrame();
+        }
+
+        /// <summary>
         /// The core UI scene: the menu with its model selection, progress and error panels, the
         /// menu rows, the menu manager and the scene manager with its panels.
         /// </summary>

@@ -47,7 +47,7 @@ namespace Tests.Root
         internal static void SetSerialized(object target, string field, object value) => FirstScene.SetSerialized(target, field, value);
 
         /// <summary>Raises an event of the object as its own code would.</summary>
-        protected static void Raise(object target, string eventName, params object[] args)
+        internal static void Raise(object target, string eventName, params object[] args)
         {
             for (Type t = target.GetType(); t != null; t = t.BaseType)
             {

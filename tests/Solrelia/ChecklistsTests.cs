@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using Ionic.Zip;
 using Solrelia.Checklists;
@@ -16,8 +17,8 @@ namespace Tests.SolreliaJobs
 {
     /// <summary>
     /// P9: in a session with checklists enabled, the checklists manager stays behind its licence (no
-    /// session hooks); the host still starts a checklist from a template the server lists, its edits
-    /// are tracked, and its save is listed as an instance of the template.
+    /// session hooks); the host still starts a checklist from a template the server lists, pins a step
+    /// on the model, its edits are tracked, and its save is listed as an instance of the template.
     /// </summary>
     public class ChecklistsTests : XRTestServer, IDisposable
     {
@@ -45,7 +46,7 @@ namespace Tests.SolreliaJobs
             Assert.False(Licensing.ChecklistsLicense);
             var noCommentsLicence = new GameObject("NoLicensedComments");
             noCommentsLicence.SetActive(false);
-            ChecklistsManager manager = CoreUIScene.Wired<ChecklistsManager>("Checklists", "_noLicensedCommentsMessage", noCommentsLicence,
+            ChecklistsManager manager = CoreUIScene.Wired<ChecklistsManager>("Checklists", 4, "_noLicensedCommentsMessage", noCommentsLicence,
                 "_settingsGreen", new StepStatusIndicatorSettings { Color = Color.green },
                 "_settingsOrange", new StepStatusIndicatorSettings { Color = new Color(1f, 0.5f, 0f) },
                 "_settingsRed", new StepStatusIndicatorSettings { Color = Color.red },
@@ -73,7 +74,9 @@ namespace Tests.SolreliaJobs
                 zip.Save(package);
             }
             CoreUIScene.Wired<ComponentManager>("Components", "_resetManager", new GameObject("Reset").AddComponent<ResetComponentManager>());
-            var (model, _) = await ViewerModel.LoadAsync();
+            // The layout scene's production layout manager, whose load the checklists wait on to link their steps' parts.
+            CoreUIScene.Wired<ProductionLayoutManager>("ProductionLayout", 1);
+            var (model, loaded) = await ViewerModel.LoadAsync();
             using (model)
             {
                 manager.SetModeActiveState(true);
@@ -88,13 +91,26 @@ namespace Tests.SolreliaJobs
                 Assert.Equal("Step 2 / 2", checklist.Steps[1].GetStepNumberText());
                 Assert.NotEqual(Guid.Empty, checklist.CheckedOutInstanceID);
 
-                // A status or pin change marks the checklist modified; summary edits do not. The new checklist
-                // takes a name of its own, which no saved instance holds yet.
+                // A status or pin change marks the checklist modified; summary edits do not. The host opens the
+                // first step, and with the pin toggle on, looks at the model and pulls the trigger: the step's pin
+                // stands there, which uncovers the step's status toggles.
                 checklist.Steps[1].Summary = "E-stop and reset tested";
                 Assert.False(checklist.GetChecklistModifiedStatus());
-                checklist.Steps[0].StepStatus = StepStatus.Green;
-                Assert.True(checklist.GetChecklistModifiedStatus());
                 var overview = SceneWiring.Get<ChecklistOverviewPanel>(manager, "_checklistOverviewPanel");
+                var stepPanel = SceneWiring.Get<ChecklistStepPanel>(manager, "_checklistStepPanel");
+                SceneWiring.Set(SceneWiring.Get<ChecklistStepPanelComments>(stepPanel, "_stepCommentsPanel"), "_exampleResponses", new System.Collections.Generic.List<string>());
+                SceneWiring.Get<Transform>(overview, "_stepPreviewContainer").GetComponentInChildren<ChecklistStepPreviewRow>().ChecklistStepRowSelected();
+                manager.SetInPinMode(true);
+                CoreUIScene.LookAt(loaded.ModelContainer.gameObject);
+                RootScene.Raise(BaseGestureManager.Instance, "PointerTriggerPressed");
+                Assert.True(checklist.GetChecklistModifiedStatus());
+                Assert.False(SceneWiring.Get<GameObject>(stepPanel, "_statusBlockingPanel").activeSelf);
+                ChecklistPinManager pins = SceneWiring.Get<ChecklistPinManager>(manager, "_pinManager");
+                Transform pin = Assert.Single(SceneWiring.Get<Transform>(pins, "_pinContainer").Cast<Transform>());
+                Assert.True(Vector3.Distance(BaseGazeManager.Instance.Position, pin.position) < 1e-5f);
+                Assert.False(pins.PlacementModeActive);
+
+                // The new checklist takes a name of its own, which no saved instance holds yet.
                 SceneWiring.Get<TMP_InputField>(overview, "_forceNewNameInputField").text = "Line 3 morning";
                 overview.OnForceNewNameAcceptButtonPressed();
                 Assert.False(overview.ChecklistNewNameRequired);

@@ -33,7 +33,7 @@ namespace Tests.SolreliaJobs
             // The layout scene's minimap, gaze, gestures, component manager and manipulation manager with its handler.
             MinimapTests.CreateMinimap(out Solrelia.Minimap.MinimapManager _, out Camera _);
             var camera = new GameObject("FPSCamera") { tag = "MainCamera" }.AddComponent<Camera>();
-            GazeManagerDesktop gaze = Create<GazeManagerDesktop>("Gaze", "_fpsCamera", camera);
+            Create<GazeManagerDesktop>("Gaze", "_fpsCamera", camera);
             var gestures = new GameObject("Gestures").AddComponent<GestureManagerDesktop>();
             Create<ComponentManager>("Components", "_resetManager", new GameObject("Reset").AddComponent<ResetComponentManager>());
             var go = new GameObject("Manipulation", typeof(RectTransform));
@@ -63,9 +63,8 @@ namespace Tests.SolreliaJobs
             manager.ToggleManipulation(true);
             Assert.False(manager.ManipulationOn);
 
-            // The pointer rests on the part: it is outlined as movable.
-            gaze.FocusedObjectOverride = part;
-            PlayerLoop.RunFrame();
+            // The user looks at the part: it is outlined as movable.
+            CoreUIScene.LookAt(part);
             Assert.True(instance.IsBoundingBoxShowing);
 
             // The trigger puts it in the box.

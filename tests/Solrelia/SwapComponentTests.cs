@@ -94,11 +94,10 @@ namespace Tests.SolreliaJobs
             PreferenceManager.Instance.OnPreferencesChanged -= onChanged;
         }
 
-        /// <summary>The pointer rests on the object for a frame, then the trigger is pressed.</summary>
+        /// <summary>The user looks at the object for a frame, then presses the trigger.</summary>
         private static void Click(GameObject target)
         {
-            BaseGazeManager.Instance.FocusedObjectOverride = target;
-            PlayerLoop.RunFrame();
+            CoreUIScene.LookAt(target);
             Raise(BaseGestureManager.Instance, "PointerTriggerPressed");
         }
 

@@ -16,7 +16,6 @@ namespace Tests.TallafenJobs
     /// <summary>P5: grouping mode colours the components clicked into a group; copy takes the whole group and the grip pastes it as new components in a group of their own.</summary>
     public class GroupingTests : RootScene, IDisposable
     {
-        private GazeManagerDesktop _gaze;
         private GestureManagerDesktop _gestures;
         private GroupingManager _grouping;
         private GroupingBehaviour _behaviour;
@@ -33,7 +32,7 @@ namespace Tests.TallafenJobs
         {
             MinimapTests.CreateMinimap(out MinimapManager _, out Camera _);
             var camera = new GameObject("FPSCamera") { tag = "MainCamera" }.AddComponent<Camera>();
-            _gaze = Create<GazeManagerDesktop>("Gaze", "_fpsCamera", camera);
+            Create<GazeManagerDesktop>("Gaze", "_fpsCamera", camera);
             _gestures = new GameObject("Gestures").AddComponent<GestureManagerDesktop>();
             Create<ComponentManager>("Components", "_resetManager", new GameObject("Reset").AddComponent<ResetComponentManager>());
             SceneWiring.Create<SwapComponentManager>("SwapComponent");
@@ -46,8 +45,8 @@ namespace Tests.TallafenJobs
 
         private void CreateGrouping(Color[] colours)
         {
-            var indicator = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            indicator.name = "GroupingIndicator";
+            // The indicator prefab: a box drawn round each grouped component, which the pointer passes through.
+            var indicator = new GameObject("GroupingIndicator", typeof(MeshRenderer));
             _grouping = Create<GroupingManager>("Grouping",
                 "_groupingIndicator", indicator,
                 "_groupingIndicatorMaterial", new Material((Shader)null) { name = "Grouping", color = new Color(1f, 1f, 1f, 0.4f) },
@@ -66,11 +65,10 @@ namespace Tests.TallafenJobs
             return instance;
         }
 
-        /// <summary>The pointer rests on the object for a frame, then the trigger is pressed.</summary>
+        /// <summary>The user looks at the object for a frame, then presses the trigger.</summary>
         private void Click(GameObject target)
         {
-            _gaze.FocusedObjectOverride = target;
-            PlayerLoop.RunFrame();
+            CoreUIScene.LookAt(target);
             Raise(_gestures, "PointerTriggerPressed");
         }
 
@@ -87,7 +85,6 @@ namespace Tests.TallafenJobs
             SceneWiring.Set(layout.Behaviour, "groupBehaviour", _behaviour);
             CopyPasteManager copyPaste = Create<CopyPasteManager>("CopyPaste", "_pastePlacementIndicator", pasteIndicator);
             LayoutSceneTests.RunUntil(() => layout.Layouts.HasLayoutLoaded && BaseComponentManager.Instance.GetComponentForInstance(2) != null);
-            _gaze = (GazeManagerDesktop)BaseGazeManager.Instance;
             _gestures = (GestureManagerDesktop)BaseGestureManager.Instance;
             return copyPaste;
         }

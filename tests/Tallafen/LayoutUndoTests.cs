@@ -36,11 +36,10 @@ namespace Tests.TallafenJobs
             return instance;
         }
 
-        /// <summary>The pointer rests on the part for a frame, then the trigger is pressed (and held).</summary>
+        /// <summary>The user looks at the part for a frame, then presses (and holds) the trigger.</summary>
         private static void Click(Component part)
         {
-            ((GazeManagerDesktop)BaseGazeManager.Instance).FocusedObjectOverride = part.gameObject;
-            PlayerLoop.RunFrame();
+            CoreUIScene.LookAt(part.gameObject);
             Raise(BaseGestureManager.Instance, "PointerTriggerPressed");
             PlayerLoop.RunFrame();
         }

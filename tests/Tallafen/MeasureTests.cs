@@ -71,6 +71,7 @@ namespace Tests.TallafenJobs
             var camera = new GameObject("FPSCamera") { tag = "MainCamera" }.AddComponent<Camera>();
             ApplicationManager.Instance.CurrentViewCamera = camera;
             Create<GazeManagerDesktop>("Gaze", "_fpsCamera", camera);
+            new GameObject("Navigation").AddComponent<NavigationBehaviourDesktop>();
             gestures = new GameObject("Gestures").AddComponent<GestureManagerDesktop>();
             new GameObject("PlayerManager").AddComponent<PlayerManager>();
             Create<RulerDisplayManager>("RulerDisplay");
@@ -123,9 +124,15 @@ namespace Tests.TallafenJobs
         }
 
         [Fact]
-        public void P4_ClickOverNothingPlacesNoRuler()
+        public void P4_RulerBetweenTwoPointsClicked()
         {
             MeasurementBehaviour measurement = CreateScene(out GestureManagerDesktop gestures);
+            // Rulers attach to the default layer, taken for the model's; a box on it stands ahead, its front face at z = 1.5 m.
+            SetSerialized(measurement, "measureCompatibleLayers", (LayerMask)1);
+            SetSerialized(measurement, "_CADModelLayer", (LayerMask)1);
+            GameObject.CreatePrimitive(PrimitiveType.Cube).transform.position = new Vector3(0f, 0f, 2f);
+            Transform pointer = BaseGazeManager.Instance.FPSPointerManagerTransform;
+            pointer.LookAt(Vector3.back);
             PlayerLoop.RunFrame();
 
             // Point-to-point mode listens to the trigger; with nothing under the pointer no ruler is started.
@@ -135,6 +142,16 @@ namespace Tests.TallafenJobs
             Raise(gestures, "PointerTriggerReleased");
             PlayerLoop.RunFrame();
             Assert.Null(measurement.GetComponentInChildren<RulerLine>());
+
+            // The trigger held on one point of the face and let go on another: the ruler spans the two.
+            pointer.LookAt(new Vector3(0f, 0f, 1.5f));
+            PlayerLoop.RunFrame();
+            Raise(gestures, "PointerTriggerPressed");
+            pointer.LookAt(new Vector3(0.3f, 0.4f, 1.5f));
+            PlayerLoop.RunFrames(2);
+            Raise(gestures, "PointerTriggerReleased");
+            PlayerLoop.RunFrame();
+            Assert.Equal("500mm", SceneWiring.Get<TextMeshProUGUI>(measurement.GetComponentInChildren<RulerLine>(), "rulerText").text);
             measurement.MeasurePoint(false);
             Assert.False(measurement.MeasurementCreationActive);
         }

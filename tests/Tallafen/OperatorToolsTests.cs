@@ -57,19 +57,20 @@ namespace Tests.TallafenJobs
             point = Toolbox.Instance.CreateNewToolActivator(ActivatorType.FlatScrewdriverClockwise);
             PlayerLoop.RunFrame();
 
-            // The step panel's mode toggle: the step is reloaded for the operator.
+            // The step panel's mode toggle, which the user turns round to: the step is reloaded for the operator.
+            BaseGazeManager.Instance.FPSPointerManagerTransform.Rotate(Vector3.up, 180f);
             GuidesUI.StepPanel.OnToggleModePressed();
             PlayerLoop.RunFrames(3);
             Assert.True(GuidesManager.Instance.IsOperatorMode);
             return GuidesManager.Instance.ProgressTracker;
         }
 
-        /// <summary>The operator points at the part, holds the trigger, moves the pointer by the given offset and lets go.</summary>
+        /// <summary>The operator turns back to the part ahead, holds the trigger, moves the pointer by the given offset and lets go.</summary>
         private static void Carry(GuideAssemblyNode part, Vector3 offset)
         {
             var gaze = (GazeManagerDesktop)BaseGazeManager.Instance;
             var gestures = (GestureManagerDesktop)BaseGestureManager.Instance;
-            gaze.FocusedObjectOverride = part.GetComponentInChildren<MeshRenderer>().gameObject;
+            gaze.FPSPointerManagerTransform.rotation = Quaternion.identity;
             PlayerLoop.RunFrames(2);
             Raise(gestures, "PointerTriggerPressed");
             PlayerLoop.RunFrames(2);
@@ -77,7 +78,6 @@ namespace Tests.TallafenJobs
             gaze.FPSPointerManagerTransform.position += offset;
             PlayerLoop.RunFrames(2);
             Raise(gestures, "PointerTriggerReleased");
-            gaze.FocusedObjectOverride = null;
             PlayerLoop.RunFrames(3);
         }
 

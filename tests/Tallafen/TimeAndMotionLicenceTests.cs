@@ -69,10 +69,8 @@ namespace Tests.TallafenJobs
                 page.OnSelectComponentToggleValueChanged(true);
                 Assert.Equal(CMAState.SelectComponent, cma.CurrentCMAState);
                 ComponentInstance component = BaseComponentManager.Instance.GetComponentForInstance(1);
-                var gaze = (GazeManagerDesktop)BaseGazeManager.Instance;
                 int layer = LayerMask.NameToLayer("CADModel");
-                gaze.FocusedObjectOverride = component.GetComponentsInChildren<Transform>().First(t => t.gameObject.layer == layer).gameObject;
-                PlayerLoop.RunFrame();
+                CoreUIScene.LookAt(component.GetComponentsInChildren<Transform>().First(t => t.gameObject.layer == layer).gameObject);
                 Raise(BaseGestureManager.Instance, "PointerTriggerPressed");
                 AnalysisTargetComponent target = Assert.Single(cma.CurrentAnalysisTargets);
                 Assert.Same(component, target.LinkedComponent);

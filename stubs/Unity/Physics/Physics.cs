@@ -1,5 +1,6 @@
-// Stand-in for the Unity engine's physics: colliders and bodies keep their settings; no simulation runs, rays hit nothing,
-// and a box overlap finds the enabled colliders whose world box meets the box.
+// Stand-in for the Unity engine's physics: colliders and bodies keep their settings; no simulation runs; a ray hits the
+// nearest enabled collider whose world box it enters (not one it starts inside), and a box overlap finds the enabled
+// colliders whose world box meets the box.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -20,21 +21,21 @@ namespace UnityEngine
     {
         public const int DefaultRaycastLayers = -5;
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
 
+        /// <summary>The nearest enabled collider on the mask's layers whose world box the ray enters within the distance.</summary>
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             hitInfo = default;
-            return false;
+            foreach (Collider collider in Object.FindObjectsOfType<Collider>())
+                if ((layerMask & (1 << collider.gameObject.layer)) != 0 && collider.Raycast(new Ray(origin, direction), out RaycastHit hit, maxDistance) && (hitInfo.collider == null || hit.distance < hitInfo.distance))
+                    hitInfo = hit;
+            return hitInfo.collider != null;
         }
 
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
+        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Raycast(ray.origin, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
 
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            hitInfo = default;
-            return false;
-        }
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
         /// <summary>The enabled colliders on the mask's layers whose world box meets the turned box's world box.</summary>
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = -1, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -79,11 +80,29 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>A ray against this collider alone; like the stand-in's other rays it hits nothing.</summary>
+        /// <summary>A ray against this collider's world box alone: the point where it enters the box within the distance, with
+        /// the face's normal; a ray that starts inside the box does not hit it, as in the engine.</summary>
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;
-            return false;
+            if (!enabled || !gameObject.activeInHierarchy) return false;
+            Bounds b = bounds;
+            float enter = 0f, exit = float.PositiveInfinity;
+            int axis = -1;
+            for (int i = 0; i < 3; i++)
+            {
+                float o = ray.origin[i], d = ray.direction[i];
+                if (d == 0f) { if (o < b.min[i] || o > b.max[i]) return false; continue; }
+                float near = (b.min[i] - o) / d, far = (b.max[i] - o) / d;
+                if (near > far) (near, far) = (far, near);
+                if (near > enter) { enter = near; axis = i; }
+                if (far < exit) exit = far;
+            }
+            if (axis < 0 || enter > exit || enter > maxDistance) return false;
+            Vector3 normal = Vector3.zero;
+            normal[axis] = -Mathf.Sign(ray.direction[axis]);
+            hitInfo = new RaycastHit { point = ray.GetPoint(enter), normal = normal, distance = enter, collider = this };
+            return true;
         }
     }
 
