@@ -1,9 +1,12 @@
 using System;
+using System.IO;
+using System.Text.RegularExpressions;
+using Ionic.Zip;
 using Solrelia.Alignment;
 using Solrelia.InteractionMenu;
-using Solrelia.Minimap;
 using Tallafen.ProductionLayout;
 using Tests.Root;
+using Tests.TallafenJobs;
 using Tests.XR;
 using UnityEngine;
 using UnityEngine.UI;
@@ -13,7 +16,7 @@ using Xunit;
 
 namespace Tests.SolreliaJobs
 {
-    /// <summary>P16: one component's face aligned onto another's through the alignment menu and the alignment manager.</summary>
+    /// <summary>P16: one loaded layout component's face aligned onto another's through the alignment menu and the alignment manager.</summary>
     public class AlignmentTests : RootScene, IDisposable
     {
         public new void Dispose()
@@ -22,19 +25,16 @@ namespace Tests.SolreliaJobs
             base.Dispose();
         }
 
-        private static AlignmentUIManager CreateAlignmentScene(out AlignmentManager manager)
+        /// <summary>The layout scene's alignment managers, which give each loaded component its surfaces.</summary>
+        internal static void CreateAlignment()
         {
-            MinimapTests.CreateMinimap(out MinimapManager _, out Camera _);
-            Create<ComponentManager>("Components", "_resetManager", new GameObject("Reset").AddComponent<ResetComponentManager>());
-            new GameObject("Library").AddComponent<LibraryManager>();
             Create<AlignmentSnappingManager>("Snapping", "SnappingPlane", new GameObject("SnappingPlane"));
-
             var surfacePrefab = new GameObject("AlignableSurface");
             var thin = new GameObject("ThinSurface");
             thin.transform.SetParent(surfacePrefab.transform, false);
             SetSerialized(surfacePrefab.AddComponent<AlignableSurface>(), "_meshRenderer", thin.AddComponent<MeshRenderer>());
             var shader = Shader.Find("Alignment");
-            manager = Create<AlignmentManager>("Alignment",
+            Create<AlignmentManager>("Alignment",
                 "faceModeToggleGroup", new GameObject("FaceModes").AddComponent<ToggleGroup>(),
                 "alignableSurfacePrefab", surfacePrefab,
                 "alignmentSelectedMaterial", new Material(shader) { name = "AlignmentSelected" },
@@ -42,27 +42,23 @@ namespace Tests.SolreliaJobs
                 "defaultMaterial", new Material(shader) { name = "Default" },
                 "alignmentLockedMaterial", new Material(shader) { name = "Locked" },
                 "_exclusiveAlignmentToggle", new GameObject("Exclusive").AddComponent<Toggle>());
+        }
+
+        /// <summary>
+        /// The layout scene on the server's layout, its plate at the origin and its cloud at (2, 0, 0), each with the
+        /// surfaces its load gave it; then the alignment menu.
+        /// </summary>
+        private static AlignmentUIManager OpenLayout(LayoutSceneTests scene, out AlignableObject plate, out AlignableObject cloud)
+        {
+            scene.OpenLayout();
+            XRTestServer.RunUntil(() => scene.Layouts.HasLayoutLoaded && BaseComponentManager.Instance.GetComponentForInstance(2) != null);
+            plate = BaseComponentManager.Instance.GetComponentForInstance(1).GetComponentInChildren<AlignableObject>();
+            cloud = BaseComponentManager.Instance.GetComponentForInstance(2).GetComponentInChildren<AlignableObject>();
             return Create<AlignmentUIManager>("AlignmentUI",
-                "alignmentManager", manager,
+                "alignmentManager", AlignmentManager.Instance,
                 "alignmentToggleGroup", new GameObject("AlignmentModes").AddComponent<ToggleGroup>(),
                 "faceModeSelectablesToManage", new[] { new GameObject("FaceModeRow") },
                 "faceNominatePrimaryToggle", SceneWiring.Create<InteractionMenuToggle>("NominatePrimary"));
-        }
-
-        /// <summary>A placed component: its container in the component manager, its model with bounds and surfaces.</summary>
-        private static AlignableObject PlaceComponent(int instanceId, string name, LayoutComponent.ComponentType type, Vector3 position, Vector3 size)
-        {
-            var container = new GameObject(name);
-            var model = new GameObject(name + "Model");
-            model.transform.SetParent(container.transform, false);
-            MeshNodeViewModel node = model.AddComponent<MeshNodeViewModel>();
-            node.RendererBounds = new Bounds(Vector3.zero, size);
-            var file = new CADFile { Id = Guid.NewGuid(), Name = name };
-            BaseComponentManager.Instance.Add(container, file, new LayoutComponent { Name = name, InstanceID = instanceId, Type = type, GUID = file.Id }, instanceId, false);
-            container.transform.position = position;
-            AlignableObject alignable = model.AddComponent<AlignableObject>();
-            alignable.GenerateAlignmentSurfaces(model);
-            return alignable;
         }
 
         /// <summary>The surface on the given side of the component, found by where it stands.</summary>
@@ -79,58 +75,70 @@ namespace Tests.SolreliaJobs
         [Fact]
         public void P16_AlignModels()
         {
-            AlignmentUIManager ui = CreateAlignmentScene(out AlignmentManager manager);
-            AlignableObject table = PlaceComponent(1, "Table", LayoutComponent.ComponentType.Locked, Vector3.zero, new Vector3(2f, 1f, 2f));
-            AlignableObject box = PlaceComponent(2, "Box", LayoutComponent.ComponentType.Rigid, new Vector3(3f, 2f, 0f), Vector3.one);
-            Transform boxContainer = box.transform.parent;
+            using (var scene = new LayoutSceneTests())
+            {
+                AlignmentUIManager ui = OpenLayout(scene, out AlignableObject plate, out AlignableObject cloud);
+                Transform cloudContainer = cloud.transform.parent;
 
-            // Auto mode shows every component's surfaces.
-            ui.AutomaticAlignmentMode(true);
-            Assert.True(manager.AlignmentActive);
-            Assert.True(Side(table, Vector3.up).gameObject.activeInHierarchy);
+                // Auto mode shows every component's surfaces.
+                ui.AutomaticAlignmentMode(true);
+                Assert.True(AlignmentManager.Instance.AlignmentActive);
+                Assert.True(Side(plate, Vector3.up).gameObject.activeInHierarchy);
 
-            // The table's top is the surface to align to, the box's bottom the face to bring onto it.
-            ui.AlignmentSurfaceMode(true);
-            Side(table, Vector3.up).OnSelect();
-            Assert.Equal("AlignmentSelected", Side(table, Vector3.up).GetSurfaceRenderer().sharedMaterial.name);
-            ui.AlignableSurfaceMode(true);
-            Side(box, Vector3.down).OnSelect();
-            Assert.Equal("AlignableSelected", Side(box, Vector3.down).GetSurfaceRenderer().sharedMaterial.name);
+                // The plate's top is the surface to align to, the cloud's bottom the face to bring onto it.
+                ui.AlignmentSurfaceMode(true);
+                Side(plate, Vector3.up).OnSelect();
+                Assert.Equal("AlignmentSelected", Side(plate, Vector3.up).GetSurfaceRenderer().sharedMaterial.name);
+                ui.AlignableSurfaceMode(true);
+                Side(cloud, Vector3.down).OnSelect();
+                Assert.Equal("AlignableSelected", Side(cloud, Vector3.down).GetSurfaceRenderer().sharedMaterial.name);
 
-            // Confirming waits a few frames, then sets the box down on the table where it stood.
-            ui.ConfirmAlignment();
-            PlayerLoop.RunFrames(4);
-            Assert.Equal(3f, boxContainer.position.x, 3);
-            Assert.Equal(1f, boxContainer.position.y, 3);
-            Assert.Equal(0f, boxContainer.position.z, 3);
-            Assert.Equal(LayoutComponent.ComponentStatus.Moved, BaseComponentManager.Instance.GetLayoutData(boxContainer.gameObject).Status);
-            Assert.Equal("Default", Side(box, Vector3.down).GetSurfaceRenderer().sharedMaterial.name);
+                // Confirming waits a few frames, then sets the cloud down on the plate where it stood.
+                ui.ConfirmAlignment();
+                PlayerLoop.RunFrames(4);
+                Assert.Equal(2f, cloudContainer.position.x, 3);
+                Assert.Equal(0f, cloudContainer.position.z, 3);
+                Assert.Equal(Side(plate, Vector3.up).transform.position.y, Side(cloud, Vector3.down).transform.position.y, 3);
+                Assert.Equal(LayoutComponent.ComponentStatus.Moved, BaseComponentManager.Instance.GetLayoutData(cloudContainer.gameObject).Status);
+                Assert.Equal("Default", Side(cloud, Vector3.down).GetSurfaceRenderer().sharedMaterial.name);
 
-            // Leaving auto mode hides the surfaces again.
-            ui.AutomaticAlignmentMode(false);
-            Assert.False(manager.AlignmentActive);
-            Assert.False(Side(table, Vector3.up).gameObject.activeInHierarchy);
+                // Leaving auto mode hides the surfaces again.
+                ui.AutomaticAlignmentMode(false);
+                Assert.False(AlignmentManager.Instance.AlignmentActive);
+                Assert.False(Side(plate, Vector3.up).gameObject.activeInHierarchy);
+            }
         }
 
         [Fact]
         public void P16_NothingAlignsOntoALockedComponent()
         {
-            AlignmentUIManager ui = CreateAlignmentScene(out AlignmentManager _);
-            AlignableObject table = PlaceComponent(1, "Table", LayoutComponent.ComponentType.Locked, Vector3.zero, new Vector3(2f, 1f, 2f));
-            AlignableObject box = PlaceComponent(2, "Box", LayoutComponent.ComponentType.Rigid, new Vector3(3f, 2f, 0f), Vector3.one);
-            ui.AutomaticAlignmentMode(true);
+            using (var scene = new LayoutSceneTests())
+            {
+                // The saved layout has its plate locked.
+                string package = Directory.GetFiles(Path.Combine(scene.Data, "service", "experiences"), "layout.tallafen", SearchOption.AllDirectories)[0];
+                using (ZipFile zip = ZipFile.Read(package))
+                {
+                    string xml;
+                    using (var reader = new StreamReader(zip["layout.xml"].OpenReader())) xml = reader.ReadToEnd();
+                    zip.UpdateEntry("layout.xml", new Regex("Movable").Replace(xml, "Locked", 1));
+                    zip.Save();
+                }
+                AlignmentUIManager ui = OpenLayout(scene, out AlignableObject plate, out AlignableObject cloud);
+                Vector3 cloudAt = cloud.transform.parent.position;
+                ui.AutomaticAlignmentMode(true);
 
-            // The box's top as the surface to align to; the locked table cannot be the one that moves.
-            ui.AlignmentSurfaceMode(true);
-            Side(box, Vector3.up).OnSelect();
-            ui.AlignableSurfaceMode(true);
-            Side(table, Vector3.down).OnSelect();
-            Assert.Equal("Locked", Side(table, Vector3.down).GetSurfaceRenderer().sharedMaterial.name);
+                // The cloud's top as the surface to align to; the locked plate cannot be the one that moves.
+                ui.AlignmentSurfaceMode(true);
+                Side(cloud, Vector3.up).OnSelect();
+                ui.AlignableSurfaceMode(true);
+                Side(plate, Vector3.down).OnSelect();
+                Assert.Equal("Locked", Side(plate, Vector3.down).GetSurfaceRenderer().sharedMaterial.name);
 
-            ui.ConfirmAlignment();
-            PlayerLoop.RunFrames(4);
-            Assert.Equal(Vector3.zero, table.transform.parent.position);
-            Assert.Equal(new Vector3(3f, 2f, 0f), box.transform.parent.position);
+                ui.ConfirmAlignment();
+                PlayerLoop.RunFrames(4);
+                Assert.Equal(Vector3.zero, plate.transform.parent.position);
+                Assert.Equal(cloudAt, cloud.transform.parent.position);
+            }
         }
     }
 }

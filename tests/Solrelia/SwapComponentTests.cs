@@ -119,7 +119,8 @@ namespace Tests.SolreliaJobs
                         "_fillMaterial", new Material((Shader)null) { name = "OutlineFill" });
                     // The layout scene's swap component manager, with the feature on: it lists the cached models.
                     CreateScene(out SwapComponentManager manager, "_compManager", BaseComponentManager.Instance,
-                        "_productionLayoutManager", layout.Layouts, "_interactionMenuLayoutManager", InteractionMenuLayoutManager.Instance);
+                        "_productionLayoutManager", layout.Layouts, "_interactionMenuLayoutManager", InteractionMenuLayoutManager.Instance,
+                        "_alignmentManager", Solrelia.Alignment.AlignmentManager.Instance);
                     SwapComponentPanel panel = SceneWiring.Get<SwapComponentPanel>(manager, "_swapComponentPanel");
                     var linking = SceneWiring.Get<SwapComponentLinkingPanel>(manager, "_swapComponentLinkingPanel");
                     var content = SceneWiring.Get<SwapComponentContentPanel>(manager, "_swapComponentContentPanel");

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Xml.Serialization;
 using Ionic.Zip;
@@ -59,6 +60,12 @@ namespace Tests.TallafenJobs
             Create<TetherSphere>("Tether");
             Create<AuthorMenuManager>("AuthorMenu");
             Create<GuideSnapCommentManager>("SnapComments");
+            // The layout's manager, authored on no experience, which loads the guide's models.
+            ExperienceData.Experience = null;
+            Create<ProductStructurePanel>("ProductStructure");
+            Create<Solrelia.SwapMaterial.SwapMaterialManager>("SwapMaterial", 1);
+            Create<PositionDebug>("PositionDebug");
+            Create<ProductionLayoutManager>("ProductionLayout", 1);
             _guides = Create<GuidesManager>("Guides", 0, "_objectsToKeep", new List<GameObject>());
             Create<GuideModelsManager>("Models", "_guidesManager", _guides);
             Create<GuideMediaManager>("Media", "_guidesManager", _guides);
@@ -218,8 +225,15 @@ namespace Tests.TallafenJobs
         {
             Open(Listed(DEMO_GUIDE));
 
-            // The start panel's author button at level 2.
-            _guides.StartGuide(GuidesManager.Mode.Author, GuideDifficulty.Level2);
+            // The start panel: the author mode at level 2 picked from its lists, then its start button.
+            GuideStartPanel start = GuidesUI.GuideStartPanel;
+            foreach (var (list, names, value) in new[] { ("_modeDropdown", typeof(GuidesManager.Mode), 1), ("_levelDropdown", typeof(GuideDifficulty), 2) })
+            {
+                var dropdown = SceneWiring.Get<TMPro.TMP_Dropdown>(start, list);
+                dropdown.options = Enum.GetNames(names).Select(n => new TMPro.TMP_Dropdown.OptionData(n)).ToList();
+                dropdown.value = value;
+            }
+            SceneWiring.Get<UnityEngine.UI.Button>(start, "_startButton").onClick.Invoke();
             PlayerLoop.RunFrames(3);
             Assert.True(_guides.IsAuthorMode);
             Assert.True(DifficultyManager.Instance.IsLevel2);

@@ -38,6 +38,7 @@ namespace Tests.TallafenJobs
 
                 // The model's button, then the second level's button: the two plates, one a page.
                 Transform models = SceneWiring.Get<Transform>(panel, "_modelButtonContainer");
+                Assert.Equal("Plate assembly", models.GetChild(0).GetComponentInChildren<TMPro.TextMeshProUGUI>(true).text);
                 models.GetChild(0).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
                 Transform levels = SceneWiring.Get<Transform>(panel, "_levelButtonContainer");
                 Assert.Equal(assembly.MaxTreeLevel + 1, levels.childCount);
@@ -52,6 +53,10 @@ namespace Tests.TallafenJobs
                 panel.NextButtonClicked();
                 Assert.Equal(1, labels.CurrentPage);
                 Assert.Equal("Showing labels \n 1 - 2 / 2", showing.text);
+
+                // A guide panel destroyed leaves the panels manager's list.
+                UnityEngine.Object.DestroyImmediate(panel.gameObject);
+                Assert.DoesNotContain(Solrelia.Panels.PanelsManager.Instance.AllPanels, p => ReferenceEquals(p, panel));
             }
         }
     }

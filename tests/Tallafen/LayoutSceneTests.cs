@@ -71,6 +71,7 @@ namespace Tests.TallafenJobs
             caldedorType.GetType().GetField("ToggleObject").SetValue(caldedorType, new GameObject("CaldedorType"));
             SceneWiring.Set(menu.ComponentVM, "_caldedorTypeStruct", caldedorType);
             CoreUIScene.Wired<ComponentManager>("Components", "_resetManager", new GameObject("Reset").AddComponent<ResetComponentManager>());
+            Tests.SolreliaJobs.AlignmentTests.CreateAlignment();
             // The model's waypoints (it has none), which the layout takes over once loaded.
             CoreUIScene.Wired<WaypointsManager>("Waypoints", 4, "WaypointIndicators", new List<WaypointIndicator>(), "_waypointsDefinition", new WaypointsDefinition());
             CoreUIScene.Wired<Solrelia.SwapMaterial.SwapMaterialManager>("SwapMaterial", 1);
@@ -121,7 +122,7 @@ namespace Tests.TallafenJobs
                 "_swapComponentConfigurationPanel", CoreUIScene.Wired<SwapComponentConfigurationPanel>("ConfigurationsPanel", 2));
             SceneWiring.Set(configurations, "_swapComponentManager", CoreUIScene.Wired<SwapComponentManager>("SwapComponent", 2,
                 "_productionLayoutManager", _layouts, "_compManager", BaseComponentManager.Instance, "_swapComponentConfigurationManager", configurations,
-                "_interactionMenuLayoutManager", _menu));
+                "_interactionMenuLayoutManager", _menu, "_alignmentManager", Solrelia.Alignment.AlignmentManager.Instance));
             _behaviour = CoreUIScene.Wired<LayoutBehaviour>("Layout", 0, "_layoutMenuManager", _menu, "_pathAnalysisManager", _paths,
                 "selectionBehaviour", CoreUIScene.Wired<SelectionBehaviour>("Selection", "highlightMaterial", new Material((Shader)null) { name = "Highlight" }),
                 "boxLockedMaterial", new Material((Shader)null) { name = "Locked" }, "boxHighlightMaterial", new Material((Shader)null) { name = "BoxHighlight" });

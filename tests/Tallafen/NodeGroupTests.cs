@@ -58,13 +58,12 @@ namespace Tests.TallafenJobs
                 Tests.Root.CoreUIScene.Wired<DalvoNia.OutlineEffectManager>("Outlines", "_maskMaterial", new Material((Shader)null) { name = "Mask" }, "_fillMaterial", new Material((Shader)null) { name = "Fill" });
             }
             Tests.Root.CoreUIScene.Wired<NavigationManager>("Navigation", 1);
-            Tests.Root.CoreUIScene.Wired<ProductStructurePanel>("ProductStructure");
 
             scene.Open(scene.Listed(GuideSceneTests.DEMO_GUIDE));
             GuidesManager.Instance.StartGuide(GuidesManager.Mode.Author, GuideDifficulty.Level1);
             PlayerLoop.RunFrames(3);
 
-            // The palette's model as the layout manager loads it for the guide (its scenery branch).
+            // The palette's model in the file cache.
             CADFile file = GuidesManager.Instance.DataManager.GetModelCAD(0);
             string path = Path.Combine(Managers.Get<FileCacheManager>().CachePath, file.Id.ToString());
             // Two plates: a point model's parts have no collider to pick them by.
@@ -73,23 +72,10 @@ namespace Tests.TallafenJobs
             writer.Models.Remove("Cloud");
             writer.Write(path);
             File.SetLastWriteTimeUtc(path, file.ModifiedDate);
-            Task<LoadManagerResult> load = BaseLoadManager.Instance.ManageAsync(file, true);
-            XRTestServer.RunUntil(() => load.IsCompleted);
-            LoadManagerResult result = load.Result;
-            Assert.False(result.IsError, result.Error);
-            const int instanceId = 1001;
-            int[] guideRefs = { 0, -1 };
-            file.UnitScale = result.UnitScale;
-            ComponentLoadManager.CreateInstanceNames(instanceId.ToString(), result.CentredRoot);
             // The core UI's model listing has its button prefabs, which are not scene objects.
             ModelListingOverlay listing = SceneWiring.Get<ModelListingOverlay>(ProductStructurePanel.Instance, "_modelListingOverlay");
             SceneWiring.Set(listing, "_groupedModelButtonPrefab", Prefab<ProductStructurePanelModelGroupButton>());
             SceneWiring.Set(listing, "_modelButtonPrefab", Prefab<ProductStructurePanelModelButton>());
-            ComponentLoadManager.CompleteAssemblyCreation(result.Assembly, result.ModelContainer.gameObject, instanceId, file);
-            result.CentredRoot.localPosition = Vector3.zero;
-            result.ModelContainer.position = Vector3.zero;
-            result.ModelContainer.name = file.Name;
-            BaseComponentManager.Instance.AddFixedAssembly(file, instanceId, result.ModelContainer.gameObject, true, null, guideRefs, result.Assembly);
             // The labels panel's button prefabs: a button with its text and, in its first child, its thumbnail.
             var prefabs = new GameObject("Prefabs");
             prefabs.SetActive(false);
@@ -103,9 +89,23 @@ namespace Tests.TallafenJobs
             new GameObject("Text", typeof(RectTransform), typeof(TMPro.TextMeshProUGUI)).transform.SetParent(levelButton.transform, false);
             SceneWiring.Set(Tallafen.Guides.UI.LabelsPanel.Instance, "_buttonPrefab", modelButton);
             SceneWiring.Set(Tallafen.Guides.UI.LabelsPanel.Instance, "_levelButtonPrefab", levelButton);
-            Task added = GuideModelsManager.Instance.AssemblyLoaded(result.Assembly, result.ModelContainer.gameObject, file, guideRefs, false);
-            XRTestServer.RunUntil(() => added.IsCompleted);
-            added.GetAwaiter().GetResult();
+            // The library, in the server's paged listing mode, counts the plate as scenery: it is in no library.
+            // The preference is read as the library wakes, then put back for the tests after.
+            string preferences = Path.Combine(scene.Data, "service", "clientapp", "preferences.xml");
+            string served = File.ReadAllText(preferences);
+            scene.EnablePreference(PreferenceManager.USE_PAGED_MODEL_LISTING);
+            new GameObject("Library").AddComponent<LibraryManager>();
+            File.WriteAllText(preferences, served);
+            PreferenceManager.Instance.BeginRefresh();
+            XRTestServer.RunUntil(() => !PreferenceManager.Instance.IsProcessing);
+            // The palette's thumbnail with the assembly toggle on: the layout manager loads the model and hands it
+            // to the guide as an assembly.
+            // The user's transition clipping setting is off while it loads, then given back.
+            bool transitionMode = ApplicationManager.Instance.IsTransitionMode;
+            ApplicationManager.Instance.SetTransitionMode(false);
+            GuideModelsManager.Instance.LoadModel(0, -1, false);
+            XRTestServer.RunUntil(() => GuideModelsManager.Instance.LoadedObjects.Count > 0);
+            ApplicationManager.Instance.SetTransitionMode(transitionMode);
             return (GuideAssembly)GuideModelsManager.Instance.LoadedObjects.Single();
         }
     }
@@ -121,6 +121,8 @@ namespace Tests.TallafenJobs
                 GuideAssembly assembly = GuideModel.OpenWithAssembly(scene);
                 CADNode[] parts = assembly.CADAssembly.TopNode.Children;
                 Assert.Equal(2, parts.Length);
+                // The trigger finds the assembly above the part it is on.
+                Assert.Same(assembly, parts[1].Transform.GetComponentInParent<GuideAssembly>());
                 NodeGroupManager groups = NodeGroupManager.Instance;
                 // One info panel and its groups panel, as in the scene.
                 AuthorMenuInfoPanel info = AuthorMenuInfoPanel.Instance;

@@ -174,6 +174,7 @@ namespace Tallafen.Guides
         {
             DataManager.CreateNewAssemblyData(this, modelsIndex);
             ObjectType = GuideObjectType.Assembly;
+            Name = DataManager.GetName(this);
             SetActiveTransform(transform);
             Thumbnail = DataManager.GetSprite(this);
             SceneryAssembly = GetComponentInChildren<SceneryAssembly>();

@@ -726,6 +726,7 @@ namespace Tallafen.ProductionLayout
                         AdditiveExperiences = data.additiveExperiences
                     }, data.instanceId, data.isOwner);
                 }
+                centredRoot.gameObject.AddComponent<AlignableObject>().GenerateAlignmentSurfaces(centredRoot.gameObject);
             }
             
             
@@ -765,7 +766,8 @@ namespace Tallafen.ProductionLayout
                 }
             }
 
-            if(GuidesManager.Instance != null)
+            // Scenery was handed to the guide as an assembly above.
+            if(GuidesManager.Instance != null && !isScenery)
             {
                 if(data.guideRefs != null)
                 {

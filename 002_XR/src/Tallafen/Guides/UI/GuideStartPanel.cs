@@ -1,5 +1,6 @@
 using System;
 
+using Tallafen.Guides.AutoPlayback;
 using TMPro;
 
 using UnityEngine;
@@ -8,8 +9,8 @@ using UnityEngine.UI;
 namespace Tallafen.Guides.UI
 {
     /// <summary>
-    /// The panel shown before a guide starts: it also reports loading progress and errors while the
-    /// guide's models and media load.
+    /// The panel shown before a guide starts, where the user picks the mode and level and starts the
+    /// guide: it also reports loading progress and errors while the guide's models and media load.
     /// </summary>
     public class GuideStartPanel : MonoBehaviour
     {
@@ -17,6 +18,11 @@ namespace Tallafen.Guides.UI
 
         [Header("Panel Object")]
         [SerializeField] GameObject _panelObj;
+
+        [Header("Start")]
+        [SerializeField] TMP_Dropdown _modeDropdown;
+        [SerializeField] TMP_Dropdown _levelDropdown;
+        [SerializeField] Button _startButton;
 
         [Header("Progress")]
         [SerializeField] GameObject _progressPanel;
@@ -33,6 +39,17 @@ namespace Tallafen.Guides.UI
         public void SetStartPanelActive(bool active)
         {
             if (_panelObj) { _panelObj.SetActive(active); }
+        }
+
+        /// <summary>
+        /// The start button: the guide starts in the chosen mode at the chosen level. Level0 plays
+        /// itself, so auto-playback is turned on first.
+        /// </summary>
+        public void StartGuideClicked()
+        {
+            var level = (GuideDifficulty)_levelDropdown.value;
+            if (level == GuideDifficulty.Level0) { AutoPlaybackManager.Instance.SetAutoPlaybackModeOn(true); }
+            GuidesManager.Instance.StartGuide((GuidesManager.Mode)_modeDropdown.value, level);
         }
 
         public void ShowLoadingProgressPanel(string message)
@@ -76,6 +93,7 @@ namespace Tallafen.Guides.UI
         {
             Instance = this;
             if (_errorCloseButton) { _errorCloseButton.onClick.AddListener(CloseErrorPanel); }
+            if (_startButton) { _startButton.onClick.AddListener(StartGuideClicked); }
         }
     }
 }

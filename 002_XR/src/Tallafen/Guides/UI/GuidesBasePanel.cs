@@ -5,15 +5,6 @@ namespace Tallafen.Guides.UI
 {
     public class GuidesBasePanel : BasePanelBehaviour
     {
-        // The guides panels extend these engine messages with their own set-up and clean-up.
-        protected virtual void Awake()
-        {
-        }
-
-        protected virtual void OnDestroy()
-        {
-        }
-
         public virtual void Initialise()
         {
             // Must run before InitialisePanel, which subscribes the close handlers.
