@@ -115,7 +115,7 @@ namespace Tests.SolreliaJobs
             using (var scene = new LayoutSceneTests())
             {
                 // The saved layout has its plate locked.
-                string package = Directory.GetFiles(Path.Combine(scene.Data, "service", "experiences"), "layout.tallafen", SearchOption.AllDirectories)[0];
+                string package = Directory.GetFiles(Path.Combine(scene.Data, "service", "experiences"), "Demo line.tallafen", SearchOption.AllDirectories)[0];
                 using (ZipFile zip = ZipFile.Read(package))
                 {
                     string xml;

@@ -106,9 +106,11 @@ namespace XR.External
         {
             get
             {
-                if (_progressStream != null && _progressStream.Progress < 1f)
+                // The worker clears the field when its read ends, so it is read once.
+                ProgressStream progressStream = _progressStream;
+                if (progressStream != null && progressStream.Progress < 1f)
                 {
-                    return _progressStream.Progress;
+                    return progressStream.Progress;
                 }
 
                 return 0f;
