@@ -8,7 +8,7 @@ public class ClientNetworkBehaviour : MonoBehaviour, IUserBehaviour
 {
     Transform _cameraTrans;
 
-    public RemoteUserBehaviour RemoteUser => (RemoteUserBehaviour)_remoteUser;
+    public RemoteUserBehaviour RemoteUser => _remoteUser as RemoteUserBehaviour;
     public bool IsLocalPlayer => _isLocalPlayer;
 
     public XRServer.CommentsPermissions UserCommentsPermissions => _userNetworkBehaviour.UserCommentsPermissions;

@@ -88,6 +88,8 @@ public class PagedSelectionBehaviour : MonoBehaviour
             _buttons[i] = itemContainer.GetChild(i).gameObject;
             _labels[i] = _buttons[i].GetComponentInChildren<TextMeshProUGUI>();
         }
+
+        _isInitialised = true;
     }
 
     private void UpdateEntries()

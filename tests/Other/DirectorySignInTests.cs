@@ -1,8 +1,13 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using ActiveDirectory;
+using TMPro;
+using Tests.XR;
+using UnityEngine;
 using XR.External;
+using XR.StartUp;
 using Xunit;
 
 namespace Tests.Other
@@ -10,12 +15,12 @@ namespace Tests.Other
     /// <summary>S6: directory sign-in through the identity library against the web-service stand-in.</summary>
     public class DirectorySignInTests : OtherServerScene
     {
-        private void AddProvider(string name, string discoveryFile, string discovery)
+        private void AddProvider(string discoveryFile, string discovery, params string[] names)
         {
             string url = WebClientManager.Instance.WebURL.TrimEnd('/') + "/userdata/" + discoveryFile;
-            File.WriteAllText(Path.Combine(Data, "service", "clientapp", "oidcproviders.xml"),
-                "<ArrayOfOidcProvider><OidcProvider><Name>" + name + "</Name><ClientId>" + Guid.NewGuid() +
-                "</ClientId><DiscoveryEndpoint>" + url + "</DiscoveryEndpoint><Scope>openid profile</Scope></OidcProvider></ArrayOfOidcProvider>");
+            File.WriteAllText(Path.Combine(Data, "service", "clientapp", "oidcproviders.xml"), "<ArrayOfOidcProvider>" + string.Concat(names.Select(name =>
+                "<OidcProvider><Name>" + name + "</Name><ClientId>" + Guid.NewGuid() +
+                "</ClientId><DiscoveryEndpoint>" + url + "</DiscoveryEndpoint><Scope>openid profile</Scope></OidcProvider>")) + "</ArrayOfOidcProvider>");
             if (discovery != null)
             {
                 Directory.CreateDirectory(Path.Combine(Data, "service", "userdata"));
@@ -23,21 +28,41 @@ namespace Tests.Other
             }
         }
 
+        private static TextMeshProUGUI Label(PagedSelectionBehaviour pages)
+        {
+            var label = new GameObject("Item").AddComponent<TextMeshProUGUI>();
+            label.transform.SetParent(SceneWiring.Get<Transform>(pages, "itemContainer"));
+            return label;
+        }
+
         [Fact]
         public void S6_DirectorySignIn()
         {
             string signIn = WebClientManager.Instance.WebURL.TrimEnd('/') + "/OidcSignIn";
-            AddProvider("Plant directory", "openid-configuration",
-                "{\"authorization_endpoint\":\"" + signIn + "\",\"end_session_endpoint\":\"" + signIn + "/end\"}");
+            AddProvider("openid-configuration",
+                "{\"authorization_endpoint\":\"" + signIn + "\",\"end_session_endpoint\":\"" + signIn + "/end\"}", "Plant directory", "Office directory");
             AADManager aad = Create<AADManager>("AAD");
 
             // The server has directory sign-in; its providers' end points come from their discovery documents.
             Assert.True(aad.HasADSupport());
             aad.StartCheckingForADEndPoints();
             RunUntil(() => !aad.IsRunningBackgroundTask);
-            Assert.Equal(new[] { "Plant directory" }, aad.ProviderNames);
+            Assert.Equal(new[] { "Office directory", "Plant directory" }, aad.ProviderNames);
             Assert.True(aad.IsADSignInAvailable);
             Assert.Equal(string.Empty, aad.Error);
+
+            // The sign-in button offers both on the paged panel, again after going back from it.
+            ActiveDirectoryUIManager ui = SceneWiring.Get<ActiveDirectoryUIManager>(SceneWiring.Create<SignInViewModel>("SignIn"), "_adUIManager");
+            PagedSelectionBehaviour pages = SceneWiring.Create<PagedSelectionBehaviour>("Pages");
+            pages.transform.SetParent(ui.ProviderSelectionPanel.transform);
+            SceneWiring.Set(ui.ProviderSelectionPanel, "_adProvidersPagedBehaviour", pages);
+            TextMeshProUGUI[] labels = { Label(pages), Label(pages), Label(pages) };
+            PlayerLoop.RunFrame();
+            ui.OnActiveDirectorySignInButtonPressed();
+            ui.ProviderSelectionPanel.OnADSelectionPanelBackButtonPressed();
+            ui.OnActiveDirectorySignInButtonPressed();
+            Assert.Equal("Plant directory", labels[1].text);
+            Assert.False(labels[2].gameObject.activeSelf);
 
             // The identity library accepts no plain-http authority, and the stand-in signs nobody in.
             Task<ADSignInResult> result = aad.SignIn("Plant directory");
@@ -52,7 +77,7 @@ namespace Tests.Other
         [Fact]
         public void DirectoryProviders_WithoutDiscoveryDocumentUseTheDiscoveryAddress()
         {
-            AddProvider("Plant directory", "missing", null);
+            AddProvider("missing", null, "Plant directory");
             AADManager aad = Create<AADManager>("AAD");
             aad.StartCheckingForADEndPoints();
             RunUntil(() => !aad.IsRunningBackgroundTask);

@@ -94,9 +94,12 @@ namespace Tests.Root
             Assert.Equal(2f, ann.transform.localPosition.x, 2);
             Assert.Equal(0f, bob.transform.localPosition.x, 2);
 
-            // When the host leaves, the next user hosts.
+            // When the host leaves, the session is told of it and the next user hosts.
+            ClientNetworkBehaviour left = null;
+            connections.UserDisconnected += user => left = user;
             UnityEngine.Object.Destroy(bob.gameObject);
             PlayerLoop.RunFrame();
+            Assert.Same(bobClient, left);
             Assert.True(ann.IsActiveHost);
         }
     }

@@ -10,10 +10,11 @@ namespace Tests.SolreliaJobs
     /// <summary>V18: graphics presets chosen, edited into the custom preset, applied and kept for the next run.</summary>
     public class GraphicsSettingsTests : RootScene
     {
-        private static GraphicsSettingsPreset Preset(string name, bool shadows, float frameRate)
+        private static GraphicsSettingsPreset Preset(string name, int index, bool shadows, float frameRate)
         {
             var preset = ScriptableObject.CreateInstance<GraphicsSettingsPreset>();
             preset.Name = name;
+            preset.Index = index;
             preset.CastShadows = shadows;
             preset.ShadowQuality = 2;
             preset.FrameRateLimit = frameRate;
@@ -23,10 +24,10 @@ namespace Tests.SolreliaJobs
         private static DesktopGraphicsSettingsManager CreateManager()
         {
             return Create<DesktopGraphicsSettingsManager>("GraphicsSettings",
-                "_lowPreset", Preset("Low", false, 30f),
-                "_mediumPreset", Preset("Medium", true, 60f),
-                "_highPreset", Preset("High", true, 90f),
-                "_customPreset", Preset("Custom", false, 45f));
+                "_lowPreset", Preset("Low", 0, false, 30f),
+                "_mediumPreset", Preset("Medium", 1, true, 60f),
+                "_highPreset", Preset("High", 2, true, 90f),
+                "_customPreset", Preset("Custom", 3, false, 45f));
         }
 
         [Fact]
@@ -71,6 +72,11 @@ namespace Tests.SolreliaJobs
             Assert.Equal(3, next.GetValueFromPreset(GraphicsSettingsInterfaceOptionTypeEnum.Preset));
             Assert.Equal(120f, next.GetValueFromPreset(GraphicsSettingsInterfaceOptionTypeEnum.MaxFrameRate));
             Assert.Equal(false, next.GetValueFromPreset(GraphicsSettingsInterfaceOptionTypeEnum.UseVsync));
+
+            // Choosing another preset there lists the change from the read-back custom preset by its name.
+            next.PresetHelper.AddDisplayedSettingsValues(GraphicsSettingsInterfaceOptionTypeEnum.Preset, new[] { "Low", "Medium", "High", "Custom" });
+            next.OnSelectionValueChanged(GraphicsSettingsInterfaceOptionTypeEnum.Preset, 0);
+            Assert.Contains(next.GetPendingPresetChanges(), c => c.FromValue == "Custom" && c.ToValue == "Low");
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Ionic.Zip;
 using MeshLineRenderer;
 using Solrelia.PathAnalysis;
@@ -108,9 +109,26 @@ namespace Tests.TallafenJobs
         {
             using (var scene = new LayoutSceneTests())
             {
+                // The server's factory layout places the cloud model six more times, and its file is long: the loads overlap.
+                using (ZipFile zip = ZipFile.Read(System.IO.Path.Combine(scene.Data, "service", "experiences", "e2a1b3c4-d5e6-4f70-8192-a3b4c5d6e7f8", "layout.tallafen")))
+                {
+                    string xml = new StreamReader(zip["layout.xml"].OpenReader()).ReadToEnd();
+                    string copy = xml.Substring(xml.LastIndexOf("<Component>")).Replace("</layout>", "");
+                    for (int i = 3; i < 9; i++)
+                    {
+                        xml = xml.Replace("</layout>", copy.Replace("<InstanceID>2", "<InstanceID>" + i) + "</layout>");
+                    }
+                    zip.UpdateEntry("layout.xml", xml);
+                    zip.Save();
+                }
+                using (var model = File.Open(System.IO.Path.Combine(scene.Data, "service", "models", "7a9b0c1d-2e3f-4a5b-8c6d-7e8f90a1b2c3.bin"), FileMode.Append))
+                {
+                    model.Write(new byte[1 << 24]);
+                }
+
                 // The layout manager starts on the server's factory layout over the loaded plate model.
                 scene.OpenLayout();
-                XRTestServer.RunUntil(() => scene.Layouts.HasLayoutLoaded && BaseComponentManager.Instance.GetComponentForInstance(2) != null);
+                XRTestServer.RunUntil(() => scene.Layouts.HasLayoutLoaded && Enumerable.Range(2, 7).All(i => BaseComponentManager.Instance.GetComponentForInstance(i) != null));
                 Assert.True(ApplicationManager.Instance.IsEverythingLoaded);
                 Assert.Equal(LayoutSourceType.XRClientSave, scene.Layouts.LayoutSource);
 

@@ -220,7 +220,7 @@ namespace XRServer
         }
 
         /// <summary>
-        /// Leaves the session; when the host leaves, the next user becomes host.
+        /// Leaves the session; when the host leaves, the next user becomes host. Then its behaviour leaves.
         /// </summary>
         public override void OnDestroy()
         {
@@ -233,6 +233,7 @@ namespace XRServer
                 if (_sessionUsers.Count > 0)
                     _sessionUsers[0].SetHostServerRpc(_sessionUsers[0]._clientId);
             }
+            _behaviour?.RemoveFromSession();
         }
     }
 }

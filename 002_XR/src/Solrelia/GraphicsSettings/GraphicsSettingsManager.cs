@@ -345,8 +345,8 @@ namespace Solrelia.GraphicsSettings
         }
 
         /// <summary>
-        /// Returns null when no file exists. The name is forced to "Custom" whatever the file
-        /// contains. A file that fails to parse throws out of this method.
+        /// Returns null when no file exists. The name and index are forced to the custom ones, since
+        /// the file holds neither. A file that fails to parse throws out of this method.
         /// </summary>
         private GraphicsSettingsPreset ReadCustomGraphicsSettingsPreset()
         {
@@ -361,6 +361,7 @@ namespace Solrelia.GraphicsSettings
             {
                 customPresetConfigAsset = (GraphicsSettingsPreset)xmlSerialiser.Deserialize(customPresetStringWriter);
                 customPresetConfigAsset.Name = "Custom";
+                customPresetConfigAsset.Index = CUSTOM_PRESET_INDEX;
             }
             
             return customPresetConfigAsset;

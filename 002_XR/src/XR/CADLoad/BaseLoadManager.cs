@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
@@ -32,6 +33,7 @@ namespace XR.CADLoad
         private readonly List<GameObject> _containers = new List<GameObject>();
         private CancellationTokenSource _cancelSource;
         private int _runningLoads;
+        private readonly ConcurrentDictionary<Guid, object> _cacheFileLocks = new ConcurrentDictionary<Guid, object>();
 
         public bool CanCancel => _runningLoads > 0 && !_cancelSource.IsCancellationRequested;
         public bool IsComplete => _runningLoads == 0;
@@ -64,7 +66,8 @@ namespace XR.CADLoad
             {
                 ReportProgress(EProgressStage.Download, 0);
                 FileCacheManager cacheManager = Managers.Get<FileCacheManager>();
-                string path = await Task.Run(() => cacheManager.RequestCADModel(file.Id, file.ModifiedDate));
+                // Loads of one cache file wait for each other, so none reads it while another downloads into it.
+                string path = await Task.Run(() => { lock (_cacheFileLocks.GetOrAdd(file.Id, _ => new object())) return cacheManager.RequestCADModel(file.Id, file.ModifiedDate); });
                 if (string.IsNullOrEmpty(path))
                 {
                     return EndLoad(new LoadManagerResult($"{file.Name} could not be downloaded"));
