@@ -110,7 +110,7 @@ namespace Tests.TallafenJobs
             using (var scene = new LayoutSceneTests())
             {
                 // The server's factory layout places the cloud model six more times, and its file is long: the loads overlap.
-                using (ZipFile zip = ZipFile.Read(System.IO.Path.Combine(scene.Data, "service", "experiences", "e2a1b3c4-d5e6-4f70-8192-a3b4c5d6e7f8", "layout.tallafen")))
+                using (ZipFile zip = ZipFile.Read(System.IO.Path.Combine(scene.Data, "service", "experiences", "e2a1b3c4-d5e6-4f70-8192-a3b4c5d6e7f8", "Demo line.tallafen")))
                 {
                     string xml = new StreamReader(zip["layout.xml"].OpenReader()).ReadToEnd();
                     string copy = xml.Substring(xml.LastIndexOf("<Component>")).Replace("</layout>", "");

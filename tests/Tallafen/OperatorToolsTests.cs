@@ -102,7 +102,7 @@ namespace Tests.TallafenJobs
                 OperatorToolPanel.Instance.ShowPanel(point);
                 SceneWiring.Get<UnityEngine.UI.Button>(OperatorToolPanel.Instance, "_flatScrewdriverButton").onClick.Invoke();
                 Assert.Equal(GuidesTool.FlatScrewdriver, Toolbox.Instance.EquippedTool.ToolType);
-                Assert.True(PlayerLoop.RunUntil(() => point.HasBeenActivated, 1000));
+                XRTestServer.RunUntil(() => point.HasBeenActivated);
                 Assert.False(Toolbox.Instance.ToolEquipped);
                 Assert.Equal(1, progress.ToolActivatorsHitThisStep);
 
