@@ -1,9 +1,10 @@
+// Stands in for the anaglyph (red/cyan) 3D image effect asset on the main camera, written from its
+// callers: it keeps the eye separation and focal distance that the controls change; rendering is
+// the engine's, so nothing is drawn here.
 using UnityEngine;
 
 /// <summary>
-/// Stands in for the anaglyph (red/cyan) 3D image effect on the main camera: keeps the eye
-/// separation and focal distance that the controls change; rendering is the engine's, so nothing
-/// is drawn here.
+/// The anaglyph image effect's eye separation and focal distance.
 /// </summary>
 public class AnaglyphizerC : MonoBehaviour
 {

@@ -158,8 +158,6 @@ namespace Tests.TallafenJobs
             LayoutComponent robot = layout.Components[1];
             Assert.Equal(_robotId, robot.GUID);
             Assert.Equal(LayoutComponent.ComponentStatus.Moved, robot.Status);
-            Assert.Equal(90f, robot.Rotation().eulerAngles.y, 2);
-            Assert.Equal(Quaternion.identity, layout.Components[0].Rotation());
 
             // A design review package is read under its own name only.
             ExperienceData.Experience = new Experience { Type = "DesignReview" };

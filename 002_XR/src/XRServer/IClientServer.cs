@@ -30,17 +30,4 @@ namespace XRServer
         Type GetNetworkBehaviour(NetworkedActionType actionType);
     }
 
-    /// <summary>
-    /// Holds the calling application's client server, through which the networked objects create
-    /// their application-side behaviours.
-    /// </summary>
-    public static class ClientServerManager
-    {
-        public static IClientServer Instance { get; private set; }
-
-        public static void CreateInstance(IClientServer clientServer)
-        {
-            Instance = clientServer;
-        }
-    }
 }
