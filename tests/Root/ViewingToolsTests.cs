@@ -1,42 +1,56 @@
+using System.Collections.Generic;
+using System.Linq;
+using Solrelia.ModelManipulation;
+using Solrelia.Sectioning;
+using Tallafen.ProductionLayout;
+using Tests.SolreliaJobs;
+using Tests.TallafenJobs;
+using Tests.XR;
 using UnityEngine;
+using XR.General;
 using Xunit;
 
 namespace Tests.Root
 {
-    /// <summary>V10: the model tools; here the anaglyph 3D mode and the walls.</summary>
+    /// <summary>V10: the model tools; here sectioning and the walls.</summary>
     public class ViewingToolsTests : RootScene
     {
+        /// <summary>The manipulation box put on the layout's loaded model sections it: its parts take the sectioning material; off, their own come back.</summary>
         [Fact]
-        public void V10_Anaglyph3D()
+        public void V10_Sectioning()
         {
-            var cameraObject = new GameObject("Camera") { tag = "MainCamera" };
-            Camera camera = cameraObject.AddComponent<Camera>();
-            camera.cullingMask = 5;
-            AnaglyphizerC effect = cameraObject.AddComponent<AnaglyphizerC>();
-            GestureManagerDesktop gestures = new GameObject("Gestures").AddComponent<GestureManagerDesktop>();
-            Anaglyph3DManager manager = Create<Anaglyph3DManager>("Anaglyph", "_anaglyph3D", effect);
+            using (var scene = new LayoutSceneTests())
+            {
+                // The box prefab's handles, section sides and sectioning lookup for the models' shader, as the scene holds them.
+                ManipulationHandler handler = ManipulationManager.Instance.ManipulationHandler;
+                SectionBoxUpdater sectionBox = SceneWiring.Get<SectionBoxUpdater>(handler, "_sectionBoxUpdater");
+                ManipulationTests.FillHandles(handler);
+                ManipulationTests.FillHandles(sectionBox);
+                var lookup = ScriptableObject.CreateInstance<SectioningMaterialLookup>();
+                lookup.OriginalShader = Shader.Find("Standard");
+                lookup.ReplacementOpaqueMaterial = lookup.ReplacementTransparentMaterial = new Material(Shader.Find("Sectioning"));
+                SectioningManager sectioning = SceneWiring.Get<SectioningManager>(handler, "SectioningManager");
+                SetSerialized(sectioning, "_pointCloudShader", Shader.Find("PointCloud"));
+                SetSerialized(sectioning, "_sectioningMaterialLookups", new List<SectioningMaterialLookup> { lookup });
+                scene.OpenLayout();
+                ComponentInstance plate = null;
+                LayoutSceneTests.RunUntil(() => (plate = BaseComponentManager.Instance.GetComponentForInstance(1)) != null);
+                MeshRenderer[] parts = plate.GetComponentsInChildren<MeshRenderer>();
+                Material[] own = parts.Select(r => r.sharedMaterial).ToArray();
+                Assert.NotEmpty(parts);
 
-            // Start hooks the toggle key and begins with the effect off.
-            PlayerLoop.RunFrame();
-            Assert.False(effect.enabled);
+                // The manipulation box button, then the trigger on the plate: sectioning is on for its parts.
+                scene.Behaviour.ManipulationBoxMode(true);
+                CoreUIScene.LookAt(parts[0].gameObject);
+                Raise(BaseGestureManager.Instance, "PointerTriggerPressed");
+                PlayerLoop.RunFrames(5);
+                Assert.All(parts, r => Assert.Same(Shader.Find("Sectioning"), r.sharedMaterial.shader));
 
-            // The 3D key turns it on; the eye-separation keys then reach the effect.
-            Raise(gestures, "ToggleAnaglyph3DButtonPressed");
-            Assert.True(effect.enabled);
-            Assert.Equal(CameraClearFlags.Skybox, camera.clearFlags);
-            Assert.Equal(5, camera.cullingMask);
-            float eyeDistance = effect.EyeDistance;
-            Raise(gestures, "EyeSeparationChanged", 0.01f);
-            Assert.Equal(eyeDistance + 0.01f, effect.EyeDistance, 4);
-            float focalDistance = effect.FocalDistance;
-            Raise(gestures, "FocalDistanceChanged", -0.5f);
-            Assert.Equal(focalDistance - 0.5f, effect.FocalDistance, 4);
-
-            // Turned off, the controls no longer change it.
-            Raise(gestures, "ToggleAnaglyph3DButtonPressed");
-            Assert.False(effect.enabled);
-            Raise(gestures, "EyeSeparationChanged", 0.01f);
-            Assert.Equal(eyeDistance + 0.01f, effect.EyeDistance, 4);
+                // The button again: the box goes and the parts have their own materials back.
+                scene.Behaviour.ManipulationBoxMode(false);
+                PlayerLoop.RunFrame();
+                Assert.Equal(own, parts.Select(r => r.sharedMaterial));
+            }
         }
 
         /// <summary>In drawing mode the trigger held on the floor, then let go 2 m along it, draws a 2 m wall.</summary>

@@ -12,7 +12,7 @@ namespace Tests.SolreliaJobs
     public class ManipulationTests : RootScene
     {
         /// <summary>Fills each serialized transform array with child objects.</summary>
-        private static void FillHandles(Component owner)
+        internal static void FillHandles(Component owner)
         {
             foreach (var f in owner.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public))
             {
