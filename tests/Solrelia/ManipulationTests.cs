@@ -30,10 +30,11 @@ namespace Tests.SolreliaJobs
         [Fact]
         public void P17_ManipulationBox()
         {
-            // The layout scene's minimap, gaze, gestures, component manager and manipulation manager with its handler.
+            // The layout scene's minimap, gaze, navigation, gestures, component manager and manipulation manager with its handler.
             MinimapTests.CreateMinimap(out Solrelia.Minimap.MinimapManager _, out Camera _);
             var camera = new GameObject("FPSCamera") { tag = "MainCamera" }.AddComponent<Camera>();
             Create<GazeManagerDesktop>("Gaze", "_fpsCamera", camera);
+            new GameObject("Navigation").AddComponent<NavigationBehaviourDesktop>();
             var gestures = new GameObject("Gestures").AddComponent<GestureManagerDesktop>();
             Create<ComponentManager>("Components", "_resetManager", new GameObject("Reset").AddComponent<ResetComponentManager>());
             var go = new GameObject("Manipulation", typeof(RectTransform));
