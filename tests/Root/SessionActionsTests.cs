@@ -1,11 +1,16 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using Unity.Netcode;
 using Unity.Netcode.Transports.UTP;
 using Tests.XR;
 using UnityEngine;
+using XR.CADLoad;
+using XR.External;
 using XR.General;
+using XR.ModelSelect;
 using XR.Visualize;
 using XRServer;
 using Xunit;
@@ -19,7 +24,7 @@ namespace Tests.Root
         /// The multi-user scene as the lobby leaves it (MultiUserGlobals set for the session on that port), with
         /// the core UI and viewer scenes and the managers the session's controllers report to, not yet started.
         /// </summary>
-        private NetworkClientMain Scene(int port, out MultiUserManager multiUser, out HideShowManager hideShow, out NetworkedBehaviourManager session)
+        private NetworkClientMain Scene(int port, out MultiUserManager multiUser, out NetworkedBehaviourManager session)
         {
             SynchronizationContext.SetSynchronizationContext(null);
             // The session starts with no model: an earlier scene's assembly is not loaded here.
@@ -27,8 +32,15 @@ namespace Tests.Root
             MultiUserGlobals.SetData("Design review", port, new AvatarData { userName = "Bob", devicePlatform = DevicePlatform.Desktop }, Guid.Empty, string.Empty);
 
             CoreUIScene.Viewer(Path.Combine(Data, "cache"));
-            CoreUIScene.Wired<Solrelia.SwapMaterial.SwapMaterialManager>("SwapMaterial", 1);
-            CoreUIScene.Wired<ProductStructureManager>("ProductStructureManager", 1);
+            // The material swapper with its (here empty) preset materials.
+            var swap = CoreUIScene.Wired<Solrelia.SwapMaterial.SwapMaterialManager>("SwapMaterial", 3);
+            foreach (string presets in new[] { "metals", "nonMetals", "matte", "gloss" })
+                SceneWiring.Set(SceneWiring.Get<object>(swap, "materialSwapVM"), presets, new Material[0]);
+            // Its configuration panel points back at it, not at a swapper of its own.
+            var configurations = SceneWiring.Get<Component>(swap, "_customConfigurationBehaviour");
+            UnityEngine.Object.DestroyImmediate(SceneWiring.Get<Component>(configurations, "_swapMaterialManager").gameObject);
+            SceneWiring.Set(configurations, "_swapMaterialManager", swap);
+            CoreUIScene.Wired<ProductStructureManager>("ProductStructureManager", 1, "_productStructurePanel", ProductStructurePanel.Instance);
             CoreUIScene.Wired<global::XR.Animation.AnimationManager>("Animations", 1);
             var sides = new Transform[6];
             for (int i = 0; i < sides.Length; i++) sides[i] = new GameObject("Side" + i).transform;
@@ -37,15 +49,18 @@ namespace Tests.Root
                 "_manipulationHandler", CoreUIScene.Wired<Solrelia.ModelManipulation.ManipulationHandler>("ManipulationHandler", 1, "_sectionBoxUpdater", sectionBox));
             CoreUIScene.Wired<Solrelia.BootFiles.BootFilesManager>("BootFiles", 0, "_shareLinkFiles", new string[0]);
             new GameObject("Connections").AddComponent<MultiUserConnectionsManager>();
+            CoreUIScene.Wired<QualityManager>("Quality", "_qualityLevels", new[] { ViewerModel.Materials() });
 
-            // The multi-user scene: its manager, the session's object, the user prefab and the network client.
-            hideShow = new GameObject("HideShow").AddComponent<HideShowManager>();
+            // The multi-user scene: its manager, the session's objects (actions, synchronised model), the user prefab and the network client.
             var managerObject = new GameObject("MultiUser", typeof(RectTransform), typeof(AudioSource));
-            multiUser = CoreUIScene.Wired<MultiUserManager>(managerObject, 1, "_hideShowManager", hideShow,
+            multiUser = CoreUIScene.Wired<MultiUserManager>(managerObject, 1, "_hideShowManager", new GameObject("HideShow").AddComponent<HideShowManager>(),
                 "commentsManager", CoreUIScene.Wired<Comments.CommentsManager>("Comments", 2));
             var sessionObject = new GameObject("Session");
             sessionObject.AddComponent<NetworkObject>();
             session = sessionObject.AddComponent<NetworkedBehaviourManager>();
+            var model = new GameObject("CADModel");
+            model.AddComponent<NetworkObject>();
+            model.AddComponent<CADModelNetworkBehaviour>();
             GameObject userPrefab = Resources.Load<GameObject>("Tests/User-" + Guid.NewGuid().ToString("N"));
             userPrefab.AddComponent<NetworkObject>();
             userPrefab.AddComponent<UserNetworkBehaviour>();
@@ -54,7 +69,7 @@ namespace Tests.Root
             networkManager.NetworkConfig.PlayerPrefab = userPrefab;
             return CoreUIScene.Wired<NetworkClientMain>("NetworkClient", 0,
                 "_networkManager", networkManager, "_unityTransport", network.AddComponent<UnityTransport>(),
-                "_clientManager", CoreUIScene.Wired<MultiUserClient.ClientManager>("ClientManager", 0),
+                "_clientManager", CoreUIScene.Wired<MultiUserClient.ClientManager>("ClientManager", 0, "modelContainer", SceneWiring.Get<Transform>(multiUser, "modelContainer")),
                 "remoteUserPrefab", Resources.Load<GameObject>("Tests/RemoteUser-" + Guid.NewGuid().ToString("N")));
         }
 
@@ -63,7 +78,7 @@ namespace Tests.Root
         {
             // A session runs on the server and the lobby has joined it (U1).
             (int port, string _) = global::XR.External.WebClientManager.Instance.CreateSessionAsync("Bob", "Design review", true, null).Result;
-            NetworkClientMain client = Scene(port, out MultiUserManager multiUser, out HideShowManager hideShow, out NetworkedBehaviourManager session);
+            NetworkClientMain client = Scene(port, out MultiUserManager multiUser, out NetworkedBehaviourManager session);
 
             // The engine starts the scene: the client connects to the session's server on the lobby's port.
             PlayerLoop.RunFrame();
@@ -77,25 +92,41 @@ namespace Tests.Root
             RunUntil(() => InteractionMenuManager.Instance.InteractionMenuMode == InteractionMenuMode.SelectModel);
             Assert.True(((Component)ApplicationManager.Instance.ModelSelectionMenu).gameObject.activeSelf);
 
-            // The presenter's hide and show-all actions go through the session's server to the scene's hide/show manager.
-            var models = new GameObject("Models");
-            GameObject part = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            part.transform.SetParent(models.transform, false);
-            part.layer = LayerMask.NameToLayer("CADModel");
-            part.AddComponent<global::XR.CADLoad.MeshNodeViewModel>().InstanceName = "0:Motor:";
-            hideShow.AddToInstances(models.transform);
+            // The presenter picks a model of the server's: the session checks the licence first, which the service refuses.
+            var id = new Guid("7a9b0c1d-2e3f-4a5b-8c6d-7e8f90a1b2c3");
+            var file = new CADFile(id, "Cloud assembly", new DateTime(2026, 1, 5, 9, 30, 0, DateTimeKind.Utc), 532, null);
+            ((SelectModelViewModel)ApplicationManager.Instance.ModelSelectionMenu).LoadModel(file, null);
+            var errors = (ErrorPanelViewModel)ApplicationManager.Instance.ErrorDisplay;
+            TMPro.TMP_Text error = SceneWiring.Get<TMPro.TMP_Text>(errors, "_errorText");
+            RunUntil(() => SceneWiring.Get<TMPro.TMP_Text>(errors, "_titleText").text == "Experience License Check");
+            Assert.Equal("No licence is available from this server.", error.text);
+
+            // Behind it, the presenter's load request reaches the session's synchronised model, which checks again: refused.
+            error.text = string.Empty;
+            client.LocalUserBehaviour.LoadServerRpc(id.ToString(), ExperienceType.Visualization, Guid.Empty.ToString(), false, null);
+            RunUntil(() => error.text == "No licence is available from this server.");
+            Assert.Null(AssemblyManager.Instance.Root);
+
+            // Behind both, the synchronised model has the multi-user manager load the file from the server into its container.
+            typeof(CadModelBehaviour).GetMethod("LoadModel", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(client.ModelBehaviour, new object[] { id.ToString(), new List<Guid>() });
+            RunUntil(() => !multiUser.IsLoading);
+            Assert.Same(SceneWiring.Get<Transform>(multiUser, "modelContainer"), AssemblyManager.Instance.Root.transform.parent);
+
+            // The presenter's hide and show-all actions go through the session's server to the loaded part.
+            MeshRenderer plate = AssemblyManager.Instance.Root.transform.Find("Plate_1").GetComponentInChildren<MeshRenderer>();
             var actions = (NetworkedActionManager)session.ActionManager;
             Assert.Same(ApplicationManager.Instance.HideShowActionListener, actions.GetController(NetworkedActionType.HideShow));
-            ApplicationManager.Instance.HideShowActionListener.SetInstanceVisibility(0, false, "0:Motor:");
-            Assert.False(part.GetComponent<MeshRenderer>().enabled);
+            ApplicationManager.Instance.HideShowActionListener.SetInstanceVisibility(0, false, "0:Plate_1:");
+            Assert.False(plate.enabled);
             ApplicationManager.Instance.HideShowActionListener.ShowAllInstances();
-            Assert.True(part.GetComponent<MeshRenderer>().enabled);
+            Assert.True(plate.enabled);
         }
 
         [Fact]
         public void LostServerEndsTheSession()
         {
-            NetworkClientMain client = Scene(7777, out MultiUserManager multiUser, out HideShowManager _, out NetworkedBehaviourManager _);
+            NetworkClientMain client = Scene(7777, out MultiUserManager multiUser, out NetworkedBehaviourManager _);
             PlayerLoop.RunFrame();
             RunUntil(() => multiUser.IsPresenter);
 
