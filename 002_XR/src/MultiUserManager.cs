@@ -288,6 +288,8 @@ public class MultiUserManager : MonoBehaviour
             {
                 errorPanelVM.ShowError("Unrecognised File ID", "The requested CAD model could not be found!", true);
             }
+
+            _isLoading = false;
         }
 
         yield return null;

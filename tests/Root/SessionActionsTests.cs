@@ -107,9 +107,13 @@ namespace Tests.Root
             RunUntil(() => error.text == "No licence is available from this server.");
             Assert.Null(AssemblyManager.Instance.Root);
 
-            // Behind both, the synchronised model has the multi-user manager load the file from the server into its container.
-            typeof(CadModelBehaviour).GetMethod("LoadModel", BindingFlags.Instance | BindingFlags.NonPublic)
-                .Invoke(client.ModelBehaviour, new object[] { id.ToString(), new List<Guid>() });
+            // Behind both, the synchronised model has the multi-user manager load the file from the server into its container;
+            // an id the server doesn't list is an error, and the load ends.
+            MethodInfo load = typeof(CadModelBehaviour).GetMethod("LoadModel", BindingFlags.Instance | BindingFlags.NonPublic);
+            load.Invoke(client.ModelBehaviour, new object[] { Guid.NewGuid().ToString(), new List<Guid>() });
+            RunUntil(() => error.text == "The requested CAD model could not be found!");
+            Assert.False(multiUser.IsLoading);
+            load.Invoke(client.ModelBehaviour, new object[] { id.ToString(), new List<Guid>() });
             RunUntil(() => !multiUser.IsLoading);
             Assert.Same(SceneWiring.Get<Transform>(multiUser, "modelContainer"), AssemblyManager.Instance.Root.transform.parent);
 
