@@ -147,6 +147,21 @@ namespace Tests.Root
         }
 
         /// <summary>
+        /// The material swapper, with its (here empty) preset materials; its configuration panel points back at it,
+        /// not at a swapper of its own.
+        /// </summary>
+        public static Solrelia.SwapMaterial.SwapMaterialManager SwapMaterial()
+        {
+            var swap = Wired<Solrelia.SwapMaterial.SwapMaterialManager>("SwapMaterial", 3);
+            foreach (string presets in new[] { "metals", "nonMetals", "matte", "gloss" })
+                Tests.XR.SceneWiring.Set(Tests.XR.SceneWiring.Get<object>(swap, "materialSwapVM"), presets, new Material[0]);
+            var configurations = Tests.XR.SceneWiring.Get<Component>(swap, "_customConfigurationBehaviour");
+            Object.DestroyImmediate(Tests.XR.SceneWiring.Get<Component>(configurations, "_swapMaterialManager").gameObject);
+            Tests.XR.SceneWiring.Set(configurations, "_swapMaterialManager", swap);
+            return swap;
+        }
+
+        /// <summary>
         /// The viewer's scenes before its start object: the start-up's file cache and listing
         /// refresh, the core UI, then the player and the viewer's managers.
         /// </summary>

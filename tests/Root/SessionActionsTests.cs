@@ -32,14 +32,7 @@ namespace Tests.Root
             MultiUserGlobals.SetData("Design review", port, new AvatarData { userName = "Bob", devicePlatform = DevicePlatform.Desktop }, Guid.Empty, string.Empty);
 
             CoreUIScene.Viewer(Path.Combine(Data, "cache"));
-            // The material swapper with its (here empty) preset materials.
-            var swap = CoreUIScene.Wired<Solrelia.SwapMaterial.SwapMaterialManager>("SwapMaterial", 3);
-            foreach (string presets in new[] { "metals", "nonMetals", "matte", "gloss" })
-                SceneWiring.Set(SceneWiring.Get<object>(swap, "materialSwapVM"), presets, new Material[0]);
-            // Its configuration panel points back at it, not at a swapper of its own.
-            var configurations = SceneWiring.Get<Component>(swap, "_customConfigurationBehaviour");
-            UnityEngine.Object.DestroyImmediate(SceneWiring.Get<Component>(configurations, "_swapMaterialManager").gameObject);
-            SceneWiring.Set(configurations, "_swapMaterialManager", swap);
+            CoreUIScene.SwapMaterial();
             CoreUIScene.Wired<ProductStructureManager>("ProductStructureManager", 1, "_productStructurePanel", ProductStructurePanel.Instance);
             CoreUIScene.Wired<global::XR.Animation.AnimationManager>("Animations", 1);
             var sides = new Transform[6];

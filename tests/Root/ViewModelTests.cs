@@ -79,16 +79,8 @@ namespace Tests.Root
         {
             InteractionMenuManager menu = CoreUIScene.Viewer(cacheFolder);
             errors.Clear();
-            // The material swapper, with its (here empty) preset materials, has started before the viewer wakes.
-            var swap = CoreUIScene.Wired<Solrelia.SwapMaterial.SwapMaterialManager>("SwapMaterial", 3);
-            foreach (string presets in new[] { "metals", "nonMetals", "matte", "gloss" })
-            {
-                SceneWiring.Set(SceneWiring.Get<object>(swap, "materialSwapVM"), presets, new Material[0]);
-            }
-            // Its configuration panel points back at it, not at a swapper of its own.
-            var configurations = SceneWiring.Get<Component>(swap, "_customConfigurationBehaviour");
-            UnityEngine.Object.DestroyImmediate(SceneWiring.Get<Component>(configurations, "_swapMaterialManager").gameObject);
-            SceneWiring.Set(configurations, "_swapMaterialManager", swap);
+            // The material swapper has started before the viewer wakes.
+            CoreUIScene.SwapMaterial();
             PlayerLoop.RunFrame();
             // The viewer's model object holds its positioning behaviour beside the model view model.
             var model = new GameObject("CADModel", typeof(RectTransform));
