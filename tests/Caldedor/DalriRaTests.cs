@@ -467,8 +467,9 @@ namespace Tests.Caldedor
             var properties = valve.GetProperties();
             Assert.Contains(properties, p => p.Item1 == "Created by" && p.Item2 == "Alice Martin");
             Assert.Contains(properties, p => p.Item1 == "Inspector" && p.Item2 == "Alice Martin");
-            // A tag never updated since it was created has no update rows.
+            // A tag or tag list never updated since it was created has no update rows.
             Assert.DoesNotContain(groups[1].Tags.First(t => t.ID == "data-extinguisher").GetProperties(), p => p.Item1 == "Updated at");
+            Assert.DoesNotContain(groups[0].GetProperties(), p => p.Item1 == "Updated at");
 
             valve.ChangeVisibility(MixedToggleStateEnum.Off);
             valve.ChangeVisibility(MixedToggleStateEnum.On);

@@ -36,5 +36,13 @@ namespace Caldedor.Data
             minutes = Date_time_minutes(dateTime);
             seconds = Date_time_seconds(dateTime);
         }
+
+        /// <summary>
+        /// Two timestamps are equal when all their fields are.
+        /// </summary>
+        public override bool Equals(object obj) => obj is DateTime other && (year, month, day, hours, minutes, seconds) == (other.year, other.month, other.day, other.hours, other.minutes, other.seconds);
+        public override int GetHashCode() => HashCode.Combine(year, month, day, hours, minutes, seconds);
+        public static bool operator ==(DateTime a, DateTime b) => a is null ? b is null : a.Equals(b);
+        public static bool operator !=(DateTime a, DateTime b) => !(a == b);
     }
 }

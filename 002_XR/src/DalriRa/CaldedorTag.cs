@@ -126,8 +126,7 @@ namespace DalriRa
                 _properties.Add(new System.Tuple<string, string>("Created by", caldedorUser.FullName));
 
             // Update rows appear only when the update time differs from the creation time.
-            if((_tag.createdAt.year, _tag.createdAt.month, _tag.createdAt.day, _tag.createdAt.hours, _tag.createdAt.minutes, _tag.createdAt.seconds)
-                != (_tag.updatedAt.year, _tag.updatedAt.month, _tag.updatedAt.day, _tag.updatedAt.hours, _tag.updatedAt.minutes, _tag.updatedAt.seconds))
+            if(_tag.createdAt != _tag.updatedAt)
             {
                 _properties.Add(new System.Tuple<string, string>("Updated at", new System.DateTime(_tag.updatedAt.year,
                     _tag.updatedAt.month, _tag.updatedAt.day, _tag.updatedAt.hours, _tag.updatedAt.minutes, _tag.updatedAt.seconds).ToString()));
