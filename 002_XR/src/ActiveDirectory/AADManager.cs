@@ -87,7 +87,7 @@ namespace ActiveDirectory
         /// </summary>
         public void StartCheckingForADEndPoints()
         {
-            if (WebClientManager.Instance.WebURL != _webUrl)
+            if (WebClientManager.Instance.WebURL != _webUrl && !_worker.IsBusy)
             {
                 _adCheckComplete = false;
                 _webUrl = WebClientManager.Instance.WebURL;
@@ -108,6 +108,8 @@ namespace ActiveDirectory
         {
             IsRunningBackgroundTask = false;
             _adCheckComplete = true;
+            // pick up any server address change requested while the worker was busy
+            StartCheckingForADEndPoints();
         }
 
         /// <summary>
