@@ -19,7 +19,7 @@ public class Anaglyph3DManager : MonoBehaviour
         BaseGestureManager.Instance.ToggleAnaglyph3DButtonPressed += ToggleAnaglyph3DMode;
 
         _mainCamera = Camera.main;
-        // The mask is captured once here. Every mode change restores it together with the skybox
+        // The mask is captured once here. Leaving anaglyph mode restores it together with the skybox
         // clear.
         _mainCamCullingMask = _mainCamera.cullingMask;
         
@@ -47,8 +47,8 @@ public class Anaglyph3DManager : MonoBehaviour
         if (_anaglyph3D != null)
         {
             _anaglyph3D.enabled = enabled;
-            _mainCamera.clearFlags = CameraClearFlags.Skybox;
-            _mainCamera.cullingMask = _mainCamCullingMask;
+            _mainCamera.clearFlags = enabled ? CameraClearFlags.Nothing : CameraClearFlags.Skybox;
+            _mainCamera.cullingMask = enabled ? 0 : _mainCamCullingMask.value;
             OnAnaglyph3DModeChanged(_anaglyph3D.enabled);
         }
     }
