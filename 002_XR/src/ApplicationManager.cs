@@ -581,14 +581,17 @@ public class ApplicationManager : IUserConfiguration
     }
 
     /// <summary>
-    /// A null manager clears the link through TransitionInterfaceManager.Instance without the null
-    /// check used in the other branch.
+    /// A null manager clears the link through TransitionInterfaceManager.Instance when that
+    /// instance exists.
     /// </summary>
     public void SetCurrentTransitionManager(TransitionManager transitionManager)
     {
         if (transitionManager == null)
         {
-            TransitionInterfaceManager.Instance.ClearLinkedTransitionManager();
+            if (TransitionInterfaceManager.Instance != null)
+            {
+                TransitionInterfaceManager.Instance.ClearLinkedTransitionManager();
+            }
             return;
         }
 
