@@ -13,7 +13,9 @@ public class AudioRecorder : AudioRecorderBase
         {
             // The voice chat capture is stopped so it does not hold the microphone during
             // recording.
-            DissonanceClient.Instance.GetComponent<BasicMicrophoneCapture>().StopCapture();
+            var capture = DissonanceClient.Instance ? DissonanceClient.Instance.GetComponent<BasicMicrophoneCapture>() : null;
+            if (capture)
+                capture.StopCapture();
             _enableVoiceChat = false;
 
             if (DissonanceClient.Instance)
