@@ -822,9 +822,8 @@ public abstract class BaseLobbyViewModel : MonoBehaviour
         _worker.DoWork += CreateOrJoinSavedSession;
         _worker.RunWorkerAsync();
         
-        // _hasWorkerCompleted is reset again here, after the worker has started, before the
-        // coroutine begins waiting.
-        _hasWorkerCompleted = false;
+        // _hasWorkerCompleted was reset before the worker started, so the coroutine sees its
+        // completion even if it finishes early.
         StartCoroutine(MonitorOpenSavedSession());
 
         SaveCreateData();
@@ -893,7 +892,7 @@ public abstract class BaseLobbyViewModel : MonoBehaviour
     /// </summary>
     private string AddDate(string textWithoutDate)
     {
-        return string.IsNullOrEmpty(textWithoutDate) ? textWithoutDate : $"{textWithoutDate}_{DateTime.Now:ddMMMyyyy}";
+        return string.IsNullOrEmpty(textWithoutDate) ? textWithoutDate : $"{textWithoutDate}_{DateTime.Now.ToString("ddMMMyyyy", CultureInfo.InvariantCulture)}";
     }
 
     /// <summary>
