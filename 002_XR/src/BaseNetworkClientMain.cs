@@ -368,7 +368,15 @@ public abstract class BaseNetworkClientMain : MonoBehaviour
         // Resolves the host name because the transport is given an address, and an IPv4 one is
         // preferred; if none is found the raw host name is used. This lookup blocks until DNS
         // answers.
-        var addresses = System.Net.Dns.GetHostAddresses(WebClientManager.Instance.HostName);
+        System.Net.IPAddress[] addresses = null;
+        try
+        {
+            addresses = System.Net.Dns.GetHostAddresses(WebClientManager.Instance.HostName);
+        }
+        catch (System.Net.Sockets.SocketException e)
+        {
+            Debug.LogWarning($"[Network] Could not resolve {WebClientManager.Instance.HostName}: {e.Message}");
+        }
         if (addresses != null && addresses.Length > 0)
         {
             foreach (var a in addresses)
