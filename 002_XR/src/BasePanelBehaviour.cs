@@ -21,8 +21,7 @@ public class BasePanelBehaviour : MonoBehaviour
     private int _relativeListingPriority = 50;
 
     /// <summary>
-    /// Optional; InitialisePanel checks it for null, but SetPanelPositionMode calls it without a
-    /// check.
+    /// Optional; InitialisePanel and SetPanelPositionMode check it for null.
     /// </summary>
     [Header("Base Panel Behaviour Fields")]
     [SerializeField]
@@ -284,7 +283,10 @@ public class BasePanelBehaviour : MonoBehaviour
         }
 
         // Update appearance
-        _panelTitleBar.UpdateAppearance();
+        if (_panelTitleBar != null)
+        {
+            _panelTitleBar.UpdateAppearance();
+        }
         // Called on every mode change so the manager can rearrange the remaining auto-laid-out
         // panels.
         PanelsManager.Instance.UpdateInterface();
