@@ -72,9 +72,8 @@ public class BootstrapManager : MonoBehaviour
         System.Net.WebProxy proxy;
         
         proxy = new System.Net.WebProxy();
-        // This cast throws if the default proxy is not a WebProxy, and the line above's instance
-        // is discarded.
-        proxy = (System.Net.WebProxy)wr.Proxy;
+        // Falls back to the line above's instance if the default proxy is not a WebProxy.
+        proxy = wr.Proxy as System.Net.WebProxy ?? proxy;
 
         if(proxy.Address == null)
         {

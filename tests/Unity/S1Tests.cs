@@ -65,6 +65,35 @@ namespace Tests.Unity
             Assert.True(PlayerPrefs.HasKey("SpinFireRebrandingOccurred"));
         }
 
+        /// <summary>A machine with no default proxy launches too: the header logs no proxy and the splash hands over to "CoreUI".</summary>
+        [Fact]
+        public void S1_LaunchWithoutDefaultProxy()
+        {
+            string loaded = null;
+            Action<Scene, LoadSceneMode> onLoaded = (scene, mode) => loaded = loaded ?? scene.name;
+            SceneManager.sceneLoaded += onLoaded;
+            TextWriter console = Console.Out;
+            var log = new StringWriter();
+            Console.SetOut(log);
+            System.Net.IWebProxy defaultProxy = System.Net.WebRequest.DefaultWebProxy;
+            try
+            {
+                Program.SetHostDefaults();
+                System.Net.WebRequest.DefaultWebProxy = null;
+                FirstScene.Load();
+                Assert.True(PlayerLoop.RunUntil(() => loaded != null, 60 * 10));
+            }
+            finally
+            {
+                System.Net.WebRequest.DefaultWebProxy = defaultProxy;
+                Console.SetOut(console);
+                SceneManager.sceneLoaded -= onLoaded;
+            }
+
+            Assert.Equal("CoreUI", loaded);
+            Assert.Contains("No Default Proxy Settings have been identified", log.ToString());
+        }
+
         [Fact]
         public void Lifecycle_SplashCompletesOnceThenStopsUpdating()
         {
