@@ -14,7 +14,7 @@ public class BoxLookBehaviour : MonoBehaviour
     private Transform _camera;
     private float _checkTime;
     private Vector3 _relative;
-    private int facing;
+    private int facing = -1;
 
     private void Start()
     {
