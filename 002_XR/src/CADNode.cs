@@ -226,7 +226,7 @@ public class CADNode : IOutlinable
             return true;
 
         // Compare against grandparent; if match, yes
-        if (Parent == Assembly.TopNode)
+        if (Parent == null || Parent == Assembly.TopNode)
             return false;
 
         return Parent.IsDescendantOf(node);
