@@ -18,11 +18,12 @@ namespace CT_Common
         public void SetData(string label, string webCall, Action<string> callback)
         {
             _text.text = label;
-            _webCall = webCall;
-            _callback = callback;
+            _callback = null;
             // Resetting isOn may raise onValueChanged, which calls the handler and disables the
             // button. interactable is therefore set after it.
             _button.isOn = false;
+            _webCall = webCall;
+            _callback = callback;
             _button.interactable = true;
         }
 
