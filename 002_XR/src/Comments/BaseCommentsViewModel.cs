@@ -887,6 +887,7 @@ namespace Comments
 
         private IEnumerator MonitorUploadStickyNoteComment(StickyNoteComment stickyNoteComment)
         {
+            bool uploadSucceeded = false;
             try
             {
                 var worker = new BackgroundWorker();
@@ -901,6 +902,8 @@ namespace Comments
                 }
                 while (worker.IsBusy);
 
+                uploadSucceeded = string.IsNullOrEmpty(_error);
+
                 // Show any error that is present in the upload process
                 if (!string.IsNullOrEmpty(_error))
                 {
@@ -911,11 +914,14 @@ namespace Comments
             finally
             {
                 // Store the placed comments guid for reference in the comments manager
-                if(!stickyNoteComment.IsUploadedComment)
-                BaseCommentsManager.Instance.LinkPlacedComment(BaseCommentsManager.Instance.LatestCommentUploadGuid, stickyNoteComment);
+                if (uploadSucceeded)
+                {
+                    if(!stickyNoteComment.IsUploadedComment)
+                    BaseCommentsManager.Instance.LinkPlacedComment(BaseCommentsManager.Instance.LatestCommentUploadGuid, stickyNoteComment);
 
-                // Specify that the sticky note comment has now been uploaded
-                stickyNoteComment.SetHasBeenUploadedState(true);         
+                    // Specify that the sticky note comment has now been uploaded
+                    stickyNoteComment.SetHasBeenUploadedState(true);
+                }
 
                 CommentsPanel.Instance.RefreshCommentsListing(false);
             }
