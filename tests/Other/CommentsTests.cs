@@ -263,9 +263,8 @@ namespace Tests.Other
 
             // Deleting the note removes it from the server and the model.
             note.OnDeleteButtonPressed();
-            PlayerLoop.RunFrame();
+            RunUntil(() => note == null);
             Assert.Equal(new[] { textId }, ServerComments().Select(c => c.Id));
-            Assert.True(note == null);
         }
 
         [Fact]

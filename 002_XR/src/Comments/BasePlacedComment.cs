@@ -320,7 +320,7 @@ namespace Comments
 
         #region Server Communication
 
-        protected void DeleteLinkedComment()
+        protected async void DeleteLinkedComment()
         {
             if (_linkedComment == null)
             {
@@ -328,11 +328,13 @@ namespace Comments
                 return;
             }
 
-            // Blocks the calling thread until the web request completes.
-            string errorMessage = System.Threading.Tasks.Task.Run(async () =>
+            // Waits for the web request without blocking the calling thread.
+            string errorMessage = await WebClientManager.Instance.DeleteCommentAsync(_linkedComment.Id);
+
+            if (this == null)
             {
-                return await WebClientManager.Instance.DeleteCommentAsync(_linkedComment.Id);
-            }).Result;
+                return;
+            }
 
             // A non-empty message means the delete failed; the comment stays in place.
             if (!string.IsNullOrEmpty(errorMessage))
