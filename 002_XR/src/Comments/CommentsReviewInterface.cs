@@ -284,7 +284,7 @@ namespace Comments
             // Dictation is offered only while the field is editable.
             _commentsMediaDisplay.CommentTextInputField.interactable = interactable;
             _commentsMediaDisplay.CommentTextInputField.gameObject.SetActive(fieldActive);
-            _dictateTextButton.gameObject.SetActive(interactable);
+            _dictateTextButton.gameObject.SetActive(interactable && PreferenceManager.Instance.EnableTextDictation);
             // Kept so that permission changes only affect the edit button while in ReviewComment
             // mode.
             _currentDisplayMode = displayMode;
