@@ -157,7 +157,13 @@ public class CustomConfigurationBehaviour : MonoBehaviour
             Task.Run(() =>
             {
                 return XR.External.WebClientManager.Instance.UploadMaterialConfigurationAsync(_swapMaterialManager.GetModelID, zipBytes);
-            }).Wait();
+            }).ContinueWith(t =>
+            {
+                if (t.IsFaulted)
+                {
+                    Debug.LogException(t.Exception);
+                }
+            });
         }
 
     }

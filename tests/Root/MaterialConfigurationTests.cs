@@ -62,8 +62,10 @@ namespace Tests.Root
                 CustomConfigurationBehaviour panel = Panel(swap, name);
                 panel.SaveConfiguration();
 
-                // It is uploaded for the model as a zipped experience file.
-                string saved = Directory.GetFiles(Path.Combine(Data, "service", "experiences"), "MaterialConfiguration.tallafen", SearchOption.AllDirectories).Single();
+                // It is uploaded for the model as a zipped experience file, in the background while frames run.
+                string saved = null;
+                RunUntil(() => (saved = Directory.GetFiles(Path.Combine(Data, "service", "experiences"), "MaterialConfiguration.tallafen", SearchOption.AllDirectories).SingleOrDefault()) != null
+                    && Ionic.Zip.ZipFile.IsZipFile(saved, true));
 
                 // Applying the saved entry after a reset paints the plate again.
                 swap.ResetAllMaterials();
