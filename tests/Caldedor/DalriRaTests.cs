@@ -88,11 +88,12 @@ namespace Tests.Caldedor
             Set(processor, "_caldedorMaterialManager", materials);
             Set(processor, "_meshPartHandlerPrefab", Prefab<MeshPartHandler>("MeshPartHandler"));
             Set(capture, "_caldedorInteractionManager", _interaction);
-            // The bounds prefab: a box under a holder.
+            // The bounds prefab: a unit box under a holder.
             GameObject bounds = Resources.Load<GameObject>("CaldedorBounds");
             if (bounds.transform.childCount == 0)
             {
                 GameObject box = new GameObject("Box", typeof(MeshFilter), typeof(MeshRenderer));
+                box.GetComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.zero, Vector3.one) };
                 box.transform.SetParent(bounds.transform, false);
             }
             Set(_interaction, "_caldedorBoundsObject", bounds);
@@ -332,6 +333,18 @@ namespace Tests.Caldedor
         }
 
         [Fact]
+        public void D3_OpenWorkzoneOneAtATime()
+        {
+            // The scene's preference off: each workzone is opened on the platform when its row is pressed.
+            Set(_interaction, "_loadAllWorkzones", false);
+            WorkzoneNodeData root = OpenPlantWorkzone();
+
+            Assert.True(root.WorkzoneOpened);
+            Assert.Equal(2, _dataHolder.GetComponentsInChildren<ScanHandler>(true).Length);
+            Assert.Single(_dataHolder.GetComponentsInChildren<ModelHandler>(true));
+        }
+
+        [Fact]
         public void D4_RenderStreamedMeshes()
         {
             OpenPlantWorkzone();
@@ -487,6 +500,20 @@ namespace Tests.Caldedor
             Assert.Equal(string.Empty, _manager.OpenCaldedorProjectID);
             Assert.False(_interaction.ProjectOpened);
             Assert.Equal(0, _dataHolder.childCount);
+        }
+
+        [Fact]
+        public void D9_CloseThenOpenAnotherProject()
+        {
+            OpenPlantProject();
+            Run(_interaction.CloseCaldedorProject());
+
+            // The hall project alone: its floor centre (0, 1.6, 0) is placed at the origin.
+            _interaction.OpenCaldedorProject("0b7e-project-hall");
+            Assert.True(Until(() => _interaction.ProjectRead && _interaction.ProjectOpened));
+
+            Vector3 offset = Get<Transform>(_interaction, "_caldedorOffset").localPosition;
+            Assert.True(Vector3.Distance(new Vector3(0f, -1.6f, 0f), offset) < 1e-4f, offset.ToString());
         }
     }
 }

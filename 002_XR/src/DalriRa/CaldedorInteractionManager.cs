@@ -213,7 +213,7 @@ namespace DalriRa
         {
             if (!_loadAllWorkzones)
             {
-                yield return MonitorWorkzoneOpen(_activeWorkzoneNode,true);
+                yield return MonitorWorkzoneOpen(workzone,true);
             }
             yield return GenerateWorkzone(workzone);
             yield return workzone.ShowWorkzone();
@@ -654,6 +654,8 @@ namespace DalriRa
             {
                 _caldedorBounds = Instantiate(_caldedorBoundsObject);
                 _caldedorBoundsBox = _caldedorBounds.transform.GetChild(0).gameObject;
+                _boundsStarted = false;
+                _completeWorkzoneBounds = default;
             }
 
             yield return ReadWorkzone(workzone, null);
@@ -745,8 +747,7 @@ namespace DalriRa
             bool workzoneOpened = false;
             // The workzone-opened flag is set by onWorkzoneOpened, which may come from another
             // thread, so it is read under _workzoneLock. TryEnter avoids blocking the main thread.
-            // When the lock is busy the loop spins without yielding, and it also never yields
-            // until the frame budget in _thresholdMS has been used up.
+            // Each pass that does not yet see the flag yields one frame.
             do
             {
                 if (Monitor.TryEnter(_workzoneLock))
@@ -765,6 +766,11 @@ namespace DalriRa
                             _timer.Restart();
                         }
                     }
+                }
+                if (!workzoneOpened)
+                {
+                    yield return null;
+                    _timer.Restart();
                 }
             } while (!workzoneOpened);
             Debug.LogError("Workzone Opened");
@@ -1210,10 +1216,12 @@ namespace DalriRa
             Vector3 center = new Vector3((nodeBounds.xMin + nodeBounds.xMax) / 2f, (nodeBounds.zMin + nodeBounds.zMax) / 2f, (nodeBounds.yMin + nodeBounds.yMax) / 2f);
             Vector3 boundsScale = new Vector3(nodeBounds.xMax - nodeBounds.xMin, nodeBounds.zMax - nodeBounds.zMin, nodeBounds.yMax - nodeBounds.yMin);
             // Empty boxes can have infinite min/max values, which give an infinite size. Scaling
-            // to zero stops that from poisoning the encapsulated project bounds.
+            // to zero and centring at the origin stops that from poisoning the encapsulated
+            // project bounds.
             if (float.IsInfinity(boundsScale.x) || float.IsInfinity(boundsScale.y) || float.IsInfinity(boundsScale.z))
             {
                 boundsScale = Vector3.zero;
+                center = Vector3.zero;
             }
 
             _caldedorBoundsBox.transform.localPosition = center;
