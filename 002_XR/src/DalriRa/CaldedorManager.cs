@@ -252,7 +252,7 @@ namespace DalriRa
 
             // When projects are not fetched, this only starts a refresh. The actual open happens
             // later through _automatedProjectOpenID.
-            if (!_projectsFetched)
+            if (!_projectsFetched || _refreshingProjects)
             {
                 RefreshCaldedorProjects();
             }
@@ -588,6 +588,9 @@ namespace DalriRa
                 // Any other error resets the open-project state and hides the blocking panel. The
                 // error itself is shown on the main thread.
                 MainThreadDispatcher.Instance.Call(_errorReceivedDispatcher, error_description);
+
+                _fetchingTagsListing = false;
+                _fetchingTagsGroup = false;
 
                 _caldedorProjectOpen = false;
                 _openedCaldedorProjectID = string.Empty;
