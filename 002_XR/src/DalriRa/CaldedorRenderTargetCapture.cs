@@ -92,6 +92,7 @@ namespace DalriRa
         {
             var pixelData = _renderTexture.ToTexture2D();
             Color32[] data = pixelData.GetPixels32();
+            Destroy(pixelData);
             _caldedorInteractionManager.UpdateVisibilityBuffer(ref data);
         }
 
