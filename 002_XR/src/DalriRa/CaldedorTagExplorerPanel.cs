@@ -85,8 +85,9 @@ namespace DalriRa
 
             if(_refreshTagsCoroutine != null)
             {
-                // StopCoroutine on this panel does not stop a coroutine the manager started.
-                StopCoroutine( _refreshTagsCoroutine );
+                // The refresh was started on the manager, so it is stopped there.
+                _caldedorManager.StopCoroutine( _refreshTagsCoroutine );
+                _refreshTagsCoroutine = null;
             }
             _progressPanelVM.SetProgress(1, false);
         }
