@@ -63,6 +63,7 @@ namespace DalriRa
 
         public void onError( Error error_type, string error_description)
         {
+            RequestingUsers = false;
         }
     }
 }
