@@ -53,6 +53,7 @@ namespace DalriRa
 
             _meshCollider.sharedMesh = null;
             _colliderGenerated = false;
+            _initialised = false;
         }
 
         public void UpdateMeshPartVisuals(ref MeshPartProcessor.ProcessedMeshPart processedMeshPart)
