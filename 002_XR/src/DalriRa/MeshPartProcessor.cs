@@ -124,6 +124,13 @@ namespace DalriRa
         {
             _processing = false;
             _timer.Stop();
+
+            for (int i = 0; i < _processingThreads.Count; i++)
+            {
+                // Join only returns once each thread sees that processing has stopped and finishes
+                // the part it is working on.
+                _processingThreads[i].Join();
+            }
             
             for (int i = _activeCaldedorNodes.Count - 1; i >= 0; i--)
             {
@@ -152,13 +159,6 @@ namespace DalriRa
             _meshPartDictionary.Clear();
             
             _caldedorNodeDictionary.Clear();
-
-            for (int i = 0; i < _processingThreads.Count; i++)
-            {
-                // Join only returns once each thread sees that processing has stopped and finishes
-                // the part it is working on.
-                _processingThreads[i].Join();
-            }
 
             Resources.UnloadUnusedAssets();
         }
@@ -189,7 +189,10 @@ namespace DalriRa
             {
                 if (!_activeCaldedorNodes.Contains(node))
                 {
-                    _activeCaldedorNodes.Add(node);
+                    lock (_toProcessLock)
+                    {
+                        _activeCaldedorNodes.Add(node);
+                    }
                     
                     if (_caldedorNodeDictionary.ContainsKey(node))
                     {
@@ -208,7 +211,10 @@ namespace DalriRa
             {
                 if (_activeCaldedorNodes.Contains(node))
                 {
-                    _activeCaldedorNodes.Remove(node);
+                    lock (_toProcessLock)
+                    {
+                        _activeCaldedorNodes.Remove(node);
+                    }
 
                     if (_caldedorNodeDictionary.ContainsKey(node) && _caldedorNodeDictionary[node].GetCaldedorNodeType() == CaldedorNodeType.Scan)
                     {
@@ -512,6 +518,14 @@ namespace DalriRa
             // Data From Caldedor : 0,1,2,   Vertex: 0 (-0.17041291822589797, 0.0734515922918265,    0.24194404765595055)
 
             index = 2;
+            if (processingMeshPart.primitiveType == MeshPart.PrimitiveType.Line)
+            {
+                for (int i = 0; i < processCount; i++)
+                {
+                    processedMeshPart.Indices[i] = (int)processingMeshPart.primitiveIndices[i];
+                }
+                index = processCount;
+            }
             // Swaps the first and third index of each group of three. For example, 21,20,0 becomes
             // 0,20,21. Trailing indices that do not fill a group of three stay 0.
             for (; index < processCount; index += 3)
