@@ -22,7 +22,7 @@ namespace DalriRa
 
         public void SetCaldedorUpdatableVisibility(bool visible)
         {
-            gameObject.SetActive(visible);
+            gameObject.SetActive(visible && _modelVisibility);
 
             // Hiding the parent while the model is shown also tells the interaction manager and
             // any listeners that the model is now off.
