@@ -69,6 +69,7 @@ namespace DalriRa
 
         public void DestroyScanIndicator()
         {
+            BaseGestureManager.Instance.PointerTriggerPressed -= OnSelect;
             Destroy(this.gameObject);
         }
     }        
