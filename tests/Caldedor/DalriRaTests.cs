@@ -461,6 +461,18 @@ namespace Tests.Caldedor
         }
 
         [Fact]
+        public void D6_ToggleModelRowBeforeItsWorkzoneOpens()
+        {
+            OpenPlantProject();
+            WorkzoneContentViewRow row = Get<Transform>(_panel, "_workzoneContentArea").GetComponentsInChildren<WorkzoneContentViewRow>(true)
+                .First(r => Get<CaldedorNodeData>(r, "_nodeData").ID == "0b7e-model-pump");
+
+            // Its model has no handler yet: the toggle and the row button do nothing.
+            row.OnRowTogglePressed(true);
+            row.OnRowButtonPressed();
+        }
+
+        [Fact]
         public void D7_ViewSettings()
         {
             OpenPlantProject();

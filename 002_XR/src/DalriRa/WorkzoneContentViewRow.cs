@@ -273,8 +273,8 @@ namespace DalriRa
                 case CaldedorNodeType.Model:
                 case CaldedorNodeType.Annotation: 
                 {
-                    // Throws if the handler has not been set yet for this node.
-                    _nodeData.CaldedorUpdatable.GetOnUIRowSelectedAction()?.Invoke();
+                    // Does nothing if the handler has not been set yet for this node.
+                    _nodeData.CaldedorUpdatable?.GetOnUIRowSelectedAction()?.Invoke();
                     break;
                 }
             }
@@ -292,7 +292,7 @@ namespace DalriRa
                 case CaldedorNodeType.Model:
                 case CaldedorNodeType.Annotation: 
                 {
-                    _nodeData.CaldedorUpdatable.GetOnUIRowToggleSelectionAction()?.Invoke(state);
+                    _nodeData.CaldedorUpdatable?.GetOnUIRowToggleSelectionAction()?.Invoke(state);
                     break;
                 }
             }
