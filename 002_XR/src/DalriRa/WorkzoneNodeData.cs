@@ -162,9 +162,8 @@ namespace DalriRa
         }
 
         /// <summary>
-        /// Only the results of child workzones are summed, and nothing is added at this level. The
-        /// result is returned without being stored, so ChildModelNodesCount keeps its starting
-        /// value.
+        /// The results of child workzones are summed with the model nodes directly under this
+        /// workzone. The result is stored, so ChildModelNodesCount holds the latest count.
         /// </summary>
         public int CalculateChildModelNodesCount()
         {
@@ -177,7 +176,16 @@ namespace DalriRa
                 }
             }
 
-            return modelNodesCount;
+            for (int childCaldedorNodeIndex = 0; childCaldedorNodeIndex < _childCaldedorNodes.Count; childCaldedorNodeIndex++)
+            {
+                if (_childCaldedorNodes[childCaldedorNodeIndex].NodeType == CaldedorNodeType.Model)
+                {
+                    modelNodesCount++;
+                }
+            }
+
+            _childModelNodesCount = modelNodesCount;
+            return _childModelNodesCount;
         }
 
         public void AddCaldedorUpdatable(ICaldedorUpdatable caldedorUpdatable)
@@ -403,7 +411,7 @@ namespace DalriRa
 
         /// <summary>
         /// With no child workzones, both flags stay true and the result is On. Any Mixed child
-        /// stops the result from being Off, and any Off child stops it from being On. Each level
+        /// stops the result from being On or Off, and any Off child stops it from being On. Each level
         /// recurses to its parent up to the root.
         /// </summary>
         public void ChildWorkzoneVisibilityStateChanged()
@@ -419,6 +427,10 @@ namespace DalriRa
                         _childWorkzoneNodes[workzoneIndex].WorkzoneVisibilityState == MixedToggleStateEnum.Mixed)
                     {
                         allWorkzoneNodesOff = false;
+                        if (_childWorkzoneNodes[workzoneIndex].WorkzoneVisibilityState == MixedToggleStateEnum.Mixed)
+                        {
+                            allWorkzoneNodesOn = false;
+                        }
                     }
                     else if (_childWorkzoneNodes[workzoneIndex].WorkzoneVisibilityState == MixedToggleStateEnum.Off)
                     {
