@@ -281,6 +281,8 @@ namespace DalvoNia
 
                     if (_cancellationSource.Token.IsCancellationRequested)
                     {
+                        // Let a later outline on this mesh compute its normal data
+                        registeredMeshes.Remove(unityMesh);
                         // Stop loading the outline normal data
                         return;
                     }
