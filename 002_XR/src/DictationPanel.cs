@@ -51,9 +51,8 @@ public class DictationPanel : MonoBehaviour
     {
         if(_dictationManager != null)
         {
-            // No panel is passed, so this stops dictation only when no panel is registered as
-            // current.
-            _dictationManager.StopDictationRecognizer();
+            // This panel is passed, so dictation stops when it is the panel registered as current.
+            _dictationManager.StopDictationRecognizer(this);
         }
     }
 
