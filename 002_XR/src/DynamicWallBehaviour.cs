@@ -18,9 +18,9 @@ public class DynamicWallBehaviour : MonoBehaviour
     [SerializeField]
     private Color _fullWithCollisionColor = Color.red;
     [SerializeField]
-    private Color _ghostWithCollisionColor = Color.cyan;
+    private Color _ghostWithCollisionColor = Color.red;
     [SerializeField]
-    private Color _ghostNoCollisionColor = Color.red;
+    private Color _ghostNoCollisionColor = Color.cyan;
 
     [Header("Wall Components")]
     [Tooltip("Container for wall visual objects (Box and Line Renderer)")]
