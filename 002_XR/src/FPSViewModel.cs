@@ -37,6 +37,7 @@ public class FPSViewModel : MonoBehaviour
         _fps = 0f;
         _min = 1000f;
         _max = 0f;
+        _triangles = -1;
 
         triangleValues.text = string.Empty;
         fpsValues.text = string.Empty;
