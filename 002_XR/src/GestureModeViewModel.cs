@@ -25,6 +25,7 @@ public class GestureModeViewModel : MonoBehaviour
     {
         _gestureManager = XR.General.BaseGestureManager.Instance;
         _imageDisplay.enabled = false;
+        _backingImage.enabled = false;
 
     }
 
