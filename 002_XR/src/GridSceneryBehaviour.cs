@@ -389,7 +389,8 @@ public class GridSceneryBehaviour : MonoBehaviour
     {
         foreach (Light sceneLight in FindObjectsByType<Light>(FindObjectsSortMode.None))
         {
-            sceneLight.enabled = !_caldedorLightingState;
+            // The main light is on only in the main scene, as in EnsureCorrectSceneElements.
+            sceneLight.enabled = !_caldedorLightingState && (sceneLight != _mainSceneLight || SceneManager.GetActiveScene() == _mainScene);
         }
     }
 
