@@ -14,6 +14,7 @@ public class HorizontalTextScroller : MonoBehaviour
 
     private bool _textScrollingActive;
     private bool _currentlyScrolling;
+    private Vector2 _scrollStartPos;
     /// <summary>
     /// A zero minimum with zero size disallowed is replaced once by this object's own width.
     /// </summary>
@@ -35,6 +36,15 @@ public class HorizontalTextScroller : MonoBehaviour
         _minSizeToScroll = minSize;
     }
 
+    private void OnDisable()
+    {
+        if (_currentlyScrolling)
+        {
+            _textToScrollRect.anchoredPosition = _scrollStartPos;
+            _currentlyScrolling = false;
+        }
+    }
+
     /// <summary>
     /// Only one scroll runs at a time; a second start while one is running exits at once.
     /// </summary>
@@ -47,6 +57,7 @@ public class HorizontalTextScroller : MonoBehaviour
 
         _currentlyScrolling = true;
         Vector2 startPos = _textToScrollRect.anchoredPosition;
+        _scrollStartPos = startPos;
         // Text narrower than _minSizeToScroll stays still.
         if (_textToScrollRect.sizeDelta.x < _minSizeToScroll)
         {
