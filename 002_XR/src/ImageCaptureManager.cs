@@ -68,6 +68,8 @@ public class ImageCaptureManager : MonoBehaviour
 		renderTexture.ConvertToEquirect(temp, Camera.MonoOrStereoscopicEye.Mono);
 
 		var texture = temp.ToTexture2D();
+		Destroy(renderTexture);
+		Destroy(temp);
 		OnImageRecorded?.Invoke(texture);
 		Destroy(this.gameObject);
 	}
