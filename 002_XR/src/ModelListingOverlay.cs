@@ -716,6 +716,7 @@ public class ModelListingOverlay : MonoBehaviour
             targetEntry.gameObject.SetActive(false);
             _inactiveModelEntries.Add(targetEntry);
             _modelButtons.Remove(assembly);
+            _modelButtonsGroupedByGuid[assembly.CADFile.Id].Remove(targetEntry);
         }
     }
 
