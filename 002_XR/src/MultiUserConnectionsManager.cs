@@ -46,9 +46,9 @@ public class MultiUserConnectionsManager : MonoBehaviour
 
     public void ClientDisconnected(ClientNetworkBehaviour user)
     {
-        // An entry is removed only when the user has a RemoteUser. UserDisconnected is raised
+        // An entry is removed whether or not the user has a RemoteUser. UserDisconnected is raised
         // either way.
-        if (user.RemoteUser != null && _connectedClientDict.ContainsKey(user.gameObject.NetworkID()))
+        if (_connectedClientDict.ContainsKey(user.gameObject.NetworkID()))
         {
             _connectedClientDict.Remove(user.gameObject.NetworkID());
         }
