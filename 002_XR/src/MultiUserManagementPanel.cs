@@ -216,7 +216,7 @@ public class MultiUserManagementPanel : BasePanelBehaviour, XRServer.ICommentsPe
     {
         // The local user never gets an entry, so an empty list means there is no one else in the
         // session.
-        if (user.IsLocalPlayer)
+        if (user.IsLocalPlayer || _connectedUserEntries.ContainsKey(user))
         {
             return;
         }
