@@ -1419,16 +1419,30 @@ public class MultiUserManager : MonoBehaviour
                 // Need to update the material View Model dictionary so we link the model to its original CAD Model Id...
                 _swapMaterialManager.AddModelReferences(root, file.Id);
 
+                if (additiveExperiences && additiveExperienceIds == null && file.Experiences != null)
+                {
+                    additiveExperienceIds = new List<Guid>();
+
+                    foreach (var additiveTallafen in file.Experiences)
+                    {
+                        additiveExperienceIds.Add(additiveTallafen.Id);
+                    }
+                }
+
                 yield return FinaliseModelLoad(root, rootMM.CentreR, file, additiveExperienceIds);
             }
             else
             {
+                string loadError = loadTask.IsCompletedSuccessfully
+                    ? loadTask.Result.Error
+                    : (loadTask.Exception?.GetBaseException().Message ?? "The model load was cancelled.");
+
                 if (PreferenceManager.Instance.IsVerboseDebug == true)
                 {
-                    Debug.Log("MonitorCADFileLoad: Error - " + loadTask.Result.Error);
+                    Debug.Log("MonitorCADFileLoad: Error - " + loadError);
                 }
 
-                errorPanelVM.ShowError("Model Load", loadTask.Result.Error, true);
+                errorPanelVM.ShowError("Model Load", loadError, true);
                 errorPanelVM.SetCloseAction(() => ExitSession());
             }
         }
