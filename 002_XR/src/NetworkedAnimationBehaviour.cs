@@ -90,6 +90,10 @@ public class NetworkedAnimationBehaviour : BaseNetworkedBehaviour, IAnimationAct
     public void SetActionHandler(IAnimationActionHandler handler)
     {
         _actionHandler = handler;
+        if (_actionHandler == null) return;
+        _actionHandler.SetActiveState(_isActive);
+        if (_state != null)
+            StartCoroutine(LoadState(_state));
     }
 
     public void PlayAnimation(int instanceId, int animationCommandType, int frameNumber, bool loop)
@@ -134,7 +138,8 @@ public class NetworkedAnimationBehaviour : BaseNetworkedBehaviour, IAnimationAct
         // Resumes only when the received count equals the announced number exactly.
         yield return new WaitUntil(() => _stateChunks.Count == segmentsToReceive);
         var newStateFromChunks = GetStateFromChunks();
-        StartCoroutine(LoadState(newStateFromChunks));
+        if (_actionHandler != null)
+            StartCoroutine(LoadState(newStateFromChunks));
         _state = newStateFromChunks;
         _stateChunks.Clear();
     }
