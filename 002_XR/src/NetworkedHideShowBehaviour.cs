@@ -88,6 +88,10 @@ public class NetworkedHideShowBehaviour : BaseNetworkedBehaviour, IHideShowActio
     public void SetActionHandler(IHideShowActionHandler handler)
     {
         _actionHandler = handler;
+        if (_actionHandler == null) return;
+        _actionHandler.SetActiveState(_isActive);
+        if (_state != null)
+            StartCoroutine(LoadState(_state));
     }
 
     /// <summary>
@@ -101,7 +105,7 @@ public class NetworkedHideShowBehaviour : BaseNetworkedBehaviour, IHideShowActio
         //we don't need the instanceId for visibility changes but let's leave it for consistency
     {
         // The action id 0 sent here selects the single-visibility branch on receivers.
-        _networkedBehaviourManager.BoolStringActionServerRpc((int)NetworkedActionType.HideShow, 0, instanceId,
+        _networkedBehaviourManager.BoolStringActionServerRpc((int)NetworkedActionType.HideShow, 0, 0,
             visibility, instanceName);
     }
 
@@ -140,7 +144,8 @@ public class NetworkedHideShowBehaviour : BaseNetworkedBehaviour, IHideShowActio
         // Resumes only when the chunk count equals the announced number exactly.
         yield return new WaitUntil(() => _stateChunks.Count == segmentsToReceive);
         var newStateFromChunks = GetStateFromChunks();
-        StartCoroutine(LoadState(newStateFromChunks));
+        if (_actionHandler != null)
+            StartCoroutine(LoadState(newStateFromChunks));
         _state = newStateFromChunks;
         _stateChunks.Clear();
     }
