@@ -87,7 +87,11 @@ public class NetworkedManipulationBehaviour : BaseNetworkedBehaviour, IManipulat
         // Pushes any active state requested before the handler existed.
         _actionHandler = handler;
         if (_actionHandler != null)
+        {
             _actionHandler.SetActiveState(_isActive);
+            if (_state != null)
+                StartCoroutine(LoadState(_state));
+        }
     }
 
     /// <summary>
