@@ -32,6 +32,8 @@ public class NetworkedMeasurementsBehaviour : BaseNetworkedBehaviour, IMeasureme
     {
         // actionId carries the measurement type. Payloads with the wrong struct count (2 for
         // point-to-point and offset, 1 for floor and position) are dropped silently.
+        if (_actionHandler == null)
+            return;
         switch ((MeasurementType)actionId)
         {
             case MeasurementType.PointToPoint:
@@ -77,7 +79,11 @@ public class NetworkedMeasurementsBehaviour : BaseNetworkedBehaviour, IMeasureme
         _actionHandler = handler;
         // Pushes the stored active state to the handler as soon as it is attached.
         if (_actionHandler != null)
+        {
             _actionHandler.SetActiveState(_isActive);
+            if (_state != null)
+                StartCoroutine(LoadState(_state));
+        }
     }
 
     /// <summary>
@@ -166,7 +172,8 @@ public class NetworkedMeasurementsBehaviour : BaseNetworkedBehaviour, IMeasureme
         // Resumes only when the received count equals the announced number exactly.
         yield return new WaitUntil(() => _stateChunks.Count == segmentsToReceive);
         var newStateFromChunks = GetStateFromChunks();
-        StartCoroutine(LoadState(newStateFromChunks));
+        if (_actionHandler != null)
+            StartCoroutine(LoadState(newStateFromChunks));
         _state = newStateFromChunks;
         _stateChunks.Clear();
     }
