@@ -2,6 +2,7 @@ using XRServer;
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using UnityEngine;
 using XR.General;
@@ -68,7 +69,7 @@ public class NetworkedProductStructureBehaviour : BaseNetworkedBehaviour, IProdu
                 // While state is being rebuilt, the change is queued so that it lands after the
                 // snapshot rather than before it.
                 if (!_processingDelayedCommands)
-                    _actionHandler.SetOutlineColour(modelRef, strings[0], strings[1]);
+                    _actionHandler?.SetOutlineColour(modelRef, strings[0], strings[1]);
                 else
                     _additionalDelayedCommands.Add(() => { _actionHandler.SetOutlineColour(modelRef, strings[0], strings[1]); });
                 break;
@@ -84,7 +85,7 @@ public class NetworkedProductStructureBehaviour : BaseNetworkedBehaviour, IProdu
                 // Same deferral as the colour case: a live visibility change must not be replaced
                 // by the older late-join state.
                 if (!_processingDelayedCommands)
-                    _actionHandler.SetOutlineState(modelRef, sValue, bValue);
+                    _actionHandler?.SetOutlineState(modelRef, sValue, bValue);
                 else
                     _additionalDelayedCommands.Add(() => { _actionHandler.SetOutlineState(modelRef, sValue, bValue); });
                 break;
@@ -110,6 +111,8 @@ public class NetworkedProductStructureBehaviour : BaseNetworkedBehaviour, IProdu
         {
             _actionHandler.SetActiveState(_isActive);
         }
+        if (_actionHandler != null && _state != null)
+            StartCoroutine(LoadState(_state));
     }
     public void SetOutlineState(int instanceId, string path, bool visibility)
     {
@@ -119,7 +122,7 @@ public class NetworkedProductStructureBehaviour : BaseNetworkedBehaviour, IProdu
         }
     }
     /// <summary>
-    /// Colour is sent as "r,g,b" text using the current culture's number format. Alpha is dropped.
+    /// Colour is sent as "r,g,b" text using the invariant culture's number format. Alpha is dropped.
     /// For example, (1, 0.5, 0) becomes "1,0.5,0".
     /// </summary>
     public void SetOutlineColour(int instanceId, string path, Color colour)
@@ -127,9 +130,9 @@ public class NetworkedProductStructureBehaviour : BaseNetworkedBehaviour, IProdu
         if (_networkedBehaviourManager != null)
         {
             string userValuesString = string.Empty;
-            userValuesString += colour.r.ToString() + ",";
-            userValuesString += colour.g.ToString() + ",";
-            userValuesString += colour.b.ToString();
+            userValuesString += colour.r.ToString(CultureInfo.InvariantCulture) + ",";
+            userValuesString += colour.g.ToString(CultureInfo.InvariantCulture) + ",";
+            userValuesString += colour.b.ToString(CultureInfo.InvariantCulture);
 
             _networkedBehaviourManager.AnyActionServerRpc(_networkedActionType, instanceId, (int)XR.ModelLoad.ProductStructActionType.Color, null, null, (new string[] { path, userValuesString }).ToNGOArray(), null);
         }
@@ -158,7 +161,8 @@ public class NetworkedProductStructureBehaviour : BaseNetworkedBehaviour, IProdu
         yield return new WaitUntil(() => (_stateChunks.Count == segmentsToReceive));
 
         var state = GetStateFromChunks();
-        StartCoroutine(LoadState(state));
+        if (_actionHandler != null)
+            StartCoroutine(LoadState(state));
         // The assembled state is kept alongside loading it, so it remains available after the
         // chunks are cleared.
         _state = state;
