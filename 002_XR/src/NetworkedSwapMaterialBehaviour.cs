@@ -155,6 +155,7 @@ public class NetworkedSwapMaterialBehaviour : BaseNetworkedBehaviour, ISwapMater
         yield return new WaitUntil(() => (_stateChunks.Count == segmentsToReceive));
 
         var state = GetStateFromChunks();
+        yield return new WaitUntil(() => _actionHandler != null);
         StartCoroutine(LoadState(state));
         _state = state;
         _stateChunks.Clear();
