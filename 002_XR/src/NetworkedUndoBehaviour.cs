@@ -60,7 +60,7 @@ public class NetworkedUndoBehaviour : BaseNetworkedBehaviour, IUndoActionListene
     }
 
     /// <summary>
-    /// Without a handler the state is only stored, and nothing in this class replays it later.
+    /// Without a handler the state is stored and replayed when SetActionHandler attaches one.
     /// </summary>
     public override void SetState(byte[] state)
     {
@@ -76,9 +76,12 @@ public class NetworkedUndoBehaviour : BaseNetworkedBehaviour, IUndoActionListene
 
     public override void PerformByteArrayAction(int modelRef, int actionId, byte[] byteArray)
     {
-        // Undo, Redo and UndoAll are sent with a null payload, so if the server relays that as
-        // null or empty it is dropped here before dispatch.
-        if (byteArray == null || byteArray.Length == 0)
+        // Undo, Redo and UndoAll are sent with a null payload, so only other action types are
+        // dropped here when the payload is null or empty.
+        if ((byteArray == null || byteArray.Length == 0) &&
+            actionId != (int) UndoActionType.Undo &&
+            actionId != (int) UndoActionType.Redo &&
+            actionId != (int) UndoActionType.UndoAll)
         {
             if (PreferenceManager.Instance.IsVerboseDebug)
             {
@@ -88,6 +91,11 @@ public class NetworkedUndoBehaviour : BaseNetworkedBehaviour, IUndoActionListene
             return;
         }
         
+        if (byteArray == null)
+        {
+            byteArray = new byte[0];
+        }
+
         // The int is cast to the enum without a range check. Values with no case fall through the
         // switch and do nothing.
         UndoActionType undoActionType = (UndoActionType) actionId;
@@ -129,6 +137,12 @@ public class NetworkedUndoBehaviour : BaseNetworkedBehaviour, IUndoActionListene
         if (_actionHandler != null)
         {
             _actionHandler.SetActiveState(_isActive);
+
+            if (_state != null)
+            {
+                StartCoroutine(LoadState(_state));
+                _state = null;
+            }
         }
     }
 
@@ -915,9 +929,10 @@ public class NetworkedUndoBehaviour : BaseNetworkedBehaviour, IUndoActionListene
         _stateChunks = new List<byte[]>();
         yield return new WaitUntil(() => _stateChunks.Count == segmentsToReceive);
         byte[] state = GetStateFromChunks();
-        StartCoroutine(LoadState(state));
-        // Keeps the assembled bytes as well, though the replay already started from them.
-        _state = state;
+        if (_actionHandler != null)
+            StartCoroutine(LoadState(state));
+        // Keeps the assembled bytes only while no handler is set, so they are replayed when one is attached.
+        _state = _actionHandler == null ? state : null;
         _stateChunks.Clear();
     }
 
