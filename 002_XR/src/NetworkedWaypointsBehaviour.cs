@@ -52,11 +52,21 @@ public class NetworkedWaypointsBehaviour : BaseNetworkedBehaviour, IWaypointsAct
     public override void PerformBoolAction(int modelRef, int actionId, bool value)
     {
         // Any bool action is treated as a save notice; modelRef, actionId and value are ignored.
+        if (_actionHandler == null)
+        {
+            _additionalDelayedCommands.Add(() => _actionHandler.RecieveWaypointsSavedNotification());
+            return;
+        }
         _actionHandler.RecieveWaypointsSavedNotification();
     }
     
     public override void PerformIntStringAction(int modelRef, int totalSegments, int segmentIndex, string waypointsXMLString)
     {
+        if (_actionHandler == null)
+        {
+            _additionalDelayedCommands.Add(() => _actionHandler.RecieveWaypointsXMLStringSegment(totalSegments, segmentIndex, waypointsXMLString));
+            return;
+        }
         _actionHandler.RecieveWaypointsXMLStringSegment(totalSegments, segmentIndex, waypointsXMLString);
     }
     
@@ -79,6 +89,21 @@ public class NetworkedWaypointsBehaviour : BaseNetworkedBehaviour, IWaypointsAct
         if (_actionHandler != null)
         {
             _actionHandler.SetActiveState(_isActive);
+
+            if (_state != null)
+            {
+                StartCoroutine(LoadState(_state));
+                _state = null;
+            }
+            else if (!_processingDelayedCommands)
+            {
+                foreach (var command in _additionalDelayedCommands)
+                {
+                    command.Invoke();
+                }
+
+                _additionalDelayedCommands.Clear();
+            }
         }
     }
 
@@ -110,9 +135,12 @@ public class NetworkedWaypointsBehaviour : BaseNetworkedBehaviour, IWaypointsAct
         yield return new WaitUntil(() => { return _stateChunks.Count == segmentsToReceive; });
 
         byte[] assembledState = GetStateFromChunks();
-        StartCoroutine(LoadState(assembledState));
-        // Kept so the last assembled state stays stored after loading starts.
-        _state = assembledState;
+        if (_actionHandler != null)
+        {
+            StartCoroutine(LoadState(assembledState));
+        }
+        // Kept only while no handler is set, so it is loaded once when one is attached.
+        _state = _actionHandler == null ? assembledState : null;
         _stateChunks.Clear();
     }
 
