@@ -253,8 +253,9 @@ public class OverlayMenuManager : MonoBehaviour
 
     private void OnGraphicsSettingsClosed()
     {
-        // Only the flag is cleared here; restoring the overlay content is not done in this method.
+        // The flag is cleared and the overlay content is shown again.
         _graphicsSettingsPanelActive = false;
+        _overlayContent.SetActive(true);
     }
 
     #endregion
