@@ -39,6 +39,7 @@ public class PagedSelectionBehaviour : MonoBehaviour
         }
 
         _items = items;
+        _page = 0;
         _onSelect = onSelect;
 
         // Rounds up so a partly filled last page still counts, for example 7 items at 3 per page
