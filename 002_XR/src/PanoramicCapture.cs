@@ -13,14 +13,14 @@ public class PanoramicCapture : MonoBehaviour
         ApplicationManager.Instance.MediaCaptureManager.Record360Image().OnImageRecorded += Upload360Picture;
     }
 
-    private void Upload360Picture(Texture2D texture)
+    private async void Upload360Picture(Texture2D texture)
     {
         // Finish the recording
         InteractionMenuManager.Instance.SetMenuActive(true);
         byte[] imageData = texture.EncodeToPNG();
 
         // Upload the image and wait for the result
-        var (code, error) = Task.Run(() => XR.External.WebClientManager.Instance.ExportImageAsync(imageData, "360ViewerImage")).Result;
+        var (code, error) = await Task.Run(() => XR.External.WebClientManager.Instance.ExportImageAsync(imageData, "360ViewerImage"));
 
         // Write out any error to the Error log
         if (!string.IsNullOrEmpty(error))
