@@ -504,7 +504,7 @@ public class PanoramicManager : MonoBehaviour
     void OnDestroy()
     {
         // Teardown runs only while in panoramic mode, and it reloads the first world scene.
-        if (ApplicationManager.Instance.IsInPanoramic)
+        if (Instance == this && ApplicationManager.Instance.IsInPanoramic)
         {
             VRStart.Instance.WorldSceneVM.LoadFirstScene();
 
