@@ -109,5 +109,10 @@ public class PoseableUIManager : MonoBehaviour
         {
             BaseNetworkClientMain.Instance.OnPresenterStateChange -= HostChanged;
         }
+
+        if (_isGuides && GuidesManager.Instance != null)
+        {
+            GuidesManager.Instance.OnModeChange -= OnGuidesModeChange;
+        }
     }
 }
