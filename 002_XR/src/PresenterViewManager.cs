@@ -229,8 +229,9 @@ public class PresenterViewManager : MonoBehaviour
 
             _presenterRequestViewPanel.SetActive(false);
         }
-        else if (_devicePresenterCapability == DevicePresenterCapability.ClientOnly)
+        else if (_devicePresenterCapability != DevicePresenterCapability.None)
         {
+            _currentConnectionCount = 0;
             _clientDisconnectButton.SetActive(false);
             _clientRequestButton.SetActive(true);
             _clientPanelHeaderText.text = "Request Presenter View";
@@ -396,6 +397,7 @@ public class PresenterViewManager : MonoBehaviour
             else
             {
                 _clientPanelHeaderText.text = "Connected";
+                _currentConnectionCount = connectedUsersCount;
                 _clientDisconnectButton.SetActive(true);
                 _presenterViewImage.SetActive(true);
                 StartCoroutine(ResizeCanvas());
