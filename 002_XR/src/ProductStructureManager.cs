@@ -214,7 +214,14 @@ public class ProductStructureManager : MonoBehaviour, IProductStructureActionHan
         {
             // Runs one command per frame and removes it only after it runs, so commands queued
             // meanwhile join the end.
-            _delayedProductStructureCommands[0]();
+            try
+            {
+                _delayedProductStructureCommands[0]();
+            }
+            catch (Exception e)
+            {
+                Debug.LogException(e);
+            }
             _delayedProductStructureCommands.RemoveAt(0);
             yield return null;
         }
