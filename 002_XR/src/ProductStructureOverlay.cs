@@ -146,7 +146,7 @@ public class ProductStructureOverlay : MonoBehaviour
                 // If there is no assembly to show, this returns early, so the colour picker keeps
                 // its state and SetColourPickerControl is not reached.
                 if (AssemblyDictionary.Instance == null ||
-                    (_currentAssembly == null && AssemblyDictionary.Instance.GetAssembly() == null))
+                    AssemblyDictionary.Instance.GetAssembly() == null)
                     return;
 
                 _backToModelListingButton.SetActive(false);
