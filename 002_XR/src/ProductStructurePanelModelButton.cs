@@ -310,4 +310,13 @@ public class ProductStructurePanelModelButton : MonoBehaviour, IPointerEnterHand
             LayoutBehaviour.Instance.OnComponentLockedStateChanged -= LockStatusToggled;
         }
     }
+
+    private void OnDestroy()
+    {
+        if (_outlineStateBound && Assembly != null)
+        {
+            Assembly.TopNode.OnOutlineStateChanged -= UpdateHighlightState;
+            _outlineStateBound = false;
+        }
+    }
 }
