@@ -23,8 +23,8 @@ public static class RendererExtensions
             // Transform world space position of corner to screen space
             Vector3 tempScreenSpaceCorner = camera.WorldToScreenPoint(corner);
 
-            // If point is inside the screen, count 
-            if (screenBounds.Contains(tempScreenSpaceCorner))
+            // If point is in front of the camera and inside the screen, count 
+            if (tempScreenSpaceCorner.z > 0f && screenBounds.Contains(tempScreenSpaceCorner))
             {
                 visibleCorners++;
             }
