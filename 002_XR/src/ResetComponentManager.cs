@@ -198,7 +198,10 @@ public class ResetComponentManager : MonoBehaviour
                         }
 
                         // Mark component as having been moved now we have reset position/rotation
-                        _compManager.GetLayoutData(instance.gameObject).Status = LayoutComponent.ComponentStatus.Moved;
+                        if (component != null)
+                        {
+                            component.Status = LayoutComponent.ComponentStatus.Moved;
+                        }
 
                         // Force update transform 
                         instance.UpdateTransform();
