@@ -261,8 +261,7 @@ public class RotationalLimitVisualiser : MonoBehaviour {
             {
                 int val = 360 - originalRot + minValue + i;
 
-                if (val > 359)
-                    val -= 360;
+                val = ((val % 360) + 360) % 360;
 
                 // Index is mirrored because ghost copies rotate the opposite way to the circle's
                 // angle. Example: original 0, min 10 gives 350 then index 10.
@@ -289,8 +288,7 @@ public class RotationalLimitVisualiser : MonoBehaviour {
             {
                 int val = 360 - originalRot + startPosition + i;
 
-                if (val > 359)
-                    val -= 360;
+                val = ((val % 360) + 360) % 360;
 
                 val = 360 - val;
 
