@@ -125,7 +125,7 @@ public class SectioningManager : MonoBehaviour
         for (int i = 0; i < materials.Length; i++)
         {         
           // Outline materials keep their slots; every other slot takes the replacement for its
-          // original.
+          // original, or keeps the original when no replacement exists.
           if (!materials[i].name.StartsWith("OutlineMask") && !materials[i].name.StartsWith("OutlineFill"))
           {
             if (_materialPairings.ContainsKey(materials[i]))
@@ -134,7 +134,7 @@ public class SectioningManager : MonoBehaviour
             }
             else
             {
-              Material sectioningMaterial = GetSectioningMaterialReplacement(ref materials[i]);
+              Material sectioningMaterial = GetSectioningMaterialReplacement(ref materials[i]) ?? materials[i];
               _swapMaterials[i] = sectioningMaterial;
               _materialPairings.Add(materials[i], sectioningMaterial);
             }
