@@ -110,6 +110,30 @@ namespace Tests.SolreliaJobs
         }
 
         [Fact]
+        public void P16_ATiltedModelIsSetFlatOnTheSurface()
+        {
+            using (var scene = new LayoutSceneTests())
+            {
+                AlignmentUIManager ui = OpenLayout(scene, out AlignableObject plate, out AlignableObject cloud);
+                // The cloud stands turned a quarter about the vertical and tilted 20 degrees about the world x axis.
+                cloud.transform.parent.rotation = Quaternion.AngleAxis(20f, Vector3.right) * Quaternion.AngleAxis(90f, Vector3.up);
+                AlignableSurface top = Side(plate, Vector3.up), bottom = Side(cloud, Vector3.down);
+
+                ui.AutomaticAlignmentMode(true);
+                ui.AlignmentSurfaceMode(true);
+                top.OnSelect();
+                ui.AlignableSurfaceMode(true);
+                bottom.OnSelect();
+                ui.ConfirmAlignment();
+                PlayerLoop.RunFrames(4);
+
+                // Its bottom face now lies flat on the plate's top.
+                Assert.Equal(1f, Mathf.Abs(Vector3.Dot(top.transform.forward, bottom.transform.forward)), 3);
+                Assert.Equal(top.transform.position.y, bottom.transform.position.y, 3);
+            }
+        }
+
+        [Fact]
         public void P16_NothingAlignsOntoALockedComponent()
         {
             using (var scene = new LayoutSceneTests())

@@ -268,7 +268,7 @@ namespace Solrelia.Alignment
                     Vector3 rotationAxis = Vector3.Cross(otherForward, alignedForward);
                     float rotationAmount = Vector3.Angle(otherForward, alignedForward);
 
-                    modelTransform.Rotate(rotationAxis, rotationAmount);
+                    modelTransform.Rotate(rotationAxis, rotationAmount, Space.World);
                 }
 
                 var aPlane = new Plane(_alignmentSurface.transform.forward, _alignmentSurface.transform.position);
