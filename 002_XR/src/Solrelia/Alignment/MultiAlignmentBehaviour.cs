@@ -395,6 +395,7 @@ namespace Solrelia.Alignment
         IEnumerator MonitorGrab()
         {
             GameObject newCollectiveGameObject = new GameObject("NewCollectiveGameObject");
+            List<AligningObject> grabbedObjects = new List<AligningObject>(_currentAligningObjects);
             
             // Get the collective bounds of the currently aligning objects
             bool boundsStarted = false;
@@ -860,15 +861,15 @@ namespace Solrelia.Alignment
 
             // Models return to their original parents before the pivot is destroyed, so destroying
             // it does not destroy them.
-            foreach(AligningObject evt in  _currentAligningObjects)
+            foreach(AligningObject evt in  grabbedObjects)
             {
                 evt.gameObject.transform.parent = evt.previousParentTransform;
 
-                evt.componentInstance.SetTracking(true);
+                evt.componentInstance.SetTracking(false);
             }
 
             modelIndex = 0;
-            foreach (AligningObject _evt in _currentAligningObjects)
+            foreach (AligningObject _evt in grabbedObjects)
             {
                 Transform componentTransform = _evt.alignableObject.GetComponentInstance().transform;
                 undoRedoModelStructs[modelIndex]._redoPositions[0] = componentTransform.localPosition;
