@@ -207,7 +207,7 @@ namespace Solrelia.BootFiles
             {
                 XmlSerializer deserializer = new XmlSerializer(typeof(ShareLinkSessionData));
 
-                using (Stream stream = new FileStream(path, FileMode.Open))
+                using (Stream stream = new FileStream(path, FileMode.Open, FileAccess.Read))
                 using (XmlReader reader = XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null }))
                 {
                     _sessionData = (ShareLinkSessionData)deserializer.Deserialize(reader);
