@@ -32,10 +32,12 @@ namespace Solrelia.BootFiles
             if (!_hasInitialised)
             {
                 IUserConfiguration applicationManager = ApplicationManager.Instance;
-                // Null when the config had no URL list, and the foreach in PopulateURLListingRow
-                // would then throw.
+                // Null when the config had no URL list, so rows are only populated when it is set.
                 _configFileURLs = applicationManager.PreDefinedURLs;
-                PopulateURLListingRow(_configFileURLs);
+                if (_configFileURLs != null)
+                {
+                    PopulateURLListingRow(_configFileURLs);
+                }
 
                 // The prefab's title is kept when the config gives none.
                 if (!string.IsNullOrEmpty(applicationManager.PreDefinedURLsTitle))
