@@ -81,6 +81,32 @@ namespace Tests.SolreliaJobs
         }
 
         [Fact]
+        public void S10_HeightInFeetIsStoredInMetres()
+        {
+            var app = ApplicationManager.Instance;
+            bool wasMetric = app.UsingMetric;
+            File.WriteAllText(Path.Combine(_folder, "config.xml"),
+                "<ConfigParameters><EmulatedHeightAsMetres>false</EmulatedHeightAsMetres>" +
+                "<EmulatedHeightValue>5.9</EmulatedHeightValue></ConfigParameters>");
+            PlayerPrefs.DeleteKey(app.ConfigFileOverride);
+
+            try
+            {
+                Boot();
+
+                // 5.9 feet is 1.80 m, shown as 5'10" in feet.
+                Assert.False(app.UsingMetric);
+                Assert.Equal(1.798f, app.PlayerHeight, 3);
+                Assert.Equal("5'10\"", app.GetHeightStringFromPlayerPrefs());
+            }
+            finally
+            {
+                app.UpdateSettingsProperty(app.UsingMetricString, wasMetric);
+                PlayerPrefs.DeleteKey(app.ConfigFileOverride);
+            }
+        }
+
+        [Fact]
         public void S10_ConfigOverrideOffAndBadShareLink()
         {
             var app = ApplicationManager.Instance;

@@ -28,9 +28,10 @@ namespace Solrelia.BootFiles
 
             if (clientConfigurationFileData.HasEmulatedHeightValue)
             {
-                // The height is clamped, for example 2.3 becomes 2.0 and 1.2 becomes 1.5; the
-                // units follow the metres setting.
-                _userConfig.UpdateSettingsProperty(_userConfig.PlayerHeightString, Mathf.Clamp(emulatedHeight, 1.5f, 2.0f));
+                // The height is given in the units of the metres setting and stored in metres, so
+                // feet are converted first; it is clamped, for example 2.3 becomes 2.0 and 1.2 becomes 1.5.
+                var heightInMetres = imperialValue == NullableBool.False ? emulatedHeight * 0.3048f : emulatedHeight;
+                _userConfig.UpdateSettingsProperty(_userConfig.PlayerHeightString, Mathf.Clamp(heightInMetres, 1.5f, 2.0f));
             }
         }
     }
