@@ -491,6 +491,7 @@ namespace Solrelia.Checklists {
 			// Clearing bypasses RemoveLinkedPart, so no per-part edit event is raised and outlines
 			// of the cleared parts are not removed here.
 			LinkedParts.Clear();
+			_pendingLinkedPartComponentInstanceIDs.Clear();
 			foreach (string eachString in instanceIDs) {
 				if (int.TryParse(eachString, out int componentInstanceID)) {
 					AddLinkedPartByInstanceID(componentInstanceID);
@@ -766,8 +767,8 @@ namespace Solrelia.Checklists {
 						}
 					}
 				}
-				// An empty array returns null here, unlike the null-array case.
-				return result;
+				// An empty array also returns a new default comment, as in the null-array case.
+				return result ?? new ChecklistComment();
 			}
 			else {
 				return new ChecklistComment();
