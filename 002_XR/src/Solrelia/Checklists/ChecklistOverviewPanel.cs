@@ -158,6 +158,7 @@ namespace Solrelia.Checklists
             _checklistNameEditGroup.CanEdit = _checklistsManager.IsHost; //Checklist name can always be edited by the host if they need to create an incident report/deviation
             _checklistSummaryEditGroup.CanEdit = _checklistsManager.IsAdhocCreationMode && _checklistsManager.IsHost;
             _checklistDescriptionEditGroup.CanEdit = _checklistsManager.IsAdhocCreationMode && _checklistsManager.IsHost;
+            _adhocAddNewStepButton.SetActive(_checklistsManager.IsAdhocCreationMode && _checklistsManager.IsHost);
         }
 
         #endregion Host/ClientStateUpdates
