@@ -127,6 +127,11 @@ namespace Solrelia.Checklists
             if (part != null && scenery == null)
             {
                var componentInst = AddComponentInstanceToPart(part.gameObject);
+               if (componentInst == null)
+               {
+                  _audioFeedback.Fail(focusPosition);
+                  return;
+               }
                // The instance gets an id before the Contains check, since the step's lookup relies
                // on it.
                componentInst.AssignInstanceId();
