@@ -221,7 +221,7 @@ public class ChecklistStepPanelComments : ChecklistStepPanelPage
     /// Fetches the attached comment and opens it for viewing. Ignored while a comment is being
     /// recorded or saved.
     /// </summary>
-    public void OnViewAttachedSessionCommentButtonPressed()
+    public async void OnViewAttachedSessionCommentButtonPressed()
     {
         if (_commentsVM.CurrentCommentingState == BaseCommentsViewModel.CommentingState.Recording
             || _commentsVM.CurrentCommentingState == BaseCommentsViewModel.CommentingState.Saving)
@@ -229,10 +229,8 @@ public class ChecklistStepPanelComments : ChecklistStepPanelPage
             return;
         }
         Debug.LogWarning("Requesting view of session comment with GUID " + _currentStep.AttachedSessionCommentGUID);
-        // task.Result blocks the calling thread until the web request finishes. Task.Run runs the
-        // request on the thread pool, so its continuations do not need this thread while it waits.
-        var task = Task.Run(() => XR.External.WebClientManager.Instance.GetCommentAsync(_currentStep.AttachedSessionCommentGUID));
-        var (comment, _) = task.Result;
+        // The web request is awaited, so the calling thread is not blocked while it waits.
+        var (comment, _) = await XR.External.WebClientManager.Instance.GetCommentAsync(_currentStep.AttachedSessionCommentGUID);
         Debug.LogWarningFormat("Got comment with author = {0}, sessionName = {1}", comment.Author, comment.SessionName);
 
         Debug.LogError("ChecklistsStepPanelComments was doing some call to MenuRowComments here");
