@@ -33,6 +33,14 @@ public class ChecklistStepPanelSelectedParts : ChecklistStepPanelPage
         }
     }
 
+    private void OnDestroy()
+    {
+        if (_checklistsManager != null)
+        {
+            _checklistsManager.HostStatusChanged -= OnHostStatusChanged;
+        }
+    }
+
     /// <summary>
     /// The rows are built from the step argument before the base stores it, so _currentStep is
     /// still the previous step at that point.
