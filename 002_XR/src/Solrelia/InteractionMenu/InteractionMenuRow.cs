@@ -127,9 +127,12 @@ namespace Solrelia.InteractionMenu
         /// </summary>
         public virtual void ResetRow(bool isIgnorable = false)
         {
-            // _quickSelectable is used without a null check here, although Initialise and
-            // SetRowInteractableState allow it to be null.
-            _quickSelectable.SetNoQuickAction();
+            // _quickSelectable is optional here, as in Initialise and
+            // SetRowInteractableState.
+            if(_quickSelectable != null)
+            {
+                _quickSelectable.SetNoQuickAction();
+            }
             foreach(InteractionMenuSelectable item in _interactionRowSelectables)
             {
                 // Exact type match, so toggles that derive from InteractionMenuToggle are not
@@ -346,8 +349,11 @@ namespace Solrelia.InteractionMenu
         /// <param name="childSelectable"></param>
         public void ChildSelectableDisabled(InteractionMenuSelectable childSelectable)
         {
-            // _quickSelectable is not null-checked here.
-            _quickSelectable.RowSelectableDisabled(childSelectable);
+            // _quickSelectable is optional here.
+            if(_quickSelectable != null)
+            {
+                _quickSelectable.RowSelectableDisabled(childSelectable);
+            }
         }
 
 
@@ -600,8 +606,11 @@ namespace Solrelia.InteractionMenu
 
         public void SetRowAlwaysOnState(bool rowAlwaysOn)
         {
-            // _hoverOverBehaviour is optional in Initialise but is not null-checked here.
-            _hoverOverBehaviour.SetAlwaysOnState(rowAlwaysOn);
+            // _hoverOverBehaviour is optional, as in Initialise.
+            if(_hoverOverBehaviour != null)
+            {
+                _hoverOverBehaviour.SetAlwaysOnState(rowAlwaysOn);
+            }
         }
 
         /// <summary>
@@ -617,7 +626,10 @@ namespace Solrelia.InteractionMenu
                 _selectablesHorizontalLG.spacing = newCellSpacing;
             }
             // Every cell, including the quick selectable, is given the same size.
-            _quickSelectable.SetRectSize(newCellDimensions);
+            if(_quickSelectable != null)
+            {
+                _quickSelectable.SetRectSize(newCellDimensions);
+            }
             foreach(InteractionMenuSelectable selectable in _interactionRowSelectables)
             {
                 selectable.SetRectSize(newCellDimensions);
