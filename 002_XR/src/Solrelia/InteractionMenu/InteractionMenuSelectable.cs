@@ -134,12 +134,18 @@ namespace Solrelia.InteractionMenu
                 _backgroundImage = GetComponent<Image>();
             }
             _backgroundImage.color = UIHelpers.GetColorWithUnchangedAlpha(_backgroundImage.color, newPalette.BackgroundColor);
-            // _selectableNameText and _selectableIconImage are used without null checks, unlike in
+            // _selectableNameText and _selectableIconImage are optional, as in
             // Initialise.
-            _selectableNameText.color = newPalette.IconColor;
+            if(_selectableNameText != null)
+            {
+                _selectableNameText.color = newPalette.IconColor;
+            }
             if(!_ignoreIconColorChanges)
             {
-                _selectableIconImage.color = newPalette.IconColor;
+                if(_selectableIconImage != null)
+                {
+                    _selectableIconImage.color = newPalette.IconColor;
+                }
                 if(_secondaryIconImage != null)
                 {
                     // The secondary icon uses the negative highlight when
