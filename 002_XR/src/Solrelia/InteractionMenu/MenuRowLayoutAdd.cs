@@ -119,8 +119,8 @@ namespace Solrelia.InteractionMenu
             // The panel is destroyed separately because SetAddPanelAsSibling may have moved it out
             // of this row's hierarchy.
             Destroy(_panelContainer);
-            // destroyRow is not passed on, so the base always destroys the row.
-            base.RemoveRow();
+            // destroyRow is passed on, so the base destroys the row only when asked to.
+            base.RemoveRow(destroyRow);
         }
 
 
