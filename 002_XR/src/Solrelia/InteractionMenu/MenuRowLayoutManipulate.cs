@@ -114,6 +114,7 @@ namespace Solrelia.InteractionMenu
                     // Restores the ungroup toggle to its remembered availability, since enabling
                     // all selectables would otherwise show it unconditionally.
                     SetUngroupModeToggleActiveState(_ungroupModeToggleAvailable);
+                    _manipulationBoxToggle.SetSelectableActiveState(PreferenceManager.Instance.ShowManipulationBox);
 
                     ClearRowOverride();
                     break;
