@@ -147,6 +147,7 @@ namespace Solrelia.InteractionMenu
         {
             OnNewQuickSelectable();
             _currentQuickSelectableType = QuickSelectableType.Button;
+            _currentLinkedQuickToggle = null;
             _currentLinkedQuickButton = newQuickButton;
             _iconImage.sprite = newQuickButton.SelectableSprite;
             _nameText.text = newQuickButton.SelectableName;
@@ -166,6 +167,7 @@ namespace Solrelia.InteractionMenu
             {
                 OnNewQuickSelectable();
                 _currentQuickSelectableType = QuickSelectableType.Toggle;
+                _currentLinkedQuickButton = null;
                 _currentLinkedQuickToggle = newQuickToggle;
                 _nameText.text = newQuickToggle.SelectableName;
                 GetSecondaryIconImage(newQuickToggle);
