@@ -31,6 +31,7 @@ public class ShowOnHoverBehaviour : MonoBehaviour, IPointerEnterHandler, IPointe
         {
             _linkedToggle = GetComponent<Toggle>();
             _linkedToggle.onValueChanged.AddListener(ToggleChanged);
+            _toggleIsOn = _linkedToggle.isOn;
         }
         SetObjectsActive(false);
     }
