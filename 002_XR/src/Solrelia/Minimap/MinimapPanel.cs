@@ -447,7 +447,7 @@ namespace Solrelia.Minimap
 				// Spawn Indicator
 				MinimapElementIndicator spawnedIndicator = Instantiate(_elementIndicatorPrefab).GetComponent<MinimapElementIndicator>();
 				// Parent indicator - determine the parent based on the element type
-				spawnedIndicator.transform.SetParent(GetParentForElementIndicator(element));
+				spawnedIndicator.transform.SetParent(GetParentForElementIndicator(element), false);
 
 				// Initialise indicator
 				spawnedIndicator.Initialise(this, element);
