@@ -91,6 +91,7 @@ namespace Solrelia.ModelManipulation
 			if (constraints == null)
 			{
 				gameObject.SetActive(true);
+				_preventFreePositionGrab = false;
 				return;
 			}
 
