@@ -81,6 +81,21 @@ namespace Tests.SolreliaJobs
             Assert.False(manager.ManipulationOn);
             Assert.False(manager.ManipulationHandler.DetermineActiveObject(instance));
             Assert.Same(components, part.transform.parent);
+
+            // Turned off while the box is still being built, the box comes down when the build ends,
+            // and the next trigger press boxes the part again.
+            manager.ToggleManipulation(true);
+            CoreUIScene.LookAt(part);
+            Raise(gestures, "PointerTriggerPressed");
+            Assert.True(manager.ManipulationHandler.ProcessingEncapsulate);
+            manager.ToggleManipulation(false);
+            for (int i = 0; i < 5; i++) PlayerLoop.RunFrame();
+            Assert.Same(components, part.transform.parent);
+            manager.ToggleManipulation(true);
+            CoreUIScene.LookAt(part);
+            Raise(gestures, "PointerTriggerPressed");
+            for (int i = 0; i < 5; i++) PlayerLoop.RunFrame();
+            Assert.True(manager.ManipulationHandler.DetermineActiveObject(instance));
         }
     }
 }

@@ -273,15 +273,15 @@ namespace Solrelia.ModelManipulation
                     _isSceneryAssy = true;
 
                     // Client copies get their pose from the presenter's array. For scenery, index
-                    // 2 is the local position, and 3 and 4 are the size and local angles when all
+                    // 2 is the size, and 3 and 4 are the local position and local angles when all
                     // five values were sent.
                     if (clientRepresentation && transformData != null && transformData.Length >= 3)
                     {
-                        localPosition = transformData[2];
+                        bounds = transformData[2];
 
                         if (transformData.Length == 5)
                         {
-                            bounds = transformData[3];
+                            localPosition = transformData[3];
                             localEulerAngles = transformData[4];
                         }
                     }
@@ -430,14 +430,6 @@ namespace Solrelia.ModelManipulation
                 _manipStartedInTableTop = false;
             }
 
-            // A call queued during this run is started here. It clears its own slot and starts its
-            // own coroutine, so the flags set below are then already true while that run works.
-            if (_delayedProcessAction != null)
-            {
-                Debug.LogWarning("Processing Delayed Action");
-                _delayedProcessAction();
-            }
-
             // The constraint object starts at the box root's pose, so later rotation clamps start
             // from the current orientation.
             _constraintObject.transform.position = _manipulationBoxRoot.position;
@@ -446,6 +438,14 @@ namespace Solrelia.ModelManipulation
             _setupComplete = true;
 
             _processingEncapsulate = false;
+
+            // A call queued during this run is started here, once this run has finished with its
+            // own state, so the queued work sets its flags without this run clearing them.
+            if (_delayedProcessAction != null)
+            {
+                Debug.LogWarning("Processing Delayed Action");
+                _delayedProcessAction();
+            }
 
             Debug.LogWarning("Processed Encapsulate");
         }
@@ -1984,7 +1984,7 @@ namespace Solrelia.ModelManipulation
             DetermineClosestAxis(BoxHandle, localAxis2WorldDirection, out localAxis4, out localAxis4OrientationMatch);
             _lowerCentre = GetLowerCentre(localAxis4);
 
-            Vector3 position = _manipulationBoxVisualsTransform.position;
+            Vector3 position = _manipulationBoxRoot.position;
             position += (_dropToFloorPoint - _lowerCentre);
             _manipulationBoxRoot.position = position;
 
