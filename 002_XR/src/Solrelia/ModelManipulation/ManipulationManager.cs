@@ -157,7 +157,7 @@ namespace Solrelia.ModelManipulation {
 				// A grouped request must wait until layout requests and late-join material and
 				// component swaps are done. Otherwise the grouped collection may not exist yet, or
 				// it may point at objects that are about to be replaced.
-				if (LayoutBehaviour.Instance.UnprocessedRequests || !SwapMaterialManager.Instance.NetworkedLateJoinProcessed
+				if ((LayoutBehaviour.Instance != null && LayoutBehaviour.Instance.UnprocessedRequests) || !SwapMaterialManager.Instance.NetworkedLateJoinProcessed
 					|| (SwapComponentManager.Instance != null && !SwapComponentManager.Instance.NetworkedLateJoinProcessed))
 				{
 					// Dictionary.Add throws if the key is already queued. That cannot happen here,
