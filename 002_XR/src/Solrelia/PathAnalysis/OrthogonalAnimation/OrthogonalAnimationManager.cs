@@ -174,12 +174,14 @@ namespace Solrelia.PathAnalysis.OrthogonalAnimation
             {
                 orthogonalComponent.SetComponentSelected(false);
                 _currentComponent = null;
+                DiscardIfUnfinished(orthogonalComponent);
             }
             else
             {
                 if (_currentComponent != null)
                 {
                     _currentComponent.SetComponentSelected(false);
+                    DiscardIfUnfinished(_currentComponent);
                 }
 
                 orthogonalComponent.SetComponentSelected(true);
@@ -527,6 +529,16 @@ namespace Solrelia.PathAnalysis.OrthogonalAnimation
         private void EndEncapsulateModel()
         {
             _manipulationHandler.DisableManipulationBox();
+        }
+
+        private void DiscardIfUnfinished(OrthogonalAnimationComponent component)
+        {
+            if (component != null && !_activeOrthogonalAnimations.Contains(component))
+            {
+                component.DestroyGhosts();
+                component.DestroySpeedGhost();
+                DestroyComponent(component);
+            }
         }
     }
 }
