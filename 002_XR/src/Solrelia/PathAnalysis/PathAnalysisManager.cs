@@ -665,11 +665,16 @@ namespace Solrelia.PathAnalysis
 
         /// <summary>
         /// The countdown callback gets the remaining seconds each frame and the last value can be
-        /// slightly below zero; a delay of zero or less starts recording on the first frame.
+        /// slightly below zero; a delay of zero or less starts recording on the next frame.
         /// </summary>
         private IEnumerator StartRecordingAfterTime(float time, Action<float> countdownTimerChangedCallback, Action countdownCompleteCallback)
         {
             float startRecordingCountdownTime = time;
+
+            if (startRecordingCountdownTime <= 0)
+            {
+                yield return null;
+            }
 
             while (startRecordingCountdownTime > 0)
             {
