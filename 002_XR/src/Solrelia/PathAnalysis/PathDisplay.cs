@@ -297,6 +297,8 @@ namespace Solrelia.PathAnalysis
                 if (targetConstraint == null)
                 {
                     targetConstraint = _pathToDisplay.LinkedComponentInstance.gameObject.AddComponent<ParentConstraint>();
+                    targetConstraint.translationAtRest = _pathToDisplay.LinkedComponentInstance.gameObject.transform.localPosition;
+                    targetConstraint.rotationAtRest = _pathToDisplay.LinkedComponentInstance.gameObject.transform.localEulerAngles;
                 }
             }
 
@@ -319,8 +321,8 @@ namespace Solrelia.PathAnalysis
                 {
                     // Puts the real component back at its rest pose before the constraint is
                     // removed, so it does not stay where the replay left it.
-                    _pathToDisplay.LinkedComponentInstance.gameObject.transform.position = targetConstraint.translationAtRest;
-                    _pathToDisplay.LinkedComponentInstance.gameObject.transform.eulerAngles = targetConstraint.rotationAtRest;
+                    _pathToDisplay.LinkedComponentInstance.gameObject.transform.localPosition = targetConstraint.translationAtRest;
+                    _pathToDisplay.LinkedComponentInstance.gameObject.transform.localEulerAngles = targetConstraint.rotationAtRest;
                     Destroy(targetConstraint);
                 }
             } else if (_pathToDisplay.TrackedObjectType == TrackedObjectType.LeftHand ||
@@ -426,7 +428,8 @@ namespace Solrelia.PathAnalysis
                     break;
                 
                 default:
-                    _ghostVisuals.SetActive(visible);
+                    if (_ghostVisuals != null)
+                        _ghostVisuals.SetActive(visible);
                     break;
             }
         }
