@@ -123,7 +123,7 @@ namespace Solrelia.PathAnalysis
             if (usePostProcessing)
             {
                 PerformPostprocessing();
-                return _postProcessedPaths;
+                return _hasPostprocessed ? _postProcessedPaths : RecordersAsPaths;
             }
             else
             {
