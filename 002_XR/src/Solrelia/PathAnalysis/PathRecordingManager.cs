@@ -142,8 +142,8 @@ namespace Solrelia.PathAnalysis
 				if (_componentTransformTrackers != null && _componentTransformTrackers.Count > 0)
                 {
 					// Remove calls back into NotifyTransformTrackerRemoved, which deletes from
-					// this same list while the index loop walks it.
-					for (int i = 0; i < _componentTransformTrackers.Count; i++)
+					// this same list, so the loop walks it from the end.
+					for (int i = _componentTransformTrackers.Count - 1; i >= 0; i--)
                     {
 						_componentTransformTrackers[i].Remove();
 					}
@@ -226,7 +226,7 @@ namespace Solrelia.PathAnalysis
 
                 // In None or StartOnSpecificComponent modes the recorder is left running when its
                 // tracker is removed.
-                if (shouldStopRecorder)
+                if (shouldStopRecorder && tracker.LinkedRecorder != null)
                 {
 					tracker.LinkedRecorder.StopRecording();
                 }
