@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Solrelia.InteractionMenu;
@@ -144,6 +145,30 @@ namespace Tests.SolreliaJobs
             Assert.Equal("Invalid File", SceneWiring.Get<TMPro.TMP_Text>(error, "_titleText").text);
             Assert.False(SceneWiring.Get<CanvasGroup>(ui, "_fileReadOptionsGroup").interactable);
             Assert.Equal(0, anchor.transform.childCount);
+        }
+
+        [Fact]
+        public void P18_DecimalPointsOnACommaLocale()
+        {
+            string text = "1\n1.5 2.25 3\n";
+            ServeScan(ScanId, "hall.pts", text);
+            PointCloudUI ui = CreateScene(out PointCloudReadManager readManager);
+            readManager.SetFile(new CADFile { Id = ScanId, Name = "hall.pts" }, 1);
+            File.WriteAllText(readManager.PTSPath, text);
+            CultureInfo culture = CultureInfo.CurrentCulture, threadCulture = CultureInfo.DefaultThreadCurrentCulture;
+            try
+            {
+                // The machine's locale writes decimals with a comma; the scan file uses a point.
+                CultureInfo.CurrentCulture = CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+                GameObject anchor = readManager.StartRead();
+                RunUntil(() => anchor.transform.childCount > 0 && readManager.LoadingState == PointCloudReadManager.LoadState.Waiting);
+                Assert.Equal(new Vector3(1.5f, 3f, 2.25f), Assert.Single(anchor.transform.GetChild(0).GetComponent<MeshFilter>().sharedMesh.vertices));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+                CultureInfo.DefaultThreadCurrentCulture = threadCulture;
+            }
         }
     }
 }

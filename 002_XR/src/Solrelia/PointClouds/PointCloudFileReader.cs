@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -56,6 +57,7 @@ namespace Solrelia.PointClouds
             _pointCloudUI.ShowProgressPanel($"Processing...");
 
             _zIsUp = zIsUp;
+            _cancelFileParse = false;
 
             // A negative value means the first line was missing or had no parsable integer; the
             // read is abandoned with an error.
@@ -275,7 +277,7 @@ namespace Solrelia.PointClouds
         {
             // Colour channels are expected in 0..255 and scaled to 0..1; for example 128 becomes
             // about 0.502.
-            return float.Parse(value) / 255.0f;
+            return float.Parse(value, CultureInfo.InvariantCulture) / 255.0f;
         }
 
         private Vector3 Vector3FromStrings(string x, string y, string z)
@@ -283,9 +285,9 @@ namespace Solrelia.PointClouds
             // The false branch swaps Y and Z to turn a Z-up file into Unity's Y-up space.
             if (_zIsUp)
             {
-                return (new Vector3(float.Parse(x), float.Parse(y), float.Parse(z)));
+                return (new Vector3(float.Parse(x, CultureInfo.InvariantCulture), float.Parse(y, CultureInfo.InvariantCulture), float.Parse(z, CultureInfo.InvariantCulture)));
             }
-            return (new Vector3(float.Parse(x), float.Parse(z), float.Parse(y)));
+            return (new Vector3(float.Parse(x, CultureInfo.InvariantCulture), float.Parse(z, CultureInfo.InvariantCulture), float.Parse(y, CultureInfo.InvariantCulture)));
         }
 
         #endregion Utility Functions
