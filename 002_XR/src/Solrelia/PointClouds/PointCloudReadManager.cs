@@ -44,6 +44,7 @@ namespace Solrelia.PointClouds
         private uint _readOneLineInEveryX;
         private bool _cancelDownload;
         private bool _startRenderNextFrame;
+        private Coroutine _openFileCoroutine;
         /// <summary>
         /// Larger than any count, so the reader is limited only by the file's declared total.
         /// </summary>
@@ -88,7 +89,7 @@ namespace Solrelia.PointClouds
         {
             LoadingState = LoadState.LoadingFile;
 
-            StartCoroutine(OpenPTSFile());
+            _openFileCoroutine = StartCoroutine(OpenPTSFile());
 
             GameObject pointcloudHolder = new GameObject();
             pointcloudHolder.name = "PointCloudAnchor";
@@ -145,8 +146,6 @@ namespace Solrelia.PointClouds
 
         private void DownloadPTSFile()
         {
-            Download(PTSFileContainer.FileSize);
-
             // Runs when the download finishes to record the scan in the cache.
             Action cacheDataCallback = () =>
             {
@@ -163,6 +162,12 @@ namespace Solrelia.PointClouds
                     // restored and nothing is downloaded.
                     Download(_PTSFileContainer.FileSize);
                 }, null, () =>{
+                    if (_openFileCoroutine != null)
+                    {
+                        StopCoroutine(_openFileCoroutine);
+                        _openFileCoroutine = null;
+                    }
+                    LoadingState = LoadState.Waiting;
                     PointCloudUI pointCloudUI = PointCloudUI.Instance;
                     if (pointCloudUI != null)
                     {
