@@ -13,6 +13,7 @@ namespace Solrelia.PointClouds
 
         private PointMeshData _pointMeshData;
         private int _index;
+        private Mesh _mesh;
 
         public void OnInstantiate(int index, PointMeshData pointMeshData, Material material)
         {
@@ -21,6 +22,14 @@ namespace Solrelia.PointClouds
 
             CreateMeshFilter();
             _meshRenderer.material = material;
+        }
+
+        private void OnDestroy()
+        {
+            if (_mesh != null)
+            {
+                Destroy(_mesh);
+            }
         }
 
         /// <summary>
@@ -35,6 +44,7 @@ namespace Solrelia.PointClouds
             mesh.SetColors(_pointMeshData.Colours);
             
             _meshFilter.sharedMesh = mesh;
+            _mesh = mesh;
 
             // Uses the renderer bounds after sharedMesh is assigned, so the new mesh is counted.
             PointCloudManager.Instance.EncapsulateNewMeshInBounds(_meshRenderer.bounds);
