@@ -8,7 +8,7 @@ namespace Solrelia.SwapComponent
 {
     /// <summary>
     /// Relays swap-component commands between the local handler and the network; when no handler is
-    /// attached yet, active state and late-join state are held here and applied once
+    /// attached yet, active state, late-join state and actions are held here and applied once
     /// SetActionHandler is called.
     /// </summary>
     public class NetworkedSwapComponentBehaviour : BaseNetworkedBehaviour, ISwapComponentActionListener
@@ -87,7 +87,10 @@ namespace Solrelia.SwapComponent
             switch (actionId)
             {
                 case (int)SwapComponentAction.ResetModel:
-                    _actionHandler.ResetToOriginal(modelRef);
+                    if (_actionHandler != null)
+                        _actionHandler.ResetToOriginal(modelRef);
+                    else
+                        _additionalDelayedCommands.Add(() => _actionHandler.ResetToOriginal(modelRef));
                     break;
             }
         }
@@ -97,7 +100,10 @@ namespace Solrelia.SwapComponent
             switch (actionId)
             {
                 case (int)SwapComponentAction.LoadAlternativeModel:
-                    _actionHandler.LoadAlternativeModel(modelRef, value, new Guid(sValue), true);
+                    if (_actionHandler != null)
+                        _actionHandler.LoadAlternativeModel(modelRef, value, new Guid(sValue), true);
+                    else
+                        _additionalDelayedCommands.Add(() => _actionHandler.LoadAlternativeModel(modelRef, value, new Guid(sValue), true));
                     break;
             }
         }
@@ -120,7 +126,10 @@ namespace Solrelia.SwapComponent
                     // The configuration string arrives in segments; iValue1 is the total count and
                     // iValue2 the segment index, matching the order sent by
                     // SetConfigurationXMLString.
-                    _actionHandler.ReceiveConfigurationXMLStringSegment(iValue1, iValue2, sValue);
+                    if (_actionHandler != null)
+                        _actionHandler.ReceiveConfigurationXMLStringSegment(iValue1, iValue2, sValue);
+                    else
+                        _additionalDelayedCommands.Add(() => _actionHandler.ReceiveConfigurationXMLStringSegment(iValue1, iValue2, sValue));
                     break;
             }
         }
@@ -139,6 +148,16 @@ namespace Solrelia.SwapComponent
                 {
                     StartCoroutine(LoadState(_state));
                     _state = null;
+                }
+                else if (!_processingDelayedCommands)
+                {
+                    // Actions that arrived without a handler run now; with a state still to
+                    // load, LoadState runs them after it.
+                    foreach (Action comm in _additionalDelayedCommands)
+                    {
+                        comm.Invoke();
+                    }
+                    _additionalDelayedCommands.Clear();
                 }
             }
         }
@@ -196,9 +215,8 @@ namespace Solrelia.SwapComponent
             _processingDelayedCommands = true;
             yield return new UnityEngine.WaitUntil(() => _stateChunks.Count == segmentsToReceive);
             byte[] assembledState = GetStateFromChunks();
-            StartCoroutine(LoadState(assembledState));
-            // Keeps the assembled state so it stays available after the chunk list is cleared.
-            _state = assembledState;
+            // Loads now if a handler exists, otherwise keeps the state until one is set.
+            SetState(assembledState);
             _stateChunks.Clear();
         }
 
