@@ -148,11 +148,18 @@ namespace Solrelia.SwapComponent
         /// <param name="alternativeComponentModel"></param>
         public void AlternativeComponentModelLoaded(AlternativeComponentModel alternativeComponentModel, bool isHost, bool alternativeModelVisibility)
         {
-            // Hidden loads are only stored and deactivated; they skip the swap, constraint,
-            // grouping and lock setup done for visible loads.
+            // Hidden loads are stored, joined to the group if any, and deactivated; they skip the
+            // swap, constraint and lock setup done for visible loads.
             if (!alternativeModelVisibility)
             {
                 _alternativeComponentModels.Add(alternativeComponentModel);
+                if (_isGroupedComponent)
+                {
+                    _groupingManager.SetupGroupedComponent(_groupIndex, alternativeComponentModel.gameObject, alternativeComponentModel.ComponentInstance.Bounds);
+                    alternativeComponentModel.GroupedComponent = alternativeComponentModel.GetComponent<Tallafen.ProductionLayout.GroupedComponent>();
+                    alternativeComponentModel.GroupedComponent.SetGroupingIndicatorVisibility(false);
+                    alternativeComponentModel.GroupedComponent.SetGroupedComponentVisibility(false);
+                }
                 //Instantly hides alternative model if configuration is being loaded to visible set only.
                 alternativeComponentModel.gameObject.SetActive(false);
                 return;
