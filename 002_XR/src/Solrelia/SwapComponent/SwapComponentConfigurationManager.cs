@@ -347,14 +347,14 @@ namespace Solrelia.SwapComponent
                 // Blocks this worker thread until the upload finishes, so IsBusy stays true for
                 // the whole round trip and the coroutine's WaitWhile covers the upload too.
                 SaveExperienceResponse response = System.Threading.Tasks.Task.Run(async () => await WebClientManager.Instance.ExportConfigurationExperienceAsync(XR.CADLoad.AssemblyManager.Instance.Id, fileBytes)).Result;
-                // The upload error text wins over the experience name whenever it is non-empty.
+                // A non-empty upload error text ends the worker with that error instead of a result.
                 if (!string.IsNullOrEmpty(response.error))
-                    e.Result = response.error;
+                    throw new Exception(response.error);
                 else
                     e.Result = response.experienceName;
             }
             else
-                e.Result = "Error: Failed to create configuration data.";
+                throw new Exception("Error: Failed to create configuration data.");
         }
 
         // Converts a configuration XML to a zip file that can be uploaded to the server
@@ -400,9 +400,8 @@ namespace Solrelia.SwapComponent
         /// </summary>
         void SaveCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // Any non-empty Result, including the upload error text and the local failure message,
-            // takes the success branch; only a null or empty Result shows the error panel.
-            if (string.IsNullOrEmpty((string)e.Result))
+            // A worker error, or a null or empty Result, shows the error panel.
+            if (e.Error != null || string.IsNullOrEmpty((string)e.Result))
             {
                 _errorPanelVM.ShowError("Save Configuration", "Failed to save configuration");
             }
