@@ -53,13 +53,16 @@ namespace Solrelia.SwapComponent
         }
 
         /// <summary>
-        /// Must run before GetAlternativeModels, which reads _allCADFiles and adds to the new entry
+        /// Must run before GetAlternativeModels, which reads _allCADFiles and adds to the entry
         /// list.
         /// </summary>
         public void SetCADFiles(CADFile[] cadFiles)
         {
             _allCADFiles = cadFiles;
-            _alternativeModels = new List<SwapComponentAlternativeModelLinkingEntry>();
+            if (_alternativeModels == null)
+            {
+                _alternativeModels = new List<SwapComponentAlternativeModelLinkingEntry>();
+            }
         }
 
         public void ClearPanel()
