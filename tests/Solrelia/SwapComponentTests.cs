@@ -161,6 +161,10 @@ namespace Tests.SolreliaJobs
                     Assert.Equal(1, listed.OriginalInstanceID);
                     Assert.Equal(-1, listed.AlternativeInstanceID);
                     Assert.Equal(cloud.ModelId.ToString(), listed.AlternativeCADFileGuid);
+
+                    // A participant's swap for a component this client has not placed changes nothing here.
+                    manager.LoadAlternativeModel(99, 0, cloud.ModelId, true);
+                    Assert.Single(manager.GetCurrentModelConfiguration());
                 }
                 finally
                 {

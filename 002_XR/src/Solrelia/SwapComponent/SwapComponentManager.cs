@@ -39,8 +39,7 @@ namespace Solrelia.SwapComponent
         public static SwapComponentManager Instance { get; private set; } = null;
 
         /// <summary>
-        /// Both flags must be set. _isLoading is never cleared in this class, so this stays false
-        /// unless something outside changes it.
+        /// Both flags must be set. _isLoading is cleared once the late join state is processed.
         /// </summary>
         public bool IsLoaded => !_isLoading && _lateJoinStateProcessed;
 
@@ -137,9 +136,9 @@ namespace Solrelia.SwapComponent
                 {
                     component = _compManager.GetComponentForInstance(instanceID);
                     // With a layout manager present, the swap runs now only if the layout has
-                    // finished loading. The component may still be null here, and then
-                    // SwapComponentForAlternative receives null.
-                    if (ProductionLayoutManager.Instance.HasLayoutLoaded && ProductionLayoutManager.Instance.IsLoading == false)
+                    // finished loading and the component is found. Otherwise it is queued, and
+                    // the queued action looks the component up again.
+                    if (component != null && ProductionLayoutManager.Instance.HasLayoutLoaded && ProductionLayoutManager.Instance.IsLoading == false)
                     {
                         swapAllowedNow = true;
                     }
@@ -200,7 +199,7 @@ namespace Solrelia.SwapComponent
                 if (ProductionLayoutManager.Instance != null)
                 {
                     component = _compManager.GetComponentForInstance(instanceID);
-                    if (ProductionLayoutManager.Instance.HasLayoutLoaded && ProductionLayoutManager.Instance.IsLoading == false)
+                    if (component != null && ProductionLayoutManager.Instance.HasLayoutLoaded && ProductionLayoutManager.Instance.IsLoading == false)
                     {
                         resetAllowedNow = true;
                     }
@@ -251,6 +250,7 @@ namespace Solrelia.SwapComponent
 
         public void ProcessedLateJoinState()
         {
+            _isLoading = false;
             _lateJoinStateProcessed = true;
         }
 
@@ -402,7 +402,10 @@ namespace Solrelia.SwapComponent
                     List<ComponentInstance> matchingComponents = _compManager.GetMatchingComponentInstances(_currentInstance);
                     for (int i = 0; i < matchingComponents.Count; i++)
                     {
-                        ResetComponent(matchingComponents[i]);
+                        if (_originalComponents.ContainsKey(matchingComponents[i]) && _originalComponents[matchingComponents[i]].IsCurrentlySwapped)
+                        {
+                            ResetComponent(matchingComponents[i]);
+                        }
                     }
 
                     // The matching highlights are rebuilt because their outlines were on
