@@ -208,7 +208,7 @@ namespace Solrelia.SwapMaterial
             // scaled back up to the 0-255 slider range.
             _materialName.text = _exampleMaterialRenderer.sharedMaterial.name;
             _metallicSlider.value = _exampleMaterialRenderer.sharedMaterial.GetFloat("_Metallic") * 255.0f;
-            _smoothnessSlider.value = _exampleMaterialRenderer.sharedMaterial.GetFloat("_Glossiness") * 255.0f;
+            _smoothnessSlider.value = _exampleMaterialRenderer.sharedMaterial.GetFloat(_exampleMaterialRenderer.sharedMaterial.HasProperty("_Glossiness") ? "_Glossiness" : "_Smoothness") * 255.0f;
         }
 
         /// <summary>
