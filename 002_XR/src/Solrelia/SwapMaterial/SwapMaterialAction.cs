@@ -31,7 +31,7 @@ namespace Solrelia.SwapMaterial
 
         /// <summary>
         /// This overload leaves the redo dictionary empty and stores the redo arguments, so Redo
-        /// here changes no renderer materials.
+        /// here reapplies the change through the stored callback.
         /// </summary>
         public SwapMaterialAction(Dictionary<Renderer, Material> undoRendererStates, string part, int selectionMode, Material material, Action<string, int, Material> redoAction)
         {
@@ -67,6 +67,8 @@ namespace Solrelia.SwapMaterial
                     rend.sharedMaterial = _redoRendererStates[rend];
                 }
             }
+
+            _redoAction?.Invoke(_redoPart, _redoSelectionMode, _redoMaterial);
 
             MinimapManager.Instance.UpdateMapRender();
         }
