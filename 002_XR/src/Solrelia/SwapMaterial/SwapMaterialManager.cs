@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Tallafen.ProductionLayout;
 using TMPro;
@@ -131,9 +132,8 @@ namespace Solrelia.SwapMaterial
         public override void ResetMaterial()
         {
             int componentID = -1;
-            // Unlike SwapMaterial this dereferences _activeMaterialTransform without a null check,
-            // so a selection must have been made first.
-            var componentInstance = _activeMaterialTransform.GetComponentInParent<ComponentInstance>();
+            // As in SwapMaterial, an empty selection leaves the ID at -1.
+            var componentInstance = _activeMaterialTransform?.GetComponentInParent<ComponentInstance>();
             if (componentInstance != null)
             {
                 componentID = componentInstance.InstanceId;
@@ -250,15 +250,15 @@ namespace Solrelia.SwapMaterial
         public void ResetMaterial(string pathName, int mode)
         {
             // A remote reset may apply immediately only when nothing is queued, which keeps
-            // commands in arrival order. With a layout manager present, the layout and the
-            // component swap state must be loaded. Otherwise the part must be registered.
+            // commands in arrival order. The part must be registered and, with a layout manager
+            // present, the layout and the component swap state must be loaded.
             bool isReady = false;
             
             if (_delayedMaterialSwapCommands.Count == 0)
             {
                 if (ProductionLayoutManager.Instance!= null)
                 {
-                    if (ProductionLayoutManager.Instance.HasLayoutLoaded && SwapComponentLoaded())
+                    if (ProductionLayoutManager.Instance.HasLayoutLoaded && _referenceDictionary.ContainsKey(pathName) && SwapComponentLoaded())
                     {
                         isReady = true;
                     }
@@ -446,7 +446,10 @@ namespace Solrelia.SwapMaterial
                                 // Selected mode paints right away on selection. Default and
                                 // Siblings only build the selection and wait for a later
                                 // SwapMaterial call.
+                                _previousSelectionModeUsed = _selectionModeUsed;
+                                _selectionModeUsed = (int)materialSwapVM.GetMaterialSelectionMode;
                                 SwapMaterial(materialSwapVM.GetCurrentPaintbrushMaterial);
+                                _selectionModeUsed = _previousSelectionModeUsed;
                                 success = true;
                             }
                             break;
@@ -511,6 +514,7 @@ namespace Solrelia.SwapMaterial
         public void Reset(bool forceRefreshLateJoinStateProcessed = false)
         {
             _changedRenderers.Clear();
+            _componentChangedRendererEntries.Clear();
             _currentSelectedRenderers.Clear();
             _currentSelectedSelectionState.Clear();
             
@@ -656,11 +660,15 @@ namespace Solrelia.SwapMaterial
                         {
                             foreach (Material material in meshRenderer.sharedMaterials)
                             {
-                                // The whole material entry is removed, which also drops renderers
-                                // from other models that share that material.
+                                // Only this renderer is removed. The material entry is dropped once
+                                // no renderers from any model use it.
                                 if (_renderers.ContainsKey(material))
                                 {
-                                    _renderers.Remove(material);
+                                    _renderers[material].Remove(meshRenderer);
+                                    if (_renderers[material].Count == 0)
+                                    {
+                                        _renderers.Remove(material);
+                                    }
                                 }
                             }
                         }
@@ -756,7 +764,7 @@ namespace Solrelia.SwapMaterial
 
         /// <summary>
         /// Output has seven fields followed by a trailing comma, giving eight split parts.
-        /// InterpretMaterial reads only indices 0 to 6. Numbers use the current culture, so the
+        /// InterpretMaterial reads only indices 0 to 6. Numbers use the invariant culture, and the
         /// name must not contain commas.
         /// </summary>
         public string CreateStringFromMaterial(Material material)
@@ -770,12 +778,12 @@ namespace Solrelia.SwapMaterial
             // glossiness,
             string materialString = String.Empty;
             materialString += material.name + ",";
-            materialString += material.color.r.ToString() + ",";
-            materialString += material.color.g.ToString() + ",";
-            materialString += material.color.b.ToString() + ",";
-            materialString += material.color.a.ToString() + ",";
-            materialString += material.GetFloat("_Metallic").ToString() + ",";
-            materialString += material.GetFloat("_Glossiness").ToString() + ",";
+            materialString += material.color.r.ToString(CultureInfo.InvariantCulture) + ",";
+            materialString += material.color.g.ToString(CultureInfo.InvariantCulture) + ",";
+            materialString += material.color.b.ToString(CultureInfo.InvariantCulture) + ",";
+            materialString += material.color.a.ToString(CultureInfo.InvariantCulture) + ",";
+            materialString += material.GetFloat("_Metallic").ToString(CultureInfo.InvariantCulture) + ",";
+            materialString += material.GetFloat("_Glossiness").ToString(CultureInfo.InvariantCulture) + ",";
 
             return materialString;
         }
@@ -787,14 +795,14 @@ namespace Solrelia.SwapMaterial
         /// <returns>Material representation of given string</returns>
         public Material InterpretMaterial(string materialPropertiesString)
         {
-            // Expects at least seven comma-separated fields. float.Parse uses the current culture,
-            // so the same culture must be used to format and to parse.
+            // Expects at least seven comma-separated fields. float.Parse uses the invariant culture,
+            // matching the formatting in CreateStringFromMaterial.
             string[] properties = materialPropertiesString.Split(',');
 
             string name = properties[0];
-            Color color = new Color(float.Parse(properties[1]), float.Parse(properties[2]), float.Parse(properties[3]), float.Parse(properties[4]));
-            float metallic = float.Parse(properties[5]);
-            float glossiness = float.Parse(properties[6]);
+            Color color = new Color(float.Parse(properties[1], CultureInfo.InvariantCulture), float.Parse(properties[2], CultureInfo.InvariantCulture), float.Parse(properties[3], CultureInfo.InvariantCulture), float.Parse(properties[4], CultureInfo.InvariantCulture));
+            float metallic = float.Parse(properties[5], CultureInfo.InvariantCulture);
+            float glossiness = float.Parse(properties[6], CultureInfo.InvariantCulture);
 
             // Exactly full alpha clones the opaque base. Anything less, such as 0.5, clones the
             // transparent one. The result is a new Material instance each call.
