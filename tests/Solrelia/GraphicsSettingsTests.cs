@@ -1,8 +1,10 @@
 using System.Collections.Generic;
 using System.IO;
 using Solrelia.GraphicsSettings;
+using Solrelia.URPAssetManagement;
 using Tests.Root;
 using UnityEngine;
+using UnityEngine.Rendering.Universal;
 using Xunit;
 
 namespace Tests.SolreliaJobs
@@ -77,6 +79,26 @@ namespace Tests.SolreliaJobs
             next.PresetHelper.AddDisplayedSettingsValues(GraphicsSettingsInterfaceOptionTypeEnum.Preset, new[] { "Low", "Medium", "High", "Custom" });
             next.OnSelectionValueChanged(GraphicsSettingsInterfaceOptionTypeEnum.Preset, 0);
             Assert.Contains(next.GetPendingPresetChanges(), c => c.FromValue == "Custom" && c.ToValue == "Low");
+        }
+
+        [Fact]
+        public void V18_PresetReachesTheRenderPipeline()
+        {
+            PlayerPrefs.DeleteKey("PreviousGraphicsSettingsIndex");
+            // The scene's URP asset manager holds the model-rendering asset, its default type.
+            var modelRendering = ScriptableObject.CreateInstance<URPAsset>();
+            modelRendering.AssetType = URPAssetTypeEnum.ModelRendering;
+            modelRendering.RenderPipelineAsset = ScriptableObject.CreateInstance<UniversalRenderPipelineAsset>();
+            DesktopURPAssetManager urp = Create<DesktopURPAssetManager>("URPAssets", "_urpAssets", new[] { modelRendering });
+            GraphicsSettingsPreset high = Preset("High", 2, true, 90f);
+            high.AntiAliasing = 2;
+            Create<DesktopGraphicsSettingsManager>("GraphicsSettings", "_urpAssetManager", urp,
+                "_lowPreset", Preset("Low", 0, false, 30f), "_mediumPreset", Preset("Medium", 1, true, 60f),
+                "_highPreset", high, "_customPreset", Preset("Custom", 3, false, 45f));
+
+            // The copy the high preset was applied to is the pipeline in use.
+            Assert.Same(urp.GetDefaultURPAsset, QualitySettings.renderPipeline);
+            Assert.Equal(4, ((UniversalRenderPipelineAsset)QualitySettings.renderPipeline).msaaSampleCount);
         }
     }
 }

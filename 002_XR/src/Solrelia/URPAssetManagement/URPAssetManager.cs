@@ -57,8 +57,8 @@ namespace Solrelia.URPAssetManagement
 
 		public void UseURPAsset(URPAssetTypeEnum urpType)
 		{
-			// Skips reassigning the pipeline when this type is already the recorded one.
-			if (_currentInUseURPAssetType == urpType) { return; }
+			// Skips reassigning the pipeline when this type's asset is already the active one.
+			if (_currentInUseURPAssetType == urpType && _allURPAssets.ContainsKey(urpType) && QualitySettings.renderPipeline == _allURPAssets[urpType]) { return; }
 
 			// Unknown types are ignored and the current type is left unchanged.
 			if (_allURPAssets.ContainsKey(urpType))
@@ -83,8 +83,7 @@ namespace Solrelia.URPAssetManagement
 				if (urpAsset.AssetType == _defaultURPAssetType && _defaultURPAsset == null)
 				{
 					_defaultURPAsset = instantiatedAsset;
-					// The current type starts as ModelRendering, so with that default this returns
-					// early and does not assign the pipeline.
+					// Assigns the pipeline even when the default matches the initial current type.
 					UseURPAsset(_defaultURPAssetType);
 				}
 			}
