@@ -83,6 +83,13 @@ namespace Tests.SolreliaJobs
                 Assert.Equal(cell.LinkedIndicator.transform.position.x, player.transform.position.x, 3);
                 Assert.Equal(cell.LinkedIndicator.transform.position.y - BaseGazeManager.Instance.EmulatedHeight, player.transform.position.y, 3);
                 Assert.Equal(180f, player.transform.eulerAngles.y, 1);
+
+                // A model without a waypoints experience is processed next: the plate's waypoints are wiped.
+                ApplicationManager.Instance.SetCurrentBaseCADFile(new CADFile { Id = Guid.NewGuid(), Name = "Bracket", Experiences = new Experience[0] });
+                waypoints.ProcessWaypoints();
+                Assert.Equal(WaypointsAvailabilityState.NoExperience, waypoints.WaypointsAvailability);
+                Assert.Empty(waypoints.WaypointsDefinition.Waypoints);
+                Assert.DoesNotContain(waypoints.WaypointIndicators, i => i.gameObject.activeSelf);
             }
         }
     }

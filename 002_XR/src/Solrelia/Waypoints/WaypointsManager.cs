@@ -514,7 +514,7 @@ namespace Solrelia.Waypoints
         /// </summary>
         private void SaveCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            string responseText = ((string)e.Result);
+            string responseText = e.Error != null ? "Error: " + e.Error.Message : ((string)e.Result);
 
             // Treated as a failure when NULL or empty
             if (string.IsNullOrEmpty(responseText))
@@ -778,6 +778,8 @@ namespace Solrelia.Waypoints
 
                 // Make sure we wipe any leftover waypoint indicators in case we are
                 // reloading a new Model after previously finding waypoints for the previous one
+                _waypointsDefinition = new WaypointsDefinition();
+                _originalWaypointsDefinitionFromExperience = new WaypointsDefinition();
                 EnsureCorrectWaypointIndicators();
             }
         }
