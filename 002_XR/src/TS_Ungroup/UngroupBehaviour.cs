@@ -39,6 +39,8 @@ namespace TS_Ungroup
 
         private bool _zipFilesExtracted;
 
+        private Exception _extractionError;
+
         private string _tallafenFilePath;
 
         private string _binFileName;
@@ -155,6 +157,14 @@ namespace TS_Ungroup
             // load it.
             yield return PrepareBinaryFilesInCache();
 
+            if (_extractionError != null)
+            {
+                Debug.LogErrorFormat("Could not extract {0} from Tallafen, Error = {1}", _binFileName, _extractionError.ToString());
+                _ungroupManager.SetIsProcessingState(false);
+                InteractionMenuLayoutManager.Instance.ProgressVM.SetProgress(1f, true);
+                yield break;
+            }
+
             // The completion callback reads this field, so a second ungroup started before the
             // first finishes would redirect the first result.
             _lastSelectedUngroupNode = childNode;
@@ -194,11 +204,14 @@ namespace TS_Ungroup
             // The zip is read on a worker thread so the main thread keeps drawing while it
             // extracts.
             var worker = new BackgroundWorker();
+            bool completed = false;
+            _extractionError = null;
             worker.DoWork += ExtractSpecificBinaryFileToCache;
+            worker.RunWorkerCompleted += (s, args) => { _extractionError = args.Error; completed = true; };
             worker.RunWorkerAsync();
 
             // Polled once per frame until the worker finishes.
-            yield return new WaitWhile(() => worker.IsBusy);
+            yield return new WaitUntil(() => completed);
 
             worker.DoWork -= ExtractSpecificBinaryFileToCache;
         }
