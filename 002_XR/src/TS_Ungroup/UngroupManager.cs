@@ -202,6 +202,7 @@ namespace TS_Ungroup
                 if (focused == null && _focusedUngroupNode != null && _focusedObject != null)
                 {
                     _focusedUngroupNode.SetBoundsState(false, _focusedObject);
+                    _focusedUngroupNode = null;
                 }
 
                 // Runs only when focus changes, so the highlight is not redrawn every frame.
