@@ -213,12 +213,13 @@ namespace Tallafen.Guides
             var meshRenderers = GetComponentsInChildren<MeshRenderer>(true);
             foreach (var meshRenderer in meshRenderers)
             {
-                if (meshRenderer.gameObject.layer == LayerMask.NameToLayer("IgnoreTransitioning") ||
-                    meshRenderer.gameObject.layer == LayerMask.NameToLayer("CADModel"))
+                if ((meshRenderer.gameObject.layer == LayerMask.NameToLayer("IgnoreTransitioning") ||
+                    meshRenderer.gameObject.layer == LayerMask.NameToLayer("CADModel")) &&
+                    OriginalMaterials.TryGetValue(meshRenderer, out var originalMaterial))
                 {
                     meshRenderer.material = !IsCurrentlyActive && GuidesSettings.Instance.HiddenObjectsVisible
                         ? BaseGlobalMaterialsManager.Instance.HiddenMat
-                        : OriginalMaterials[meshRenderer];
+                        : originalMaterial;
                 }
             }
 
@@ -233,7 +234,7 @@ namespace Tallafen.Guides
         private void GetOriginalMaterials()
         {
             OriginalMaterials = new Dictionary<MeshRenderer, Material>();
-            foreach (var rend in ActiveTransform.GetComponentsInChildren<MeshRenderer>())
+            foreach (var rend in ActiveTransform.GetComponentsInChildren<MeshRenderer>(true))
             {
                 // Reading .material creates a per-renderer material instance, so it is this
                 // instance that is stored and restored, not the shared asset.
