@@ -247,9 +247,10 @@ namespace Tallafen.Guides.AutoPlayback
         {
             _autoPlaybackCamera.transform.position = pos;
             _autoPlaybackCamera.transform.eulerAngles = rot;
-            // Each call allocates a new 384x216 texture with a 24-bit depth buffer and does not
-            // release the previous one.
-            _cameraRenderTexture = new RenderTexture(384, 216, 24);
+            // A 384x216 texture with a 24-bit depth buffer is allocated only when none exists yet;
+            // later calls reuse it.
+            if (_cameraRenderTexture == null)
+                _cameraRenderTexture = new RenderTexture(384, 216, 24);
             _autoPlaybackCamera.targetTexture = _cameraRenderTexture;
             _playbackPanel.PlaybackCameraPreviewImage.texture = _cameraRenderTexture;
         }
