@@ -92,9 +92,16 @@ namespace Tallafen.Guides.GuideData
                 _model = model;
                 foreach (var position in animModel.Positions)
                 {
-                    // Positions with an empty StepId are not filtered out. Two of them clash on
-                    // the empty key and throw.
-                    _stepDataCollection.Add(new StepData(position));
+                    // Positions without a step ID are dropped, so two of them cannot clash on the
+                    // empty key.
+                    if (position.StepId == Guid.Empty)
+                    {
+                        UnityEngine.Debug.LogError("Empty StepID! Skipping step...");
+                    }
+                    else
+                    {
+                        _stepDataCollection.Add(new StepData(position));
+                    }
                 }
             }
             
