@@ -1644,6 +1644,11 @@ namespace Tallafen.Guides
                 return _componentDictionary[guidesObject.AsComponent].RequiresGlove;
             }
 
+            if (guidesObject.ObjectType == GuideObjectType.AssemblyNode)
+            {
+                return _nodesDictionary[guidesObject.AsAssemblyNode].RequiresGlove;
+            }
+
             return false;
         }
 
@@ -1714,7 +1719,7 @@ namespace Tallafen.Guides
         {
             // The shape's animation type is turned into a HandType by matching its enum value
             // name. A value with no match falls back to OpenHand.
-            if (System.Enum.IsDefined(typeof(HandType), _shapeDictionary[handShape].AnimationType))
+            if (System.Enum.IsDefined(typeof(HandType), _shapeDictionary[handShape].AnimationType.ToString()))
             {
                 return (HandType) System.Enum.Parse(typeof(HandType), _shapeDictionary[handShape].AnimationType.ToString());
             }
