@@ -191,6 +191,34 @@ namespace Tests.TallafenJobs
             Assert.True(GuidesUI.GuideStartPanel.isActiveAndEnabled);
         }
 
+        /// <summary>G1 with a model no longer on the server: its animated model is reported, and the guide opens once the error is closed.</summary>
+        [Fact]
+        public void G1_OpenGuideWithMissingAnimatedModel()
+        {
+            string package = Path.Combine(Data, "service", "guides", DEMO_GUIDE + ".tallafen");
+            using (ZipFile zip = ZipFile.Read(package))
+            {
+                string xml;
+                using (var reader = new StreamReader(zip["guide.xml"].OpenReader())) xml = reader.ReadToEnd();
+                xml = xml.Replace("<Models />", "<Models><Model><Id>" + Guid.NewGuid() + "</Id><Name>Arm</Name>"
+                    + "<AnimatedModels><AnimatedModel><Name>Arm</Name></AnimatedModel></AnimatedModels></Model></Models>");
+                zip.UpdateEntry("guide.xml", xml);
+                zip.Save();
+            }
+            System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+            PlayerLoop.RunFrame();
+            bool read = false;
+            _guides.OnGuideReadSuccessful += () => read = true;
+            _guides.LoadGuide(Listed(DEMO_GUIDE));
+
+            // The start panel tells of the missing model; the user closes the message.
+            TMPro.TextMeshProUGUI message = SceneWiring.Get<TMPro.TextMeshProUGUI>(GuidesUI.GuideStartPanel, "_errorMessage");
+            RunUntil(() => message.text.Contains("'Arm'"));
+            GuidesUI.GuideStartPanel.CloseErrorPanel();
+            RunUntil(() => read);
+            Assert.Empty(GuideModelsManager.Instance.LoadedObjects);
+        }
+
         [Fact]
         public void G7_SaveGuideAsNew()
         {

@@ -245,6 +245,12 @@ namespace Tallafen.Guides
 		/// </summary>
 		public async void LoadAnimatedModel(int modelsArrayIndex, int animatedModelsIndex)
 		{
+			if (DataManager.Models[modelsArrayIndex].CADFile == null)
+			{
+				GuideStartPanel.Instance.ShowErrorPanel("Error:", $"Failed to find model '{DataManager.Models[modelsArrayIndex].Name}' \nwith Id {DataManager.Models[modelsArrayIndex].Id} \non the server. The model will not be loaded.", OnLoadError);
+				return;
+			}
+
 			MediaPanel.Instance.ShowProgressPanel(DataManager.GetModelCAD(modelsArrayIndex).Name);
 
 			_modelLoaded = false;
@@ -252,7 +258,7 @@ namespace Tallafen.Guides
 
 			int[] identifierArray = new int[2] { modelsArrayIndex, animatedModelsIndex };
 
-			// Unlike LoadModel, this never checks CADFile for null.
+			// As in LoadModel, CADFile was checked for null above.
 			List<Guid> animations = new List<Guid>();
 			if (DataManager.Models[modelsArrayIndex].CADFile.Experiences != null)
 			{
