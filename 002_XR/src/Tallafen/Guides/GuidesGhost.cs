@@ -136,9 +136,9 @@ namespace Tallafen.Guides
             Parent.AddToGhostsThisStep(this);
             if (Parent.IsGroup)
             {
-                // This adds the CAD position as a world offset without the parent's rotation or
-                // scale, unlike the node case below, which uses TransformPoint.
-                ActiveTransform.position = Parent.AsGroup.CoreNode.Parent.position + Parent.AsGroup.CoreNode.CADPosition;
+                // This places the CAD position under the parent's transform, like the node case
+                // below, which also uses TransformPoint.
+                ActiveTransform.position = Parent.AsGroup.CoreNode.Parent.TransformPoint(Parent.AsGroup.CoreNode.CADPosition);
                 ActiveTransform.rotation = Parent.AsGroup.CoreNode.Parent.rotation * Parent.AsGroup.CoreNode.CADRotation;
             }
             else if (Parent.IsAssemblyNode && !Parent.AsAssemblyNode.IsTopNode)
