@@ -248,6 +248,21 @@ namespace Tests.TallafenJobs
             Assert.True(_guides.DataManager.StepIsCritical(_guides.DataManager.Steps[0]));
         }
 
+        /// <summary>G7 with the web service unreachable: the upload gives no answer, and the save ends with an error.</summary>
+        [Fact]
+        public void G7_SaveGuideFails()
+        {
+            Open(Listed(DEMO_GUIDE));
+            QuitGuidePanel quit = GuidesUI.QuitPanel;
+            quit.ShowPanel();
+            WebClientManager.Instance.SetEnabled(false);
+            quit.SaveClicked();
+            RunUntil(() => _guides.LastSaveResult != null);
+
+            Assert.False(_guides.SaveInProgress);
+            Assert.StartsWith("Error", _guides.LastSaveResult);
+        }
+
         [Fact]
         public void G2_StartGuide()
         {

@@ -304,8 +304,8 @@ namespace Tallafen.Guides
 
 		private void SaveCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
-			// Throws if DoWork threw, because e.Result then holds no result.
-			var result = e.Result.ToString();
+			// If DoWork threw, e.Result holds no result, so the error message is used instead.
+			var result = e.Error != null ? "Error: " + e.Error.Message : e.Result?.ToString();
 			if (string.IsNullOrEmpty(result)) result = "Error: failed to save guide.";
 			if (result.StartsWith("Error")) Debug.LogError(result);
 
@@ -359,10 +359,11 @@ namespace Tallafen.Guides
 
 		void Awake()
 		{
-			// A duplicate destroys its object but still takes over Instance.
+			// A duplicate destroys its object and leaves Instance as it is.
 			if (Instance != null && Instance != this)
 			{
 				Destroy(this.gameObject);
+				return;
 			}
 			Instance = this;
 
