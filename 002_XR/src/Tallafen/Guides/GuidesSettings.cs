@@ -81,6 +81,7 @@ namespace Tallafen.Guides
         public void UpdateMaximumLabels(int numberOfLabels, bool onStart = false)
         {
             PlayerPrefs.SetInt(MAX_LABELS, numberOfLabels);
+            MaximumLabels = numberOfLabels;
         }
 
         /// <summary>
