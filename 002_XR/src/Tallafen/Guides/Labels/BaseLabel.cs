@@ -143,6 +143,8 @@ namespace Tallafen.Guides.Labels
         private void OnDestroy()
         {
             PlayerManager.Instance.MouseLockStateChanged -= MouseLockedState;
+            if (_hoveredOver)
+                _gestureManager.PointerTriggerPressed -= ProcessLabelManipulationStart;
         }
     }
 }
