@@ -78,7 +78,7 @@ namespace Tallafen.Guides.Labels
 
             // Screen.width / 2 uses integer division, so on odd sizes the centre is rounded down,
             // e.g. 1921 wide gives 960.
-            if (RectTransformUtility.ScreenPointToLocalPointInRectangle(LabelRect, new Vector2(Screen.width / 2, Screen.height / 2), cam, out Vector2 localPoint))
+            if (RectTransformUtility.ScreenPointToLocalPointInRectangle((RectTransform) LabelRect.parent, new Vector2(Screen.width / 2, Screen.height / 2), cam, out Vector2 localPoint))
             {
                 LabelRect.anchoredPosition = localPoint;
             }
