@@ -101,7 +101,7 @@ namespace Tallafen.Guides.Labels
 
         public void PreviousPage()
         {
-            CurrentPage = CurrentPage - 1 >= 0 ? CurrentPage - 1 : MaxPages - 1;
+            CurrentPage = CurrentPage - 1 >= 0 ? CurrentPage - 1 : Math.Max(MaxPages - 1, 0);
 
             SetLabelsActiveState(true);
         }
