@@ -88,6 +88,16 @@ namespace Tests.TallafenJobs
             viewer.HideMediaViewer();
             Assert.False(SceneWiring.Get<GameObject>(viewer, "_imageViewerObject").activeSelf);
 
+            // A maximised video whose panel sits far to the side of the view, where shrinking never brings it
+            // into sight: it is shrunk as far as it goes and shown paused on its first frame.
+            viewer.transform.position = main.transform.position + main.transform.forward + main.transform.right * 100f;
+            viewer.MaximiseVideo("file:///bench.mp4", "Bench video");
+            var video = SceneWiring.Get<UnityEngine.Video.VideoPlayer>(viewer, "_videoPlayer");
+            Assert.True(PlayerLoop.RunUntil(() => video.targetTexture != null && !video.isPlaying, 600));
+            Assert.True(SceneWiring.Get<GameObject>(viewer, "_videoPlayerObject").activeSelf);
+            Assert.True(SceneWiring.Get<RawImage>(viewer, "_videoImage").rectTransform.localScale.x < 0.01f);
+            viewer.HideMediaViewer();
+
             // The animation panel's scenery button fades out, hides the layout and swaps the sky, then restores both.
             var scenery = new GameObject("Scenery");
             scenery.transform.SetParent(BaseComponentManager.Instance.transform, false);

@@ -39,6 +39,8 @@ namespace Tallafen.Guides
 
         double _videoTime;
 
+        RenderTexture _renderTexture;
+
         public void ChangeVideoPlayState(PlayState playState, bool playFromBeginning = false)
         {
             _rewindButton.image.color = Color.white;
@@ -129,7 +131,14 @@ namespace Tallafen.Guides
             // them.
             yield return new WaitUntil(() => _videoPlayer.isPrepared);
 
+            if (_renderTexture != null)
+            {
+                _videoPlayer.targetTexture = null;
+                _renderTexture.Release();
+                Destroy(_renderTexture);
+            }
             RenderTexture renderTexture = new RenderTexture((int)_videoPlayer.width, (int)_videoPlayer.height, 16);
+            _renderTexture = renderTexture;
             _videoPlayer.targetTexture = renderTexture;
 
             _videoImage.rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, _videoPlayer.width);
@@ -192,12 +201,14 @@ namespace Tallafen.Guides
         private void ScaleVideoToFit()
         {
             // Shrinks by 5% each call until visible; for example 0.95 × 0.95 gives a scale of
-            // about 0.9025 after two steps. It never ends if the image can never be fully visible.
+            // about 0.9025 after two steps. If the image can never be fully visible, it stops once
+            // the scale no longer changes noticeably.
+            Vector3 previousScale = _videoImage.rectTransform.localScale;
             if (!_videoImage.rectTransform.IsFullyVisibleFrom(Camera.main))
             {
                 _videoImage.rectTransform.localScale *= 0.95f;
             }
-            if (!_videoImage.rectTransform.IsFullyVisibleFrom(Camera.main))
+            if (!_videoImage.rectTransform.IsFullyVisibleFrom(Camera.main) && _videoImage.rectTransform.localScale != previousScale)
             {
                 ScaleVideoToFit();
             }
