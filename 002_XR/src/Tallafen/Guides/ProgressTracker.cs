@@ -165,7 +165,7 @@ namespace Tallafen.Guides
             // CurrentStepFailed was set to false above and nothing in this method sets it again,
             // so this call always runs when every requirement is met. It clears the failure flag
             // in the outline and removes any stored failure record.
-            if (!CurrentStepFailed)
+            if (!CurrentStepFailed && StepComplete)
                 RequirementFailed(false);
 
 
