@@ -15,8 +15,11 @@ namespace Tallafen.Guides
         public void Show(string name, GuidesVideoPanel panel)
         {
             _title.text = name;
-            // Listeners are added without clearing, so calling Show again makes each button call
-            // both panels.
+            // Listeners are cleared before adding, so each button calls only the latest panel.
+            _play.onClick.RemoveAllListeners();
+            _pause.onClick.RemoveAllListeners();
+            _rewind.onClick.RemoveAllListeners();
+            _fastForward.onClick.RemoveAllListeners();
             _play.onClick.AddListener(() => panel.PlayVideo());
             _pause.onClick.AddListener(() => panel.PauseVideo());
             _rewind.onClick.AddListener(() => panel.RewindVideo());
