@@ -205,7 +205,7 @@ namespace Tallafen.Guides
         }
 
         /// <summary>
-        /// taskNumber is never read; the current step is unloaded and reloaded without moving.
+        /// Moves to the first step of the task at taskNumber.
         /// </summary>
         public void ChangeCurrentTask(int taskNumber)
         {
@@ -213,6 +213,7 @@ namespace Tallafen.Guides
             GuideSnapCommentManager.Instance.Hide();
 
             OnUnloadStep.Invoke();
+            CurrentStep = _dataManager.Tasks[taskNumber].Steps[0].StepID;
             OnLoadStep.Invoke();
         }
 
