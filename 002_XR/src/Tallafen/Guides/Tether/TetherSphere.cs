@@ -28,6 +28,7 @@ namespace Tallafen.Guides.Tether
         private bool _pointerTriggerHeld;
         private bool _isHolding;
         private float _tetherDistance;
+        private Coroutine _monitorRoutine;
         private const string TETHER_TAG = "Tether";
 
         public static TetherSphere Instance { get; private set; }
@@ -56,8 +57,8 @@ namespace Tallafen.Guides.Tether
         #endregion
 
         /// <summary>
-        /// Showing the marker starts a new monitoring coroutine each time it is called, so the line
-        /// and grab handling run only while the marker is visible.
+        /// Showing the marker starts a new monitoring coroutine each time it is called, replacing any
+        /// earlier one, so the line and grab handling run only while the marker is visible.
         /// </summary>
         public void SetTetherSphereActiveState(bool active)
         {
@@ -68,7 +69,9 @@ namespace Tallafen.Guides.Tether
                 SetGenerateTetherButtonActiveState(false);
 
                 // We want to start a coroutine that runs that will show tether lines in VR panel while we have an active tether sphere
-                StartCoroutine(MonitorActiveTether());
+                if (_monitorRoutine != null)
+                    StopCoroutine(_monitorRoutine);
+                _monitorRoutine = StartCoroutine(MonitorActiveTether());
             }
             else // When removing we want to display the 'Add Tether' button
             {
@@ -162,6 +165,7 @@ namespace Tallafen.Guides.Tether
             _isHolding = false;
             _hitObject.transform.position = hitObjectLockPosition;
             _hitObject = null;
+            if (PlatformHandler.IsVR) GestureManager.Instance.SetNavigationEnabled(true);
         }
         private void GestureManagerTriggerUpdate(bool triggerIsDown)
         {
