@@ -61,8 +61,10 @@ namespace Tallafen.Guides.UI
             _guidesManager = GuidesManager.Instance;
             _guidesManager.OnModeChange += OnModeChange;
             SetScale(GuidesSettings.Instance.UIScale);
-            // Hidden at start; the mode change event shows it later.
-            SetMenuActive(false);
+            // Shown at start only if the guide is already in author mode; the mode change event
+            // shows or hides it later. A coroutine cannot be used here, because hiding the menu
+            // deactivates this object.
+            SetMenuActive(_guidesManager.IsAuthorMode);
         }
 
         private void OnDestroy()
