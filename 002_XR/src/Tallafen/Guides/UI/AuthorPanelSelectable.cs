@@ -32,7 +32,7 @@ namespace Tallafen.Guides.UI
 
         protected Selectable _selectable;
 
-        protected bool _isVisible;
+        protected bool _isVisible = true;
         protected bool _useVisibilityOn;
 
         protected bool _isInteractable;
