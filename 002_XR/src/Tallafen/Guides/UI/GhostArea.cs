@@ -119,6 +119,12 @@ namespace Tallafen.Guides.UI
         {
             _inactiveGhostRows.Remove(ghostRow);
             ghostRow.Show(ghost);
+            // Show destroys the row, at the end of the frame, for a ghost without an active
+            // transform; such a row is neither pooled nor shown.
+            if (ghost == null || ghost.ActiveTransform == null)
+            {
+                return;
+            }
             ghostRow.transform.SetSiblingIndex(ghost.GhostIndex);
             ghostRow.gameObject.SetActive(true);
             _activeGhostRows.Add(ghostRow);
