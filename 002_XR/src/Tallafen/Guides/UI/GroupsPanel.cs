@@ -574,8 +574,7 @@ namespace Tallafen.Guides.UI
             // Future proofing - if this gets called with the core node for some reason... Cancel the multi select.
             Debug.LogError("Prevent removal of corenode here");
 
-            // Only the first button for the node is destroyed; the early return also skips the
-            // button-state refresh below.
+            // Only the first button for the node is destroyed.
             foreach (Transform child in _newGroupNodeListScrollRect.content)
             {
                 GroupsPanelNodeButton nodeButton = child.GetComponent<GroupsPanelNodeButton>();
@@ -584,7 +583,7 @@ namespace Tallafen.Guides.UI
                 if (nodeButton != null && nodeButton.CADNode == node)
                 {
                     Destroy(nodeButton.gameObject);
-                    return;
+                    break;
                 }
             }
 
@@ -784,11 +783,11 @@ namespace Tallafen.Guides.UI
 
                 // Add stays disabled until a group toggle is switched on.
                 _addToGroupButton.interactable = false;
-            }
 
-            // STOP GRAB NODE MODE - too flaky
-            _disabledGrabMode = true;
-            GuidesGrabBehaviour.Instance.SetGrabModeActive(false);
+                // STOP GRAB NODE MODE - too flaky
+                _disabledGrabMode = true;
+                GuidesGrabBehaviour.Instance.SetGrabModeActive(false);
+            }
 
             _addToGroupPanel.SetActive(active);
         }
