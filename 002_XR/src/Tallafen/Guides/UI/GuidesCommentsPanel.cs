@@ -149,6 +149,14 @@ namespace Tallafen.Guides.UI
             _reviewButton.interactable = GuidesManager.Instance.IsAuthorMode;
             _textCommentButton.interactable = !GuidesManager.Instance.IsAuthorMode;
             _pictureCommentButton.interactable = !GuidesManager.Instance.IsAuthorMode;
+            if (!result)
+            {
+                // Keep the comment and its type so the user can try again or reject it.
+                _commentText.interactable = true;
+                _detailsFooterPanel.SetActive(true);
+                _maximiseImageButton.enabled = _commentType == GuideCommentType.Picture;
+                return;
+            }
             _commentType = GuideCommentType.None;
         }
         
