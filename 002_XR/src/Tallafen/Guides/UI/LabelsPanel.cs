@@ -284,6 +284,7 @@ namespace Tallafen.Guides.UI
                 Destroy(t.gameObject);
             }
 
+            modelButtons.Clear();
             ClearLevelPanel();
             _modelSelected = null;
 
