@@ -68,8 +68,8 @@ namespace Tallafen.Guides.UI
                 return;
             }
             
-            // _activator is not cleared here, so a stale activator from an earlier open still wins
-            // in UseTool.
+            // _activator is cleared here, so UseTool tests the tool against this ghost parent.
+            _activator = null;
             _parent = parent;
 
             _screenPosOnPanelOpen = Input.mousePosition;
