@@ -248,11 +248,15 @@ namespace Tests.TallafenJobs
             Assert.True(_guides.DataManager.StepIsCritical(_guides.DataManager.Steps[0]));
         }
 
-        /// <summary>G7 with the web service unreachable: the upload gives no answer, and the save ends with an error.</summary>
+        /// <summary>
+        /// G7 with the web service unreachable: the upload gives no answer, the save ends with an error, and
+        /// closing the error gives the author the panel's buttons back to retry or leave.
+        /// </summary>
         [Fact]
         public void G7_SaveGuideFails()
         {
             Open(Listed(DEMO_GUIDE));
+            _guides.SetCurrentMode(GuidesManager.Mode.Author);
             QuitGuidePanel quit = GuidesUI.QuitPanel;
             quit.ShowPanel();
             WebClientManager.Instance.SetEnabled(false);
@@ -261,6 +265,14 @@ namespace Tests.TallafenJobs
 
             Assert.False(_guides.SaveInProgress);
             Assert.StartsWith("Error", _guides.LastSaveResult);
+
+            ErrorPanelViewModel error = SceneWiring.Get<ErrorPanelViewModel>(quit, "_errorPanel");
+            RunUntil(() => error.gameObject.activeInHierarchy);
+            WebClientManager.Instance.SetEnabled(true);
+            error.OnClose();
+            Assert.True(quit.CanBeClosed);
+            Assert.True(SceneWiring.Get<GameObject>(quit, "_saveButton").activeSelf);
+            Assert.True(SceneWiring.Get<GameObject>(quit, "_exitWithoutSavingButton").activeSelf);
         }
 
         [Fact]

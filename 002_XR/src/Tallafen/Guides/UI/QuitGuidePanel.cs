@@ -244,8 +244,16 @@ namespace Tallafen.Guides.UI
             }
             else
             {
-                // On failure the panel stays open and cannot be closed until ShowPanel runs again.
-                _errorPanel.ShowError("Error!", GuidesManager.Instance.LastSaveResult, true);
+                // On failure the panel can be closed again, and closing the error restores the
+                // panel's buttons so the user can retry or leave.
+                _canBeClosed = true;
+                // The close action is cleared first, because ShowPanel closes the error panel
+                // again.
+                ShowErrorPanel("Error!", GuidesManager.Instance.LastSaveResult, () =>
+                {
+                    _errorPanel.SetCloseAction(null);
+                    ShowPanel();
+                });
             }
         }
         
