@@ -145,7 +145,7 @@ namespace Tallafen.Guides.UI
         /// </summary>
         public void OnShapeLabelKeyboardClosed(KeyboardViewModel keyboardVM)
         {
-            _keyboard.KeyboardClosed -= OnShapeLabelKeyboardClosed;
+            keyboardVM.KeyboardClosed -= OnShapeLabelKeyboardClosed;
             (_infoPanel.CurrentlyDisplayedObject as GuideShape).SetLabelActiveState(true, _shapeLabelInputField.text);
             _shapeLabelInputPanel.SetActive(false);
             UpdateLabelButton();
