@@ -100,7 +100,10 @@ namespace Tallafen.Guides.UI
             // loses typed text; in operator modes the fields are read-only and nothing is saved.
             if(_guidesManager.CurrentMode == GuidesManager.Mode.Author)
             {
-                _guidesManager.DataManager.SetStepDescription(_stepTracker.CurrentStep, _stepInputField.text);
+                if (DifficultyManager.Instance.Difficulty != GuideDifficulty.Level4)
+                {
+                    _guidesManager.DataManager.SetStepDescription(_stepTracker.CurrentStep, _stepInputField.text);
+                }
                 _guidesManager.DataManager.SetTaskDescription(_stepTracker.CurrentStep, _taskInputField.text);
             }
 
