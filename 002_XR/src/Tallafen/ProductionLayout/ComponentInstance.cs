@@ -503,7 +503,7 @@ namespace Tallafen.ProductionLayout
                     {
                         int parentId = -1;
 
-                        Transform root = transform;
+                        Transform root = transform.parent;
 
                         // Search for the top node of this hierarchy
                         while (root != null)
@@ -675,7 +675,7 @@ namespace Tallafen.ProductionLayout
 
         public void ResetPosition()
         {
-            transform.position = _originalPosition;
+            transform.localPosition = _originalPosition;
 
             UpdateTransform();
         }
@@ -850,8 +850,9 @@ namespace Tallafen.ProductionLayout
 
             // The size is divided by the node scale so the local scale matches world size under a
             // scaled parent.
-            _box.transform.localScale = overrideBounds.size / _nodeVM.transform.localScale.x;
-            Bounds = overrideBounds.size / _nodeVM.transform.localScale.x;
+            float nodeScale = (_nodeVM != null ? _nodeVM.transform : transform).localScale.x;
+            _box.transform.localScale = overrideBounds.size / nodeScale;
+            Bounds = overrideBounds.size / nodeScale;
         }
 
         public Vector3 GetWorldCentre()
@@ -1188,6 +1189,7 @@ namespace Tallafen.ProductionLayout
             }
             else
             {
+                _ghostCheck = CheckIfGhostShouldSpawn();
                 StartCoroutine(_ghostCheck);
             }
         }
@@ -1346,9 +1348,9 @@ namespace Tallafen.ProductionLayout
         }
 
         /// <summary>
-        /// Runs while not tracking; the ghost appears once the part leaves snapping range. This
-        /// enumerator is created once in Awake, so after it finishes it cannot be restarted by
-        /// StartCoroutine.
+        /// Runs while not tracking; the ghost appears once the part leaves snapping range. A
+        /// finished enumerator cannot be restarted by StartCoroutine, so a new one is created for
+        /// each grab.
         /// </summary>
         private IEnumerator CheckIfGhostShouldSpawn()
         {
@@ -1468,7 +1470,7 @@ namespace Tallafen.ProductionLayout
                 }
                 else
                 {
-                    _ghostVisuals.transform.position = _originalPosition;
+                    _ghostVisuals.transform.localPosition = _originalPosition;
                 }
 
                 _ghostVisuals.transform.localRotation = _layoutStartingRotation;
