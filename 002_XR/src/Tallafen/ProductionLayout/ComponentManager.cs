@@ -16,6 +16,11 @@ namespace Tallafen.ProductionLayout
         /// </summary>
         [SerializeField] private ResetComponentManager _resetManager;
 
+        /// <summary>
+        /// Instance ids of movable components whose meshes were added to navigation.
+        /// </summary>
+        private readonly HashSet<int> _movableNavigationIds = new HashSet<int>();
+
         public override void Add(GameObject meshContainer, CADFile cadfile, LayoutComponent componentLayout, int instanceId, bool isRepositioned)
         {
             base.Add(meshContainer, cadfile, componentLayout, instanceId, isRepositioned);
@@ -25,6 +30,7 @@ namespace Tallafen.ProductionLayout
             if (componentLayout.Type == LayoutComponent.ComponentType.Movable)
             {
                 NavigationManager.Instance.AddMeshes(meshContainer.transform);
+                _movableNavigationIds.Add(instanceId);
             }
         }
 
@@ -41,9 +47,9 @@ namespace Tallafen.ProductionLayout
         {
             AssemblyDictionary.Instance.RemoveAssembly(instanceId);
 
-            // Navigation meshes are removed only for scenery instances; the assembly record is
+            // Navigation meshes are removed for movable and scenery instances; the assembly record is
             // dropped before the base removal in every case.
-            if(HasSceneryInstance(instanceId))
+            if(_movableNavigationIds.Remove(instanceId) || HasSceneryInstance(instanceId))
             {
                 NavigationManager.Instance.RemoveMeshes(instance.transform, true);
             }
