@@ -136,6 +136,7 @@ namespace Tallafen.ProductionLayout.ComponentManipulationAnalysis
             _controlledGroupSiblings = null;
 
             BaseInitialise(manager, linkedComponent);
+            _originalLayoutComponentType = _componentInstance.LinkedLayoutData.Type;
         }
 
         public void SetIsCurrentTarget(bool isCurrentTarget)
