@@ -133,8 +133,8 @@ namespace Tallafen.ProductionLayout
 
         private void PointerTriggerHandler()
         {
-            // Exit if aiming at UI
-            if (_gazeManager.IsOnUI)
+            // Exit if aiming at UI or while a paste is still loading its models
+            if (_gazeManager.IsOnUI || _pasting)
             {
                 return;
             }
