@@ -150,6 +150,12 @@ namespace Tallafen.ProductionLayout
 
                 yield return null;
             }
+
+            // Hide the last bounding box once delete mode ends
+            if (compInstance != null)
+            {
+                compInstance.HideBoundingBox();
+            }
         }
 
         private void StopDeleting()
