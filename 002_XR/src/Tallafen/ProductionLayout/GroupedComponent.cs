@@ -59,8 +59,8 @@ namespace Tallafen.ProductionLayout
 
         public void SetGroupingIndicatorVisibility(bool visibility)
         {
-            // Only set the grouping indicator visibility to it's wanted state if it is visible permenantly.
-            if (_groupedComponentVisible)
+            // Hiding always applies; showing only applies if the grouped component is visible permenantly.
+            if (_groupedComponentVisible || !visibility)
                 _meshRenderer.enabled = visibility;
         }
 
