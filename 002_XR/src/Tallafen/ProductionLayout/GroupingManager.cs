@@ -192,9 +192,11 @@ namespace Tallafen.ProductionLayout
                     Color randomColour = UnityEngine.Random.ColorHSV(0f, 1f, 1f, 1f, 1f, 1f);
                     randomColour.a = alphaValue;
 
-                    // Add throws if this index already has a cached colour, unlike the branch
-                    // above, which reuses it.
-                    _randomlyGeneratedColours.Add(index, randomColour);
+                    // A colour already cached for this index is reused, as in the branch above.
+                    if (_randomlyGeneratedColours.ContainsKey(index))
+                        randomColour = _randomlyGeneratedColours[index];
+                    else
+                        _randomlyGeneratedColours.Add(index, randomColour);
                     currentMaterial.color = randomColour;
                 }
                 else
