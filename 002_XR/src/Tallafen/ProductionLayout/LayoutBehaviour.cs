@@ -532,9 +532,8 @@ namespace Tallafen.ProductionLayout
 		{
 			var baseModel = await LibraryManager.Instance.GetCADFileFromGUIDAsync(baseModelId);
 			CADFile file = null;
-			// This dereferences baseModel without a null check, so an unknown base model id throws
-			// here.
-			if (baseModel.Outputs != null && baseModel.Outputs.Length > 0)
+			// An unknown base model id leaves file null, so the placeholder is loaded below.
+			if (baseModel != null && baseModel.Outputs != null && baseModel.Outputs.Length > 0)
 			{
 				for (int i = 0; i < baseModel.Outputs.Length; i++)
 				{
