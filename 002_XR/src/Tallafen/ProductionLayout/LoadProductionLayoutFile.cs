@@ -44,8 +44,8 @@ namespace Tallafen.ProductionLayout
 
             // clear out the existing ProductionLayout
             ProductionLayout = null;
-            // ToolMeshLines is not cleared here, so a package without tool lines keeps the lines
-            // from the previous load.
+            // ToolMeshLines is cleared here too, so a package without tool lines leaves it null.
+            ToolMeshLines = null;
             PathAnalysisDefinitions = null;
 
             try
