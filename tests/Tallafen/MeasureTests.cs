@@ -149,9 +149,17 @@ namespace Tests.TallafenJobs
             Raise(gestures, "PointerTriggerPressed");
             pointer.LookAt(new Vector3(0.3f, 0.4f, 1.5f));
             PlayerLoop.RunFrames(2);
+            RulerLine ruler = measurement.GetComponentInChildren<RulerLine>();
+            // Another user's ruler arriving meanwhile is shown beside it and leaves this one in the user's hand.
+            measurement.MeasurementPointToPoint(9, Points(new Vector3(1f, 0f, 0f), new Vector3(1f, 0.3f, 0.4f)));
+            Assert.Equal(2, measurement.GetComponentsInChildren<RulerLine>().Length);
             Raise(gestures, "PointerTriggerReleased");
             PlayerLoop.RunFrame();
-            Assert.Equal("500mm", SceneWiring.Get<TextMeshProUGUI>(measurement.GetComponentInChildren<RulerLine>(), "rulerText").text);
+            Assert.Equal("500mm", SceneWiring.Get<TextMeshProUGUI>(ruler, "rulerText").text);
+            // Once let go, its end stays put while the pointer moves on.
+            pointer.LookAt(new Vector3(0f, 0.4f, 1.5f));
+            PlayerLoop.RunFrames(2);
+            Assert.Equal("500mm", SceneWiring.Get<TextMeshProUGUI>(ruler, "rulerText").text);
             measurement.MeasurePoint(false);
             Assert.False(measurement.MeasurementCreationActive);
         }

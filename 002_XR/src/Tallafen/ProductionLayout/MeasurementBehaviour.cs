@@ -126,6 +126,7 @@ namespace Tallafen.ProductionLayout
         /// -1 means no triangle is cached and forces the corners to be recomputed on the next snap.
         /// </summary>
         int previousHitTriangle = -1; //For vertex snapping
+        Matrix4x4 previousHitMatrix; //For vertex snapping
         private MeasurementType _currentMeasurementType;
         private GazeManagerDesktop _gazeManager; //Manager that handles the eye tracking or gaze ray input
         private GestureManagerDesktop _gestureManager; //Manager that handles the controller input or user hand input
@@ -267,9 +268,9 @@ namespace Tallafen.ProductionLayout
                 {
                     if (MultiUserManager.Instance.GetComponentManager.GetInstanceObject(positionStructs[0].StringValue) == null)
                     {
-                        // Dictionary.Add throws if the same id is already waiting; a second update
-                        // for a delayed ruler before its parent loads will raise here.
-                        _delayedPTPMeasurements.Add(instanceId, positionStructs);
+                        // Storing by id keeps only the latest update for a ruler still waiting
+                        // on its parent.
+                        _delayedPTPMeasurements[instanceId] = positionStructs;
 
                         if (!_isProcessingPTPRequests)
                         {
@@ -282,7 +283,7 @@ namespace Tallafen.ProductionLayout
                 {
                     if (MultiUserManager.Instance.GetComponentManager.GetInstanceObject(positionStructs[1].StringValue) == null)
                     {
-                        _delayedPTPMeasurements.Add(instanceId, positionStructs);
+                        _delayedPTPMeasurements[instanceId] = positionStructs;
 
                         if (!_isProcessingPTPRequests)
                         {
@@ -312,7 +313,7 @@ namespace Tallafen.ProductionLayout
                 {
                     if (MultiUserManager.Instance.GetComponentManager.GetInstanceObject(positionStructs[0].StringValue) == null)
                     {
-                        _delayedOffsetMeasurements.Add(instanceId, positionStructs);
+                        _delayedOffsetMeasurements[instanceId] = positionStructs;
 
                         if (!_isProcessingOffsetRequests)
                         {
@@ -325,7 +326,7 @@ namespace Tallafen.ProductionLayout
                 {
                     if (MultiUserManager.Instance.GetComponentManager.GetInstanceObject(positionStructs[1].StringValue) == null)
                     {
-                        _delayedOffsetMeasurements.Add(instanceId, positionStructs);
+                        _delayedOffsetMeasurements[instanceId] = positionStructs;
 
                         if (!_isProcessingOffsetRequests)
                         {
@@ -355,7 +356,7 @@ namespace Tallafen.ProductionLayout
                 {
                     if (MultiUserManager.Instance.GetComponentManager.GetInstanceObject(positionStruct.StringValue) == null)
                     {
-                        _delayedPTFMeasurements.Add(instanceId, positionStruct);
+                        _delayedPTFMeasurements[instanceId] = positionStruct;
 
                         if (!_isProcessingPTFRequests)
                         {
@@ -385,7 +386,7 @@ namespace Tallafen.ProductionLayout
                 {
                     if (MultiUserManager.Instance.GetComponentManager.GetInstanceObject(positionStruct.StringValue) == null)
                     {
-                        _delayedPositionMeasurements.Add(instanceId, positionStruct);
+                        _delayedPositionMeasurements[instanceId] = positionStruct;
 
                         if (!_isProcessingPositionRequests)
                         {
@@ -958,11 +959,8 @@ namespace Tallafen.ProductionLayout
 
         public void RemoveRuler(RulerLine ruler)
         {
-            // Client Rulers are not kept in the rulers list
-            if (!ruler.IsClientRuler)
-            {
-                _rulers.Remove(ruler);
-            }
+            // Client Rulers are kept in the rulers list as well
+            _rulers.Remove(ruler);
             Reset();
         }
 
@@ -1008,6 +1006,9 @@ namespace Tallafen.ProductionLayout
 
         public void UpdatePointToPoint(int instance, XRServer.StringVector3Struct[] points, bool isClientRuler)
         {
+            var localActiveRuler = _activeRuler;
+            var localActiveRulerNode = _activeRulerNode;
+            var localIsRulerActive = _isRulerActive;
             // Both ends at exactly zero is the removal signal from the sender, so a real
             // point-to-point ruler with both ends at the local origin cannot be synced.
             var shouldRemove = points[0].VectorValue == Vector3.zero && points[1].VectorValue == Vector3.zero;
@@ -1051,13 +1052,18 @@ namespace Tallafen.ProductionLayout
 
                 ruler.SetCollidable(true);
             }
-            // Clearing _activeRuler keeps a synced ruler from being treated as the one the local
+            // Restoring the local state keeps a synced ruler from being treated as the one the local
             // user is placing.
-            _activeRuler = null;
+            _activeRuler = localActiveRuler;
+            _activeRulerNode = localActiveRulerNode;
+            _isRulerActive = localIsRulerActive;
         }
 
         public void UpdateOffset(int instance, XRServer.StringVector3Struct[] points, bool isClientRuler)
         {
+            var localActiveRuler = _activeRuler;
+            var localActiveRulerNode = _activeRulerNode;
+            var localIsRulerActive = _isRulerActive;
             var shouldRemove = points[0].VectorValue == Vector3.zero && points[1].VectorValue == Vector3.zero;
             RulerLine ruler = null;
             
@@ -1095,11 +1101,16 @@ namespace Tallafen.ProductionLayout
 
                 ruler.SetCollidable(true);
             }
-            _activeRuler = null;
+            _activeRuler = localActiveRuler;
+            _activeRulerNode = localActiveRulerNode;
+            _isRulerActive = localIsRulerActive;
         }
 
         public void UpdatePointToFloor(int instance, XRServer.StringVector3Struct point, bool isClientRuler)
         {
+            var localActiveRuler = _activeRuler;
+            var localActiveRulerNode = _activeRulerNode;
+            var localIsRulerActive = _isRulerActive;
             // A zero point is the removal signal for single-point rulers, just as both-zero is for
             // two-point ones.
             var shouldRemove = point.VectorValue == Vector3.zero;
@@ -1133,11 +1144,16 @@ namespace Tallafen.ProductionLayout
                 ruler.AttachmentPointStart.localPosition = point.VectorValue * GetScale(start);
                 ruler.SetCollidable(true);
             }
-            _activeRuler = null;
+            _activeRuler = localActiveRuler;
+            _activeRulerNode = localActiveRulerNode;
+            _isRulerActive = localIsRulerActive;
         }
 
         public void UpdatePosition(int instance, XRServer.StringVector3Struct point, bool isClientRuler)
         {
+            var localActiveRuler = _activeRuler;
+            var localActiveRulerNode = _activeRulerNode;
+            var localIsRulerActive = _isRulerActive;
             var shouldRemove = point.VectorValue == Vector3.zero;
             RulerLine ruler = null;
 
@@ -1169,7 +1185,9 @@ namespace Tallafen.ProductionLayout
                 ruler.AttachmentPointStart.localPosition = point.VectorValue * GetScale(start);
                 ruler.SetCollidable(true);
             }
-            _activeRuler = null;
+            _activeRuler = localActiveRuler;
+            _activeRulerNode = localActiveRulerNode;
+            _isRulerActive = localIsRulerActive;
         }
 
         public void AddModelRulerManager(int instance, ModelRulerManager modelRulerManager)
@@ -1433,10 +1451,12 @@ namespace Tallafen.ProductionLayout
                 _isRulerActive = false;
             }
 
-            // Remembers the first point's layer for CanCreateRulerOnHit. Only a local placement is
-            // active here, and that path always has a hitTransform, because instance -1 returned
-            // early without a focused object.
-            _firstPointLayer = _isRulerActive ? hitTransform.gameObject.layer : -1;
+            // Remembers the first point's layer for CanCreateRulerOnHit. Synced rulers have no
+            // hitTransform and leave the value as it is.
+            if (hitTransform != null)
+            {
+                _firstPointLayer = _isRulerActive ? hitTransform.gameObject.layer : -1;
+            }
         }
 
         private void ModifyNode()
@@ -1519,20 +1539,20 @@ namespace Tallafen.ProductionLayout
                         {
                             previousHitMesh = hitMesh;
                             previousHitTriangle = -1;
-                            // hitTransform is refreshed only together with the mesh cache, so the
-                            // cached world corners stay in the space of the collider that owns the
-                            // cached mesh.
-                            hitTransform = hit.collider.transform;
 
                             triangles = hitMesh.triangles;
                             vertices = hitMesh.vertices;
                         }
-                        // World corners are recomputed only when the hit triangle changes; while
-                        // gaze stays on one triangle the three cached points are reused every
+                        // hitTransform always follows the collider that was hit, so the world
+                        // corners are in the space of the current object.
+                        hitTransform = hit.collider.transform;
+                        // World corners are recomputed when the hit triangle or the hit object's
+                        // transform changes; otherwise the three cached points are reused every
                         // frame.
-                        if(hitTriangle != previousHitTriangle)
+                        if(hitTriangle != previousHitTriangle || hitTransform.localToWorldMatrix != previousHitMatrix)
                         {
                             previousHitTriangle = hitTriangle;
+                            previousHitMatrix = hitTransform.localToWorldMatrix;
                             // Triangle i owns indices 3i, 3i+1 and 3i+2 of the triangle array,
                             // e.g. triangle 5 reads entries 15, 16 and 17.
                             worldPoints[0] = hitTransform.TransformPoint(vertices[triangles[hitTriangle * 3 + 0]]);
