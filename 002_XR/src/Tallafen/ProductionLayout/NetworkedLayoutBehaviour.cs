@@ -514,8 +514,8 @@ namespace Tallafen.ProductionLayout
         #region Private Methods
 
         /// <summary>
-        /// Waits for the expected number of chunks, then loads the joined state. It also keeps that
-        /// state so a handler attached later can use it. The coroutine never ends if fewer chunks
+        /// Waits for the expected number of chunks, then loads the joined state, or keeps it until
+        /// a handler is attached if none is set yet. The coroutine never ends if fewer chunks
         /// arrive, and more chunks than expected also never match the count.
         /// </summary>
         private IEnumerator WaitForSegments(int segmentsToReceive)
@@ -525,10 +525,8 @@ namespace Tallafen.ProductionLayout
             _stateChunks = new List<byte[]>();
             yield return new WaitUntil(() => _stateChunks.Count == segmentsToReceive);
             byte[] state = GetStateFromChunks();
-            // LoadState uses _actionHandler without a null check, so a handler has to exist at
-            // this point.
-            StartCoroutine(LoadState(state));
-            _state = state;
+            // SetState loads now if a handler exists, otherwise buffers for SetActionHandler.
+            SetState(state);
             _stateChunks.Clear();
         }
 
