@@ -791,8 +791,12 @@ namespace Tallafen.ProductionLayout
                 this.ComponentLoaded(data.instanceId);
             }
 
-            // Ungroup structure is only loaded for scenery. _ungroupTallafenIndex was set by the latest
-            // LoadModel call.
+            // Ungroup structure is only loaded for scenery. _ungroupTallafenIndex is taken from this
+            // file.
+            if (isScenery)
+            {
+                _ungroupTallafenIndex = PreferenceManager.Instance.EnableUngroupStructure ? data.file.GetUngroupIndexForCADFile() : -1;
+            }
             if (isScenery && _ungroupTallafenIndex > -1)
             {
                 Debug.LogWarning("At end of successful component load, has UngroupTallafenIndex = " + _ungroupTallafenIndex);
@@ -853,7 +857,10 @@ namespace Tallafen.ProductionLayout
                     {
                         _baseModelCADFile = AssemblyManager.Instance.CadFile;
 
-                        LastLayoutSaveInfo.ExperienceName = ExperienceData.Experience.Name;
+                        if (LastLayoutSaveInfo != null)
+                        {
+                            LastLayoutSaveInfo.ExperienceName = ExperienceData.Experience.Name;
+                        }
 
                         var experienceDataRoot = AssemblyManager.Instance.Root.transform;
                         var componentWrapper = new GameObject(AssemblyManager.Instance.Name);
@@ -1189,11 +1196,11 @@ namespace Tallafen.ProductionLayout
                         // completion, so the main thread is not blocked during the fetch.
                         var fTask = Task.Run(() => { return LibraryManager.Instance.GetCADFileFromGUIDAsync(guid); });
                         yield return new WaitUntil(() => { return fTask.IsCompleted; });
-                        // This reads Result without checking for success, unlike the plain CAD
+                        // Result is read only after a successful lookup, as in the plain CAD
                         // branch below.
-                        CADFile baseModel = fTask.Result;
+                        CADFile baseModel = fTask.IsCompletedSuccessfully ? fTask.Result : null;
                         // Look for output with component guid
-                        if(baseModel.Outputs != null && baseModel.Outputs.Length != 0)
+                        if(baseModel != null && baseModel.Outputs != null && baseModel.Outputs.Length != 0)
                         {
                             for(int o = 0; o < baseModel.Outputs.Length; ++o)
                             {
@@ -1216,6 +1223,7 @@ namespace Tallafen.ProductionLayout
                     }
                     else
                     {
+                        file = null;
                         var fTask = Task.Run(() => { return library.GetCADFileFromGUIDAsync(components[i].GUID); });
                         yield return new WaitUntil(() => { return fTask.IsCompleted; });
                         if(fTask.IsCompletedSuccessfully)
@@ -1356,9 +1364,9 @@ namespace Tallafen.ProductionLayout
                 }
             }
 
-            // Only messages that start with "Error" are shown, and the method stops there. This
-            // includes the fallback text built above.
-            if (error.StartsWith("Error"))
+            // Any error message is shown, and the method stops there. This includes the fallback
+            // text built above.
+            if (!string.IsNullOrEmpty(error))
             {
                 _layoutMenuManager.ErrorVM.SetCloseAction(null);
                 _layoutMenuManager.ErrorVM.ShowError(_designReview ? "Save Design Review" : "Save Layout", error);
