@@ -124,6 +124,21 @@ namespace Tests.TallafenJobs
         }
 
         [Fact]
+        public void P4_MeasureInWholeUnits()
+        {
+            CoreUIScene.Scene(out _);
+            CoreUIScene.Wired<MultiUserManager>("MultiUser", 3);
+            MeasurementBehaviour measurement = CreateScene(out _);
+            // The scene shows lengths without decimals.
+            SetSerialized(RulerDisplayManager.Instance, "m_decimalPlaces", 0);
+            PlayerLoop.RunFrame();
+
+            measurement.MeasurementPointToPoint(4, Points(new Vector3(1f, 0f, 0f), new Vector3(1f, 0.3f, 0.4f)));
+            PlayerLoop.RunFrames(2);
+            Assert.Equal("500mm", SceneWiring.Get<TextMeshProUGUI>(measurement.GetComponentInChildren<RulerLine>(), "rulerText").text);
+        }
+
+        [Fact]
         public void P4_RulerBetweenTwoPointsClicked()
         {
             MeasurementBehaviour measurement = CreateScene(out GestureManagerDesktop gestures);

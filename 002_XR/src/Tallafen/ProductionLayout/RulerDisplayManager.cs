@@ -64,9 +64,9 @@ namespace Tallafen.ProductionLayout
             var numberFormat = new NumberFormatInfo() { NumberDecimalDigits = m_decimalPlaces };
 
             // Trailing zeros and then a bare point are trimmed, so "2.000" becomes "2". A value
-            // such as "10" formatted with zero decimals has no point, and its zero would also be
-            // trimmed to "1".
-            return string.Format(numberFormat, "{0:F}", valueInDisplayUnit).TrimEnd('0').TrimEnd('.') + displayUnit;
+            // such as "10" formatted with zero decimals has no point, so it is left untrimmed.
+            string formatted = string.Format(numberFormat, "{0:F}", valueInDisplayUnit);
+            return (m_decimalPlaces > 0 ? formatted.TrimEnd('0').TrimEnd('.') : formatted) + displayUnit;
 
         }
 
