@@ -256,15 +256,14 @@ namespace Tallafen.ProductionLayout
                         _actionListener.MeasurementOffset(_instanceId, firstInstName, string.IsNullOrEmpty(firstInstName) ? AttachmentPointStart.position : AttachmentPointStart.localPosition / firstUnitScale, secondInstName, string.IsNullOrEmpty(secondInstName) ? AttachmentPointEnd.position : AttachmentPointEnd.localPosition / secondUnitScale);
                         break;
                     case RulerType.PointToFloor:
-                        // Floor and position rulers always send local positions, even when the
-                        // name is empty.
-                        _actionListener.MeasurementPointToFloor(_instanceId, firstInstName, AttachmentPointStart.localPosition / firstUnitScale);
+                        // Floor and position rulers send world positions when the name is empty.
+                        _actionListener.MeasurementPointToFloor(_instanceId, firstInstName, string.IsNullOrEmpty(firstInstName) ? AttachmentPointStart.position : AttachmentPointStart.localPosition / firstUnitScale);
                         break;
                     case RulerType.PointToPoint:
                         _actionListener.MeasurementPointToPoint(_instanceId, firstInstName, string.IsNullOrEmpty(firstInstName) ? AttachmentPointStart.position : AttachmentPointStart.localPosition / firstUnitScale, secondInstName, string.IsNullOrEmpty(secondInstName) ? AttachmentPointEnd.position : AttachmentPointEnd.localPosition / secondUnitScale);
                         break;
                     case RulerType.Position:
-                        _actionListener.MeasurementPosition(_instanceId, firstInstName, AttachmentPointStart.localPosition / firstUnitScale);
+                        _actionListener.MeasurementPosition(_instanceId, firstInstName, string.IsNullOrEmpty(firstInstName) ? AttachmentPointStart.position : AttachmentPointStart.localPosition / firstUnitScale);
                         break;
                 }
             }
