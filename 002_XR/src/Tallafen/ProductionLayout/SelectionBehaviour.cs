@@ -94,6 +94,12 @@ namespace Tallafen.ProductionLayout
             {
                 if (!_isSelecting)
                 {
+                    if (instance != null && layoutData != null && layoutData.Type == LayoutComponent.ComponentType.Movable)
+                    {
+                        instance.HideBoundingBox();
+                    }
+                    instance = null;
+                    previousFocusedObject = null;
                     yield return new WaitUntil(() => _isSelecting || !_hasEvents);
                 }
 
@@ -174,6 +180,11 @@ namespace Tallafen.ProductionLayout
                 }
                 yield return null;
             } while (_hasEvents);
+
+            if (instance != null && layoutData != null && layoutData.Type == LayoutComponent.ComponentType.Movable)
+            {
+                instance.HideBoundingBox();
+            }
         }
 
         private void StopSelecting()
