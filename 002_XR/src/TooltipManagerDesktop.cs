@@ -135,7 +135,7 @@ public class TooltipManagerDesktop : MonoBehaviour
         {
             // Flips to the other side of the cursor instead of sliding when an edge would be
             // crossed.
-            bool rightScreenEdge = _mousePos.x + _distFromMouse + _tooltipRect.sizeDelta.x > _actualSize.x;
+            bool rightScreenEdge = _mousePos.x + _distFromMouse + _tooltipRect.sizeDelta.x > _canvasRT.sizeDelta.x;
             bool topScreenEdge = _mousePos.y - _distFromMouse - _tooltipRect.sizeDelta.y < 0;
 
             if (rightScreenEdge)
