@@ -230,17 +230,23 @@ public class TransformConstraintHandler : MonoBehaviour
         // Lock wins over limit: a locked axis gets min and max both equal to its original angle,
         // which GetClampedValue then returns directly. An axis with neither falls back to the full
         // 0..360 range.
-        float limitX = constraints.LockRotationInX ? constraints.OriginalRotation.eulerAngles.x : constraints.LimitRotationInX ? constraints.GlobalMinXRotation : 0;
-        float nXLimitX = constraints.LockRotationInX ? constraints.OriginalRotation.eulerAngles.x : constraints.LimitRotationInX ? constraints.GlobalMaxXRotation : 360;
-        float limitY = constraints.LockRotationInY ? constraints.OriginalRotation.eulerAngles.y : constraints.LimitRotationInY ? constraints.GlobalMinYRotation : 0;
-        float nYLimitY = constraints.LockRotationInY ? constraints.OriginalRotation.eulerAngles.y : constraints.LimitRotationInY ? constraints.GlobalMaxYRotation : 360;
-        float limitZ = constraints.LockRotationInZ ? constraints.OriginalRotation.eulerAngles.z : constraints.LimitRotationInZ ? constraints.GlobalMinZRotation : 0;
-        float nZLimitZ = constraints.LockRotationInZ ? constraints.OriginalRotation.eulerAngles.z : constraints.LimitRotationInZ ? constraints.GlobalMaxZRotation : 360;
+        float limitX = constraints.LockRotationInX ? constraints.OriginalRotation.eulerAngles.x : constraints.LimitRotationInX ? FoldLimit(constraints.GlobalMinXRotation) : 0;
+        float nXLimitX = constraints.LockRotationInX ? constraints.OriginalRotation.eulerAngles.x : constraints.LimitRotationInX ? FoldLimit(constraints.GlobalMaxXRotation) : 360;
+        float limitY = constraints.LockRotationInY ? constraints.OriginalRotation.eulerAngles.y : constraints.LimitRotationInY ? FoldLimit(constraints.GlobalMinYRotation) : 0;
+        float nYLimitY = constraints.LockRotationInY ? constraints.OriginalRotation.eulerAngles.y : constraints.LimitRotationInY ? FoldLimit(constraints.GlobalMaxYRotation) : 360;
+        float limitZ = constraints.LockRotationInZ ? constraints.OriginalRotation.eulerAngles.z : constraints.LimitRotationInZ ? FoldLimit(constraints.GlobalMinZRotation) : 0;
+        float nZLimitZ = constraints.LockRotationInZ ? constraints.OriginalRotation.eulerAngles.z : constraints.LimitRotationInZ ? FoldLimit(constraints.GlobalMaxZRotation) : 360;
 
 
         // Limits are global angles (original euler plus stored offset), so they can exceed 360,
-        // e.g. original 350 with max 30 gives 380.
+        // e.g. original 350 with max 30 gives 380; FoldLimit brings them back into 0..360.
         return ClampRotation(q, limitX, nXLimitX, limitY, nYLimitY, limitZ, nZLimitZ);
+    }
+
+    // Folds a global limit lying outside 0..360 back into that range
+    private static float FoldLimit(float angle)
+    {
+        return (angle < 0f || angle > 360f) ? Mathf.Repeat(angle, 360f) : angle;
     }
     // Will place object rotations within bounds of allowed values
     public static Quaternion ClampRotation(Quaternion q, float minX = 0.0f, float maxX = 360.0f, float minY = 0.0f, float maxY = 360.0f, float minZ = 0.0f, float maxZ = 360.0f)

@@ -83,5 +83,16 @@ namespace Tests.Root
             PlayerLoop.RunFrame();
             Assert.Equal(new Vector3(2f, 0f, 1f), walls.CurrentWall.WallEnd);
         }
+
+        /// <summary>A part standing at 350° about Y, limited to turn 0° to 40° from there, turned across 0° to 10°: it stays at 10°.</summary>
+        [Fact]
+        public void V10_RotationLimitAcrossZero()
+        {
+            var constraints = new TransformConstraints(Vector3.zero, Quaternion.Euler(0f, 350f, 0f), null, Vector3.zero, Quaternion.Euler(0f, 350f, 0f));
+            constraints.SetYAxisMinLimit(0f);
+            constraints.SetYAxisMaxLimit(40f);
+            Quaternion clamped = TransformConstraintHandler.ClampRotation(Quaternion.Euler(0f, 10f, 0f), constraints);
+            Assert.Equal(10f, clamped.normalized.eulerAngles.y, 1);
+        }
     }
 }
