@@ -56,6 +56,7 @@ public class TransformScaler : MonoBehaviour
         if(_scalingModeOn)
         {
             StopCoroutine(_monitorScalingRoutine);
+            BaseGestureManager.Instance.MuteScrollWheelMovement = false;
             _transformToScale = null;
             CurrentMode = ScalingMode.Off;
         }
@@ -200,21 +201,21 @@ public class TransformScaler : MonoBehaviour
                         float yPercent = _initialScale.y / tempValue;
                         float zPercent = _initialScale.z / tempValue;
 
-                        currentScale = new Vector3(multiplier * xPercent, multiplier * yPercent, multiplier * zPercent) * 3;
+                        currentScale = initialScale * multiplier;
                         break;
 					case (ScalingMode.ScaleX):
-                        currentScale = new Vector3(multiplier, _initialScale.y, _initialScale.z);
+                        currentScale = new Vector3(initialScale.x * multiplier, initialScale.y, initialScale.z);
                         break;
 					case (ScalingMode.ScaleY):
-                        currentScale = new Vector3(_initialScale.x, multiplier, _initialScale.z);
+                        currentScale = new Vector3(initialScale.x, initialScale.y * multiplier, initialScale.z);
                         break;
 					case (ScalingMode.ScaleZ):
-                        currentScale = new Vector3(_initialScale.x, _initialScale.y, multiplier);
+                        currentScale = new Vector3(initialScale.x, initialScale.y, initialScale.z * multiplier);
                         break;
 				}
                 currentScale = new Vector3(Mathf.Clamp(currentScale.x, 0.4f, 3f), Mathf.Clamp(currentScale.y, 0.4f, 3f), Mathf.Clamp(currentScale.z, 0.4f, 3f));
 
-                transformToScale.localScale = initialScale;
+                transformToScale.localScale = currentScale;
 
 				yield return null;
 			}
