@@ -92,6 +92,7 @@ public class UINavigationManager : MonoBehaviour
         if (EventSystem.current != null)
         {
             _currentlySelected = EventSystem.current.currentSelectedGameObject;
+            GameObject previouslySelected = _currentlySelected;
 
             if (_currentlySelected == null)
             {
@@ -136,10 +137,11 @@ public class UINavigationManager : MonoBehaviour
                 }
             }
 
-            if (_currentlySelected != null)
+            if (_currentlySelected != null && _currentlySelected != previouslySelected)
             {
                 // Inactive or non-interactable targets are skipped by advancing again from them.
-                if (!_currentlySelected.activeInHierarchy || !_currentlySelected.GetComponent<Selectable>().IsInteractable())
+                Selectable currentSelectable = _currentlySelected.GetComponent<Selectable>();
+                if (!_currentlySelected.activeInHierarchy || (currentSelectable != null && !currentSelectable.IsInteractable()))
                 {
                     SelectNextItem();
                 }
