@@ -526,7 +526,9 @@ public class VRStart : MonoBehaviour
 
         if (!loadTask.IsCompletedSuccessfully || loadTask.Result.IsError)
         {
-            _errorDisplay.ShowError("Model Load", loadTask.Result.Error);
+            _errorDisplay.ShowError("Model Load", loadTask.IsCompletedSuccessfully
+                ? loadTask.Result.Error
+                : (loadTask.Exception != null ? loadTask.Exception.GetBaseException().Message : "The model load was cancelled."));
             _view = ViewType.ErrorView;
             _selectModelVM.EnableMenu();
         }
