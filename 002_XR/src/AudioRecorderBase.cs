@@ -91,8 +91,11 @@ public class AudioRecorderBase : MonoBehaviour
     private IEnumerator ResetVoiceChat()
     {
         yield return null;
-        DissonanceClient.Instance.SetIsListening(true);
-        DissonanceClient.Instance.DissonanceComms.ResetMicrophoneCapture();
+        if (DissonanceClient.Instance)
+        {
+            DissonanceClient.Instance.SetIsListening(true);
+            DissonanceClient.Instance.DissonanceComms.ResetMicrophoneCapture();
+        }
     }
 
     private void Awake()
