@@ -59,13 +59,13 @@ public class NetworkedAnimationBehaviour : BaseNetworkedBehaviour, IAnimationAct
     public override void PerformIntBoolAction(int modelRef, int actionId, int iValue, bool bValue)
     {
         // Applies a playback command received from another participant.
-        _actionHandler.NetworkedCommand(modelRef, actionId, iValue, bValue);
+        _actionHandler?.NetworkedCommand(modelRef, actionId, iValue, bValue);
     }
 
     /// <inheritdoc />
     public override void PerformIntIntAction(int modelRef, int actionId, int iValue1, int iValue2)
     {
-        _actionHandler.ChangeAnimation(modelRef, iValue1, iValue2);
+        _actionHandler?.ChangeAnimation(modelRef, iValue1, iValue2);
     }
 
     public override void ReceiveStateAlert(int numberSegments)
