@@ -57,10 +57,10 @@ public class NetworkedHideShowBehaviour : BaseNetworkedBehaviour, IHideShowActio
             case 0:
                 // actionId is always 0 on this branch, so the handler receives 0 as the instance
                 // id.
-                _actionHandler.SetInstanceVisibility(actionId, bValue, sValue);
+                _actionHandler?.SetInstanceVisibility(actionId, bValue, sValue);
                 break;
             case 1:
-                _actionHandler.ShowAllInstances();
+                _actionHandler?.ShowAllInstances();
                 break;
         }
     }
