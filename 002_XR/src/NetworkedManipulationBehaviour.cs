@@ -47,24 +47,24 @@ public class NetworkedManipulationBehaviour : BaseNetworkedBehaviour, IManipulat
     {
         // modelRef, actionId and value are ignored. Any bool action on this channel clears the
         // box.
-        _actionHandler.NetworkedClearManipulationBox();
+        _actionHandler?.NetworkedClearManipulationBox();
     }
 
     public override void PerformIntBoolAction(int modelRef, int actionId, int iValue, bool bValue)
     {
         // Only iValue and bValue are used; modelRef and actionId are ignored.
-        _actionHandler.NetworkedEncapsulateModels(iValue, bValue);
+        _actionHandler?.NetworkedEncapsulateModels(iValue, bValue);
     }
 
     public override void PerformIntVectorArrayAction(int modelRef, int actionId, int value, Vector3[] vectors)
     {
         // Only the vector array is used; the int arguments are ignored.
-        _actionHandler.NetworkedManipulationBoxTransform(vectors);
+        _actionHandler?.NetworkedManipulationBoxTransform(vectors);
     }
 
     public override void PerformIntVectorAction(int modelRef, int actionId, int value, Vector3 vectorValue)
     {
-        _actionHandler.NetworkedPositionSectioningPlane(value, vectorValue);
+        _actionHandler?.NetworkedPositionSectioningPlane(value, vectorValue);
     }
 
     public override void ReceiveStateAlert(int numberSegments)
@@ -148,7 +148,8 @@ public class NetworkedManipulationBehaviour : BaseNetworkedBehaviour, IManipulat
         // Resumes only when the received count equals the announced number exactly.
         yield return new WaitUntil(() => _stateChunks.Count == segmentsToReceive);
         var newStateFromChunks = GetStateFromChunks();
-        StartCoroutine(LoadState(newStateFromChunks));
+        if (_actionHandler != null)
+            StartCoroutine(LoadState(newStateFromChunks));
         _state = newStateFromChunks;
         _stateChunks.Clear();
     }
