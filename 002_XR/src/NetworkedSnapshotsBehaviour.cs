@@ -41,15 +41,15 @@ public class NetworkedSnapshotsBehaviour : BaseNetworkedBehaviour, ISnapshotActi
         switch ((SnapshotAction)actionId)
         {
             case SnapshotAction.ToggleAnnotations:
-                _actionHandler.HandleActionAnnotations(value);
+                _actionHandler?.HandleActionAnnotations(value);
                 break;
 
             case SnapshotAction.ToggleShowAll:
-                _actionHandler.HandleActionShowAll(value);
+                _actionHandler?.HandleActionShowAll(value);
                 break;
 
             case SnapshotAction.ToggleHideAll:
-                _actionHandler.HandleActionHideAll(value);
+                _actionHandler?.HandleActionHideAll(value);
                 break;
         }
     }
@@ -61,9 +61,9 @@ public class NetworkedSnapshotsBehaviour : BaseNetworkedBehaviour, ISnapshotActi
                 // Stage 0 means home. Any other value is a stage number, so Home and ShowStage
                 // share one action type.
                 if (value == 0)
-                    _actionHandler.HandleActionHome();
+                    _actionHandler?.HandleActionHome();
                 else
-                    _actionHandler.HandleActionShowStage(value);
+                    _actionHandler?.HandleActionShowStage(value);
                 break;
         }
     }
