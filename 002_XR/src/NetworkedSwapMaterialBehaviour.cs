@@ -33,7 +33,7 @@ public class NetworkedSwapMaterialBehaviour : BaseNetworkedBehaviour, ISwapMater
             _isActive = isActive;
     }
     /// <summary>
-    /// Without a handler the state is only stored, not applied.
+    /// Without a handler the state is stored and applied when SetActionHandler attaches one.
     /// </summary>
     public override void SetState(byte[] state)
     {
@@ -51,14 +51,14 @@ public class NetworkedSwapMaterialBehaviour : BaseNetworkedBehaviour, ISwapMater
         {
             case SwapMaterialType.ResetMaterials:
                 if (!_processingDelayedCommands)
-                    _actionHandler.ResetMaterials();
+                    _actionHandler?.ResetMaterials();
                 else
                     _additionalDelayedCommands.Add(() => { _actionHandler.ResetMaterials(); });
                 break;
 
             case SwapMaterialType.ChangeConfiguration:
                 if (!_processingDelayedCommands)
-                    _actionHandler.ChangeConfiguration(value);
+                    _actionHandler?.ChangeConfiguration(value);
                 else
                     _additionalDelayedCommands.Add(() => { _actionHandler.ChangeConfiguration(value); });
                 break;
@@ -70,7 +70,7 @@ public class NetworkedSwapMaterialBehaviour : BaseNetworkedBehaviour, ISwapMater
         {
             case SwapMaterialType.ChangeMaterial:
                 if (!_processingDelayedCommands)
-                    _actionHandler.ChangeMaterial(sValue1, iValue1, sValue2);
+                    _actionHandler?.ChangeMaterial(sValue1, iValue1, sValue2);
                 else
                     _additionalDelayedCommands.Add(() => { _actionHandler.ChangeMaterial(sValue1, iValue1, sValue2); });
                 break;
@@ -92,7 +92,11 @@ public class NetworkedSwapMaterialBehaviour : BaseNetworkedBehaviour, ISwapMater
     {
         _actionHandler = handler;
         if (_actionHandler != null)
+        {
             _actionHandler.SetActiveState(_isActive);
+            if (_state != null)
+                StartCoroutine(LoadState(_state));
+        }
     }
     public void ResetMaterials()
     {
