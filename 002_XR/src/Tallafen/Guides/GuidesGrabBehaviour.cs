@@ -1528,14 +1528,8 @@ namespace Tallafen.Guides
                             // The rotation limits are applied first and the per-axis locks
                             // afterwards. Each lock replaces one Euler angle with the original
                             // value, so a lock overrides a limit on that axis.
-                            Quaternion rotation = ClampRotation(
-                                _grabbedInstance.transform.rotation, 
-                                constraints.GlobalMinXRotation,
-                                constraints.GlobalMaxXRotation,
-                                constraints.GlobalMinYRotation,
-                                constraints.GlobalMaxYRotation,
-                                constraints.GlobalMinZRotation,
-                                constraints.GlobalMaxZRotation);
+                            Quaternion rotation = TransformConstraintHandler.ClampRotation(
+                                _grabbedInstance.transform.rotation, constraints);
                             _grabbedInstance.transform.rotation = rotation;
                         }
 
