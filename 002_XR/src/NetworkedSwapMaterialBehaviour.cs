@@ -2,6 +2,7 @@ using XRServer;
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using UnityEngine;
 using XR.General;
@@ -117,7 +118,7 @@ public class NetworkedSwapMaterialBehaviour : BaseNetworkedBehaviour, ISwapMater
     }
     /// <summary>
     /// Encodes the material as comma-separated text: name, r, g, b, a, metallic and glossiness. A
-    /// trailing comma follows the glossiness value. Numbers use the current culture's format. The
+    /// trailing comma follows the glossiness value. Numbers use the invariant culture's format. The
     /// material must expose _Metallic and _Glossiness.
     /// </summary>
     public void ChangeMaterial(int instanceId, string path, int selectionMode, Material material)
@@ -126,12 +127,12 @@ public class NetworkedSwapMaterialBehaviour : BaseNetworkedBehaviour, ISwapMater
         {
             string userValuesString = string.Empty;
             userValuesString += material.name + ",";
-            userValuesString += material.color.r.ToString() + ",";
-            userValuesString += material.color.g.ToString() + ",";
-            userValuesString += material.color.b.ToString() + ",";
-            userValuesString += material.color.a.ToString() + ",";
-            userValuesString += material.GetFloat("_Metallic").ToString() + ",";
-            userValuesString += material.GetFloat("_Glossiness").ToString() + ",";
+            userValuesString += material.color.r.ToString(CultureInfo.InvariantCulture) + ",";
+            userValuesString += material.color.g.ToString(CultureInfo.InvariantCulture) + ",";
+            userValuesString += material.color.b.ToString(CultureInfo.InvariantCulture) + ",";
+            userValuesString += material.color.a.ToString(CultureInfo.InvariantCulture) + ",";
+            userValuesString += material.GetFloat("_Metallic").ToString(CultureInfo.InvariantCulture) + ",";
+            userValuesString += material.GetFloat("_Glossiness").ToString(CultureInfo.InvariantCulture) + ",";
 
             _networkedBehaviourManager.StringIntStringActionServerRpc((int)XRServer.NetworkedActionType.SwapMaterial, instanceId, (int)SwapMaterialType.ChangeMaterial, path, selectionMode, userValuesString);
         }
