@@ -70,6 +70,14 @@ public class ChecklistStepPanelComments : ChecklistStepPanelPage
 
     }
 
+    private void OnDestroy()
+    {
+        if (_checklistsManager != null)
+        {
+            _checklistsManager.HostStatusChanged -= OnHostStatusChanged;
+        }
+    }
+
     /// <summary>
     /// Re-runs the spacing toggle each time the page is shown, because the layout group may have
     /// been laid out while the page was inactive.
