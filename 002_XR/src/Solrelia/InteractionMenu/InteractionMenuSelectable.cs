@@ -202,9 +202,9 @@ namespace Solrelia.InteractionMenu
             //ensure if a quickselect is disabled, it removes the no action in case  setlocalstate is never called after
             if(!active)
             {
-                // Requires a linked row that has a quick selectable; a selectable that is not
-                // linked throws here.
-                _linkedRow.LinkedQuickSelectable.RowSelectableDisabled(this);
+                // Requires a linked row; a selectable that is not linked throws here. A row
+                // without a quick selectable has nothing to clear.
+                _linkedRow.ChildSelectableDisabled(this);
             }
         }
 
