@@ -150,7 +150,10 @@ namespace Solrelia.InteractionMenu
         /// </summary>
         public virtual void ResetQuickAction()
         {
-            _quickSelectable.SetNoQuickAction();
+            if(_quickSelectable != null)
+            {
+                _quickSelectable.SetNoQuickAction();
+            }
         }
 
 
@@ -643,7 +646,10 @@ namespace Solrelia.InteractionMenu
         /// <param name="newPalette"></param>
         public void SetRowColors(ColorPalette newPalette)
         {
-            _quickSelectable.SetColors(newPalette.QuickSelectBackgroundColor, newPalette.IconColor, newPalette.HighlightPositive);
+            if(_quickSelectable != null)
+            {
+                _quickSelectable.SetColors(newPalette.QuickSelectBackgroundColor, newPalette.IconColor, newPalette.HighlightPositive);
+            }
             foreach(InteractionMenuSelectable selectable in _interactionRowSelectables)
             {
                 // The loop returns as soon as it reaches a PaletteSelectButton, so selectables
