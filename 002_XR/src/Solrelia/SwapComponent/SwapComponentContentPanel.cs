@@ -90,14 +90,17 @@ namespace Solrelia.SwapComponent
         }
 
         /// <summary>
-        /// Replaces the entry list without destroying the entries already created, so this must run
-        /// before the first GetAlternativeModels, which adds to this list.
+        /// Creates the entry list once, keeping entries already created, so this must run before
+        /// the first GetAlternativeModels, which adds to this list.
         /// </summary>
         public void SetCADFiles(CADFile[] cadFiles)
         {
             _alternativeCADFiles = cadFiles;
 
-            _alternativeModels = new List<SwapComponentAlternativeModelEntry>();
+            if (_alternativeModels == null)
+            {
+                _alternativeModels = new List<SwapComponentAlternativeModelEntry>();
+            }
         }
 
         public void SetBlockingProgressPanelState(bool visible)
