@@ -262,9 +262,9 @@ namespace Solrelia.SwapMaterial
                     writer.WriteAttributeString("Blue", colour.b.ToString(CultureInfo.InvariantCulture));
                     writer.WriteAttributeString("Alpha", colour.a.ToString(CultureInfo.InvariantCulture));
                     writer.WriteAttributeString("Metallic", materialKeyValue.Value.GetFloat("_Metallic").ToString(CultureInfo.InvariantCulture));
-                    // Smoothness is read back only from _Glossiness, even on a shader that uses
-                    // _Smoothness.
-                    writer.WriteAttributeString("Smoothness", materialKeyValue.Value.GetFloat("_Glossiness").ToString(CultureInfo.InvariantCulture));
+                    // Smoothness is read back from _Glossiness, or from _Smoothness on a shader
+                    // that uses that name instead.
+                    writer.WriteAttributeString("Smoothness", materialKeyValue.Value.GetFloat(materialKeyValue.Value.HasProperty("_Glossiness") ? "_Glossiness" : "_Smoothness").ToString(CultureInfo.InvariantCulture));
                     writer.WriteEndElement();
                     writer.WriteEndElement();
                 }
