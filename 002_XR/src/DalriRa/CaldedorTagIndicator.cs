@@ -61,6 +61,7 @@ namespace DalriRa
 
         public void Clear()
         {
+            BaseGestureManager.Instance.PointerTriggerPressed -= OnSelect;
             Destroy(gameObject);
         }
 
