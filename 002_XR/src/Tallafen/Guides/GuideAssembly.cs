@@ -427,7 +427,7 @@ namespace Tallafen.Guides
             // Reading .material gives each renderer its own material instance, and that instance
             // is what gets stored.
             OriginalMaterials = new Dictionary<MeshRenderer, Material>();
-            foreach (MeshRenderer mr in transform.GetComponentsInChildren<MeshRenderer>())
+            foreach (MeshRenderer mr in transform.GetComponentsInChildren<MeshRenderer>(true))
             {
                 OriginalMaterials.Add(mr, mr.material);
             }
