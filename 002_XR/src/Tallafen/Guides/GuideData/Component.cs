@@ -163,8 +163,15 @@ namespace Tallafen.Guides.GuideData
                 {
                     // StepData is keyed by StepId. A duplicate step ID in the file makes
                     // KeyedCollection throw an ArgumentException, and the model load fails with
-                    // it.
-                    _stepDataCollection.Add(new StepData(position));
+                    // it. Positions without a step ID are dropped, so they cannot clash.
+                    if (position.StepId == Guid.Empty)
+                    {
+                        Debug.LogError("Empty StepID! Skipping step...");
+                    }
+                    else
+                    {
+                        _stepDataCollection.Add(new StepData(position));
+                    }
                 }
             }
             /// <summary>  
