@@ -83,8 +83,14 @@ namespace Tallafen.Guides.GuideData
                 foreach (var pos in group.Positions)
                 {
                     // Duplicate step IDs in Positions make KeyedCollection throw an
-                    // ArgumentException.
-                    _stepDataCollection.Add(new StepData(pos));
+                    // ArgumentException. Entries left with an empty StepId (no ID and no old
+                    // StepRef) are skipped, as for assembly nodes.
+                    var data = new StepData(pos);
+                    if (data.StepId == System.Guid.Empty)
+                    {
+                        Debug.LogError("Empty StepID! Skipping step...");
+                    }
+                    else _stepDataCollection.Add(data);
                 }
             }
 
