@@ -2,7 +2,6 @@ using XRServer;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using UnityEngine;
 using XR.General;
@@ -117,22 +116,14 @@ public class NetworkedSwapMaterialBehaviour : BaseNetworkedBehaviour, ISwapMater
 
     }
     /// <summary>
-    /// Encodes the material as comma-separated text: name, r, g, b, a, metallic and glossiness. A
-    /// trailing comma follows the glossiness value. Numbers use the invariant culture's format. The
-    /// material must expose _Metallic and _Glossiness.
+    /// Sends the material as the comma-separated text of SwapMaterialManager.CreateStringFromMaterial,
+    /// which InterpretMaterial reads back.
     /// </summary>
     public void ChangeMaterial(int instanceId, string path, int selectionMode, Material material)
     {
         if (_networkedBehaviourManager != null)
         {
-            string userValuesString = string.Empty;
-            userValuesString += material.name + ",";
-            userValuesString += material.color.r.ToString(CultureInfo.InvariantCulture) + ",";
-            userValuesString += material.color.g.ToString(CultureInfo.InvariantCulture) + ",";
-            userValuesString += material.color.b.ToString(CultureInfo.InvariantCulture) + ",";
-            userValuesString += material.color.a.ToString(CultureInfo.InvariantCulture) + ",";
-            userValuesString += material.GetFloat("_Metallic").ToString(CultureInfo.InvariantCulture) + ",";
-            userValuesString += material.GetFloat("_Glossiness").ToString(CultureInfo.InvariantCulture) + ",";
+            string userValuesString = Solrelia.SwapMaterial.SwapMaterialManager.Instance.CreateStringFromMaterial(material);
 
             _networkedBehaviourManager.StringIntStringActionServerRpc((int)XRServer.NetworkedActionType.SwapMaterial, instanceId, (int)SwapMaterialType.ChangeMaterial, path, selectionMode, userValuesString);
         }
