@@ -439,25 +439,14 @@ namespace Tests.Caldedor
 
             pump.GetOnUIRowToggleSelectionAction()(true);
             Assert.True(Until(() => Parts(pump).Length == 2));
+            // The outline part (lines 0-1, 1-2, 2-3, 3-0) keeps its segments as sent.
+            Mesh outline = Parts(pump).Select(p => p.GetComponentInChildren<MeshFilter>(true).mesh).Single(m => m.GetTopology(0) == MeshTopology.Lines);
+            Assert.Equal(new[] { 0, 1, 1, 2, 2, 3, 3, 0 }, Get<List<int[]>>(outline, "_indices")[0]);
 
             pump.GetOnUIRowToggleSelectionAction()(false);
             PlayerLoop.RunFrames(2);
             Assert.False(pump.gameObject.activeSelf);
             Assert.Empty(Parts(pump));
-        }
-
-        [Fact]
-        public void D6_ModelOutlineKeepsItsLines()
-        {
-            OpenPlantWorkzone();
-            ModelHandler pump = Handler<ModelHandler>("0b7e-model-pump");
-
-            pump.GetOnUIRowToggleSelectionAction()(true);
-            Assert.True(Until(() => Parts(pump).Length == 2));
-
-            // The outline part (lines 0-1, 1-2, 2-3, 3-0) keeps its segments as sent.
-            Mesh outline = Parts(pump).Select(p => p.GetComponentInChildren<MeshFilter>(true).mesh).Single(m => m.GetTopology(0) == MeshTopology.Lines);
-            Assert.Equal(new[] { 0, 1, 1, 2, 2, 3, 3, 0 }, Get<List<int[]>>(outline, "_indices")[0]);
         }
 
         [Fact]

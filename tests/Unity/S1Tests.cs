@@ -27,16 +27,32 @@ namespace Tests.Unity
             try { Directory.Delete(_dataPath, true); } catch (IOException) { }
         }
 
-        [Fact]
-        public void S1_Launch()
+        /// <summary>Runs a launch with the console captured: returns the first scene loaded, and the log.</summary>
+        static string Launch(Action<Func<string>> run, out string log)
         {
             string loaded = null;
             Action<Scene, LoadSceneMode> onLoaded = (scene, mode) => loaded = loaded ?? scene.name;
             SceneManager.sceneLoaded += onLoaded;
             TextWriter console = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(log);
+            var writer = new StringWriter();
+            Console.SetOut(writer);
             try
+            {
+                run(() => loaded);
+            }
+            finally
+            {
+                Console.SetOut(console);
+                SceneManager.sceneLoaded -= onLoaded;
+            }
+            log = writer.ToString();
+            return loaded;
+        }
+
+        [Fact]
+        public void S1_Launch()
+        {
+            string loaded = Launch(sceneLoaded =>
             {
                 Program.SetHostDefaults();
                 FirstScene.Load();
@@ -45,18 +61,12 @@ namespace Tests.Unity
                 PlayerLoop.RunFrame();
                 Assert.True(BaseGazeManager.Instance.FPSCamera != null);
                 Assert.Same(BaseGazeManager.Instance.FPSCamera, ApplicationManager.Instance.CurrentViewCamera);
-                Assert.Null(loaded);
+                Assert.Null(sceneLoaded());
 
-                Assert.True(PlayerLoop.RunUntil(() => loaded != null, 60 * 10));
-            }
-            finally
-            {
-                Console.SetOut(console);
-                SceneManager.sceneLoaded -= onLoaded;
-            }
+                Assert.True(PlayerLoop.RunUntil(() => sceneLoaded() != null, 60 * 10));
+            }, out string text);
 
             Assert.Equal("CoreUI", loaded);
-            string text = log.ToString();
             Assert.Contains("Desktop Application Version " + Application.version, text);
             Assert.Contains("Proxy Settings:", text);
             Assert.Contains("Command Line Argument \"-ignoreProxy\" = False", text);
@@ -69,29 +79,25 @@ namespace Tests.Unity
         [Fact]
         public void S1_LaunchWithoutDefaultProxy()
         {
-            string loaded = null;
-            Action<Scene, LoadSceneMode> onLoaded = (scene, mode) => loaded = loaded ?? scene.name;
-            SceneManager.sceneLoaded += onLoaded;
-            TextWriter console = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(log);
             System.Net.IWebProxy defaultProxy = System.Net.WebRequest.DefaultWebProxy;
+            string loaded;
             try
             {
-                Program.SetHostDefaults();
-                System.Net.WebRequest.DefaultWebProxy = null;
-                FirstScene.Load();
-                Assert.True(PlayerLoop.RunUntil(() => loaded != null, 60 * 10));
+                loaded = Launch(sceneLoaded =>
+                {
+                    Program.SetHostDefaults();
+                    System.Net.WebRequest.DefaultWebProxy = null;
+                    FirstScene.Load();
+                    Assert.True(PlayerLoop.RunUntil(() => sceneLoaded() != null, 60 * 10));
+                }, out string log);
+                Assert.Contains("No Default Proxy Settings have been identified", log);
             }
             finally
             {
                 System.Net.WebRequest.DefaultWebProxy = defaultProxy;
-                Console.SetOut(console);
-                SceneManager.sceneLoaded -= onLoaded;
             }
 
             Assert.Equal("CoreUI", loaded);
-            Assert.Contains("No Default Proxy Settings have been identified", log.ToString());
         }
 
         [Fact]
