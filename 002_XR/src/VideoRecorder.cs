@@ -195,15 +195,25 @@ public class VideoRecorder : VideoRecorderBase
 
         _recordErrorMessage = string.Empty;
 
+        // A stop requested before capture began has already started the wait coroutine, which
+        // restores the camera and voice chat.
+        if (!_isRecording)
+        {
+            _videoRecordingErrorReceived = true;
+            yield break;
+        }
+
         // Disable the microphone capture if there aren't any microphones.
         videoCapture.captureMicrophone = Microphone.devices.Length > 0;
 
-        // The camera is left active on this path, and the Dissonance GameObject disabled above is
-        // not reactivated here.
+        // On failure the camera is hidden again and the Dissonance GameObject disabled above is
+        // reactivated.
         if (!videoCapture.StartCapture())
         {
+            videoRecorderCamera.SetActive(false);
             if (DissonanceClient.Instance != null)
             {
+                DissonanceClient.Instance.gameObject.SetActive(true);
                 DissonanceClient.Instance.EnableDissonance();
             }
 

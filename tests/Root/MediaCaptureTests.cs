@@ -39,6 +39,29 @@ namespace Tests.Root
         }
 
         [Fact]
+        public void V21_VideoStoppedBeforeCaptureStarts()
+        {
+            new GameObject("Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+            var go = new GameObject("VideoRecorder");
+            go.SetActive(false);
+            VideoRecorder recorder = go.AddComponent<VideoRecorder>();
+            SetSerialized(recorder, "videoRecorderCamera", new GameObject("RecorderCamera"));
+            SetSerialized(recorder, "videoCapture", go.GetComponent<Evereal.VideoCapture.VideoCapture>());
+            go.SetActive(true);
+            recorder.TimeoutTime = 1;
+
+            // Stopped in the frame it starts: nothing is captured, and the next recording still captures.
+            recorder.StartRecording();
+            recorder.StopRecording();
+            Assert.True(PlayerLoop.RunUntil(() => recorder.HasStopped, 600));
+            recorder.StartRecording();
+            PlayerLoop.RunFrame();
+            recorder.StopRecording();
+            Assert.True(PlayerLoop.RunUntil(() => recorder.HasStopped, 600));
+            Assert.True(recorder.RecordingCompleted);
+        }
+
+        [Fact]
         public void V21_MediaCaptureAndPlayback()
         {
             GameObject prefab = Resources.Load<GameObject>("Tests/ImageRecorder-" + System.Guid.NewGuid().ToString("N"));
