@@ -143,6 +143,7 @@ public class WebRTCNetworkHandler : MonoBehaviour
             _mediaNetwork.Dispose();
             _mediaNetwork = null;
         }
+        _connectionIds.Clear();
     }
 
     /// <summary>
