@@ -89,12 +89,12 @@ public class WebRTCNetworkManager : MonoBehaviour
         var dnsThread = new Thread(GetDNSAddress);
         dnsThread.Start();
         // Polls each frame until the lookup thread stores a result, or Disconnect clears
-        // _retrievingAddress. A lookup that throws leaves this waiting until Disconnect.
+        // _retrievingAddress. A lookup that throws also clears _retrievingAddress.
         while (_serverAddresses == null && _retrievingAddress)
         {
             yield return null;
         }
-        // Disconnect was called mid-lookup, so nothing gets configured.
+        // Disconnect was called mid-lookup, or the lookup failed, so nothing gets configured.
         if (!_retrievingAddress)
         {
             yield break;
@@ -236,7 +236,15 @@ public class WebRTCNetworkManager : MonoBehaviour
     {
         // Runs on a worker thread; only IPv4 addresses are kept. An empty list gives an empty
         // array, not null.
-        _serverAddresses = Array.FindAll(Dns.GetHostEntry(WebClientManager.Instance.HostName).AddressList, a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
+        try
+        {
+            _serverAddresses = Array.FindAll(Dns.GetHostEntry(WebClientManager.Instance.HostName).AddressList, a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
+        }
+        catch (Exception e)
+        {
+            UnityEngine.Debug.LogError("DNS lookup failed: " + e.Message);
+            _retrievingAddress = false;
+        }
     }
 
 #region Unity functions
