@@ -580,7 +580,7 @@ public class WorldSceneViewModel : MonoBehaviour
             }
             else
             {
-                if (_worldSceneManager.Count > 0)
+                if (_worldSceneManager.Count > 0 && (_mode != WorldSceneMode.Collaboration || _useWorldScenesInCollaboration))
                 {
                     LoadNextWorldScene();
                 }

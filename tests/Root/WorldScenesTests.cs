@@ -97,6 +97,18 @@ namespace Tests.Root
                 Assert.Null(view.CurrentSceneColours);
                 Assert.Equal(-1, PlayerPrefs.GetInt("SceneColour"));
                 Assert.Same(worlds.WorldScenes[0], worlds.GetLastLoadedWorldScene());
+
+                // In a collaboration, whose server does not allow world scenes, the cycle key goes round the colours only.
+                view.SetCurrentSceneColours(next.Colours[0], false);
+                Object.Destroy(view.gameObject);
+                PlayerLoop.RunFrame();
+                WorldSceneViewModel shared = Create<WorldSceneViewModel>("SharedWorldScene", "_mode", WorldSceneMode.Collaboration);
+                PlayerLoop.RunFrame();
+                Raise(BaseGestureManager.Instance, "CycleSceneButtonPressed");
+                Assert.Same(next.Colours[1], shared.CurrentSceneColours);
+                Raise(BaseGestureManager.Instance, "CycleSceneButtonPressed");
+                Assert.False(shared.IsLoadingScene);
+                Assert.Same(next.Colours[0], shared.CurrentSceneColours);
             }
             finally
             {
