@@ -87,7 +87,7 @@ namespace XR.Animation
 
         public string CurrentFramesetName
         {
-            // Throws if no frameset has been selected yet, since _framesetIndex starts at -1.
+            // Throws before ShowAnimationView, which selects the first definition and frameset.
             get => _animationDef.AnimationFrameset[_framesetIndex].Name;
         }
 
@@ -179,7 +179,9 @@ namespace XR.Animation
             _animationDefinitions = animationDefinions;
             _modelRoot = modelRoot;
             _scale = scale;
-            _animationDef = _animationDefinitions[0];
+            _definitionIndex = 0;
+            _framesetIndex = 0;
+            _animationDef = _animationDefinitions[_definitionIndex];
 
             AssemblyManager.Instance.Top();
 
