@@ -46,6 +46,7 @@ namespace XR.Animation
             {
                 _animManager.InControlStatusChanged -= InControlStatusChangedHandler;
             }
+            UnlinkCurrentAnimation();
         }
 
         /// <summary>
