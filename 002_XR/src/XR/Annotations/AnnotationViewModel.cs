@@ -41,9 +41,10 @@ namespace XR.Annotations
 
             if (annotation.GetAnchorPositionValue() != null)
             {
-                // Anchored annotations are placed at their saved position, here without unit
-                // scaling, and get a leader line one frame later.
-                transform.localPosition = annotation.GetPositionValue().ToLHVector3();
+                // Anchored annotations are placed at their saved position, scaled by the file's
+                // unit scale, and get a leader line one frame later.
+                transform.localPosition = annotation.GetPositionValue().ToLHVector3() *
+                    ApplicationManager.Instance.CurrentBaseCADFile.UnitScale;
                 StartCoroutine(UpdateVisuals(annotation));
             }
             else
