@@ -170,9 +170,9 @@ namespace XR.CADLoad
 
                 if (child.GetComponent<MeshFilter>() is { } mf)
                 {
-                    if (mf.mesh != null)
+                    if (mf.sharedMesh != null)
                     {
-                        Destroy(mf.mesh);
+                        Destroy(mf.sharedMesh);
                     }
 
                     if (child.GetComponent<MeshFilter>().sharedMesh != null)
