@@ -47,9 +47,11 @@ namespace XR.External
 			        var value = strings.ValueForKey("Gender");
 			        if (!string.IsNullOrEmpty(value))
 			        {
-						// Enum.Parse is case-sensitive and throws on an unknown value, unlike
-						// Eyewear, which falls back to None.
-						return (XRServer.AvatarGender)System.Enum.Parse(typeof(XRServer.AvatarGender), value);
+						// Parsed ignoring case; an unknown value gives Neutral instead of throwing.
+						if (System.Enum.TryParse(value, true, out XRServer.AvatarGender gender))
+						{
+							return gender;
+						}
 			        }
 		        }
 		        return XRServer.AvatarGender.Neutral;
@@ -118,9 +120,11 @@ namespace XR.External
 					var value = strings.ValueForKey("Headwear");
 					if (!string.IsNullOrEmpty(value))
 					{
-						// Like Gender, an unknown headwear value throws here rather than falling
-						// back to None.
-						return (XRServer.AvatarHeadwear)System.Enum.Parse(typeof(XRServer.AvatarHeadwear), value);
+						// Parsed ignoring case; an unknown value gives None instead of throwing.
+						if (System.Enum.TryParse(value, true, out XRServer.AvatarHeadwear headwear))
+						{
+							return headwear;
+						}
 					}
 				}
 
