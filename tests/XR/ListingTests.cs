@@ -42,6 +42,9 @@ namespace Tests.XR
 
             // The server's listing timeout applies to the listing call of a client already in use.
             EnablePreference("ModelListingWebCallTimeoutSeconds", "20");
+            // A model listed with an empty list of experiences.
+            string cloud = Path.Combine(Data, "service", "models", "7a9b0c1d-2e3f-4a5b-8c6d-7e8f90a1b2c3.xml");
+            File.WriteAllText(cloud, File.ReadAllText(cloud).Replace("</FileSize>", "</FileSize><ArrayOfExperience />"));
             cache.DownloadModels(true);
             CADFile[] models = cache.RequestModels();
             CADFile plate = Array.Find(models, m => m.Id == PlateModel);
@@ -53,6 +56,7 @@ namespace Tests.XR
             Assert.StartsWith(serverCache, file);
             Assert.Equal(File.ReadAllBytes(Path.Combine(Data, "service", "models", PlateModel + ".bin")), File.ReadAllBytes(file));
             Assert.True(cache.GetFileCachedStatus(plate));
+            Assert.False(cache.GetFileCachedStatus(Array.Find(models, m => m.Name == "Cloud assembly")));
 
             // The cache's XML index is written in the background; a second cache manager on the
             // same folder then finds the model in it.

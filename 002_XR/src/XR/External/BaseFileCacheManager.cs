@@ -543,9 +543,10 @@ namespace XR.External
                     downloadModels = string.IsNullOrEmpty(localChecksumValue) ||
                         (!string.IsNullOrEmpty(checksum) && localChecksumValue != checksum);
 
-                    // The server's checksum is stored before the download, even when it is empty.
+                    // The server's checksum is stored before the download, unless it is empty.
                     // If the download then fails, the next call will not see a difference.
-                    _serverCacheManager.CurrentServerCache.UpdateChecksumValue(checksum);
+                    if (!string.IsNullOrEmpty(checksum))
+                        _serverCacheManager.CurrentServerCache.UpdateChecksumValue(checksum);
                 }
 
                 if (downloadModels)
@@ -729,10 +730,10 @@ namespace XR.External
 
         public virtual bool GetFileCachedStatus(CADFile file)
         {
-            // Only the first experience is checked. An empty but non-null Experiences array throws
-            // here. Scan data is looked up by file name, and everything else by id in the cache
+            // Only the first experience is checked. An empty Experiences array is treated as a
+            // model. Scan data is looked up by file name, and everything else by id in the cache
             // record.
-            if (file.Experiences != null && file.Experiences[0].Type == "ScanData")
+            if (file.Experiences != null && file.Experiences.Length > 0 && file.Experiences[0].Type == "ScanData")
             {
                 return GetGenericIDCachedStatus(file.Name);
             }
