@@ -210,7 +210,7 @@ namespace XR.External
                 {
                     // A current package whose unpacked directory is missing is unpacked again, so
                     // cached data is complete without another download.
-                    PanoramicManager.Instance.ProcessPanoramicPackage(unpackedPath + ".tallafen", false);
+                    PanoramicManager.Instance.ProcessPanoramicPackage(fileName, false);
                 }
             }
 
