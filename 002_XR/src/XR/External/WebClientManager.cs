@@ -824,7 +824,7 @@ namespace XR.External
 
       // The password uses EscapeDataString so '&', '=' and '+' in it are escaped and cannot split
       // the form fields.
-      parameters.Append(Uri.EscapeUriString("Email") + "=" + Uri.EscapeUriString(name) + "&");
+      parameters.Append(Uri.EscapeUriString("Email") + "=" + Uri.EscapeDataString(name) + "&");
       parameters.Append(Uri.EscapeUriString("Password") + "=" + Uri.EscapeDataString(password));
       var (response, error) = await PostTextAsync("SignIn", parameters.ToString());
       var result = string.Empty;
@@ -1397,6 +1397,7 @@ namespace XR.External
         using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, "OidcSignIn"))
         {
           request.Headers.Add("Authorization", "Bearer " + accessToken);
+          request.Content = content;
           response = await _client.SendAsync(request);
           var contentMessage = await response.Content.ReadAsStringAsync();
           Debug.Log("[WebServer] OidcSignIn: response=" + contentMessage);
