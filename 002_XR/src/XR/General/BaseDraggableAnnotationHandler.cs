@@ -278,9 +278,9 @@ namespace XR.General
 				}
 				else if (CanActivatePopup())
 				{
-					// Raised every frame while hover lasts, because the popup never becomes active
-					// on this path.
+					// Raised once per hover; a listener may leave the popup inactive, so the loop ends here.
 					PopUpActivated();
+					yield break;
 				}
 				yield return null;
 			}
