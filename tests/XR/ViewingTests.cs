@@ -108,6 +108,10 @@ namespace Tests.XR
                 Assert.True(panel.IsPasswordMode);
                 Assert.Equal(string.Empty, panel.Text);
 
+                // A keyboard without a suggestion panel takes suggestions without showing them.
+                SceneWiring.Set(keyboard, "suggestionPanel", null);
+                keyboard.SetSuggestions(new[] { "Line 1" });
+
                 bool closed = false;
                 keyboard.KeyboardClosed += k => closed = true;
                 keyboard.Close();

@@ -124,6 +124,11 @@ namespace XR.Keyboard
         public void SetSuggestions(IEnumerable<string> suggestions)
         {
             _suggestions.Clear();
+            if (suggestionPanel == null)
+            {
+                return;
+            }
+
             _suggestions.AddRange(suggestions);
 
             if (_suggestions.Count > 0)
