@@ -28,8 +28,8 @@ namespace XR.ManageCache
 
 			_linkedExperience = experienceCachedFile.Experience;
 
-			// DisplayRelatedContent reads _linkedExperience.Type directly, so this call needs a
-			// non-null Experience despite the null check below.
+			// DisplayRelatedContent checks _linkedExperience for null before reading its Type,
+			// so this call also handles a missing Experience.
 			DisplayRelatedContent(experienceCachedFile);
 
 			if (_linkedExperience != null)
@@ -74,7 +74,7 @@ namespace XR.ManageCache
 		{
 			// Checked in order: panoramic first, then linked layout, then CAD file, then the
 			// unknown fallback.
-			if (_linkedExperience.Type == "PanoramicImages")
+			if (_linkedExperience != null && _linkedExperience.Type == "PanoramicImages")
 			{
 				_relatedContentText.text = "No Linked Data";
 				_relatedContentThumbnailImage.sprite = AdditionalFileHelper.Instance.DefaultIcon;
