@@ -40,13 +40,13 @@ namespace XR.ManageCache
             IsIdentified = true;
         }
 
-        public override string FileName => GuideFile.Name;
+        public override string FileName => GuideFile != null ? GuideFile.Name : base.FileName;
 
-        public override long FileSize => GuideFile.FileSize;
+        public override long FileSize => GuideFile != null ? GuideFile.FileSize : base.FileSize;
 
         /// <summary>
-        /// The listing is keyed by this value, so it is the guide's Id, not a stored guid.
+        /// The listing is keyed by this value, so it is the guide's Id when a guide is set, not a stored guid.
         /// </summary>
-        public override string Guid => GuideFile.Id.ToString();
+        public override string Guid => GuideFile != null ? GuideFile.Id.ToString() : base.Guid;
     }
 }
