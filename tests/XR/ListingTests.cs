@@ -153,6 +153,33 @@ namespace Tests.XR
         }
 
         [Fact]
+        public void L3_ClearedCacheSaysItIsEmpty()
+        {
+            ConnectedLicensing();
+            FileCacheManager cache = RegisteredCache();
+            try
+            {
+                cache.DownloadModels(true);
+                CADFile plate = Array.Find(cache.RequestModels(), m => m.Id == PlateModel);
+                cache.RequestCADModel(PlateModel, plate.ModifiedDate);
+                SceneWiring.Create<AdditionalFileHelper>("AdditionalFileHelper");
+                ManageCachePanel panel = SceneWiring.Create<ManageCachePanel>("ManageCache");
+                PlayerLoop.RunFrame();
+                panel.SetupManageCachePanel();
+                Assert.False(SceneWiring.Get<GameObject>(panel, "_inCacheMessagePanel").activeSelf);
+
+                panel.ClearCacheButtonClicked();
+                PlayerLoop.RunFrame();
+                Assert.True(SceneWiring.Get<GameObject>(panel, "_inCacheMessagePanel").activeSelf);
+                Assert.StartsWith("No cached data", SceneWiring.Get<TextMeshProUGUI>(panel, "_inCacheMessageText").text);
+            }
+            finally
+            {
+                Managers.Remove<FileCacheManager>(cache);
+            }
+        }
+
+        [Fact]
         public void L3_ManageCache()
         {
             ConnectedLicensing();

@@ -293,6 +293,7 @@ namespace XR.ManageCache
             // the selection list still matches the current cache.
             if (_currentCache.ServerID == serverCacheHandler.ServerID)
             {
+                _cachedFiles = new List<CachedFile>();
                 ClearManageCachePanel();
                 DisplayCacheEmptyMessage();
             }
@@ -404,7 +405,9 @@ namespace XR.ManageCache
         public void ClearCacheButtonClicked()
         {
             _fileCacheManager.ClearServerCache(_currentCache);
+            _cachedFiles = new List<CachedFile>();
             ClearManageCachePanel();
+            DisplayCacheEmptyMessage();
             // List.Remove returns false rather than throwing when the cache is already absent.
             _allCachesWithContent.Remove(_currentCache);
             SetCacheSelectButtonState();
