@@ -93,8 +93,8 @@ namespace XR.ManageCache
                 FileMiscellaneousType = MiscellaneousType.PathAnalysisVideo;
 
                 // Takes the first 36 characters, the length of a hyphenated GUID; a name shorter
-                // than 36 characters throws here.
-                if (System.Guid.TryParse(fileName.Substring(0,36), out System.Guid result))
+                // than 36 characters leaves ID unset.
+                if (fileName.Length >= 36 && System.Guid.TryParse(fileName.Substring(0,36), out System.Guid result))
                     ID = result.ToString();
 
                 // Set for any name with the video suffix, even when the GUID prefix did not parse.
