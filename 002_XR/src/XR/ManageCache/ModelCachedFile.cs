@@ -44,7 +44,7 @@ namespace XR.ManageCache
         {
             get
             {
-                // Throws if CADFile is null, which the row view guards for the name but not for
+                // Throws if CADFile is null, which the row view guards for the name and the
                 // Guid.
                 return CADFile.Name;
             }
