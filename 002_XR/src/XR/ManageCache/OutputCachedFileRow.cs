@@ -50,8 +50,8 @@ namespace XR.ManageCache
                 _fileNameText.text = "Model Name Unknown";
             }
 
-            // Reads CADFile.Id, so a null CADFile throws here despite the guard above.
-            _guidText.text = modelCachedFile.Guid;
+            // Guid reads CADFile.Id, so it is only read when CADFile is set.
+            _guidText.text = _linkedCADFile != null ? modelCachedFile.Guid : string.Empty;
         }
 
         /// <summary>
