@@ -53,8 +53,8 @@ namespace XR.ManageCache
         public PanoramicCachedFile() : base() { }
 
         /// <summary>
-        /// Name, size and Guid all read through this object, so it must be set before they are
-        /// used.
+        /// Name, size and Guid all read through this object when it is set, and otherwise
+        /// fall back to the base values.
         /// </summary>
         [XmlElement()]
         public PanoramicFile PanoramicFile;
@@ -63,9 +63,9 @@ namespace XR.ManageCache
         {
             get
             {
-                // Throws if PanoramicFile is null, for example when built through the
-                // base-argument constructor.
-                return PanoramicFile.Name;
+                // Falls back to the base value if PanoramicFile is null, for example when built
+                // through the base-argument constructor.
+                return PanoramicFile != null ? PanoramicFile.Name : base.FileName;
             }
         }
 
@@ -73,7 +73,7 @@ namespace XR.ManageCache
         {
             get
             {
-                return PanoramicFile.FileSize;
+                return PanoramicFile != null ? PanoramicFile.FileSize : base.FileSize;
             }
         }
 
@@ -81,7 +81,7 @@ namespace XR.ManageCache
         {
             get
             {
-                return PanoramicFile.Id.ToString();
+                return PanoramicFile != null ? PanoramicFile.Id.ToString() : base.Guid;
             }
         }
     }
