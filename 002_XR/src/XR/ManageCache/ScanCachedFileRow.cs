@@ -47,8 +47,8 @@ namespace XR.ManageCache
                 _fileNameText.text = "Scan Name Unknown";
             }
 
-            // Reads ScanFile.Id, so a null ScanFile throws here despite the guard above.
-            _guidText.text = scanCachedFile.Guid;
+            // Guid reads ScanFile.Id, so it is only read when ScanFile is present.
+            _guidText.text = _linkedCADFile != null ? scanCachedFile.Guid : string.Empty;
         }
 
         /// <summary>
