@@ -107,8 +107,9 @@ namespace XR.ManageCache
         {
 	        InitialiseServerCacheHandler(serverCachePath, serverPersistentDataPath, progressStream);
 
-	        // The given ID replaces whatever the listing holds. Unlike the other constructor,
-	        // there is no null check here, so initialisation must have produced a listing.
+	        // The given ID replaces whatever the listing holds. A new listing is created if
+	        // initialisation could not load one.
+	        CreateServerCachedFileListing();
 	        _serverCachedFileListing.ServerID = serverID;
 	        AddServerCacheAlias(serverAlias);
         }
@@ -208,6 +209,7 @@ namespace XR.ManageCache
 
             // The listing is cleared last. It saves through its callback, which rewrites the
             // listing file that was just deleted.
+            CreateServerCachedFileListing();
             _serverCachedFileListing.ClearCache(announceCacheChanges);
 		}
 
