@@ -47,6 +47,9 @@ namespace XR.MetaData
         {
             // The flag is reset on each load, so a previous cancel does not suppress this load.
             WasCancelled = false;
+            IsComplete = false;
+            IsError = false;
+            Error = null;
             await GetDataAsync();
         }
 
