@@ -105,6 +105,33 @@ namespace Tests.XR
         }
 
         [Fact]
+        public void APartPickedBeforeTheLastOnesDataArrivesShowsItsOwn()
+        {
+            ConnectedCache();
+            ServerData("Plate_1", "<Data><Category name=\"General\"><Item name=\"Material\">Steel</Item></Category></Data>");
+            ServerData("Plate_2", "<Data><Category name=\"General\"><Item name=\"Material\">Brass</Item></Category></Data>");
+            MetaDataPanelViewModel panel = Panel(out Transform rows, out _);
+            var manager = new GameObject("MetaData").AddComponent<MetaDataManager>();
+            var errors = new System.Collections.Generic.List<string>();
+            Application.LogCallback log = (message, stack, type) => { if (type == LogType.Exception && stack.Contains("MetaDataManager.")) errors.Add(message + stack); };
+            Application.logMessageReceived += log;
+            try
+            {
+                // The user picks one part, then another before the first one's data has come.
+                manager.ShowData("Plate_1", () => Managers.Get<FileCacheManager>().RequestItemDataAsync(PlateModel, "Plate_1"));
+                manager.ShowData("Plate_2", () => Managers.Get<FileCacheManager>().RequestItemDataAsync(PlateModel, "Plate_2"));
+                RunUntil(() => rows.GetComponentsInChildren<ItemPanelViewModel>().Length == 1);
+                PlayerLoop.RunFrames(5);
+                Assert.True(errors.Count == 0, string.Join("\n----\n", errors));
+                Assert.Equal("Plate_2", SceneWiring.Get<TMP_Text>(panel, "_nameText").text);
+            }
+            finally
+            {
+                Application.logMessageReceived -= log;
+            }
+        }
+
+        [Fact]
         public void MissingDataShowsAnErrorAndAClosedPanelGetsNothing()
         {
             ConnectedCache();

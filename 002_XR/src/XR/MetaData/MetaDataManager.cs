@@ -17,6 +17,7 @@ namespace XR.MetaData
         /// because GetFilteredItemData reads the unfiltered data directly.
         /// </summary>
         private ItemData _currentDataFiltered;
+        private Coroutine _loadRoutine;
 
         /// <summary>
         /// Initialise data fetching from async web request source, start coroutine to wait until complete
@@ -33,13 +34,17 @@ namespace XR.MetaData
                 // replaced.
                 if (_requestData != null)
                 {
+                    if (_loadRoutine != null)
+                    {
+                        StopCoroutine(_loadRoutine);
+                    }
                     _requestData.CancelLoad();
                 }
 
                 _requestData = new LoadMetadata(requestData);
                 _requestData.LoadInBackgroundAsync();
                 _metaDataDisplay.ShowPanel(name, this);
-                StartCoroutine(LoadData());
+                _loadRoutine = StartCoroutine(LoadData());
             }
         }
 
