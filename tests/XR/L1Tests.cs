@@ -205,6 +205,26 @@ namespace Tests.XR
             }
         }
 
+        [Fact]
+        public void L1_AModelWithAnEmptyExperienceListGetsItsTile()
+        {
+            // The server lists the cloud model with an empty list of experiences; its tile is set up as any other.
+            string cloud = Path.Combine(Data, "service", "models", "7a9b0c1d-2e3f-4a5b-8c6d-7e8f90a1b2c3.xml");
+            File.WriteAllText(cloud, File.ReadAllText(cloud).Replace("<Folder>", "<ArrayOfExperience />\n  <Folder>"));
+            BaseSelectModelViewModel panel = OpenPanel();
+            try
+            {
+                WaitForPage(panel);
+                Assert.Empty(Button(panel).CADFile.Experiences);
+                Assert.True(SceneWiring.Get<Image>(Button(panel), "modelImage").enabled);
+                Assert.True(SceneWiring.Get<Button>(Button(panel), "_button").interactable);
+            }
+            finally
+            {
+                Close();
+            }
+        }
+
         /// <summary>The scene's error panel, as far as this job reads it: the errors shown.</summary>
         private class ErrorsShown : IErrorDisplay
         {

@@ -309,7 +309,7 @@ namespace XR.ModelSelect
 		/// <summary>
 		/// Polls the listing's progress once per frame and mirrors it on the progress panel. The
 		/// loop ends when progress leaves [0, 1) or the listing is cleared, and then the tile is
-		/// marked cached. It does this even when the loop ended because the listing was cleared.
+		/// marked cached. It does this only when the same listing is still bound and finished.
 		/// </summary>
 		public IEnumerator MonitorDownloadToCache()
 		{
@@ -323,12 +323,14 @@ namespace XR.ModelSelect
 			{
 				yield break;
 			}
+
+			var listing = _cacheableDataListing;
 			
 			// Waits one frame before the first read of progress, so the first poll comes after the
 			// frame that started it.
 			yield return null;
 			
-			while (_cacheableDataListing != null)
+			while (_cacheableDataListing == listing)
 			{
 				if (_cacheableDataListing.DownloadToCacheProgress >= 0f && _cacheableDataListing.DownloadToCacheProgress <1f)
 				{
@@ -340,6 +342,17 @@ namespace XR.ModelSelect
 					break;
 				}
 				yield return null;
+			}
+
+			if (_cacheableDataListing != listing)
+			{
+				yield break;
+			}
+
+			if (listing.DownloadToCacheProgress < 1f)
+			{
+				_downloadToCacheProgressPanel.SetProgress(1f, true);
+				yield break;
 			}
 			
 			_downloadToCacheProgressPanel.SetProgress(1f);
@@ -424,13 +437,13 @@ namespace XR.ModelSelect
 			}
 			
 			// This needs a GameObject named "GraphicsManager" in the scene, and it reads
-			// Experiences[0] without checking the array.
+			// Experiences[0] only when the array has an entry.
 			var graphicsManager = GameObject.Find("GraphicsManager").GetComponent<GraphicsManager>();
 			
 			// For a single-model load of scan data, this shows every warp tool screen whose scene
 			// switcher panel is this tile. Inactive screens are included because
 			// FindObjectsOfTypeAll also returns them.
-			if (graphicsManager.ModelLoadStyle == ModelLoadStyle.SingleModel && _file.Experiences[0].Type == "ScanData")
+			if (graphicsManager.ModelLoadStyle == ModelLoadStyle.SingleModel && _file.Experiences != null && _file.Experiences.Length > 0 && _file.Experiences[0].Type == "ScanData")
 			{
 				var warpToolScreens = Resources.FindObjectsOfTypeAll<WarpToolscreen>();
 				foreach(var screen in warpToolScreens)
@@ -477,11 +490,11 @@ namespace XR.ModelSelect
 			{
 				nameText.text = string.Empty;
 				sizeText.text = string.Empty;
-				if (file.Experiences != null && file.Experiences[0].Type == "ScanData")
+				if (file.Experiences != null && file.Experiences.Length > 0 && file.Experiences[0].Type == "ScanData")
 				{
 					modelImage.sprite = pointCloudImage;
 				}
-				else if (file.Experiences != null && file.Experiences[0].Type == "PanoramicImages")
+				else if (file.Experiences != null && file.Experiences.Length > 0 && file.Experiences[0].Type == "PanoramicImages")
 				{
 					modelImage.sprite = _panoramicImageSprite;
 					nameText.text = file.Name;
