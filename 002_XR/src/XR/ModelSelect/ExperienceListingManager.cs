@@ -426,9 +426,12 @@ namespace XR.ModelSelect
                     {
                         _projectFolderCADFiles.Add(folderId, new List<XR.External.CADFile>());
                     }
-                    // The model is added once per experience, so a model with two experiences
-                    // appears twice in its folder list.
-                    _projectFolderCADFiles[folderId].Add(experienceFiles[i].AssociatedCADFile);
+                    // The model is added once per folder, even when it carries several experiences.
+                    var associatedCADFile = experienceFiles[i].AssociatedCADFile;
+                    if (!_projectFolderCADFiles[folderId].Exists(model => model.Id == associatedCADFile.Id))
+                    {
+                        _projectFolderCADFiles[folderId].Add(associatedCADFile);
+                    }
                     targetDictionary[folderId].AddProjectSelectable(experienceFiles[i]);
                 }
 
