@@ -309,8 +309,10 @@ namespace XR.ModelSelect
                 {
                     for (var i = visibleGuides.Count - 1; i >= 0; i--)
                     {
-                        // Throws if a guide's folder is missing from the server dictionary.
-                        if (_projectFolderDictionary[visibleGuides[i].FolderId].IsCommonFolder)
+                        External.ProjectFolder guideFolder;
+                        // Uses the server dictionary; an unknown folder counts as not common.
+                        if (_projectFolderDictionary.TryGetValue(visibleGuides[i].FolderId, out guideFolder) &&
+                            guideFolder.IsCommonFolder)
                         {
                             visibleGuides.RemoveAt(i);
                         }
