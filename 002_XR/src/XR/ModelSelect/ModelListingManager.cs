@@ -418,9 +418,8 @@ namespace XR.ModelSelect
 					//Remove common folder files if currently showing a project folder list that contains such a folder
 					for (int i = filteredCADFiles.Count - 1; i >= 0; i--)
 					{
-						// The indexer throws if a file's FolderId is missing from
-						// _projectFolderDictionary.
-						if (_projectFolderDictionary[filteredCADFiles[i].FolderId].IsCommonFolder)
+						// Files whose FolderId is missing from _projectFolderDictionary are kept.
+						if (_projectFolderDictionary.TryGetValue(filteredCADFiles[i].FolderId, out ProjectFolder fileFolder) && fileFolder.IsCommonFolder)
 						{
 							filteredCADFiles.RemoveAt(i);
 						}
