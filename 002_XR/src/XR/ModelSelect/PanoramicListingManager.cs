@@ -284,9 +284,9 @@ namespace XR.ModelSelect
 					//Remove common folder files if currently showing a project folder list that contains such a folder
 					for (int i = filteredPanoramicFiles.Count - 1; i >= 0; i--)
 					{
-						// The indexer throws if a file's FolderId is missing from the full folder
-						// dictionary.
-						if (_projectFolderDictionary[filteredPanoramicFiles[i].FolderId].IsCommonFolder)
+						// Uses the targeted folder dictionary; files whose FolderId is missing from it
+						// are kept.
+						if ((_filterOptions.CachedOnly ? _cachedProjectFolderDictionary : _projectFolderDictionary).TryGetValue(filteredPanoramicFiles[i].FolderId, out ProjectFolder fileFolder) && fileFolder.IsCommonFolder)
 						{
 							filteredPanoramicFiles.RemoveAt(i);
 						}
