@@ -125,6 +125,10 @@ namespace XR.ModelSelect
 			}
 
 			Output[] outputs = AdditionalFileHelper.GetUserSelectableOutputs(file.Outputs);
+			foreach (var output in outputs)
+			{
+				output.ModifiedDate = file.ModifiedDate;
+			}
 
 			// Combine to one list of additional files
 			var newfiles = experiences.ToList<ModelAdditionalFile>();
@@ -203,16 +207,16 @@ namespace XR.ModelSelect
 
 		public void OnExperienceSelected(Experience selectedExperience)
 		{
-			// The name is concatenated into the format string, so braces in an experience name are
-			// read as format items.
-			Debug.LogFormat("OnExperienceSelected for experience with name = " + selectedExperience.Name);
+			// The name is passed as a format argument, so braces in an experience name are
+			// written as they are.
+			Debug.LogFormat("OnExperienceSelected for experience with name = {0}", selectedExperience.Name);
 			_linkedSelectModelPanel.LoadModel(_currentCADFile, selectedExperience);
 			Hide();
 		}
 
 		public void OnOutputSelected(Output output, CADFile file)
 		{
-			Debug.LogFormat("OnOutputSelected for output with name = " + output.Name);
+			Debug.LogFormat("OnOutputSelected for output with name = {0}", output.Name);
 			_linkedSelectModelPanel.LoadModelOutput(output, file);
 			Hide();
 		}
