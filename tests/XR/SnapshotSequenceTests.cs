@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Threading.Tasks;
 using Solrelia.InteractionMenu;
 using Tests.Other;
@@ -25,7 +26,7 @@ namespace Tests.XR
             + "<display_instances><instance name=\"instancePlate_1\"/></display_instances>"
             + "<annotations><annotation text=\"Plate\" position=\"0,100,0\" Anchor=\"0,0,0\"/></annotations></snapshot>"
             + "<snapshot name=\"Points\" description=\"Add the points\">"
-            + "<display_instances><instance name=\"instancePlate_1\" material=\"Red\" Kd=\"1 0 0\"/><instance name=\"instanceCloud_1\" translation=\"0,0,100\"/></display_instances>"
+            + "<display_instances><instance name=\"instancePlate_1\" material=\"Red\" Kd=\"0.5 0 0\"/><instance name=\"instanceCloud_1\" translation=\"0,0,100\"/></display_instances>"
             + "<annotations><annotation text=\"Points go last\"/></annotations></snapshot>"
             + "</snapshots>";
 
@@ -77,6 +78,7 @@ namespace Tests.XR
             var loaded = await ViewerModel.LoadAsync();
             using ViewerModel model = loaded.Model;
             FileCacheManager cache = ConnectedCache();
+            CultureInfo culture = CultureInfo.CurrentCulture;
             try
             {
                 Guid id = AddExperience("snapshots.xml", Snapshots);
@@ -122,10 +124,19 @@ namespace Tests.XR
                 Assert.True(leader.enabled);
                 Assert.True(Vector3.Distance(root.position, label.transform.TransformPoint(leader.GetPosition(0))) < 1e-4f);
 
-                // Stage 2 colours the plate and moves the points 100 mm (towards -z, the file being right-handed); its free text goes to the details.
+                // Show-all at stage 1 shows the points too; the next stage turns it off and loads once.
+                Toggle showAll = SceneWiring.Get<ButtonBehaviour>(view, "_showAllButton").GetComponent<Toggle>();
+                showAll.onValueChanged.AddListener(view.OnShowAllToggle);
+                showAll.isOn = true;
+                PlayerLoop.RunFrames(5);
+                Assert.True(cloud.activeSelf);
+
+                // Stage 2 colours the plate (its decimal point read on a comma locale too) and moves the points 100 mm (towards -z, the file being right-handed); its free text goes to the details.
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
                 Assert.True(manager.Next());
                 PlayerLoop.RunFrames(5);
                 Assert.Equal("Red", plateRenderer.sharedMaterial.name);
+                Assert.Equal(0.5f, plateRenderer.sharedMaterial.color.r);
                 Assert.True(cloud.activeSelf);
                 Assert.Equal(cloudHome + new Vector3(0f, 0f, -0.1f), cloud.transform.localPosition);
                 Assert.Equal("Points go last", details.GetComponentInChildren<TMP_Text>().text);
@@ -146,6 +157,7 @@ namespace Tests.XR
             }
             finally
             {
+                CultureInfo.CurrentCulture = culture;
                 if (ApplicationManager.Instance.MetaDataDisplay != null)
                 {
                     ApplicationManager.Instance.SetCurrentBaseCADFile(null);

@@ -1,6 +1,7 @@
 using TMPro;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 using UnityEngine.UI;
 using Solrelia.InteractionMenu;
@@ -58,6 +59,8 @@ namespace XR.SnapshotSequence
 		private bool _isHidingAll = false;
 		private bool _hasInitialised = false;
 		private int _defaultLayer = 0;
+		private int _snapshotRequest = 0;
+		private bool _isLoadingSnapshot = false;
 
 		#endregion
 
@@ -281,6 +284,7 @@ namespace XR.SnapshotSequence
 			_showAllButton.interactable = false;
 
 			// set toggle states
+			_isShowingAll = false;
 			if (_showAllToggle.isOn) {
 				_showAllToggle.isOn = false;
 			}
@@ -289,6 +293,7 @@ namespace XR.SnapshotSequence
 
 			// update state variable
 			_stage = 0;
+			_snapshotRequest++;
 
 			// update slider
 			_slider.value = 0;
@@ -453,6 +458,8 @@ namespace XR.SnapshotSequence
 			_homeButton.interactable = false;
 			_backButton.interactable = false;
 			_nextButton.interactable = false;
+			_showAllButton.interactable = false;
+			_isShowingAll = false;
 
 			// show all / hide all toggles 
 			// updating isOn triggers the event callback, do this first before calling ShowSnapshot()
@@ -549,6 +556,15 @@ namespace XR.SnapshotSequence
 		/// </summary>
 		private IEnumerator ShowSnapshot(SnapshotEntry entry)
 		{
+			// wait for an earlier stage load to finish, and skip this one if a newer one replaced it
+			int request = ++_snapshotRequest;
+			while (_isLoadingSnapshot) {
+				yield return null;
+			}
+			if (request != _snapshotRequest) {
+				yield break;
+			}
+			_isLoadingSnapshot = true;
 			// apply texts
 			_stageTitle.text = $"Stage {_stage}/{_stageCount}: {entry.name}";
 			_stageThumbnail.sprite = entry.image != null ? ZipUtilities.ImageToSprite(_zipFileName, entry.image) : null;
@@ -691,7 +707,10 @@ namespace XR.SnapshotSequence
 			}
 
             // restore button states
-			SetButtonStates();
+			_isLoadingSnapshot = false;
+			if (request == _snapshotRequest) {
+				SetButtonStates();
+			}
 		}
 
 		private void SetButtonStates()
@@ -768,7 +787,7 @@ namespace XR.SnapshotSequence
 						// Colours are expected as three space-separated floats. float.Parse throws
 						// on bad input.
 						var specCols = snapshotInstance.Ks.Split(' ');
-						var specColor = new Color(float.Parse(specCols[0]), float.Parse(specCols[1]), float.Parse(specCols[2]));
+						var specColor = new Color(float.Parse(specCols[0], CultureInfo.InvariantCulture), float.Parse(specCols[1], CultureInfo.InvariantCulture), float.Parse(specCols[2], CultureInfo.InvariantCulture));
 						
 						// Ns is scaled by 1/1000. For example, Ns 500 halves the specular colour.
 						specColor *= (snapshotInstance.Ns / 1000);
@@ -777,12 +796,14 @@ namespace XR.SnapshotSequence
 
 					if (snapshotInstance.Kd != null) {
 						var diffCols = snapshotInstance.Kd.Split(' ');
-						var diffColor = new Color(float.Parse(diffCols[0]), float.Parse(diffCols[1]), float.Parse(diffCols[2]), snapshotInstance.d);
+						var diffColor = new Color(float.Parse(diffCols[0], CultureInfo.InvariantCulture), float.Parse(diffCols[1], CultureInfo.InvariantCulture), float.Parse(diffCols[2], CultureInfo.InvariantCulture), snapshotInstance.d);
 						// if there is a diffuse color but there is no  specular color
 						if (snapshotInstance.Ks == null) {
 							Debug.Log("Assuming Block Colour ");
 							diffColor.a = 1f;
 							material.SetColor("_Color", diffColor);
+							// add to cache
+							_snapshotMaterials.Add(material.name, material);
 							meshRenderer.material = material;
 							// call the same function on all the children.
 							foreach (Transform child in instance) {
@@ -799,7 +820,7 @@ namespace XR.SnapshotSequence
 					}
 					if (snapshotInstance.Ka != null) {
 						var ambCols = snapshotInstance.Ka.Split(' ');
-						var ambColor = new Color(float.Parse(ambCols[0]), float.Parse(ambCols[1]), float.Parse(ambCols[2]), snapshotInstance.d);
+						var ambColor = new Color(float.Parse(ambCols[0], CultureInfo.InvariantCulture), float.Parse(ambCols[1], CultureInfo.InvariantCulture), float.Parse(ambCols[2], CultureInfo.InvariantCulture), snapshotInstance.d);
 					}
 
 					if (material.HasFloat("_Glossiness")) {
@@ -902,6 +923,12 @@ namespace XR.SnapshotSequence
 			if (_actionListener != null) {
 				_actionListener.SetActionHandler(this);
 			}
+		}
+
+		private void OnDisable()
+		{
+			// coroutines stop when the object is disabled, so no stage load is running
+			_isLoadingSnapshot = false;
 		}
 
 		public override void DestroyPanel()
