@@ -121,7 +121,7 @@ namespace XR.StartUp
 			bool isLocalToggleEnabled = CheckLocalToggleAvailability();
 
 			//There is a setting where we always want to override this setting without user confirmation and always turn local working off.
-			if (WebClientManager.Instance.IsEnabled)
+			if (WebClientManager.Instance != null && WebClientManager.Instance.IsEnabled)
 			{
 				this.localToggle.isOn = false;
 			}
