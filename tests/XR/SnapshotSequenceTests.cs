@@ -26,7 +26,7 @@ namespace Tests.XR
             + "<display_instances><instance name=\"instancePlate_1\"/></display_instances>"
             + "<annotations><annotation text=\"Plate\" position=\"0,100,0\" Anchor=\"0,0,0\"/></annotations></snapshot>"
             + "<snapshot name=\"Points\" description=\"Add the points\">"
-            + "<display_instances><instance name=\"instancePlate_1\" material=\"Red\" Kd=\"0.5 0 0\"/><instance name=\"instanceCloud_1\" translation=\"0,0,100\"/></display_instances>"
+            + "<display_instances><instance name=\"instancePlate_1\" material=\"Red\" Kd=\"0.5 0 0\"/><instance name=\"instanceCloud_1\" translation=\"0,0,100\" orientation=\"1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1\"/></display_instances>"
             + "<annotations><annotation text=\"Points go last\"/></annotations></snapshot>"
             + "</snapshots>";
 
@@ -131,7 +131,7 @@ namespace Tests.XR
                 PlayerLoop.RunFrames(5);
                 Assert.True(cloud.activeSelf);
 
-                // Stage 2 colours the plate (its decimal point read on a comma locale too) and moves the points 100 mm (towards -z, the file being right-handed); its free text goes to the details.
+                // Stage 2 colours the plate (its decimal point read on a comma locale too) and moves the points 100 mm (towards -z, the file being right-handed), keeping their identity orientation; its free text goes to the details.
                 CultureInfo.CurrentCulture = new CultureInfo("de-DE");
                 Assert.True(manager.Next());
                 PlayerLoop.RunFrames(5);

@@ -193,17 +193,17 @@ namespace XR.Utility
 					Vector4 column3;
 					if (isTransposed)
 					{
-						column = new Vector4(array[0], array[1], array[2], array[9]);
-						column2 = new Vector4(array[3], array[4], array[5], array[10]);
-						column3 = new Vector4(array[6], array[7], array[8], array[11]);
+						column = new Vector4(array[0], array[1], array[2], 0f);
+						column2 = new Vector4(array[3], array[4], array[5], 0f);
+						column3 = new Vector4(array[6], array[7], array[8], 0f);
 					}
 					else
 					{
-						column = new Vector4(array[0], array[3], array[6], array[9]);
-						column2 = new Vector4(array[1], array[4], array[7], array[10]);
-						column3 = new Vector4(array[2], array[5], array[8], array[11]);
+						column = new Vector4(array[0], array[3], array[6], 0f);
+						column2 = new Vector4(array[1], array[4], array[7], 0f);
+						column3 = new Vector4(array[2], array[5], array[8], 0f);
 					}
-					Vector4 column4 = new Vector4(0f, 0f, 0f, 1f);
+					Vector4 column4 = new Vector4(array[9], array[10], array[11], 1f);
 					return new Matrix4x4(column, column2, column3, column4);
 				}
 			}
@@ -211,15 +211,15 @@ namespace XR.Utility
 		}
 
 		/// <summary>
-		/// Missing values are padded to 16 with zeros; more than 16 pieces overruns the fixed
-		/// array.
+		/// Missing values are padded to 16 with zeros; empty pieces are skipped and pieces beyond
+		/// 16 are ignored.
 		/// </summary>
 		public static float[] To4x4Matrix(this string data)
 		{
-			_values = data.Split(',', ' ');
+			_values = data.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
 			_floats = new float[16];
 			int i;
-			for (i = 0; i < _values.Length; i++)
+			for (i = 0; i < _values.Length && i < 16; i++)
 			{
 				_floats[i] = _values[i].ToFloat();
 			}
