@@ -64,8 +64,9 @@ namespace XR.Utility
 		public static void RemoveContents(this Transform container)
 		{
 			List<GameObject> list = new List<GameObject>(container.childCount);
-			foreach (Transform item in container)
+			for (int j = container.childCount - 1; j >= 0; j--)
 			{
+				Transform item = container.GetChild(j);
 				item.gameObject.SetActive(false);
 				item.parent = null;
 				list.Add(item.gameObject);
