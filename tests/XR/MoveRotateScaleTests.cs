@@ -96,6 +96,17 @@ namespace Tests.XR
                 axes.ShowOnTransform(plate, true);
                 Assert.True(Quaternion.Angle(plate.rotation, gizmo.rotation) < 0.1f);
 
+                // Grabbing a rotate handle with the pointer still leaves the part as it was, in either mode.
+                AxesBehaviour handles = axesObject.GetComponent<AxesBehaviour>();
+                foreach (bool local in new[] { true, false })
+                {
+                    axes.ShowOnTransform(plate, local);
+                    handles.OnAxisClick(AxisType.RotateY, true);
+                    handles.OnAxisClick(AxisType.RotateY, false);
+                    PlayerLoop.RunFrame();
+                    Assert.True(Quaternion.Angle(Quaternion.Euler(0f, 30f, 0f), plate.rotation) < 0.1f);
+                }
+
                 // The world cursor registers itself and follows the gaze; looking at nothing shows the view cursor.
                 var hologramCursor = new GameObject("HologramCursor");
                 var viewCursor = new GameObject("ViewCursor");

@@ -41,10 +41,10 @@ namespace XR.Utils
             else
             {
                 _axesTransform.eulerAngles = Vector3.zero;
-                // Taken after zeroing the gizmo, so the offset is world rotation times inverse
-                // target rotation. In local mode the previous offset is kept unchanged.
-                _rotationOffset = _axesTransform.rotation * Quaternion.Inverse(_targetTransform.rotation);
             }
+            // Taken after placing the gizmo, so the offset is inverse gizmo rotation times
+            // target rotation. It is recomputed in both modes.
+            _rotationOffset = Quaternion.Inverse(_axesTransform.rotation) * _targetTransform.rotation;
         }
 
         /// <summary>
