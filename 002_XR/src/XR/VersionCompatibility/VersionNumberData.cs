@@ -65,6 +65,10 @@ namespace XR.VersionCompatibility
                 int.TryParse(numericString, out Revision);
                 ExtraStringData = remainder;
             }
+            else
+            {
+                throw new Exception("Version number string does not have three parts: " + versionNumberString);
+            }
         }
 
         private int ParseStringToInt(string input)
