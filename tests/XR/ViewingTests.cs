@@ -78,6 +78,13 @@ namespace Tests.XR
             Assert.False(boltRenderer.enabled);
             Assert.Same(bolt, manager.Show());
             Assert.True(boltRenderer.enabled);
+
+            // A part hidden twice is shown by each of two Shows.
+            manager.Hide(plate);
+            manager.Hide(plate);
+            Assert.Same(plate, manager.Show());
+            Assert.Same(plate, manager.Show());
+            Assert.True(plateRenderer.enabled);
         }
     
         [Fact]

@@ -61,8 +61,8 @@ namespace XR.Visualize
         //used by the AVPartManager so that it can refresh the initial list of instances
         public void SetIntialInstances(Dictionary<string, MeshNodeViewModel> instances)
         {
-            // The hidden list is cleared before ShowAll, so ShowAll returns early and re-enables
-            // nothing; hidden structs from the old set stay until the next ShowAll or Reset.
+            // Parts hidden from the old set are shown again before the instances are replaced.
+            ShowAll();
             _hiddenComponents.Clear();
             _instances.Clear();
             foreach (KeyValuePair<string, MeshNodeViewModel> instance in instances)
@@ -193,7 +193,7 @@ namespace XR.Visualize
             {
                 meshInstanceName = meshNode.InstanceName;
                 // Enable colliders and renderers.
-                HiddenStruct hidden = _hiddenStructs[component];
+                HiddenStruct hidden = GetHiddenStruct(component);
                 foreach (MeshCollider collider in hidden.Colliders) { collider.enabled = true; }
                 // In transition mode a renderer stays off if the quad tree culled it, so showing a
                 // part does not override that culling.
@@ -381,8 +381,20 @@ namespace XR.Visualize
                     // in it.
                     foreach (GameObject part in _hiddenComponents)
                     {
-                        part.GetComponent<MeshNodeViewModel>().ChangeMaterials(useTransparency);
-                        part.SetActive(useTransparency);
+                        if (!useTransparency) part.GetComponent<MeshNodeViewModel>().ChangeMaterials(false);
+                        part.SetActive(true);
+                        HiddenStruct hidden = GetHiddenStruct(part);
+                        foreach (MeshCollider collider in hidden.Colliders) { collider.enabled = useTransparency; }
+                        foreach (MeshRenderer meshRenderer in hidden.MeshRenderers)
+                        {
+                            QuadTreeItem quadTreeItem = meshRenderer.GetComponent<QuadTreeItem>();
+                            meshRenderer.enabled = useTransparency && (!ApplicationManager.Instance.IsTransitionMode || quadTreeItem == null || quadTreeItem.RendererDisabled == false);
+                            if (useTransparency) Destroy(meshRenderer.GetComponent<HiddenItem>());
+                        }
+                        // Materials go transparent after the parts are back on, so their colliders stay off.
+                        if (useTransparency) part.GetComponent<MeshNodeViewModel>().ChangeMaterials(true);
+                        if (useTransparency) _hiddenStructs.Remove(part);
+                        else _hiddenStructs[part] = hidden;
                     }
                 }
                 // Set after the loop, so each part is converted from the old mode.
