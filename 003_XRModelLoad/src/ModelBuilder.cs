@@ -479,6 +479,11 @@ namespace XR.ModelLoad
                 }
                 else if (modelObject.VertexArray.Length != 0)
                 {
+                    if (modelObject.VertexArray.Length > 65535)
+                    {
+                        mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
+                    }
+
                     mesh.vertices = modelObject.VertexArray;
 
                     // A point cloud draws each vertex once, so indices are simply 0..n-1.
