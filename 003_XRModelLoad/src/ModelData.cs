@@ -21,7 +21,8 @@ namespace XR.ModelLoad
                 properties = (ModelDataProps)reader.ReadUInt32();
             }
 
-            // Without HasModels the array stays null, so ObjectCount would throw.
+            // Without HasModels the array stays empty.
+            _modelObjects = new ModelObject[0];
             if (properties.HasFlag(ModelDataProps.HasModels))
             {
                 int numModels = reader.ReadInt32();

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -59,7 +60,10 @@ namespace Tests.ModelLoad
         [Fact]
         public async Task M2_BuildModel()
         {
-            CADFile file = CachedModel(ModelFileWriter.Sample());
+            // with a model that has no objects (its HasModels flag unset)
+            ModelFileWriter writer = ModelFileWriter.Sample();
+            writer.Models.Add("Empty", new List<ModelFileWriter.MeshObject>());
+            CADFile file = CachedModel(writer);
 
             LoadManagerResult result = await BaseLoadManager.Instance.ManageAsync(file, false);
 

@@ -115,8 +115,9 @@ namespace Tests.ModelLoad
                 foreach (var model in Models)
                 {
                     Text(writer, model.Key);
-                    if (version >= 3) writer.Write(1u);
-                    writer.Write(model.Value.Count);
+                    // a model without objects leaves its HasModels flag unset, and its count out
+                    if (version >= 3) writer.Write(model.Value.Count > 0 ? 1u : 0u);
+                    if (version < 3 || model.Value.Count > 0) writer.Write(model.Value.Count);
                     foreach (MeshObject mesh in model.Value) WriteMesh(writer, mesh);
                 }
                 writer.Write(Materials.Count);
