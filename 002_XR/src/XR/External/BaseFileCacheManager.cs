@@ -819,8 +819,8 @@ namespace XR.External
         {
             string error;
             BackgroundWorker worker = new BackgroundWorker();
-            // The error from the background fetch is discarded. The callback receives the checksum
-            // even when it is null or empty, and it overwrites the stored checksum.
+            // The error from the background fetch is discarded. The callback keeps the stored
+            // checksum when the fetched one is null or empty.
             worker.DoWork += (s, e) => GetModelDataChecksum(out error, checksumObtainedCallback);
             worker.WorkerSupportsCancellation = true;
             worker.RunWorkerAsync();
@@ -840,7 +840,8 @@ namespace XR.External
 
         private void ChecksumObtainedCallback(string checksum)
         {
-            _serverCacheManager.CurrentServerCache.UpdateChecksumValue(checksum);
+            if (!string.IsNullOrEmpty(checksum))
+                _serverCacheManager.CurrentServerCache.UpdateChecksumValue(checksum);
         }
 
         private void CacheModelFile(CADFile cadFile, string filePath)
