@@ -515,9 +515,10 @@ namespace XR.ModelSelect
                 {
                     for (var i = visibleExperiences.Count - 1; i >= 0; i--)
                     {
-                        // Uses the indexer, so every visible experience's folder must be in the
-                        // server dictionary or this throws.
-                        if (_projectFolderDictionary[visibleExperiences[i].AssociatedCADFile.FolderId].IsCommonFolder)
+                        External.ProjectFolder experienceFolder;
+                        // Uses the server dictionary; an unknown folder counts as not common.
+                        if (_projectFolderDictionary.TryGetValue(visibleExperiences[i].AssociatedCADFile.FolderId, out experienceFolder) &&
+                            experienceFolder.IsCommonFolder)
                         {
                             visibleExperiences.RemoveAt(i);
                         }
