@@ -153,33 +153,6 @@ namespace Tests.XR
         }
 
         [Fact]
-        public void L3_ClearedCacheSaysItIsEmpty()
-        {
-            ConnectedLicensing();
-            FileCacheManager cache = RegisteredCache();
-            try
-            {
-                cache.DownloadModels(true);
-                CADFile plate = Array.Find(cache.RequestModels(), m => m.Id == PlateModel);
-                cache.RequestCADModel(PlateModel, plate.ModifiedDate);
-                SceneWiring.Create<AdditionalFileHelper>("AdditionalFileHelper");
-                ManageCachePanel panel = SceneWiring.Create<ManageCachePanel>("ManageCache");
-                PlayerLoop.RunFrame();
-                panel.SetupManageCachePanel();
-                Assert.False(SceneWiring.Get<GameObject>(panel, "_inCacheMessagePanel").activeSelf);
-
-                panel.ClearCacheButtonClicked();
-                PlayerLoop.RunFrame();
-                Assert.True(SceneWiring.Get<GameObject>(panel, "_inCacheMessagePanel").activeSelf);
-                Assert.StartsWith("No cached data", SceneWiring.Get<TextMeshProUGUI>(panel, "_inCacheMessageText").text);
-            }
-            finally
-            {
-                Managers.Remove<FileCacheManager>(cache);
-            }
-        }
-
-        [Fact]
         public void L3_ManageCache()
         {
             ConnectedLicensing();
@@ -249,10 +222,12 @@ namespace Tests.XR
                 PlayerLoop.RunFrame();
                 Assert.Equal(listed, rows.childCount);
 
-                // Clearing the server's cache deletes its files and empties the list.
+                // Clearing the server's cache deletes its files, empties the list and says so.
                 panel.ClearCacheButtonClicked();
                 PlayerLoop.RunFrame();
                 Assert.Equal(0, rows.childCount);
+                Assert.True(SceneWiring.Get<GameObject>(panel, "_inCacheMessagePanel").activeSelf);
+                Assert.StartsWith("No cached data", SceneWiring.Get<TextMeshProUGUI>(panel, "_inCacheMessageText").text);
                 Assert.False(File.Exists(modelFile));
                 Assert.False(cache.GetFileCachedStatus(plate));
             }
