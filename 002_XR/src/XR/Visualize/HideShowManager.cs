@@ -71,7 +71,6 @@ namespace XR.Visualize
                 // unique.
                 _instances.Add(instance.Key, instance.Value);
             }
-            ShowAll();
         }
         public void AddToInstances(Transform modelRoot)
         {
