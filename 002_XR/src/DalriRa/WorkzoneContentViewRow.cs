@@ -43,15 +43,8 @@ namespace DalriRa
             get { return _collapsed; }
         }
         
-        /// <summary>
-        /// Despite the name, this holds node rows such as models or annotations, made in
-        /// CreateChildContentRows.
-        /// </summary>
-        private List<WorkzoneContentViewRow> _childWorkzoneRows = new List<WorkzoneContentViewRow>();
-        /// <summary>
-        /// Despite the name, this holds child workzone rows, made in CreateChildWorkzoneRows.
-        /// </summary>
         private List<WorkzoneContentViewRow> _childWorkzoneContentRows = new List<WorkzoneContentViewRow>();
+        private List<WorkzoneContentViewRow> _childWorkzoneRows = new List<WorkzoneContentViewRow>();
         private bool _collapsed = true;
 
         private CaldedorNodeData _nodeData;
@@ -153,7 +146,7 @@ namespace DalriRa
             foreach (WorkzoneNodeData childWorkzone in childWorkzones)
             {
                 WorkzoneContentViewRow workzoneRow = Instantiate(workzoneUIRowPrefab, contentTransform);
-                _childWorkzoneContentRows.Add(workzoneRow);
+                _childWorkzoneRows.Add(workzoneRow);
                 workzoneRow.InitialiseAsWorkzone(childWorkzone, contentTransform, workzoneUIRowPrefab);
             }
         }
@@ -170,7 +163,7 @@ namespace DalriRa
             foreach (CaldedorNodeData caldedorNodeData in parentWorkzone.ChildCaldedorNodes)
             {
                 WorkzoneContentViewRow workzoneContentRow = Instantiate(workzoneUIRowPrefab, contentTransform);
-                _childWorkzoneRows.Add(workzoneContentRow);
+                _childWorkzoneContentRows.Add(workzoneContentRow);
                 workzoneContentRow.InitialiseAsWorkzoneContent(parentWorkzone, caldedorNodeData);
             }
         }
@@ -198,14 +191,14 @@ namespace DalriRa
             _expandToggle.SetIsOnWithoutNotify(_collapsed);
             _expandIconImage.sprite = _collapsed ? _collapsedIcon : _expandedIcon;
 
-            foreach (WorkzoneContentViewRow content in _childWorkzoneRows)
+            foreach (WorkzoneContentViewRow workzoneContentRow in _childWorkzoneContentRows)
             {
-                content.ParentRowCollapsedStateChanged(collapsed);
+                workzoneContentRow.ParentRowCollapsedStateChanged(collapsed);
             }
             
-            foreach (WorkzoneContentViewRow workzoneContent in _childWorkzoneContentRows)
+            foreach (WorkzoneContentViewRow childWorkzoneRow in _childWorkzoneRows)
             {
-                workzoneContent.ParentRowCollapsedStateChanged(collapsed);
+                childWorkzoneRow.ParentRowCollapsedStateChanged(collapsed);
             }
         }
 
@@ -227,14 +220,14 @@ namespace DalriRa
                 //  Protect redundancy to process child workzones if collapsed state has already been processed
                 if (_collapsed != parentCollapsed)
                 {
-                    foreach (WorkzoneContentViewRow childWorkzoneRow in _childWorkzoneRows)
-                    {
-                        childWorkzoneRow.ParentRowCollapsedStateChanged(parentCollapsed);
-                    }
-                    
                     foreach (WorkzoneContentViewRow workzoneContentRow in _childWorkzoneContentRows)
                     {
                         workzoneContentRow.ParentRowCollapsedStateChanged(parentCollapsed);
+                    }
+                    
+                    foreach (WorkzoneContentViewRow childWorkzoneRow in _childWorkzoneRows)
+                    {
+                        childWorkzoneRow.ParentRowCollapsedStateChanged(parentCollapsed);
                     }
                 }
             }
@@ -242,14 +235,14 @@ namespace DalriRa
             {
                 // On expand, children follow this row's own collapsed flag, so nested workzones
                 // that stayed collapsed keep their children hidden.
-                foreach (WorkzoneContentViewRow childWorkzoneRow in _childWorkzoneRows)
-                {
-                    childWorkzoneRow.ParentRowCollapsedStateChanged(_collapsed);
-                }
-                
                 foreach (WorkzoneContentViewRow workzoneContentRow in _childWorkzoneContentRows)
                 {
                     workzoneContentRow.ParentRowCollapsedStateChanged(_collapsed);
+                }
+                
+                foreach (WorkzoneContentViewRow childWorkzoneRow in _childWorkzoneRows)
+                {
+                    childWorkzoneRow.ParentRowCollapsedStateChanged(_collapsed);
                 }
             }
         }
