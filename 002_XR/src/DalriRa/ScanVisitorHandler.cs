@@ -262,29 +262,29 @@ namespace DalriRa
             }
 
             //Get list of new turbo mesh nodes.
-            HashSet<string> updateActiveTurboMeshNodes = new HashSet<string>();
-            HashSet<string> nodesToActivate = new HashSet<string>();
             HashSet<string> unusedActiveTurboMeshNodes = new HashSet<string>();
+            HashSet<string> nodesToActivate = new HashSet<string>();
+            HashSet<string> updateActiveTurboMeshNodes = new HashSet<string>();
             foreach (string activeNodeID in _activeTurboMeshNodes)
             {
-                updateActiveTurboMeshNodes.Add(activeNodeID);
+                unusedActiveTurboMeshNodes.Add(activeNodeID);
             }
             foreach (Tuple<string, float> newNodeData in closestNodes)
             {
-                if (updateActiveTurboMeshNodes.Contains(newNodeData.Item1))
+                if (unusedActiveTurboMeshNodes.Contains(newNodeData.Item1))
                 {
-                    updateActiveTurboMeshNodes.Remove(newNodeData.Item1);
+                    unusedActiveTurboMeshNodes.Remove(newNodeData.Item1);
                 }
                 else
                 {
                     nodesToActivate.Add(newNodeData.Item1);
                 }
                 
-                unusedActiveTurboMeshNodes.Add(newNodeData.Item1);
+                updateActiveTurboMeshNodes.Add(newNodeData.Item1);
             }
 
             //Deactivate unused nodes, update active nodes.
-            foreach (var deactivateNodeID in updateActiveTurboMeshNodes)
+            foreach (var deactivateNodeID in unusedActiveTurboMeshNodes)
             {
                 _caldedorInteractionManager.SetCaldedorNodeState(deactivateNodeID, false);
             }
@@ -294,7 +294,7 @@ namespace DalriRa
                 _caldedorInteractionManager.SetCaldedorNodeState(newTurboMeshNode, true);
             }
 
-            _activeTurboMeshNodes = unusedActiveTurboMeshNodes;
+            _activeTurboMeshNodes = updateActiveTurboMeshNodes;
 
             // The nearest node becomes the current scan. With no active scan nodes, the current
             // scan is cleared.
