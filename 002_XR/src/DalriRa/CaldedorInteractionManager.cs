@@ -793,8 +793,7 @@ namespace DalriRa
             // The offset is taken from the floor-centre of the combined bounds: centre X and Z,
             // with minimum Y. This places the project's lowest point at the offset parent's
             // origin.
-            Vector3 currentWorkzoneLocalBoundsCenter = new Vector3(_completeWorkzoneBounds.center.x, _completeWorkzoneBounds.min.y, _completeWorkzoneBounds.center.z);
-            _workzonePositionalOffset = currentWorkzoneLocalBoundsCenter;
+            _workzonePositionalOffset = new Vector3(_completeWorkzoneBounds.center.x, _completeWorkzoneBounds.min.y, _completeWorkzoneBounds.center.z);
             _caldedorOffset.transform.localPosition = -_workzonePositionalOffset;
         }
 
@@ -1136,9 +1135,7 @@ namespace DalriRa
 
         private IEnumerator GenerateICaldedorUpdatable(CaldedorNodeData caldedorUpdatable, WorkzoneNodeData parentWorkzone)
         {
-            CaldedorNodeType caldedorNodeType = caldedorUpdatable.NodeType;
-
-            switch (caldedorNodeType)
+            switch (caldedorUpdatable.NodeType)
             {
                 case CaldedorNodeType.Scan:
                     // Scan handlers are posed and linked to their data before Initialize, and are

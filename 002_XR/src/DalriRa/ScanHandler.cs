@@ -57,13 +57,11 @@ namespace DalriRa
 
         public System.Action GetOnUIRowSelectedAction()
         {
-            System.Action action = () => {
+            return () => {
                 // Before CreateScan has run, the visitor is still null when it is handed to the
                 // handler.
                 _scanVisitorHandler.MoveToScanLocation(_scanVisitor);
             };
-
-            return action;
         }
 
         public System.Action<bool> GetOnUIRowToggleSelectionAction()
