@@ -1133,9 +1133,9 @@ namespace DalriRa
             }
         }
 
-        private IEnumerator GenerateICaldedorUpdatable(CaldedorNodeData caldedorUpdatable, WorkzoneNodeData parentWorkzone)
+        private IEnumerator GenerateICaldedorUpdatable(CaldedorNodeData caldedorNodeData, WorkzoneNodeData parentWorkzone)
         {
-            switch (caldedorUpdatable.NodeType)
+            switch (caldedorNodeData.NodeType)
             {
                 case CaldedorNodeType.Scan:
                     // Scan handlers are posed and linked to their data before Initialize, and are
@@ -1143,11 +1143,11 @@ namespace DalriRa
                     // them.
                     ScanHandler scanHandler = Instantiate(_caldedorScanHandler, _projectRoot.transform);
 
-                    scanHandler.SetCaldedorNodeData(caldedorUpdatable);
+                    scanHandler.SetCaldedorNodeData(caldedorNodeData);
 
-                    CaldedorHelpers.SetCaldedorNodePose(scanHandler.transform, caldedorUpdatable.Pose);
+                    CaldedorHelpers.SetCaldedorNodePose(scanHandler.transform, caldedorNodeData.Pose);
 
-                    caldedorUpdatable.SetCaldedorUpdatableReference(scanHandler);
+                    caldedorNodeData.SetCaldedorUpdatableReference(scanHandler);
                     scanHandler.Initialize(parentWorkzone);
                     scanHandler.SetScanVisitorHandler(_scanVisitorHandler);
                     parentWorkzone.AddCaldedorUpdatable(scanHandler);
@@ -1164,11 +1164,11 @@ namespace DalriRa
                 case CaldedorNodeType.Model:
                     ModelHandler modelHandler = Instantiate(_caldedorModelHandler, _projectRoot.transform);
 
-                    modelHandler.SetCaldedorNodeData(caldedorUpdatable);
+                    modelHandler.SetCaldedorNodeData(caldedorNodeData);
 
-                    CaldedorHelpers.SetCaldedorNodePose(modelHandler.transform, caldedorUpdatable.Pose);
+                    CaldedorHelpers.SetCaldedorNodePose(modelHandler.transform, caldedorNodeData.Pose);
 
-                    caldedorUpdatable.SetCaldedorUpdatableReference(modelHandler);
+                    caldedorNodeData.SetCaldedorUpdatableReference(modelHandler);
                     modelHandler.Initialize(parentWorkzone);
                     parentWorkzone.AddCaldedorUpdatable(modelHandler);
                     _meshPartProcessor.AddCaldedorNodeEntry(modelHandler);
