@@ -39,7 +39,7 @@ namespace Caldedor.Viewer
 
 
         [DllImport("caldedor_sdk_c_api.dll")]
-        private static extern IntPtr Scene_handler_create(IntPtr projectCallbacks, IntPtr clientSesssion);
+        private static extern IntPtr Scene_handler_create(IntPtr sceneCallbacks, IntPtr clientSesssion);
 
         [DllImport("caldedor_sdk_c_api.dll")]
         private static extern void Scene_handler_release(IntPtr sceneHandler);

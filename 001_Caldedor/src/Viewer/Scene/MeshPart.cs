@@ -61,7 +61,7 @@ namespace Caldedor.Viewer.Scene
 
         // Get the id of the material id option
         [DllImport("caldedor_sdk_c_api.dll")]
-        private static extern uint Mesh_part_material_id_value(IntPtr meshPart);
+        private static extern uint Mesh_part_material_id_value(IntPtr materialId);
 
         public string meshId { get; private set; }
 
