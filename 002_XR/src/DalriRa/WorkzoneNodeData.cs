@@ -465,18 +465,18 @@ namespace DalriRa
         public override void SetContentVisibility(MixedToggleStateEnum visibilityState)
         {
             // If the visibility state has changed, the view needs to be updated.
-            bool updateTreeView = false;
+            bool updateContentView = false;
             switch (_visibilityState)
             {
                 case MixedToggleStateEnum.On:
                 case MixedToggleStateEnum.Mixed:
                     {
-                        updateTreeView = visibilityState == MixedToggleStateEnum.Off;
+                        updateContentView = visibilityState == MixedToggleStateEnum.Off;
                         break;
                     }
                 case MixedToggleStateEnum.Off:
                     {
-                        updateTreeView = visibilityState == MixedToggleStateEnum.Mixed || visibilityState == MixedToggleStateEnum.On;
+                        updateContentView = visibilityState == MixedToggleStateEnum.Mixed || visibilityState == MixedToggleStateEnum.On;
                         break;
                     }
             }
@@ -493,7 +493,7 @@ namespace DalriRa
             }
 
             // If the state has changed, update the content view.
-            if (updateTreeView)
+            if (updateContentView)
             {
                 // A shown row still stays hidden while its parent's content row is collapsed.
                 _contentViewRow.SetContentVisibility(_visibilityState == MixedToggleStateEnum.On || _visibilityState == MixedToggleStateEnum.Mixed ? ContentRowVisibility() : false);
