@@ -292,11 +292,11 @@ namespace DalriRa
             DisableCaldedorLighting();
             ChangeCaldedorViewMode(CaldedorViewMode.WorkzoneSelection);
 
-            foreach (WorkzoneTreeViewRow workzone in _workzoneUIContent.GetComponentsInChildren<WorkzoneTreeViewRow>(true))
-                Destroy(workzone.gameObject);
+            foreach (WorkzoneTreeViewRow workzoneRow in _workzoneUIContent.GetComponentsInChildren<WorkzoneTreeViewRow>(true))
+                Destroy(workzoneRow.gameObject);
 
-            foreach (WorkzoneContentViewRow scan in _workzoneContentArea.GetComponentsInChildren<WorkzoneContentViewRow>(true))
-                Destroy(scan.gameObject);
+            foreach (WorkzoneContentViewRow contentRow in _workzoneContentArea.GetComponentsInChildren<WorkzoneContentViewRow>(true))
+                Destroy(contentRow.gameObject);
         }
 
         public override void SetPanelIsShowing(bool enabled)
