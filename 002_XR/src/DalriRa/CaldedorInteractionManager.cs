@@ -885,7 +885,7 @@ namespace DalriRa
                 // released.
                 _caldedorCamera.pose.translation = new Translation(_lastPosition.x, _lastPosition.z, _lastPosition.y);
                 _caldedorCamera.pose.quaternion = new CaldedorQuaternion(_lastRotation.x, _lastRotation.z, _lastRotation.y, _lastRotation.w);
-                _caldedorCamera.fieldOfView = (Caldedor.Utils.Option<float>)_currentFieldOfViewValue;
+                _caldedorCamera.fieldOfView = _currentFieldOfViewValue;
 
                 if (_sceneHandler != null && !_caldedorReleased && dirty)
                 {
