@@ -282,7 +282,7 @@ namespace XR.ModelLoad
 
                     if (materialDef.HasMapFiles)
                     {
-                        if (materialDef.HasMapFileType("Texture"))
+                        if (materialDef.HasMapFileType(TEX_TYPE_KEY_MAIN_TEXTURE))
                         {
                             // A base texture resets metallic and gloss to 0 so it shows without a
                             // reflective tint.
@@ -300,11 +300,11 @@ namespace XR.ModelLoad
                         // to both _MainTex and _BaseMap; the Split below unpacks them.
                         NameValueCollection lookup = new NameValueCollection()
                         {
-                            { "Texture", "_MainTex" },
-                            { "Texture", "_BaseMap" },
-                            { "BumpMap", "_BumpMap" },
+                            { TEX_TYPE_KEY_MAIN_TEXTURE, "_MainTex" },
+                            { TEX_TYPE_KEY_MAIN_TEXTURE, "_BaseMap" },
+                            { TEX_TYPE_KEY_BUMP_NORMAL, "_BumpMap" },
                             { "HeightMap", "_ParallaxMap" },
-                            { "TextureSpecularExponent", "_EmissionMap" },
+                            { TEX_TYPE_KEY_EMISSION, "_EmissionMap" },
                             { "MetallicMap", "_MetallicGlossMap" },
                             { "OcclusionMap", "_OcclusionMap" },
                             { "DetailTexture", "_DetailAlbedoMap" },
@@ -323,12 +323,12 @@ namespace XR.ModelLoad
                                     // do we have an alpha map for this material?
                                     bool haveAlphaFile = false;
                                     Texture2D texAlpha = null;
-                                    if (type == "Texture" && materialDef.HasMapFileType("TextureAlpha"))
+                                    if (type == TEX_TYPE_KEY_MAIN_TEXTURE && materialDef.HasMapFileType(TEX_TYPE_KEY_ALPHA))
                                     {
                                         // Size 2x2 is a placeholder; LoadImage resizes to the
                                         // image.
                                         texAlpha = new Texture2D(2, 2);
-                                        byte[] fileData = materialDef.GetMapFileTypeBytes("TextureAlpha");
+                                        byte[] fileData = materialDef.GetMapFileTypeBytes(TEX_TYPE_KEY_ALPHA);
                                         haveAlphaFile = texAlpha.LoadImage(fileData);
                                     }
 
@@ -366,7 +366,7 @@ namespace XR.ModelLoad
                                         _detailMaterials[materialName].SetTexture(propertyName, tex);
 
                                         // bump map
-                                        if (type == "BumpMap")
+                                        if (type == TEX_TYPE_KEY_BUMP_NORMAL)
                                         {
                                             _detailMaterials[materialName].EnableKeyword("_NORMALMAP");
                                         }
