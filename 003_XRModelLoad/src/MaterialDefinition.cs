@@ -119,14 +119,12 @@ namespace XR.ModelLoad
 
                     MapFile mapFile = new MapFile(fileType, fileName, fileBytes);
 
-                    // These type strings match the keys ModelBuilder looks up, so renaming one
-                    // side breaks the other.
-                    if (fileType == "TextureAlpha")
+                    if (fileType == ModelBuilder.TEX_TYPE_KEY_ALPHA)
                     {
                         _alphaTextureMapPresent = true;
                     }
 
-                    if (fileType == "TextureSpecularExponent")
+                    if (fileType == ModelBuilder.TEX_TYPE_KEY_EMISSION)
                     {
                         _emissionTextureMapPresent = true;
                         // An emission map forces a white emissive colour so the map is shown at
