@@ -534,8 +534,7 @@ namespace XR.ModelLoad
 
             if (assembly.HasChildren(objectName))
             {
-                IEnumerable<string> instanceNames = assembly.GetInstances(objectName);
-                foreach (string instance in instanceNames)
+                foreach (string instance in assembly.GetInstances(objectName))
                 {
                     InstanceDefinition instanceDef = assembly.GetInstance(instance);
                     string instanceObject = instanceDef.ObjectName;

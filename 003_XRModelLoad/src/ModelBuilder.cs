@@ -312,11 +312,9 @@ namespace XR.ModelLoad
                             { "DetailMask", "_DetailMask" }
                         };
 
-                        string[] keys = lookup.AllKeys;
-                        foreach (string type in keys)
+                        foreach (string type in lookup.AllKeys)
                         {
-                            string[] propNames = lookup[type].Split(',');
-                            foreach (string propertyName in propNames)
+                            foreach (string propertyName in lookup[type].Split(','))
                             {
                                 if (materialDef.HasMapFileType(type) && _detailMaterials[materialName].HasProperty(propertyName))
                                 {

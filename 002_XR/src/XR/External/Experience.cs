@@ -97,8 +97,7 @@ namespace XR.External
             {
                 return AssociatedCADFile.Id;
             } else {
-                var models = XR.General.Managers.Get<FileCacheManager>().RequestModels();
-                foreach (var model in models)
+                foreach (var model in XR.General.Managers.Get<FileCacheManager>().RequestModels())
                 {
                     if (model.Experiences != null)
                     {

@@ -48,7 +48,7 @@ namespace XR.External
 
         public Experience ConvertToNormalExperience()
         {
-            Experience clonedExperienceToReturn = new Experience()
+            return new Experience()
             {
                 Id = Id,
                 Name = Name,
@@ -61,7 +61,6 @@ namespace XR.External
                 RendererRecommendations = RendererRecommendations,
                 AssociatedCADFile = new CADFile(ModelId, ModelName, ModifiedDate, (long)FileSize, RendererRecommendations)
             };
-            return clonedExperienceToReturn;
         }
     }
 }

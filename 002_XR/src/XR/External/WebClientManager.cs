@@ -224,8 +224,7 @@ namespace XR.External
       SignedInUserName = null;
       // Only cookies scoped to the base address are expired. Cookies the shared container holds
       // for other hosts reached through _clientUnbased are left in place.
-      var leavingBaseAddressCookies = _cookies.GetCookies(_client.BaseAddress);
-      foreach (Cookie cookie in leavingBaseAddressCookies)
+      foreach (Cookie cookie in _cookies.GetCookies(_client.BaseAddress))
       {
         cookie.Expired = true;
       }

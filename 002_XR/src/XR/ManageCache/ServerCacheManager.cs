@@ -361,8 +361,7 @@ namespace XR.ManageCache
 
 			// This throws if the base cache path does not exist. The order of the returned folders
 			// decides which cache becomes current.
-			var serverCachePaths = Directory.GetDirectories(_cachePath);
-			foreach (string serverCachePath in serverCachePaths)
+			foreach (string serverCachePath in Directory.GetDirectories(_cachePath))
 			{
 				DirectoryInfo cacheDirectoryInfo = new DirectoryInfo(serverCachePath);
 				// Only folders containing the listing file are treated as caches. Other folders
