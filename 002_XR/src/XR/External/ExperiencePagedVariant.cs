@@ -59,7 +59,7 @@ namespace XR.External
                 File = File,
                 FolderId = ModelFolderId,
                 RendererRecommendations = RendererRecommendations,
-                AssociatedCADFile = new CADFile(ModelId, ModelName, ModifiedDate, (long)FileSize, RendererRecommendations)
+                AssociatedCADFile = new CADFile(ModelId, ModelName, ModifiedDate, FileSize, RendererRecommendations)
             };
         }
     }

@@ -90,7 +90,7 @@ namespace XR.VersionCompatibility
         {
             // Year is always compared; Release only at Release or Revision detail, and Revision
             // only at Revision detail.
-            VersionNumberData thisData = (VersionNumberData)this;
+            VersionNumberData thisData = this;
             bool compareRelease = detailLevel == DetailLevel.Release || detailLevel == DetailLevel.Revision;
             bool compareRevision = detailLevel == DetailLevel.Revision;
             if(thisData.Year != other.Year)
