@@ -195,11 +195,11 @@ namespace XR.ModelLoad
         }
 
         /*----------------------------------------------------------------------------*/
-        private void CreateObjectMesh(string objectName, ModelObject model)
+        private void CreateObjectMesh(string modelName, ModelObject modelObject)
         {
             // Throws on a duplicate object name within one model, which the task processor does
             // not catch.
-            _detailMeshes[objectName].Add(model.Name, BuildMesh(model));
+            _detailMeshes[modelName].Add(modelObject.Name, BuildMesh(modelObject));
         }
 
         /*----------------------------------------------------------------------------*/
