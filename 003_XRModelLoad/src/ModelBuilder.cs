@@ -208,7 +208,7 @@ namespace XR.ModelLoad
             MaterialDefinition materialDef;
             // Reused for the _Smoothness check; it keeps the value from the last material that
             // reached it.
-            bool haveCheckedShininess = false;
+            bool hasSmoothness = false;
             foreach (string materialName in detailManager.MaterialNames)
             {
                 if (_detailMaterials.ContainsKey(materialName))
@@ -237,12 +237,12 @@ namespace XR.ModelLoad
                         else
                         {
                             bool hasGlossiness = _detailMaterials[materialName].HasProperty("_Glossiness");
-                            haveCheckedShininess = _detailMaterials[materialName].HasProperty("_Smoothness");
+                            hasSmoothness = _detailMaterials[materialName].HasProperty("_Smoothness");
                             if (hasGlossiness)
                             {
                                 _detailMaterials[materialName].SetFloat("_Glossiness", materialDef.Shininess);
                             }
-                            if (haveCheckedShininess)
+                            if (hasSmoothness)
                             {
                                 _detailMaterials[materialName].SetFloat("_Smoothness", materialDef.Shininess);
                             }
