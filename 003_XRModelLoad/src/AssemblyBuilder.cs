@@ -548,7 +548,7 @@ namespace XR.ModelLoad
                         childTransform.SetParent(node);
                         childTransform.localScale = instanceDef.Scale;
                         childTransform.localPosition = instanceDef.Position;
-                        childTransform.localRotation = instanceDef.Transform;
+                        childTransform.localRotation = instanceDef.Rotation;
 
                         // create structure for instance
                         CreateStructure(

@@ -17,7 +17,7 @@ namespace XR.ModelLoad
         }
 
         private readonly string _name;
-        private readonly Quaternion _transform;
+        private readonly Quaternion _rotation;
         private readonly Vector3 _position;
         private readonly Vector3 _scale;
 
@@ -34,11 +34,11 @@ namespace XR.ModelLoad
                     reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
                 Vector3 forward = new Vector3(
                     reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
-                _transform = Quaternion.LookRotation(forward, up);
+                _rotation = Quaternion.LookRotation(forward, up);
             }
             else
             {
-                _transform = Quaternion.identity;
+                _rotation = Quaternion.identity;
             }
 
             if ((props & (byte)Properties.HasPosition) == (byte)Properties.HasPosition)
@@ -71,7 +71,7 @@ namespace XR.ModelLoad
         public string ObjectName => _name;
 
         /// <summary>Public accessor to instance rotation</summary>
-        public Quaternion Transform => _transform;
+        public Quaternion Rotation => _rotation;
 
         /// <summary>Public accessor to instance position</summary>
         public Vector3 Position => _position;
