@@ -40,10 +40,10 @@ namespace XR.ModelLoad
 
             try
             {
-                Stopwatch _timer = new Stopwatch();
+                Stopwatch timer = new Stopwatch();
                 int totalTasks = _actions.Length;
                 progress.Report(0);
-                _timer.Start();
+                timer.Start();
 
                 for (int i = 0; i < totalTasks; i++)
                 {
@@ -57,15 +57,15 @@ namespace XR.ModelLoad
                     _actions[i].Invoke();
 
                     // Time hack to run while not blocking main thread
-                    if (_timer.ElapsedMilliseconds > (_thresholdMS / _concurrentCount))
+                    if (timer.ElapsedMilliseconds > (_thresholdMS / _concurrentCount))
                     {
-                        _timer.Stop();
+                        timer.Stop();
                         // Progress is the share of actions done, e.g. 5 of 20 gives 25.
                         progress.Report(((i + 1) * 100) / totalTasks);
                         // Yield resumes on the captured context, letting a frame render before the
                         // next action runs.
                         await Task.Yield();
-                        _timer.Restart();
+                        timer.Restart();
                     }
                 }
 
