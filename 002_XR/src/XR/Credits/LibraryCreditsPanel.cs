@@ -40,9 +40,9 @@ namespace XR.Credits
 
             // Placeholder children left under the parent are cleared before rows are added;
             // Destroy takes effect at the end of the frame.
-            foreach (Transform itemAsRadioButton in _displayElementsParent)
+            foreach (Transform placeholderChild in _displayElementsParent)
             {
-                GameObject.Destroy(itemAsRadioButton.gameObject);
+                GameObject.Destroy(placeholderChild.gameObject);
             }
 
             PrepareCreditsDisplay();
