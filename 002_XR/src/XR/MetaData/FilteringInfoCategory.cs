@@ -93,11 +93,11 @@ namespace XR.MetaData
         public void SetAllStates(bool allVisible)
         {
             Debug.LogWarningFormat("For Category: {0}, setting all item data visibility to {1}", CategoryName, allVisible);
-            foreach (var dict in _itemDataDict.Values)
+            foreach (var itemData in _itemDataDict.Values)
             {
                 // Parent updates are suppressed per item, and the category is recomputed once
                 // after the loop.
-                dict.SetVisibleState(allVisible, false);
+                itemData.SetVisibleState(allVisible, false);
             }
             LinkedDataVisibilityChanged(null);
         }
@@ -109,9 +109,9 @@ namespace XR.MetaData
         {
             Debug.LogWarningFormat("For Category: {0}, inverting all item data visibility", CategoryName);
 
-            foreach (var dict in _itemDataDict.Values)
+            foreach (var itemData in _itemDataDict.Values)
             {
-                dict.SetVisibleState(!dict.Visible, false);
+                itemData.SetVisibleState(!itemData.Visible, false);
             }
             LinkedDataVisibilityChanged(null);
         }
