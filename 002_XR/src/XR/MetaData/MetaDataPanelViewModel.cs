@@ -280,15 +280,15 @@ namespace XR.MetaData
         /// <param name="newMenuMode"></param>
         private void OnMenuModeChanged(InteractionMenuMode newMenuMode)
         {
-            var positionMode = true;
+            var isAvailable = true;
             // The panel is unavailable only in these two modes; every other mode makes it
             // available.
             if (newMenuMode == InteractionMenuMode.SingleUserGuides || newMenuMode == InteractionMenuMode.PanoramicImages)
             {
-                positionMode = false;
+                isAvailable = false;
             }
 
-            SetPanelIsAvailable(positionMode);
+            SetPanelIsAvailable(isAvailable);
         }
 
         private void ToggleMetaDataOnPointer(bool isPointerOn)
