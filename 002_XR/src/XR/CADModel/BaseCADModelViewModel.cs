@@ -47,7 +47,7 @@ namespace XR.CADModel
         private float _minScale;
         protected float _scaleFactor;
         protected float _followDistance;
-        private float _value;
+        private float _scaleProgress;
         private float _startTime;
         private float _rotateValue;
 
@@ -116,15 +116,15 @@ namespace XR.CADModel
         {
             // The scale animation always lasts one second from its start time, whatever the
             // distance between start and end scale.
-            _value = Time.time - _scaleTime;
+            _scaleProgress = Time.time - _scaleTime;
 
-            if (_value >= 1.0f)
+            if (_scaleProgress >= 1.0f)
             {
-                _value = 1.0f;
+                _scaleProgress = 1.0f;
                 _isScaling = false;
             }
 
-            transform.localScale = Vector3.Slerp(_scaleFrom, _scaleTo, _value);
+            transform.localScale = Vector3.Slerp(_scaleFrom, _scaleTo, _scaleProgress);
             _sectionBoxUpdater.UpdateSectioning();
         }
 
