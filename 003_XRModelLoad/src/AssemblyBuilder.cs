@@ -67,14 +67,14 @@ namespace XR.ModelLoad
         /// <summary>Build model assembly asynchronously</summary>
         /// <param name="details">Interface to model details</param>
         /// <param name="assembly">Interface for assembly</param>
-        /// <param name="modelBuilder">Interface for model builder</param>
+        /// <param name="modelObjects">Meshes and materials built for the model</param>
         /// <param name="cancelToken">Token to cancel async operation</param>
         /// <param name="progressChangedHandler">Handler to receive progress changes</param>
         /// <returns>Creation result, check for success before using results</returns>
         public async Task<BuildAssemblyResult> BuildAssemblyAsync(
             IObjectDetailManager details,
             IAssemblyDefinitionInternal assembly,
-            IModelObjects modelBuilder,
+            IModelObjects modelObjects,
             CancellationToken cancelToken,
             EventHandler<int> progressChangedHandler)
         {
@@ -95,7 +95,7 @@ namespace XR.ModelLoad
             {
                 tasks.Add(() =>
                 {
-                    if (!PopulateObject(details, modelBuilder, modelName, out string error))
+                    if (!PopulateObject(details, modelObjects, modelName, out string error))
                     {
                         throw new Exception(error);
                     }
