@@ -272,16 +272,16 @@ namespace XR.CADLoad
         private void CreateNodes(CADNode parentNode, string instanceObjectName, IAssemblyDefinition definition)
         {
             // Starts at -1 so the first child gets index 0.
-            int childCount = -1;
+            int childIndex = -1;
             if (definition.HasChildren(instanceObjectName)) // If we have children
             {
                 foreach (string cadObjectName in definition.GetInstances(instanceObjectName)) // For each instance name we have
                 {
-                    childCount++;
+                    childIndex++;
 
                     int[] newNodeRef = new int[parentNode.NodeRef.Length + 1]; // The new node ref is the old one with another tacked on the end
                     System.Array.Copy(parentNode.NodeRef, newNodeRef, parentNode.NodeRef.Length); // Copy the old values
-                    newNodeRef[newNodeRef.Length - 1] = childCount; // Add the new value
+                    newNodeRef[newNodeRef.Length - 1] = childIndex; // Add the new value
 
                     CADNode newNode = new CADNode(cadObjectName, definition.GetInstanceName(cadObjectName), newNodeRef, parentNode, this, CADNode.NodeType.Part);
 
@@ -325,7 +325,7 @@ namespace XR.CADLoad
             {
                 if (node.Transform != null)
                 {
-                    int nodeCount = -1;
+                    int leafIndex = -1;
                     
                     
 
@@ -339,12 +339,12 @@ namespace XR.CADLoad
                         // "reversed" are skipped. Skipped children don't take an index.
                         if (child.gameObject.layer == LayerMask.NameToLayer("CADModel") && !child.name.EndsWith("reversed"))
                         {
-                            nodeCount++;
+                            leafIndex++;
 
                             int[] childNodeRef = node.NodeRef; // Add another child ref to this nr as is a leaf node
                             int[] newNodeRef = new int[node.NodeRef.Length + 1]; // The new node ref is the old one with another tacked on the end
                             System.Array.Copy(childNodeRef, newNodeRef, childNodeRef.Length); // Copy the old values
-                            newNodeRef[newNodeRef.Length - 1] = nodeCount; // Add the new value
+                            newNodeRef[newNodeRef.Length - 1] = leafIndex; // Add the new value
 
                             CADNode newNode = new CADNode(child.name, assemblyDefinition.GetInstanceName(child.name), newNodeRef, node, this, CADNode.NodeType.Leaf);
                             newNode.SetTransform(child);
@@ -355,7 +355,7 @@ namespace XR.CADLoad
                             int index = _allNodes.IndexOf(node);
                             // Leaves go right after their parent in the node list and keep their
                             // scene order, so the list reads depth-first.
-                            _allNodes.Insert(index + nodeCount + 1, newNode);
+                            _allNodes.Insert(index + leafIndex + 1, newNode);
 
                             _nodesFromTransforms.Add(newNode.Transform, newNode);
                             _nodesFromNodeRefs.Add(newNode.NodeRefString, newNode);
@@ -394,10 +394,10 @@ namespace XR.CADLoad
             // Scene children can include extra objects, so the index keeps moving until a defined
             // node with the same name is found. Children without a view model still use up an
             // index.
-            int childCount = -1; // Because these instances can overlap when extra child is loaded at runtime.
+            int childIndex = -1; // Because these instances can overlap when extra child is loaded at runtime.
             foreach (var v in parent.transform)
             {
-                childCount++;
+                childIndex++;
 
                 MeshNodeViewModel mnvm = ((Transform)v).GetComponent<MeshNodeViewModel>(); // Get our MNVM component.
                 if (mnvm == null)
@@ -413,7 +413,7 @@ namespace XR.CADLoad
                 // that last tried ref.
                 do 
                 {
-                    newNodeRef[newNodeRef.Length - 1] = childCount; // Add the new value 
+                    newNodeRef[newNodeRef.Length - 1] = childIndex; // Add the new value 
 
                     CADNode nodeTest;
                     if(!_nodesFromNodeRefs.TryGetValue(GetStringFromNodeRef(newNodeRef), out nodeTest))
@@ -427,7 +427,7 @@ namespace XR.CADLoad
                     }
                     else
                     {
-                        childCount++;
+                        childIndex++;
                     }
                    
                 } while (match == false);
