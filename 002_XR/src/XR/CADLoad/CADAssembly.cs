@@ -341,9 +341,9 @@ namespace XR.CADLoad
                         {
                             leafIndex++;
 
-                            int[] childNodeRef = node.NodeRef; // Add another child ref to this nr as is a leaf node
+                            int[] parentNodeRef = node.NodeRef; // Add another child ref to this nr as is a leaf node
                             int[] newNodeRef = new int[node.NodeRef.Length + 1]; // The new node ref is the old one with another tacked on the end
-                            System.Array.Copy(childNodeRef, newNodeRef, childNodeRef.Length); // Copy the old values
+                            System.Array.Copy(parentNodeRef, newNodeRef, parentNodeRef.Length); // Copy the old values
                             newNodeRef[newNodeRef.Length - 1] = leafIndex; // Add the new value
 
                             CADNode newNode = new CADNode(child.name, assemblyDefinition.GetInstanceName(child.name), newNodeRef, node, this, CADNode.NodeType.Leaf);
