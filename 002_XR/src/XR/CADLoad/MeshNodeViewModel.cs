@@ -24,7 +24,7 @@ namespace XR.CADLoad
         /// Scale the parent is fitted or animated to; Scale reports its x component.
         /// </summary>
         private Vector3 _targetScale = new Vector3(1, 1, 1);
-        private float _value;
+        private float _scaleProgress;
         private Transform _parent;
         private Vector3 _initialScale;
         private Vector3 _startScale;
@@ -373,16 +373,16 @@ namespace XR.CADLoad
                 Renderer[] rends = GetComponentsInChildren<Renderer>();
 
                 // Only renderers on the CADModel layer with non-zero bounds are used
-                var withoutHoldPress = new List<Renderer>();
+                var modelLayerRenderers = new List<Renderer>();
                 int cadModelLayer = LayerMask.NameToLayer("CADModel");
                 foreach (Renderer rend in rends)
                 {
                     if (rend.gameObject.layer == cadModelLayer && rend.bounds.size != Vector3.zero)
                     {
-                        withoutHoldPress.Add(rend);
+                        modelLayerRenderers.Add(rend);
                     }
                 }
-                rends = withoutHoldPress.ToArray();
+                rends = modelLayerRenderers.ToArray();
 
                 int rendsLength = rends.Length;
                 for (int i = 0; i < rendsLength; i++)
@@ -440,7 +440,7 @@ namespace XR.CADLoad
             }
 
             Transform closestObjTransform = transform;
-            float worldDistanceToVertex = Mathf.Infinity;
+            float closestSqrDistance = Mathf.Infinity;
             Vector3 localVertexPos = Vector3.zero;
             foreach (MeshFilter meshFilter in meshes)
             {
@@ -455,9 +455,9 @@ namespace XR.CADLoad
                     Vector3 v = mesh.vertices[i];
                     Vector3 vDiff = camPos - v;
                     float vertexDistance = vDiff.sqrMagnitude;
-                    if (vertexDistance < worldDistanceToVertex)
+                    if (vertexDistance < closestSqrDistance)
                     {
-                        worldDistanceToVertex = vertexDistance;
+                        closestSqrDistance = vertexDistance;
                         localVertexPos = v;
                         closestObjTransform = meshFilter.transform;
                     }
@@ -545,8 +545,8 @@ namespace XR.CADLoad
             while (true)
             {
                 yield return null;
-                _value = (Time.time - _scaleTime) * 2;
-                if (_value >= 1)
+                _scaleProgress = (Time.time - _scaleTime) * 2;
+                if (_scaleProgress >= 1)
                 {
                     // The completion check runs before the null check, so a parent destroyed in
                     // the last frame is still written to.
@@ -559,7 +559,7 @@ namespace XR.CADLoad
                 }
                 else
                 {
-                    _parent.localScale = Vector3.Slerp(_startScale, _targetScale, _value);
+                    _parent.localScale = Vector3.Slerp(_startScale, _targetScale, _scaleProgress);
                 }
             }
         }
