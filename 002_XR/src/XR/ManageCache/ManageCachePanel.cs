@@ -71,7 +71,7 @@ namespace XR.ManageCache
         [SerializeField]
         private TMP_InputField _filterTextInputField = default;
 
-        private bool _viewableFiles = true;
+        private bool _hasViewableFiles = true;
         [Header("Server Cache Selection")]
         [SerializeField]
         private TextMeshProUGUI _currentCacheText = default;
@@ -107,7 +107,7 @@ namespace XR.ManageCache
             // This stays false until a populate finds files. While it is false, SortListings
             // leaves the message panel alone, so the empty-cache message is not replaced by the
             // filter message.
-            _viewableFiles = false;
+            _hasViewableFiles = false;
         }
 
         /// <summary>
@@ -115,7 +115,7 @@ namespace XR.ManageCache
         /// </summary>
         private void PopulateManageCachePanel(SortType sortType)
         {
-            // Clearing first resets _viewableFiles. This has to happen before the count check so
+            // Clearing first resets _hasViewableFiles. This has to happen before the count check so
             // that an empty cache keeps its message through the sort below.
             ClearManageCachePanel();
             if (_cachedFiles.Count == 0)
@@ -124,7 +124,7 @@ namespace XR.ManageCache
             }
             else
             {
-                _viewableFiles = true;
+                _hasViewableFiles = true;
             }
             foreach (CachedFile file in SortListings(sortType))
             {
@@ -185,7 +185,7 @@ namespace XR.ManageCache
             {
                 // The message panel is touched only when the cache has files. An empty cache keeps
                 // the message set by DisplayCacheEmptyMessage.
-                if (_viewableFiles)
+                if (_hasViewableFiles)
                 {
                     _inCacheMessagePanel.SetActive(false);
                 }
@@ -217,7 +217,7 @@ namespace XR.ManageCache
             }
             else
             {
-                if (_viewableFiles)
+                if (_hasViewableFiles)
                 {
                     _inCacheMessagePanel.SetActive(true);
                     _inCacheMessageText.SetText("No files in the cache containing this filter text.");
