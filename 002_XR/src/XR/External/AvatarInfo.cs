@@ -70,14 +70,14 @@ namespace XR.External
 				{
 					var strings = Avatar.Split(',');
 					string value;
-					bool flag;
+					bool isShown;
 
-					if (!string.IsNullOrEmpty(value = strings.ValueForKey("Head")) && bool.TryParse(value, out flag) && flag)
+					if (!string.IsNullOrEmpty(value = strings.ValueForKey("Head")) && bool.TryParse(value, out isShown) && isShown)
 					{
 						result |= XRServer.AvatarBody.Head;
 					}
 
-					if (!string.IsNullOrEmpty(value = strings.ValueForKey("Body")) && bool.TryParse(value, out flag) && flag)
+					if (!string.IsNullOrEmpty(value = strings.ValueForKey("Body")) && bool.TryParse(value, out isShown) && isShown)
 					{
 						result |= XRServer.AvatarBody.Torso;
 					}
