@@ -269,27 +269,27 @@ namespace XR.Utility
 		public static Quaternion MatrixToQuaternion(this string csvMatrix)
 		{
 			float[] array = csvMatrix.To4x4Matrix();
-			float[,] array2 = new float[3, 3];
+			float[,] rotation = new float[3, 3];
 			for (int i = 0; i < 3; i++)
 			{
 				for (int j = 0; j < 3; j++)
 				{
-					array2[i, j] = array[i * 4 + j];
+					rotation[i, j] = array[i * 4 + j];
 				}
 			}
 			Quaternion result = default(Quaternion);
 			// Each term is clamped at zero before the square root so rounding never yields NaN.
-			result.w = Mathf.Sqrt(Mathf.Max(0f, 1f + array2[0, 0] + array2[1, 1] + array2[2, 2])) / 2f;
-			result.x = Mathf.Sqrt(Mathf.Max(0f, 1f + array2[0, 0] - array2[1, 1] - array2[2, 2])) / 2f;
-			result.y = Mathf.Sqrt(Mathf.Max(0f, 1f - array2[0, 0] + array2[1, 1] - array2[2, 2])) / 2f;
-			result.z = Mathf.Sqrt(Mathf.Max(0f, 1f - array2[0, 0] - array2[1, 1] + array2[2, 2])) / 2f;
-			result.x *= Mathf.Sign(result.x * (array2[2, 1] - array2[1, 2]));
-			result.y *= Mathf.Sign(result.y * (array2[0, 2] - array2[2, 0]));
-			result.z *= Mathf.Sign(result.z * (array2[1, 0] - array2[0, 1]));
+			result.w = Mathf.Sqrt(Mathf.Max(0f, 1f + rotation[0, 0] + rotation[1, 1] + rotation[2, 2])) / 2f;
+			result.x = Mathf.Sqrt(Mathf.Max(0f, 1f + rotation[0, 0] - rotation[1, 1] - rotation[2, 2])) / 2f;
+			result.y = Mathf.Sqrt(Mathf.Max(0f, 1f - rotation[0, 0] + rotation[1, 1] - rotation[2, 2])) / 2f;
+			result.z = Mathf.Sqrt(Mathf.Max(0f, 1f - rotation[0, 0] - rotation[1, 1] + rotation[2, 2])) / 2f;
+			result.x *= Mathf.Sign(result.x * (rotation[2, 1] - rotation[1, 2]));
+			result.y *= Mathf.Sign(result.y * (rotation[0, 2] - rotation[2, 0]));
+			result.z *= Mathf.Sign(result.z * (rotation[1, 0] - rotation[0, 1]));
 			// Only the LookRotation result is returned; the quaternion built above is not used.
 			// Forward and up come from rows 2 and 1, with z terms negated to change handedness.
-			Vector3 upwards = new Vector3(array2[1, 0], array2[1, 1], 0f - array2[1, 2]);
-			return Quaternion.LookRotation(new Vector3(0f - array2[2, 0], 0f - array2[2, 1], array2[2, 2]), upwards);
+			Vector3 upwards = new Vector3(rotation[1, 0], rotation[1, 1], 0f - rotation[1, 2]);
+			return Quaternion.LookRotation(new Vector3(0f - rotation[2, 0], 0f - rotation[2, 1], rotation[2, 2]), upwards);
 		}
 
 		public static string RemoveWhitespace(this string str)
