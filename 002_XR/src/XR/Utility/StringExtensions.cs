@@ -24,12 +24,12 @@ namespace XR.Utility
 		/// </summary>
 		public static string EmailName(this string email)
 		{
-			int num = email.IndexOf('@');
-			if (num == -1)
+			int atIndex = email.IndexOf('@');
+			if (atIndex == -1)
 			{
 				return email;
 			}
-			return email.Substring(0, num);
+			return email.Substring(0, atIndex);
 		}
 
 		/// <summary>
@@ -37,12 +37,12 @@ namespace XR.Utility
 		/// </summary>
 		public static string EmailLocation(this string email)
 		{
-			int num = email.IndexOf('@');
-			if (num == -1)
+			int atIndex = email.IndexOf('@');
+			if (atIndex == -1)
 			{
 				return string.Empty;
 			}
-			return email.Substring(num + 1);
+			return email.Substring(atIndex + 1);
 		}
 
 		public static bool IsValidFileName(this string fileName)
@@ -317,12 +317,12 @@ namespace XR.Utility
 
 		public static string ReplaceFirst(this string text, string search, string replace)
 		{
-			int num = text.IndexOf(search);
-			if (num < 0)
+			int index = text.IndexOf(search);
+			if (index < 0)
 			{
 				return text;
 			}
-			return text.Substring(0, num) + replace + text.Substring(num + search.Length);
+			return text.Substring(0, index) + replace + text.Substring(index + search.Length);
 		}
 
 		/// <summary>

@@ -36,17 +36,17 @@ namespace XR.Utility
 		public static Bounds RendererBounds(this Transform transform)
 		{
 			Bounds result = default(Bounds);
-			bool flag = true;
-			int num = LayerMask.NameToLayer("CADModel");
+			bool isFirst = true;
+			int cadModelLayer = LayerMask.NameToLayer("CADModel");
 			Renderer[] componentsInChildren = transform.GetComponentsInChildren<Renderer>();
 			foreach (Renderer renderer in componentsInChildren)
 			{
-				if (renderer.gameObject.layer == num)
+				if (renderer.gameObject.layer == cadModelLayer)
 				{
-					if (flag)
+					if (isFirst)
 					{
 						result = renderer.bounds;
-						flag = false;
+						isFirst = false;
 					}
 					else
 					{
@@ -87,15 +87,15 @@ namespace XR.Utility
 
 		public static int GetActiveChildCount(this Transform transform)
 		{
-			int num = 0;
+			int count = 0;
 			foreach (Transform item in transform)
 			{
 				if (item.gameObject.activeSelf)
 				{
-					num++;
+					count++;
 				}
 			}
-			return num;
+			return count;
 		}
 
 		/// <summary>
