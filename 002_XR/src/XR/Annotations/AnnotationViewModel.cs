@@ -122,8 +122,7 @@ namespace XR.Annotations
                 const float FIXED_BEHIND_CAM_DIST = 0.30f;
                 float zDist = Mathf.Min(shrunkenModelMeshExtents, distanceToCam - FIXED_BEHIND_CAM_DIST);
 
-                Vector3 worldPosition = z * zDist + y * viewHeight + x * viewWidth;
-                transform.localPosition = worldPosition;
+                transform.localPosition = z * zDist + y * viewHeight + x * viewWidth;
             }
 
             if (_keepAboveFloor)

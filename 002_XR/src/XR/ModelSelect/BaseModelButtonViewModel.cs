@@ -211,9 +211,7 @@ namespace XR.ModelSelect
 
 		public virtual void OnSelect()
 		{
-			var currentSelectableType = _modelListingSelectable.SelectableType;
-
-			switch (currentSelectableType)
+			switch (_modelListingSelectable.SelectableType)
 			{
 				case EModelListingSelectableType.ProjectFolder:
 				{
@@ -445,8 +443,7 @@ namespace XR.ModelSelect
 			// FindObjectsOfTypeAll also returns them.
 			if (graphicsManager.ModelLoadStyle == ModelLoadStyle.SingleModel && _file.Experiences != null && _file.Experiences.Length > 0 && _file.Experiences[0].Type == "ScanData")
 			{
-				var warpToolScreens = Resources.FindObjectsOfTypeAll<WarpToolscreen>();
-				foreach(var screen in warpToolScreens)
+				foreach(var screen in Resources.FindObjectsOfTypeAll<WarpToolscreen>())
 				{
 					var sceneSwitcher = screen.GetComponentInChildren<WarpSceneSwitcher>(true);
 					if(sceneSwitcher.Panel == gameObject)

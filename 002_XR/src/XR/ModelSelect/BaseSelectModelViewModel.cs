@@ -947,8 +947,7 @@ namespace XR.ModelSelect
                 case EDataViewMode.Points:
                     // Point clouds are handed to the reader by their cache path instead of being
                     // raised through ModelSelected.
-                    string scanFilePath = Path.Combine(Managers.Get<FileCacheManager>().CachePath, file.Name);
-                    ptsReader.PTSPath = scanFilePath;
+                    ptsReader.PTSPath = Path.Combine(Managers.Get<FileCacheManager>().CachePath, file.Name);
                     ptsReader.PTSFileContainer = file;
                     PointCloudUI.Instance.SetPointCloudOverlayPanelActive(true);
                     break;
@@ -1178,9 +1177,8 @@ namespace XR.ModelSelect
                 if(!foundPanorama)
                 {
                     //panoramic file wasn't in cache, need to download details of all panoramics files
-                    List<CADFile> panoramicFiles = PanoramicImageFiles();
                     //see if we can find our file to select
-                    foreach(CADFile file in panoramicFiles)
+                    foreach(CADFile file in PanoramicImageFiles())
                     {
                         if(file.Name == PanoramaKioskManager.Instance.PanoramaKioskFile)
                         {
@@ -1221,8 +1219,7 @@ namespace XR.ModelSelect
             {
                 _currentProjectName = projectFolder.Name;
                 projectText.text = _currentProjectName;
-                string projectPath = GetProjectPath(projectFolder);
-                _fullProjectText.text = projectPath;
+                _fullProjectText.text = GetProjectPath(projectFolder);
                 projectPanel.SetActive(true);
             }
             // Stored last, so that clearing a project through a null folder still leaves the field

@@ -52,8 +52,7 @@ namespace XR.ModelSelect
         _configFileOverrideToggle.gameObject.SetActive(true);
         // Stored as a string and defaults to "true" when never saved; bool.Parse throws if the
         // stored value is anything other than a true/false string.
-        bool configFileOverride = bool.Parse(PlayerPrefs.GetString(ApplicationManager.Instance.ConfigFileOverride, "true"));
-        _configFileOverrideToggle.isOn = configFileOverride;
+        _configFileOverrideToggle.isOn = bool.Parse(PlayerPrefs.GetString(ApplicationManager.Instance.ConfigFileOverride, "true"));
       }
 
       // Cache totals are refreshed on every Show so the figures reflect deletions or downloads

@@ -80,8 +80,7 @@ namespace XR.QuadTree
         /// </summary>
         void DetermineChildQuads()
         {
-            var QTDs = GetComponentsInChildren<QuadTreeItem>();
-            foreach (var QTD in QTDs)
+            foreach (var QTD in GetComponentsInChildren<QuadTreeItem>())
             {
                 // Every item under this container reports to the same pair of counters, which is
                 // what makes the reference count above work.

@@ -33,9 +33,7 @@ namespace XR.Utility
                 transformsToExclude = new List<Transform>();
             }
 
-            var allChildren = gameobject.GetComponentsInChildren<Transform>();
-
-            foreach (var child in allChildren)
+            foreach (var child in gameobject.GetComponentsInChildren<Transform>())
             {
                 if (!transformsToExclude.Contains(child))
                 {
@@ -52,9 +50,8 @@ namespace XR.Utility
         public static T[] GetComponentsInChildrenOnLayer<T>(this GameObject gameObject, string layerName) where T : Component
         {
             var components = new List<T>();
-            var childComponents = gameObject.GetComponentsInChildren<T>();
             
-            foreach (var childComponent in childComponents)
+            foreach (var childComponent in gameObject.GetComponentsInChildren<T>())
             {
                 if (childComponent.gameObject.layer == LayerMask.NameToLayer(layerName))
                 {

@@ -16,12 +16,10 @@ namespace XR.Utility
             Vector2 viewportLocalPosition = instance.viewport.localPosition;
             Vector2 childLocalPosition = child.localPosition;
 
-            Vector2 result = new Vector2(
+            instance.content.localPosition = new Vector2(
               0,
               0 - (viewportLocalPosition.y + childLocalPosition.y)
             );
-
-            instance.content.localPosition = result;
         }
     }
 }

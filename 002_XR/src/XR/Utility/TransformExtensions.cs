@@ -38,8 +38,7 @@ namespace XR.Utility
 			Bounds result = default(Bounds);
 			bool isFirst = true;
 			int cadModelLayer = LayerMask.NameToLayer("CADModel");
-			Renderer[] componentsInChildren = transform.GetComponentsInChildren<Renderer>();
-			foreach (Renderer renderer in componentsInChildren)
+			foreach (Renderer renderer in transform.GetComponentsInChildren<Renderer>())
 			{
 				if (renderer.gameObject.layer == cadModelLayer)
 				{

@@ -44,8 +44,7 @@ namespace XR.Utility
 
 		public static void SwapMaterials(this GameObject gameObject, Material swapMaterial, LayerMask layerMask)
 		{
-			Renderer[] componentsInChildren = gameObject.GetComponentsInChildren<Renderer>();
-			foreach (Renderer renderer in componentsInChildren)
+			foreach (Renderer renderer in gameObject.GetComponentsInChildren<Renderer>())
 			{
 				if (layerMask.ContainsLayer(renderer.gameObject.layer))
 				{
