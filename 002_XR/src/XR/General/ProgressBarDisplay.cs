@@ -53,7 +53,7 @@ namespace XR.General
                         _indeterminateIndicator.gameObject.SetActive(true);
                         // Travel range measured once, when entering indeterminate mode; later
                         // resizes are not picked up until it is re-entered.
-                        _maxX = ((RectTransform)_progressBar.rectTransform).rect.width - _indeterminateIndicator.rect.width;
+                        _maxX = _progressBar.rectTransform.rect.width - _indeterminateIndicator.rect.width;
                     }
 
                     // Moves at half the range per second; e.g. _maxX 200 goes 0 to 200 in 2 s,

@@ -897,7 +897,7 @@ namespace XR.ModelSelect
                 // selectables give ceil(34 / 12) = 3 pages. A page size of zero would make this
                 // division fail, but it only runs when the listing is non-empty.
                 int page = (_pageOffset / pageCount) + 1;
-                int maxPage = Mathf.CeilToInt((float)SelectablesTotalCount / (float)pageCount);
+                int maxPage = Mathf.CeilToInt((float)SelectablesTotalCount / pageCount);
                 pageText.text = string.Format("{0} of {1}", page, maxPage);
             }
 
@@ -1532,7 +1532,7 @@ namespace XR.ModelSelect
             // A disabled filter sends an empty string rather than the typed text, so the text is
             // kept for when the filter is turned back on.
             string filterString = _listingFilterOptions.FilterStringEnabled ? _listingFilterOptions.FilterString : string.Empty;
-            Guid? folderId = _listingManager.GetCurrentFolder() == null ? null : (Guid?)_listingManager.GetCurrentFolder().Id;
+            Guid? folderId = _listingManager.GetCurrentFolder() == null ? null : _listingManager.GetCurrentFolder().Id;
             int pageCount = _dataViewMode == EDataViewMode.Experiences ? _experiencePageCount : _pageCount;
 
             // request for components in libraries is using a special query parameter to abuse our query information.
