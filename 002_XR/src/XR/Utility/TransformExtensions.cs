@@ -13,16 +13,16 @@ namespace XR.Utility
 	{
 		public static Transform FindTransformInDescendents(this Transform transform, string transformName)
 		{
-			foreach (Transform componentsInChild in transform.GetComponentInChildren<Transform>())
+			foreach (Transform child in transform.GetComponentInChildren<Transform>())
 			{
-				if (componentsInChild.name == transformName)
+				if (child.name == transformName)
 				{
-					return componentsInChild;
+					return child;
 				}
-				Transform transform2 = componentsInChild.FindTransformInDescendents(transformName);
-				if (transform2 != null)
+				Transform descendant = child.FindTransformInDescendents(transformName);
+				if (descendant != null)
 				{
-					return transform2;
+					return descendant;
 				}
 			}
 			return null;
