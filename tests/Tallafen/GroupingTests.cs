@@ -85,7 +85,7 @@ namespace Tests.TallafenJobs
             SceneWiring.Set(layout.Behaviour, "groupBehaviour", _behaviour);
             CopyPasteManager copyPaste = Create<CopyPasteManager>("CopyPaste", "_pastePlacementIndicator", pasteIndicator);
             LayoutSceneTests.RunUntil(() => layout.Layouts.HasLayoutLoaded && BaseComponentManager.Instance.GetComponentForInstance(2) != null);
-            _gestures = (GestureManagerDesktop)BaseGestureManager.Instance;
+            _gestures = BaseGestureManager.Instance;
             return copyPaste;
         }
 

@@ -91,7 +91,7 @@ namespace Tests.TallafenJobs
                 PlayerLoop.RunFrame();
                 scene.Behaviour.GrabMode(true);
                 Click(cloud);
-                ((GazeManagerDesktop)BaseGazeManager.Instance).FPSPointerManagerTransform.position += new Vector3(0f, 0f, 3f);
+                BaseGazeManager.Instance.FPSPointerManagerTransform.position += new Vector3(0f, 0f, 3f);
                 PlayerLoop.RunFrame();
                 Raise(gestures, "PointerTriggerReleased");
                 PlayerLoop.RunFrame();

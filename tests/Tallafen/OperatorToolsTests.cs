@@ -68,8 +68,8 @@ namespace Tests.TallafenJobs
         /// <summary>The operator turns back to the part ahead, holds the trigger, moves the pointer by the given offset and lets go.</summary>
         private static void Carry(GuideAssemblyNode part, Vector3 offset)
         {
-            var gaze = (GazeManagerDesktop)BaseGazeManager.Instance;
-            var gestures = (GestureManagerDesktop)BaseGestureManager.Instance;
+            var gaze = BaseGazeManager.Instance;
+            var gestures = BaseGestureManager.Instance;
             gaze.FPSPointerManagerTransform.rotation = Quaternion.identity;
             PlayerLoop.RunFrames(2);
             Raise(gestures, "PointerTriggerPressed");

@@ -81,7 +81,7 @@ namespace Tallafen.Guides
 
             // Steps passed without a minor failure, as a percentage of steps; 3 minor failures in 10 steps
             // gives 70. Zero steps gives minus infinity, or NaN with no failures.
-            var stepPassRate = (1f - (float)TotalMinorFailures / (float)(stepsInGuide)) * 100;
+            var stepPassRate = (1f - (float)TotalMinorFailures / stepsInGuide) * 100;
 
             // Passing needs a rate above passRate and no critical failures; every other case
             // leaves Failed true. The lower the rate, the lower the level advised.

@@ -1789,8 +1789,8 @@ namespace Tallafen.Guides
         private void Start()
         {
             _guidesManager = GuidesManager.Instance;
-            _gazeManager = BaseGazeManager.Instance as GazeManagerDesktop;
-            _gestureManager = BaseGestureManager.Instance as GestureManagerDesktop;
+            _gazeManager = BaseGazeManager.Instance;
+            _gestureManager = BaseGestureManager.Instance;
             _componentManager = BaseComponentManager.Instance;
             // The tracking point is a child of the pointer, so it follows the pointer and then
             // carries gripped objects.

@@ -432,8 +432,8 @@ namespace Tallafen.ProductionLayout
                 Instance = this;
             }
 
-            _gazeManager = BaseGazeManager.Instance as GazeManagerDesktop;
-            _gestureManager = BaseGestureManager.Instance as GestureManagerDesktop;
+            _gazeManager = BaseGazeManager.Instance;
+            _gestureManager = BaseGestureManager.Instance;
             _layoutBehaviour = LayoutBehaviour.Instance;
             _groupingManager = GroupingManager.Instance;
             // Components on other layers cannot be copied.

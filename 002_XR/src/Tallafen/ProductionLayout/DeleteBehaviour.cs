@@ -179,11 +179,9 @@ namespace Tallafen.ProductionLayout
 
         private void Start()
         {
-            _gazeManager = BaseGazeManager.Instance as GazeManagerDesktop;
-            _gestureManager = BaseGestureManager.Instance as GestureManagerDesktop;
-            // Null if the registered manager is not a ComponentManager; the hover check then
-            // throws when it reads layout data.
-            _compManager = BaseComponentManager.Instance as ComponentManager;
+            _gazeManager = BaseGazeManager.Instance;
+            _gestureManager = BaseGestureManager.Instance;
+            _compManager = BaseComponentManager.Instance;
         }
         #endregion Built-in methods
         #endregion Private Methods

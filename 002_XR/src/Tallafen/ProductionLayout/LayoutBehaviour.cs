@@ -2012,8 +2012,8 @@ namespace Tallafen.ProductionLayout
 		/// </summary>
 		private IEnumerator Start()
 		{
-			_gazeManager = (GazeManagerDesktop) BaseGazeManager.Instance;
-			_gestureManager = (GestureManagerDesktop) BaseGestureManager.Instance;
+			_gazeManager = BaseGazeManager.Instance;
+			_gestureManager = BaseGestureManager.Instance;
 			_compManager = BaseComponentManager.Instance;
 			_measurementBehaviour = MeasurementBehaviour.Instance;
 			_manipulationManager = ManipulationManager.Instance;

@@ -27,9 +27,7 @@ namespace Tallafen.ProductionLayout
         public MultiModelMoveAction(UndoRedoModelStruct[] modelStructs, bool redoIncluded = false)
         {
             _modelStructs = modelStructs;
-            // The cast yields null if the registered manager is not a ComponentManager, and the
-            // loop below would then throw.
-            _componentManager = BaseComponentManager.Instance as ComponentManager;
+            _componentManager = BaseComponentManager.Instance;
 
             foreach (UndoRedoModelStruct model in modelStructs)
             {

@@ -241,7 +241,7 @@ namespace Tallafen.Guides.Labels
 
             // Example: 12 meshes with MaximumLabels 5 gives 3 pages; if MaximumLabels is 0 the
             // division gives infinity or NaN before the cast.
-            MaxPages = (int)Math.Ceiling((float)meshesThisLevel.Count / (float)MaximumLabels);
+            MaxPages = (int)Math.Ceiling((float)meshesThisLevel.Count / MaximumLabels);
 
             for (int i = 0; i < meshesThisLevel.Count; i++)
             {
