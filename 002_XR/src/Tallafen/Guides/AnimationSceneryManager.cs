@@ -132,8 +132,7 @@ namespace Tallafen.Guides
             // the final set after the loop lands on the exact end value.
             for (var t = 0f; t < 1; t += Time.deltaTime / time)
             {
-                Color newColor = new Color(_fadeCanvas.color.r, _fadeCanvas.color.g, _fadeCanvas.color.b, Mathf.Lerp(alpha, endValue, t));
-                _fadeCanvas.color = newColor;
+                _fadeCanvas.color = new Color(_fadeCanvas.color.r, _fadeCanvas.color.g, _fadeCanvas.color.b, Mathf.Lerp(alpha, endValue, t));
                 yield return null;
             }
             _fadeCanvas.color = new Color(_fadeCanvas.color.r, _fadeCanvas.color.g, _fadeCanvas.color.b, endValue);

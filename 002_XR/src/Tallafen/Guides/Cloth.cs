@@ -65,9 +65,7 @@ namespace Tallafen.Guides
 
                 // The circle lies in the activator's right–up plane; the cloth keeps the rotation
                 // it had on arrival.
-                Vector3 pos = circleCentre + activator.ActiveTransform.right * offsetXDistance + activator.ActiveTransform.up * offsetYDistance;
-
-                ToolObj.transform.position = pos;
+                ToolObj.transform.position = circleCentre + activator.ActiveTransform.right * offsetXDistance + activator.ActiveTransform.up * offsetYDistance;
                 time += Time.deltaTime;
                 yield return null;
             }

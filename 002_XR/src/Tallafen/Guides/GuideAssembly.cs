@@ -391,9 +391,7 @@ namespace Tallafen.Guides
                     var splitRef = refString.Split(',');
                     int last = int.Parse(splitRef[splitRef.Length - 1]);
                     last /= 2;
-                    var newLast = last.ToString();
-
-                    splitRef[splitRef.Length - 1] = newLast;
+                    splitRef[splitRef.Length - 1] = last.ToString();
                     refString = string.Join(",", splitRef);
 
                     // If neither reference resolves, the whole assembly is deleted and no further

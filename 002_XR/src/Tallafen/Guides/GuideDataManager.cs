@@ -1762,9 +1762,7 @@ namespace Tallafen.Guides
         public void SaveGuideObjectDataOnStep(GuidesObject guidesObject, Guid stepId,
             Vector3 position, Vector3 eulerAngles)
         {
-            var type = guidesObject.ObjectType;
-
-            switch (type)
+            switch (guidesObject.ObjectType)
             {
                 case (GuideObjectType.Component):
                     _componentDictionary[guidesObject.AsComponent].SetName(guidesObject.AsComponent.Name);

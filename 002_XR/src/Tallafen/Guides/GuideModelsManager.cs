@@ -204,9 +204,7 @@ namespace Tallafen.Guides
 
 			string fileName = DataManager.PointClouds[index].Name;
 			string pointCloudsFolder = Managers.Get<FileCacheManager>().CachePath;
-			string file = Path.Combine(pointCloudsFolder, fileName);
-
-			PointCloudManager.Instance.PointCloudReadManager.PTSPath = file;
+			PointCloudManager.Instance.PointCloudReadManager.PTSPath = Path.Combine(pointCloudsFolder, fileName);
 
 			//Pass in the Point Cloud file that we are reading data from here.
 			PointCloudManager.Instance.PointCloudReadManager.PTSFileContainer = PointCloudManager.Instance.GetPointCloudFile(DataManager.PointClouds[index].Id);

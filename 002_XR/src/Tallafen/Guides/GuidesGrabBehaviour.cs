@@ -1065,9 +1065,7 @@ namespace Tallafen.Guides
             float maxBoundsSize = boundsSize.magnitude;
             // The indicator spans the bounds diagonal in x and z so it covers the footprint at any
             // turn.
-            Vector3 overallSize = new Vector3(maxBoundsSize, 1.0f, maxBoundsSize);
-
-            floorIndicator.transform.localScale = overallSize;
+            floorIndicator.transform.localScale = new Vector3(maxBoundsSize, 1.0f, maxBoundsSize);
 
             // While grabbing, the trigger is rerouted to an empty handler so other trigger
             // listeners do not fire mid-move. It is restored after the loop.
@@ -1528,9 +1526,8 @@ namespace Tallafen.Guides
                             // The rotation limits are applied first and the per-axis locks
                             // afterwards. Each lock replaces one Euler angle with the original
                             // value, so a lock overrides a limit on that axis.
-                            Quaternion rotation = TransformConstraintHandler.ClampRotation(
+                            _grabbedInstance.transform.rotation = TransformConstraintHandler.ClampRotation(
                                 _grabbedInstance.transform.rotation, constraints);
-                            _grabbedInstance.transform.rotation = rotation;
                         }
 
                         if (constraints.LockRotationInX)

@@ -17,8 +17,7 @@ namespace Tallafen.Guides
             _maximiseButton.onClick.AddListener(() => Maximise());
             // Large images keep their native sprite size; others are 500 wide with the sprite's
             // own height.
-            var size = isLarge ? sprite.rect.size : new Vector2(500, sprite.rect.size.y);
-            _image.GetComponent<RectTransform>().sizeDelta = size;
+            _image.GetComponent<RectTransform>().sizeDelta = isLarge ? sprite.rect.size : new Vector2(500, sprite.rect.size.y);
             return Task.FromResult(true);
         }
 

@@ -151,9 +151,7 @@ namespace Tallafen.Guides
 
                 if (_dataManager.GetNextStep(CurrentStep) != Guid.Empty)
                 {
-                    Guid nextStep = _dataManager.GetNextStep(CurrentStep);
-
-                    CurrentStep = nextStep;
+                    CurrentStep = _dataManager.GetNextStep(CurrentStep);
 
                     OnLoadStep.Invoke();
                 }

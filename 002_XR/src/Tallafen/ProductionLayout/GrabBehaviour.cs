@@ -853,8 +853,7 @@ namespace Tallafen.ProductionLayout
             }
 
             float max = componentBoundsSize.magnitude;
-            Vector3 localScale = new Vector3(max, 1, max);
-            floorIndicator.transform.localScale = localScale;
+            floorIndicator.transform.localScale = new Vector3(max, 1, max);
             // Swaps the pointer-trigger handler for an empty one during the drag so a trigger
             // press does not start a second grab. The same handler is restored at the end.
             this._gestureManager.ReplacePointerTriggerPressed(this.DummyHandler);

@@ -428,8 +428,7 @@ namespace Tallafen.ProductionLayout
             ProjectFolder[] projectFolders = new ProjectFolder[libraryCategories.Count];
             for (int i = 0; i < libraryCategories.Count; ++i)
             {
-                var folder = libraryCategories[i].ToProjectFolder();
-                projectFolders[i] = folder;
+                projectFolders[i] = libraryCategories[i].ToProjectFolder();
             }
             _pagedModeLibraryFolders = GetSanitizedComponentLibraryFoldersForPagedMode(projectFolders);
             _libraryDataSet = true;

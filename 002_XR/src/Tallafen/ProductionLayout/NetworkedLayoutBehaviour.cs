@@ -84,8 +84,7 @@ namespace Tallafen.ProductionLayout
         {
             // Array slots follow the senders below; for example, AddPointCloud uses ints[0] for
             // the instance, ints[1] for the read interval and strings[0] for the id.
-            LayoutAction action = (LayoutAction)actionId;
-            switch (action)
+            switch ((LayoutAction)actionId)
             {
                 case LayoutAction.LayoutSaveInfo:
                     string tallafenName = strings[0];
@@ -149,8 +148,7 @@ namespace Tallafen.ProductionLayout
 
         public override void PerformIntAction(int modelRef, int actionId, int value)
         {
-            LayoutAction action = (LayoutAction)actionId;
-            switch (action)
+            switch ((LayoutAction)actionId)
             {
                 case LayoutAction.LockComponent:
                     // Unlike the AnyAction cases, these calls do not check for a null handler, so
@@ -193,8 +191,7 @@ namespace Tallafen.ProductionLayout
 
         public override void PerformIntIntStringAction(int modelRef, int actionId, int iValue1, int iValue2, string text)
         {
-            LayoutAction action = (LayoutAction)actionId;
-            switch (action)
+            switch ((LayoutAction)actionId)
             {
                 case LayoutAction.AddSceneryComponent:
                     _actionHandler.SceneryComponentAdd(iValue1, iValue2, text);
@@ -210,8 +207,7 @@ namespace Tallafen.ProductionLayout
 
         public override void PerformIntVectorArrayAction(int modelRef, int actionId, int value, Vector3[] vectors)
         {
-            LayoutAction action = (LayoutAction)actionId;
-            switch (action)
+            switch ((LayoutAction)actionId)
             {
                 case LayoutAction.TransformComponent:
                     // Needs exactly two vectors, position then rotation; other lengths are
@@ -257,8 +253,7 @@ namespace Tallafen.ProductionLayout
 
         public override void PerformIntStringAction(int modelRef, int actionId, int value, string text)
         {
-            LayoutAction action = (LayoutAction)actionId;
-            switch (action)
+            switch ((LayoutAction)actionId)
             {
                 case LayoutAction.UngroupComponent:
                     _actionHandler.UngroupComponent(value, text);
@@ -578,8 +573,7 @@ namespace Tallafen.ProductionLayout
                 {
                     while (dataStream.Position < dataStream.Length)
                     {
-                        LayoutAction action = (LayoutAction)reader.ReadByte();
-                        switch (action)
+                        switch ((LayoutAction)reader.ReadByte())
                         {
                             case LayoutAction.ToggleTableView:
                                 bool tableModeOn = reader.ReadBoolean();

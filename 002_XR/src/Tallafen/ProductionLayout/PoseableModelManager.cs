@@ -51,15 +51,13 @@ namespace Tallafen.ProductionLayout
 
         private CADFile GetPoseableCADFileFromDefinition(PoseableModelDefinition definition)
         {
-            CADFile posedCADFile = new CADFile()
+            return new CADFile()
             {
                 Name = definition.Name,
                 IsPosedModel = true,
                 PosedModelObject = definition.PosedModelPrefab,
                 ImageSprite = definition.Thumbnail
             };
-            
-            return posedCADFile;
         }
 
         void Awake()

@@ -683,8 +683,7 @@ namespace Tallafen.ProductionLayout
                     // The forward vector is flattened to the horizontal plane before it is
                     // normalised, so the model is placed level with the camera even when the user
                     // looks up or down.
-                    Vector3 flatCamPos = _camera.position + new Vector3(_camera.forward.x, 0, _camera.forward.z).normalized * generalSize;
-                    instantiatePosition = flatCamPos;
+                    instantiatePosition = _camera.position + new Vector3(_camera.forward.x, 0, _camera.forward.z).normalized * generalSize;
                 }
                 else
                 {

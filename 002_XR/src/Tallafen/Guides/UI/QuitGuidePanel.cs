@@ -283,8 +283,7 @@ namespace Tallafen.Guides.UI
                 }
                 // Lerp clamps t to 0 to 1, so the last pass, when time goes past 2, still sets the
                 // slider to 1.
-                float t = Mathf.Lerp(0, 1, time);
-                _slider.value = t;
+                _slider.value = Mathf.Lerp(0, 1, time);
                 await Task.Delay(5);
             }
             

@@ -147,9 +147,7 @@ namespace Tallafen.Guides.UI {
         private void ShowPointCloudOverlayPanel() {
             // The file is expected in the file cache under its own name; the reader gets that path
             // and the file record before the overlay panel opens.
-            string path = System.IO.Path.Combine(XR.General.Managers.Get<FileCacheManager>().CachePath, CADFile.Name);
-
-            Solrelia.PointClouds.PointCloudManager.Instance.PointCloudReadManager.PTSPath = path;
+            Solrelia.PointClouds.PointCloudManager.Instance.PointCloudReadManager.PTSPath = System.IO.Path.Combine(XR.General.Managers.Get<FileCacheManager>().CachePath, CADFile.Name);
             Solrelia.PointClouds.PointCloudManager.Instance.PointCloudReadManager.PTSFileContainer = CADFile;
             Solrelia.PointClouds.PointCloudUI.Instance.SetPointCloudOverlayPanelActive(true);
         }
