@@ -60,8 +60,7 @@ namespace Tallafen.Guides
             if (LinkedPreviewRow != null)
                 LinkedPreviewRow.gameObject.SetActive(active);
 
-            var meshRens = GetComponentsInChildren<MeshRenderer>(true);
-            foreach (var meshRen in meshRens)
+            foreach (var meshRen in GetComponentsInChildren<MeshRenderer>(true))
             {
                 if (meshRen.gameObject.layer == LayerMask.NameToLayer("IgnoreTransitioning") ||
                     meshRen.gameObject.layer == LayerMask.NameToLayer("CADModel"))
@@ -210,8 +209,7 @@ namespace Tallafen.Guides
 
         private void SetMaterialState(bool onShowHidden = false)
         {
-            var meshRenderers = GetComponentsInChildren<MeshRenderer>(true);
-            foreach (var meshRenderer in meshRenderers)
+            foreach (var meshRenderer in GetComponentsInChildren<MeshRenderer>(true))
             {
                 if ((meshRenderer.gameObject.layer == LayerMask.NameToLayer("IgnoreTransitioning") ||
                     meshRenderer.gameObject.layer == LayerMask.NameToLayer("CADModel")) &&

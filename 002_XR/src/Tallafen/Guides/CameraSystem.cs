@@ -20,8 +20,7 @@ namespace Tallafen.Guides
 
         public void SetCameraVisibility(bool isVisible)
         {
-            var meshRenderers = _cameraObject.GetComponentsInChildren<MeshRenderer>();
-            foreach (var meshRenderer in meshRenderers)
+            foreach (var meshRenderer in _cameraObject.GetComponentsInChildren<MeshRenderer>())
             {
                 meshRenderer.enabled = isVisible;
             }

@@ -163,8 +163,7 @@ namespace Tallafen.Guides
 
         public void SetAsAutoMover(bool isAutoMover)
         {
-            MeshRenderer[] renderers = GetComponentsInChildren<MeshRenderer>();
-            foreach (MeshRenderer renderer in renderers)
+            foreach (MeshRenderer renderer in GetComponentsInChildren<MeshRenderer>())
             {
                 renderer.tag = isAutoMover ? "AutoMover" : "Untagged";
             }
@@ -206,8 +205,7 @@ namespace Tallafen.Guides
 
                             if (doesModelLink)
                             {
-                                List<GuidesGhost> automovers = _guidesManager.ProgressTracker.GetOtherAutomoversInAssembly(assembly);
-                                foreach (GuidesGhost automover in automovers)
+                                foreach (GuidesGhost automover in _guidesManager.ProgressTracker.GetOtherAutomoversInAssembly(assembly))
                                 {
                                     // Each linked part's activator is turned off before its move
                                     // starts, so it cannot be triggered a second time.
@@ -303,8 +301,7 @@ namespace Tallafen.Guides
             {
                 // The loop runs over a copy so the list is not changed while it is being iterated.
                 // Ghosts that were already destroyed are skipped.
-                var ghosts = _ghostsThisStep.ToArray();
-                foreach (GuidesGhost ghost in ghosts)
+                foreach (GuidesGhost ghost in _ghostsThisStep.ToArray())
                 {
                     if (ghost)
                     {

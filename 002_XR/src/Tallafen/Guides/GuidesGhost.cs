@@ -274,9 +274,7 @@ namespace Tallafen.Guides
 
         private void SetRenderersEnabledState(bool enabled)
         {
-            MeshRenderer[] meshes = GetComponentsInChildren<MeshRenderer>(true);
-
-            foreach (MeshRenderer mesh in meshes)
+            foreach (MeshRenderer mesh in GetComponentsInChildren<MeshRenderer>(true))
             {
                 // Only renderers on these two layers are toggled. Each of them must have a
                 // MeshCollider, or this throws.

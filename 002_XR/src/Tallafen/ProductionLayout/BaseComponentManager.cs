@@ -189,8 +189,7 @@ namespace Tallafen.ProductionLayout {
         /// Goes through LoadedSceneryFiles, so calling this also clears the scenery changed flag.
         /// </summary>
         public bool IsSceneryAlreadyLoaded(System.Guid cadFileGuid) {
-            var cadFiles = LoadedSceneryFiles();
-            foreach (var cad in cadFiles) {
+            foreach (var cad in LoadedSceneryFiles()) {
                 if (cad.Id == cadFileGuid) {
                     return true;
                 }

@@ -1050,8 +1050,7 @@ namespace Tallafen.ProductionLayout
 
 		public void ComponentGroupUnlock(int groupID)
 		{
-			var groupedComps = GroupingManager.Instance.GetGroupedComponentCollection(groupID);
-			foreach (var comp in groupedComps)
+			foreach (var comp in GroupingManager.Instance.GetGroupedComponentCollection(groupID))
 			{
 				ComponentUnlocked(comp.InstanceId);
 			}

@@ -1622,8 +1622,7 @@ namespace Tallafen.ProductionLayout
                 }
             }
 
-            var grouped = GroupingManager.Instance.GetAllGroupedCollections();
-            foreach(var collection in grouped)
+            foreach(var collection in GroupingManager.Instance.GetAllGroupedCollections())
             {
                 for(int i = 0; i < collection.Value.Count; ++i)
                 {

@@ -132,8 +132,7 @@ namespace Tallafen.Guides.Ghosts
 
             // Only meshes on the CADModel layer are searched; if none are found, the point stays
             // at the container origin.
-            MeshFilter[] meshFilters = meshContainer.GetComponentsInChildrenOnLayer<MeshFilter>("CADModel");
-            foreach (MeshFilter mf in meshFilters)
+            foreach (MeshFilter mf in meshContainer.GetComponentsInChildrenOnLayer<MeshFilter>("CADModel"))
             {
                 Mesh filterMesh = mf.mesh;
 

@@ -66,8 +66,7 @@ namespace Tallafen.Guides.UI
         {
             // Searches the container's active children rather than _activeGhostRows, so inactive
             // rows are skipped and every active row holding this ghost is hidden.
-            var ghostRows = _ghostRowContainer.GetComponentsInChildren<GhostRowUI>();
-            foreach (GhostRowUI ghostRow in ghostRows)
+            foreach (GhostRowUI ghostRow in _ghostRowContainer.GetComponentsInChildren<GhostRowUI>())
             {
                 if (ghostRow.Ghost == ghost)
                 {
@@ -171,8 +170,7 @@ namespace Tallafen.Guides.UI
         {
             // Rows placed in the container ahead of time, including inactive ones, join the pool
             // hidden.
-            var ghostRows = _ghostRowContainer.GetComponentsInChildren<GhostRowUI>(true);
-            foreach (GhostRowUI ghostRow in ghostRows)
+            foreach (GhostRowUI ghostRow in _ghostRowContainer.GetComponentsInChildren<GhostRowUI>(true))
             {
                 ghostRow.gameObject.SetActive(false);
                 _inactiveGhostRows.Add(ghostRow);

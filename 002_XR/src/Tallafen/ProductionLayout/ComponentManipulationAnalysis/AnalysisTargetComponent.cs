@@ -179,9 +179,7 @@ namespace Tallafen.ProductionLayout.ComponentManipulationAnalysis
 
             if (grouped != null)
             {
-                var groupedComponents = GroupingManager.Instance.GetGroupedCollection(grouped.GroupedIndex);
-
-                foreach (var comp in groupedComponents)
+                foreach (var comp in GroupingManager.Instance.GetGroupedCollection(grouped.GroupedIndex))
                 {
                     if (comp.gameObject != this.gameObject)
                     {
