@@ -1035,7 +1035,7 @@ namespace Tallafen.Guides
             // The snap reach is a quarter of the bounds diagonal, clamped to 0.2..2 and later
             // scaled by viewScale. Example: a size of (1, 2, 2) has a diagonal of 3, which gives
             // 0.75. A diagonal of 10 gives 2.5, which is capped at 2.
-            float snapDistance = Mathf.Clamp(grabbedBounds.magnitude * SNAP_PERCENT, MIN_SNAP_DISTANCE, 2f);
+            float snapDistance = Mathf.Clamp(grabbedBounds.magnitude * SNAP_PERCENT, MIN_SNAP_DISTANCE, MAX_SNAP_DISTANCE);
 
             Vector3 bottomPoint = Vector3.zero;
 
@@ -1143,9 +1143,9 @@ namespace Tallafen.Guides
                 }
 
                 if (isOnFloor){
-                    // Lifting the pointer more than 0.5 × viewScale above its start releases floor
-                    // mode. Nothing sets isOnFloor again during the same grab.
-                    if (_trackingPoint.position.y - trackStart.y > 0.5f * viewScale)
+                    // Lifting the pointer more than SURFACE_UNSNAP_DISTANCE × viewScale above its
+                    // start releases floor mode. Nothing sets isOnFloor again during the same grab.
+                    if (_trackingPoint.position.y - trackStart.y > SURFACE_UNSNAP_DISTANCE * viewScale)
                     {
                         isOnFloor = false;
                     }
