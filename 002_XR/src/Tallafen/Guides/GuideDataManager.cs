@@ -1355,7 +1355,6 @@ namespace Tallafen.Guides
                     break;
 
                 case GuideObjectType.AssemblyNodeGroup:
-                    //This if has been added to fix TALLAFEN-800
                     if (isAssembled)
                     {
                         _groupsDictionary[obj.AsGroup]
@@ -2082,7 +2081,7 @@ namespace Tallafen.Guides
 
         /// <summary>
         /// Remove the "01-" prefix from the node refStrings in the assembly passed in, all without the '-' straight after.<para/>
-        /// This was done to fix an issue whereby the refString was of the format "01-E-03-03" before - in TALLAFEN-399.
+        /// Older guides stored refStrings in the format "01-E-03-03".
         /// </summary>
         public void FixOutdatedNodeRefs(GuideAssembly assembly)
         {

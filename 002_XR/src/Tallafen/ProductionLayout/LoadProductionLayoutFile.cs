@@ -65,7 +65,6 @@ namespace Tallafen.ProductionLayout
                     // Design review packages keep their layout under a different file name inside
                     // the same archive layout.
                     string productionLayoutFile = ProductionLayoutManager.XML_FILENAME_FACTORY_LAYOUT;
-                    // [GEN-1086]
                     if (ExperienceData.Experience.Type == "DesignReview")
                     {
                         productionLayoutFile = ProductionLayoutManager.XML_FILENAME_DESIGN_REVIEW;
@@ -131,7 +130,6 @@ namespace Tallafen.ProductionLayout
                 // Any exception, including malformed XML in an optional file, discards a layout
                 // that had already loaded.
                 Debug.LogException(e);
-                // [GEN-1086]
                 if (ExperienceData.Experience.Type == "DesignReview")
                 {
                     error = "Failed to process the Design Review data:\n" + e.Message;
