@@ -714,12 +714,12 @@ namespace Solrelia.Waypoints
 
                 // Need to ensure that the string length doesn't exceed 1330 bytes, as that is the limit imposed
                 // by the AFrame message length
-                if (System.Text.Encoding.Default.GetByteCount(sliceStateXMLString) > 1324)
+                const int messageBufferLength = 1324;
+                if (System.Text.Encoding.Default.GetByteCount(sliceStateXMLString) > messageBufferLength)
                 {
                     // A string over 1324 bytes (measured in Encoding.Default) is sent as
                     // ChunksUpto pieces. Each piece carries the count and its index so receivers
                     // can rebuild the string in OnWaypointsXMLStringSegmentReceived.
-                    const int messageBufferLength = 1324;
                     List<string> stringSegments = sliceStateXMLString.ChunksUpto(messageBufferLength);
                     for (int i = 0; i < stringSegments.Count; i++)
                     {
