@@ -73,7 +73,7 @@ namespace Solrelia.GraphicsSettings
                 case 0: return _lowPreset;
                 case 1: return _mediumPreset;
                 case 2: return _highPreset;
-                case 3: return _customPresetConfig;
+                case CUSTOM_PRESET_INDEX: return _customPresetConfig;
                 default: return _mediumPreset;
             }
         }
