@@ -201,7 +201,7 @@ namespace Solrelia.SwapComponent
                     // Compares references rather than using an overridden equality, so only the
                     // exact CADFile object held by the swap state matches; the flag keeps the
                     // first match.
-                    if (currentAlternativeModel != null && !foundCurrentAltModel && (object)_alternativeCADFiles[i] == (object)currentAlternativeModel)
+                    if (currentAlternativeModel != null && !foundCurrentAltModel && _alternativeCADFiles[i] == currentAlternativeModel)
                     {
                         _currentAlternativeModelIndex = i;
                         foundCurrentAltModel = true;
