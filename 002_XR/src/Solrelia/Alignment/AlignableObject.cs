@@ -700,13 +700,11 @@ namespace Solrelia.Alignment
         // Retrieve ray that belongs to index passed in by arg
         public RayStruct GetRay(int sideIndex)
         {
-            RayStruct rayStruct = new RayStruct()
+            return new RayStruct()
             {
                 Position = _snappingSurfaces[sideIndex].transform.position,
                 Direction = _snappingSurfaces[sideIndex].transform.forward
             };
-
-            return rayStruct;
         }
 
         // Get the position of the specified index

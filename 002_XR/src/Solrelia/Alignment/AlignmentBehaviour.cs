@@ -501,8 +501,7 @@ namespace Solrelia.Alignment
                 if (isAlignmentSnapLocated && distanceFromHit <= _snappingDistance)
                 {
                     float widthCap = bounds.magnitude;
-                    Vector3 indicatorScale = new Vector3(widthCap, widthCap, 1f); // Width, Height, Depth
-                    alignmentIndicator.transform.localScale = indicatorScale;
+                    alignmentIndicator.transform.localScale = new Vector3(widthCap, widthCap, 1f); // Width, Height, Depth
                     alignmentIndicator.transform.position = bestRay.point;
                     alignmentIndicator.transform.up = bestRay.normal;
                     alignmentIndicator.SetActive(true);

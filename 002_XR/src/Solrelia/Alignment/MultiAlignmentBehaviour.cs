@@ -402,8 +402,7 @@ namespace Solrelia.Alignment
             Bounds collectiveBounds = new Bounds();
             foreach (AligningObject collectiveObject in _currentAligningObjects)
             {
-                var meshRenderers = collectiveObject.gameObject.GetComponentsInChildren<MeshRenderer>();
-                foreach (var meshRenderer in meshRenderers)
+                foreach (var meshRenderer in collectiveObject.gameObject.GetComponentsInChildren<MeshRenderer>())
                 {
                     // Only renderers on the CAD model layer count, so helper geometry does not
                     // enlarge the bounds. If none match, the bounds stay zero-sized at the world

@@ -592,8 +592,7 @@ namespace Solrelia.Checklists
     public bool CheckNewInstanceNameIsUnique(string newInstanceName)
     {
       newInstanceName = newInstanceName.ToLower();
-      List<ChecklistInstanceIdentifier> checklistInstances = GetChecklistInstanceIdentifiersForChecklist(_currentIdentifier);
-      foreach (ChecklistInstanceIdentifier instanceMetadata in checklistInstances)
+      foreach (ChecklistInstanceIdentifier instanceMetadata in GetChecklistInstanceIdentifiersForChecklist(_currentIdentifier))
       {
         if (newInstanceName == instanceMetadata.Name.ToLower())
           return false;

@@ -284,8 +284,7 @@ namespace Solrelia.GraphicsSettings
                 return;
             }
 
-            GraphicsSettingsInterfaceControl[] graphicsSettingsControls = _settingsInterface.GraphicsSettingsOptions;
-            foreach (GraphicsSettingsInterfaceControl settingOptionControl in graphicsSettingsControls)
+            foreach (GraphicsSettingsInterfaceControl settingOptionControl in _settingsInterface.GraphicsSettingsOptions)
             {
                 CreateUIElement(settingOptionControl);
             }
@@ -299,9 +298,8 @@ namespace Solrelia.GraphicsSettings
         private GraphicsSettingsControl CreateUIElement(GraphicsSettingsInterfaceControl interfaceControl)
         {
             GraphicsSettingsControl createdGraphicsSettingsControlUI = null;
-            GraphicsSettingsInterfaceControlTypeEnum graphicsSettingsInterfaceControlType = interfaceControl.ControlType;
 
-            switch (graphicsSettingsInterfaceControlType)
+            switch (interfaceControl.ControlType)
             {
                 case GraphicsSettingsInterfaceControlTypeEnum.Toggle:
                     GraphicsSettingsToggle graphicsSettingsToggle = Instantiate(_toggleControl, _controlsContent);

@@ -1686,8 +1686,7 @@ namespace Solrelia.ModelManipulation
 
                 Transform meshNode = nodeVM.transform;
                 Vector3 bounds = nodeVM.RendererBounds.size * meshNode.localScale.x;
-                Vector3 boundsBoxScale = bounds;
-                BoundsBox.localScale = boundsBoxScale;
+                BoundsBox.localScale = bounds;
                 bounds += new Vector3(PADDING, PADDING, PADDING);
 
                 BoxHandle.localScale = bounds;

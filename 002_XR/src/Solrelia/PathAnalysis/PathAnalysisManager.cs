@@ -541,8 +541,7 @@ namespace Solrelia.PathAnalysis
 
         public string GetFilePathForPathVideo(PathVideo pathVideo)
         {
-            string temp = System.IO.Path.Combine(Managers.Get<FileCacheManager>().CachePath, $"{pathVideo.PathVideoGUID}{PATH_VIDEO_FILE_SUFFIX}");
-            return temp;
+            return System.IO.Path.Combine(Managers.Get<FileCacheManager>().CachePath, $"{pathVideo.PathVideoGUID}{PATH_VIDEO_FILE_SUFFIX}");
         }
 
         /// <summary>

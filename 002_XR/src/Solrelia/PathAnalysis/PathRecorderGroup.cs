@@ -187,7 +187,7 @@ namespace Solrelia.PathAnalysis
 
         public PathAnalysisDefinition GetDefinition(bool performPostProcessing)
         {
-            var def = new PathAnalysisDefinition()
+            return new PathAnalysisDefinition()
             {
                 Name = _name,
                 LastModifiedTimeUTC = DateTime.UtcNow,
@@ -195,8 +195,6 @@ namespace Solrelia.PathAnalysis
                 RecordingPlatform = XRServer.DevicePlatform.Desktop,
                 Paths = GetPaths(performPostProcessing),
             };
-
-            return def;
         }
 
         public bool Contains(PathRecorder recorder)

@@ -182,11 +182,10 @@ namespace Solrelia.PointClouds
                 int currentLine = lineEntry.Item1;
                 string line = lineEntry.Item2;
                 string[] values = line.Split(_lineSeparators);
-                int valuesLength = values.Length;
 
                 // Field count selects the format: 3 or 4 as XYZ with white colour, 6 as XYZRGB, 7
                 // as XYZ, intensity, RGB. Others are logged and skipped.
-                switch (valuesLength)
+                switch (values.Length)
                 {
                     case 3:
                     case 4:

@@ -117,8 +117,7 @@ namespace Solrelia.PointClouds
                 // Starts a new chunk when none exists or the current one is full.
                 if (_currentPointMeshData == null || _currentPointIndex == MAX_MESH_SIZE)
                 {
-                    var meshData = new PointMeshData();
-                    _currentPointMeshData = meshData;
+                    _currentPointMeshData = new PointMeshData();
                     _pointMeshDataList.Add(_currentPointMeshData);
                     _currentPointIndex = 0;
                 }

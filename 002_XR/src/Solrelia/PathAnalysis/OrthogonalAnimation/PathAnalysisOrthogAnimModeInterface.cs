@@ -406,8 +406,7 @@ namespace Solrelia.PathAnalysis.OrthogonalAnimation
             case OrthogAnimState.SetStartPosition:
                // Reset is offered only once the part differs from where it was before the
                // animation was set up.
-               bool resetStartPositionAvailable = !component.IsCurrentPositionOriginalPosition;
-               _resetStartPositionButton.interactable = resetStartPositionAvailable;
+               _resetStartPositionButton.interactable = !component.IsCurrentPositionOriginalPosition;
                break;
             case OrthogAnimState.SelectEndPosition:
                bool moveButtonsAvailable = !component.IsCurrentPositionStartPosition;
