@@ -95,8 +95,8 @@ namespace Solrelia.PathAnalysis
         private bool _captureVideoNextRecording;
         public bool CaptureVideoNextRecording { get => _captureVideoNextRecording; set => _captureVideoNextRecording = value; }
 
-        private bool _isCapturingPostRecordingVideo;
-        public bool IsCapturingPostRecordingVideo { get => _isCapturingPostRecordingVideo; set => _isCapturingPostRecordingVideo = value; }
+        private bool _isInPostRecordingVideoMode;
+        public bool IsCapturingPostRecordingVideo { get => _isInPostRecordingVideoMode; set => _isInPostRecordingVideoMode = value; }
 
 
         private bool _captureAudioInVideoRecordings = true;
@@ -422,7 +422,7 @@ namespace Solrelia.PathAnalysis
         private void SetPostRecordingVideoFilePath(string filepath)
         {
             // Check that post recording video mode is still active, as SetVideoFilePath can be called from recording completed/cancelled etc.
-            if (!_isCapturingPostRecordingVideo) // "isCapturing" is a bit of a misnomer
+            if (!_isInPostRecordingVideoMode)
             {
                 return;
             }
@@ -482,7 +482,7 @@ namespace Solrelia.PathAnalysis
             // Both flags are set so the next capture records video and its file callback is
             // treated as a post-recording video.
             _captureVideoNextRecording = true;
-            _isCapturingPostRecordingVideo = true;
+            _isInPostRecordingVideoMode = true;
 
             _currentlyRecordingPostRecordingVideo = true;
 
@@ -845,7 +845,7 @@ namespace Solrelia.PathAnalysis
         /// </summary>
         public void SavePathAnalysisDefinitionToLayout(PathAnalysisDefinition definition, Action onComplete)
         {
-            _isCapturingPostRecordingVideo = false;
+            _isInPostRecordingVideoMode = false;
 
             // Definitions without a GUID get a fresh one, since GetDefinitionsToSaveToLayout keys
             // by GUID and two empty GUIDs would collide.
