@@ -20,17 +20,15 @@ namespace Solrelia.BootFiles
         {
             base.SetPrefsWithClientConfigurationFile(clientConfigurationFileData);
             var emulatedHeight = clientConfigurationFileData.EmulatedHeightValue;
-            // Despite the local name, this is the parsed EmulatedHeightAsMetres value and sets the
-            // metric preference.
-            var imperialValue = GetNullableBoolValueFromString(clientConfigurationFileData.EmulatedHeightAsMetres);
+            var usingMetric = GetNullableBoolValueFromString(clientConfigurationFileData.EmulatedHeightAsMetres);
 
-            ProcessNullableBoolConfig(_userConfig.UsingMetricString, imperialValue);
+            ProcessNullableBoolConfig(_userConfig.UsingMetricString, usingMetric);
 
             if (clientConfigurationFileData.HasEmulatedHeightValue)
             {
                 // The height is given in the units of the metres setting and stored in metres, so
                 // feet are converted first; it is clamped, for example 2.3 becomes 2.0 and 1.2 becomes 1.5.
-                var heightInMetres = imperialValue == NullableBool.False ? emulatedHeight * 0.3048f : emulatedHeight;
+                var heightInMetres = usingMetric == NullableBool.False ? emulatedHeight * 0.3048f : emulatedHeight;
                 _userConfig.UpdateSettingsProperty(_userConfig.PlayerHeightString, Mathf.Clamp(heightInMetres, 1.5f, 2.0f));
             }
         }
