@@ -1946,16 +1946,16 @@ namespace Solrelia.ModelManipulation
             Vector3 localAxis2WorldDirection = _currentAxisDirectionMatchesOrientation ? _currentAxisOrientationDirection : _currentAxisOrientationDirection * -1f;
             DetermineClosestAxis(_manipulationBoxRoot, localAxis2WorldDirection, out localAxis2, out localAxis2OrientationMatch);
 
-            // The name is inverted: this is true when the two axes differ. When both checks pick
-            // the same axis, that axis cannot be both the one aligned to the surface and the one
-            // turned around it, so the indicator's right vector is used as the second direction.
-            bool axisCalculationMatch = localAxis1 != localAxis2;
+            // When both checks pick the same axis, that axis cannot be both the one aligned to the
+            // surface and the one turned around it, so the indicator's right vector is used as the
+            // second direction.
+            bool axesDiffer = localAxis1 != localAxis2;
 
             //Get the local right of the floor and the direction that it resides
             Vector3 floorIndicatorWorldRight = FloorIndicator.transform.right;
             Axis localAxis3 = Axis.Undetermined;
             bool localAxis3OrientationMatch = false;
-            if (!axisCalculationMatch)
+            if (!axesDiffer)
             {
                 Debug.LogError("PerformDropToSurfaceIndicator() : Same axis determined for both calculations, switching to using right axis");
                 DetermineClosestAxis(_manipulationBoxRoot, floorIndicatorWorldRight, out localAxis3, out localAxis3OrientationMatch);
@@ -1966,7 +1966,7 @@ namespace Solrelia.ModelManipulation
             // that axis to match the indicator's heading. The order matters, because the spin
             // needs the up axis already set.
             AlignAxis(localAxis2, localAxis2OrientationMatch, targetAxis);
-            if (axisCalculationMatch)
+            if (axesDiffer)
             {
                 AlignAxisAroundAxis(localAxis1, localAxis1OrientationMatch, _currentAxisDirection, localAxis2);
             }
