@@ -1701,22 +1701,19 @@ namespace Solrelia.ModelManipulation
                 if (minScale > 1)
                 {
                     defaultSize = Mathf.Lerp(0.05f / viewScale, 1f / viewScale, (minScale - 0.21f / viewScale) / (5f / viewScale));
-                    extents = clampedBounds * (defaultSize / minScale);
+                    controlSize = clampedBounds * (defaultSize / minScale);
                 }
                 else
                 {
                     defaultSize = minScale / 4f;
-                    extents = clampedBounds / 4f;
+                    controlSize = clampedBounds / 4f;
                 }
 
-                controlSize = clampedBounds / 2f;
+                extents = clampedBounds / 2f;
 
                 yield return null;
 
-                // In this branch the roles are swapped compared with the branch above. The
-                // half-size vector sets handle positions and the proportional vector sets handle
-                // lengths.
-                SetHandleSizes(controlSize, defaultSize, extents);
+                SetHandleSizes(extents, defaultSize, controlSize);
             }
 
             // Stored at full size in table-top mode. HandleManipulationBegun divides it by 10
