@@ -1442,9 +1442,9 @@ namespace Solrelia.ModelManipulation
 
                     // Only pointer motion along the plane's right vector, which is its normal
                     // here, moves the section plane.
-                    float val = Vector3.Dot(SectionPlane.right, localPoint2 - localPoint1);
+                    float movementAlongNormal = Vector3.Dot(SectionPlane.right, localPoint2 - localPoint1);
 
-                    SectionPlane.position += (SectionPlane.right * val);
+                    SectionPlane.position += (SectionPlane.right * movementAlongNormal);
 
                     // The plane is kept within the handle's distance from the box centre. Past
                     // that distance it snaps to the end on the same side, meaning the grabbed

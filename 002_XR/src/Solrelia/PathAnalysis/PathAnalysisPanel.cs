@@ -542,8 +542,8 @@ namespace Solrelia.PathAnalysis
         {
             int unsavedPathRecordings = _manager.UnsavedPathRecordingsCount;
             int unsavedDeletions = _manager.UnsavedDeletionsCount;
-            string s = unsavedPathRecordings + unsavedDeletions == 1 ? "this change is" : "these changes are";
-            string message = "You are attempting to change presenter, but have " + _manager.GetUnsavedContentString() + "\nSave the current Layout to ensure " + s +  " retained";
+            string changesPhrase = unsavedPathRecordings + unsavedDeletions == 1 ? "this change is" : "these changes are";
+            string message = "You are attempting to change presenter, but have " + _manager.GetUnsavedContentString() + "\nSave the current Layout to ensure " + changesPhrase +  " retained";
 
             _unsavedRecordingsWarningQDVM.Show(
                 message,

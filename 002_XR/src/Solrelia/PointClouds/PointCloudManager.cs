@@ -163,9 +163,9 @@ namespace Solrelia.PointClouds
                 _firstTime = false;
             }
 
-            var temp = PCBounds;
-            temp.Encapsulate(newBounds);
-            _pcBounds = temp;
+            var bounds = PCBounds;
+            bounds.Encapsulate(newBounds);
+            _pcBounds = bounds;
         }
 
         /// <summary>
