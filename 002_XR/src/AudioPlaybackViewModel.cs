@@ -80,7 +80,7 @@ public class AudioPlaybackViewModel : MediaControllerViewModel
         while (_audioSource.isPlaying)
         {
             yield return null;
-            SetSlider((float)_audioSource.timeSamples / (float)_length);
+            SetSlider((float)_audioSource.timeSamples / _length);
         }
 
         // Pausing also ends the loop but leaves the state Paused. Only a natural end of the clip

@@ -60,7 +60,7 @@ public class AvatarViewModel : MonoBehaviour
                 Transform avatarMovementParent = null;
 
                 if (AssemblyManager.Instance.Root != null)
-                    avatarMovementParent = (Transform)AssemblyManager.Instance.Root.transform;
+                    avatarMovementParent = AssemblyManager.Instance.Root.transform;
 
                 // Request a reparent because we are in a different "workspace" than was last used or reset
                 if(avatarMovementParent != transform.parent)
@@ -82,7 +82,7 @@ public class AvatarViewModel : MonoBehaviour
             Guid topNodeInstanceID = AssemblyManager.Instance.Id;
             Transform parentAssemblyTransform = null;
             if (topNodeInstanceID != Guid.Empty)
-                parentAssemblyTransform = (Transform)AssemblyManager.Instance.Root.transform;
+                parentAssemblyTransform = AssemblyManager.Instance.Root.transform;
             
             // Reparent only when the assembly id changes. Hide clears _id, so the next Show with a
             // loaded assembly always reparents.

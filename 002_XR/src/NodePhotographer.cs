@@ -163,7 +163,7 @@ public class NodePhotographer : MonoBehaviour
         tex.Apply();
 
         // generate the actual sprite asset from the texture2D
-        _result = Sprite.Create(tex, new Rect(0, 0, (float)tex.width, (float)tex.height), new Vector2(0f,0f));
+        _result = Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), new Vector2(0f,0f));
 
         // disable photo cam
         _photoCam.gameObject.SetActive(false);

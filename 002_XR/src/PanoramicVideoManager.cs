@@ -197,7 +197,7 @@ public class PanoramicVideoManager : MonoBehaviour
 
         if (!_isScrubbing)
         {
-            _scrubbingBar.value = (float)_panoramicVideoPlayer.frame;
+            _scrubbingBar.value = _panoramicVideoPlayer.frame;
         }
     }
 

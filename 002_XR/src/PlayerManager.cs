@@ -131,7 +131,7 @@ public class PlayerManager : MonoBehaviour
         // Requires ApplicationManager and BaseGazeManager to have run Awake first.
         gazeManager.SetCameraHeight(_appManager.PlayerHeight);
 
-        _gestureManager = BaseGestureManager.Instance as GestureManagerDesktop;
+        _gestureManager = BaseGestureManager.Instance;
 
         //We'd like some controls for the user
         _DIM = _appManager.PlayerTransform.gameObject.GetComponent<DesktopInputModule>();

@@ -90,8 +90,8 @@ public class RotationalLimitVisualiser : MonoBehaviour {
 
         // Limits are applied as offsets from the constraint's original rotation, not from the
         // current pose.
-        _minLimitObj.transform.Rotate(rotationDirection, (float)minValue);
-        _maxLimitObj.transform.Rotate(rotationDirection, (float)maxValue);
+        _minLimitObj.transform.Rotate(rotationDirection, minValue);
+        _maxLimitObj.transform.Rotate(rotationDirection, maxValue);
 
         _lineRenderer.material = lineMat;
 

@@ -17,8 +17,8 @@ public class TiltWindow : MonoBehaviour
     private void Update()
     {
         Vector3 mp = Input.mousePosition;
-        var px = (float) Screen.width * 0.5f;
-        var py = (float) Screen.height * 0.5f;
+        var px = Screen.width * 0.5f;
+        var py = Screen.height * 0.5f;
         // Mouse offset from the screen centre, clamped to -1..1 per axis; a pointer at three
         // quarters of the width gives x = 0.5.
         float x = Mathf.Clamp((mp.x - px) / px, -1f, 1f);
