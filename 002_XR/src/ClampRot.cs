@@ -132,8 +132,6 @@ public class ClampRot : MonoBehaviour {
     private void Update()
     {
         // Applied each frame to the world rotation, so limits are in world space, not local.
-        Quaternion clampedRotation = ClampRotation(_object.rotation, _minXClamp, _maxXClamp, _minYClamp, _maxYClamp, _minZClamp, _maxZClamp);
-
-        _object.rotation = clampedRotation;
+        _object.rotation = ClampRotation(_object.rotation, _minXClamp, _maxXClamp, _minYClamp, _maxYClamp, _minZClamp, _maxZClamp);
     }
 }

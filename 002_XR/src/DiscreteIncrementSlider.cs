@@ -94,8 +94,7 @@ public class DiscreteIncrementSlider : MonoBehaviour
 
     private float ConvertSliderValueToDiscreteValue(float sliderActualValue)
     {
-        float discreteValue = _minValue + (sliderActualValue * _incrementSize);
-        return discreteValue;
+        return _minValue + (sliderActualValue * _incrementSize);
     }
 
     private float ConvertDiscreteValueToSliderValue(float value)

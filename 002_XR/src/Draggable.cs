@@ -84,11 +84,10 @@ public class Draggable : MonoBehaviour, IPointerDownHandler, IPointerUpHandler
         if (_mouseHeldDown == true)
         {
             Vector2 delta = LocalPointInRectangle(Input.mousePosition) - _startMousePosition;
-            Vector2 newPosition = _startPosition + delta;
 
             // The position is set first and then pushed back inside, so the panel stops at the
             // edge instead of rejecting the move.
-            _targetRT.localPosition = newPosition;
+            _targetRT.localPosition = _startPosition + delta;
 
             EnsureTargetIsWithinSafeArea();
         }

@@ -241,7 +241,7 @@ public class PanoramicDownloadManager : MonoBehaviour
             nonTallafenName = nonTallafenName.Substring(0, nonTallafenName.IndexOf(".tallafen"));
         }
 
-        var panoramicCopy = new PanoramicFile()
+        return new PanoramicFile()
         {
             Id = cadFile.Id,
             Name = nonTallafenName,
@@ -250,7 +250,6 @@ public class PanoramicDownloadManager : MonoBehaviour
             FolderId = cadFile.FolderId,
             ModifiedDate = cadFile.ModifiedDate
         };
-        return panoramicCopy;
     }
 
     void OnApplicationQuit()

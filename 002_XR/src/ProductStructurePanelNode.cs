@@ -124,8 +124,7 @@ public class ProductStructurePanelNode : ScrollViewElementActiveStateHandler, IP
         _nodeNameText.text = node.DisplayName;
 
         // Caps the left padding at 250 so deeply nested nodes still leave room for the name.
-        int indentValue = Mathf.Min(_panel.GetIndentValue(node), 250); //Imposing a limit
-        _layoutGroup.padding.left = indentValue;
+        _layoutGroup.padding.left = Mathf.Min(_panel.GetIndentValue(node), 250);
 
         // Registers this row with the node so the node can reach its own list entry.
         node.SetNavigatorPanelNode(this);
@@ -177,8 +176,7 @@ public class ProductStructurePanelNode : ScrollViewElementActiveStateHandler, IP
 
         UpdateHighlightState();
 
-        Color rowColour = siblingIndex % 2 == 0 ? _defaultColor : _alternateColor;
-        _backgroundImage.color = rowColour;
+        _backgroundImage.color = siblingIndex % 2 == 0 ? _defaultColor : _alternateColor;
 
         transform.SetSiblingIndex(siblingIndex);
         gameObject.SetActive(true);
@@ -332,8 +330,7 @@ public class ProductStructurePanelNode : ScrollViewElementActiveStateHandler, IP
     public void HostStateChanged(bool isHost)
     {
         // Host-only visibility controls stay visible but dimmed to 0.4 for non-hosts.
-        float hiddenAlpha = isHost ? 1f : 0.4f;
-        _hideShowCanvasGroup.alpha = hiddenAlpha;
+        _hideShowCanvasGroup.alpha = isHost ? 1f : 0.4f;
         SetCanvasGroupHostState(_hideShowCanvasGroup, isHost);
         SetCanvasGroupHostState(_outlineCanvasGroup, isHost);
     }

@@ -39,8 +39,7 @@ public class SectionBoxUpdater : MonoBehaviour
         float yPos = (_sectioningBoxSides[2].localPosition.z + _sectioningBoxSides[3].localPosition.z) * 0.5f;
         float zPos = (_sectioningBoxSides[4].localPosition.y + _sectioningBoxSides[5].localPosition.y) * 0.5f;
         // Each component is a pair's midpoint; sides at x = -0.2 and 0.6 give a centre x of 0.2.
-        var diff = new Vector3(xPos, zPos, yPos);
-        _sectioningBox.localPosition = diff;
+        _sectioningBox.localPosition = new Vector3(xPos, zPos, yPos);
         Shader.SetGlobalVector(SECTION_CENTRE, _sectioningBox.position);
 
         // Axis
