@@ -116,11 +116,11 @@ public class WorldSceneManager : MonoBehaviour
 
             foreach (string sceneFolder in Directory.GetDirectories(pathToScenesFolder))
             {
-                foreach (string collabLevelFolder in Directory.GetFiles(sceneFolder))
+                foreach (string sceneFilePath in Directory.GetFiles(sceneFolder))
                 {
-                    if (Path.GetExtension(Path.GetFileName(collabLevelFolder)) == ".tsScene")
+                    if (Path.GetExtension(Path.GetFileName(sceneFilePath)) == ".tsScene")
                     {
-                        string nameOfScene = Path.GetFileNameWithoutExtension(collabLevelFolder);
+                        string nameOfScene = Path.GetFileNameWithoutExtension(sceneFilePath);
                         // The definition's folder is the scene's own subfolder, not the root being
                         // searched.
                         WorldSceneDefinition worldSceneDef = new WorldSceneDefinition(sceneFolder, nameOfScene, locationType);
