@@ -36,7 +36,7 @@ public class PanoramicVideoManager : MonoBehaviour
 
     bool _rewind;
     int _rewindSpeed = 1;
-    float _rewindStartTime;
+    float _rewindStartDeltaTime;
     float _videoLengthInSeconds;
 
     /// <summary>
@@ -113,8 +113,7 @@ public class PanoramicVideoManager : MonoBehaviour
         _panoramicVideoPlayer.Pause();
 
         _rewind = true;
-        // This stores the last frame's duration, not a start time.
-        _rewindStartTime = Time.deltaTime;
+        _rewindStartDeltaTime = Time.deltaTime;
 
         _rewindSpeed = 1;
         // Interval in seconds between one-frame steps: at 30 fps, 1/30/2 ≈ 0.0167 s for double
@@ -129,7 +128,7 @@ public class PanoramicVideoManager : MonoBehaviour
         _panoramicVideoPlayer.Pause();
 
         _rewind = true;
-        _rewindStartTime = Time.deltaTime;
+        _rewindStartDeltaTime = Time.deltaTime;
 
         _rewindSpeed = 2;
         float rewindTime = (1f / (_panoramicVideoPlayer.frameRate) / _rewindSpeed);
