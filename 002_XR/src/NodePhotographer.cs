@@ -216,17 +216,17 @@ public class NodePhotographer : MonoBehaviour
     private void SetLayer(CADNode node, int layerNumber)
     {
         // Only do this if the nodes being instantiated have a layer set in the LayerMask that is considered to be a CADModel - so objects that are dynamically generated - etc.
-        var renderers = node.Transform.GetComponentsInChildren<Transform>(true);
+        var transforms = node.Transform.GetComponentsInChildren<Transform>(true);
 
         // Only CADModel objects are moved and recorded. The first recorded layer is kept, so a
         // repeat call never replaces the original.
-        foreach(var renderer in renderers)
+        foreach(var child in transforms)
         {
-            // cache the old layer of the renderers so that we can re-set it later, if it doesn't already exist in the cache
-            if (!_oldLayers.ContainsKey(renderer.gameObject) && renderer.gameObject.layer == LayerMask.NameToLayer("CADModel"))
+            // cache the old layer of the objects so that we can re-set it later, if it doesn't already exist in the cache
+            if (!_oldLayers.ContainsKey(child.gameObject) && child.gameObject.layer == LayerMask.NameToLayer("CADModel"))
             {
-                _oldLayers.Add(renderer.gameObject, renderer.gameObject.layer);
-                renderer.gameObject.layer = layerNumber;
+                _oldLayers.Add(child.gameObject, child.gameObject.layer);
+                child.gameObject.layer = layerNumber;
             }
         }
     }
@@ -237,14 +237,14 @@ public class NodePhotographer : MonoBehaviour
     /// </summary>
     private void SetLayer(Transform transform, int layerNumber)
 	{
-		var renderers = transform.GetComponentsInChildren<Transform>(true);
+		var transforms = transform.GetComponentsInChildren<Transform>(true);
 
-		foreach (var renderer in renderers)
+		foreach (var child in transforms)
 		{
-            if (!_oldLayers.ContainsKey(renderer.gameObject))
+            if (!_oldLayers.ContainsKey(child.gameObject))
             {
-                _oldLayers.Add(renderer.gameObject, renderer.gameObject.layer);
-                renderer.gameObject.layer = layerNumber;
+                _oldLayers.Add(child.gameObject, child.gameObject.layer);
+                child.gameObject.layer = layerNumber;
             }
 		}
 	}
