@@ -58,18 +58,18 @@ public class ImageCaptureManager : MonoBehaviour
 		
 		// The cubemap is square; the equirectangular output is 2:1, hence 4096 by 2048.
 		RenderTexture renderTexture = new RenderTexture(4096, 4096, 32);
-		RenderTexture temp = new RenderTexture(4096, 2048, 32);
+		RenderTexture equirectTexture = new RenderTexture(4096, 2048, 32);
 
 		renderTexture.dimension = TextureDimension.Cube;
 		renderTexture.hideFlags = HideFlags.HideAndDontSave;
 
 		// 0b111111 renders all six cube faces.
 		BaseGazeManager.Instance.CurrentCamera.RenderToCubemap(renderTexture, 0b111111, Camera.MonoOrStereoscopicEye.Mono);
-		renderTexture.ConvertToEquirect(temp, Camera.MonoOrStereoscopicEye.Mono);
+		renderTexture.ConvertToEquirect(equirectTexture, Camera.MonoOrStereoscopicEye.Mono);
 
-		var texture = temp.ToTexture2D();
+		var texture = equirectTexture.ToTexture2D();
 		Destroy(renderTexture);
-		Destroy(temp);
+		Destroy(equirectTexture);
 		OnImageRecorded?.Invoke(texture);
 		Destroy(this.gameObject);
 	}
