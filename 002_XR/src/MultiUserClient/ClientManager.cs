@@ -72,10 +72,10 @@ namespace MultiUserClient
                         // The controllers are initialised only after the manager is linked and
                         // initialised.
                         var manager = owner.gameObject.AddComponent<NetworkedActionManager>();
-                        var monoBehaviours = owner.gameObject.AddComponent<ClientNetworkedBehaviour>();
-                        monoBehaviours.LinkManager(manager);
+                        var clientNetworkedBehaviour = owner.gameObject.AddComponent<ClientNetworkedBehaviour>();
+                        clientNetworkedBehaviour.LinkManager(manager);
                         manager.Initialise();
-                        monoBehaviours.InitializeControllers();
+                        clientNetworkedBehaviour.InitializeControllers();
 
                         return (T)(object)manager;
                     }
