@@ -201,9 +201,9 @@ public class NetworkedHideShowBehaviour : BaseNetworkedBehaviour, IHideShowActio
         // For example, "true,Gear|false,Shaft" splits into two requests. An empty segment, such as
         // one produced by a trailing '|', yields null and is skipped.
         var remoteUserRequests = hiddenInstancesString.ToString().Split('|');
-        foreach (var obj in remoteUserRequests)
+        foreach (var requestString in remoteUserRequests)
         {
-            var request = NetworkedHideShowRequest.GetRequestFromNetworkString(obj);
+            var request = NetworkedHideShowRequest.GetRequestFromNetworkString(requestString);
             if (request != null)
                 _actionHandler.SetInstanceVisibility(0, request.Show, request.PartName);
         }
