@@ -255,22 +255,22 @@ public class RotationalLimitVisualiser : MonoBehaviour {
         {
             // Count is max minus min, so the arc stops one degree short of max, and equal limits
             // draw nothing.
-            int arrayPosition = maxValue - minValue;
-            _lineRenderer.positionCount = arrayPosition;
-            for (int i = 0; i < arrayPosition; i++)
+            int pointCount = maxValue - minValue;
+            _lineRenderer.positionCount = pointCount;
+            for (int i = 0; i < pointCount; i++)
             {
-                int val = 360 - originalRot + minValue + i;
+                int positionIndex = 360 - originalRot + minValue + i;
 
-                val = ((val % 360) + 360) % 360;
+                positionIndex = ((positionIndex % 360) + 360) % 360;
 
                 // Index is mirrored because ghost copies rotate the opposite way to the circle's
                 // angle. Example: original 0, min 10 gives 350 then index 10.
-                val = 360 - val;
+                positionIndex = 360 - positionIndex;
 
-                if (val == 360)
-                    val = 0;
+                if (positionIndex == 360)
+                    positionIndex = 0;
 
-                _lineRenderer.SetPosition(i, positions[val]);
+                _lineRenderer.SetPosition(i, positions[positionIndex]);
             }
         }
         // Circle is cut between the min and max
@@ -283,38 +283,38 @@ public class RotationalLimitVisualiser : MonoBehaviour {
 
             int positionsToSelect = endPosition - startPosition;
 
-            List<int> keepPositions = new List<int>(); 
+            List<int> cutPositions = new List<int>(); 
             for(int i = 0; i < positionsToSelect; i++)
             {
-                int val = 360 - originalRot + startPosition + i;
+                int positionIndex = 360 - originalRot + startPosition + i;
 
-                val = ((val % 360) + 360) % 360;
+                positionIndex = ((positionIndex % 360) + 360) % 360;
 
-                val = 360 - val;
+                positionIndex = 360 - positionIndex;
 
-                if (val == 360)
-                    val = 0;
+                if (positionIndex == 360)
+                    positionIndex = 0;
 
-                keepPositions.Add(val);
+                cutPositions.Add(positionIndex);
             }
 
             _lineRenderer.positionCount = 360 - positionsToSelect; 
             
-            List<int> positionsNotUsing = new List<int>(); 
+            List<int> arcPositions = new List<int>(); 
             for(int i = 0; i < 360; i++)
             {
-                if(!keepPositions.Contains(i))
-                    positionsNotUsing.Add(i);
+                if(!cutPositions.Contains(i))
+                    arcPositions.Add(i);
             }
 
             int leftoverPositions = 0;
-            // Finds the first gap in the unused indices so the arc starts after it and wraps
+            // Finds the first gap in the arc indices so the arc starts after it and wraps
             // without a jump across the circle.
-            for(int i = 0; i < positionsNotUsing.Count; i++)
+            for(int i = 0; i < arcPositions.Count; i++)
             {
-                if (i != positionsNotUsing.Count - 1)
+                if (i != arcPositions.Count - 1)
                 {
-                    if(positionsNotUsing[i + 1] != positionsNotUsing[i] + 1)
+                    if(arcPositions[i + 1] != arcPositions[i] + 1)
                     {
                         leftoverPositions = i + 1;
                         break;
@@ -323,15 +323,15 @@ public class RotationalLimitVisualiser : MonoBehaviour {
             }
 
             int arrayPosition = 0; 
-            for(int i = leftoverPositions; i < positionsNotUsing.Count; i++)
+            for(int i = leftoverPositions; i < arcPositions.Count; i++)
             {
-                _lineRenderer.SetPosition(arrayPosition, positions[positionsNotUsing[i]]);
+                _lineRenderer.SetPosition(arrayPosition, positions[arcPositions[i]]);
                 arrayPosition++;
             }
 
             for(int i = 0; i < leftoverPositions; i++)
             {
-                _lineRenderer.SetPosition(arrayPosition, positions[positionsNotUsing[i]]);
+                _lineRenderer.SetPosition(arrayPosition, positions[arcPositions[i]]);
                 arrayPosition++;
             }
         }
