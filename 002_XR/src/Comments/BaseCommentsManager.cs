@@ -675,16 +675,14 @@ namespace Comments
 
                     if (_instances.ContainsKey(componentName))
                     {
-                        NodeDefinition newHighlight = new NodeDefinition{node = _instances[componentName], InstanceName = _instances[componentName].InstanceName};
-                        _highlightedComponent = newHighlight;
+                        _highlightedComponent = new NodeDefinition{node = _instances[componentName], InstanceName = _instances[componentName].InstanceName};
                     }
                     else
                     {
                         var component = ApplicationManager.Instance.GetExternalComponent(componentName);
                         if (component != null)
                         {
-                            NodeDefinition newHighlight = new NodeDefinition { node = component, InstanceName = component.InstanceName };
-                            _highlightedComponent = newHighlight;
+                            _highlightedComponent = new NodeDefinition { node = component, InstanceName = component.InstanceName };
                         }
                     }
                     
@@ -1595,8 +1593,7 @@ namespace Comments
             // This hit raycast is returning the actual collider of the mesh, not just the base transform.
             var parentTransform = BaseGazeManager.Instance.Hit.transform;
            
-            var point = BaseGazeManager.Instance.Hit.point;
-            attachment.transform.position = point;
+            attachment.transform.position = BaseGazeManager.Instance.Hit.point;
             attachment.SetAttachmentPointParent(parentTransform);
 
             string instanceName = node.InstanceName;
