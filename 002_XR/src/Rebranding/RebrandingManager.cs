@@ -99,9 +99,7 @@ namespace Rebranding
                 Directory.CreateDirectory(commonCacheDir);
             }
 
-            string[] dirs = Directory.GetDirectories(OLD_COMMON_CACHE_PATH);
-
-            foreach(string dir in dirs)
+            foreach(string dir in Directory.GetDirectories(OLD_COMMON_CACHE_PATH))
             {
                 string folderName = Path.GetFileName(dir);
 
