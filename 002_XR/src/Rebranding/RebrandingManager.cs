@@ -51,12 +51,12 @@ namespace Rebranding
             // Only the key's presence is checked. The stored value is never read.
             if (!PlayerPrefs.HasKey(REBRANDING_ATTEMPT_PREF_STRING))
             {
-                string persistentDataPath = Directory.GetParent(Application.persistentDataPath).FullName;
+                string companyFolderPath = Directory.GetParent(Application.persistentDataPath).FullName;
 
                 try
                 {
                     // Convert the common folder first
-                    ConvertCommonFolder(persistentDataPath);
+                    ConvertCommonFolder(companyFolderPath);
                     // If ConvertCommonFolder throws, the old app folder is not deleted.
                     RemoveOldAppFolder();
                 }
@@ -84,7 +84,7 @@ namespace Rebranding
         /// whole old cache recursively. Anything not moved is lost: the Scenes folder, and any
         /// folder whose name already exists at the destination.
         /// </summary>
-        private void ConvertCommonFolder(string persistentDataPath)
+        private void ConvertCommonFolder(string companyFolderPath)
         {
             if (!Directory.Exists(OLD_COMMON_CACHE_PATH))
             {
@@ -142,10 +142,10 @@ namespace Rebranding
             }
         }
 
-        private void ConvertAppFolder(string persistentDataPath)
+        private void ConvertAppFolder(string companyFolderPath)
         {
             string oldAppDir = Path.Combine(OLD_COMPANY_PRODUCT_PATH, OLD_PRODUCT_NAME);
-            string newAppDir = Path.Combine(persistentDataPath, NEW_PRODUCT_NAME);
+            string newAppDir = Path.Combine(companyFolderPath, NEW_PRODUCT_NAME);
 
             if (Directory.Exists(oldAppDir))
             {
