@@ -131,18 +131,18 @@ namespace SELVOTIA
 
             if (Views != null)
             {
-                List<PMIView> removeParts = new List<PMIView>();
+                List<PMIView> removeViews = new List<PMIView>();
                 for (int i = 0; i < Views.Count; ++i)
                 {
                     if (Views[i].SanitizeElement())
                     {
-                        removeParts.Add(Views[i]);
+                        removeViews.Add(Views[i]);
                     }
                 }
 
-                for (int i = 0; i < removeParts.Count; ++i)
+                for (int i = 0; i < removeViews.Count; ++i)
                 {
-                    Views.Remove(removeParts[i]);
+                    Views.Remove(removeViews[i]);
                 }
             }
 
