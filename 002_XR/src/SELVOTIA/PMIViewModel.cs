@@ -363,14 +363,14 @@ namespace SELVOTIA
 						int tempIndicesIndex = indicesIndex++;
 
 						//extract colour
-						int tempColour = pmiDimension.Fsols[index].Colour;
+						int packedColour = pmiDimension.Fsols[index].Colour;
 						// Colour is packed as 0xRRGGBB. For example, 0x336699 gives R=0x33,
 						// G=0x66, B=0x99.
-						int B = (tempColour & fsolColourMask);
-						int temColour2 = tempColour >> 8; //shift one byte over
-						int G = (temColour2 & fsolColourMask);
-						int temColour3 = temColour2 >> 8; //shift another byte over
-						int R = temColour3 & fsolColourMask;
+						int B = (packedColour & fsolColourMask);
+						int packedRedGreen = packedColour >> 8; //shift one byte over
+						int G = (packedRedGreen & fsolColourMask);
+						int packedRed = packedRedGreen >> 8; //shift another byte over
+						int R = packedRed & fsolColourMask;
 						Color fsolColour = new Color(R / 255.0f, G / 255.0f, B / 255.0f);
 
 						//extracting the coordinates from the JSON                            
