@@ -373,7 +373,7 @@ namespace SELVOTIA
 						int R = packedRed & fsolColourMask;
 						Color fsolColour = new Color(R / 255.0f, G / 255.0f, B / 255.0f);
 
-						//extracting the coordinates from the JSON                            
+						//extracting the coordinates from the XML                            
 						var fsolVertices = pmiDimension.Fsols[index].Vertices;
 						var fsolNormals = pmiDimension.Fsols[index].Normals;
 						var fsolFaces = pmiDimension.Fsols[index].Faces;
@@ -385,7 +385,7 @@ namespace SELVOTIA
 							colours.Add(fsolColour);
 						}
 
-						//adding in the normals from the JSON
+						//adding in the normals from the XML
 						for (int nIndex = 0; nIndex < fsolNormals.Count; nIndex++)
 						{
 							// Normals are appended separately from vertices, so each solid must
