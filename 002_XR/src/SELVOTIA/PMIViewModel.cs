@@ -97,8 +97,7 @@ namespace SELVOTIA
 			// Waits for every dimension mesh to be built. The result is only valid after this
 			// yield, because it holds the last value the dimension coroutine yielded.
 			yield return cd.coroutine;
-			Dictionary<int, PMIDimension> pmiDimensionDictionary = new Dictionary<int, PMIDimension>();
-			pmiDimensionDictionary = (Dictionary<int, PMIDimension>)cd.result;
+			Dictionary<int, PMIDimension> pmiDimensionDictionary = (Dictionary<int, PMIDimension>)cd.result;
 
 			//Sorting out the new dimension catagory
 			Dictionary<string, PMIElement> tempPMIDimensionGrouping = new Dictionary<string, PMIElement>();
@@ -165,8 +164,7 @@ namespace SELVOTIA
 			// generate all the dimensions scheduled for the part
 			CoroutineWithData cd = new CoroutineWithData(this, GeneratePMIDimensionsCoroutine(pmiPart.Dimensions, definitionTransform, pmiPart.Scale));
 			yield return cd.coroutine;
-			Dictionary<int, PMIDimension> pmiDimensionDictionary = new Dictionary<int, PMIDimension>();
-			pmiDimensionDictionary = (Dictionary<int, PMIDimension>)cd.result;
+			Dictionary<int, PMIDimension> pmiDimensionDictionary = (Dictionary<int, PMIDimension>)cd.result;
 
 			//Sorting out the new dimension catagory
 			Dictionary<string, PMIElement> tempPMIDimensionGrouping = new Dictionary<string, PMIElement>();
