@@ -31,8 +31,8 @@ namespace NorleRo
                 XmlSerializer serializer = new XmlSerializer(typeof(ShrinkwrapDefinition));
 
                 // Read the xml data file out of the zip file directly to avoid unzipping to a temp folder first.
-                using (Stream jsonStream = ZipUtilities.GetZipFile(zipFile, "shrinkwrap.xml"))
-                using (XmlReader xmlReader = XmlReader.Create(jsonStream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null }))
+                using (Stream xmlStream = ZipUtilities.GetZipFile(zipFile, "shrinkwrap.xml"))
+                using (XmlReader xmlReader = XmlReader.Create(xmlStream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null }))
                 {
                     ShrinkwrapDefinition = (ShrinkwrapDefinition)serializer.Deserialize(xmlReader);
                 } 
