@@ -21,7 +21,7 @@ namespace CT_Swap
         private bool _isPinned;
 
         //Used when temporarily removing/adding game objects to keep track of which child objects are required to be added back in
-        private int _state;
+        private int _hiddenChildrenMask;
 
         /// <summary>
         /// Components that move or resize the menu; pinning turns them off and unpinning turns them
@@ -88,9 +88,9 @@ namespace CT_Swap
                 // inactive and wipe the saved mask.
                 if (_isTempRemoved) return;
 
-                // Bit i of _state marks child i as one this menu hid. The int holds 32 bits, so
-                // only the first 32 children are tracked correctly.
-                _state = 0;
+                // Bit i of _hiddenChildrenMask marks child i as one this menu hid. The int holds 32
+                // bits, so only the first 32 children are tracked correctly.
+                _hiddenChildrenMask = 0;
 
                 for (var i = 0; i < _children.Length; i++)
                 {
@@ -99,8 +99,9 @@ namespace CT_Swap
                     if (!_children[i].activeInHierarchy) continue;
 
                     _children[i].SetActive(false);
-                    // Example: if children 0 and 2 were active, _state becomes 0b101, which is 5.
-                    _state |= (1 << i);
+                    // Example: if children 0 and 2 were active, _hiddenChildrenMask becomes 0b101,
+                    // which is 5.
+                    _hiddenChildrenMask |= (1 << i);
                 }
 
                 _isTempRemoved = true;
@@ -114,7 +115,7 @@ namespace CT_Swap
 
                 for (var i = 0; i < _children.Length; i++)
                 {
-                    if ((_state & (1 << i)) > 0)
+                    if ((_hiddenChildrenMask & (1 << i)) > 0)
                     {
                         _children[i].SetActive(true);
                     }
