@@ -1,5 +1,5 @@
 // Stand-in for the application's back-end web service (the server that
-// 002_XR/src/XR/External/WebClientManager.cs talks to). It is not that server: it answers only the
+// XR/src/XR/External/WebClientManager.cs talks to). It is not that server: it answers only the
 // paths the client calls, in the forms the client reads, from a folder of files (see data/README.md),
 // and stores what is uploaded into that folder so that later listings and downloads show it.
 // Sign-in checks data/users.txt; directory sign-in and every licence endpoint always refuse.

@@ -1,7 +1,7 @@
 /*
  * Stands in for the scan-platform SDK's native C API (caldedor_sdk_c_api.dll), the client of a
  * scan-platform server that can't be had here. It implements every function that the C# wrapper
- * in 001_Caldedor/src imports, and answers from a local data file named by a file:// URL instead
+ * in Caldedor/src imports, and answers from a local data file named by a file:// URL instead
  * of a server: Client_session_create("file://<path>") reads <path> (relative to the working
  * directory), a data file or a folder of them, and the handlers answer from it through their
  * callbacks, called from the request calls themselves; only the parts of a node just shown come a

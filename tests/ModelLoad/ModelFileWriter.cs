@@ -7,7 +7,7 @@ using System.Text;
 namespace Tests.ModelLoad
 {
     /// <summary>
-    /// Test helper: writes model files in the layout that 003_XRModelLoad reads (see the model-load
+    /// Test helper: writes model files in the layout that XR/src/XR/ModelLoad reads (see the model-load
     /// README section). Also used once to generate the web-service stand-in's sample models.
     /// </summary>
     public sealed class ModelFileWriter
