@@ -90,22 +90,21 @@ namespace XR.VersionCompatibility
         {
             // Year is always compared; Release only at Release or Revision detail, and Revision
             // only at Revision detail.
-            VersionNumberData thisData = this;
             bool compareRelease = detailLevel == DetailLevel.Release || detailLevel == DetailLevel.Revision;
             bool compareRevision = detailLevel == DetailLevel.Revision;
-            if(thisData.Year != other.Year)
+            if(Year != other.Year)
             {
-                return thisData.Year.CompareTo(other.Year);
+                return Year.CompareTo(other.Year);
             }
             
-            if (compareRelease && thisData.Release != other.Release)
+            if (compareRelease && Release != other.Release)
             {
-                return thisData.Release.CompareTo(other.Release);
+                return Release.CompareTo(other.Release);
             }
 
             if (compareRevision)
             {
-                return thisData.Revision.CompareTo(other.Revision);
+                return Revision.CompareTo(other.Revision);
             }
             //equal
             return 0;
