@@ -25,8 +25,10 @@ public class ClampRot : MonoBehaviour {
     /// <returns></returns>
     public static Quaternion ClampRotation(Quaternion q, float minX = 0, float maxX = 360, float minY = 0f, float maxY = 360f, float minZ = 0f, float maxZ = 360f)
     {
-        // Dividing by w assumes w is not zero; a 180 degree rotation gives w of 0 and infinite
-        // components.
+        // A 180 degree rotation gives w of 0; the smallest w instead keeps a zero component at 0
+        // and turns the others to infinity, which atan below reads as 180 degrees.
+        if (q.w == 0f)
+            q.w = float.Epsilon;
         q.x /= q.w;
         q.y /= q.w;
         q.z /= q.w;

@@ -94,5 +94,24 @@ namespace Tests.Root
             Quaternion clamped = TransformConstraintHandler.ClampRotation(Quaternion.Euler(0f, 10f, 0f), constraints);
             Assert.Equal(10f, clamped.normalized.eulerAngles.y, 1);
         }
+
+        /// <summary>A part standing half a turn about Y, its rotation clamped each frame to 0° to 90° about Y: it turns to 90°, a valid rotation.</summary>
+        [Fact]
+        public void V10_ClampRotHalfTurn()
+        {
+            var part = new GameObject("Part");
+            part.SetActive(false);
+            part.transform.rotation = new Quaternion(0f, 1f, 0f, 0f);
+            ClampRot clamp = part.AddComponent<ClampRot>();
+            SetSerialized(clamp, "_object", part.transform);
+            SetSerialized(clamp, "_maxXClamp", 360f);
+            SetSerialized(clamp, "_maxYClamp", 90f);
+            SetSerialized(clamp, "_maxZClamp", 360f);
+            part.SetActive(true);
+            PlayerLoop.RunFrame();
+            Quaternion turned = part.transform.rotation.normalized;
+            Assert.Equal(90f, turned.eulerAngles.y, 1);
+            Assert.Equal(0f, turned.x, 3);
+        }
     }
 }
