@@ -34,4 +34,13 @@ public class AudioRecorder : AudioRecorderBase
         }
         base.StartRecording();
     }
+
+    public override void StopRecording(bool trimAllAudio = true)
+    {
+        base.StopRecording(trimAllAudio);
+        // Voice chat is unmuted again only if recording muted it.
+        if (_enableVoiceChat && DissonanceClient.Instance)
+            DissonanceClient.Instance.SetMicrophoneMuted(false);
+        _enableVoiceChat = false;
+    }
 }
