@@ -112,9 +112,6 @@ public class NodePhotographer : MonoBehaviour
 		    var boundsStartExtends = bounds.size;
 		    _bounds = new Bounds(boundsStartCenter, boundsStartExtends);
 
-            // need to make these disabled renderers visible from the photo's camera
-            SetLayer(node, layerNumber);
-
 		    // Manually enabling the disabled renderers since they are needed in the render.
 		    foreach (var renderer in renderers)
 		    {
@@ -125,6 +122,9 @@ public class NodePhotographer : MonoBehaviour
 				    renderer.enabled = true;
 			    }
 		    }
+
+            // need to make these disabled renderers visible from the photo's camera
+            SetLayer(node, layerNumber);
         }
 
         // enable photo cam

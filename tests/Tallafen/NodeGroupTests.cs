@@ -170,6 +170,17 @@ namespace Tests.TallafenJobs
                 Assert.True(assembly.GroupExists("Plates"));
                 Assert.False(assembly.GroupExists("Top"));
                 Assert.Equal("Plates", group.Name);
+
+                // A part's own thumbnail, as its first grab gives it a component: its hidden face is shown for the
+                // render and hidden again after.
+                ComponentInstance.EnsureComponentInstance(parts[0].Transform.gameObject, assembly.transform);
+                Renderer face = parts[0].Transform.GetComponentInChildren<MeshRenderer>();
+                face.enabled = false;
+                System.Collections.IEnumerator photo = photographer.GenerateThumbnailForObject(parts[0].Transform, false);
+                photo.MoveNext();
+                Assert.True(face.enabled);
+                while (photo.MoveNext()) { }
+                Assert.False(face.enabled);
             }
         }
     }
