@@ -31,16 +31,15 @@ public class RemoteUserManagementPanelEntry : MonoBehaviour
     public void SetEntryData(ClientNetworkBehaviour clientNetworkBehaviour, bool isHost, MultiUserManagementPanel panel)
     {
         _clientNetworkBehaviour = clientNetworkBehaviour;
-        // RemoteUser is read through before the null check below, so a null remote user fails
-        // here.
+        // A client whose remote user is not set leaves the name and sprite empty.
         _remoteUser = _clientNetworkBehaviour.RemoteUser;
         if (_multiUserSpectate == null)
         {
             _multiUserSpectate = MultiUserSpectate.Instance;
         }
 
-        _userName.text = _remoteUser.UserName;
-        _devicePlatformImage.sprite = _remoteUser.DevicePlatformSprite;
+        _userName.text = _remoteUser?.UserName;
+        _devicePlatformImage.sprite = _remoteUser?.DevicePlatformSprite;
         HostStateChanged(isHost);
 
         if(_remoteUser != null)

@@ -73,6 +73,14 @@ namespace Tests.Root
             ClientNetworkBehaviour bobClient = connections.GetCurrentConnections()[2];
             Assert.Equal("Ann", annClient.GetComponentInChildren<Text>(true).text);
 
+            // The participants panel's row for Ann, whose card is not a remote-user avatar, is filled and shown.
+            RemoteUserManagementPanelEntry row = Create<RemoteUserManagementPanelEntry>("Row",
+                "_userName", new GameObject("RowName").AddComponent<TMPro.TextMeshProUGUI>(),
+                "_devicePlatformImage", new GameObject("RowPlatform").AddComponent<Image>());
+            row.gameObject.SetActive(false);
+            row.SetEntryData(annClient, true, null);
+            Assert.True(row.gameObject.activeSelf);
+
             // The first to join hosts the session, and only the host may edit comments.
             Assert.True(ann.IsActiveHost);
             Assert.False(bob.IsActiveHost);
