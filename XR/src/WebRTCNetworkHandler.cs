@@ -350,7 +350,7 @@ public class WebRTCNetworkHandler : MonoBehaviour
 
     /// <summary>
     /// Listen is never called on an active call; _callActive is set before Listen so a second join
-    /// during setup is rejected.
+    /// during setup is rejected. Each join sets up a new call, as a reset disposes the last one.
     /// </summary>
     private void InternalJoin()
     {
@@ -363,6 +363,9 @@ public class WebRTCNetworkHandler : MonoBehaviour
         Debug.Log("Try listing on address: " + _callAddress);
         //Use a listening call as the server doesn't support a call id.
         //This setup allows only 1 to N calls 
+        _call = UnityCallFactory.Instance.Create(CreateNetworkConfig());
+        _call.CallEvent += Call_CallEvent;
+        _call.Configure(_mediaConfigInUse);
         _callActive = true;
         _call.Listen(_callAddress);
     }

@@ -152,6 +152,7 @@ namespace Byn.Awrtc
     {
         event EventHandler<CallEventArgs> CallEvent;
 
+        void Configure(MediaConfig config);
         void Listen(string address);
         void Call(string address);
         bool HasAudioTrack(ConnectionId id);

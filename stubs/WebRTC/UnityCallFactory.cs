@@ -1,5 +1,6 @@
 // Stands in for the WebRTC library's Unity entry point (Byn.Awrtc.Unity.UnityCallFactory): a
-// plain stand-in that is always ready and creates in-process media networks (LocalMediaNetwork).
+// plain stand-in that is always ready and creates in-process media networks (LocalMediaNetwork)
+// and calls (LocalCall).
 using System;
 using Byn.Awrtc.Native;
 
@@ -39,6 +40,11 @@ namespace Byn.Awrtc.Unity
         public IMediaNetwork CreateMediaNetwork(NetworkConfig config)
         {
             return new LocalMediaNetwork(config, VideoInput);
+        }
+
+        public ICall Create(NetworkConfig config)
+        {
+            return new LocalCall();
         }
     }
 }

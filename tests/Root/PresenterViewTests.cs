@@ -56,6 +56,13 @@ namespace Tests.Root
             Assert.Equal(WebRTCNetworkManager.ServerState.None, hostNetwork.WebRTCServerState);
             Assert.True(SceneWiring.Get<GameObject>(presenter, "_presenterInitialPanel").activeSelf);
             Assert.Equal("0", SceneWiring.Get<TextMeshProUGUI>(presenter, "_connectedCountText").text);
+
+            // A call on the handler is joined, left and joined again.
+            WebRTCNetworkHandler handler = SceneWiring.Get<WebRTCNetworkHandler>(hostNetwork, "_webRTCNetworkHandler");
+            handler.JoinCall("PresenterCall");
+            handler.LeaveCall();
+            handler.JoinCall("PresenterCall");
+            Assert.True(SceneWiring.Get<bool>(handler, "_callActive"));
         }
     }
 }
