@@ -111,10 +111,10 @@ namespace ActiveDirectory
 
         public void OnActiveDirectorySignOutButtonPressed()
         {
-            // Local tokens are cleared first; the sign-out URL is read afterwards, and is empty
-            // once no longer signed in.
-            _linkedSignInUI.SignOut(true);
+            // The sign-out URL is read before the local tokens are cleared, as it is empty once
+            // no longer signed in.
             string signOutURL = AADManager.Instance.SignOutURL;
+            _linkedSignInUI.SignOut(true);
             if (!String.IsNullOrEmpty(signOutURL))
             {
                 Application.OpenURL(signOutURL);
