@@ -101,6 +101,24 @@ namespace Tests.SolreliaJobs
         }
 
         [Fact]
+        public void P10_RecordingEndsWhenItsLastRecorderStops()
+        {
+            PathAnalysisPanel panel = CreateScene(out PathAnalysisManager manager);
+            Transform head = new GameObject("Gaze").AddComponent<GazeManagerDesktop>().transform;
+            Tests.Root.CoreUIScene.Wired<ComponentManager>("Components", "_resetManager", new GameObject("Reset").AddComponent<ResetComponentManager>());
+            panel.DisplayStartRecordingInterface();
+            SceneWiring.Get<PathAnalysisPageStartRecording>(panel, "_startRecordingPage").OnStartRecordingButtonPressed();
+            Assert.True(manager.IsRecordingInProgress);
+
+            // The head's tracker passes its completion check: its recorder, the group's only one, stops on its own,
+            // and the group ends as if completed by the button.
+            head.GetComponent<PathAnalysisTransformTracker>().SetCompletionCheckFunction(() => true, true);
+            PlayerLoop.RunFrames(2);
+            Assert.False(manager.IsRecordingInProgress);
+            Assert.Equal(InterfaceState.RecordingCompleted, panel.CurrentInterfaceState);
+        }
+
+        [Fact]
         public void P12_StraightLineAnimationRefusedWithoutLicence()
         {
             PathAnalysisPanel panel = CreateScene(out PathAnalysisManager _);

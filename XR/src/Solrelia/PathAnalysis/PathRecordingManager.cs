@@ -22,6 +22,7 @@ namespace Solrelia.PathAnalysis
 		PathRecorderGroup _currentRecorderGroup;
 
 		bool _componentTrackingStateActionSubscribed;
+		bool _stoppingCurrentGroup;
 
 		[SerializeField]
 		List<PathAnalysisTransformTracker> _componentTransformTrackers = new List<PathAnalysisTransformTracker>();
@@ -51,7 +52,9 @@ namespace Solrelia.PathAnalysis
         {
 			if (_currentRecorderGroup != null)
 			{
+				_stoppingCurrentGroup = true;
 				_currentRecorderGroup.StopAllRecorders();
+				_stoppingCurrentGroup = false;
 				_currentRecorderGroup = null;
 			}
         }
@@ -255,7 +258,10 @@ namespace Solrelia.PathAnalysis
 				// Monitoring is stopped before the group so no new trackers start recorders while
 				// it ends.
 				StopMonitoringForComponentMovements();
-				_currentRecorderGroup.StopGroup(false);
+				// A stop or clear of the whole group reports itself; a group whose last recorder
+				// ended on its own is reported here.
+				if (!_stoppingCurrentGroup)
+					NotifyRecorderGroupStopped(_currentRecorderGroup, false);
 			}
         }
 
@@ -263,7 +269,9 @@ namespace Solrelia.PathAnalysis
         {
 			if (_currentRecorderGroup != null)
 			{
+				_stoppingCurrentGroup = true;
 				_currentRecorderGroup.StopGroup(isCancellation);
+				_stoppingCurrentGroup = false;
 			}
         }
 
