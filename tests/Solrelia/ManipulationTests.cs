@@ -96,6 +96,35 @@ namespace Tests.SolreliaJobs
             Raise(gestures, "PointerTriggerPressed");
             for (int i = 0; i < 5; i++) PlayerLoop.RunFrame();
             Assert.True(manager.ManipulationHandler.DetermineActiveObject(instance));
+
+            // A joining client: the presenter's box round a group arrives before the material swaps are in, then its
+            // pose; once they are in, the box asked for again takes that pose.
+            GroupingManager.Instance = null;
+            try
+            {
+                SceneWiring.Create<Solrelia.SwapComponent.SwapComponentManager>("SwapComponent");
+                GroupingManager grouping = Create<GroupingManager>("Grouping", "_groupingIndicator", new GameObject("Indicator", typeof(MeshRenderer)),
+                    "_groupingIndicatorMaterial", new Material((Shader)null), "_preDefinedColours", new[] { Color.red });
+                var other = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                other.transform.SetParent(components, false);
+                other.AddComponent<ComponentInstance>().SetReferences(2, Guid.NewGuid(), null);
+                grouping.SetupGroupedComponent(0, part, Vector3.one);
+                grouping.SetupGroupedComponent(0, other, Vector3.one);
+                var swap = Tests.Root.CoreUIScene.SwapMaterial();
+                PlayerLoop.RunFrame();
+                manager.NetworkedEncapsulateModels(0, true);
+                Vector3[] pose = { new Vector3(4f, 0f, 2f), new Vector3(0f, 90f, 0f), new Vector3(3f, 1f, 1f) };
+                manager.NetworkedManipulationBoxTransform(pose);
+                swap.ProcessedLateJoinState();
+                manager.NetworkedEncapsulateModels(0, true);
+                for (int i = 0; i < 5; i++) PlayerLoop.RunFrame();
+                Transform root = SceneWiring.Get<GameObject>(handler, "_manipulatableRoot").transform;
+                Assert.Equal(pose[0], root.position);
+            }
+            finally
+            {
+                GroupingManager.Instance = null;
+            }
         }
     }
 }

@@ -178,7 +178,7 @@ namespace Solrelia.ModelManipulation {
 							manipulatables[i] = gC[i].GetComponent<ComponentInstance>();
 						}
 
-						BeginEncapsulateModel(true, manipulatables, false, true);
+						BeginEncapsulateModel(true, manipulatables, false, true, _networkedManipulationBoxVectors);
 						// Stored box transforms are meant for the first box built after they
 						// arrive. They are dropped here so they cannot be applied to a later,
 						// unrelated box.
