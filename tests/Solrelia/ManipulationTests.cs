@@ -98,7 +98,7 @@ namespace Tests.SolreliaJobs
             Assert.True(manager.ManipulationHandler.DetermineActiveObject(instance));
 
             // A joining client: the presenter's box round a group arrives before the material swaps are in, then its
-            // pose; once they are in, the box asked for again takes that pose.
+            // moved pose and its full layout; once they are in, the box asked for again takes that pose.
             GroupingManager.Instance = null;
             try
             {
@@ -114,6 +114,7 @@ namespace Tests.SolreliaJobs
                 PlayerLoop.RunFrame();
                 manager.NetworkedEncapsulateModels(0, true);
                 Vector3[] pose = { new Vector3(4f, 0f, 2f), new Vector3(0f, 90f, 0f), new Vector3(3f, 1f, 1f) };
+                manager.NetworkedManipulationBoxTransform(new[] { pose[0], pose[1] });
                 manager.NetworkedManipulationBoxTransform(pose);
                 swap.ProcessedLateJoinState();
                 manager.NetworkedEncapsulateModels(0, true);

@@ -268,10 +268,10 @@ namespace Solrelia.ModelManipulation {
 			// elsewhere, and only the sectioning is refreshed.
 			if (_delayedEncapsulateRequest.Count != 0)
 			{
-				if (_networkedManipulationBoxVectors == null)
+				if (_networkedManipulationBoxVectors == null || _networkedManipulationBoxVectors.Length < transformVectors.Length)
 				{
-					// The buffer is sized by the first array that arrives. A later, longer array
-					// would index past its end.
+					// The buffer is sized by the first array that arrives, and grows when a longer
+					// one follows; a shorter one leaves the values past its end as they were.
 					_networkedManipulationBoxVectors = new Vector3[transformVectors.Length];
 				}
 
