@@ -113,6 +113,27 @@ namespace Tests.TallafenJobs
             }
         }
 
+        /// <summary>A part carried onto the first of its two ghosts shows that ghost's snap comment.</summary>
+        [Fact]
+        public void G4_SnapCommentOfReachedGhost()
+        {
+            using (var scene = new GuideSceneTests())
+            {
+                CreateTools();
+                GuideAssemblyNode part = GuideModel.OpenWithAssembly(scene).TopNode;
+                GhostMethods.AddGhost(part);
+                GhostMethods.AddGhost(part);
+                part.GhostsThisStep[0].SetSnapCommentText("First seated");
+                BaseGazeManager.Instance.FPSPointerManagerTransform.Rotate(Vector3.up, 180f);
+                GuidesUI.StepPanel.OnToggleModePressed();
+                PlayerLoop.RunFrames(3);
+
+                Carry(part, part.TargetGhost.ActiveTransform.position - part.ActiveTransform.position);
+                Assert.False(part.FinalPositionReached);
+                Assert.Equal("First seated", SceneWiring.Get<TMPro.TMP_Text>(GuideSnapCommentManager.Instance.SnapEventPanel, "_errorText").text);
+            }
+        }
+
         /// <summary>A part let go away from its ghost stays where it is; a wrong tool is refused and counts as a failure of the step.</summary>
         [Fact]
         public void G4_MissedGhostAndWrongTool()

@@ -261,6 +261,7 @@ namespace Tallafen.Guides
 
         protected virtual void SnapToGhost()
         {
+            GuidesGhost reachedGhost = TargetGhost;
             ActiveTransform.position = TargetGhost.ActiveTransform.position;
             ActiveTransform.rotation = TargetGhost.ActiveTransform.rotation;
             CompInstance.UpdateTransform();
@@ -291,7 +292,7 @@ namespace Tallafen.Guides
 
             AudioFeedbackManager.Instance.Tap(Camera.main.transform.position);
             GuidesUI.StepPanel.WriteActionsRequiredPanel();
-            OnSnapToGhost();
+            OnSnapToGhost(reachedGhost);
         }
         #endregion Ghost and Activation
 
@@ -410,10 +411,10 @@ namespace Tallafen.Guides
             return hitTarget && Quaternion.Angle(ActiveTransform.rotation, TargetGhost.ActiveTransform.rotation) < 30f;
         }
 
-        void OnSnapToGhost()
+        void OnSnapToGhost(GuidesGhost reachedGhost)
         {
-            // Nothing is shown when the ghost has no snap comment.
-            var text = TargetGhost.SnapCommentText;
+            // Nothing is shown when the reached ghost has no snap comment.
+            var text = reachedGhost.SnapCommentText;
             if (!string.IsNullOrEmpty(text))
             {
                 GuideSnapCommentManager.Instance.SnapEventPanel.ShowError("Success", text, true);
