@@ -155,6 +155,39 @@ namespace Tests.TallafenJobs
             }
         }
 
+        /// <summary>The guide's saved arrow is placed each time the guide is read, and again after a return to the title.</summary>
+        [Fact]
+        public void G5_SavedShapeOnEachRead()
+        {
+            using (var scene = new GuideSceneTests())
+            {
+                string package = Path.Combine(scene.Data, "service", "guides", GuideSceneTests.DEMO_GUIDE + ".tallafen");
+                using (ZipFile zip = ZipFile.Read(package))
+                {
+                    string xml;
+                    using (var reader = new StreamReader(zip["guide.xml"].OpenReader())) xml = reader.ReadToEnd();
+                    xml = xml.Replace("<Models />", "<Models /><Shapes><Shape><Name>Arrow</Name><Type>Arrow</Type><Instances><ShapeInstance>"
+                        + "<InstanceID>1</InstanceID><AnimationType>None</AnimationType><ShapePositions /></ShapeInstance></Instances></Shape></Shapes>");
+                    zip.UpdateEntry("guide.xml", xml);
+                    zip.Save();
+                }
+                AuthorTools(ArrowShape());
+                CoreUIScene.Wired<ToolboxRE>("Toolbox", 1);
+                scene.Open(scene.Listed(GuideSceneTests.DEMO_GUIDE));
+                PlayerLoop.RunFrames(3);
+                Assert.True(ShapesManager.Instance.StartingShapesLoaded);
+                Assert.Single(GuidesManager.Instance.DataManager.ShapeObjects);
+
+                bool read = false;
+                GuidesManager.Instance.OnGuideReadSuccessful += () => read = true;
+                GuidesManager.Instance.ReturnToTitle();
+                Assert.True(PlayerLoop.RunUntil(() => { System.Threading.Thread.Sleep(2); return read; }, 3000));
+                PlayerLoop.RunFrames(3);
+                Assert.True(ShapesManager.Instance.StartingShapesLoaded);
+                Assert.Single(GuidesManager.Instance.DataManager.ShapeObjects);
+            }
+        }
+
         /// <summary>
         /// The ghost button only acts on an object that can have ghosts, and a removed tether leaves the step
         /// with none: it stays hidden when the step is shown again.

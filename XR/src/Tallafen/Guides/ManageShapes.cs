@@ -125,11 +125,10 @@ namespace Tallafen.Guides
         /// </summary>
         void LoadStartingShapes()
         {
-            // The load coroutine runs only if starting shapes are not yet marked loaded; the flag
-            // is reset to false in both cases.
-            if (!_startingShapesLoaded)
-                StartCoroutine(ManageShapeLoad());
+            // Each guide read loads its own starting shapes. The flag is reset before the load
+            // starts, so a load that ends at once still leaves it true.
             _startingShapesLoaded = false;
+            StartCoroutine(ManageShapeLoad());
         }
 
         IEnumerator ManageShapeLoad()
