@@ -183,5 +183,19 @@ namespace Tests.TallafenJobs
                 Assert.False(face.enabled);
             }
         }
+
+        /// <summary>A newly imported assembly, deleted, leaves the loaded assemblies.</summary>
+        [Fact]
+        public void G6_DeletedAssembly()
+        {
+            using (var scene = new GuideSceneTests())
+            {
+                GuideAssembly assembly = GuideModel.OpenWithAssembly(scene);
+                Assert.Contains(assembly.CADAssembly, AssemblyDictionary.Instance.Assemblies);
+                assembly.Delete();
+                PlayerLoop.RunFrame();
+                Assert.DoesNotContain(assembly.CADAssembly, AssemblyDictionary.Instance.Assemblies);
+            }
+        }
     }
 }

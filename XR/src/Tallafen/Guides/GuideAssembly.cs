@@ -178,6 +178,7 @@ namespace Tallafen.Guides
             SetActiveTransform(transform);
             Thumbnail = DataManager.GetSprite(this);
             SceneryAssembly = GetComponentInChildren<SceneryAssembly>();
+            _instanceId = SceneryAssembly.InstanceId;
 
             GetMaxTreeLevel(SceneryTransform);
 
