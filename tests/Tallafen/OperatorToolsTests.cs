@@ -134,6 +134,24 @@ namespace Tests.TallafenJobs
             }
         }
 
+        /// <summary>In select mode a click on empty space, after the pointer has left the part, selects nothing and fails nothing.</summary>
+        [Fact]
+        public void G4_SelectOnEmptySpace()
+        {
+            using (var scene = new GuideSceneTests())
+            {
+                ProgressTracker progress = OperatorStep(scene, out GuideAssemblyNode _, out ToolActivator _);
+                GuidesUI.StepPanel.ToggleSelectionMode(true);
+                Transform pointer = BaseGazeManager.Instance.FPSPointerManagerTransform;
+                pointer.rotation = Quaternion.identity;
+                PlayerLoop.RunFrames(2);
+                pointer.rotation = Quaternion.LookRotation(Vector3.up);
+                PlayerLoop.RunFrames(2);
+                Raise(BaseGestureManager.Instance, "PointerTriggerPressed");
+                Assert.False(progress.CurrentStepFailed);
+            }
+        }
+
         /// <summary>A part let go away from its ghost stays where it is; a wrong tool is refused and counts as a failure of the step.</summary>
         [Fact]
         public void G4_MissedGhostAndWrongTool()

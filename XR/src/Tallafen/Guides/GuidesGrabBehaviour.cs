@@ -864,6 +864,7 @@ namespace Tallafen.Guides
                     {
                         isScenery = false;
                         _grabbedInstance = null;                
+                        _highlightedObject = null;
                     }
 
                     // _focusedObject is updated last, after every "changed object" branch above
