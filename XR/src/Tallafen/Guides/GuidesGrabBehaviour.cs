@@ -1102,6 +1102,8 @@ namespace Tallafen.Guides
                     
                     componentHolderTransform.position = new Vector3(resultX, resultY, resultZ);
                 }
+                else
+                    componentHolderTransform.position = newPosition;
                 
                 componentBounds.center = componentHolderTransform.position;
                 
