@@ -5,6 +5,7 @@ using Tests.Root;
 using Tests.SolreliaJobs;
 using Tests.XR;
 using UnityEngine;
+using XR.External;
 using XR.General;
 using Xunit;
 
@@ -98,6 +99,60 @@ namespace Tests.TallafenJobs
                 Assert.Equal(new Vector3(2f, 0f, 3f), cloud.transform.localPosition);
                 Raise(gestures, "HideButtonPressed");
                 Assert.Equal(new Vector3(2f, 0f, 0f), cloud.transform.localPosition);
+            }
+        }
+
+        /// <summary>A part placed while authoring: three pieces, two of them in a sub-assembly.</summary>
+        private static void SplitPart(out GameObject alone, out GameObject first, out GameObject second)
+        {
+            int layer = LayerMask.NameToLayer("CADModel");
+            var root = new GameObject("Part");
+            var sub = new GameObject("SubAssembly");
+            sub.transform.SetParent(root.transform, false);
+            GameObject Piece(string name, Transform parent, float x)
+            {
+                GameObject piece = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                piece.name = name;
+                piece.layer = layer;
+                piece.transform.SetParent(parent, false);
+                piece.transform.localPosition = new Vector3(x, 0f, 0f);
+                return piece;
+            }
+            alone = Piece("Alone", root.transform, -2f);
+            first = Piece("First", sub.transform, 0f);
+            second = Piece("Second", sub.transform, 2f);
+            root.transform.SetParent(BaseComponentManager.Instance.transform, false);
+            root.transform.localPosition = new Vector3(0f, 0f, 20f);
+            root.AddComponent<global::XR.CADLoad.MeshNodeViewModel>();
+            root.AddComponent<ComponentInstance>();
+        }
+
+        /// <summary>While authoring, a part held by the trigger and let go over it: the up arrow still widens the hovered piece to its sub-assembly.</summary>
+        [Fact]
+        public void P2_HierarchySelectionAfterGrip()
+        {
+            using (var scene = new LayoutSceneTests())
+            {
+                ExperienceData.Experience = null;
+                scene.OpenLayout();
+                Create<GroupingManager>("Grouping", "_groupingIndicator", GameObject.CreatePrimitive(PrimitiveType.Cube));
+                SceneWiring.Set(scene.Behaviour, "grabBehaviour", CoreUIScene.Wired<GrabBehaviour>("Grab", 1));
+                PlayerLoop.RunFrame();
+                scene.Behaviour.GrabMode(true);
+                SplitPart(out GameObject alone, out GameObject first, out GameObject second);
+                BaseGestureManager gestures = BaseGestureManager.Instance;
+
+                Click(alone.transform);
+                BaseGazeManager.Instance.FPSPointerManagerTransform.position += new Vector3(0f, 0f, 1f);
+                PlayerLoop.RunFrame();
+                Raise(gestures, "PointerTriggerReleased");
+                PlayerLoop.RunFrame();
+
+                CoreUIScene.LookAt(first);
+                SceneWiring.Set(gestures, "<ArrowPadValue>k__BackingField", new Vector2(0f, 1f));
+                Raise(gestures, "ArrowPadPressedDown");
+                ComponentInstance widened = second.GetComponent<ComponentInstance>();
+                Assert.True(widened != null && widened.IsBoundingBoxShowing);
             }
         }
 

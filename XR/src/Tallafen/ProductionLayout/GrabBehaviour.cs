@@ -1020,6 +1020,11 @@ namespace Tallafen.ProductionLayout
 
             this._gestureManager.ArrowPadPressedDown -= TouchDownHandler;
             this._gestureManager.ArrowPadPressed -= TouchHandler;
+            // The hierarchy handler taken off at the start comes back while scenery is still hovered.
+            if (this._hasEvents && this._isSceneryAssy && !this._isMultiSelect)
+            {
+                this._gestureManager.ArrowPadPressedDown += SelectHierarchy;
+            }
 
             // Finish the rotation lerping if needed
             if (isRotating)
