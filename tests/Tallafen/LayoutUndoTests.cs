@@ -102,6 +102,23 @@ namespace Tests.TallafenJobs
             }
         }
 
+        /// <summary>The layout scene opened with the scene's grouping manager and the behaviour's grab behaviour, in grab mode.</summary>
+        private static void GrabMode(LayoutSceneTests scene)
+        {
+            scene.OpenLayout();
+            Create<GroupingManager>("Grouping", "_groupingIndicator", GameObject.CreatePrimitive(PrimitiveType.Cube));
+            SceneWiring.Set(scene.Behaviour, "grabBehaviour", CoreUIScene.Wired<GrabBehaviour>("Grab", 1));
+            PlayerLoop.RunFrame();
+            scene.Behaviour.GrabMode(true);
+        }
+
+        /// <summary>The up arrow pressed.</summary>
+        private static void PressUp()
+        {
+            SceneWiring.Set(BaseGestureManager.Instance, "<ArrowPadValue>k__BackingField", new Vector2(0f, 1f));
+            Raise(BaseGestureManager.Instance, "ArrowPadPressedDown");
+        }
+
         /// <summary>A part placed while authoring: three pieces, two of them in a sub-assembly.</summary>
         private static void SplitPart(out GameObject alone, out GameObject first, out GameObject second)
         {
@@ -134,11 +151,7 @@ namespace Tests.TallafenJobs
             using (var scene = new LayoutSceneTests())
             {
                 ExperienceData.Experience = null;
-                scene.OpenLayout();
-                Create<GroupingManager>("Grouping", "_groupingIndicator", GameObject.CreatePrimitive(PrimitiveType.Cube));
-                SceneWiring.Set(scene.Behaviour, "grabBehaviour", CoreUIScene.Wired<GrabBehaviour>("Grab", 1));
-                PlayerLoop.RunFrame();
-                scene.Behaviour.GrabMode(true);
+                GrabMode(scene);
                 SplitPart(out GameObject alone, out GameObject first, out GameObject second);
                 BaseGestureManager gestures = BaseGestureManager.Instance;
 
@@ -149,10 +162,30 @@ namespace Tests.TallafenJobs
                 PlayerLoop.RunFrame();
 
                 CoreUIScene.LookAt(first);
-                SceneWiring.Set(gestures, "<ArrowPadValue>k__BackingField", new Vector2(0f, 1f));
-                Raise(gestures, "ArrowPadPressedDown");
+                PressUp();
                 ComponentInstance widened = second.GetComponent<ComponentInstance>();
                 Assert.True(widened != null && widened.IsBoundingBoxShowing);
+            }
+        }
+
+        /// <summary>Multi-select turned on over a scenery piece, then the pointer moved off the scenery: the up arrow there does nothing.</summary>
+        [Fact]
+        public void P2_MultiSelectTurnedOnOverScenery()
+        {
+            using (var scene = new LayoutSceneTests())
+            {
+                GrabMode(scene);
+                var scenery = new GameObject("Scenery").AddComponent<SceneryAssembly>();
+                scenery.transform.SetParent(BaseComponentManager.Instance.transform, false);
+                scenery.transform.localPosition = new Vector3(0f, 0f, 20f);
+                GameObject piece = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                piece.transform.SetParent(scenery.transform, false);
+
+                CoreUIScene.LookAt(piece);
+                scene.Behaviour.MultiSelectMode(true);
+                BaseGazeManager.Instance.FPSPointerManagerTransform.rotation = Quaternion.LookRotation(Vector3.up);
+                PlayerLoop.RunFrame();
+                Assert.Null(Record.Exception(PressUp));
             }
         }
 

@@ -136,9 +136,10 @@ namespace Tallafen.ProductionLayout
                     undoManager.AdditionalRedoHandlingActions -= this.UndoManagerReset;
                 }
             }
-            // This removal runs even when events were already off; taking away a handler that was
+            // These removals run even when events were already off; taking away a handler that was
             // never added has no effect.
             this._gestureManager.ArrowPadPressedDown -= SelectHierarchy;
+            this._gestureManager.ArrowPadPressedDown -= SelectMulti;
             this._gestureManager.MuteScrollWheelMovement = false;
 
             HideCurrentHoveredSelectionBoundingBoxes();
@@ -209,6 +210,20 @@ namespace Tallafen.ProductionLayout
         /// <param name="isActive">Whether to enable or disable multi-select mode.</param>
         public void SetMultiSelect(bool isActive)
         {
+            // While scenery is hovered, the arrow pad handler of the old mode gives way to the new one.
+            if (this._hasEvents && this._isSceneryAssy && _isMultiSelect != isActive)
+            {
+                if (isActive)
+                {
+                    this._gestureManager.ArrowPadPressedDown -= SelectHierarchy;
+                    this._gestureManager.ArrowPadPressedDown += SelectMulti;
+                }
+                else
+                {
+                    this._gestureManager.ArrowPadPressedDown -= SelectMulti;
+                    this._gestureManager.ArrowPadPressedDown += SelectHierarchy;
+                }
+            }
             _isMultiSelect = isActive;
 
             if (!isActive)
@@ -1733,6 +1748,7 @@ namespace Tallafen.ProductionLayout
             }
 
             this._gestureManager.ArrowPadPressedDown -= SelectHierarchy;
+            this._gestureManager.ArrowPadPressedDown -= SelectMulti;
             this._gestureManager.MuteScrollWheelMovement = false;
         }
 
