@@ -145,6 +145,27 @@ namespace Tests.TallafenJobs
         }
 
         [Fact]
+        public void P1_LayoutWithGlobalPositionsLoadsAgainAfterAClear()
+        {
+            using (var scene = new LayoutSceneTests())
+            {
+                scene.OpenLayout();
+                XRTestServer.RunUntil(() => scene.Layouts.HasLayoutLoaded);
+
+                // A component placed by its global position only, loaded, cleared and loaded again as the next layout does.
+                for (int load = 0; load < 2; load++)
+                {
+                    BaseComponentManager.Instance.Clear();
+                    var container = new GameObject("Container");
+                    new GameObject("Mesh").transform.SetParent(container.transform, false);
+                    BaseComponentManager.Instance.Add(container, ApplicationManager.Instance.CurrentBaseCADFile,
+                        new LayoutComponent { Name = "Robot", InstanceID = 9, Type = LayoutComponent.ComponentType.Movable, GlobalPosition = "1,0,0" }, 9, false);
+                }
+                Assert.NotNull(BaseComponentManager.Instance.GetComponentForInstance(9));
+            }
+        }
+
+        [Fact]
         public void SavedPackageReadBackAndItsErrors()
         {
             string file = SavePackage(null);

@@ -53,11 +53,12 @@ namespace Tallafen.ProductionLayout {
         #region Public Methods
 
         /// <summary>
-        /// Scenery, disassembled scenery and computed positions are not reset here, so scenery ids
-        /// and _calculatedComponentPositions entries remain after a clear.
+        /// Scenery and disassembled scenery are not reset here, so scenery ids remain after a
+        /// clear; the computed positions go with the components they were computed for.
         /// </summary>
         public void Clear() {
             _instances.Clear();
+            _calculatedComponentPositions.Clear();
             _components.Clear();
             _stations.Clear();
             _loadedFiles.Clear();
@@ -289,7 +290,7 @@ namespace Tallafen.ProductionLayout {
 
                     componentLayout.Position = position.ToFullString();
                     // Dictionary.Add throws if the same InstanceID has already been calculated, so
-                    // each layout component can take this path once until the manager is rebuilt.
+                    // each layout component can take this path once until the manager is cleared.
                     _calculatedComponentPositions.Add(componentLayout.InstanceID, componentLayout.Position);
                 }
                 if (!string.IsNullOrEmpty(componentLayout.Position)) {
