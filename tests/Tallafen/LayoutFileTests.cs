@@ -166,6 +166,24 @@ namespace Tests.TallafenJobs
         }
 
         [Fact]
+        public void MovedBasePartDirectlyUnderTheSceneryIsSavedInLocalUnits()
+        {
+            var components = Create<ComponentManager>("Components", "_resetManager", new GameObject("Reset").AddComponent<ResetComponentManager>());
+            // The base scenery (a file in millimetres) with one part directly under it, moved half a metre.
+            var scenery = new GameObject("Hall").AddComponent<SceneryAssembly>();
+            scenery.transform.SetParent(components.transform, false);
+            scenery.Initialise(new CADFile { UnitScale = 0.001f }, 0, "Hall");
+            var part = new GameObject("Column");
+            part.transform.SetParent(scenery.transform, false);
+            ComponentInstance column = part.AddComponent<ComponentInstance>();
+            components.AddDisassembledScenery(0, column);
+            part.transform.localPosition = new Vector3(0.5f, 0f, 0f);
+
+            // The layout loader puts such a part back at the saved position unscaled.
+            Assert.Equal("0.5,0,0", Assert.Single(components.GetBaseDisassembledSceneryParts()).Position);
+        }
+
+        [Fact]
         public void SavedPackageReadBackAndItsErrors()
         {
             string file = SavePackage(null);

@@ -687,7 +687,7 @@ namespace Tallafen.ProductionLayout {
                     // Skip root, as it will be created from base scenery load
                     // Only save instances that have been deleted, moved or have child actions such as material replacement as well as ones with position data
                     if (_disassembledSceneryInstances[0][i].ShouldComponentBeSaved()) {
-                        float childUnitScale = _disassembledSceneryInstances[0][i].transform.parent == sceneryAssembly ? 1.0f : unitScale;
+                        float childUnitScale = _disassembledSceneryInstances[0][i].transform.parent == sceneryAssembly.transform ? 1.0f : unitScale;
 
                         disassembledSceneryParts.Add(new DisassembledSceneryStruct() {
                             InstanceID = _disassembledSceneryInstances[0][i].InstanceId,
