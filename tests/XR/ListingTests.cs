@@ -147,6 +147,34 @@ namespace Tests.XR
             }
         }
     
+        [Fact]
+        public void L3_CacheIndicatorOfACachedExperienceDeletesIt()
+        {
+            ConnectedLicensing();
+            FileCacheManager cache = RegisteredCache();
+            try
+            {
+                cache.DownloadModels(true);
+                CADFile plate = Array.Find(cache.RequestModels(), m => m.Id == PlateModel);
+                Experience line = Assert.Single(plate.Experiences);
+                System.ComponentModel.BackgroundWorker download = line.DownloadToCache();
+                RunUntil(() => !download.IsBusy);
+
+                // The model's experience row shows the experience cached; its cache indicator removes it from the cache.
+                SceneWiring.Create<AdditionalFileHelper>("AdditionalFileHelper");
+                var row = SceneWiring.Create<global::XR.ModelSelect.ExperienceSelectionButton>("ExperienceRow");
+                row.Initialise(null, cache, null);
+                row.LinkExperience(line, plate);
+                Assert.True(cache.GetExperienceCachedStatus(line, plate));
+                row.OnCachedIndicatorButtonPressed();
+                Assert.False(cache.GetExperienceCachedStatus(line, plate));
+            }
+            finally
+            {
+                Managers.Remove<FileCacheManager>(cache);
+            }
+        }
+
         private static string[] RowNames(Transform rows)
         {
             return Array.ConvertAll(rows.GetComponentsInChildren<BaseCachedFileRow>(), r => SceneWiring.Get<TextMeshProUGUI>(r, "_fileNameText").text);

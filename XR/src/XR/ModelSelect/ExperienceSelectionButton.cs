@@ -109,14 +109,15 @@ namespace XR.ModelSelect
 
     public void OnCachedIndicatorButtonPressed()
     {
-      // A cached item triggers the download path here and an uncached one the delete path.
+      // A cached item is deleted from the cache and an uncached one downloaded, as the indicator
+      // button itself does.
       if (_isCached)
       {
-        DownloadLinkedExperienceToCache();
+        DeleteLinkedExperienceFromCache();
         return;
       }
 
-      DeleteLinkedExperienceFromCache();
+      DownloadLinkedExperienceToCache();
     }
 
     private void DownloadLinkedExperienceToCache()
