@@ -225,6 +225,39 @@ namespace Tests.XR
             }
         }
 
+        [Fact]
+        public void L1_ARefreshedModelListShowsEachFileOnce()
+        {
+            var project = new ProjectFolder { Id = Guid.NewGuid(), Name = "Line 1", Type = "Project" };
+            var plate = new CADFile { Id = PlateModel, Name = "Plate assembly", FolderId = project.Id, Folder = project.Name };
+            var cloud = new CADFile { Id = Guid.NewGuid(), Name = "Cloud assembly", FolderId = project.Id, Folder = project.Name };
+            var options = new SelectableListingFilterOptions();
+            options.SetProjectsListing(true);
+            ListingManager listing = ListingManager.Instance;
+            new GameObject("ListingRefresh").AddComponent<SelectableRefreshManager>();
+            PlayerLoop.RunFrame();
+            try
+            {
+                listing.ResetListingManagerState();
+                listing.SetProjects(new[] { project });
+                listing.SetModelFiles(new[] { plate, cloud });
+                listing.ChangeDisplayMode(BaseSelectModelViewModel.MenuType.Main, EDataViewMode.CADFiles, options);
+                listing.OpenProjectFolder((ProjectFolder)Assert.Single(listing.GetCurrentListing(false)));
+                Assert.Equal(2, listing.GetCurrentListing(false).Length);
+
+                // The server's list again, without the cloud model: the folder holds the plate alone.
+                listing.SetModelFiles(new[] { plate });
+                Assert.Same(plate, Assert.Single(listing.GetCurrentListing(false)));
+            }
+            finally
+            {
+                listing.ClearProjects();
+                listing.ClearModels();
+                listing.ClearData();
+                listing.ResetListingManagerState();
+            }
+        }
+
         /// <summary>The scene's error panel, as far as this job reads it: the errors shown.</summary>
         private class ErrorsShown : IErrorDisplay
         {

@@ -298,13 +298,17 @@ namespace XR.ModelSelect
 		{
 			if(_filterOptions.CachedOnly)
 			{
-				// The cached folder tree is reset on every rebuild, while the full tree is only
-				// cleared by ClearData.
+				// Either folder tree is reset from the server's projects on every rebuild, so files
+				// from an earlier list are neither kept nor added twice.
 				ResetCachedProjectsListing();
 				AssignCADFiles(ref _cachedModelFiles, ref _cachedProjectFolderDictionary, ref _cachedRootFolders);
 			}
 			else
 			{
+				_projectFolderDictionary.Clear();
+				CopyProjects(ListingManager.Instance.ProjectFolders, ref _projectFolders, ref _projectFolderDictionary);
+				LinkProjectFolders(ref _projectFolders, ref _projectFolderDictionary, ref _rootFolders);
+				_commonFolder?.SetIsCommonFolder(true);
 				AssignCADFiles(ref _modelFiles, ref _projectFolderDictionary, ref _rootFolders);
 			}
 			SanitizeProjectFolders(EModelListingSelectableType.CADFile, usePagedLogicForFolders);
@@ -335,8 +339,7 @@ namespace XR.ModelSelect
 						targetDictionary.Add(modelFolderId, newProjectFolder);
 						generatedProjectFolders.Add(newProjectFolder);
 					}
-					// Files are appended to folders without clearing them first, so a folder found
-					// from an earlier pass keeps its earlier entries.
+					// Files are appended to the folders that PrepareData has just reset.
 					targetDictionary[modelFolderId].AddProjectSelectable(modelFiles[i]);
 				}
 
