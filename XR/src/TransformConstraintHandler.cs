@@ -252,8 +252,10 @@ public class TransformConstraintHandler : MonoBehaviour
     public static Quaternion ClampRotation(Quaternion q, float minX = 0.0f, float maxX = 360.0f, float minY = 0.0f, float maxY = 360.0f, float minZ = 0.0f, float maxZ = 360.0f)
     {
         // Dividing by w turns each component into tan(angle/2) for that axis alone, so each axis
-        // can be clamped independently. Assumes w is not zero; a 180 degree rotation makes this
-        // divide by zero.
+        // can be clamped independently. A 180 degree rotation gives w of 0; the smallest w instead
+        // keeps a zero component at 0 and turns the others to infinity, which atan reads as 180.
+        if (q.w == 0f)
+            q.w = float.Epsilon;
         q.x /= q.w;
         q.y /= q.w;
         q.z /= q.w;

@@ -93,6 +93,9 @@ namespace Tests.Root
             constraints.SetYAxisMaxLimit(40f);
             Quaternion clamped = TransformConstraintHandler.ClampRotation(Quaternion.Euler(0f, 10f, 0f), constraints);
             Assert.Equal(10f, clamped.normalized.eulerAngles.y, 1);
+            // Turned to 180° (w of 0): it stops at the nearer limit, 30°, a valid rotation.
+            clamped = TransformConstraintHandler.ClampRotation(new Quaternion(0f, 1f, 0f, 0f), constraints);
+            Assert.Equal(30f, clamped.normalized.eulerAngles.y, 1);
         }
 
         /// <summary>A part standing half a turn about Y, its rotation clamped each frame to 0° to 90° about Y: it turns to 90°, a valid rotation.</summary>

@@ -1677,7 +1677,10 @@ namespace Tallafen.Guides
         {
             // Dividing by w turns x, y and z into the tangent of each half-angle, so 2·atan below
             // gives degrees. Example: a 90° turn about X is (0.7071, 0, 0, 0.7071), which becomes
-            // x = 1, and atan(1) = 45° doubles to 90°.
+            // x = 1, and atan(1) = 45° doubles to 90°. A half turn gives w of 0; the smallest w
+            // stands in, so the turn reads as 180°.
+            if (q.w == 0f)
+                q.w = float.Epsilon;
             q.x /= q.w;
             q.y /= q.w;
             q.z /= q.w;
