@@ -248,9 +248,18 @@ namespace Tests.XR
                 // The server's list again, without the cloud model: the folder holds the plate alone.
                 listing.SetModelFiles(new[] { plate });
                 Assert.Same(plate, Assert.Single(listing.GetCurrentListing(false)));
+
+                // A guide list set again: the folder holds the guide once.
+                var guide = new Guide { Id = Guid.NewGuid(), Name = "Fit plate", FolderId = project.Id, Folder = project.Name };
+                listing.SetGuideFiles(new[] { guide });
+                listing.ChangeDisplayMode(BaseSelectModelViewModel.MenuType.Main, EDataViewMode.Guides, options);
+                listing.OpenProjectFolder((ProjectFolder)Assert.Single(listing.GetCurrentListing(false)));
+                listing.SetGuideFiles(new[] { guide });
+                Assert.Same(guide, Assert.Single(listing.GetCurrentListing(false)));
             }
             finally
             {
+                listing.SetGuideFiles(null);
                 listing.ClearProjects();
                 listing.ClearModels();
                 listing.ClearData();

@@ -311,6 +311,7 @@ namespace XR.ModelSelect
                 // assigned.
                 GetAllExperiences();
 
+                ResetProjectsListing();
                 AssignExperienceFiles(ref _experienceFiles, ref _projectFolderDictionary, ref _rootFolders);
             }
 

@@ -189,6 +189,7 @@ namespace XR.ModelSelect
             }
             else
             {
+                ResetProjectsListing();
                 AssignGuideFiles(ref _guideFiles, ref _projectFolderDictionary, ref _rootFolders);
             }
             

@@ -305,10 +305,7 @@ namespace XR.ModelSelect
 			}
 			else
 			{
-				_projectFolderDictionary.Clear();
-				CopyProjects(ListingManager.Instance.ProjectFolders, ref _projectFolders, ref _projectFolderDictionary);
-				LinkProjectFolders(ref _projectFolders, ref _projectFolderDictionary, ref _rootFolders);
-				_commonFolder?.SetIsCommonFolder(true);
+				ResetProjectsListing();
 				AssignCADFiles(ref _modelFiles, ref _projectFolderDictionary, ref _rootFolders);
 			}
 			SanitizeProjectFolders(EModelListingSelectableType.CADFile, usePagedLogicForFolders);

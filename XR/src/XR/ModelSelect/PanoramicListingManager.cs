@@ -177,6 +177,7 @@ namespace XR.ModelSelect
 			}
 			else
 			{
+				ResetProjectsListing();
 				AssignPanoramicFiles(ref _panoramicFiles, ref _projectFolderDictionary, ref _rootFolders);
 			}
 			SanitizeProjectFolders(EModelListingSelectableType.Panoramic, usePagedLogicForFolders);

@@ -217,6 +217,19 @@ namespace XR.ModelSelect
         }
 
         /// <summary>
+        /// Rebuilds only the main tree from the server listing and leaves the cached tree
+        /// untouched.
+        /// </summary>
+        protected void ResetProjectsListing()
+        {
+            _projectFolderDictionary.Clear();
+            CopyProjects(ListingManager.Instance.ProjectFolders, ref _projectFolders, ref _projectFolderDictionary);
+            LinkProjectFolders(ref _projectFolders, ref _projectFolderDictionary, ref _rootFolders);
+
+            AssignCommonFolders();
+        }
+
+        /// <summary>
         /// Rebuilds only the cached tree from the server listing and leaves the main tree
         /// untouched.
         /// </summary>
