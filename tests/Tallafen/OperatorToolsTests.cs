@@ -72,9 +72,15 @@ namespace Tests.TallafenJobs
             var gestures = BaseGestureManager.Instance;
             gaze.FPSPointerManagerTransform.rotation = Quaternion.identity;
             PlayerLoop.RunFrames(2);
+            var raycaster = InteractionMenuManager.Instance.gameObject.AddComponent<UnityEngine.UI.GraphicRaycaster>();
+            SceneWiring.Set(InteractionMenuManager.Instance, "_graphicRaycaster", raycaster);
             Raise(gestures, "PointerTriggerPressed");
             PlayerLoop.RunFrames(2);
             Assert.True(GuidesGrabBehaviour.Instance.IsGrabbing);
+            // A grip pressed and let go during the carry starts no grip and leaves the menu usable.
+            Raise(gestures, "GripFollowButtonDown");
+            Raise(gestures, "GripFollowButtonUp");
+            Assert.True(raycaster.enabled);
             gaze.FPSPointerManagerTransform.position += offset;
             PlayerLoop.RunFrames(2);
             Raise(gestures, "PointerTriggerReleased");

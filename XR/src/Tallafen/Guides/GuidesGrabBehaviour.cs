@@ -470,11 +470,11 @@ namespace Tallafen.Guides
                             }
 
                             StartCoroutine(MonitorSecondaryGrab());
+                            // UI interaction is blocked when a grip starts, and unblocked in
+                            // StopSecondaryGrab.
+                            _gestureManager.SetBlockUIInteractionState(true);
                         }
                     }
-                    // UI interaction is blocked whenever a grip is accepted, and unblocked in
-                    // StopSecondaryGrab.
-                    _gestureManager.SetBlockUIInteractionState(true);
 
                 }
             }
