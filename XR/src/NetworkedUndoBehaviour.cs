@@ -481,8 +481,7 @@ public class NetworkedUndoBehaviour : BaseNetworkedBehaviour, IUndoActionListene
     }
 
     /// <summary>
-    /// Writes count entries of undo and redo poses. Each array must hold at least count items. No
-    /// decoder case handles MoveMulti, so receivers ignore it.
+    /// Writes count entries of undo and redo poses. Each array must hold at least count items.
     /// </summary>
     public void MoveMulti(
         int instanceID,
@@ -880,6 +879,44 @@ public class NetworkedUndoBehaviour : BaseNetworkedBehaviour, IUndoActionListene
                     _actionHandler.NetworkedMultiModelMove(
                         actionCount,
                         instanceIDs,
+                        undoPositions,
+                        undoRotations,
+                        redoPositions,
+                        redoRotations,
+                        isRedoAction);
+                }
+
+                break;
+
+            case UndoActionType.MoveMulti:
+                instanceID = reader.ReadInt16();
+                actionCount = reader.ReadInt16();
+                undoPositions = new Vector3[actionCount];
+                undoRotations = new Quaternion[actionCount];
+                redoPositions = new Vector3[actionCount];
+                redoRotations = new Quaternion[actionCount];
+
+                for (int i = 0; i < actionCount; i++)
+                {
+                    undoPositions[i] = new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
+                    undoRotations[i] = new Quaternion(
+                        reader.ReadSingle(),
+                        reader.ReadSingle(),
+                        reader.ReadSingle(),
+                        reader.ReadSingle());
+                    redoPositions[i] = new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
+                    redoRotations[i] = new Quaternion(
+                        reader.ReadSingle(),
+                        reader.ReadSingle(),
+                        reader.ReadSingle(),
+                        reader.ReadSingle());
+                }
+
+                if (_actionHandler != null)
+                {
+                    _actionHandler.NetworkedMoveMulti(
+                        instanceID,
+                        actionCount,
                         undoPositions,
                         undoRotations,
                         redoPositions,

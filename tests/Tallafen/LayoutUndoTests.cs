@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Solrelia.Minimap;
 using Tallafen.ProductionLayout;
 using Tests.Root;
@@ -211,6 +212,31 @@ namespace Tests.TallafenJobs
             undo.Undo();
             undo.Add(new MoveAction(7, part.transform.localPosition, part.transform.localRotation));
             Assert.False(undo.CanRedo);
+        }
+
+        [Fact]
+        public void P2_PeerMoveMultiUndoneAndRedone()
+        {
+            ComponentInstance part = PlaceComponent(9);
+            UndoManager undo = UndoManager.Instance;
+            undo.Activate();
+            var networked = Create<NetworkedUndoBehaviour>("Undo");
+            networked.SetActionHandler(undo);
+
+            // A peer's MoveMulti of the part from the origin to (1, 0, 2), one pose pair as its sender writes it.
+            var stream = new MemoryStream();
+            var writer = new BinaryWriter(stream);
+            writer.Write((short)9);
+            writer.Write((short)1);
+            foreach (float f in new[] { 0f, 0f, 0f, 0f, 0f, 0f, 1f, 1f, 0f, 2f, 0f, 0f, 0f, 1f }) writer.Write(f);
+            networked.PerformByteArrayAction(0, (int)NetworkedUndoBehaviour.UndoActionType.MoveMulti, stream.ToArray());
+            part.transform.localPosition = new Vector3(1f, 0f, 2f);
+
+            Assert.True(undo.CanUndo);
+            undo.Undo();
+            Assert.Equal(Vector3.zero, part.transform.localPosition);
+            undo.Redo();
+            Assert.Equal(new Vector3(1f, 0f, 2f), part.transform.localPosition);
         }
 
         [Fact]

@@ -517,6 +517,20 @@ namespace Tallafen.ProductionLayout
             }
         }
 
+        public void NetworkedMoveMulti(int instanceID, int count, Vector3[] undoPositions, Quaternion[] undoRotations, Vector3[] redoPositions, Quaternion[] redoRotations, bool isRedoAction = false)
+        {
+            IUndoAction toAdd = new MoveMultiAction(instanceID, undoPositions, undoRotations, redoPositions, redoRotations);
+            
+            if (!isRedoAction)
+            {
+                Add(toAdd);
+            }
+            else
+            {
+                AddToRedo(toAdd);
+            }
+        }
+
         public void NetworkedMoveScenery(string sceneryPath, Vector3 undoPosition, Quaternion undoRotation, Vector3 redoPosition, Quaternion redoRotation, bool isRedoAction = false)
         {
             IUndoAction toAdd = new MoveSceneryAction(sceneryPath, undoPosition, undoRotation, redoPosition, redoRotation);
