@@ -160,14 +160,20 @@ namespace Tests.XR
                 System.ComponentModel.BackgroundWorker download = line.DownloadToCache();
                 RunUntil(() => !download.IsBusy);
 
-                // The model's experience row shows the experience cached; its cache indicator removes it from the cache.
+                // The model's experience row shows the experience cached; its cache indicator removes it from the cache, and the row then offers the download.
                 SceneWiring.Create<AdditionalFileHelper>("AdditionalFileHelper");
                 var row = SceneWiring.Create<global::XR.ModelSelect.ExperienceSelectionButton>("ExperienceRow");
+                var indicator = SceneWiring.Get<FileCacheStatusIndicatorButton>(row, "_cachedIndicatorButton");
+                SceneWiring.Set(indicator, "_downloadPromptString", "Download");
+                SceneWiring.Set(indicator, "_deletePromptString", "Delete");
+                TextMeshProUGUI prompt = SceneWiring.Get<TextMeshProUGUI>(indicator, "_cachedStatusTextLabel");
                 row.Initialise(null, cache, null);
                 row.LinkExperience(line, plate);
                 Assert.True(cache.GetExperienceCachedStatus(line, plate));
+                Assert.Equal("Delete", prompt.text);
                 row.OnCachedIndicatorButtonPressed();
                 Assert.False(cache.GetExperienceCachedStatus(line, plate));
+                Assert.Equal("Download", prompt.text);
             }
             finally
             {

@@ -152,6 +152,7 @@ namespace XR.ModelSelect
       }
 
       _cacheableDataListing.RemoveFromCache();
+      SetFileCachedStatus(false);
     }
 
     public IEnumerator MonitorDownloadToCache()
