@@ -174,6 +174,14 @@ namespace Tests.XR
                 row.OnCachedIndicatorButtonPressed();
                 Assert.False(cache.GetExperienceCachedStatus(line, plate));
                 Assert.Equal("Download", prompt.text);
+
+                // Pressed again, it downloads the experience back; the row, linked meanwhile to another
+                // experience not in the cache (as the model overlay reuses its rows), does not show that one cached.
+                row.OnCachedIndicatorButtonPressed();
+                row.LinkExperience(new Experience(Guid.NewGuid(), "Missing", "SnapshotSequence", DateTime.UtcNow, "missing.tallafen"), plate);
+                RunUntil(() => cache.GetExperienceCachedStatus(line, plate));
+                PlayerLoop.RunFrames(2);
+                Assert.Equal("Download", prompt.text);
             }
             finally
             {

@@ -181,8 +181,7 @@ namespace XR.ModelSelect
         }
         else
         {
-          // Any progress outside [0, 1) ends monitoring; the row is then marked cached whatever
-          // the reason.
+          // Any progress outside [0, 1) ends monitoring; only a progress of 1 marks the row cached.
           break;
         }
 
@@ -190,6 +189,12 @@ namespace XR.ModelSelect
       }
 
       _downloadProgressPanel.SetProgress(1, false);
+      // A progress below 1 (-1) reports a download that failed, or a row linked meanwhile to an
+      // experience not in the cache; the row then stays uncached.
+      if (_cacheableDataListing == null || _cacheableDataListing.DownloadToCacheProgress < 1)
+      {
+        yield break;
+      }
       SetFileCachedStatus(true);
 
       // The parent model row is refreshed so its own cached indicator can reflect the new
