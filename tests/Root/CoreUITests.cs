@@ -30,5 +30,22 @@ namespace Tests.Root
                 Application.logMessageReceived -= log;
             }
         }
+
+        /// <summary>A menu's option popup, entered by the pointer while it still fades in, stays open when the pointer leaves the menu's button.</summary>
+        [Fact]
+        public void S2_OptionPopupStaysOpenUnderThePointer()
+        {
+            var menu = SceneWiring.Create<global::XR.UI.MultiOptionMenuBehaviour>("OptionMenu");
+            var popup = SceneWiring.Get<global::XR.UI.PopupMenuViewModel>(menu, "popupMenu");
+            SceneWiring.Set(popup, "parentMenu", null);
+            PlayerLoop.RunFrame();
+            menu.OnPointerEnter(null);
+            PlayerLoop.RunFrame();
+            popup.OnPointerEnter(null);
+            menu.OnPointerExit(null);
+            PlayerLoop.RunFrames(60);
+            Assert.True(popup.gameObject.activeSelf);
+            Assert.Equal(1f, popup.GetComponent<CanvasGroup>().alpha);
+        }
     }
 }

@@ -104,10 +104,10 @@ namespace XR.UI
 
         public void OnPointerEnter(UnityEngine.EventSystems.PointerEventData eventData)
         {
+            _isMouseOver = true;
 
             if (_isHiding || !_isShowing)
             {
-                _isMouseOver = true;
                 _isHiding = false;
                 _isShowing = true;
                 // StartCoroutine fails on an inactive object, hence the activeInHierarchy check.
