@@ -248,11 +248,14 @@ namespace Tests.TallafenJobs
                 // as the layout manager draws them on load: a quad per segment.
                 scene.Behaviour.EraseSealerLines(line.InstanceId);
                 Assert.Empty(DrawMeshLineManager.Instance.SaveToolLinesToLayout().Lines);
+                // A layout whose line colour is written with ", " between its components.
+                line.ColourString = "1, 0.5, 0";
                 DrawMeshLineManager.Instance.LoadToolLinesFromLayout(loader.ToolMeshLines);
                 Transform drawn = DrawMeshLineManager.Instance.transform;
                 Mesh mesh = drawn.GetChild(drawn.childCount - 1).GetComponent<MeshFilter>().sharedMesh;
                 Assert.Equal(8, mesh.vertices.Length);
                 Assert.Equal(12, mesh.triangles.Length);
+                Assert.Equal(new Color(1f, 0.5f, 0f, 1f), mesh.colors[0]);
             }
         }
     }

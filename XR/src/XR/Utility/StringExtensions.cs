@@ -238,10 +238,10 @@ namespace XR.Utility
 		{
 			if (!string.IsNullOrEmpty(colourString))
 			{
-				float[] array = colourString.ToFloats();
-				if (array.Length >= 3)
+				_values = colourString.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+				if (_values.Length >= 3)
 				{
-					return new Color(array[0], array[1], array[2], (array.Length > 3) ? array[3] : 1f);
+					return new Color(_values[0].ToFloat(), _values[1].ToFloat(), _values[2].ToFloat(), (_values.Length > 3) ? _values[3].ToFloat() : 1f);
 				}
 			}
 			return Color.white;
