@@ -742,13 +742,12 @@ public class NetworkedUndoBehaviour : BaseNetworkedBehaviour, IUndoActionListene
                 int readInEvery = reader.ReadInt16();
                 if (undoActionType == UndoActionType.AddPointCloud && _actionHandler != null)
                 {
-                    // Only the add case is dispatched, and the redo flag is always passed as false
-                    // here.
+                    // Only the add case is dispatched.
                     _actionHandler.NetworkedAddPointCloud(
                         instanceID,
                         pointCloudId,
                         readInEvery,
-                        false
+                        isRedoAction
                         );
                 }
                 break;

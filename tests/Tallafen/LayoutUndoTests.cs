@@ -214,29 +214,54 @@ namespace Tests.TallafenJobs
             Assert.False(undo.CanRedo);
         }
 
-        [Fact]
-        public void P2_PeerMoveMultiUndoneAndRedone()
+        /// <summary>A MoveMulti payload of one pose pair, as its sender writes it.</summary>
+        private static void WriteMoveMulti(BinaryWriter writer, int instanceId, Vector3 from, Vector3 to)
         {
-            ComponentInstance part = PlaceComponent(9);
-            UndoManager undo = UndoManager.Instance;
-            undo.Activate();
-            var networked = Create<NetworkedUndoBehaviour>("Undo");
-            networked.SetActionHandler(undo);
-
-            // A peer's MoveMulti of the part from the origin to (1, 0, 2), one pose pair as its sender writes it.
-            var stream = new MemoryStream();
-            var writer = new BinaryWriter(stream);
-            writer.Write((short)9);
+            writer.Write((short)instanceId);
             writer.Write((short)1);
-            foreach (float f in new[] { 0f, 0f, 0f, 0f, 0f, 0f, 1f, 1f, 0f, 2f, 0f, 0f, 0f, 1f }) writer.Write(f);
-            networked.PerformByteArrayAction(0, (int)NetworkedUndoBehaviour.UndoActionType.MoveMulti, stream.ToArray());
-            part.transform.localPosition = new Vector3(1f, 0f, 2f);
+            foreach (float f in new[] { from.x, from.y, from.z, 0f, 0f, 0f, 1f, to.x, to.y, to.z, 0f, 0f, 0f, 1f }) writer.Write(f);
+        }
 
-            Assert.True(undo.CanUndo);
-            undo.Undo();
-            Assert.Equal(Vector3.zero, part.transform.localPosition);
-            undo.Redo();
-            Assert.Equal(new Vector3(1f, 0f, 2f), part.transform.localPosition);
+        [Fact]
+        public void P2_PeerHistoryReplayedAndMoveMultiReceived()
+        {
+            using (var scene = new LayoutSceneTests())
+            {
+                // The layout scene with the session's networked layout and undo behaviours; its second component stands at (2, 0, 0).
+                scene.OpenLayout();
+                ComponentInstance part = Placed(2);
+                UndoManager undo = UndoManager.Instance;
+                Create<NetworkedLayoutBehaviour>("NetworkedLayout");
+                var networked = Create<NetworkedUndoBehaviour>("Undo");
+                networked.SetActionHandler(undo);
+
+                // A joiner's state: no undo entries, and a redo stack of a point cloud added and the part moved to (2, 0, 3).
+                var state = new MemoryStream();
+                var writer = new BinaryWriter(state);
+                writer.Write((short)0);
+                writer.Write((short)2);
+                writer.Write((byte)NetworkedUndoBehaviour.UndoActionType.AddPointCloud);
+                writer.Write((short)5);
+                writer.Write(Guid.NewGuid().ToByteArray());
+                writer.Write((short)1);
+                writer.Write((byte)NetworkedUndoBehaviour.UndoActionType.MoveMulti);
+                WriteMoveMulti(writer, 2, new Vector3(2f, 0f, 0f), new Vector3(2f, 0f, 3f));
+                networked.SetState(state.ToArray());
+                PlayerLoop.RunFrame();
+                Assert.False(undo.CanUndo);
+                undo.Redo();
+                Assert.Equal(new Vector3(2f, 0f, 3f), part.transform.localPosition);
+
+                // A peer's MoveMulti arriving live back to (2, 0, 0) is undone and redone here.
+                state = new MemoryStream();
+                WriteMoveMulti(new BinaryWriter(state), 2, new Vector3(2f, 0f, 3f), new Vector3(2f, 0f, 0f));
+                networked.PerformByteArrayAction(0, (int)NetworkedUndoBehaviour.UndoActionType.MoveMulti, state.ToArray());
+                part.transform.localPosition = new Vector3(2f, 0f, 0f);
+                undo.Undo();
+                Assert.Equal(new Vector3(2f, 0f, 3f), part.transform.localPosition);
+                undo.Redo();
+                Assert.Equal(new Vector3(2f, 0f, 0f), part.transform.localPosition);
+            }
         }
 
         [Fact]
