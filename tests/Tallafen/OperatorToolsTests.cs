@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Tallafen.Guides;
 using Tallafen.Guides.UI;
 using Tests.Root;
@@ -155,6 +156,16 @@ namespace Tests.TallafenJobs
                 PlayerLoop.RunFrames(2);
                 Raise(BaseGestureManager.Instance, "PointerTriggerPressed");
                 Assert.False(progress.CurrentStepFailed);
+
+                // The grab behaviour destroyed in select mode leaves none of its handlers on the gestures.
+                GuidesGrabBehaviour grab = GuidesGrabBehaviour.Instance;
+                UnityEngine.Object.Destroy(grab);
+                PlayerLoop.RunFrame();
+                foreach (string e in new[] { "PointerTriggerPressed", "PointerTriggerReleased", "GripFollowButtonDown", "GripFollowButtonUp" })
+                {
+                    var handlers = (Delegate)typeof(GestureManagerDesktop).GetField(e, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(BaseGestureManager.Instance);
+                    Assert.DoesNotContain(grab, handlers?.GetInvocationList().Select(d => d.Target) ?? new object[0]);
+                }
             }
         }
 

@@ -1807,8 +1807,8 @@ namespace Tallafen.Guides
         
         private void OnDestroy()
         {
-            // Grab handlers are removed directly because the component is going away. Select mode
-            // goes through its setter.
+            // Handlers are removed directly because the component is going away; the select mode
+            // setter would turn grab mode back on.
             if (GrabModeEnabled)
             {
                 _gestureManager.PointerTriggerPressed -= StartPrimaryGrab;
@@ -1818,7 +1818,7 @@ namespace Tallafen.Guides
                 _gestureManager.PointerTriggerPressed -= TryHighlightingObject;
             }
             else if (SelectModeEnabled)
-                SetSelectModeActive(false);
+                _gestureManager.PointerTriggerPressed -= SelectObject;
 
             if (_trackingPoint != null)
                 Destroy(_trackingPoint.gameObject);
