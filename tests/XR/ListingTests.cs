@@ -178,8 +178,15 @@ namespace Tests.XR
                 // Pressed again, it downloads the experience back; the row, linked meanwhile to another
                 // experience not in the cache (as the model overlay reuses its rows), does not show that one cached.
                 row.OnCachedIndicatorButtonPressed();
-                row.LinkExperience(new Experience(Guid.NewGuid(), "Missing", "SnapshotSequence", DateTime.UtcNow, "missing.tallafen"), plate);
+                var missing = new Experience(Guid.NewGuid(), "Missing", "SnapshotSequence", DateTime.UtcNow, "missing.tallafen");
+                row.LinkExperience(missing, plate);
                 RunUntil(() => cache.GetExperienceCachedStatus(line, plate));
+                PlayerLoop.RunFrames(2);
+                Assert.Equal("Download", prompt.text);
+
+                // Its download fails, as the server has no such experience: the row still offers the download.
+                row.OnCachedIndicatorButtonPressed();
+                RunUntil(() => missing.DownloadToCacheProgress != 0f);
                 PlayerLoop.RunFrames(2);
                 Assert.Equal("Download", prompt.text);
             }

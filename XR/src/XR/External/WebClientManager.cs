@@ -1913,8 +1913,8 @@ namespace XR.External
       }
       finally
       {
-        // Progress always finishes at 1.0, even on failure.
-        progress?.Report(1.0f);
+        // Progress finishes at 1.0 on success and at -1.0 on failure, which reads as not cached.
+        progress?.Report(isOk ? 1.0f : -1.0f);
       }
       // The streams are disposed after the try block. Because exceptions are caught above, this
       // also runs after a failed download.
