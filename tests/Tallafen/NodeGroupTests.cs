@@ -197,5 +197,37 @@ namespace Tests.TallafenJobs
                 Assert.DoesNotContain(assembly.CADAssembly, AssemblyDictionary.Instance.Assemblies);
             }
         }
+
+        /// <summary>A saved assembly whose part the model no longer has is deleted as the guide opens, and the guide goes on loading.</summary>
+        [Fact]
+        public void G6_IncompatibleAssemblyData()
+        {
+            using (var scene = new GuideSceneTests())
+            {
+                GuideModel.OpenWithAssembly(scene).Delete();
+                PlayerLoop.RunFrame();
+                // The server's guide now holds the plate as an assembly with a part the model does not have.
+                string package = Path.Combine(scene.Data, "service", "guides", GuideSceneTests.DEMO_GUIDE + ".tallafen");
+                using (ZipFile zip = ZipFile.Read(package))
+                {
+                    string xml;
+                    using (var reader = new StreamReader(zip["guide.xml"].OpenReader())) xml = reader.ReadToEnd();
+                    xml = xml.Replace("<Name>Plate assembly</Name></Model>", "<Name>Plate assembly</Name><Assemblies><Assembly><Nodes><Node><ChildRef>0,9</ChildRef>"
+                        + "<Name>Gone</Name><OriginalPosition>0,0,0</OriginalPosition><OriginalRotation>0,0,0</OriginalRotation></Node></Nodes></Assembly></Assemblies></Model>");
+                    zip.UpdateEntry("guide.xml", xml);
+                    zip.Save();
+                }
+                File.Delete(Path.Combine(Managers.Get<FileCacheManager>().CachePath, GuideSceneTests.DEMO_GUIDE));
+
+                // Opened again with the user's transition clipping setting off while the models load.
+                bool transitionMode = ApplicationManager.Instance.IsTransitionMode;
+                ApplicationManager.Instance.SetTransitionMode(false);
+                scene.Open(scene.Listed(GuideSceneTests.DEMO_GUIDE));
+                ApplicationManager.Instance.SetTransitionMode(transitionMode);
+                PlayerLoop.RunFrame();
+                Assert.Empty(GuidesManager.Instance.DataManager.Models[0].Assemblies);
+                Assert.False(LabelsPanel.Instance.ShowLabelPanelButton);
+            }
+        }
     }
 }

@@ -157,7 +157,10 @@ namespace Tallafen.Guides
                 }
             }
 
-            await CreateNodes();
+            if (!await CreateNodes())
+            {
+                return;
+            }
 
             await CreateNodeGroups();
 
@@ -372,9 +375,10 @@ namespace Tallafen.Guides
         }
 
         /// <summary>
-        /// Throws if the saved node list is empty, because the first entry is read first.
+        /// Throws if the saved node list is empty, because the first entry is read first. Returns
+        /// false when the assembly was deleted because a saved reference no longer resolves.
         /// </summary>
-        private async Task CreateNodes()
+        private async Task<bool> CreateNodes()
         {
             //Temporary fix to update old data to new style reference
             if (DataManager.GetNodes(this)[0].ChildRef == "0,0")
@@ -401,7 +405,7 @@ namespace Tallafen.Guides
                     {
                         GuideStartPanel.Instance.ShowErrorPanel("Assembly upgrades:", string.Format("Data for {0} is no longer compatible and has been deleted from the guide. \n Please re-import the assembly.", gameObject.name));
                         Delete();
-                        return;
+                        return false;
                     }
 
                     DataManager.GetNodes(this)[i].SetNodeRef(refString);
@@ -409,6 +413,8 @@ namespace Tallafen.Guides
 
                 await _cadAssembly.GetNodeTransform(refString).gameObject.AddComponent<GuideAssemblyNode>().InitialiseFromData(_cadAssembly.GetNode(refString), this);
             }
+
+            return true;
         }
 
         private async Task<bool> CreateNodeGroups()
