@@ -226,6 +226,7 @@ namespace Tests.TallafenJobs
                 ApplicationManager.Instance.SetTransitionMode(transitionMode);
                 PlayerLoop.RunFrame();
                 Assert.Empty(GuidesManager.Instance.DataManager.Models[0].Assemblies);
+                Assert.DoesNotContain(GuideModelsManager.Instance.LoadedObjects, o => o is GuideAssembly);
                 Assert.False(LabelsPanel.Instance.ShowLabelPanelButton);
             }
         }

@@ -338,6 +338,9 @@ namespace Tallafen.Guides
 				assemblyParent = parentObject.GetComponent<GuideAssembly>();
 			}
 
+			// Listed before its set-up, so an assembly deleted there (its saved data no longer
+			// compatible) also leaves the list.
+			_loadedObjects.Add(assemblyParent);
 			if (identifiers[1] == -1)
 			{
 				await assemblyParent.InitialiseAsNew(assembly, identifiers[0], cadPosition);
@@ -350,7 +353,6 @@ namespace Tallafen.Guides
 			HideInteractionMenu(false);
 			IncreaseModelCount();
 
-			_loadedObjects.Add(assemblyParent);
 			_modelLoaded = true;
 		}
 
