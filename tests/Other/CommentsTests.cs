@@ -243,7 +243,9 @@ namespace Tests.Other
             Guid textId = Guid.Empty;
             CommentsManager manager = Scene(() => textId = Upload("Check the motor mount", "0:Motor:", "SelectedPart"));
             CommentsPanel panel = CommentsPanel.Instance;
-            RunUntil(() => manager.IsPlaybackReady);
+            // The refreshes that the panel's start requested have all ended before the note is pinned, as they would before a user pins one.
+            DateTime settled = DateTime.UtcNow.AddSeconds(0.5);
+            RunUntil(() => manager.IsPlaybackReady && DateTime.UtcNow > settled);
             StickyNoteComment note = PinNote(manager, "Paint chipped");
             Guid noteId = manager.PlacedComments.Keys.Single();
 
