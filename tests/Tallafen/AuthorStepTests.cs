@@ -161,16 +161,8 @@ namespace Tests.TallafenJobs
         {
             using (var scene = new GuideSceneTests())
             {
-                string package = Path.Combine(scene.Data, "service", "guides", GuideSceneTests.DEMO_GUIDE + ".tallafen");
-                using (ZipFile zip = ZipFile.Read(package))
-                {
-                    string xml;
-                    using (var reader = new StreamReader(zip["guide.xml"].OpenReader())) xml = reader.ReadToEnd();
-                    xml = xml.Replace("<Models />", "<Models /><Shapes><Shape><Name>Arrow</Name><Type>Arrow</Type><Instances><ShapeInstance>"
-                        + "<InstanceID>1</InstanceID><AnimationType>None</AnimationType><ShapePositions /></ShapeInstance></Instances></Shape></Shapes>");
-                    zip.UpdateEntry("guide.xml", xml);
-                    zip.Save();
-                }
+                scene.EditServerGuide("<Models />", "<Models /><Shapes><Shape><Name>Arrow</Name><Type>Arrow</Type><Instances><ShapeInstance>"
+                    + "<InstanceID>1</InstanceID><AnimationType>None</AnimationType><ShapePositions /></ShapeInstance></Instances></Shape></Shapes>");
                 AuthorTools(ArrowShape());
                 CoreUIScene.Wired<ToolboxRE>("Toolbox", 1);
                 scene.Open(scene.Listed(GuideSceneTests.DEMO_GUIDE));

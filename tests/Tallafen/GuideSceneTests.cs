@@ -191,20 +191,24 @@ namespace Tests.TallafenJobs
             Assert.True(GuidesUI.GuideStartPanel.isActiveAndEnabled);
         }
 
+        /// <summary>The server's demo guide rewritten: each text in its guide.xml replaced, as an author's save would change it.</summary>
+        internal void EditServerGuide(string text, string replacement)
+        {
+            using (ZipFile zip = ZipFile.Read(Path.Combine(Data, "service", "guides", DEMO_GUIDE + ".tallafen")))
+            {
+                string xml;
+                using (var reader = new StreamReader(zip["guide.xml"].OpenReader())) xml = reader.ReadToEnd();
+                zip.UpdateEntry("guide.xml", xml.Replace(text, replacement));
+                zip.Save();
+            }
+        }
+
         /// <summary>G1 with a model no longer on the server: its animated model is reported, and the guide opens once the error is closed.</summary>
         [Fact]
         public void G1_OpenGuideWithMissingAnimatedModel()
         {
-            string package = Path.Combine(Data, "service", "guides", DEMO_GUIDE + ".tallafen");
-            using (ZipFile zip = ZipFile.Read(package))
-            {
-                string xml;
-                using (var reader = new StreamReader(zip["guide.xml"].OpenReader())) xml = reader.ReadToEnd();
-                xml = xml.Replace("<Models />", "<Models><Model><Id>" + Guid.NewGuid() + "</Id><Name>Arm</Name>"
-                    + "<AnimatedModels><AnimatedModel><Name>Arm</Name></AnimatedModel></AnimatedModels></Model></Models>");
-                zip.UpdateEntry("guide.xml", xml);
-                zip.Save();
-            }
+            EditServerGuide("<Models />", "<Models><Model><Id>" + Guid.NewGuid() + "</Id><Name>Arm</Name>"
+                + "<AnimatedModels><AnimatedModel><Name>Arm</Name></AnimatedModel></AnimatedModels></Model></Models>");
             System.Threading.SynchronizationContext.SetSynchronizationContext(null);
             PlayerLoop.RunFrame();
             bool read = false;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Ionic.Zip;
 using Tallafen.Guides;
 using Tallafen.Guides.Comments;
 using Tallafen.Guides.UI;
@@ -92,16 +91,8 @@ namespace Tests.TallafenJobs
         /// <summary>The demo guide's package with a second step in its task, as an author saved it.</summary>
         private static void AddSecondStep(GuideSceneTests scene)
         {
-            string package = Path.Combine(scene.Data, "service", "guides", GuideSceneTests.DEMO_GUIDE + ".tallafen");
-            using (ZipFile zip = ZipFile.Read(package))
-            {
-                string xml;
-                using (var reader = new StreamReader(zip["guide.xml"].OpenReader())) xml = reader.ReadToEnd();
-                xml = xml.Replace("</Step>", "</Step><Step><Description>Fasten the plate</Description><TetherPosition>0,0,0</TetherPosition>" +
-                    "<TaskID>1a2b3c4d-0000-4000-8000-000000000001</TaskID><StepID>1a2b3c4d-0000-4000-8000-000000000003</StepID><IsCritical>false</IsCritical></Step>");
-                zip.UpdateEntry("guide.xml", xml);
-                zip.Save();
-            }
+            scene.EditServerGuide("</Step>", "</Step><Step><Description>Fasten the plate</Description><TetherPosition>0,0,0</TetherPosition>" +
+                "<TaskID>1a2b3c4d-0000-4000-8000-000000000001</TaskID><StepID>1a2b3c4d-0000-4000-8000-000000000003</StepID><IsCritical>false</IsCritical></Step>");
         }
 
         [Fact]

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using Ionic.Zip;
 using Tallafen.Guides;
 using Tallafen.Guides.AssemblyGroups;
 using Tallafen.Guides.UI;
@@ -39,15 +38,7 @@ namespace Tests.TallafenJobs
         /// <summary>Lists the plate model in the server's demo guide, opens the guide in author mode and adds the model as an assembly.</summary>
         public static GuideAssembly OpenWithAssembly(GuideSceneTests scene)
         {
-            string package = Path.Combine(scene.Data, "service", "guides", GuideSceneTests.DEMO_GUIDE + ".tallafen");
-            using (ZipFile zip = ZipFile.Read(package))
-            {
-                string xml;
-                using (var reader = new StreamReader(zip["guide.xml"].OpenReader())) xml = reader.ReadToEnd();
-                xml = xml.Replace("<Models />", "<Models><Model><Id>" + PLATE + "</Id><Name>Plate assembly</Name></Model></Models>");
-                zip.UpdateEntry("guide.xml", xml);
-                zip.Save();
-            }
+            scene.EditServerGuide("<Models />", "<Models><Model><Id>" + PLATE + "</Id><Name>Plate assembly</Name></Model></Models>");
             QualityLevel quality = ViewerModel.Materials();
             new GameObject("Quality").AddComponent<SceneQualityManager>().Use(quality);
             new GameObject("Licensing").AddComponent<LicensingManager>();
@@ -207,16 +198,8 @@ namespace Tests.TallafenJobs
                 GuideModel.OpenWithAssembly(scene).Delete();
                 PlayerLoop.RunFrame();
                 // The server's guide now holds the plate as an assembly with a part the model does not have.
-                string package = Path.Combine(scene.Data, "service", "guides", GuideSceneTests.DEMO_GUIDE + ".tallafen");
-                using (ZipFile zip = ZipFile.Read(package))
-                {
-                    string xml;
-                    using (var reader = new StreamReader(zip["guide.xml"].OpenReader())) xml = reader.ReadToEnd();
-                    xml = xml.Replace("<Name>Plate assembly</Name></Model>", "<Name>Plate assembly</Name><Assemblies><Assembly><Nodes><Node><ChildRef>0,9</ChildRef>"
-                        + "<Name>Gone</Name><OriginalPosition>0,0,0</OriginalPosition><OriginalRotation>0,0,0</OriginalRotation></Node></Nodes></Assembly></Assemblies></Model>");
-                    zip.UpdateEntry("guide.xml", xml);
-                    zip.Save();
-                }
+                scene.EditServerGuide("<Name>Plate assembly</Name></Model>", "<Name>Plate assembly</Name><Assemblies><Assembly><Nodes><Node><ChildRef>0,9</ChildRef>"
+                    + "<Name>Gone</Name><OriginalPosition>0,0,0</OriginalPosition><OriginalRotation>0,0,0</OriginalRotation></Node></Nodes></Assembly></Assemblies></Model>");
                 File.Delete(Path.Combine(Managers.Get<FileCacheManager>().CachePath, GuideSceneTests.DEMO_GUIDE));
 
                 // Opened again with the user's transition clipping setting off while the models load.
