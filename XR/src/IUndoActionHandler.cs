@@ -49,9 +49,9 @@ public interface IUndoActionHandler
     void NetworkedMove(int instanceID, Vector3 undoPosition, Quaternion undoRotation, Vector3 redoPosition, Quaternion redoRotation, bool isRedoAction = false);
 
     /// <summary>
-    /// count gives the length of the pose arrays, all for the one instanceID.
+    /// The pose arrays are all for the one instanceID.
     /// </summary>
-    void NetworkedMoveMulti(int instanceID, int count, Vector3[] undoPositions, Quaternion[] undoRotations, Vector3[] redoPositions, Quaternion[] redoRotations, bool isRedoAction = false);
+    void NetworkedMoveMulti(int instanceID, Vector3[] undoPositions, Quaternion[] undoRotations, Vector3[] redoPositions, Quaternion[] redoRotations, bool isRedoAction = false);
 
     void NetworkedMoveScenery(string sceneryPath, Vector3 undoPosition, Quaternion undoRotation, Vector3 redoPosition, Quaternion redoRotation, bool isRedoAction = false);
 

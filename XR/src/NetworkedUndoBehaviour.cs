@@ -915,7 +915,6 @@ public class NetworkedUndoBehaviour : BaseNetworkedBehaviour, IUndoActionListene
                 {
                     _actionHandler.NetworkedMoveMulti(
                         instanceID,
-                        actionCount,
                         undoPositions,
                         undoRotations,
                         redoPositions,

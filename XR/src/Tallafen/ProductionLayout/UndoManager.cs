@@ -517,7 +517,7 @@ namespace Tallafen.ProductionLayout
             }
         }
 
-        public void NetworkedMoveMulti(int instanceID, int count, Vector3[] undoPositions, Quaternion[] undoRotations, Vector3[] redoPositions, Quaternion[] redoRotations, bool isRedoAction = false)
+        public void NetworkedMoveMulti(int instanceID, Vector3[] undoPositions, Quaternion[] undoRotations, Vector3[] redoPositions, Quaternion[] redoRotations, bool isRedoAction = false)
         {
             IUndoAction toAdd = new MoveMultiAction(instanceID, undoPositions, undoRotations, redoPositions, redoRotations);
             
